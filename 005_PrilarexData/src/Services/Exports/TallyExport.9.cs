@@ -1,0 +1,5 @@
+namespace Prilarex.Data.Services.Exports;
+
+internal sealed partial class TallyExport
+{
+}
