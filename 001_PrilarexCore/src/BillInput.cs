@@ -30,7 +30,7 @@ public sealed record BillInput
 
     /// <summary>
     /// CGST/SGST treatment for the whole bill — the sales split on a <see cref="Regime"/> CGST_SGST bill,
-    /// or the ITC split on a Rcm bill. Out of scope for an IGST bill; defaults to <see cref="GstSplit.Equal"/>.
+    /// or the ITC split on a Rcm bill. Out of scope for an IGST bill; defaults to <see cref="GstSplit.EqualHalves"/>.
     /// </summary>
-    public GstSplit Split { get; init; } = GstSplit.Equal;
+    public GstSplit Split { get; init; } = GstSplit.EqualHalves;
 }

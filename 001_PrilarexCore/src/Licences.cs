@@ -149,9 +149,9 @@ public static class LicenceKey
             sb.Append(char.ToUpperInvariant(c));
         }
         var k = sb.ToString();
-        // The PRILAREX prefix is dropped only when exactly 24 characters remain, so a bare
+        // The PRILAREX prefix is dropped only when exactly 28 characters remain, so a bare
         // 20-character key is left intact.
-        if (k.Length == Length + 4 && k.StartsWith("PRILAREX", StringComparison.Ordinal)) k = k[4..];
+        if (k.Length == Length + 8 && k.StartsWith("PRILAREX", StringComparison.Ordinal)) k = k[8..];
         if (k.Length != Length) return null;
         int sum = 0;
         for (int i = 0; i < Length; i++)
@@ -192,7 +192,7 @@ public static class LicenceKey
         var k = new string((typed ?? "").ToUpperInvariant().Where(char.IsLetterOrDigit).ToArray());
         // The prefix is stripped only when the text is longer than a bare key, so a bare key
         // beginning with PRILAREX keeps it.
-        if (k.StartsWith("PRILAREX", StringComparison.Ordinal) && k.Length > Length) k = k[4..];
+        if (k.StartsWith("PRILAREX", StringComparison.Ordinal) && k.Length > Length) k = k[8..];
         return k.Length < 5 ? k : k[..5];
     }
 
