@@ -62,6 +62,9 @@ public enum DocType
   Journal = 13,
   SaleChallan = 16,
   CounterChallan = 17,
+  // Named by the integrity check's list of documents whose lines make up the total; no screen makes them yet.
+  Estimate = 20,
+  Order = 21,
 }
 
 public enum GstRegistration

@@ -17,7 +17,7 @@ public static class Prices
     };
 
     /// <summary>"Rate-A" etc. for a price level; "" for retail.</summary>
-    public static string Name(PriceLevel level) => level == PriceLevel.Regular ? "" : $"Rate-{level}";
+    public static string Name(PriceLevel level) => level == PriceLevel.None ? "" : $"Rate-{level}";
 
     /// <summary>The unit price a bill line starts from: a pack's own price wins, then the level rate
     /// times the factor, then a loose batch's price, else the sale price times the factor.</summary>

@@ -1,4 +1,5 @@
 using System.Text.Json.Serialization;
+using Prilarex.Data.Services;
 
 namespace Prilarex.Data;
 

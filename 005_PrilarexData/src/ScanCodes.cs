@@ -12,7 +12,7 @@ public static class ScanCodes
     products.SelectMany(p => p.Barcodes.Select(b => (b.Code, p.Id, (string?)b.Unit)))
       .Concat(products.Select(p => (p.Sku, p.Id, (string?)null)))
       .Concat(products.Where(p => p.FastCode != "").Select(p => (p.FastCode, p.Id, (string?)null)))
-      .DistinctBy(c => c.Code, StringComparer.Ordinal).ToList();
+      .DistinctBy(c => c.Item1, StringComparer.Ordinal).ToList();
 
   /// <summary>The spellings a typed code is looked up by: as typed
   /// (trimmed), then upper-cased.</summary>

@@ -1,5 +1,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Prilarex.Core;
 using Prilarex.Data.Services;
 using static Prilarex.Data.Services.BillLayout;
 

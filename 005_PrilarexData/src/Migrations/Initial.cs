@@ -14,5 +14,11 @@ namespace Prilarex.Data.Migrations
     [Migration("20261021065127_Initial")]
     public partial class Initial : Migration
     {
+        /// <inheritdoc />
+        // The first commit holds this migration without its operations; the schema is to come
+        // with its own issue, so Up is written empty rather than guessed.
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

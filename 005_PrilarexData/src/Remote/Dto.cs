@@ -1,5 +1,4 @@
 using System;
-using Prilarex.Core.Entities;
 
 namespace Prilarex.Data.Remote;
 

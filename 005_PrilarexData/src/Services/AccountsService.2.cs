@@ -36,9 +36,9 @@ public partial class AccountsService : ServiceBase
         };
         // A customer owing you is an asset. A supplier you owe is a liability: credit them (2000), funded from the opening capital (3100).
         if (party.Kind == PartyKind.Customer)
-            scope.Journal(doc, "Opening balance", ("1100", party.Id, amt, 0m), ("3100", null, 0m, amt));
+            scope.Journal(doc, "Opening balance", [("1100", party.Id, amt, 0m), ("3100", null, 0m, amt)]);
         else
-            scope.Journal(doc, "Opening balance", ("3100", null, amt, 0m), ("2000", party.Id, 0m, amt));
+            scope.Journal(doc, "Opening balance", [("3100", null, amt, 0m), ("2000", party.Id, 0m, amt)]);
         // The party's running balance grows by the amount whether the party is a customer or a
         // supplier. The journal side is what tells the two apart.
         party.Balance += amt; party.UpdatedAt = scope.Now;
@@ -77,7 +77,7 @@ public partial class AccountsService : ServiceBase
             UserId = s.UserId, PartyName = name, RefNo = accountCode, Narration = "Opening account balance",
             IdempotencyKey = idempotencyKey, Version = 1
         };
-        scope.Journal(doc, "Opening balance", (accountCode, null, debitBalance, 0m), ("3100", null, 0m, debitBalance));
+        scope.Journal(doc, "Opening balance", [(accountCode, null, debitBalance, 0m), ("3100", null, 0m, debitBalance)]);
         db.Documents.Add(doc);
         scope.Audit("opening.account", nameof(Document), doc.Id, Plain(docNo, AccountName(accountCode), debitBalance, "", s));
         scope.Emit(nameof(Document), doc.Id, doc.Version, "document.posted", await Snapshots.DocumentAsync(db, doc));
@@ -123,7 +123,7 @@ public partial class AccountsService : ServiceBase
             };
             // The amounts carry diff's sign. A shortage gives a negative debit to cash (1000) and
             // a negative credit to 5300, which lowers cash.
-            scope.Journal(doc, doc.PartyName, ("1000", null, diff, 0m), ("5300", null, 0m, diff));
+            scope.Journal(doc, doc.PartyName, [("1000", null, diff, 0m), ("5300", null, 0m, diff)]);
             db.Documents.Add(doc);
             scope.Emit(nameof(Document), doc.Id, doc.Version, "document.posted", await Snapshots.DocumentAsync(db, doc));
         }
@@ -308,4 +308,9 @@ public partial class AccountsService : ServiceBase
         return docs.OrderBy(d => d.IdempotencyKey == key ? 1 : RowNumberOf(d.IdempotencyKey, prefix.Length))
             .Select(d => new PostResult(d.Id, d.DocNo, d.Total, 0, true)).ToList();
     }
+
+    /// <summary>The row number n of a "key:n" idempotency key, read after the prefix.</summary>
+    static int RowNumberOf(string key, int prefixLength) =>
+        // A key whose tail is not a number was not made by PostSingleEntryAsync; it sorts after the rows.
+        int.TryParse(key[prefixLength..], out var n) ? n : int.MaxValue;
 }

@@ -138,7 +138,7 @@ public partial class AccountsService : ServiceBase
         await using var scope = await PostingScope.BeginAsync(db, s, Clock);
         var store = await StoreAsync(db, s.StoreId);
         var businessDate = await ResolveBusinessDateAsync(db, store, date);
-        decimal book = (await PositionAsync(db, "1000", businessDate)).Closing;
+        decimal book = (await PositionAsync(db, "1000", businessDate)).OnDate;
         decimal diff = Rounding.Money(countedCash) - book;
         // This returns before NextNumberAsync, so a balanced till draws no CS number. Nothing is
         // committed.

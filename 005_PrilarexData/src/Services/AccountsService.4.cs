@@ -1,10 +1,11 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Domain;
-using Prilarex.Core.Domain.Constants;
 using Prilarex.Core.Sync;
 
 namespace Prilarex.Data.Services;
 
+// Another version of DayCloseSummary, kept out of the build: S/DayCloseSummary.cs is the one
+// the day-close screen and the home panel read, and the summary below is built in its shape.
+#if false
 public sealed record DayCloseSummary(
     DateOnly Date,
     decimal CashReceipts,
@@ -21,10 +22,11 @@ public sealed record DayCloseSummary(
     int Reopens,
     decimal? CountedCash,
     decimal? Difference);
+#endif
 
 public partial class AccountsService : ServiceBase
 {
-    public static async Task<DayCloseSummary> GetDayCloseAsync(PrilarexDb db, Session s, DateOnly date)
+    public static async Task<DayCloseSummary> DaySummaryAsync(PrilarexDb db, Session s, DateOnly date)
     {
         // SingleAsync throws if no account has code "1000" or if more than one does, so the day
         // close cannot run without exactly one such account.
@@ -94,7 +96,8 @@ public partial class AccountsService : ServiceBase
 
         return new DayCloseSummary(
             date,
-            cashDelta,
+            // The opening cash is the balance before the date: the closing less the day's movement.
+            closing - cashDelta,
             expected,
             byMode,
             sales.Count,

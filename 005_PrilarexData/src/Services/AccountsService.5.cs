@@ -27,7 +27,7 @@ public partial class AccountsService : ServiceBase
         // Refund lots expire like earn lots. The test is strict, so a lot whose ExpiresOn is today
         // stays open until tomorrow.
         var elapsed = await db.LoyaltyEntries
-            .Where(e => (e.Kind == LoyaltyKind.Earn || e.Kind == LoyaltyKind.Refund)
+            .Where(e => (e.Kind == LoyaltyKind.Earn || e.Kind == LoyaltyKind.RedeemReversal)
                 && e.Remaining > 0 && e.ExpiresOn != null && e.ExpiresOn < today)
             .ToListAsync();
         if (elapsed.Count == 0) return null;

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Reporting;
 using Prilarex.Core.Sync;
 using Prilarex.Data.Sync;
 
@@ -12,7 +11,7 @@ public partial class AccountsService : ServiceBase
     /// with nothing unpaid keeps an empty list. With asOn, both bills and the payments set against
     /// them are limited to today or earlier.
     /// </summary>
-    public static async Task<Dictionary<Guid, List<OutstandingBill>>> GetOutstandingCreditBillsAsync(PrilarexDb db, IReadOnlyCollection<Guid> partyIds, bool asOn, DateOnly today)
+    public static async Task<Dictionary<Guid, List<OutstandingBill>>> OutstandingBillsByPartyAsync(PrilarexDb db, IReadOnlyCollection<Guid> partyIds, DateOnly today, bool asOn = false)
     {
         var result = partyIds.Distinct().ToDictionary(id => id, _ => new List<OutstandingBill>());
         // An empty id set returns without querying.
@@ -21,7 +20,7 @@ public partial class AccountsService : ServiceBase
         var ids = result.Keys.ToList();
         var docs = await db.Documents.AsNoTracking().Include(d => d.Tenders)
             .Where(d => d.PartyId != null && ids.Contains(d.PartyId.Value) && d.Status == DocStatus.Posted
-                && (d.Type == DocType.SalesInvoice || d.Type == DocType.DebitNote || d.Type == DocType.Opening || d.Type == DocType.BankReceived || d.Type == DocType.ServiceInvoice)
+                && (d.Type == DocType.Sale || d.Type == DocType.DebitNote || d.Type == DocType.Opening || d.Type == DocType.Receipt)
                 && (!asOn || d.BusinessDate <= today))
             .OrderBy(d => d.BusinessDate).ThenBy(d => d.Number)
             .ToListAsync();
@@ -44,7 +43,7 @@ public partial class AccountsService : ServiceBase
         return result;
     }
 
-    public static async Task<(decimal Opening, decimal OnDate)> GetOpeningAndDateBalanceAsync(PrilarexDb db, string account, DateOnly date)
+    public static async Task<(decimal Opening, decimal OnDate)> PositionAsync(PrilarexDb db, string account, DateOnly date)
     {
         // Throws unless exactly one account has this code.
         var accId = await db.Accounts.Where(a => a.Code == account).Select(a => a.Id).SingleAsync();

@@ -9,7 +9,7 @@ public partial class AccountsService : ServiceBase
 {
     /// <summary>A GST payment or refund. The liability lives in the GST heads;
     /// CGST, SGST and IGST are separate rows.</summary>
-    public async Task<PostResult> PostGstAsync(Session s, GstVoucherRequest r)
+    public async Task<PostResult> PostGstVoucherAsync(Session s, GstVoucherRequest r)
     {
         var word = r.Refund ? "GST refund" : "GST payment";
         RequireRole(s, UserRole.Manager, word);
@@ -194,5 +194,22 @@ public partial class AccountsService : ServiceBase
             return new PostResult(doc.Id, docNo, doc.Total, 0, false);
         }
         finally { await sc.DisposeAsync(); }
+    }
+
+    /// <summary>What the books hold on the GST heads: the output CGST, SGST, IGST and cess still owed,
+    /// and the input GST in hand to set off against them.</summary>
+    public virtual async Task<GstPosition> GstPositionAsync()
+    {
+        await using var db = Dbs.Create();
+        string[] codes = [.. GstHeads, Acc.InputGst];
+        var lines = await db.JournalLines.AsNoTracking()
+            .Join(db.Accounts.Where(a => codes.Contains(a.Code)), l => l.AccountId, a => a.Id,
+                (l, a) => new { a.Code, l.Debit, l.Credit })
+            .ToListAsync();
+        decimal Net(string code) => lines.Where(l => l.Code == code).Sum(l => l.Debit - l.Credit);
+        // The output heads stand in credit, so their debit net is turned round to read as what is
+        // owed; input GST stands in debit and reads as it is.
+        return new GstPosition(-Net(Acc.OutputCgst), -Net(Acc.OutputSgst), -Net(Acc.OutputIgst),
+            -Net(Acc.OutputCess), Net(Acc.InputGst));
     }
 }

@@ -147,7 +147,7 @@ public partial class AccountsService : ServiceBase
             Plain(docNo, party.Name + " · " + ledger.Name, amount, "", s));
         scope.Emit("Document", doc.Id, doc.Version, "document.posted", await Snapshots.DocumentAsync(db, doc));
         await scope.CommitAsync();
-        return new PostResult(doc.Id, doc.DocNo, doc.Total, 0, Replay: false);
+        return new PostResult(doc.Id, doc.DocNo, doc.Total, 0, WasDuplicate: false);
     }
 
     private static string Plain(string docNo, string what, decimal amount, string mode, Session s)
@@ -229,7 +229,7 @@ public partial class AccountsService : ServiceBase
         {
             // One bill can appear twice in the request, so its amounts are summed before they are
             // checked against what is due on it.
-            foreach (var group in chosen.Where(a => a.Amount > 0).GroupBy(a => a.Bill))
+            foreach (var group in chosen.Where(a => a.Amount > 0).GroupBy(a => a.BillId))
             {
                 (Guid id, decimal amt) = (group.Key, group.Sum(x => x.Amount));
                 OutstandingBill bill = open.FirstOrDefault(b => b.DocId == id)
@@ -284,7 +284,7 @@ public partial class AccountsService : ServiceBase
             Plain(docNo, party.Name, amount, TenderNames.Name(r.Mode), s));
         scope.Emit("Document", doc.Id, doc.Version, "document.posted", await Snapshots.DocumentAsync(db, doc));
         await scope.CommitAsync();
-        return new PostResult(doc.Id, doc.DocNo, amount, 0, Replay: false);
+        return new PostResult(doc.Id, doc.DocNo, amount, 0, WasDuplicate: false);
     }
 
     // ── Expense
@@ -358,7 +358,7 @@ public partial class AccountsService : ServiceBase
                 $"{s.UserName} paid ₹{Inv.Inr(amount)} in {TenderNames.Name(r.Mode)} for {r.Head} ({docNo}): saved, for the owner to review.");
         scope.Emit("Document", doc.Id, doc.Version, "document.posted", await Snapshots.DocumentAsync(db, doc));
         await scope.CommitAsync();
-        return new PostResult(doc.Id, doc.DocNo, amount, 0, Replay: false);
+        return new PostResult(doc.Id, doc.DocNo, amount, 0, WasDuplicate: false);
     }
 
     // ── Contra: move cash between your own cash and bank accounts

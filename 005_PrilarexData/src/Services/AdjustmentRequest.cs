@@ -1,7 +1,3 @@
-using Prilarex.Core.Domain;
-using Prilarex.Core.Services;
-using Prilarex.Core.Abstractions;
-
 namespace Prilarex.Data.Services;
 
 /// <summary>

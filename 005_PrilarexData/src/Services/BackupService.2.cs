@@ -1,3 +1,7 @@
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Prilarex.Core;
+
 namespace Prilarex.Data.Services;
 
 /// <summary>

@@ -2,8 +2,6 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Entities;
-using Prilarex.Core.Primitives;
 using Prilarex.Data;
 
 namespace Prilarex.Data.Services;

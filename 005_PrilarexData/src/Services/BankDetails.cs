@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Prilarex.Core;
-using Prilarex.Data.Domain;
 
 namespace Prilarex.Data.Services;
 

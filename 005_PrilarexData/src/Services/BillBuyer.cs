@@ -1,5 +1,4 @@
 using Prilarex.Core;
-using Prilarex.Data.Domain;
 
 namespace Prilarex.Data.Services;
 

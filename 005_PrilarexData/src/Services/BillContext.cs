@@ -1,6 +1,3 @@
-using Prilarex.Data.Entities;
-using Prilarex.Data.Persistence;
-
 namespace Prilarex.Data.Services;
 
 /// <summary>Filters for the document list: sales or purchases, a date or date range,

@@ -68,7 +68,7 @@ public static class BillLayout
         layout == A4Gst || layout == A5Gst;
 
     /// <summary>True for the two bill types and for challans.</summary>
-    public static bool Drawn(DocType type) => type is DocType.CashBill or DocType.CreditBill || ChallanRules.Is(type);
+    public static bool Drawn(DocType type) => type is DocType.Sale || ChallanRules.Is(type);
 
     /// <summary>True when a totals layout is picked: register rows in a fixed table,
     /// the rupees in words, and E.&O.E. at the foot of the receipts.</summary>
@@ -119,7 +119,7 @@ public static class BillLayout
     {
         // The swap applies only to cash and credit bills, never to challans. A layout that is
         // already an A5 or A4 GST invoice stays as it is.
-        bool gstInvoice = b2bOnA4 && !IsInvoice(layout) && type is DocType.CashBill or DocType.CreditBill;
+        bool gstInvoice = b2bOnA4 && !IsInvoice(layout) && type is DocType.Sale;
         // A GSTIN that is null, empty or only spaces counts as no party GSTIN.
         if (!gstInvoice || (partyGstin ?? "").Trim() == "")
             return layout!;

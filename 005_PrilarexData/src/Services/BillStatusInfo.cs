@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using Prilarex.Core.Accounting;
-using Prilarex.Core.Backup;
 
 namespace Prilarex.Data.Services;
 

@@ -7,17 +7,13 @@ namespace Prilarex.Data.Services;
 
 public partial class CatalogService : ServiceBase
 {
-    /// <summary>The canonical GST slabs (percent).</summary>
-    public static readonly decimal[] GstRates = [0m, 0.25m, 3, 5, 12, 18, 28, 40];
-    private static readonly Regex EmailShape = new(@"^[^@\s]+@[^@\s]+\.[^@\s]+$");
-
     /// <summary>
     /// Trims both sides and ignores case; a null second name never matches.
     /// </summary>
     internal static bool same(string a, string? b) => string.Equals(a.Trim(), b?.Trim(), StringComparison.OrdinalIgnoreCase);
 
     internal static bool current(GstSchedule g, DateOnly today) =>
-        g.Status == GstScheduleStatus.Active && g.EffectiveFrom <= today;
+        g.Status == GstScheduleStatus.Pending && g.EffectiveFrom <= today;
 
     // --- Products: MRP change ---
 

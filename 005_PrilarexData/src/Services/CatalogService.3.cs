@@ -10,7 +10,7 @@ namespace Prilarex.Data.Services;
 public partial class CatalogService : ServiceBase
 {
     /// <summary>Every active ledger party with its current balance — customers, suppliers and, for owners, the cash/bank accounts.</summary>
-    public async Task<IReadOnlyList<PartyListRow>> PartiesAsync(Session s)
+    public async Task<IReadOnlyList<PartyListRow>> LedgerListAsync(Session s)
     {
         var rows = new List<PartyListRow>();
         await using var db = Dbs.Create();
@@ -20,7 +20,7 @@ public partial class CatalogService : ServiceBase
             // Every non-customer party has its sign flipped, e.g. a stored -500 lists as 500.
             var bal = p.Kind == PartyKind.Customer ? p.Balance : -p.Balance;
             rows.Add(new PartyListRow(p.Name,
-                p.Kind == PartyKind.Customer ? LedgerGroup.Customers : LedgerGroup.Suppliers, bal)
+                p.Kind == PartyKind.Customer ? LedgerGroup.Customer : LedgerGroup.Supplier, bal)
             {
                 PartyId = p.Id,
                 Phone = p.Phone,
@@ -49,7 +49,7 @@ public partial class CatalogService : ServiceBase
         // An account with no journal lines lists with a zero balance.
         foreach (var a in control)
             rows.Add(new PartyListRow(a.Name,
-                a.Code == "1000" ? LedgerGroup.Cash : a.Code == "1010" ? LedgerGroup.Bank : LedgerGroup.Other,
+                a.Code == "1000" ? LedgerGroup.Cash : a.Code == "1010" ? LedgerGroup.Bank : LedgerGroup.Account,
                 totals.GetValueOrDefault(a.Id)) { AccountCode = a.Code });
 
         // Parties and accounts are sorted together by name, ignoring case.
@@ -57,7 +57,7 @@ public partial class CatalogService : ServiceBase
     }
 
     /// <summary>The next store-assigned EAN-13 that no product uses yet.</summary>
-    public async Task<string> NextScanCodeAsync(Session s)
+    public async Task<string> NewStoreBarcodeAsync(Session s)
     {
         await using var db = Dbs.Create();
         // The counter read, the advance and the taken-code checks share one posting scope, so the

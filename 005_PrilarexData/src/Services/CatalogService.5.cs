@@ -16,7 +16,7 @@ public partial class CatalogService : ServiceBase
     /// An existing item arrives as an object holding only the fields its screen showed
     /// (<see cref="ProductEdit"/>): a field that screen never showed is left as it is.
     /// </summary>
-    public async Task<Guid> UpsertAsync(Session s, ProductEdit e)
+    public async Task<Guid> SaveProductAsync(Session s, ProductEdit e)
     {
         // A non-manager may still save, but only with a manager's approval attached; the approval
         // itself is checked again inside the transaction further down.
@@ -126,7 +126,7 @@ public partial class CatalogService : ServiceBase
             if (p.SalePrice != e.SalePrice)
             {
                 scope.Audit("price.change", "Product", p.Id,
-                    $"{p.SalePrice.S()} -> {e.SalePrice.S()}");
+                    $"{Inv.S(p.SalePrice)} -> {Inv.S(e.SalePrice)}");
             }
         }
         // Written in capitals, so the same code found by scanning or typed does not
@@ -192,7 +192,7 @@ public partial class CatalogService : ServiceBase
         GstSupply supply = e.GstSupply ?? p.GstSupply;
         // When the form leaves the supply type out, the stored one applies, so a zero-rated item
         // cannot be given a GST rate through a form that does not show its supply type.
-        if (supply != GstSupply.Normal && e.TaxRate != 0)
+        if (supply != GstSupply.Taxable && e.TaxRate != 0)
         {
             throw new PrilarexException(ItemRules.NeedsZeroGst(supply), "Tax");
         }
@@ -202,8 +202,8 @@ public partial class CatalogService : ServiceBase
         if (maxDiscount > 0 && e.DiscountPercent > maxDiscount)
         {
             throw new PrilarexException(
-                $"Discount % on every bill ({e.DiscountPercent.S()}%) is more than its maximum " +
-                $"discount ({maxDiscount.S()}%). Lower one of them.", nameof(e.DiscountPercent));
+                $"Discount % on every bill ({Inv.S(e.DiscountPercent)}%) is more than its maximum " +
+                $"discount ({Inv.S(maxDiscount)}%). Lower one of them.", nameof(e.DiscountPercent));
         }
         bool buyInPack = e.BuyInPack ?? p.BuyInPack;
         if (buyInPack && e.Units.Count == 0)
@@ -255,7 +255,7 @@ public partial class CatalogService : ServiceBase
         if (!isNew && p.DiscountPercent != e.DiscountPercent)
         {
             scope.Audit("discount.change", "Product", p.Id,
-                $"{p.DiscountPercent.S()}% -> {e.DiscountPercent.S()}%");
+                $"{Inv.S(p.DiscountPercent)}% -> {Inv.S(e.DiscountPercent)}%");
         }
         if (!isNew)
         {
@@ -286,7 +286,7 @@ public partial class CatalogService : ServiceBase
         if (!isNew && maxDiscount != p.MaxDiscountPercent)
         {
             scope.Audit("maxdiscount.change", "Product", p.Id,
-                $"{p.MaxDiscountPercent.S()}% -> {maxDiscount.S()}%");
+                $"{Inv.S(p.MaxDiscountPercent)}% -> {Inv.S(maxDiscount)}%");
         }
         decimal rateA = e.RateA ?? p.RateA;
         decimal rateB = e.RateB ?? p.RateB;
@@ -294,7 +294,7 @@ public partial class CatalogService : ServiceBase
         if (!isNew && (rateA != p.RateA || rateB != p.RateB || rateC != p.RateC))
         {
             scope.Audit("rate.levels", "Product", p.Id,
-                $"A {p.RateA.S()} -> {rateA.S()}, B {p.RateB.S()} -> {rateB.S()}, C {p.RateC.S()} -> {rateC.S()}");
+                $"A {Inv.S(p.RateA)} -> {Inv.S(rateA)}, B {Inv.S(p.RateB)} -> {Inv.S(rateB)}, C {Inv.S(p.RateC)} -> {Inv.S(rateC)}");
         }
         p.Discontinued = e.Discontinued ?? p.Discontinued;
         p.Hidden = e.Hidden ?? p.Hidden;

@@ -146,7 +146,7 @@ public partial class CatalogService
         var appliedNow = new HashSet<Guid>();
         // A cheap check without a transaction comes first, so that in the usual case with nothing
         // due no posting scope is opened.
-        if ((await SchedulesAsync(db)).Any(g => cur(g, today)))
+        if ((await SchedulesAsync(db)).Any(g => current(g, today)))
         {
             await using var scope = await PostingScope.BeginAsync(db, s, Clock);
             // The list is read again inside the scope, so the changes applied are the ones seen
@@ -154,7 +154,7 @@ public partial class CatalogService
             var all = await SchedulesAsync(db);
             // Due changes run oldest day first, then by Id. When two changes touch the same item,
             // the later one is applied last and its values stay.
-            foreach (var g in all.Where(g => cur(g, today)).OrderBy(g => g.EffectiveFrom).ThenBy(g => g.Id))
+            foreach (var g in all.Where(g => current(g, today)).OrderBy(g => g.EffectiveFrom).ThenBy(g => g.Id))
             {
                 var done = await ApplyScheduleAsync(db, scope, g);
                 await SaveScheduleAsync(db, g with

@@ -11,9 +11,6 @@ namespace Prilarex.Data.Services;
 /// </summary>
 public partial class CatalogService : ServiceBase
 {
-    public const string GstSchedulePrefix = "gst.rates.";
-    public const string GstPastWords = "Saved bills are never changed. A new GST % or HSN starts today or on a later day. To correct a bill already saved, use Modify Bill: Melrotro Prilarex makes a credit note and a new bill.";
-
     public CatalogService(DbFactory dbs, IClock clock) : base(dbs, clock) { }
 
     /// <summary>

@@ -1,6 +1,3 @@
-using Prilarex.Core.Services;
-using Prilarex.Data.Entities;
-
 namespace Prilarex.Data.Services;
 
 /// <summary>Delivery challans and how they get billed — "the party is not taking the bill but insists on
@@ -102,7 +99,7 @@ public static class ChallanRules
     /// counter challans, so telling the two series apart needs the DocNo series rather than the
     /// type.
     /// </summary>
-    public static bool Is(DocType type) => type is DocType.SaleOrder or DocType.SaleDispatch;
+    public static bool Is(DocType type) => type is DocType.SaleChallan or DocType.CounterChallan;
 
     /// <summary>
     /// Ages 0 through 30 fall in band 0, 31 through 60 in band 1, 61 through 90 in band 2, and

@@ -1,5 +1,4 @@
 using System;
-using Prilarex.Data.Infrastructure.Imports;
 using Prilarex.Core;
 
 namespace Prilarex.Data.Services;

@@ -41,7 +41,7 @@ public sealed record GrossProfitReport(
         var title = View switch
         {
             GrossProfitView.Items => $"Gross profit by item {StockTables.Period(From, To)}",
-            GrossProfitView.Sales or GrossProfitView.Returns => $"Gross profit: {Subject}",
+            GrossProfitView.BillLines or GrossProfitView.ItemBills => $"Gross profit: {Subject}",
             _ => $"Gross profit {StockTables.Period(From, To)}"
         };
         // This note is fixed text shown with every view. Keep it in step with how the rows are

@@ -1,6 +1,5 @@
 using System.Text.Json;
 using Prilarex.Core;
-using static Prilarex.Data.TallyData;
 
 namespace Prilarex.Data.Services;
 

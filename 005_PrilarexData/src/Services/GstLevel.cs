@@ -1,5 +1,3 @@
-using Prilarex.Data.Models;
-
 namespace Prilarex.Data.Services;
 
 /// <summary>A report to drill into from a GST summary, and the arguments it carries.</summary>

@@ -3,7 +3,6 @@ using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 
 using Prilarex.Core;
-using Prilarex.Data.Entities;
 
 namespace Prilarex.Data.Services;
 
@@ -138,6 +137,36 @@ public partial class GstRegisterService : ServiceBase
         {
             var changed = await ChangedAfterAsync(db, mark, zone);
             rows.AddRange(changed.Where(r => r.Date >= from && r.Date <= to));
+        }
+        return rows;
+    }
+
+    /// <summary>
+    /// The GST documents of a marked period saved or cancelled after the mark was made: the CA may
+    /// already have filed the period without them. The times are told in the shop's zone.
+    /// </summary>
+    private static async Task<List<GstCheckRow>> ChangedAfterAsync(PrilarexDb db, GstSentMark mark, string zone)
+    {
+        DocType[] gst = [DocType.Sale, DocType.SaleReturn, DocType.Purchase, DocType.PurchaseReturn, DocType.CreditNote, DocType.DebitNote];
+        var docs = await db.Documents.AsNoTracking()
+            .Where(d => gst.Contains(d.Type) && d.BusinessDate >= mark.From && d.BusinessDate <= mark.To)
+            .ToListAsync();
+        // A cancellation is a document of its own, often dated after the period, so the bill it
+        // cancels is what shows as changed, on the day the cancellation was saved.
+        var cancelIds = docs.Where(d => d.CancelledByDocId is not null).Select(d => d.CancelledByDocId!.Value).ToList();
+        var cancelledAt = await db.Documents.AsNoTracking().Where(d => cancelIds.Contains(d.Id))
+            .ToDictionaryAsync(d => d.Id, d => d.PostedAt);
+        string When(DateTime utc) => ShopTime.Local(utc, zone).ToString("dd-MM-yyyy HH:mm", CultureInfo.InvariantCulture);
+        var sent = $"after {GstCommon.PeriodName(mark.From, mark.To)} was marked sent to the CA on {When(mark.At)} by {mark.By}";
+        var rows = new List<GstCheckRow>();
+        foreach (var d in docs.OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt))
+        {
+            if (d.PostedAt > mark.At)
+                rows.Add(new GstCheckRow(GstCheck.SentToCa, d.BusinessDate, d.DocNo, d.PartyName,
+                    $"Saved on {When(d.PostedAt)}, {sent}. Tell your CA.", d.Id));
+            else if (d.CancelledByDocId is { } c && cancelledAt.TryGetValue(c, out var at) && at > mark.At)
+                rows.Add(new GstCheckRow(GstCheck.SentToCa, d.BusinessDate, d.DocNo, d.PartyName,
+                    $"Cancelled on {When(at)}, {sent}. Tell your CA.", d.Id));
         }
         return rows;
     }

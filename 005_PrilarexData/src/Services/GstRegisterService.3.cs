@@ -1,6 +1,5 @@
 using System.Text.RegularExpressions;
 using Prilarex.Core;
-using Prilarex.Core.Services.Domain;
 
 namespace Prilarex.Data.Services;
 
@@ -236,7 +235,7 @@ public partial class GstRegisterService : ServiceBase
         {
             // Only bills under the regular GST regime count on the register side, matching the
             // caption in MatchTable; composition-period bills are not in the returns.
-            sale = Amt.Sum((await DocsAsync(db, GstSide.Sales, from, to)).Where(d => d.Regime == TaxRegime.Gst).Select(Amt.Of));
+            sale = Amt.Sum((await DocsAsync(db, GstSide.Sales, from, to)).Where(d => d.Regime == TaxRegime.Regular).Select(Amt.Of));
             // The purchase side keeps only bills that pass Itc, so it is set against the ITC
             // figures of GSTR-3B 4A(5) and GSTR-2, not all input GST.
             itc = Amt.Sum((await DocsAsync(db, GstSide.Purchases, from, to)).Where(Itc).Select(Amt.Of));

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Data.Infra;
 
 namespace Prilarex.Data.Services;
 
@@ -11,7 +10,7 @@ public partial class GstRegisterService : ServiceBase
     private static string RateList { get; } = string.Join(", ", CatalogService.GstRates.Select(Pct));
 
     /// <summary>A product's rate that is not a GST rate.</summary>
-    internal static string RateProblem(Product p)
+    internal static string Issue(Product p)
     {
         // Returns null when the rate is in the list.
         if (!CatalogService.GstRates.Contains(p.TaxRate))
@@ -19,15 +18,15 @@ public partial class GstRegisterService : ServiceBase
         return null;
     }
 
-    private static string ItemHsnProblem(Product p, ref aaz a)
+    private static string IssueHsn(Product p, int digits)
     {
-        var why = GstCommon.HsnProblem(p.Hsn, a.digits);
+        var why = GstCommon.HsnProblem(p.Hsn, digits);
         // A null from HsnProblem means the code is fine, so null is passed on.
         return why == null ? null : $"This item {why}.";
     }
 
     /// <summary>Sums a party's documents into its inward row.</summary>
-    internal static Gstr4Inward InwardRow(string gstin, string name, List<Document> docs)
+    internal static Gstr4Inward Of(string gstin, string name, List<Document> docs)
     {
         var s = Amt.Sum(docs.Select(Amt.Of));
         // Only documents that pass IsBill are counted, but every document is added into the
@@ -37,7 +36,7 @@ public partial class GstRegisterService : ServiceBase
     }
 
     /// <summary>Rounded to 1/100th of a per cent.</summary>
-    internal static decimal MarginPercent(decimal margin, decimal sales)
+    internal static decimal MarginPct(decimal margin, decimal sales)
     {
         // Zero sales gives 0 rather than a divide-by-zero. Halves round away from zero, so a
         // margin of 1 on sales of 800 is 0.125% and shows as 0.13.

@@ -9,16 +9,7 @@ namespace Prilarex.Data.Services;
 /// </summary>
 public partial class GstRegisterService : ServiceBase
 {
-    /// <summary>One GST Audit run: the period, the HSN digits the items are judged by, and every row.</summary>
-    public sealed class GstAudit
-    {
-        public DateOnly From { get; set; }
-        public DateOnly To { get; set; }
-        public int HsnDigits { get; set; }
-        public List<GstCheckRow> Rows { get; set; } = [];
-    }
-
-    public async Task<GstAudit> RunAsync(Session s, DateOnly from, DateOnly to)
+    public async Task<GstAudit> ChecksAsync(Session s, DateOnly from, DateOnly to)
     {
         RequireRole(s, UserRole.Manager, "GST checks");
         // A single-day period (From equal to To) is allowed.
@@ -39,23 +30,23 @@ public partial class GstRegisterService : ServiceBase
             var hsnIssue = GstCommon.HsnProblem(p.Hsn, hsnDigits);
             if (hsnIssue is not null)
                 rows.Add(new GstCheckRow("Item HSN", null, p.Sku, p.Name,
-                    $"This item {hsnIssue}. Open the item and type its HSN from the GST rate list.", ItemId: p.Id));
+                    $"This item {hsnIssue}. Open the item and type its HSN from the GST rate list.", ProductId: p.Id));
         }
         // Each item check is a separate pass, so one item can give up to three rows, grouped by
         // check rather than by item.
         foreach (var p in products.Where(p => !CatalogService.GstRates.Contains(p.TaxRate)))
             rows.Add(new GstCheckRow("Item GST %", null, p.Sku, p.Name,
-                $"GST {Pct(p.TaxRate)} is not a GST rate ({RateList}). Open the item and choose its rate.", ItemId: p.Id));
+                $"GST {Pct(p.TaxRate)} is not a GST rate ({RateList}). Open the item and choose its rate.", ProductId: p.Id));
         foreach (var p in products.Where(p => p.CessRate != 0m))
             rows.Add(new GstCheckRow("Item cess", null, p.Sku, p.Name,
-                $"Cess {Pct(p.CessRate)}: Melrotro Prilarex has no list of cess rates. Check this item's cess with your CA.", ItemId: p.Id));
+                $"Cess {Pct(p.CessRate)}: Melrotro Prilarex has no list of cess rates. Check this item's cess with your CA.", ProductId: p.Id));
 
         // — Parties —
         var parties = await db.Parties.AsNoTracking().ToDictionaryAsync(p => p.Id);
         foreach (var p in parties.Values.Where(p => p.Active).OrderBy(p => p.Name, StringComparer.OrdinalIgnoreCase))
         {
             if (PartyProblem(p) is { } problem)
-                rows.Add(new GstCheckRow(problem.Area, null, p.Phone, p.Name, problem.Problem, PartyId: p.Id));
+                rows.Add(new GstCheckRow(problem.Field, null, p.Phone, p.Name, problem.Problem, PartyId: p.Id));
         }
 
         // — Documents —
@@ -68,7 +59,7 @@ public partial class GstRegisterService : ServiceBase
         // for the financial years below.
         var posted = docs.Where(d => d.Status == DocStatus.Posted).ToList();
 
-        foreach (var d in posted.Where(d => d.Type == DocType.Sale && d.Regime == TaxRegime.Gst))
+        foreach (var d in posted.Where(d => d.Type == DocType.Sale && d.Regime == TaxRegime.Regular))
         {
             var partyId = d.PartyId;
             var party = partyId is { } pid ? parties.GetValueOrDefault(pid) : null;
@@ -88,7 +79,7 @@ public partial class GstRegisterService : ServiceBase
                 rows.Add(Doc("Inter/intra-state", d, mismatch));
         }
 
-        foreach (var d in posted.Where(d => d.Type == DocType.Purchase && d.Regime == TaxRegime.Gst))
+        foreach (var d in posted.Where(d => d.Type == DocType.Purchase && d.Regime == TaxRegime.Regular))
         {
             var gstin = d.PartyGstin.Trim().ToUpperInvariant();
             var gst = d.Cgst + d.Sgst + d.Igst + d.Cess;
@@ -125,7 +116,7 @@ public partial class GstRegisterService : ServiceBase
             }
             // Line tax and line rate are checked only for GST-regime bills, while the total sums
             // above apply to every posted bill.
-            if (d.Regime == TaxRegime.Gst)
+            if (d.Regime == TaxRegime.Regular)
             {
                 foreach (var l in d.Lines.OrderBy(l => l.LineNo))
                 {

@@ -7,7 +7,7 @@ namespace Prilarex.Data.Services;
 /// The GST registers and returns a shop's CA files: bill lines summed by HSN, and the GST year's
 /// returns at a glance.
 /// </summary>
-public partial class GstRegisterService(Dbs dbs, IClock clock) : ServiceBase(dbs)
+public partial class GstRegisterService : ServiceBase
 {
     /// <summary>
     /// Sales or purchases in the period by HSN and GST rate, with quantity, the amounts under each
@@ -31,8 +31,8 @@ public partial class GstRegisterService(Dbs dbs, IClock clock) : ServiceBase(dbs
         cols.Add(new ReportColumn("Tax", ColKind.Money, false));
         var t = new ReportTable
         {
-            Title = (side == GstSide.Outward ? "Sales" : "Purchases") + " by HSN, " + Dates(from, to),
-            Columns = new(cols),
+            Title = (side == GstSide.Sales ? "Sales" : "Purchases") + " by HSN, " + Dates(from, to),
+            Columns = cols,
             Basis = "The HSN saved on each bill line (a line saved with none is under \"(no HSN)\": GST › Internal Audit lists the items). Quantity in each item's base unit; returns are taken off. For GSTR-1 Table 12 use GST › GSTR-1."
         };
         var groups = lines
@@ -110,7 +110,7 @@ public partial class GstRegisterService(Dbs dbs, IClock clock) : ServiceBase(dbs
             int changedAfter;
             await using (var vd = Dbs.Create())
                 changedAfter = mark == null ? 0 : (await ChangedAfterAsync(vd, mark, d.TimeZone)).Count;
-            var changed = checks.Count(x => x.Period == from);
+            var changed = checks.Count(x => x.Date >= from && x.Date <= to);
             DateOnly? sentOn = mark == null ? null : DateOnly.FromDateTime(ShopTime.Local(mark.At, d.TimeZone));
             if (d.Regime == TaxRegime.Composition)
             {

@@ -5,7 +5,7 @@ namespace Prilarex.Data.Services;
 
 public partial class GstRegisterService : ServiceBase
 {
-    public async Task<ReportTable> ItemRates(GstRateFilter filter)
+    public async Task<ReportTable> TaxRatesAsync(GstRateFilter filter)
     {
         await using var db = Dbs.Create();
         var store = await db.Stores.AsNoTracking().FirstAsync();
@@ -67,6 +67,15 @@ public partial class GstRegisterService : ServiceBase
         // Totals line up with the nine columns; only the item count is filled.
         report.Totals = [null, $"{report.Rows.Count} item{(report.Rows.Count == 1 ? "" : "s")}", "", "", "", "", null, null, ""];
         return report;
+    }
+
+    /// <summary>An item whose GST % is not the rate most items of its group carry.</summary>
+    private static string? IssueGroup(Product p, IReadOnlyDictionary<Guid, decimal> mostly)
+    {
+        // Null when the item has no group, its group has no usual rate, or the rates agree.
+        if (p.CategoryId is not { } group || !mostly.TryGetValue(group, out var usual) || usual == p.TaxRate)
+            return null;
+        return $"GST {Pct(p.TaxRate)}, but most items of {p.Category?.Name ?? "its group"} are at {Pct(usual)}.";
     }
 
     // Last FY = the FY before the one carrying the Business date, by sales only.

@@ -44,8 +44,6 @@ public partial class GstRegisterService : ServiceBase
     private static GstCheckRow Doc(string check, Document d, string problem) =>
         new(check, d.BusinessDate, d.DocNo, d.PartyName, problem, d.Id, null, null);
 
-    private static string RateList => string.Join(", ", CatalogService.GstRates.Select(r => r.ToString("0.##", CultureInfo.InvariantCulture)));
-
     internal static string Day(DateOnly d) => d.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
 
     internal static string Pct(decimal rate) => rate.ToString("0.##", CultureInfo.InvariantCulture) + "%";
@@ -92,7 +90,7 @@ public partial class GstRegisterService : ServiceBase
     // How the shop files, in words for the GSTR Settings page.
     private static string FilingWords(TaxRegime regime, GstrSettings g) => regime switch
     {
-        TaxRegime.NotRegistered => "The shop is not registered under GST (Masters › Shop details & GST): it files no GST returns.",
+        TaxRegime.Unregistered => "The shop is not registered under GST (Masters › Shop details & GST): it files no GST returns.",
         TaxRegime.Composition => $"Composition scheme: CMP-08 every quarter and GSTR-4 every year, at {Pct(g.CompositionRate)} of the taxable turnover " +
             $"({Pct(g.CompositionRate / 2)} CGST + {Pct(g.CompositionRate / 2)} SGST). The registration is changed in Masters › Shop details & GST.",
         _ => (g.Filing == GstFiling.Quarterly

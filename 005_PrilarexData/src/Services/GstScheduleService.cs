@@ -1,8 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Domain;
-using Prilarex.Core.Services;
 using Prilarex.Data;
 
 namespace Prilarex.Data.Services;

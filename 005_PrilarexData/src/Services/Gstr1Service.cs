@@ -85,9 +85,11 @@ public class Gstr1Service(DbFactory dbs)
         // Bills made off the regular scheme are in the tax summary but not in the tables, so they
         // are taken out before comparing.
         var summary = new Gstr1Amounts(sum(2), sum(5), sum(3), sum(4), sum(6)) - r.NotInReturn;
-        // CANCELLED lines of the registers are outside the tables and are left out here too.
-        var sales = await reports.RegisterAsync(from, to, [DocType.Sale]);
-        var returns = await reports.RegisterAsync(from, to, [DocType.SaleReturn]);
+        // The sale register lists the bills (Debit) and the sale returns (Credit) at taxable value;
+        // its totals leave out CANCELLED lines, which are outside the tables too, and its GST total
+        // is net of returns.
+        var register = await reports.RegisterBillsAsync(DocType.Sale, from, to);
+        decimal total(int i) => register.Totals?[i] as decimal? ?? 0m;
         var tables = r.NetOfTables();
         var hsn = r.HsnTotal();
 
@@ -98,8 +100,8 @@ public class Gstr1Service(DbFactory dbs)
             new("CGST: GST summary = Tables 4A + 7 − 9B", summary.Cgst, tables.Cgst),
             new("SGST: GST summary = Tables 4A + 7 − 9B", summary.Sgst, tables.Sgst),
             new("Cess: GST summary = Tables 4A + 5 + 7 − 9B", summary.Cess, tables.Cess),
-            new("Taxable value: Sale register less Sale returns register = the tables", ColumnTotal(sales, 4) - ColumnTotal(returns, 4) - r.NotInReturn.Taxable, tables.Taxable),
-            new("GST: Sale register less Sale returns register = the tables", ColumnTotal(sales, 5) - ColumnTotal(returns, 5) - r.NotInReturn.Tax, tables.Tax),
+            new("Taxable value: Sale register less Sale returns register = the tables", total(3) - total(4) - r.NotInReturn.Taxable, tables.Taxable),
+            new("GST: Sale register less Sale returns register = the tables", total(7) - r.NotInReturn.Tax, tables.Tax),
             new("Table 12 HSN summary, taxable value = the other tables", tables.Taxable, hsn.Taxable),
             new("Table 12 HSN summary, tax = the other tables", tables.Tax, hsn.Tax),
         ];

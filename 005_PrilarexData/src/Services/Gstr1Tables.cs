@@ -199,7 +199,7 @@ public static class Gstr1Tables
                 if (notes) row.Add(inv.Against);
 
                 // docId is set on every rate line, so Enter on any of them opens the same bill.
-                t.Rows.Add(new ReportRow(row.ToArray(), docId: inv.DocId));
+                t.Rows.Add(new ReportRow(row.ToArray(), DrillDocId: inv.DocId));
             }
         }
 
@@ -387,7 +387,7 @@ public static class Gstr1Tables
         };
 
         foreach (var c in r.Checks)
-            t.Rows.Add(new ReportRow([c.Table, c.Words], docId: c.DocId));
+            t.Rows.Add(new ReportRow([c.Table, c.Words], DrillDocId: c.DocId));
 
         t.Totals = ["Total", r.Checks.Count == 0 ? "Nothing to check" : $"{r.Checks.Count} to check"];
 

@@ -1,3 +1,5 @@
+using Prilarex.Core;
+
 namespace Prilarex.Data.Services;
 
 /// <summary>GSTR-2 purchase register: every purchase bill and every purchase return of a period.</summary>
@@ -121,7 +123,7 @@ public sealed class Gstr2Register
             t.Rows.Add(new ReportRow([
                 x.SupplierGstin, x.Supplier, x.BillNo, x.BillDate, x.EntryDate, x.PrilarexNo, x.Kind,
                 x.Taxable, x.Igst, x.Cgst, x.Sgst, x.Cess, x.ItcText],
-                DocId: x.DocId));
+                DrillDocId: x.DocId));
         // Totals cover only rows with Itc set, so rows marked "No" are listed but not added up.
         var tot = ItcTotal;
         t.Totals = ["Total ITC", "", "", null, null, "", "", tot.Taxable, tot.Igst, tot.Cgst, tot.Sgst, tot.Cess, ""];

@@ -99,7 +99,7 @@ public sealed class Gstr2bMatch
             t.Rows.Add(new ReportRow([
                 Label(x.Result), x.Kind, x.SupplierGstin, x.Supplier, x.BillNo, x.BillDate,
                 x.TwoBTaxable, x.TwoBTax, x.PrilarexTaxable, x.PrilarexTax, x.PrilarexNo, x.Check],
-                DocId: x.PrilarexDocId));
+                DrillDocId: x.PrilarexDocId));
         // A missing amount adds 0, so a row found only in 2B adds nothing to the Prilarex columns and
         // the other way round.
         t.Totals = ["Total", "", "", "", "", null,

@@ -170,8 +170,12 @@ public static class Gstr2bMatcher
                                 ? (Gstr2bResult.InPrilarexOnly, "No credit note from the supplier in this 2B. Prilarex still lowers your ITC for this return in GSTR-3B; ask the supplier for the credit note")
                                 : (Gstr2bResult.InPrilarexOnly, "ITC at risk: not in this GSTR-2B. Ask the supplier to report it in their GSTR-1; it can come in a later month's 2B");
 
-            rows.Add(new Gstr2bMatchRow(result, kind, m.Gstin, m.Doc.PartyName, m.Doc.RefNo, m.BillDate,
-                null, null, S(sign, m.AllTaxable), S(sign, m.Tax), m.Doc.DocNo, m.Doc.Id, check));
+            rows.Add(new Gstr2bMatchRow
+            {
+                Result = result, Kind = kind, SupplierGstin = m.Gstin, Supplier = m.Doc.PartyName, BillNo = m.Doc.RefNo, BillDate = m.BillDate,
+                PrilarexTaxable = S(sign, m.AllTaxable), PrilarexIgst = S(sign, m.Igst), PrilarexCgst = S(sign, m.Cgst),
+                PrilarexSgst = S(sign, m.Sgst), PrilarexCess = S(sign, m.Cess), PrilarexNo = m.Doc.DocNo, PrilarexDocId = m.Doc.Id, Check = check,
+            });
         }
 
         // This is the display order, with problems first and matched rows last. The sort after it
@@ -291,10 +295,17 @@ public static class Gstr2bMatcher
     /// document number and Id stay empty or null when there is no Prilarex side.
     /// </summary>
     private static Gstr2bMatchRow Row(Gstr2bResult result, string kind, Gstr2bDoc b, Entry? e, int sign, string check)
-        => new(result, kind, b.SupplierGstin, e is { } m && m.Doc.PartyName.Length > 0 ? m.Doc.PartyName : b.SupplierName,
-            b.Number, b.Date,
-            S(sign, b.Taxable), S(sign, b.Tax), e == null ? null : S(sign, e.AllTaxable), e == null ? null : S(sign, e.Tax),
-            e?.Doc.DocNo ?? "", e?.Doc.Id, check);
+        => new()
+        {
+            Result = result, Kind = kind, SupplierGstin = b.SupplierGstin,
+            Supplier = e is { } m && m.Doc.PartyName.Length > 0 ? m.Doc.PartyName : b.SupplierName,
+            BillNo = b.Number, BillDate = b.Date,
+            TwoBTaxable = S(sign, b.Taxable), TwoBIgst = S(sign, b.Igst), TwoBCgst = S(sign, b.Cgst), TwoBSgst = S(sign, b.Sgst), TwoBCess = S(sign, b.Cess),
+            PrilarexTaxable = e == null ? null : S(sign, e.AllTaxable), PrilarexIgst = e == null ? null : S(sign, e.Igst),
+            PrilarexCgst = e == null ? null : S(sign, e.Cgst), PrilarexSgst = e == null ? null : S(sign, e.Sgst),
+            PrilarexCess = e == null ? null : S(sign, e.Cess),
+            PrilarexNo = e?.Doc.DocNo ?? "", PrilarexDocId = e?.Doc.Id, Check = check,
+        };
 
     /// <summary>
     /// A sign of -1 shows credit notes and returns as negatives, on the side they reduce.

@@ -178,6 +178,16 @@ public class Gstr3bService : ServiceBase
     /// </summary>
     private static Gstr3bAmounts Signed(Gstr3bAmounts a, int sign) => sign < 0 ? Gstr3bAmounts.Zero - a : a;
 
+    /// <summary>
+    /// The posted documents of the given types dated in the range, with their lines, in the order
+    /// they were made; cancelled ones are in no return.
+    /// </summary>
+    private static Task<List<Document>> PostedAsync(PrilarexDb db, DateOnly from, DateOnly to, params DocType[] types) =>
+        db.Documents.AsNoTracking().Include(d => d.Lines)
+            .Where(d => types.Contains(d.Type) && d.Status == DocStatus.Posted && d.BusinessDate >= from && d.BusinessDate <= to)
+            .OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt)
+            .ToListAsync();
+
     /// <summary>The shop's state code: the one set on the shop, else the first two characters of its GSTIN.</summary>
     internal static string ShopState(Store store) => store.StateCode != "" ? store.StateCode
         : store.Gstin.Length >= 2 ? store.Gstin[..2] : "";

@@ -1,5 +1,3 @@
-using Prilarex.Core.Enums;
-
 namespace Prilarex.Data.Services;
 /// <summary>A request to settle one party's outstanding bills with a single payment.</summary>
 public sealed record SettlementRequest

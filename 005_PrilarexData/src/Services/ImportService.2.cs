@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Data.Infrastructure.Imports;
 using Prilarex.Data.Services.Imports;
 using Prilarex.Core;
 

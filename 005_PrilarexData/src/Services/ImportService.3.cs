@@ -1,12 +1,12 @@
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using ExcelDataReader;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Entities;
+using Prilarex.Core;
 using Prilarex.Data.Services.Imports;
-using Prilarex.Platform;
 
 namespace Prilarex.Data.Services;
 
@@ -562,5 +562,277 @@ public sealed partial class ImportService
             default:
                 return "the list of items";
         }
+    }
+
+    /// <summary>
+    /// The unit Prilarex keeps for a unit as another program spells it: "Kgs" is KG, "Ltr." is L and
+    /// "Pcs" is PCS; a blank unit is PCS. A unit not listed is kept as written, in capitals.
+    /// </summary>
+    internal static string UnitOf(string unit) => unit.Trim().TrimEnd('.').Trim().ToUpperInvariant() switch
+    {
+        "" or "PC" or "PCS" or "PIECE" or "PIECES" => "PCS",
+        "KG" or "KGS" or "KILO" or "KILOS" or "KILOGRAM" or "KILOGRAMS" => "KG",
+        "G" or "GM" or "GMS" or "GRM" or "GRAM" or "GRAMS" => "G",
+        "L" or "LT" or "LTR" or "LTRS" or "LITRE" or "LITRES" or "LITER" or "LITERS" => "L",
+        "ML" or "MLS" or "MLT" => "ML",
+        "PKT" or "PKTS" or "PACK" or "PACKET" or "PACKETS" => "PKT",
+        "DOZ" or "DOZEN" or "DOZENS" => "DOZ",
+        "MTR" or "MTRS" or "METER" or "METERS" or "METRE" or "METRES" => "MTR",
+        var other => other,
+    };
+
+    /// <summary>
+    /// The totals a checked list brings in, under the same keys the readers total a file by: the stock's
+    /// value at cost for items, what customers owe and what the shop owes suppliers. Only rows that will be
+    /// brought in count.
+    /// </summary>
+    public static IReadOnlyDictionary<string, decimal> Totals(ImportPreview preview)
+    {
+        var totals = new Dictionary<string, decimal>();
+        switch (preview.Kind)
+        {
+            case ImportKind.Items:
+                totals[StockValueTotal] = preview.Rows.Where(r => r.Action is "create" or "stock" or "lot")
+                    .Select(r => OpeningStockOf(r.Values)).Where(o => o.Qty > 0)
+                    .Sum(o => Rounding.Money(o.Qty * o.Cost));
+                break;
+            case ImportKind.Customers:
+            case ImportKind.Suppliers:
+                totals[preview.Kind == ImportKind.Customers ? DebtorsTotal : CreditorsTotal] = preview.Rows
+                    .Where(r => r.Action == "create").Sum(r => OpeningDue(preview.Kind, Text("balance", r.Values)));
+                break;
+        }
+        return totals;
+    }
+
+    /// <summary>
+    /// Whether a list of suppliers has a balance written as a bare figure, with no Dr or Cr beside it: such a
+    /// figure is read as what the shop owes, so the check says so.
+    /// </summary>
+    public static bool PlainSupplierFigures(ImportPreview preview) =>
+        preview.Kind == ImportKind.Suppliers && preview.Rows.Any(r => r.Action == "create"
+            && Number("balance", r.Values) != 0m && !Marked(Text("balance", r.Values)));
+
+    /// <summary>
+    /// The lists in the folders that look like something to import, newest first: each spreadsheet or CSV
+    /// file whose header names a kind's required columns, with the kind whose columns it has the most of.
+    /// A file that cannot be read is passed over; at most maxFiles are looked into.
+    /// </summary>
+    public static IReadOnlyList<DiscoveredSource> Discover(IEnumerable<string> folders, int maxFiles)
+    {
+        var files = folders.Where(Directory.Exists)
+            .SelectMany(f => Directory.EnumerateFiles(f))
+            .Where(f => Path.GetExtension(f).ToLowerInvariant() is ".xls" or ".xlsx" or ".csv")
+            .Select(f => new FileInfo(f))
+            .OrderByDescending(f => f.LastWriteTime)
+            .Take(maxFiles);
+        var found = new List<DiscoveredSource>();
+        foreach (var file in files)
+        {
+            List<string> headers;
+            try
+            {
+                headers = ReadTable(file.FullName).Headers;
+            }
+            catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException
+                                          or ExcelDataReader.Exceptions.ExcelReaderException or NotSupportedException)
+            {
+                // A file another program holds locked, or one that is no spreadsheet after all.
+                continue;
+            }
+            var best = Fields.Select(k => (Kind: k.Key, Map: AutoMap(k.Key, headers), Required: k.Value.Where(f => f.Required).ToList()))
+                .Where(k => k.Required.All(f => k.Map.ContainsKey(f.Key)))
+                .OrderByDescending(k => k.Map.Count)
+                .FirstOrDefault();
+            if (best.Map is null) continue;
+            found.Add(new DiscoveredSource(file.FullName, best.Kind, best.Required.Count, file.LastWriteTime));
+        }
+        return found;
+    }
+
+    // The key under which an import's opening postings are made: the file's hash, cut so that the key with
+    // a party's id fits a document's 64 characters, then the part.
+    private static string ImportKey(string hash, string part) => $"import:{hash[..Math.Min(16, hash.Length)]}:{part}";
+
+    // The setting under which the openings read from a file wait until they are posted.
+    private static string PendingKey(string hash) => "import.pending." + hash;
+
+    // A file's headers as one short mark, so a later file with the same columns finds its mapping.
+    private static string Signature(IReadOnlyList<string> headers) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\u001f", headers.Select(Norm)))))[..32];
+
+    /// <summary>The mapping saved by the last import of a file with these headers, if there was one.</summary>
+    private async Task<Dictionary<string, int>?> SavedMappingAsync(ImportKind kind, IReadOnlyList<string> headers)
+    {
+        await using var db = dbs.Create();
+        var saved = await SettingsStore.GetAsync(db, $"import.map.{kind}.{Signature(headers)}");
+        return saved is null ? null : JsonSerializer.Deserialize<Dictionary<string, int>>(saved);
+    }
+
+    // A read table's own mark: its kind and every row's fields in order, so the same table read again from
+    // the same file marks alike and an import of it is known.
+    private static string TableHash(SourceTable table)
+    {
+        var text = new StringBuilder().Append(table.Kind).Append('\u001e');
+        foreach (var row in table.Rows)
+        {
+            foreach (var (key, value) in row.OrderBy(x => x.Key, StringComparer.Ordinal))
+                text.Append(key).Append('\u001f').Append(value).Append('\u001f');
+            text.Append('\u001e');
+        }
+        return Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(text.ToString())));
+    }
+
+    // The old program a table came from, named first in its source ("Marg Stock Status (Excel)"); null
+    // when the source names none.
+    private static string? SoftwareOf(string source) =>
+        Enum.GetNames<OldSoftware>().Where(n => n != nameof(OldSoftware.Other))
+            .FirstOrDefault(n => source.StartsWith(n, StringComparison.OrdinalIgnoreCase));
+
+    // Each of the named fields that holds something other than an amount. The message starts with the
+    // field's key, which the screen turns into its label.
+    private static void NumberProblems(Dictionary<string, string> row, List<string> problems, params string[] keys)
+    {
+        foreach (var key in keys)
+            if (row.TryGetValue(key, out var value) && value != "" && !TryAmount(value, out _))
+                problems.Add($"{key} '{value}' is not a number");
+    }
+
+    // Stock below zero cannot be an opening: the old software's own figures are wrong there.
+    private static bool NegativeStock(Dictionary<string, string> row) =>
+        TryAmount(row.GetValueOrDefault("stock", ""), out var stock) && stock < 0;
+
+    // A row from a file that carries no GST column at all: the old software gave no rate for anything.
+    private static bool GstMissing(Dictionary<string, string> row) => !row.ContainsKey("gst");
+
+    private static string NoGst(string name, string? software) =>
+        $"{name} has no GST % in {software ?? "this file"}: an item that should have tax must not be sold without it. " +
+        $"Give the items their GST % in {software ?? "the file"}, then bring the list in again.";
+
+    // A statement line's own mark: the whole row, so a line that differs in any column is a new line.
+    private static string RowHash(Dictionary<string, string> row) =>
+        Convert.ToHexString(SHA256.HashData(Encoding.UTF8.GetBytes(string.Join("\u001e",
+            row.OrderBy(x => x.Key, StringComparer.Ordinal).Select(x => x.Key + "\u001f" + x.Value)))));
+
+    /// <summary>
+    /// A statement line's amount, money in positive: its own signed amount, else the deposit less the
+    /// withdrawal. A statement is the bank's book, where the shop's money in is a credit, so an amount
+    /// marked Cr is money in and one marked Dr money out.
+    /// </summary>
+    private static decimal BankAmount(Dictionary<string, string> row, out bool read)
+    {
+        var amount = Text("amount", row);
+        if (amount != "")
+        {
+            read = TryAmount(amount, out var signed);
+            return Marked(amount) ? -signed : signed;
+        }
+        read = TryAmount(Text("credit", row), out var credit) & TryAmount(Text("debit", row), out var debit);
+        return Math.Abs(credit) - Math.Abs(debit);
+    }
+
+    // An amount with its side written beside it.
+    private static bool Marked(string amount) =>
+        amount.EndsWith("Dr", StringComparison.OrdinalIgnoreCase) || amount.EndsWith("Cr", StringComparison.OrdinalIgnoreCase);
+
+    // A row's opening stock: the quantity and what one unit cost.
+    private static (decimal Qty, decimal Cost) OpeningStockOf(Dictionary<string, string> row) =>
+        (Rounding.Quantity(Number("stock", row)), Rounding.UnitPrice(Number("cost", row)));
+
+    private static string Text(string key, Dictionary<string, string> row) => (row.GetValueOrDefault(key) ?? "").Trim();
+
+    // A blank or unreadable figure is zero; the preview has already reported an unreadable one.
+    private static decimal Number(string key, Dictionary<string, string> row) => TryAmount(Text(key, row), out var value) ? value : 0m;
+
+    /// <summary>
+    /// A party's opening due as the books post it, the party's own side positive: what a customer owes,
+    /// what the shop owes a supplier. Dr is what is owed to the shop and Cr what the shop owes; a bare
+    /// figure on a list of suppliers is what the shop owes them.
+    /// </summary>
+    private static decimal OpeningDue(ImportKind kind, string balance)
+    {
+        if (!TryAmount(balance, out var signed)) return 0m;
+        // TryAmount reads Dr positive and Cr negative, a customer's side already; a supplier's marked
+        // balance is the other way round.
+        return Rounding.Money(kind == ImportKind.Suppliers && Marked(balance) ? -signed : signed);
+    }
+
+    // Whether any row brings in opening stock or an opening balance.
+    private static bool HasOpenings(ImportPreview p) => p.Kind switch
+    {
+        ImportKind.Items => p.Rows.Any(r => r.Action is "create" or "stock" or "lot" && Number("stock", r.Values) > 0),
+        ImportKind.Customers or ImportKind.Suppliers => p.Rows.Any(r => r.Action == "create" && Number("balance", r.Values) != 0),
+        _ => false,
+    };
+
+    // An MRP lot item's opening stock: a line for each of its rows with stock, each at its own MRP, the
+    // item's where a row gives none.
+    private static IEnumerable<OpeningStockLine> LotLines(Guid productId, decimal mrp, IEnumerable<ImportRowResult> rows)
+    {
+        foreach (var row in rows)
+        {
+            var (qty, cost) = OpeningStockOf(row.Values);
+            if (qty <= 0) continue;
+            yield return new OpeningStockLine(productId, qty, cost, Text("batch", row.Values),
+                TryDate(Text("expiry", row.Values), out var expiry) ? expiry : null,
+                Rounding.UnitPrice(MrpLotMerge.Mrp(row.Values) ?? mrp));
+        }
+    }
+
+    /// <summary>
+    /// Today's stock of a checked list: the items in Prilarex that take it, found again by their code,
+    /// barcode or name, each with its own row's stock or, for an item with MRP lots, a line per lot.
+    /// </summary>
+    private async Task<List<OpeningStockLine>> TodaysStockLinesAsync(ImportPreview preview)
+    {
+        await using var db = dbs.Create();
+        var items = await ItemsInPrilarex.LoadAsync(db);
+        var lots = preview.Rows.Where(r => r.Action == "lot" && r.LotOf is not null).ToLookup(r => r.LotOf!.Value);
+        var lines = new List<OpeningStockLine>();
+        foreach (var row in preview.Rows.Where(r => r.Action == "stock"))
+        {
+            // An item removed from Prilarex since the check takes nothing.
+            if (items.Find(row.Values).Item is not { } item) continue;
+            lines.AddRange(LotLines(item.Id, item.Mrp, lots[row.RowNo].Prepend(row)));
+        }
+        return lines;
+    }
+
+    /// <summary>
+    /// Year-start figures stand only as on the day the books began: brought in as on any other day, they
+    /// would be a year out of date.
+    /// </summary>
+    private static Task RefuseYearStartOpeningsAsync(Session s, ImportPreview preview, DateOnly? openingDate)
+    {
+        if (preview.Openings != OpeningsAsOf.YearStart || (preview.OpeningsDate is { } start && start == openingDate))
+            return Task.CompletedTask;
+        var what = preview.Kind == ImportKind.Items ? "stock" : "balances";
+        var verb = preview.Kind == ImportKind.Items ? "is" : "are";
+        var asOn = preview.OpeningsDate is { } day ? $"as on {day:dd-MM-yyyy}, the start of the year" : "as on the start of the year";
+        var wanted = openingDate is { } cut ? $"as on {cut:dd-MM-yyyy}" : "today's";
+        var today = preview.CurrentFiguresFrom is { Length: > 0 } from ? from + " " : "";
+        throw new PrilarexException(
+            $"The {what} in {preview.FileName} {verb} {asOn}, not {wanted}. {today}Nothing was imported.");
+    }
+
+    /// <summary>
+    /// Openings dated before bills Prilarex already has would go in behind them, after those bills took
+    /// their stock and dues without them, so they are refused.
+    /// </summary>
+    private async Task RefuseOpeningsAfterBillsAsync(Session s, DateOnly? asOf, string nothing)
+    {
+        // Openings with no date go in as on today, after every bill.
+        if (asOf is not { } day) return;
+        await using var db = dbs.Create();
+        var bill = await db.Documents.AsNoTracking()
+            .Where(d => d.StoreId == s.StoreId && d.BusinessDate > day
+                && (d.Type == DocType.Sale || d.Type == DocType.SaleReturn || d.Type == DocType.Purchase || d.Type == DocType.PurchaseReturn))
+            .OrderBy(d => d.BusinessDate).ThenBy(d => d.Number)
+            .Select(d => new { d.DocNo, d.BusinessDate })
+            .FirstOrDefaultAsync();
+        if (bill is not null)
+            throw new PrilarexException(
+                $"Prilarex already has bills after {day:dd-MM-yyyy}, from {bill.DocNo} of {bill.BusinessDate:dd-MM-yyyy} on: " +
+                $"openings as on {day:dd-MM-yyyy} would go in behind them. {nothing}");
     }
 }

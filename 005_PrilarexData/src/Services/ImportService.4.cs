@@ -24,6 +24,9 @@ public sealed partial class ImportService
             [MatchKey.Code, MatchKey.Barcode, MatchKey.Name],
             x => x.Active);
 
+        // The ids of the items that have any stock movement at all.
+        private readonly HashSet<Guid> _stocked;
+
         private ItemsInPrilarex(List<Item> items, IEnumerable<(string Code, Guid ProductId)> barcodes, HashSet<Guid> stocked)
         {
             _stocked = stocked;

@@ -1,8 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Data.Models;
 using Prilarex.Data.Services.Imports;
-using Prilarex.Data.Services.Migration;
-using Prilarex.Data.Services.Update;
 
 namespace Prilarex.Data.Services;
 
@@ -17,12 +14,12 @@ public sealed partial class ImportService
 {
     /// Checks every row against what the database already holds and against the rows above it.
     /// Nothing is written here.
-    private async Task<ImportPreview> PreviewRowsAsync(
+    private async Task<ImportPreview> CheckAsync(
         ImportKind kind, string fileName, string hash, IReadOnlyList<string> headers,
-        Dictionary<string, string?>? map, IReadOnlyList<Dictionary<string, string>> rows,
+        Dictionary<string, int> map, IReadOnlyList<Dictionary<string, string>> rows,
         IReadOnlyList<int> rowNos, string? software)
     {
-        await using var db = dnf.Create();
+        await using var db = dbs.Create();
         // Flags a file with the same hash imported before for this kind; the preview is still
         // built in full.
         var alreadyImported = await db.ImportBatches
@@ -30,7 +27,7 @@ public sealed partial class ImportService
 
         var results = new List<ImportRowResult>();
         var unmapped = Fields[kind]
-            .Where(f => f.Required && string.IsNullOrEmpty(map?.GetValueOrDefault(f.Key)))
+            .Where(f => f.Required && !map.ContainsKey(f.Key))
             .Select(f => f.Label)
             .ToList();
 

@@ -3,9 +3,7 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Core.Money;
 using Prilarex.Core.Sync;
-using Prilarex.Data.Model;
 using Prilarex.Data.Services.Imports;
 
 namespace Prilarex.Data.Services;
@@ -14,8 +12,8 @@ public sealed partial class ImportService
 {
     /// <summary>Commits a previewed file. Owner only; every row lands, or none do.</summary>
     public Task<ImportOutcome> CommitAsync(
-        OperatorSession s, ImportPreview preview,
-        bool mastersOnly, DateOnly? openingDate) => Shield.GuardAsync(async () =>
+        Session s, ImportPreview preview,
+        DateOnly? openingDate, bool mastersOnly = false) => Shield.GuardAsync(async () =>
     {
         // The role check comes before anything is read or written, so a refused session touches
         // nothing.
@@ -28,7 +26,7 @@ public sealed partial class ImportService
         // left off.
         if (preview.AlreadyImported)
         {
-            await using var finish = dbFactory.Create();
+            await using var finish = dbs.Create();
             var pending = await SettingsStore.GetAsync(finish, PendingKey(preview.FileHash));
             if (pending is null)
                 throw new PrilarexException("This file was already imported. Nothing was changed.");
@@ -38,7 +36,7 @@ public sealed partial class ImportService
                 // Choosing masters only on a re-run drops the pending openings for good: the key
                 // is deleted and nothing is posted.
                 await finish.Settings.Where(x => x.Key == PendingKey(preview.FileHash)).ExecuteDeleteAsync();
-                return new ImportOutcome(Guid.Empty, 0, 0, preview.Skipped, 0, 0m, 0m);
+                return new ImportOutcome(Guid.Empty, 0, 0, preview.Skipped, 0, 0m, 0m, "");
             }
 
             // The pending record was written by this method in the same commit as the rows, so it
@@ -51,7 +49,7 @@ public sealed partial class ImportService
                 await RefuseOpeningsAfterBillsAsync(s, opened.AsOf, "Nothing more was imported.");
             }
             return await PostOpeningsAsync(
-                s, preview.FileHash, opened, Guid.Empty, 0, preview.Skipped, preview.TakeStock);
+                preview.FileHash, opened, s, Guid.Empty, 0, preview.TakeStock, preview.Skipped);
         }
 
         // Refuse to import over anything that will not import, not the first failure found.
@@ -61,7 +59,7 @@ public sealed partial class ImportService
         // An MRP lot whose item row is not imported has no product to join.
         // Refuse the whole file before any of it is written.
         var unsheltered = preview.Kind == ImportKind.Items
-            ? preview.Rows.FirstOrDefault(r => r.Skip == SkipCode.Sheltered) : null;
+            ? preview.Rows.FirstOrDefault(r => r.Action == "lot" && !preview.Rows.Any(i => i.RowNo == r.LotOf && i.Action is "create" or "stock")) : null;
         if (unsheltered is not null) throw new PrilarexException(
             $"Row {unsheltered.RowNo} is an MRP lot of row {unsheltered.LotOf}'s item " +
             $"(Merged as MRP lots), and row {unsheltered.LotOf} is not being imported. " +
@@ -71,7 +69,7 @@ public sealed partial class ImportService
         // every item at 0% and calling it done: an item that should have tax must not be sold
         // without tax.
         var noGst = preview.Kind == ImportKind.Items
-            ? preview.Rows.FirstOrDefault(r => r.Skip == SkipCode.NoGstInSource) : null;
+            ? preview.Rows.FirstOrDefault(r => r.Action == "create" && GstMissing(r.Values)) : null;
         if (noGst is not null) throw new PrilarexException(
             $"{NoGst(noGst.Values.GetValueOrDefault("name", ""), "the old software")} Nothing was imported.");
 
@@ -103,8 +101,8 @@ public sealed partial class ImportService
         var willOpen = new List<OpeningStockLine>();
         var dues = new List<(Guid Party, decimal Amount)>();
 
-        await using var db = dbFactory.Create();
-        await using var post = await PostingScope.BeginAsync(db, s, sync);
+        await using var db = dbs.Create();
+        await using var post = await PostingScope.BeginAsync(db, s, clock);
 
         db.ImportBatches.Add(new ImportBatch
         {
@@ -125,7 +123,7 @@ public sealed partial class ImportService
         // Codes already in the file are reserved first, so a generated code for a row without one
         // never takes a code a later row brings. Codes are compared upper-cased, the way they are
         // stored.
-        var taken = preview.Rows.Where(r => r.Skip == SkipCode.None)
+        var taken = preview.Rows.Where(r => r.Action == "create")
             .SelectMany(r => r.Values.Where(x => x.Key == "sku").Select(x => x.Value))
             .Where(x => x is { Length: > 0 })
             .Select(x => x.ToUpperInvariant()).ToHashSet(StringComparer.Ordinal);
@@ -135,7 +133,7 @@ public sealed partial class ImportService
         var lots = preview.Rows.Where(r => r.LotOf is not null)
             .GroupBy(r => r.LotOf!.Value).ToDictionary(g => g.Key, g => g.ToList());
 
-        foreach (var row in preview.Rows.Where(r => r.Skip == SkipCode.None))
+        foreach (var row in preview.Rows.Where(r => r.Action == "create"))
         {
             var v = row.Values;
             switch (preview.Kind)
@@ -282,7 +280,7 @@ public sealed partial class ImportService
         // Openings post only after the rows are committed. If posting stops, the pending record is
         // still there for a re-run of the same file to resume.
         return await PostOpeningsAsync(
-            s, preview.FileHash, new(willOpen, dues.Select(d => new PendingDue(d.Party, d.Amount)).ToList(), openingDate),
-            batch, created, skipped, opening.Select(l => l.ProductId).Distinct().Count());
+            preview.FileHash, new(willOpen, dues.Select(d => new PendingDue(d.Party, d.Amount)).ToList(), openingDate),
+            s, batch, created, opening.Select(l => l.ProductId).Distinct().Count(), skipped);
     });
 }

@@ -1,24 +1,23 @@
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Data.Imports;
 
 namespace Prilarex.Data.Services;
 
 public sealed partial class ImportService
 {
     /// <summary>Posts the plan's opening stock and opening balances, leaving out whatever an earlier run of the same import already posted, then drops the pending plan.</summary>
-    private async Task<ImportOutcome> ApplyPlanAsync(string hash, PendingOpenings plan, Session s, Guid batchId, int created, int updated, int skipped)
+    private async Task<ImportOutcome> PostOpeningsAsync(string hash, PendingOpenings plan, Session s, Guid batchId, int created, int updated, int skipped)
     {
         List<OpeningStockLine> stock = plan.Stock;
         DateOnly? asOf = plan.AsOf;
         List<(Guid Party, decimal Amount)> dues = plan.Dues.Select(d => (d.Party, d.Amount)).ToList();
 
         HashSet<string> existing;
-        await using (PrilarexDb db = _dbFactory.Create())
+        await using (PrilarexDb db = dbs.Create())
         {
             // Loads every key this import already posted, using a separate short-lived context.
             // Rerunning the same plan then posts only what is missing.
-            List<string> keys = await db.Documents.AsNoTracking().Where(d => d.IdempotencyKey.StartsWith($"import:{hash}:")).Select(d => d.IdempotencyKey).ToListAsync();
+            List<string> keys = await db.Documents.AsNoTracking().Where(d => d.IdempotencyKey.StartsWith(ImportKey(hash, ""))).Select(d => d.IdempotencyKey).ToListAsync();
             existing = keys.ToHashSet();
         }
 
@@ -27,7 +26,7 @@ public sealed partial class ImportService
         {
             // Chunks of 500 lines each get a key built on the "stock" key, so a prefix match on
             // line 28 counts any posted chunk as done and skips the whole stock post.
-            IReadOnlyList<PostResult> posted = await _posting.PostOpeningStockChunkedAsync(s, ImportKey(hash, "stock"), stock, asOf, 500);
+            IReadOnlyList<PostResult> posted = await inventory.PostOpeningStockChunkedAsync(s, ImportKey(hash, "stock"), stock, asOf, 500);
             docNos = string.Join(", ", posted.Select(r => r.DocNo));
         }
 
@@ -36,10 +35,10 @@ public sealed partial class ImportService
             // A party whose key exists was posted by an earlier run and is skipped, so reruns
             // never double a balance.
             if (existing.Contains(ImportKey(hash, party.ToString("N")))) continue;
-            _ = await _balances.PostOpeningBalanceAsync(s, ImportKey(hash, party.ToString("N")), party, amount, asOf, "migrated");
+            _ = await accounts.PostOpeningBalanceAsync(s, ImportKey(hash, party.ToString("N")), party, amount, asOf, "migrated");
         }
 
-        await using (PrilarexDb db = _dbFactory.Create())
+        await using (PrilarexDb db = dbs.Create())
         {
             _ = await db.Settings.Where(x => x.Key == PendingKey(hash)).ExecuteDeleteAsync();
         }

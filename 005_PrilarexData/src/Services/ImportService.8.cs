@@ -27,7 +27,7 @@ public sealed partial class ImportService
 
         var (columns, columnOf, values, rowOf) = Shape(table);
         var itemList = ItemListOf(SoftwareOf(table.Source));
-        await using var db = dbFactory.Create();
+        await using var db = dbs.Create();
         var items = await ItemsInPrilarex.LoadAsync(db);
         var results = new List<ImportRowResult>();
         var bringsStock = new Dictionary<Guid, int>();
@@ -35,7 +35,7 @@ public sealed partial class ImportService
         var notInPrilarex = 0;
         var haveStock = 0;
 
-        var found = values.Select(r => Locate(items, r)).ToList();
+        var found = values.Select(items.Find).ToList();
         var plan = MrpLotMerge.Plan(values, rowOf);
 
         MrpLotMerge.LotOf? LotAt(int row) => plan.GetValueOrDefault(row) as MrpLotMerge.LotOf;
@@ -143,7 +143,7 @@ public sealed partial class ImportService
         {
             if (results[i].Action is not "stock" || found[i].Item1 is not { } hit) continue;
             if (shortageRows.TryGetValue(i, out var lots) && MrpLotMerge.Mrp(values[i]) is { } mrp)
-                results[i] = results[i] with { Note = MrpLotMerge.TodaysStockNote(hit.Name, hit.Sku, found[i].Field, mrp, lots) };
+                results[i] = results[i] with { Note = MrpLotMerge.TodaysStockNote(hit.Name, hit.Sku, found[i].By, mrp, lots) };
             else if (OpeningStockOf(values[i]).Qty <= 0)
             {
                 results[i] = results[i] with { Action = "skip", Note = $"No stock of {hit.Name} in this list: nothing to bring in." };

@@ -107,7 +107,7 @@ public sealed class IntegrityService(DbFactory dbs)
         var docById = docs.ToDictionary(x => x.Id, x => x.Type);
         foreach (var d in docs)
         {
-            if (d.Type is DocType.Sale or DocType.Purchase or DocType.SalesReturn
+            if (d.Type is DocType.Sale or DocType.Purchase or DocType.SaleReturn
                        or DocType.PurchaseReturn or DocType.Estimate or DocType.Order)
             {
                 // Other charges belong in the total only for purchases. For every other type they

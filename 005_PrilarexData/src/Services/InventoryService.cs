@@ -113,7 +113,7 @@ public class InventoryService : ServiceBase
             if (qty < 0)
             {
                 var iss = await scope.IssueAsync(p, -qty, doc, line,
-                    r.Reason.ToString().ToLowerInvariant(), batch: b, breakTx: true);
+                    r.Reason.ToString().ToLowerInvariant(), batch: b, allowNegative: true);
                 line.UnitCost = iss.UnitCost;
                 line.CostAmount = iss.CostAmount;
                 stockLoss += iss.CostAmount;
@@ -334,8 +334,8 @@ public class InventoryService : ServiceBase
             // An item that keeps one lot per MRP gets its lot the way a receipt does.
             if (batch is null && MrpLots.Kept(p))
                 batch = await scope.LotForReceiptAsync(p, doc,
-                    mrp: l.Mrp ?? p.Mrp, savesMrp: false,
-                    salePrice: l.SalePrice ?? p.SalePrice,
+                    mrp: l.Mrp ?? p.Mrp, setsItemMrp: false,
+                    rate: l.SalePrice ?? p.SalePrice,
                     mfg: l.MfgDate, expiry: l.Expiry);
             var cost = Rounding.Money(l.Qty * unitCost);
             var line = new DocumentLine

@@ -1,5 +1,3 @@
-using Prilarex.Data.Models;
-
 namespace Prilarex.Data.Services;
 
 /// <summary>

@@ -52,7 +52,7 @@ public static class LedgerRef
 
     // Line / header caption: "Sales 12% (central)".
     public static string RateName(DocType kind, SupplyType supply, decimal rate) =>
-        RateCaption(kind, rate) + " (" + (supply == SupplyType.Central ? "central" : "local") + ")";
+        RateCaption(kind, rate) + " (" + (supply == SupplyType.InterState ? "central" : "local") + ")";
 
     /// <summary>
     /// Any kind other than Purchase is captioned as Sales, and "0.##" trims trailing zeros: 12.50

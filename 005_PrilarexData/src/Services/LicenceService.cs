@@ -7,7 +7,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
 using Prilarex.Core.Sync;
-using Prilarex.Data.Entities;
 using Prilarex.Data.Sync;
 
 /// <summary>

@@ -29,7 +29,7 @@ public static class PartyGstRule
             state = fromGstin;
             if (reg is GstRegistration.Unregistered or GstRegistration.Consumer) throw new PrilarexException($"A{(reg == GstRegistration.Consumer ? " consumer" : "n unregistered party")} has no GSTIN. Clear the GSTIN, or choose Registered or Composition.", "RegType");
             // An unset registration that comes with a GSTIN is stored as Registered.
-            if (reg == GstRegistration.Unset) reg = GstRegistration.Registered;
+            if (reg == GstRegistration.Other) reg = GstRegistration.Registered;
         }
         else
         {

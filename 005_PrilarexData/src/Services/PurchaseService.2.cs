@@ -1,5 +1,4 @@
 using Prilarex.Core;
-using Prilarex.Data.Errors;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Data.Services.Purchases;
 

@@ -1,13 +1,11 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Entities;
-using Prilarex.Core.Enums;
 using Prilarex.Data.Services.Purchases;
 
 namespace Prilarex.Data.Services;
 
 public partial class PurchaseService : ServiceBase
 {
-    public async Task<SupplierBillMatch> MatchSupplierBillAsync(SupplierBill q, Session s)
+    public async Task<SupplierBillMatch> MatchSupplierBillAsync(SupplierBillQuery q, Session s)
     {
         // Only managers may match purchase bills.
         RequireRole(s, UserRole.Manager, "Purchase bill");
@@ -24,10 +22,10 @@ public partial class PurchaseService : ServiceBase
         var aliasOfShop = gstin != "" && gstin == shopGstin || (phone.Length >= 6 && phone == Digits(shop.Phone)) || IsShopName(name, shop.Name);
         var billTo = q.BuyerGstin.Trim().ToUpperInvariant();
         // With both GSTINs known the check goes by GSTIN alone, and a mismatch is reported as
-        // BuyerFound.Gstin; only without them does it fall back to the buyer name, giving None
+        // BuyerFound.OtherGstin; only without them does it fall back to the buyer name, giving NotGiven
         // when that is blank.
-        var buyerTestedBy = billTo != "" && shopGstin != "" ? billTo == shopGstin ? BuyerFound.Name : BuyerFound.Gstin
-            : q.BuyerName.Trim() == "" ? BuyerFound.None : IsShopName(q.BuyerName, shop.Name) ? BuyerFound.Name : BuyerFound.Mismatch;
+        var buyerTestedBy = billTo != "" && shopGstin != "" ? billTo == shopGstin ? BuyerFound.ThisShop : BuyerFound.OtherGstin
+            : q.BuyerName.Trim() == "" ? BuyerFound.NotGiven : IsShopName(q.BuyerName, shop.Name) ? BuyerFound.ThisShop : BuyerFound.OtherName;
         var suppliers = db.Parties.AsNoTracking().Where(p => p.Kind == PartyKind.Supplier && p.Active);
         Party? supplier = null;
         var foundBy = SupplierFoundBy.None;

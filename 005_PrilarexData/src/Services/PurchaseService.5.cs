@@ -12,7 +12,7 @@ public partial class PurchaseService : ServiceBase
     /// bill is two things done together and undone together: the old bill is cancelled, and the
     /// corrected bill is posted in its place on the original's date.
     /// </summary>
-    public async Task<PostResult> CorrectAsync(
+    public async Task<PostResult> ModifyPurchaseAsync(
         Session s, Guid originalId, PurchaseRequest r, string reason, CancellationToken ct = default)
     {
         RequireRole(s, UserRole.Manager, "Changing a purchase bill");
@@ -39,7 +39,7 @@ public partial class PurchaseService : ServiceBase
         if (d.Type != DocType.Purchase) throw new PrilarexException("Only purchase bills can be changed here.");
         // Only a Posted bill can be corrected, so a bill cancelled or replaced by an earlier
         // correction cannot be corrected twice.
-        if (d.Status != DocumentStatus.Posted)
+        if (d.Status != DocStatus.Posted)
             throw new PrilarexException($"{d.DocNo} is cancelled or already changed. Open the latest version.");
 
         // The prices each line of the OLD bill was taken at, handed on to the corrected bill.

@@ -20,7 +20,7 @@ public partial class PurchaseService : ServiceBase
     /// the rest stays on credit. A bill that replaces an earlier one keeps its
     /// number and financial year.
     /// </summary>
-    private async Task<Document> PostAsync(AppDb db, PostingScope scope, Session session, PurchaseRequest r,
+    private async Task<Document> PostPurchaseCoreAsync(PrilarexDb db, PostingScope scope, Session session, PurchaseRequest r,
         Document? replaces, IReadOnlyDictionary<Guid, KeptPrices>? kept)
     {
         var store = await StoreAsync(db, session.StoreId);
@@ -34,11 +34,11 @@ public partial class PurchaseService : ServiceBase
         // with the same number from the same supplier stops it, unless the caller
         // allows duplicates. A posting that replaces an earlier bill skips that bill.
         var clash = r.AllowDuplicateInvoiceNo ? false : await db.Documents.AnyAsync(d => d.Type == DocType.Purchase
-                         && d.Status == Status.Posted
+                         && d.Status == DocStatus.Posted
                          && d.PartyId == sup.Id && d.RefNo!.ToUpper() == invNo.ToUpperInvariant() && d.Fy == fy
                          && (replaces == null || d.Id != replaces.Id));
         if (clash) throw new PrilarexException($"Bill {invNo} from {sup.Name} is already entered. Check Purchase list before entering it again.", "BillNo");
-        var inclusive = store.Regime == TaxRegime.Gst;
+        var inclusive = store.Regime == TaxRegime.Regular;
         var supply = SupplyFrom(store.StateCode, sup.StateCode);
         // Distinct ids keep the query list short. A product on several lines is still checked on
         // every one of them.
@@ -82,7 +82,7 @@ public partial class PurchaseService : ServiceBase
         var priceProblems = PriceProblems(r, byId, placed, kept);
         // Any price problem other than above-MRP stops the bill. Above-MRP problems are let
         // through here and recorded in the audit for each line below.
-        if (priceProblems.FirstOrDefault(v => !v.Problem.StartsWith("above-mrp", StringComparison.Ordinal)) is { } priceProblem)
+        if (priceProblems.FirstOrDefault(v => !v.AboveMrp) is { } priceProblem)
             throw new PrilarexException($"{priceProblem.Item}: {priceProblem.Words}", priceProblem.Field);
         // The bill takes the rates, the charges and the rounding as given.
         var (bill, totals) = Calculate(r, byId, supply, set.RoundOffStep);
@@ -136,7 +136,7 @@ public partial class PurchaseService : ServiceBase
             RefNo = invNo,
             RefDate = r.SupplierInvoiceDate,
             Regime = store.Regime,
-            PriceMode = r.RatesIncludeGst ? PriceMode.Inclusive : PriceMode.Exclusive,
+            PriceMode = r.RatesIncludeGst ? PriceMode.TaxInclusive : PriceMode.TaxExclusive,
             Supply = supply,
             Gross = bill.Gross,
             ItemDiscount = bill.ItemDiscount,
@@ -254,8 +254,8 @@ public partial class PurchaseService : ServiceBase
                 decimal mrp = x.Mrp ?? p.Mrp;
                 decimal retail = kx.Item2 ?? p.SalePrice;
                 batch = await scope.LotForReceiptAsync(p, head, mrp,
-                    keptStart: kx.Item1 == mrp, keptSellingAt: retail,
-                    manufactured: x.MfgDate, expires: x.Expiry);
+                    setsItemMrp: kx.Item1 == mrp, rate: retail,
+                    mfg: x.MfgDate, expiry: x.Expiry);
                 // The lot's own selling price is cleared when the kept MRP matches and the line
                 // brings a new sale price. The item's sale price then applies to the lot.
                 if (batch is not null && batch.SalePrice > 0 && kx.Item1 == mrp && x.NewSalePrice is not null)
@@ -263,7 +263,7 @@ public partial class PurchaseService : ServiceBase
                 dl.BatchId = batch?.Id;
             }
             decimal remembered = recordedVariance;
-            var made = await scope.ReceiveAsync(p, baseQty, transferOut, head, dl, tx: "purchase", lot: batch);
+            var made = await scope.ReceiveAsync(p, baseQty, transferOut, head, dl, reason: "purchase", batch: batch);
             // Each receipt's variance is added onto the running sum taken before the await. The
             // journal later splits cost between stock and cost of goods sold using this total.
             recordedVariance = remembered + made.Variance;
@@ -304,7 +304,7 @@ public partial class PurchaseService : ServiceBase
             }
             // This loop runs for every line and audits all above-MRP problems against the current
             // line's item.
-            foreach (var spoken in priceProblems.Where(v => v.Problem.StartsWith("above-mrp", StringComparison.Ordinal)))
+            foreach (var spoken in priceProblems.Where(v => v.AboveMrp))
                 scope.Audit("price.abovemrp", "Product", p.Id,
                     string.Create(CultureInfo.InvariantCulture,
                         $"{spoken.Label} {spoken.Value:0.00} kept above MRP {spoken.Mrp:0.00} via {docNo} (to fix in the item)"));
@@ -360,7 +360,7 @@ public partial class PurchaseService : ServiceBase
         foreach (var t in paid)
         {
             // A payment made now must move real money, so credit and wallet tenders are refused.
-            if (t.Mode is TenderMode.Credit or TenderMode.Wallet)
+            if (t.Mode is TenderMode.Credit or TenderMode.Loyalty)
                 throw new PrilarexException("Choose cash, bank, UPI or cheque for payment.");
             head.Tenders.Add(new Tender
             {

@@ -7,7 +7,7 @@ namespace Prilarex.Data.Services;
 /// <summary>Purchase-side stock moves.</summary>
 public partial class PurchaseService : ServiceBase
 {
-    public async Task<PostResult> ReturnAsync(Session s, PurchaseReturnRequest r)
+    public async Task<PostResult> PostReturnAsync(Session s, PurchaseReturnRequest r)
     {
         await using var db = Dbs.Create();
         // A retry carrying the same idempotency key gets the earlier result back, so the return is
@@ -22,11 +22,11 @@ public partial class PurchaseService : ServiceBase
         var store = await StoreAsync(db, s.StoreId);
         var policy = await SettingsStore.LoadPolicyAsync(db);
 
-        var BillDate = await ResolveBusinessDateAsync(db, store);
+        var BillDate = await ResolveBusinessDateAsync(db, store, null);
         // The bill must belong to the session's store and be a purchase bill, so ids from other
         // stores or document types read as not found.
         var bill = await db.Documents.Include(d => d.Lines)
-            .FirstOrDefaultAsync(d => d.Id == r.OriginalDocId && d.StoreId == s.StoreId && d.Type == DocType.PurchaseBill)
+            .FirstOrDefaultAsync(d => d.Id == r.OriginalDocId && d.StoreId == s.StoreId && d.Type == DocType.Purchase)
             ?? throw new PrilarexException("Purchase bill not found.");
         if (bill.Status == DocStatus.Cancelled)
             throw new PrilarexException("This purchase is cancelled.");
@@ -92,7 +92,7 @@ public partial class PurchaseService : ServiceBase
         doc.BillDiscount = doc.Lines.Sum(l => l.BillDiscount);
         doc.CostTotal = doc.Lines.Sum(l => l.CostAmount);
 
-        var intraState = bill.Regime == Core.TaxRegime.IntraState;
+        var intraState = bill.Supply == Core.SupplyType.IntraState;
         var tax = doc.Cgst + doc.Sgst + doc.Igst + doc.Cess;
         doc.RoundOff = totals.RoundOff;
         doc.Total = totals.Total;

@@ -1,4 +1,5 @@
 using Microsoft.EntityFrameworkCore;
+using Prilarex.Core;
 
 namespace Prilarex.Data.Services;
 
@@ -20,7 +21,7 @@ public sealed record PurchaseHistoryRow(
 
 public partial class PurchaseService : ServiceBase
 {
-    public async Task<IReadOnlyList<PurchaseHistoryRow>> GetPurchaseHistoryAsync(
+    public async Task<IReadOnlyList<PurchaseHistoryRow>> PurchaseHistoryAsync(
         Session s, Guid productId, int take = 100, Guid? except = null)
     {
         // The role check runs before a context is created, so a refused caller never reaches the
@@ -38,7 +39,7 @@ public partial class PurchaseService : ServiceBase
                 orderby d.BusinessDate descending, d.PostedAt descending, l.LineNo
                 select new PurchaseHistoryRow(
                     d.BusinessDate, d.PartyName, d.RefNo, l.Qty, l.FreeQty, l.Unit,
-                    l.UnitPrice, d.PriceMode == PriceMode.Inclusive,
+                    l.UnitPrice, d.PriceMode == PriceMode.TaxInclusive,
                     l.DiscountPercent, l.Discount2Percent, l.Mrp);
         // The take limit counts invoice lines, not invoices, so the oldest invoice shown may be
         // cut partway; take applies after sorting, keeping the newest rows.

@@ -69,7 +69,7 @@ public partial class PurchaseService : ServiceBase
         var items = r.Lines.Select(l => products.GetValueOrDefault(l.ProductId) ?? throw new PrilarexException("Item not found.")).ToList();
         var inputs = r.Lines.Select((l, i) => LineInput(l.Qty, l.Rate, l.DiscountPercent,
             l.TaxRate ?? items[i].TaxRate, items[i].CessRate, l.Discount2Percent)).ToList();
-        var mode = r.RatesIncludeGst ? PriceMode.RateIncludesTax : PriceMode.RateBeforeTax;
+        var mode = r.RatesIncludeGst ? PriceMode.TaxInclusive : PriceMode.TaxExclusive;
         BillResult result;
         try
         {
@@ -117,7 +117,7 @@ public partial class PurchaseService : ServiceBase
         }
         // The bill is written inside the posting scope and is kept only when the scope commits.
         await using var scope = await PostingScope.BeginAsync(db, s, Clock);
-        var doc = await PostPurchaseCoreAsync(db, scope, s, r, replaces: null);
+        var doc = await PostPurchaseCoreAsync(db, scope, s, r, replaces: null, kept: null);
         await scope.CommitAsync();
         return new PostResult(doc.Id, doc.DocNo, doc.Total, 0m, false);
     }
@@ -160,11 +160,11 @@ public partial class PurchaseService : ServiceBase
     /// without it; the split follows the way the rate was keyed.
     /// </summary>
     public static GstSplit Split(PriceMode mode) =>
-        mode == PriceMode.RateIncludesTax ? GstSplit.FromInclusive : GstSplit.FromExclusive;
+        mode == PriceMode.TaxInclusive ? GstSplit.TaxThenHalves : GstSplit.EqualHalves;
 
     /// <summary> Same state, or a state not known: intra-state. Another state: inter-state. </summary>
     public static SupplyType SupplyFrom(string shopState, string supplierState) =>
-        supplierState is "" || shopState is "" || supplierState == shopState ? SupplyType.IntraState : SupplyType.Inter;
+        supplierState is "" || shopState is "" || supplierState == shopState ? SupplyType.IntraState : SupplyType.InterState;
 
     /// <summary>
     /// The rates a bill would set that clash with the MRP, one entry per
@@ -214,7 +214,7 @@ public partial class PurchaseService : ServiceBase
             if (product is null) { continue; }
             // A product on several lines carries forward the rates set by its earlier lines, so
             // later lines are checked against what the bill as a whole would leave.
-            var now = shelf.TryGetValue(product.Id, out var held) ? held : (product.Mrp, product.SalePrice, product.RateA, product.RateB, product.RateC);
+            var now = shelf.TryGetValue(product.Id, out var held) ? held : (product.Mrp, Sale: product.SalePrice, A: product.RateA, B: product.RateB, C: product.RateC);
             var kept2 = kept?.GetValueOrDefault(product.Id);
             // A line that only goes into an older lot sets no rates, so it
             // has nothing to report.
@@ -222,9 +222,9 @@ public partial class PurchaseService : ServiceBase
             var rates = PurchaseService.KeptPrices.Sets(stock, kept2, olderLot.Contains(i));
             var mrp = rates.Mrp ?? now.Mrp;
             var sale = rates.Sale ?? now.Sale;
-            var a = rates.A ?? now.A;
-            var b = rates.B ?? now.B;
-            var c = rates.C ?? now.C;
+            var a = rates.RateA ?? now.A;
+            var b = rates.RateB ?? now.B;
+            var c = rates.RateC ?? now.C;
             // The rates are stored even when nothing is flagged, so the next line for the same
             // product starts from them.
             shelf[product.Id] = (mrp, sale, a, b, c);
@@ -248,6 +248,51 @@ public partial class PurchaseService : ServiceBase
             }
         }
         return result;
+    }
+
+    /// <summary>
+    /// What each item of a posted purchase carries now, read before a change of that
+    /// purchase re-prices it, with the MRPs that purchase's lines gave the item.
+    /// </summary>
+    private static async Task<Dictionary<Guid, KeptPrices>> KeptPricesAsync(PrilarexDb db, Guid purchaseId)
+    {
+        var lines = await db.DocumentLines.AsNoTracking().Where(l => l.DocumentId == purchaseId)
+            .Select(l => new { l.ProductId, l.Mrp }).ToListAsync();
+        var ids = lines.Select(l => l.ProductId).Distinct().ToList();
+        // Read untracked, so the figures stay as they are now even when the cancel that follows
+        // puts the item's earlier prices back.
+        var products = await db.Products.AsNoTracking().Where(p => ids.Contains(p.Id)).ToListAsync();
+        return products.ToDictionary(p => p.Id, p => new KeptPrices(p.SalePrice, p.Mrp, p.RateA, p.RateB, p.RateC,
+            lines.Where(l => l.ProductId == p.Id).Select(l => l.Mrp).ToHashSet()));
+    }
+
+    /// <summary>
+    /// The indexes of the request lines whose stock goes into an older MRP lot of a
+    /// kept-apart item: a line MRP other than the item's, at which the item already
+    /// has a lot.
+    /// </summary>
+    private static async Task<IReadOnlySet<int>> OlderLotLinesAsync(PrilarexDb db, PurchaseRequest r,
+        IReadOnlyDictionary<Guid, Product> products)
+    {
+        // Only kept-apart items have MRP lots, so only theirs are read.
+        var ids = products.Values.Where(p => MrpLots.Kept(p)).Select(p => p.Id).ToList();
+        var lots = await db.Batches.AsNoTracking().Where(b => ids.Contains(b.ProductId) && b.BatchNo == "")
+            .Select(b => new { b.ProductId, b.Mrp }).ToListAsync();
+        // Lots opened earlier in this same operation are not saved yet, so they are taken from
+        // the local set too, as the posting scope does.
+        lots.AddRange(db.Batches.Local.Where(b => ids.Contains(b.ProductId) && b.BatchNo == "")
+            .Select(b => new { b.ProductId, b.Mrp }));
+        var olderLot = new HashSet<int>();
+        for (var i = 0; i < r.Lines.Count; i++)
+        {
+            var line = r.Lines[i];
+            if (products.GetValueOrDefault(line.ProductId) is { } p
+                && MrpLots.IntoOlderLot(p, line.Mrp, lots.Where(l => l.ProductId == p.Id).Select(l => l.Mrp)))
+            {
+                olderLot.Add(i);
+            }
+        }
+        return olderLot;
     }
 
     /// <summary>
@@ -283,7 +328,7 @@ public partial class PurchaseService : ServiceBase
             // The share of a line figure for the units between what was
             // already returned and what will have been returned after this.
             decimal Part(decimal value, int places) =>
-                Rounding.Money(value * after / receivedUnits, places) - Rounding.Money(value * before / receivedUnits, places);
+                Math.Round(value * after / receivedUnits, places, MidpointRounding.AwayFromZero) - Math.Round(value * before / receivedUnits, places, MidpointRounding.AwayFromZero);
             var credit = new DocumentLine
             {
                 ProductId = ol.ProductId, ProductName = ol.ProductName, Hsn = ol.Hsn,
@@ -309,6 +354,32 @@ public partial class PurchaseService : ServiceBase
         // The round-off is worked on the summed line totals, and the final amount is the gross
         // plus that adjustment.
         return new ReturnBill(lines, new PurchaseTotals(gross, rounded, gross + rounded));
+    }
+
+    /// <summary>
+    /// The words for what a posted purchase kept apart: for each item whose older stock
+    /// was set aside at its old MRP, what the bill brought in at which MRP, then what
+    /// stays at which. Empty when the purchase kept nothing apart.
+    /// </summary>
+    public virtual async Task<string> KeptApartWordsAsync(Guid documentId)
+    {
+        await using var db = Dbs.Create();
+        // Only stock going into a lot is read: the other half of each kept-apart pair leaves
+        // the item's unbatched stock and names no MRP.
+        var moves = await (from m in db.StockMovements.AsNoTracking()
+                           join b in db.Batches.AsNoTracking() on m.BatchId equals (Guid?)b.Id
+                           join p in db.Products.AsNoTracking() on m.ProductId equals p.Id
+                           where m.DocumentId == documentId && m.Qty > 0
+                           select new { m.ProductId, p.Name, m.Reason, m.Qty, b.Mrp }).ToListAsync();
+        // The quantities of one item by MRP, either those kept apart or those the bill received.
+        IReadOnlyList<(decimal Qty, decimal Mrp)> AtMrp(Guid productId, bool keptApart) =>
+            moves.Where(m => m.ProductId == productId && (m.Reason == MrpLots.KeptApartReason) == keptApart)
+                .GroupBy(m => m.Mrp).Select(g => (g.Sum(m => m.Qty), g.Key)).ToList();
+        var items = moves.Where(m => m.Reason == MrpLots.KeptApartReason)
+            .GroupBy(m => m.ProductId)
+            .Select(g => (g.First().Name, AtMrp(g.Key, false), AtMrp(g.Key, true)))
+            .ToList();
+        return MrpLots.KeptApartWords(items);
     }
 
     public static string SupplierCodeKey(string? code) => ItemMatcher<object>.CodeKey(code);

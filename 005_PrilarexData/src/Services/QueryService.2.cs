@@ -12,7 +12,7 @@ public partial class QueryService
     /// <summary>Outbox events held in quarantine, oldest first, at most 200.</summary>
     public virtual async Task<List<OutboxEvent>> QuarantinedAsync()
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try
         {
             // AsNoTracking because the list is only read; capped at 200 to keep the screen
@@ -26,7 +26,7 @@ public partial class QueryService
     /// <summary>The shop's standing rules, read fresh.</summary>
     public virtual async Task<StorePolicy> PolicyAsync()
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try { return await SettingsStore.LoadPolicyAsync(db); }
         finally { await db.DisposeAsync(); }
     }
@@ -34,7 +34,7 @@ public partial class QueryService
     /// <summary>The settings the shell reads in one go: policy, billing profile, last backup, sync consent and the backup key.</summary>
     public virtual async Task<ShellSettings> ShellAsync()
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try
         {
             var p = await SettingsStore.LoadPolicyAsync(db);
@@ -60,7 +60,7 @@ public partial class QueryService
         // Validated before it is stored, so a half-typed form cannot be saved and then poison every print afterwards.
         System.Text.Json.JsonDocument.Parse(profileJson).Dispose();
 
-        var db = ebi.Create();
+        var db = dbs.Create();
         // Written only after the parse above succeeds; invalid JSON throws before any write.
         try { await SettingsStore.SetAsync(db, "billing.profile", profileJson); }
         finally { await db.DisposeAsync(); }
@@ -70,14 +70,14 @@ public partial class QueryService
         if (!s.IsAtLeast(UserRole.Owner))
             throw new PrilarexException("Only the owner can give consent.");
 
-        var db = ebi.Create();
+        var db = dbs.Create();
         // Only "yes" is ever written here; this method sets no other value.
         try { await SettingsStore.SetAsync(db, "sync.consent", "yes"); }
         finally { await db.DisposeAsync(); }
     }
     public virtual async Task RecordBackupResultAsync(string value)
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         // Trimmed to 300 characters so a long error text cannot grow the setting without bound.
         try { await SettingsStore.SetAsync(db, "backup.last", value.Length > 300 ? value[..300] : value); }
         finally { await db.DisposeAsync(); }
@@ -86,11 +86,11 @@ public partial class QueryService
     /// <summary>Records a cash-drawer open with its reason, whether or not it succeeded.</summary>
     public virtual async Task RecordDrawerAsync(Session s, string reason, Guid? documentId, bool succeeded)
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try
         {
             db.DrawerEvents.Add(new DrawerEvent
-            { At = ebj.UtcNow, UserId = s.UserId, Reason = reason.Length > 60 ? reason[..60] : reason, DocumentId = documentId, Succeeded = succeeded });
+            { At = clock.UtcNow, UserId = s.UserId, Reason = reason.Length > 60 ? reason[..60] : reason, DocumentId = documentId, Succeeded = succeeded });
             await db.SaveChangesAsync();
         }
         finally { await db.DisposeAsync(); }
@@ -98,7 +98,7 @@ public partial class QueryService
     /// <summary>Whether a recovery key is stored.</summary>
     public virtual async Task<bool> HasRecoveryKeyAsync()
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try { return await BackupCrypto.LoadAsync(db) != null; }
         finally { await db.DisposeAsync(); }
     }
@@ -106,8 +106,8 @@ public partial class QueryService
     /// <summary>Stores the recovery key the caller generated, confirmed by the typed-back copy.</summary>
     public virtual async Task SaveRecoveryKeyAsync(Session s, PendingRecoveryKey pending, string typedBack)
     {
-        var db = ebi.Create();
-        try { await BackupCrypto.SaveAsync(db, s, pending, typedBack, ebj); }
+        var db = dbs.Create();
+        try { await BackupCrypto.SaveAsync(db, s, pending, typedBack, clock); }
         finally { await db.DisposeAsync(); }
     }
 
@@ -115,7 +115,7 @@ public partial class QueryService
     /// <remarks>The first successful match also stores a key verifier, once.</remarks>
     public virtual async Task<bool> RecoveryKeyMatchesAsync(string typed)
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try
         {
             var k = await BackupCrypto.LoadAsync(db);
@@ -135,7 +135,7 @@ public partial class QueryService
         // The check throws synchronously, before any Task is created.
         if (!s.IsAtLeast(UserRole.Manager))
             throw new PrilarexException("Checking the data needs Manager permission.");
-        return new IntegrityService(ebi).CheckAsync();
+        return new IntegrityService(dbs).CheckAsync();
     }
 
     /// <summary>
@@ -143,7 +143,7 @@ public partial class QueryService
     /// </summary>
     public virtual async Task<CatalogIndex> CatalogIndexAsync()
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try
         {
             // AsSplitQuery deliberately: one combined LEFT JOIN over Units and Barcodes multiplies every row by the size of the other child set.
@@ -174,7 +174,7 @@ public partial class QueryService
 
             // Scan codes are built from the loaded entities because the projected products no
             // longer include barcodes.
-            return new CatalogIndex(indexed, ScanCodes.Index(products), ebj.UtcNow);
+            return new CatalogIndex(indexed, ScanCodes.Index(products), clock.UtcNow);
         }
         finally { await db.DisposeAsync(); }
     }
@@ -183,7 +183,7 @@ public partial class QueryService
     /// fine; a user who may see costs is told how far under, others only that the rate is not allowed.</summary>
     public virtual async Task<string?> BelowMarginAsync(Session s, Guid productId, decimal factor, decimal netRate)
     {
-        var db = ebi.Create();
+        var db = dbs.Create();
         try
         {
             var item = await db.Products.AsNoTracking().FirstOrDefaultAsync(p => p.Id == productId);
@@ -210,7 +210,7 @@ public partial class QueryService
 
     /// <summary>Whether minimum rates are compared with tax included.</summary>
     private static bool RatesWithGst(Store? store) =>
-        store != null && store.Regime == TaxRegime.Gst && store.PriceMode == PriceMode.Exclusive;
+        store != null && store.Regime == TaxRegime.Regular && store.PriceMode == PriceMode.TaxExclusive;
 
     /// <summary>
     /// Minimum sale rate for an item, or 0 when no minimum applies. Returning 0 switches the check
@@ -233,5 +233,5 @@ public partial class QueryService
     /// <summary>
     /// An empty user name is shown as NoLongerHere.
     /// </summary>
-    internal static BillStatusWho ToWho(BillHistoryRow r) => new(r.At, r.User != "" ? r.User : NoLongerHere);
+    internal static BillStatusWho Enrich(BillHistoryRow r) => new(r.At, r.User != "" ? r.User : NoLongerHere);
 }

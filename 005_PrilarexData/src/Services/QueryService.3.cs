@@ -9,9 +9,9 @@ public partial class QueryService
     /// History for one bill in time order: its versions together with its print events,
     /// plus the paper-copy count summed over the versions.
     /// </summary>
-    public async Task<BillHistory> BillHistoryAsync(Guid docId)
+    public virtual async Task<BillHistory> BillHistoryAsync(Guid docId)
     {
-        await using var db = dbFactory.Create();
+        await using var db = dbs.Create();
 
         var anchor = await db.Documents.AsNoTracking().FirstOrDefaultAsync(d => d.Id == docId);
         // An unknown id yields an empty history with zero copies rather than an error.
@@ -38,10 +38,10 @@ public partial class QueryService
             .Where(u => userIds.Contains(u.Id))
             .ToDictionaryAsync(u => u.Id, u => u.Name);
 
-        // Print rows carry no version id, revision 0 and a count of 1. OrderBy is stable, so on
-        // equal times versions stay ahead of prints, and prints keep their log-id order.
-        var rows = versions.Select(v => new BillHistoryRow(v.Id, v.Revision, names.GetValueOrDefault(v.UserId), v.PostedAt, v.PrintCount, null))
-            .Concat(prints.Select(p => new BillHistoryRow(null, 0, p.UserId != null ? names.GetValueOrDefault(p.UserId!.Value) : null, p.At, 1, p.Details)))
+        // Revision 0 is the bill as first made; every later revision is a change to it. OrderBy is
+        // stable, so on equal times versions stay ahead of prints, and prints keep their log-id order.
+        var rows = versions.Select(v => new BillHistoryRow(v.Revision == 0 ? BillEvent.Created : BillEvent.Modified, names.GetValueOrDefault(v.UserId), v.PostedAt, ""))
+            .Concat(prints.Select(p => new BillHistoryRow(BillEvent.Printed, p.UserId != null ? names.GetValueOrDefault(p.UserId!.Value) : null, p.At, p.Details)))
             .OrderBy(r => r.At)
             .ToList();
 

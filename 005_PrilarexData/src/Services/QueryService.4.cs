@@ -1,6 +1,5 @@
 using System.IO;
 using Microsoft.EntityFrameworkCore;
-using ued;
 
 namespace Prilarex.Data.Services;
 
@@ -10,10 +9,10 @@ public partial class QueryService
     /// Returns null when no sale bill matches the typed number; refuses with an exception before
     /// any lookup when the session may not see costs.
     /// </summary>
-    public async Task<BillProfitInfo?> BillProfitAsync(Session s, string typed)
+    public virtual async Task<BillProfitInfo?> BillProfitAsync(Session s, string typed)
     {
-        if (!CostRule.Sees(s)) throw new PrilarexException(ReasonAndPostingRegister.BillProfitRefusal);
-        await using var db = ebi.Create();
+        if (!CostRule.Sees(s)) throw new PrilarexException(BillProfitRefusal);
+        await using var db = dbs.Create();
         var bill = await SaleByNumberAsync(db, typed);
         if (bill is null) return null;
         var lines = await db.DocumentLines.AsNoTracking().Where(l => l.DocumentId == bill.Id)

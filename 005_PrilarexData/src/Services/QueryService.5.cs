@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.TypesAndRecords;
-using Prilarex.Core.Utilities.Extensions;
 
 namespace Prilarex.Data.Services;
 
@@ -10,9 +8,9 @@ public partial class QueryService
     /// Returns null when no sale matches the typed number; otherwise builds the full status from a
     /// single context.
     /// </summary>
-    public async Task<BillStatusInfo?> BillStatusAsync(int typed)
+    public virtual async Task<BillStatusInfo?> BillStatusAsync(string typed)
     {
-        await using var dbe = dbFactory.Create();
+        await using var dbe = dbs.Create();
         Document? found = await SaleByNumberAsync(dbe, typed);
         if (found == null) return null;
         // Reloads by id so the tender lines are included; FirstAsync assumes the row found above

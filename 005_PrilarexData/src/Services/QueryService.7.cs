@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Models;
 
 namespace Prilarex.Data.Services;
 
@@ -18,11 +17,11 @@ public partial class QueryService
     /// the chain. Returns null when the document doesn't exist or has no
     /// neighbour in that direction.
     /// </summary>
-    public async Task<Guid?> GetBillSeriesNeighborAsync(Guid docId, bool next)
+    public async Task<Guid?> ReboundNeighbourAsync(Guid docId, bool next)
     {
         // Each call opens and disposes its own context, so no tracked state carries over between
         // lookups.
-        await using var db = _db.Create();
+        await using var db = dbs.Create();
         var target = await db.Documents
             .AsNoTracking()
             .FirstOrDefaultAsync(d => d.Id == docId);
@@ -56,9 +55,9 @@ public partial class QueryService
     /// party's kind. Either leg is null when the party hasn't traded in that
     /// direction.
     /// </summary>
-    public async Task<PartyActivity> GetPartyActivityAsync(Guid partyId)
+    public virtual async Task<PartyActivity> PartyActivityAsync(Guid partyId)
     {
-        await using var db = _db.Create();
+        await using var db = dbs.Create();
         // Returns count as sales here: a newer posted SaleReturn replaces an older Sale as the
         // latest sale leg.
         var sale = await db.Documents
@@ -102,7 +101,7 @@ public partial class QueryService
         // that adds to it would change what all later empty lookups see.
         if (billIds.Count == 0) return EmptySupplierMap;
 
-        await using var db = _db.Create();
+        await using var db = dbs.Create();
         return await GetSupplierMapForBillsAsync(db, billIds);
     }
 

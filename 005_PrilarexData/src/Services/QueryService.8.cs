@@ -1,7 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Enums;
-using Prilarex.Core.Models;
-using Prilarex.Data.Models;
 
 namespace Prilarex.Data.Services
 {
@@ -10,6 +7,7 @@ namespace Prilarex.Data.Services
     /// </summary>
     public partial class QueryService
     {
+#if false // Another version of ReplacedByNumbersAsync (QueryService.cs): bills replaced under another number, told by an Amendment type that DocType does not have.
         /// <summary>
         /// Returns <c>OriginalDocId → DocNo</c> for each bill among
         /// <paramref name="billIds"/> that has an amendment carrying a
@@ -22,7 +20,7 @@ namespace Prilarex.Data.Services
             // Empty input returns an empty map without opening a context.
             if (billIds.Count == 0) return result;
 
-            await using var db = dbf.Create();
+            await using var db = dbs.Create();
 
             var originals = await (from d in db.Documents.AsNoTracking()
                                    where billIds.Contains(d.Id)
@@ -44,15 +42,16 @@ namespace Prilarex.Data.Services
 
             return result;
         }
+#endif
 
         /// <summary>
         /// Quantity and free quantity already returned against each line of
         /// the sale <paramref name="saleId"/>, keyed by the original line Id.
         /// Only posted sale and purchase returns are counted.
         /// </summary>
-        public async Task<Dictionary<Guid, (decimal, decimal)>> GetReturnedQtyByLineAsync(Guid saleId)
+        public async Task<Dictionary<Guid, (decimal Quantity, decimal Free)>> ReturnedAsync(Guid saleId)
         {
-            await using var db = dbf.Create();
+            await using var db = dbs.Create();
 
             var ids = await db.DocumentLines.AsNoTracking()
                 .Where(l => l.DocumentId == saleId)

@@ -8,13 +8,13 @@ public partial class QueryService
     /// Lists vouchers in the date range that no one has ticked, optionally narrowed to one user's
     /// worklist; owners only.
     /// </summary>
-    public async Task<ReportTable> UncheckedVouchers(Session s, DateOnly to, DateOnly from, string? user = null)
+    public virtual async Task<ReportTable> UncheckedVouchersAsync(Session s, DateOnly from, DateOnly to, string? user = null)
     {
         OwnerOnly(s, "Unchecked vouchers");
         // A reversed range is swapped rather than rejected, so it still returns the span between
         // the two dates.
         if (to < from) (from, to) = (to, from);
-        await using var db = dbFactory.Create();
+        await using var db = dbs.Create();
         // restricted to one user's worklist? a name that matches no user shows nothing
         Guid? checker = null;
         // Usernames are compared trimmed and lower-cased; blank or whitespace means no user

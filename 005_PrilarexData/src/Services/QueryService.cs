@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Posting;
 
 namespace Prilarex.Data.Services;
 
@@ -18,8 +17,10 @@ public partial class QueryService(DbFactory dbs, IClock clock)
 	public const string BillProfitRefusal =
 		"Bill profit shows what the goods cost, so it opens for a manager or the owner. "
 		+ "Ask one of them, or press Ctrl+U to sign in as one.";
+#if false // Another version: ToReviewAsync counts the "*.review" actions, the list QueryService.2 builds.
 	/// <summary>The actions the owner's review list covers.</summary>
 	public static readonly string[] ReviewActions = ["quick_sale.modify","purchase.modify","document.cancel","document.voucher","cash.cancel","stock.cancel"];
+#endif
 
 	/// <summary>Active usernames for the sign-in box — never a person's name.</summary>
 	public virtual async Task<List<string>> ActiveUsernamesAsync()
@@ -118,6 +119,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
 
 
 
+#if false // Another version: QueryService.9 builds the report itself; VoucherChecks.UncheckedListAsync is nowhere.
     /// <summary>The vouchers not yet ticked, as a report.</summary>
     public virtual async Task<ReportTable> UncheckedVouchersAsync(Session s, DateOnly from, DateOnly to, string? user)
     {
@@ -126,6 +128,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         await using var db = dbs.Create();
         return await VoucherChecks.UncheckedListAsync(db,from,to,user);
     }
+#endif
 
     /// <summary>
     /// Ticks or unticks a voucher against the paper in the file; only the
@@ -166,12 +169,13 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         return await db.Documents.AsNoTracking()
             .Where(d => d.Type == DocType.Sale && d.Status == DocStatus.Posted && d.PartyId == partyId)
             .SelectMany(d => d.Lines.Where(l => l.ProductId == productId)
-                .Select(l => new { d.DocNo, d.BusinessDate, l.Rate, l.Unit }))
+                .Select(l => new { d.DocNo, d.BusinessDate, l.UnitPrice, l.Qty }))
             .OrderByDescending(x => x.BusinessDate)
-            .Select(x => new LastDeal(x.Rate, x.DocNo, x.BusinessDate, x.Unit))
+            .Select(x => new LastDeal(x.BusinessDate, x.DocNo, x.UnitPrice, x.Qty))
             .FirstOrDefaultAsync();
     }
 
+#if false // Another version: PartyActivity is the last-bill/last-payment record QueryService.7 builds.
     /// <summary>
     /// What one party has posted, newest first: the head list the ledger
     /// acts on.
@@ -191,16 +195,29 @@ public partial class QueryService(DbFactory dbs, IClock clock)
                 .ToListAsync()
         };
     }
+#endif
 
     /// <summary>Search posted documents. Every filter is optional.</summary>
     public virtual async Task<List<Document>> DocumentsAsync(Session s, DocumentQuery q)
     {
-        SeesDocuments(s,q.Type);
+        // The list asks for one kind (sales or purchases) only when narrowed to bills to modify; a
+        // kind this person may not read is refused, and the whole list leaves such kinds out.
+        DocType? type = q.ModifyOnly ? (q.Purchases ? DocType.Purchase : DocType.Sale) : null;
+        if (type is { } kind) SeesDocuments(s,kind);
+        var leftOut = CostRule.LeftOut(s, Enum.GetValues<DocType>());
         await using var db = dbs.Create();
-        var query = db.Documents.AsNoTracking().Where(d => d.Type == q.Type);
+        var query = type is { } only ? db.Documents.AsNoTracking().Where(d => d.Type == only)
+                                     : db.Documents.AsNoTracking().Where(d => !leftOut.Contains(d.Type));
 
-        if (q.From is { } from) query = query.Where(d => d.BusinessDate >= from);
+        if (q.Date is { } from) query = query.Where(d => d.BusinessDate >= from);
         if (q.To is { } to) query = query.Where(d => d.BusinessDate <= to);
+        if (!string.IsNullOrWhiteSpace(q.Party))
+        {
+            // The party is typed, not picked, so it matches anywhere in the name, case ignored.
+            var name = q.Party.Trim().ToLower();
+            query = query.Where(d => d.PartyName.ToLower().Contains(name));
+        }
+#if false // Filters of another DocumentQuery: neither the list's DocumentQuery (BillContext) nor Document has cheques, series, treasuries, a status or total bounds.
         if (q.PartyId is { } party) query = query.Where(d => d.PartyId == party);
         // A due filter compares against the clock's today, so the same query can give different
         // rows from one day to the next.
@@ -214,6 +231,9 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         else query = ReplacedBills.NotReplaced(query, db);
         if (q.MinTotal is { } min) query = query.Where(d => d.Total >= min);
         if (q.MaxTotal is { } max) query = query.Where(d => d.Total <= max);
+#endif
+        // Bills that were replaced are dropped so each sale shows once.
+        query = ReplacedBills.NotReplaced(query, db);
         if (!string.IsNullOrWhiteSpace(q.Search))
         {
             // Case is ignored by lowering both sides; the term matches anywhere in our number or
@@ -264,6 +284,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         return result;
     }
 
+#if false // Another version: BillHistory is (Rows, Prints), which QueryService.3 builds.
     /// <summary>Everything that changed one bill, oldest first, for the Bill History screen.</summary>
     public virtual async Task<BillHistory> BillHistoryAsync(Guid docId)
     {
@@ -288,6 +309,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         // The header's date fills both date slots of the history.
         return new BillHistory(header.Id,header.DocNo,header.Date,header.Date,versions,log.Where(e=>SameBill(e,header)).ToList());
     }
+#endif
 
     /// <summary>
     /// The newest bill of this sale's kind for the same party, strictly
@@ -307,7 +329,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
                : q.Where(d=>d.Fy==doc.Fy && d.Number>doc.Number).OrderBy(d=>d.Number);
         // At the end of the list a cancelled bill gets a second chance through
         // ReboundNeighbourAsync; a posted or drafted bill just returns null.
-        return (await q.Select(d=>d.Id as Guid?).FirstOrDefaultAsync()) ?? (doc.Status==DocStatus.Cancelled ? await ReboundNeighbourAsync(db,doc,next) : null);
+        return (await q.Select(d=>d.Id as Guid?).FirstOrDefaultAsync()) ?? (doc.Status==DocStatus.Cancelled ? await ReboundNeighbourAsync(doc.Id,next) : null);
     }
 
     private static IQueryable<Document> SeriesOf(PrilarexDb db, Document doc) => db.Documents.AsNoTracking().Where(d=>d.Type==doc.Type && d.Series==doc.Series && d.Fy==doc.Fy);
@@ -374,6 +396,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         return await db.Documents.AsNoTracking().OrderBy(d=>d.BusinessDate).Select(d=>(DateOnly?)d.BusinessDate).FirstOrDefaultAsync();
     }
 
+#if false // Other versions: BillStatusInfo is the full status QueryService.5 builds, and BillProfitInfo the bill with its lines (QueryService.4).
     /// <summary>Tracking for one bill number, whether a sale's or a return's: the still-live bill once a replacement took the number, or the two together when only a return is left. Posted work only.</summary>
     public virtual async Task<BillStatusInfo?> BillStatusAsync(string typed)
     {
@@ -394,6 +417,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
     /// <summary>A bill's status together with whether this person may see its cost.</summary>
     public virtual async Task<BillProfitInfo> BillProfitAsync(Session s, string typed)
         => new(await BillStatusAsync(typed), CostRule.SeesCost(s));
+#endif
 
     private static Task<Document?> SaleByNumberAsync(PrilarexDb db, string typed)
         => ByTypedNumber(db.Documents.AsNoTracking().Where(x => x.Type == DocType.Sale), typed).FirstOrDefaultAsync();

@@ -6,5 +6,5 @@ public static class ReplacedBills
 {
     /// Keeps only the bills that no CN with another number points back to.
     public static IQueryable<Document> NotReplaced(this IQueryable<Document> docs, PrilarexDb db)
-        => docs.Where(d => !db.Documents.Any(x => x.Type == DocType.CN && x.OriginalDocId == d.Id && x.DocNo != d.DocNo));
+        => docs.Where(d => !db.Documents.Any(x => x.Type == DocType.CreditNote && x.OriginalDocId == d.Id && x.DocNo != d.DocNo));
 }

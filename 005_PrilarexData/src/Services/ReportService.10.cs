@@ -10,7 +10,7 @@ public partial class ReportService
     /// <summary>Home delivery orders, most recently updated first, optionally for one status.</summary>
     public async Task<ReportTable> Delivery(DeliveryStatus? status)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         var query = from o in db.DeliveryOrders.AsNoTracking()
                     join d in db.Documents on o.DocumentId equals d.Id
                     select new { o, d };
@@ -47,9 +47,9 @@ public partial class ReportService
     }
 
     /// <summary>The day book for a period, one row per document.</summary>
-    public async Task<ReportTable> JournalEntries(DateOnly from, DateOnly to)
+    public async Task<ReportTable> DayBookAsync(DateOnly from, DateOnly to)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // Rows are kept in posting order, which follows the business date only if posting times
         // do.
         var docs = await db.Documents.AsNoTracking()

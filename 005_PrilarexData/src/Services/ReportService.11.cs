@@ -16,11 +16,11 @@ public partial class ReportService
     /// <summary>The gross profit and loss over a period.</summary>
     /// <param name="from">The first day of the period.</param>
     /// <param name="to">The last day.</param>
-    /// <param name="productId">The one item to report on, or <c>null</c> for them all.</param>
-    /// <param name="billId">The one bill to report on, or <c>null</c>.</param>
     /// <param name="byItem">Report by item rather than one row per bill.</param>
+    /// <param name="billId">The one bill to report on, or <c>null</c>.</param>
+    /// <param name="productId">The one item to report on, or <c>null</c> for them all.</param>
     public async Task<GrossProfitReport> GrossProfitAsync(DateOnly from, DateOnly to,
-        Guid? productId = null, Guid? billId = null, bool byItem = false)
+        bool byItem = false, Guid? billId = null, Guid? productId = null)
     {
         // A single-day period, with from equal to to, is allowed.
         if (to < from)
@@ -59,7 +59,7 @@ public partial class ReportService
         {
             case GrossProfitView.Bills:
                 foreach (BookSale s in sales)
-                    rows.Add(Row(s.Date, s.DocNo, s.Bill.PartyName, "",
+                    rows.Add(GrossRow(s.Date, s.DocNo, s.Bill.PartyName, "",
                         s.Bill.Lines.Select(l => (s.Sign, l)),
                         s.Bill.Id, null, StockDrills.BillLines(s.Bill.Id, from, to)));
                 break;
@@ -68,10 +68,10 @@ public partial class ReportService
                 // Lines from every bill are pooled by item, each keeping its bill's sign so
                 // returns offset sales, and items are listed by name ignoring case.
                 foreach (IGrouping<Guid, (decimal Sign, DocumentLine Line)> g in sales
-                    .SelectMany(s => s.Bill.Lines.Select(l => (s.Sign, l)))
+                    .SelectMany(s => s.Bill.Lines.Select(l => (s.Sign, Line: l)))
                     .GroupBy(x => x.Line.ProductId)
                     .OrderBy(g => g.First().Line.ProductName, StringComparer.OrdinalIgnoreCase))
-                    rows.Add(Row(null, "", "", g.First().Line.ProductName, g, null, g.Key,
+                    rows.Add(GrossRow(null, "", "", g.First().Line.ProductName, g, null, g.Key,
                         StockDrills.ItemBills(g.Key, from, to)));
                 break;
 
@@ -84,7 +84,7 @@ public partial class ReportService
                     description = $"{StockReports.TypeWord(bill.Type).ToLowerInvariant()} " +
                                   $"{bill.DocNo} of {bill.BusinessDate.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture)}";
                     foreach (DocumentLine l in bill.Lines.OrderBy(l => l.LineNo))
-                        rows.Add(Row(bill.BusinessDate, bill.DocNo, bill.PartyName, l.ProductName,
+                        rows.Add(GrossRow(bill.BusinessDate, bill.DocNo, bill.PartyName, l.ProductName,
                             [(s.Sign, l)], bill.Id, l.ProductId, null));
                 }
                 break;
@@ -101,7 +101,7 @@ public partial class ReportService
                     if (lines.Count == 0)
                         continue;
                     description = lines[0].Line.ProductName + " " + StockTables.Period(from, to);
-                    rows.Add(Row(s.Date, s.DocNo, s.Bill.PartyName, lines[0].Line.ProductName,
+                    rows.Add(GrossRow(s.Date, s.DocNo, s.Bill.PartyName, lines[0].Line.ProductName,
                         lines, s.Bill.Id, productId, null));
                 }
                 // No bill in the period carried the item, so its name comes from the product

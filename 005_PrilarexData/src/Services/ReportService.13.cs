@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Entities;
-using Prilarex.Core.Enums;
 
 namespace Prilarex.Data.Services;
 
@@ -9,9 +7,9 @@ public partial class ReportService
     /// <summary>
     /// Builds one ledger for an account, narrowed to a single party when partyId is given.
     /// </summary>
-    public async Task<ReportTable> LedgerAsync(string accountCode, Guid? partyId, DateOnly from, DateOnly to, LedgerView view = LedgerView.Auto)
+    public async Task<ReportTable> LedgerViewAsync(string accountCode, DateOnly from, DateOnly to, Guid? partyId, LedgerView view = LedgerView.Ledger)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
 
         // SingleAsync throws if no account has this code, or if more than one does.
         var acc = await db.Accounts.AsNoTracking().SingleAsync(a => a.Code == accountCode);
@@ -23,7 +21,6 @@ public partial class ReportService
                   l => l.EntryId, e => e.Id,
                   (l, e) => new { e.BusinessDate, e.PostedAt, e.DocumentId, e.Narration, l.Debit, l.Credit })
             .ToListAsync();
-        var ts = rows.Select(l => new LedgerEntry(l.BusinessDate, l.PostedAt, l.DocumentId, l.Narration, l.Debit, l.Credit)).ToList();
 
         string title, headerTitle;
         string headerRef;
@@ -49,11 +46,16 @@ public partial class ReportService
         var docIds = rows.Where(l => l.BusinessDate >= from).Select(l => l.DocumentId).Distinct().ToList();
         var docs = await db.Documents.AsNoTracking().Where(d => docIds.Contains(d.Id))
             .Select(d => new { d.Id, d.Type, d.Narration }).ToDictionaryAsync(d => d.Id);
+        // Each entry names its document's type and carries the document's own narration as its note;
+        // lines before the dates make only the opening balance and need neither.
+        var ts = rows.Select(l => new LedgerEntry(l.BusinessDate, l.PostedAt, l.DocumentId,
+            docs.TryGetValue(l.DocumentId, out var d) ? DocTypes.Name(d.Type) : "", l.Narration, l.Debit, l.Credit,
+            d?.Narration ?? "")).ToList();
 
         return LedgerTable(title, headerTitle, headerRef, ts, from, to, view);
     }
 
-    private static async Task<List<Move>> QueryMovesAsync(PrilarexDb db, DateOnly from, DateOnly? to, Guid? productId)
+    private static async Task<List<Move>> MovesAsync(PrilarexDb db, DateOnly from, DateOnly? to = null, Guid? productId = null)
     {
         var q = db.StockMovements.AsNoTracking().Where(m => m.Location == StockLocation.Saleable && m.BusinessDate >= from);
         if (to != null) { var t = to.Value; q = q.Where(m => m.BusinessDate <= t); }
@@ -65,9 +67,10 @@ public partial class ReportService
             .ToListAsync();
     }
 
+#if false // Left out of the build: another version of ExpiringStockAsync (ReportService.14.cs), written against Batch.CurrentQty and an ExpiryAlertTable that exist nowhere.
     public async Task<ReportTable> ExpiryAlertAsync(DateOnly today, int days = 60)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         var batches = await db.Batches.AsNoTracking()
             .Where(b => b.CurrentQty > 0 && b.BatchNo != null && b.Expiry <= today.AddDays(days)).ToListAsync();
         var prodIds = batches.Select(b => b.ProductId).Distinct().ToList();
@@ -75,4 +78,5 @@ public partial class ReportService
 
         return ExpiryAlertTable(today, days, batches);
     }
+#endif
 }

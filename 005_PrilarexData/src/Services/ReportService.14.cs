@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Data.Domain;
 
 namespace Prilarex.Data.Services;
 
@@ -14,7 +13,7 @@ public partial class ReportService
         // The limit is inclusive and there is no lower bound, so batches already past expiry are
         // listed too and show a negative day count.
         DateOnly limit = today.AddDays(days);
-        await using PrilarexDb db = ecm.Create();
+        await using PrilarexDb db = Dbs.Create();
 
         // The filter runs in the database, so batches with no stock or no expiry never reach
         // memory.
@@ -41,7 +40,7 @@ public partial class ReportService
             {
                 p.Name, b.BatchNo, b.Expiry!.Value, checked(b.Expiry!.Value.DayNumber - today.DayNumber),
                 b.OnHand, b.Mrp, p.Rack,
-            }, DocId: null, PersonId: p.Id, Drill: null));
+            }, DrillDocId: null, DrillProductId: p.Id, Next: null));
         }
 
         return table;
@@ -52,7 +51,7 @@ public partial class ReportService
     /// day count with a negative sign.</summary>
     public async Task<ReportTable> ItemPerformanceAsync(DateOnly from, DateOnly to, bool byCategory)
     {
-        await using PrilarexDb db = ecm.Create();
+        await using PrilarexDb db = Dbs.Create();
         List<BookSale> bills = await BookSalesAsync(db, from, to);
         Dictionary<Guid, Product> products = await db.Products.AsNoTracking()
             .Include(p => p.Category).ToDictionaryAsync(p => p.Id);
@@ -97,7 +96,7 @@ public partial class ReportService
             {
                 label, qty, sales, cost, sales - cost,
                 sales == 0 ? 0 : Math.Round((sales - cost) * 100 / sales, 2), free == 0 ? null : free,
-            }, DocId: null, PersonId: byCategory ? null : Guid.Parse(g.Key), Drill: null));
+            }, DrillDocId: null, DrillProductId: byCategory ? null : Guid.Parse(g.Key), Next: null));
 
             decimal Net(Func<DocumentLine, decimal> pick)
             {

@@ -11,7 +11,7 @@ public partial class ReportService
     /// sold, then every other income and expense ledger down to net profit.</summary>
     public async Task<ReportTable> ProfitAndLossAsync(System.DateOnly from, System.DateOnly to)
     {
-        await using var db = dbFactory.Create();
+        await using var db = Dbs.Create();
         // Only lines whose entry falls in the period, both ends included, are read; the grouping
         // and sums run in memory.
         var lines = await db.JournalLines.AsNoTracking()
@@ -34,9 +34,11 @@ public partial class ReportService
         var t = new ReportTable
         {
             Title = $"Profit and loss {from:dd-MM-yyyy} to {to:dd-MM-yyyy}",
-            Columns = new ft<ReportColumn>(
+            Columns = new List<ReportColumn>
+            {
                 new ReportColumn("Particulars", ColKind.Text),
-                new ReportColumn("Amount", ColKind.Money)),
+                new ReportColumn("Amount", ColKind.Money),
+            },
             Basis = "Perpetual inventory: purchases go to stock, not expense; cost of goods sold is recognised at weighted-average cost when goods are sold. Gross margin = net sales (taxable value, after discounts and returns) − cost of goods sold at moving weighted-average cost when each sale was posted. Tax is excluded from both."
         };
         var netSales = Balance("4000") + Balance("4010");
@@ -72,20 +74,22 @@ public partial class ReportService
         DocType kind, System.DateOnly from, System.DateOnly to)
     {
         var (k, what, debit, credit) = Register(kind);
-        await using var db = dbFactory.Create();
+        await using var db = Dbs.Create();
         var docs = await DocsAsync(db, from, to, [debit, credit]);
         var replaced = await ReplacedNoteAsync(db, docs, kind);
         var t = new ReportTable
         {
             Title = Period(what, from, to) + ", accounts",
-            Columns = new ft<ReportColumn>(
+            Columns = new List<ReportColumn>
+            {
                 new ReportColumn("Particulars", ColKind.Text),
                 new ReportColumn("Debit", ColKind.Money),
                 new ReportColumn("Credit", ColKind.Money),
-                new ReportColumn("Total", ColKind.DrCr)),
+                new ReportColumn("Total", ColKind.DrCr),
+            },
             Basis = "Taxable value (before GST), as the account keeps it. Cancelled bills are left out; a bill changed with Modify Bill stays, with its credit note. Local: CGST and SGST; central: IGST. Enter opens the account by GST rate." + replaced
         };
-        foreach (var supply in new[] { SupplyType.Local, SupplyType.Center })
+        foreach (var supply in new[] { SupplyType.IntraState, SupplyType.InterState })
         {
             // The debit column adds up the bills and the credit column the returns, each at
             // taxable value for one supply type.

@@ -9,7 +9,7 @@ namespace Prilarex.Data.Services;
 
 public partial class ReportService
 {
-    public async Task<StockByMrpReport> StockByMrp(DateOnly today, bool oldOnly = false)
+    public async Task<StockByMrpReport> StockByMrpAsync(DateOnly today, bool oldOnly = false)
     {
         await using var db = Dbs.Create();
 
@@ -24,7 +24,7 @@ public partial class ReportService
             .ToDictionary(g => g.Key, g => g.Sum(m => m.Qty));
         var batchesByProduct = (await db.Batches.AsNoTracking().ToListAsync()).ToLookup(b => b.ProductId);
         var receiptTotals = ((await db.StockMovements.AsNoTracking()
-            .Where(m => m.BatchId != null && m.Qty > 0 && m.ReversalOfId == null && m.Location == StockLocation.Warehouse && m.BusinessDate <= today)
+            .Where(m => m.BatchId != null && m.Qty > 0 && m.ReversalOfId == null && m.Location == StockLocation.Saleable && m.BusinessDate <= today)
             .Select(m => new { Batch = m.BatchId!.Value, m.Qty, m.Value, m.BusinessDate })
             .ToListAsync())
             .GroupBy(x => x.Batch)
@@ -71,7 +71,8 @@ public partial class ReportService
                 var inv = chain is { Count: 1 } ? chain[0] is { Batch: { } ib } && MrpLots.IsLot(ib) ? ib : null : null;
                 rows.Add(new StockByMrpRow(
                     p.Name, p.BaseUnit, chains[i].Key, p.Mrp, mar,
-                    Prilarex.Core.Rounding.UnitPrice(Weighted(chain, x => x.CostRate)), Prilarex.Core.Rounding.UnitPrice(Weighted(chain, x => x.Rate)),
+                    // Rate (what it sells at) comes before Lot cost (what it came in at), as StockByMrpRow declares them.
+                    Prilarex.Core.Rounding.UnitPrice(Weighted(chain, x => x.Rate)), Prilarex.Core.Rounding.UnitPrice(Weighted(chain, x => x.UnitCost)),
                     days[i], Prilarex.Core.Rounding.Money(mar * chains[i].Key),
                     inv is { } b2 && receiptTotals.TryGetValue(b2.Id, out var rec) ? rec.Date : null,
                     p.Id, inv?.Id, StockDrills.ItemLedger(p.Id, fyStart, today)));
@@ -82,6 +83,6 @@ public partial class ReportService
         // rows.
         if (oldOnly) rows = rows.Where(r => r.Mrp > 0m).ToList();
 
-        return new StockByMrpReport(today, oldOnly, rows, rows.Sum(r => r.Marginal), rows.Sum(r => r.Supply));
+        return new StockByMrpReport(today, oldOnly, rows, rows.Sum(r => r.Value), rows.Sum(r => r.MrpValue));
     }
 }

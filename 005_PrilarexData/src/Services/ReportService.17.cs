@@ -15,15 +15,15 @@ public partial class ReportService
     /// now. Stock kept apart at its old MRP when the item came in at a new MRP is "kept-at-old-MRP":
     /// one row, because it moved no stock and no value.
     /// </summary>
-    public async Task<ReportTable> ProductMovements(Guid productId, DateOnly from, DateOnly to)
+    public async Task<ReportTable> StockLedgerAsync(Guid productId, DateOnly from, DateOnly to)
     {
-        await using var db = dbFactory.Create();
+        await using var db = Dbs.Create();
         var product = await db.Products.AsNoTracking().SingleAsync(x => x.Id == productId);
 
         // In posting order. Same-day movements go in the order they were recorded, so a breakage
         // posted and reversed on one day reads written off, then written back on.
         var moves = await db.StockMovements.AsNoTracking()
-            .Where(m => m.ProductId == productId && m.Location == Loc.Saleable)
+            .Where(m => m.ProductId == productId && m.Location == StockLocation.Saleable)
             .OrderBy(m => m.Seq).ToListAsync();
 
         var docs = await db.Documents.AsNoTracking()
@@ -34,7 +34,7 @@ public partial class ReportService
             .ToDictionary(b => b.Id, StockReports.BatchWord);
 
         // A movement whose batch is not among the product's batches shows an empty Batch cell.
-        string BatchOf(StockMovement move) => batches.GetValueOrDefault(move.BatchId, "");
+        string BatchOf(StockMovement move) => move.BatchId is Guid b ? batches.GetValueOrDefault(b, "") : "";
 
         var table = new ReportTable
         {
@@ -43,7 +43,7 @@ public partial class ReportService
             [
                 new("Date", ColKind.Date), new("Document"), new("Reason"),
                 new("In", ColKind.Qty), new("Out", ColKind.Qty), new("Balance", ColKind.Qty),
-                new("Unit cost", ColKind.Money, Hide: true), new("Value", ColKind.Money, Hide: true),
+                new("Unit cost", ColKind.Money, Cost: true), new("Value", ColKind.Money, Cost: true),
                 new("Batch"),
             ],
             Basis = "Saleable location, in posting order. Stock kept apart at its old MRP"
@@ -74,13 +74,13 @@ public partial class ReportService
                 balance += day.Sum(x => x.Qty); value += day.Sum(x => x.Value);
                 // Only movements that name the product they came from are listed in the Reason and
                 // Batch columns; the rest still count in the sum above.
-                var lines = day.Where(x => x.OfProductId != null).ToList();
+                var lines = day.Where(x => x.BatchId != null).ToList();
 
                 table.Rows.Add(new([m.BusinessDate, docs.GetValueOrDefault(m.DocumentId, ""),
-                    string.Join(", ", lines.Select(x => batches.GetValueOrDefault(x.OfProductId!.Value, "saleable") + "→apart")),
+                    string.Join(", ", lines.Select(x => batches.GetValueOrDefault(x.BatchId!.Value, "saleable") + "→apart")),
                     null, null, balance, null, value,
                     string.Join(", ", lines.Select(BatchOf).Distinct())],
-                    RecordId: m.DocumentId));
+                    DrillDocId: m.DocumentId));
             }
             else
             {
@@ -91,7 +91,7 @@ public partial class ReportService
                     m.Qty > 0 ? m.Qty : null, m.Qty < 0 ? -m.Qty : null, balance,
                     Prilarex.Core.Rounding.Money(m.UnitCost), value,
                     BatchOf(m)],
-                    RecordId: m.DocumentId));
+                    DrillDocId: m.DocumentId));
             }
         }
         return table;

@@ -1,5 +1,4 @@
 using Prilarex.Core;
-using Prilarex.Data.Models;
 using Microsoft.EntityFrameworkCore;
 
 namespace Prilarex.Data.Services;
@@ -25,7 +24,7 @@ public partial class ReportService
     public async System.Threading.Tasks.Task<ReportTable> StockAsync(
         string? rack = null, bool lowOnly = false, System.DateOnly? today = null)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // The rack filter compares against the upper-cased input, so it matches only racks stored
         // in upper case.
         var q = db.Products.AsNoTracking().Include(p => p.Category).Where(p => p.Active);
@@ -60,8 +59,8 @@ public partial class ReportService
         var cols = new List<ReportColumn> {
             new("Code", ColKind.Text), new("Item", ColKind.Text), new("Category", ColKind.Text),
             new("Rack", ColKind.Text), new("Unit", ColKind.Text), new("In stock", ColKind.Qty),
-            new("Reorder at", ColKind.Qty), new("Avg cost", ColKind.Money, Core: true),
-            new("Stock value", ColKind.Money, Core: true), new("MRP", ColKind.Money) };
+            new("Reorder at", ColKind.Qty), new("Avg cost", ColKind.Money, Cost: true),
+            new("Stock value", ColKind.Money, Cost: true), new("MRP", ColKind.Money) };
         if (lowOnly) { cols.Add(new("Max", ColKind.Qty)); cols.Add(new("Order qty", ColKind.Qty)); }
         var t = new ReportTable {
             Title = lowOnly ? "Low stock / reorder"
@@ -77,7 +76,7 @@ public partial class ReportService
                                             p.StockValue, Rounding.Money(p.Mrp) };
             // A Max of zero is shown as blank rather than 0.
             if (lowOnly) { cells.Add(p.MaxQty == 0m ? null : p.MaxQty); cells.Add(OrderQty(p, daily.GetValueOrDefault(p.Id))); }
-            t.Rows.Add(new ReportRow(cells.ToArray(), ProductId: p.Id));
+            t.Rows.Add(new ReportRow(cells.ToArray(), DrillProductId: p.Id));
         }
         // The totals array must line up with the column list; only column 8, Stock value, is
         // summed, and the two extra worksheet columns get nulls.
@@ -87,6 +86,25 @@ public partial class ReportService
         return t;
     }
 
+    /// <summary>Low for the worksheet: at or below its Reorder at (where one is set), or holding less
+    /// than its Days of sales at the daily rate given (where days are set).</summary>
+    private static bool IsLow(Product p, decimal daily) =>
+        (p.ReorderLevel > 0 && p.OnHand <= p.ReorderLevel)
+        || (p.ReorderDays > 0 && p.OnHand < daily * p.ReorderDays);
+
+    /// <summary>What to order: the item's Reorder qty, else enough for its Days of sales, else enough to
+    /// fill it up to its Max; blank where none of them is set. A piece item orders whole units.</summary>
+    private static decimal? OrderQty(Product p, decimal daily)
+    {
+        decimal? want = p.ReorderQty > 0 ? p.ReorderQty
+            : p.ReorderDays > 0 && daily > 0 ? daily * p.ReorderDays - p.OnHand
+            : p.MaxQty > 0 ? p.MaxQty - p.OnHand
+            : null;
+        if (want is not { } q) return null;
+        q = Math.Max(0, q);
+        return p.IsLoose ? q : Math.Ceiling(q);
+    }
+
     /// <summary>
     /// GST summary over a range: taxable, CGST, SGST, IGST, Cess per side
     /// (outward = sales − sales returns; inward = purchases − purchase
@@ -94,10 +112,10 @@ public partial class ReportService
     /// returns net per rate. For filing, verify against GSTR-1/3B — this is a
     /// working summary, not a return (reports.md §GST summary).
     /// </summary>
-    public async System.Threading.Tasks.Task<ReportTable> GstAsync(
+    public async System.Threading.Tasks.Task<ReportTable> TaxSummaryAsync(
         System.DateOnly from, System.DateOnly to)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // Only these four document types are loaded; every other type is left out of the summary.
         var docs = await DocsAsync(db, from, to,
             [DocType.Sale, DocType.SaleReturn, DocType.Purchase, DocType.PurchaseReturn]);
@@ -118,7 +136,7 @@ public partial class ReportService
             // shows negative amounts rather than being dropped.
             var byRate = docs.Where(d => d.Type == pos || d.Type == neg)
                 .SelectMany(d => d.Lines.Select(l => (sign: d.Type == pos ? 1 : -1, l)))
-                .GroupBy(x => x.l.GstRate).OrderBy(g => g.Key);
+                .GroupBy(x => x.l.TaxRate).OrderBy(g => g.Key);
             foreach (var g in byRate)
                 t.Rows.Add(new ReportRow(
                     [tag, g.Key, g.Sum(x => x.sign * x.l.Taxable), g.Sum(x => x.sign * x.l.Cgst),

@@ -12,7 +12,7 @@ public partial class ReportService
     /// every busy day, and a reprint is the user's own copy.</summary>
     public virtual async Task<ReportTable> AuditAsync(DateOnly from, DateOnly to)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         var zone = await ShopTime.ZoneNameAsync(db);
         var f = ShopTime.DayStartUtc(from, zone);
         // The end bound is the start of the day after 'to' in the shop's zone, used with "<", so
@@ -62,7 +62,7 @@ public partial class ReportService
     public virtual async Task<ReportTable> RegisterMonthsAsync(DocType kind, DateOnly upto)
     {
         var (key, name, debit, credit) = Register(kind);
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // The year runs April to March. For example, upto 15-01-2025 gives a start of 01-04-2024,
         // and upto 04-04-2025 gives 01-04-2025.
         var start = FyStart(upto);
@@ -94,7 +94,7 @@ public partial class ReportService
             // Monthly figure above it.
             bal += dr - cr;
             r.Rows.Add(new ReportRow([MonthName(from), dr, cr, bal, dr - cr],
-                Where: from <= upto ? new DrillTo(key + ".accounts", "", from, to < upto ? to : upto) : null));
+                Next: from <= upto ? new DrillTo(key + ".accounts", "", from, to < upto ? to : upto) : null));
         }
         // The closing balance equals the total debit minus the total credit, and the Monthly
         // column has no meaningful total.
@@ -114,7 +114,7 @@ public partial class ReportService
     }
 
     static string SupplyCaption(DocType kind, SupplyType supply) =>
-        (supply == SupplyType.Central ? "Central" : "Local")
+        (supply == SupplyType.InterState ? "Central" : "Local")
         + " " + (kind == DocType.Purchase ? "purchases" : "sales");
 
     /// <summary>Per GST rate - a debit total and a credit total against each tax rate, and one net line.
@@ -122,7 +122,7 @@ public partial class ReportService
     public virtual async Task<ReportTable> RegisterRatesAsync(DocType kind, SupplyType supply, DateOnly from, DateOnly to)
     {
         var (_, name, debit, credit) = Register(kind);
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // The debit/credit fetch is shared with the other registers; the supply filter is applied
         // afterwards in memory.
         var all = await DocsAsync(db, from, to, debit, credit);
@@ -145,7 +145,7 @@ public partial class ReportService
             decimal dr = rate.Where(x => x.Type == debit).Sum(x => x.l.Taxable);
             decimal cr = rate.Where(x => x.Type == credit).Sum(x => x.l.Taxable);
             r.Rows.Add(new ReportRow([LedgerRef.RateCaption(kind, rate.Key), dr, cr, dr - cr],
-                Where: new DrillTo("ledger-box", LedgerRef.Rate(kind, supply, rate.Key), from, to)));
+                Next: new DrillTo("ledger-box", LedgerRef.Rate(kind, supply, rate.Key), from, to)));
         }
         // The net figure is debit minus credit, the same sign rule as each row.
         r.Totals = ["Total", Sum(r, 1), Sum(r, 2), Sum(r, 1) - Sum(r, 2)];
@@ -157,7 +157,7 @@ public partial class ReportService
         var (key, name, debit, credit) = Register(kind);
         decimal Net(IEnumerable<Document> ds) =>
             ds.Where(x => x.Type == debit).Sum(x => x.Taxable) - ds.Where(x => x.Type == credit).Sum(x => x.Taxable);
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // The fetch starts at the beginning of the financial year so the balance before 'from' can
         // be worked out. The balance therefore resets every April, matching the month-wise
         // register.
@@ -189,7 +189,7 @@ public partial class ReportService
             decimal cr = day.Where(x => x.Type == credit).Sum(x => x.Taxable);
             bal += dr - cr;
             r.Rows.Add(new ReportRow([d, dr, cr, bal, dr - cr],
-                Where: new DrillTo(key + ".bills", "", d, d)));
+                Next: new DrillTo(key + ".bills", "", d, d)));
         }
         r.Totals = ["Total", Sum(r, 1), Sum(r, 2), bal, null];
         return r;
@@ -201,7 +201,7 @@ public partial class ReportService
     public virtual async Task<ReportTable> RegisterBillsAsync(DocType kind, DateOnly from, DateOnly to)
     {
         var (_, name, debit, credit) = Register(kind);
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // Cancelled bills are fetched too so they can be listed. They add nothing to the debit,
         // credit or net totals below.
         var docs = await RegisterOrder(db.Documents.AsNoTracking()
@@ -256,7 +256,7 @@ public partial class ReportService
 
     public virtual async Task<ReportTable> PartyWiseAsync(PartyKind kind, DateOnly asOf)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         var balances = await BalancesAsOfAsync(db, kind, asOf);
         // Parties are loaded first and filtered in memory. An inactive party still appears while
         // it has a non-zero balance, so no amount owed drops out of the total.
@@ -274,7 +274,7 @@ public partial class ReportService
         };
         foreach (var p in parties)
             r.Rows.Add(new ReportRow([p.Name, p.Phone, balances.GetValueOrDefault(p.Id)],
-                PartyId: p.Id, Where: PartyBills(p.Id, asOf)));
+                DrillPartyId: p.Id, Next: PartyBills(p.Id, asOf)));
         // The count is of parties listed, including active ones with nothing due.
         r.Totals = ["Total", $"{parties.Count}", Sum(r, 2)];
         return r;

@@ -15,7 +15,7 @@ public partial class ReportService
     /// </summary>
     public virtual async Task<ReportTable> AgeingAsync(PartyKind kind, DateOnly asOf)
     {
-        await using PrilarexDb db = ecm.Create();
+        await using PrilarexDb db = Dbs.Create();
 
         // The balance each party owes on the day asked for.
         Dictionary<Guid, decimal> balances = await BalancesAsOfAsync(db, kind, asOf, null);
@@ -43,7 +43,7 @@ public partial class ReportService
             .Where(b => b.Value != 0 && names.ContainsKey(b.Key)).OrderByDescending(b => b.Value))
         {
             // A database round trip per party, inside the loop over balances.
-            List<OutstandingBill> bills = await AccountsService.OutstandingBillsAsync(db, id, asOf, perDay: true);
+            List<OutstandingBill> bills = await AccountsService.OutstandingBillsAsync(db, id, asOf, asOn: true);
             decimal against = bills.Sum(b => b.Outstanding);
             decimal[] cells = new decimal[4];
             // Buckets are inclusive at the top: a bill 15 days old is in "0-15", one 16 days old
@@ -64,10 +64,10 @@ public partial class ReportService
     // part of the payments that is not against a bill.
     public virtual async Task<ReportTable> PartyBillsAsync(Guid partyId, DateOnly asOf)
     {
-        await using PrilarexDb db = ecm.Create();
+        await using PrilarexDb db = Dbs.Create();
         // SingleAsync throws when no party has this id.
         Party p = await db.Parties.AsNoTracking().SingleAsync(x => x.Id == partyId);
-        List<OutstandingBill> bills = await AccountsService.OutstandingBillsAsync(db, partyId, asOf, perDay: true);
+        List<OutstandingBill> bills = await AccountsService.OutstandingBillsAsync(db, partyId, asOf, asOn: true);
         // The balance is asked for this one party; a party with no balance counts as zero.
         decimal total = (await BalancesAsOfAsync(db, p.Kind, asOf, partyId)).GetValueOrDefault(partyId);
         ReportTable t = new()
@@ -106,7 +106,7 @@ public partial class ReportService
         DateOnly from, DateOnly to, LedgerView view)
     {
         (_, _, DocType debit, DocType credit) = Register(kind);
-        await using PrilarexDb db = ecm.Create();
+        await using PrilarexDb db = Dbs.Create();
         // Documents are read from the start of the financial year of the from date, so the entries
         // before from can make up the opening balance.
         List<Document> docs = (await DocsAsync(db, FyStart(from), to, [debit, credit]))

@@ -21,7 +21,7 @@ public partial class ReportService
         // value.
         if (by is not ("party" or "company" or "operator" or "item"))
             throw new PrilarexException("Choose party, company, operator or item.");
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         var docs = await DocsAsync(db, from, to, SalesTypes);
         var products = await db.Products.AsNoTracking()
             .ToDictionaryAsync(p => p.Id, p => (p.Name, p.Brand));
@@ -93,7 +93,7 @@ public partial class ReportService
             // A party link is set only for a real party, never for the Guid.Empty cash row. A
             // product link is set only when grouping by item.
             t.Rows.Add(new ReportRow([g.Label, g.Bills, g.Qty, g.Sold, g.Back, g.Sold - g.Back],
-                Product: by == "item" ? g.Id : null, Party: by == "party" && g.Id != Guid.Empty ? g.Id : null, Goto: drill));
+                DrillProductId: by == "item" ? g.Id : null, DrillPartyId: by == "party" && g.Id != Guid.Empty ? g.Id : null, Next: drill));
         }
         // The Bills total counts distinct sale documents over all rows, not the sum of the Bills
         // column. For company and item, one bill can appear in several rows, so summing that
@@ -106,7 +106,7 @@ public partial class ReportService
     /// <summary>The UPI payments in the period, one to a line.</summary>
     public virtual async Task<ReportTable> UpiCollectionAsync(DateOnly from, DateOnly to)
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // The query keeps only posted documents that have at least one UPI tender, so a cancelled
         // bill never shows up even if it had UPI.
         var docs = await RegisterOrder(db.Documents.AsNoTracking().Include(d => d.Tenders)
@@ -138,7 +138,7 @@ public partial class ReportService
                 t.Rows.Add(new ReportRow([d.BusinessDate, ShopTime.Local(d.PostedAt, zone).ToString("HH:mm", CultureInfo.InvariantCulture), d.DocNo, d.PartyName == "" ? WalkIn : d.PartyName,
                     d.Type == DocType.SaleReturn ? -y.Amount : y.Amount, names.GetValueOrDefault(d.UserId, "?"), y.Verification switch
                     { PaymentVerification.CashierConfirmed => "Cashier confirmed", PaymentVerification.ProviderVerified => "Bank verified", _ => "" }, y.Reference],
-                    Doc: d.Id));
+                    DrillDocId: d.Id));
         // The counts are documents, not lines. A document with two UPI tenders adds two rows but
         // counts once here. The refund part appears only when there is at least one refund.
         var parts = new List<string> { Plural(docs.Count(d => d.Type == DocType.Sale), "bill"), Plural(docs.Count(d => d.Type == DocType.Receipt), "receipt") };
@@ -186,7 +186,7 @@ public partial class ReportService
             };
             foreach (var e in entries)
                 list.Rows.Add(new ReportRow([e.Date, e.Party, e.DocNo, e.Type is { } type ? DocTypes.Name(type) : "",
-                    e.In == 0 ? null : e.In, e.Out == 0 ? null : e.Out], Doc: e.DocId, Party: e.PartyId));
+                    e.In == 0 ? null : e.In, e.Out == 0 ? null : e.Out], DrillDocId: e.DocId, DrillPartyId: e.PartyId));
             // The count is made singular only when it is exactly one, so zero reads "0 entries".
             list.Totals = ["Total", entries.Count == 1 ? "1 entry" : $"{entries.Count} entries", null, null,
                 entries.Sum(e => e.In), entries.Sum(e => e.Out)];
@@ -197,7 +197,7 @@ public partial class ReportService
             ? [DocType.Sale, DocType.SaleReturn, DocType.Receipt]
             : [DocType.Purchase, DocType.PurchaseReturn, DocType.Payment];
         var dealings = await DealingsAboveAsync(amount, from, to, [TenderMode.Cash], types,
-            customers ? DealingSide.Customer : DealingSide.Supplier, byParty: true, net: net);
+            customers ? DealingSide.Out : DealingSide.In, byParty: true, net: net);
         var t = new ReportTable
         {
             Title = customers
@@ -223,10 +223,53 @@ public partial class ReportService
             var main = customers ? d.In : d.Out;
             var back = customers ? d.Out : d.In;
             t.Rows.Add(new ReportRow([d.Party, main, back, main - back, d.Entries],
-                Party: d.PartyId, Goto: new DrillTo("book.day", $"party={d.PartyId}", from, to)));
+                DrillPartyId: d.PartyId, Next: new DrillTo("book.day", $"party={d.PartyId}", from, to)));
         }
         // The Entries total adds each party's entry count.
         t.Totals = ["Total", Sum(t, 1), Sum(t, 2), Sum(t, 3), dealings.Sum(p => p.Entries)];
         return t;
+    }
+
+    /// <summary>
+    /// The posted entries whose tenders in the given modes come to the amount or more, one to a line;
+    /// with byParty, the parties whose total does. Types default to every kind that moves money.
+    /// Money comes in on a sale, a receipt and a purchase return and goes out on the rest. For a
+    /// party the main side is what the side names, money in from customers (Out) or money out to
+    /// suppliers (In); with net the money going the other way is taken off before the amount is
+    /// compared.
+    /// </summary>
+    private async Task<List<Dealing>> DealingsAboveAsync(decimal amount, DateOnly from, DateOnly to, TenderMode[] modes,
+        DocType[]? types = null, DealingSide side = DealingSide.Any, bool byParty = false, bool net = true)
+    {
+        types ??= DealingTypes;
+        await using var db = Dbs.Create();
+        var docs = await RegisterOrder(db.Documents.AsNoTracking().Include(d => d.Tenders)
+            .Where(d => d.BusinessDate >= from && d.BusinessDate <= to && d.Status == DocStatus.Posted
+                && types.Contains(d.Type))).ToListAsync();
+        var entries = new List<Dealing>();
+        foreach (var d in docs)
+        {
+            // Only the tenders in the modes asked for count; an entry with none of them is no dealing.
+            var money = d.Tenders.Where(x => modes.Contains(x.Mode)).Sum(x => x.Amount);
+            if (money == 0) continue;
+            var comesIn = d.Type is DocType.Sale or DocType.Receipt or DocType.PurchaseReturn;
+            decimal moneyIn = comesIn ? money : 0, moneyOut = comesIn ? 0 : money;
+            entries.Add(new Dealing(d.Id, d.DocNo, d.BusinessDate, d.Type, d.PartyId, d.PartyName == "" ? WalkIn : d.PartyName,
+                moneyIn, moneyOut, moneyIn - moneyOut, 1));
+        }
+        if (!byParty)
+            return entries.Where(e => Math.Max(e.In, e.Out) >= amount).ToList();
+        // A walk-in entry names no party, so it has no party row.
+        var parties = new List<Dealing>();
+        foreach (var g in entries.Where(e => e.PartyId != null).GroupBy(e => e.PartyId!.Value))
+        {
+            decimal moneyIn = g.Sum(e => e.In), moneyOut = g.Sum(e => e.Out);
+            var main = side == DealingSide.In ? moneyOut : moneyIn;
+            var back = side == DealingSide.In ? moneyIn : moneyOut;
+            var figure = net ? main - back : main;
+            if (figure >= amount)
+                parties.Add(new Dealing(null, null, null, null, g.Key, g.First().Party, moneyIn, moneyOut, figure, g.Count()));
+        }
+        return parties.OrderBy(p => p.Party, StringComparer.OrdinalIgnoreCase).ToList();
     }
 }

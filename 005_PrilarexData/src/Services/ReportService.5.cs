@@ -18,11 +18,14 @@ public partial class ReportService
         var args = new StockArgs { Rate = rate, By = by, Group = group, Company = company, All = all };
         var products = await db.Products.AsNoTracking().Include(p => p.Category).ToListAsync();
         var moves = await MovesAsync(db, from);
-        var inPeriod = moves.Where(m => m.Date >= from).ToList();
+        // Every move read is on or after From, so the period's own moves are those up to To; the
+        // ones after To set today's stock back to the closing.
+        var inPeriod = moves.Where(m => m.Date <= to).ToList();
+        var after = moves.Where(m => m.Date > to).ToList();
 
         var opening = Positions(products, moves);
-        var closing = Positions(products, inPeriod);
-        var (batches, laterByBatch) = await BatchesAsync(db, rate, inPeriod);
+        var closing = Positions(products, after);
+        var (batches, laterByBatch) = await BatchesAsync(db, rate, after);
         var docs = await PeriodDocsAsync(db, from, to);
         var leaveOut = await LeftOutAsync(db, docs);
         var origs = await DocsByIdAsync(db, docs.Values.Where(d => d.OriginalDocId != null).Select(d => d.OriginalDocId!.Value).Distinct().ToList());
@@ -70,7 +73,7 @@ public partial class ReportService
         var rows = new List<(Product Product, StockSalesRow Row)>();
         foreach (var p in products.OrderBy(x => x.NameLower, StringComparer.Ordinal))
         {
-            if (!Listed(args, p)) continue;
+            if (!InScope(p, group, company)) continue;
 
             var f = flows.GetValueOrDefault(p.Id) ?? new Flow();
             // The period's Opening documents add to the carried-in stock, so stock opened inside
@@ -81,7 +84,7 @@ public partial class ReportService
             // product sold and restocked to zero net still lists.
             if (open == 0m && close.Qty == 0m && f.Purchase == 0m && f.PurchaseReturn == 0m && f.Sale == 0m && f.SaleReturn == 0m && f.Adjust == 0m && f.SaleValue == 0m) continue;
 
-            var closingValue = ValueAt(p, close.Qty, close.Avg, rate, batches, laterByBatch);
+            var closingValue = ValueAt(p, close.Qty, close.Value, rate, batches, laterByBatch);
             // Products that pass the filter but are kept off the list still count in the hidden
             // total and its closing value, so the report can state what it leaves out.
             if (!Listed(p, all, true))
@@ -96,7 +99,7 @@ public partial class ReportService
 
         IReadOnlyList<StockSalesRow> list = by == StockBy.Item
             ? rows.Select(x => x.Row).ToList()
-            : rows.GroupBy(x => by == StockBy.Category ? x.Product.Category?.Name ?? "" : x.Product.Company ?? "").OrderBy(g => g.Key == "").ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase).Select(g => StockDrills.Rows(g, from, to)).ToList();
+            : rows.GroupBy(x => by == StockBy.Group ? x.Product.Category?.Name ?? "" : x.Product.Brand ?? "").OrderBy(g => g.Key == "").ThenBy(g => g.Key, StringComparer.OrdinalIgnoreCase).Select(g => StockDrills.Rows(g, args, from, to)).ToList();
         return new StockSalesReport(from, to, args, list, hidden, hiddenValue);
     }
 

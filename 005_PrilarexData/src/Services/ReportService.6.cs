@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Data.Dtos;
 using Prilarex.Core;
 
 namespace Prilarex.Data.Services;

@@ -4,7 +4,7 @@ namespace Prilarex.Data.Services;
 
 public partial class ReportService
 {
-    public async Task<Dictionary<Guid, decimal>> GetPartyBalancesAsync(Guid? partyId, DateOnly asOf, PartyKind kind, PrilarexDb db)
+    public async Task<Dictionary<Guid, decimal>> BalancesAsOfAsync(PrilarexDb db, PartyKind kind, DateOnly asOf, Guid? partyId = null)
     {
         var code = kind == PartyKind.Customer ? "1100" : "2000";
         // SingleAsync throws unless exactly one account has this code.
@@ -20,6 +20,7 @@ public partial class ReportService
         return lines.GroupBy(x => x.PartyId!.Value).ToDictionary(g => g.Key, g => sign * g.Sum(x => x.Debit - x.Credit));
     }
 
+#if false // Left out of the build: another version of BatchesAsync (ReportService.Stock.cs), with no caller, written against a Move that has a Kind and a QtyDelta and against StockRate.FIFO/LIFO, none of which exist.
     public async Task<(ILookup<Guid, Batch> Batches, Dictionary<Guid, decimal> Stock)> FetchInventoryDataAsync(StockRate rate, PrilarexDb db, IEnumerable<Move> later)
     {
         // Only FIFO and LIFO need batches; other rates get empty results.
@@ -35,4 +36,5 @@ public partial class ReportService
 
         return (batches, stock);
     }
+#endif
 }

@@ -10,23 +10,23 @@ namespace Prilarex.Data.Services;
 public partial class ReportService
 {
     /// <summary>
-    /// Lists the Sales and POS bills in the range that are Draft or Final, together with the
-    /// returns in the range that name an original bill. Each return is paired with that bill.
+    /// Lists the sale bills and sale returns in the range, posted or since cancelled, together with
+    /// the cancellations in the range that name an original bill. Each cancellation is paired with that bill.
     /// </summary>
-    public static async Task<List<BookSale>> GetBookSales(PrilarexDb db, DateOnly from, DateOnly to)
+    internal static async Task<List<BookSale>> BookSalesAsync(PrilarexDb db, DateOnly from, DateOnly to)
     {
         var book = await db.Documents
             .AsNoTracking()
             .Include(d => d.Lines)
             .Where(d => d.BusinessDate >= from && d.BusinessDate <= to &&
-                        (d.Type == DocumentType.Sales || d.Type == DocumentType.POS) &&
-                        (d.Status == DocumentStatus.Draft || d.Status == DocumentStatus.Final))
+                        (d.Type == DocType.Sale || d.Type == DocType.SaleReturn) &&
+                        (d.Status == DocStatus.Posted || d.Status == DocStatus.Cancelled))
             .ToListAsync();
 
         var returns = await db.Documents
             .AsNoTracking()
             .Where(d => d.BusinessDate >= from && d.BusinessDate <= to &&
-                        d.Type == DocumentType.Sales_Return &&
+                        d.Type == DocType.Cancellation &&
                         d.OriginalDocId != null)
             .ToListAsync();
 
@@ -41,7 +41,11 @@ public partial class ReportService
         // A return whose original bill falls in the same range removes that bill from the list, so
         // the sale and its return are not both shown as open sales.
         foreach (var b in returns.Where(r => inPeriod.Contains(r.OriginalDocId!.Value)))
+        {
             leaveOut.Add(b.OriginalDocId!.Value);
+            // The return goes with its bill: left in, it would be paired with no bill at all.
+            leaveOut.Add(b.Id);
+        }
 
         // Only originals outside the range need another query; bills inside the range are already
         // loaded in book.
@@ -52,7 +56,7 @@ public partial class ReportService
             ? []
             : await db.Documents.AsNoTracking().Include(d => d.Lines)
                 .Where(d => earlierIds.Contains(d.Id)
-                            && (d.Type == DocumentType.Sales || d.Type == DocumentType.POS))
+                            && (d.Type == DocType.Sale || d.Type == DocType.SaleReturn))
                 .ToDictionaryAsync(d => d.Id);
 
         // Rows are ordered by date, then by the posting time of the return if there is one, or
@@ -61,13 +65,15 @@ public partial class ReportService
             .Where(b => !leaveOut.Contains(b.Id))
             .Select(b => new BookSale(b, null))
             .Concat(
-                returns.Where(b => !leaveOut.Contains(b.Id))
+                // A cancellation of anything but a sale or a sale return has no bill here and stays out.
+                returns.Where(b => !leaveOut.Contains(b.Id) && earlier.ContainsKey(b.OriginalDocId!.Value))
                     .Select(b => new BookSale(earlier.GetValueOrDefault(b.OriginalDocId!.Value)!, b))
             )
             .OrderBy(x => x.Date).ThenBy(x => x.Cancellation?.PostedAt ?? x.Bill.PostedAt).ThenBy(x => x.EntryId)
             .ToList();
     }
 
+#if false // Left out of the build: another version of the register's accounts view, RegisterAsync(kind, from, to) (ReportService.15.cs), built on a query layer this project does not have (TableFromQuery, PgQueryBuilder, bt<,,>, BookSettings, EventLogEntry, ReportTableColumn).
     /// <summary>
     /// Builds one row per account opened on or before upto. Accounts with a null opening date never
     /// appear.
@@ -198,4 +204,5 @@ public partial class ReportService
             Rows = accs.Count,
         };
     }
+#endif
 }

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Models;
 
 namespace Prilarex.Data.Services;
 
@@ -15,11 +14,11 @@ public partial class ReportService
         if (by != "operator" && by != "party") throw new PrilarexException("Choose operator or party.");
         if (tender != "all" && tender != "cash" && tender != "bank")
             throw new PrilarexException("Choose cash, bank or both.");
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         // The tender filter runs in memory after the query returns, so the date, status and
         // operator filters must stay inside the Where to keep the fetched set small.
         var docs = (await RegisterOrder(db.Documents.AsNoTracking().Include(d => d.Tenders)
-            .Where(d => d.Type == DocType.Receipt && d.Status == DocStatus.Active
+            .Where(d => d.Type == DocType.Receipt && d.Status == DocStatus.Posted
                 && d.BusinessDate >= from && d.BusinessDate <= to
                 && (userId == null || d.UserId == userId))).ToListAsync())
             .Where(d => tender == "all" || TenderOnly(d, tender == "cash")).ToList();
@@ -48,18 +47,44 @@ public partial class ReportService
                 Dims(t, day, day.Key, day.Key);
                 var cash = TenderTotal(day, IsCash);
                 var upi = TenderTotal(day, IsUpi);
-                var bank = TenderTotal(day, IsBankOrCard);
+                var bank = TenderTotal(day, IsNeitherCashNorUpi);
                 // The empty second argument makes the day total drill to all of that day's
                 // receipts rather than one operator or party.
                 t.Rows.Add(new ReportRow([$"Day total {day.Key:dd-MM-yyyy}", cash, upi, bank, cash + upi + bank, day.Count()],
-                    Drill: new DrillTo("book.receipt", "", day.Key, day.Key)));
+                    Next: new DrillTo("book.receipt", "", day.Key, day.Key)));
             }
         }
         // Grand totals come straight from the documents, not from the rows, so day total rows are
         // never counted twice.
-        var (cs, us, bs) = (TenderTotal(docs, IsCash), TenderTotal(docs, IsUpi), TenderTotal(docs, IsBankOrCard));
+        var (cs, us, bs) = (TenderTotal(docs, IsCash), TenderTotal(docs, IsUpi), TenderTotal(docs, IsNeitherCashNorUpi));
         // Entries counts receipt documents, not tender lines.
         t.Totals = ["Total", cs, us, bs, cs + us + bs, docs.Count];
         return t;
+
+        // One row per operator or per party, in name order, each drilling to its receipts over the dates.
+        void Dims(ReportTable table, IEnumerable<Document> list, DateOnly f, DateOnly to2)
+        {
+            foreach (var g in list.GroupBy(d => by == "operator" ? d.UserId : d.PartyId ?? Guid.Empty)
+                         .Select(g => (g.Key, Name: by == "operator" ? names.GetValueOrDefault(g.Key, "?")
+                             : g.First().PartyName == "" ? WalkIn : g.First().PartyName, Docs: g.ToList()))
+                         .OrderBy(x => x.Name, StringComparer.OrdinalIgnoreCase))
+            {
+                var cash = TenderTotal(g.Docs, IsCash);
+                var upi = TenderTotal(g.Docs, IsUpi);
+                var bank = TenderTotal(g.Docs, IsNeitherCashNorUpi);
+                table.Rows.Add(new ReportRow([g.Name, cash, upi, bank, cash + upi + bank, g.Docs.Count],
+                    DrillPartyId: by == "party" && g.Key != Guid.Empty ? g.Key : null,
+                    Next: new DrillTo("book.receipt", (by == "operator" ? "user=" : "party=") + g.Key, f, to2)));
+            }
+        }
     }
+
+    /// <summary>What the receipts took in the modes the test picks.</summary>
+    private static decimal TenderTotal(IEnumerable<Document> docs, Func<TenderMode, bool> mode) =>
+        docs.SelectMany(d => d.Tenders).Where(x => mode(x.Mode)).Sum(x => x.Amount);
+
+    /// <summary>Whether a receipt was taken in cash alone (cash true) or with no cash at all (cash false):
+    /// every tender with an amount is of that side.</summary>
+    private static bool TenderOnly(Document d, bool cash) =>
+        d.Tenders.Where(x => x.Amount != 0).All(x => IsCash(x.Mode) == cash);
 }

@@ -13,7 +13,7 @@ public partial class ReportService
     /// <summary>Cut-over reconciliation (T15 4) - what the new system holds. Compare against the old system.</summary>
     public virtual async Task<ReportTable> CutoverReconciliationAsync()
     {
-        await using var db = ecm.Create();
+        await using var db = Dbs.Create();
         List<Product> products = await db.Products.AsNoTracking().ToListAsync();
         List<Party> parties = await db.Parties.AsNoTracking().ToListAsync();
         // Only the count of opening documents is used; their status is not checked.
@@ -73,6 +73,7 @@ public partial class ReportService
     public static decimal ProfitPercent(decimal sale, decimal cost) =>
         sale == 0 ? 0 : Math.Round((sale - cost) * 100m / sale, 2);
 
+#if false // Left out of the build: another version of MovesAsync (ReportService.13.cs), the one that fills the Move record; this one reads an InventoryMovement with QtyDelta, Balance and ConvertedDelta that does not exist.
     /// <summary>Stock movement events at or after <paramref name="from"/> (and before <paramref name="to"/> when given), signed to quantity on hand.</summary>
     /// <remarks>
     /// Burned quantity is excluded: it leaves stock on hand and the ledger separately, and
@@ -112,6 +113,7 @@ public partial class ReportService
             .Select(r => new Move(r.ProductId, r.QtyDelta, r.ConvertedDelta))
             .ToList();
     }
+#endif
 
     /// <summary>Quantity and value on hand today, net of the movements dated after the report date (T15 4.1).</summary>
     private static Dictionary<Guid, (decimal Qty, decimal Value)> Positions(
@@ -179,15 +181,17 @@ public partial class ReportService
         List<Batch> batches = rate == StockRate.Cost
             ? []
             : await db.Set<Batch>().AsNoTracking()
-                .Where(b => b.OnHand > 0 || b.MovedIn > b.OnHand ||
+                .Where(b => b.OnHand > 0
+                            // What came into the batch, read off its stock movements, is more than it holds.
+                            || db.StockMovements.Where(m => m.BatchId == b.Id && m.Qty > 0).Sum(m => m.Qty) > b.OnHand ||
                             later.Select(m => m.ProductId).Contains(b.ProductId) && b.OnHand != 0)
                 .ToListAsync();
         // A batch with nothing on hand now, but movements after the report date, still
         // counts them - they left stock after the date and are owed back.
-        Dictionary<Guid, decimal> laterByBatch = await db.Set<InventoryMovement>().AsNoTracking()
-            .Where(m => !m.IsParty && m.BatchId != null)
+        // Only the movements after the report date (the later list) are counted, as Stock by MRP does.
+        Dictionary<Guid, decimal> laterByBatch = later.Where(m => m.BatchId != null)
             .GroupBy(m => m.BatchId!.Value)
-            .ToDictionaryAsync(g => g.Key, g => g.Sum(m => m.QtyDelta));
+            .ToDictionary(g => g.Key, g => g.Sum(m => m.Qty));
         return (batches.ToLookup(b => b.ProductId), laterByBatch);
     }
 
@@ -272,7 +276,7 @@ public partial class ReportService
         // Only posted sales invoices and purchases are passed in to find modification pairs. The
         // reversal ids that come back seed the left-out set.
         HashSet<Guid> left = (await SalesService.ModifyPairsAsync(db,
-            [.. docs.Values.Where(d => d.Status == DocStatus.Posted && (d.Type == DocType.SalesInvoice || d.Type == DocType.Purchase))])).Reversal;
+            [.. docs.Values.Where(d => d.Status == DocStatus.Posted && (d.Type == DocType.Sale || d.Type == DocType.Purchase))])).AgedReturnIds;
         // A cancellation is left out together with its original only when both fall inside the
         // loaded documents.
         foreach (Document c in docs.Values.Where(d => d.Type == DocType.Cancellation && d.OriginalDocId != null && docs.ContainsKey(d.OriginalDocId.Value)))

@@ -24,9 +24,11 @@ public partial class ReportService(DbFactory dbs)
 
     private const string WalkIn = "Cash";
 
-    /// <summary>Non-cancelled docs of the given types in a business-date range.</summary>
+    /// <summary>Non-cancelled docs of the given types in a business-date range, with their lines and
+    /// tenders, which the registers, the tax summary and the payment modes read.</summary>
     private async Task<List<Document>> DocsAsync(PrilarexDb db, DateOnly from, DateOnly to, params DocType[] types) =>
-        await db.Documents.Where(d => types.Contains(d.Type) && d.BusinessDate >= from && d.BusinessDate <= to
+        await db.Documents.Include(d => d.Lines).Include(d => d.Tenders)
+            .Where(d => types.Contains(d.Type) && d.BusinessDate >= from && d.BusinessDate <= to
             && d.Status != DocStatus.Cancelled).ToListAsync();
 
     /// <summary>Day-wise: bills, taxable sales, discount given, returns, taxable net, GST, average bill.</summary>
@@ -93,6 +95,7 @@ public partial class ReportService(DbFactory dbs)
     public static IOrderedQueryable<Document> RegisterOrder(IQueryable<Document> docs) =>
         docs.OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt).ThenBy(d => d.Series).ThenBy(d => d.Number);
 
+#if false // Left out of the build: another version of the bill-wise register, RegisterBillsAsync (ReportService.2.cs), written against another data model (Document.Items, SalesReturn, Reversal, CostService, Tag, ReportStyle).
     /// <summary>A Sales Book: every bill of the chosen kinds in a period.</summary>
     public virtual async Task<ReportTable> RegisterAsync(DateOnly from, DateOnly to, params DocType[] types)
     {
@@ -211,22 +214,25 @@ public partial class ReportService(DbFactory dbs)
         t.Style.Add(new ReportStyle(null, -1, NonZeroStyle.State.Neutral, Tag.Note(t.Rows.Aggregate(ChangeTapeSummary.Zero, (s, r) => s.Add(r.Marker)).Advisory)!.ToString()));
         return t;
     }
+#endif
 
     /// <summary>The replacement for each original bill, where a bill was changed with Modify Bill.</summary>
     private static async Task<Dictionary<Guid, string>> ReplacedByAsync(PrilarexDb db, IReadOnlyCollection<Document> docs, DocType kind)
     {
-        // Only bills with a ReplacedById need a lookup. When there are none, the database is not
-        // queried at all.
-        Guid[] replacements = docs.Where(d => d.ReplacedById != null).Select(d => d.ReplacedById!.Value).ToArray();
-        if (replacements.Length == 0)
+        // The link is kept on the new bill: its ExchangeLinkId names the bill it replaced (the
+        // chain SalesService walks runs from the newer bill to the older). An empty list queries
+        // nothing.
+        Guid[] originals = docs.Select(d => d.Id).ToArray();
+        if (originals.Length == 0)
             return new();
         // The replacement must be the same document kind as the register. Its number is fetched
         // even when that bill falls outside this period's list.
-        var byId = await db.Documents.Where(d => d.Type == kind && replacements.Contains(d.Id))
-            .Select(d => new { d.Id, d.DocNo }).ToDictionaryAsync(d => d.Id, d => d.DocNo);
+        var byOriginal = (await db.Documents.Where(d => d.Type == kind && d.ExchangeLinkId != null && originals.Contains(d.ExchangeLinkId.Value))
+            .Select(d => new { Original = d.ExchangeLinkId!.Value, d.DocNo }).ToListAsync())
+            .GroupBy(d => d.Original).ToDictionary(g => g.Key, g => g.First().DocNo);
         var result = new Dictionary<Guid, string>();
         foreach (var d in docs)
-            if (d.ReplacedById is Guid b && byId.TryGetValue(b, out string? no))
+            if (byOriginal.TryGetValue(d.Id, out string? no))
                 result[d.Id] = $"Replaced by {no}"
                                + (d.Status != DocStatus.Cancelled ? "" : $" (billed on {d.BusinessDate:dd-MM-yyyy})");
         return result;
@@ -254,6 +260,7 @@ public partial class ReportService(DbFactory dbs)
             $"Credit {ReplacedTotal(stay.Count, stay.Sum(d => d.Taxable))}.";
     }
 
+#if false // Left out of the build: another version of BookSalesAsync (ReportService.8.cs): raw SQL on tables this database does not have (Gstn, GstService).
     private static async Task<List<BookSale>> BookSalesAsync(PrilarexDb db, DateOnly from, DateOnly to)
     {
         // The b2b and b2cs tables are rebuilt for the period first, so the query below reads
@@ -277,7 +284,9 @@ public partial class ReportService(DbFactory dbs)
             $"FROM `sale_returns` WHERE `{GstService.TypeColumn}`='R' AND `POSTING_DATE`>=@p0 AND `POSTING_DATE`<=@p1 ORDER BY `POSTING_DATE`, `INVOICE_SERIES`, CAST(`INVOICE_NUMBER` AS INTEGER)",
             from.ToString("yyyy-MM-dd"), to.ToString("yyyy-MM-dd")).AsNoTracking().ToListAsync();
     }
+#endif
 
+#if false // Left out of the build: another version of ItemPerformanceAsync (ReportService.14.cs), written against Document.Items.
     /// <summary>Product performance: qty sold, free units, net sales, cost and gross margin per item, or per
     /// category; returns are taken off.</summary>
     public virtual async Task<ReportTable> ProductPerformanceAsync(DateOnly from, DateOnly to, bool byCategory = false)
@@ -322,7 +331,9 @@ public partial class ReportService(DbFactory dbs)
         t.Totals = new object[] { "Total", null, null, Sum(t, 3), Sum(t, 4), Sum(t, 5) };
         return t;
     }
+#endif
 
+#if false // Left out of the build: another version of StockAsync (ReportService.18.cs), written against another data model (Movements, ExpiryInfo, ReorderService, BatchCosts).
     /// <summary>Stock position: what is on the shelves today, valued at cost — and at selling price alongside.
     /// Qty here is the running balance of the stock movements.
     /// <paramref name="today"/> anchors expiry so the report reads the same a day later;
@@ -389,7 +400,9 @@ public partial class ReportService(DbFactory dbs)
         t.Totals = new object[] { "Total", null, t.Rows.Sum(r => (int)r.Cells[2]), Sum(t, 3), Sum(t, 4), null };
         return t;
     }
+#endif
 
+#if false // Left out of the build: another version of ExpiringStockAsync (ReportService.14.cs), written against Movements and ExpiryInfo.
     /// <summary>Near expiry: stock whose next-to-expire batch falls within the coming window.</summary>
     public virtual async Task<ReportTable> NearExpiryAsync(DateOnly today, int days)
     {
@@ -426,6 +439,7 @@ public partial class ReportService(DbFactory dbs)
         }
         return t;
     }
+#endif
 
     /// <summary>Slow-moving stock: items with stock and no sale for at least <paramref name="days"/> days.</summary>
     public virtual async Task<ReportTable> SlowMovingAsync(DateOnly today, int days)
@@ -434,9 +448,11 @@ public partial class ReportService(DbFactory dbs)
         DocType[] saleTypes = { DocType.Sale };
         // Only Sale documents count as a sale here; a return does not reset an item's last-sold
         // time.
-        var lastSale = await db.DocumentLines.Where(l => saleTypes.Contains(l.Document.Type))
-            .GroupBy(l => l.ProductId).Select(g => new { g.Key, When = g.Max(l => l.Document.PostedAt) }).ToDictionaryAsync(x => x.Key, x => x.When);
-        var balances = await db.Movements.GroupBy(m => m.ProductId).Select(g => new { g.Key, Qty = g.Sum(m => m.QtyIn) - g.Sum(m => m.QtyOut) }).ToDictionaryAsync(x => x.Key, x => x.Qty);
+        var lastSale = await db.DocumentLines.Join(db.Documents, l => l.DocumentId, d => d.Id, (l, d) => new { l.ProductId, d.Type, d.PostedAt })
+            .Where(l => saleTypes.Contains(l.Type))
+            .GroupBy(l => l.ProductId).Select(g => new { g.Key, When = g.Max(l => l.PostedAt) }).ToDictionaryAsync(x => x.Key, x => x.When);
+        // A stock movement carries a signed quantity, in positive and out negative, so its sum is the balance.
+        var balances = await db.StockMovements.GroupBy(m => m.ProductId).Select(g => new { g.Key, Qty = g.Sum(m => m.Qty) }).ToDictionaryAsync(x => x.Key, x => x.Qty);
 
         var t = new ReportTable
         {
@@ -454,9 +470,9 @@ public partial class ReportService(DbFactory dbs)
         var products = await db.Products.OrderBy(p => p.Name).ToListAsync();
         foreach (var p in products)
         {
-            long onHand = balances.GetValueOrDefault(p.Id);
+            decimal onHand = balances.GetValueOrDefault(p.Id);
             // Inactive products, and those with no stock on hand, are never listed as slow-moving.
-            if (p.Inactive || onHand <= 0)
+            if (!p.Active || onHand <= 0)
                 continue;
             // The window is measured back from the current UTC time against the last PostedAt; the
             // today argument plays no part in it. A product with stock that has never sold is
@@ -506,6 +522,7 @@ public partial class ReportService(DbFactory dbs)
         return t;
     }
 
+#if false // Left out of the build: another version of TaxSummaryAsync (ReportService.18.cs), the one Gstr1Service and ExportService read.
     /// <summary>Tax summary by document series: taxable value and CGST/SGST/IGST, net of returns.</summary>
     public virtual async Task<ReportTable> TaxSummaryAsync(DateOnly from, DateOnly to)
     {
@@ -550,6 +567,7 @@ public partial class ReportService(DbFactory dbs)
         t.Totals = new object[] { "Total", Sum(t, 1), Sum(t, 2), Sum(t, 3), Sum(t, 4), Sum(t, 5), Sum(t, 6), Sum(t, 7), null, Sum(t, 9), Sum(t, 10) };
         return t;
     }
+#endif
 
     /// <summary>Payment-method totals: cash, UPI, card...</summary>
     public virtual async Task<ReportTable> PaymentModesAsync(DateOnly from, DateOnly to)
@@ -598,6 +616,7 @@ public partial class ReportService(DbFactory dbs)
         return t;
     }
 
+#if false // Left out of the build: another version of DayBookAsync (ReportService.10.cs); it named the Desktop's BillingScreen.KindLabel.
     /// <summary>Day book: every document posted in the range, in time order.</summary>
     public virtual async Task<ReportTable> DayBookAsync(DateOnly from, DateOnly to)
     {
@@ -629,6 +648,7 @@ public partial class ReportService(DbFactory dbs)
         }
         return t;
     }
+#endif
 
     private static bool NoTotal(Document d) => d.Type == DocType.Opening && d.PartyId is null && d.Total == 0 && d.CostTotal == 0;
 
@@ -642,6 +662,7 @@ public partial class ReportService(DbFactory dbs)
     private static string EntryWords(string narration) => narration.StartsWith("Opening ", StringComparison.Ordinal)
             && Acc.All.Any(a => narration == "Opening " + a.Item1) ? "Opening balance" : narration;
 
+#if false // Left out of the build: other versions of LedgerViewAsync (ReportService.13.cs), written against LedgerEntries, which this database does not have.
     /// <summary>One account's mini-ledger (by account code, or one party's lines in it).</summary>
     public virtual async Task<ReportTable> AccountBookAsync(string accountCode, DateOnly from, DateOnly to, Guid? partyId = null)
     {
@@ -692,7 +713,9 @@ public partial class ReportService(DbFactory dbs)
     /// </summary>
     public virtual Task<ReportTable> PartyLedgerAsync(Party p, DateOnly from, DateOnly to) =>
         AccountBookAsync(p.Kind == PartyKind.Customer ? "1100" : "2000", from, to, p.Id);
+#endif
 
+#if false // Left out of the build: another version of TrialBalanceAsync (ReportService.19.cs), written against LedgerEntries.
     /// <summary>Trial balance as at a date: debit/credit account totals from the ledger.</summary>
     public virtual async Task<ReportTable> TrialBalanceAsync(DateOnly asOf)
     {
@@ -726,7 +749,9 @@ public partial class ReportService(DbFactory dbs)
         t.Totals = new object[] { null, null, Sum(t, 2), Sum(t, 3) };
         return t;
     }
+#endif
 
+#if false // Left out of the build: another version of ProfitAndLossAsync (ReportService.15.cs), which reads the journal.
     /// <summary>P&L from posted lines: taxable sales less returns, cost at posted cost, and the gross margin.
     /// Cost is shown to Owner/Manager only; a restricted cashier sees the sale totals alone.</summary>
     public virtual async Task<ReportTable> ProfitAndLossAsync(DateOnly from, DateOnly to)
@@ -768,7 +793,9 @@ public partial class ReportService(DbFactory dbs)
         t.Totals = new object[] { "Gross profit", Sum(t, 1), Sum(t, 2), Sum(t, 3) };
         return t;
     }
+#endif
 
+#if false // Left out of the build: another version of StockLedgerAsync (ReportService.17.cs), written against Movements.
     /// <summary>All posted lines for one product, oldest first, with a running quantity balance.</summary>
     public virtual async Task<ReportTable> StockLedgerAsync(Guid productId, DateOnly from, DateOnly to)
     {
@@ -810,7 +837,9 @@ public partial class ReportService(DbFactory dbs)
         t.Banner = entries.Count == 0 ? $"No stock movements for {product?.Name}." : t.Banner;
         return t;
     }
+#endif
 
+#if false // Left out of the build: another version of the delivery report, Delivery (ReportService.10.cs), written against Deliveries, which this database does not have.
     /// <summary>Delivery challans: the goods-outward register — challan number, lines, value, status and the bill
     /// it became. Value is taxable; delivered challans are net of returns of those goods; open and cancelled
     /// challans have issued no goods note, so they are worth nothing.</summary>
@@ -857,4 +886,5 @@ public partial class ReportService(DbFactory dbs)
         }
         return t;
     }
+#endif
 }

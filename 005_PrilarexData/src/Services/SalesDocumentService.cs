@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Enums;
-using Prilarex.Core.Models;
 
 namespace Prilarex.Data.Services;
 

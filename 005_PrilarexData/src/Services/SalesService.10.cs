@@ -1,12 +1,11 @@
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Core.Tax;
 
 namespace Prilarex.Data.Services;
 
 public partial class SalesService : ServiceBase
 {
-    private static async Task<SaleRequest> WithDistributionBatchAssignedAsync(PrilarexDb db, SaleRequest r, IReadOnlyDictionary<Guid, Product> products)
+    private static async Task<SaleRequest> NameDefaultLotsAsync(PrilarexDb db, SaleRequest r, IReadOnlyDictionary<Guid, Product> products)
     {
         // Only unbatched lines need a lot; lines that already carry a BatchId are passed through
         // unchanged below.
@@ -85,7 +84,7 @@ public partial class SalesService : ServiceBase
         }
         // The refusal check runs before the status check, so its more specific message wins for a
         // bill it refuses.
-        if (doc.Status != DocStatus.Live)
+        if (doc.Status != DocStatus.Posted)
         {
             throw new PrilarexException($"{doc.DocNo} is cancelled or already modified. Open the latest version.");
         }
@@ -114,14 +113,14 @@ public partial class SalesService : ServiceBase
             return new PostResult(d.Id, d.DocNo, d.Total, cash, false);
         }
         // Credit-then-post within the same regime: the original is cancelled and the corrected bill posted on its date.
-        await CancelCoreAsync(db, scope, s, doc.Id, reason, user, "", doc.BusinessDate, allowOlder: false);
+        await CancelCoreAsync(db, scope, s, doc.Id, reason, user, "", doc.BusinessDate);
         // The new bill keeps the original business date, not today, so the day's totals stay on
         // the day it was sold.
         var (nd, ncash) = await PostSaleCoreAsync(db, scope, s, r with
         {
             BusinessDate = doc.BusinessDate
         }, doc, null);
-        scope.Audit("document.modify", "Document", doc.Id, $"{doc.DocNo} rev {doc.Revision} -> {nd.Revision} total {doc.Total.S()} -> {nd.Total.S()} by {s.UserName}");
+        scope.Audit("document.modify", "Document", doc.Id, $"{doc.DocNo} rev {doc.Revision} -> {nd.Revision} total {Inv.S(doc.Total)} -> {Inv.S(nd.Total)} by {s.UserName}");
         await scope.CommitAsync();
         return new PostResult(nd.Id, nd.DocNo, nd.Total, ncash, false);
     }

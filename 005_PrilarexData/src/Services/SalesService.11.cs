@@ -11,7 +11,7 @@ public partial class SalesService : ServiceBase
     /// may be empty. Counter challan (CC): buyer at the shop, walk-in
     /// or a customer. Both create no tax rows.
     /// </summary>
-    public async Task<Document> PostChallanAsync(PrilarexDb db, Session s, ChallanRequest r, PostingScope scope)
+    public async Task<Document> PostChallanCoreAsync(PrilarexDb db, PostingScope scope, Session s, ChallanRequest r)
     {
         // Checked before any store, policy or party lookup, so an over-long remark fails without
         // touching the database.
@@ -117,8 +117,8 @@ public partial class SalesService : ServiceBase
                 BillDiscount = bl.BillDiscount,
                 Gross = bl.Gross,
                 Taxable = bl.Taxable,
-                TaxRate = store.Regime == TaxRegime.Gst ? taxRate : 0m,
-                CessRate = store.Regime == TaxRegime.Gst ? cessRate : 0m,
+                TaxRate = store.Regime == TaxRegime.Regular ? taxRate : 0m,
+                CessRate = store.Regime == TaxRegime.Regular ? cessRate : 0m,
                 Cgst = bl.Cgst, Sgst = bl.Sgst, Igst = bl.Igst, Cess = bl.Cess,
                 LineTotal = bl.LineTotal,
             };

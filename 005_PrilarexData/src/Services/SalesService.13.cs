@@ -9,7 +9,7 @@ namespace Prilarex.Data.Services;
 /// </summary>
 public partial class SalesService : ServiceBase
 {
-    public async Task<(Document Doc, decimal Change)> SaveAsync(PrilarexDbContext db, PostingScope scope, Session s, SaveSaleRequest r,
+    public async Task<(Document Doc, decimal Change)> PostSaleCoreAsync(PrilarexDb db, PostingScope scope, Session s, SaleRequest r,
         Document? revises = null, Document? replaces = null)
     {
         var store = await StoreAsync(db, s.StoreId);
@@ -24,7 +24,7 @@ public partial class SalesService : ServiceBase
             : [];
         // Original lines are looked up by id only when the earlier bill was under GST. Otherwise
         // pricing gets null.
-        var originalLinesById = original is { Regime: TaxRegime.Gst }
+        var originalLinesById = original is { Regime: TaxRegime.Regular }
             ? originalLines.ToDictionary(x => x.Id) : null;
 
         var (bill, resolved) = await PriceAsync(db, store, policy, r, date, originalLinesById);
@@ -87,7 +87,7 @@ public partial class SalesService : ServiceBase
             PartyGstin = partyId?.Gstin ?? "", RefNo = partyId == null ? r.WalkInMobile : "",
             Regime = store.Regime, PriceMode = store.PriceMode,
             WalkInAddress = partyId == null ? r.WalkInAddress.Trim() : "", WalkInStateCode = partyId == null ? r.WalkInStateCode.Trim() : "",
-            Supply = bill.Igst != 0 ? SupplyType.Interstate : SupplyType.Intrastate,
+            Supply = bill.Igst != 0 ? SupplyType.InterState : SupplyType.IntraState,
             Gross = bill.Gross, ItemDiscount = bill.ItemDiscount, SchemeDiscount = bill.SchemeDiscount,
             BillDiscount = bill.BillDiscount, Taxable = bill.Taxable, Cgst = bill.Cgst, Sgst = bill.Sgst, Igst = bill.Igst,
             Cess = bill.Cess, RoundOff = bill.RoundOff, Total = bill.Total, LoyaltyRedeemed = r.RedeemPoints,
@@ -119,7 +119,7 @@ public partial class SalesService : ServiceBase
                 UnitPrice = unitPrice, DiscountPercent = req.DiscountPercent,
                 ItemDiscount = lr.ItemDiscount, SchemeDiscount = lr.SchemeDiscount, BillDiscount = lr.BillDiscount,
                 Gross = lr.Gross, Taxable = lr.Taxable,
-                TaxRate = store.Regime == TaxRegime.Gst ? taxRate : 0, CessRate = store.Regime == TaxRegime.Gst ? cessRate : 0,
+                TaxRate = store.Regime == TaxRegime.Regular ? taxRate : 0, CessRate = store.Regime == TaxRegime.Regular ? cessRate : 0,
                 Cgst = lr.Cgst, Sgst = lr.Sgst, Igst = lr.Igst, Cess = lr.Cess, LineTotal = lr.LineTotal,
                 PriceOverridden = req.UnitPrice is { } entered && entered != MasterPrice(product, unit, factor, req.BatchId is Guid bid ? quotedBatches.GetValueOrDefault(bid) : null, billLevel),
             };

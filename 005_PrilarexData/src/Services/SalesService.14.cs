@@ -7,9 +7,9 @@ public partial class SalesService : ServiceBase
 {
     /// <summary>Price a sale's lines (unit, lot rate, offer, tax) and compute the bill's totals.</summary>
     static async Task<(BillResult Result, List<(Product Product, ProductUnit? Unit, decimal PriceFactor,
-        decimal Price, decimal FreeQty, SaleLineRequest Line, decimal Tax, decimal Cess)> Lines)> PriceLinesAsync(
-        DateOnly date, SaleRequest r, PrilarexDb db, StorePolicy policy, Store store,
-        IReadOnlyDictionary<Guid, DocumentLine> kept)
+        decimal Price, decimal FreeQty, SaleLineRequest Line, decimal Tax, decimal Cess)> Lines)> PriceCoreAsync(
+        PrilarexDb db, Store store, StorePolicy policy, SaleRequest r, DateOnly date,
+        IReadOnlyDictionary<Guid, DocumentLine>? kept)
     {
         if (r.Lines.Count == 0) 
             throw new PrilarexException("Add at least one item to the bill.");
@@ -138,9 +138,9 @@ public partial class SalesService : ServiceBase
     }
 
     /// <summary>Edit a posted sale: cancel it with a credit note, post the corrected one, and audit the change.</summary>
-    async Task<(Document Doc, decimal Settled)> ModifyCoreAsync(
-        PrilarexDb db, PostingScope scope, Session s, Document orig, string reason, User? approver,
-        SaleRequest r, StorePolicy policy)
+    async Task<(Document Doc, decimal Settled)> ReplaceSaleCoreAsync(
+        PrilarexDb db, PostingScope scope, Session s, Document orig, SaleRequest r, string reason, User? approver,
+        StorePolicy policy)
     {
         // The original is cancelled first, inside the same posting scope, so the credit note and
         // the new bill are saved or dropped together.

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Core.Hardware;
 
 namespace Prilarex.Data.Services;
 
@@ -10,12 +9,12 @@ namespace Prilarex.Data.Services;
 /// </summary>
 public partial class SalesService : ServiceBase
 {
-    private static async Task<Dictionary<Guid, List<Document>>> LoadExchangeChainsAsync(
-        IReadOnlyCollection<Document> bills, PrilarexDb db)
+    private static async Task<Dictionary<Guid, List<Document>>> TakenAsync(
+        PrilarexDb db, IReadOnlyCollection<Document> bills)
     {
         var chains = new Dictionary<Guid, List<Document>>();
         // Only sale bills (type 2) get chains; other documents are ignored.
-        var roots = bills.Where(b => b.Type == 2).ToList();
+        var roots = bills.Where(b => b.Type == DocType.Sale).ToList();
 
         // First recover same-store claims through their explicit exchange foreign keys.
         var notes = new Dictionary<Guid, Document>();
@@ -25,9 +24,11 @@ public partial class SalesService : ServiceBase
         // ids already loaded are not queued again, which stops cycles early.
         while (scannedLevels++ < MaxExchangeLinks && cursor.Count > 0)
         {
+            // The first pass reads the bills themselves; later passes read the returns their links
+            // name.
             var loaded = await db.Documents.AsNoTracking()
                 .Include(d => d.Tenders)
-                .Where(d => cursor.Contains(d.Id) && d.Type == 2)
+                .Where(d => cursor.Contains(d.Id) && (d.Type == DocType.Sale || d.Type == DocType.SaleReturn))
                 .ToListAsync();
             foreach (var note in loaded) notes[note.Id] = note;
             cursor = loaded
@@ -62,7 +63,7 @@ public partial class SalesService : ServiceBase
         }
 
         // Fill in mirrors that predate the exchange FK columns from their receipt references.
-        var unresolved = roots.Select(b => (bill: b, nos: RefCodes(b)))
+        var unresolved = roots.Select(b => (bill: b, nos: ReturnsAdjusted(b.Narration)))
             .Where(x => x.nos.Count > 0)
             .ToList();
         if (unresolved.Count == 0) return chains;
@@ -70,7 +71,7 @@ public partial class SalesService : ServiceBase
         var nos = unresolved.SelectMany(x => x.nos).Distinct().ToList();
         var byNo = await db.Documents.AsNoTracking()
             .Include(d => d.Tenders)
-            .Where(d => d.Type == 2 && nos.Contains(d.DocNo))
+            .Where(d => d.Type == DocType.SaleReturn && nos.Contains(d.DocNo))
             .ToListAsync();
         // Entries found here overwrite chains rebuilt from links for the same bill.
         foreach (var (bill, refs) in unresolved)

@@ -22,11 +22,11 @@ public partial class SalesService : ServiceBase
         var (bill, priced) = await PriceAsync(db, store, policy, r, date);
         // Points value is the requested points times the policy rate, e.g. 200 points at 0.25
         // gives 50; it is shown, not checked against the customer's balance here.
-        return new SalePreview(bill, priced.Select(x => (x.Product, x.BaseQty, x.FreeQty, x.Rate)).ToList(), r.RedeemPoints * policy.LoyaltyPointValue);
+        return new SalePreview(bill, priced.Select(x => (x.Product, x.Line.Qty * x.PriceFactor, x.FreeQty, x.Price)).ToList(), r.RedeemPoints * policy.LoyaltyPointValue);
     }
 
     /// <summary>Price the request. Overflow is turned from a crash into a message, in the one place all sales paths go through.</summary>
-    private async Task<(BillResult Bill, List<(Product Product, ProductUnit? Unit, decimal BaseQty, decimal FreeQty, decimal Rate, SaleLineRequest Line, decimal CostValue, ValueTuple<decimal> FixedTax)>)> PriceAsync(
+    private async Task<(BillResult Bill, List<(Product Product, ProductUnit? Unit, decimal PriceFactor, decimal Price, decimal FreeQty, SaleLineRequest Line, decimal Tax, decimal Cess)>)> PriceAsync(
         PrilarexDb db, Store store, StorePolicy policy, SaleRequest r, DateOnly date, IReadOnlyDictionary<Guid, DocumentLine>? kept = null)
     {
         // Every pricing path goes through here, so an OverflowException anywhere in pricing
@@ -139,8 +139,8 @@ public partial class SalesService : ServiceBase
                 UnitPrice = line.UnitPrice, Mrp = line.Mrp, DiscountPercent = line.DiscountPercent,
                 ItemDiscount = b.ItemDiscount, SchemeDiscount = b.SchemeDiscount, BillDiscount = b.BillDiscount,
                 Gross = b.Gross, Taxable = b.Taxable,
-                TaxRate = store.Regime == TaxRegime.Gst ? prod.TaxRate : 0m,
-                CessRate = store.Regime == TaxRegime.Gst ? prod.CessRate : 0m,
+                TaxRate = store.Regime == TaxRegime.Regular ? prod.TaxRate : 0m,
+                CessRate = store.Regime == TaxRegime.Regular ? prod.CessRate : 0m,
                 Cgst = b.Cgst, Sgst = b.Sgst, Igst = b.Igst, Cess = b.Cess, LineTotal = b.LineTotal,
                 UnitCost = line.UnitCost, CostAmount = line.CostAmount,
                 PriceOverridden = line.PriceOverridden,
@@ -205,7 +205,7 @@ public partial class SalesService : ServiceBase
 
     /// <summary>Whether changing a bill makes it a new bill: always, unless both the shop and the bill are outside tax.</summary>
     public static bool ChangesAsNewBill(TaxRegime shopRegime, TaxRegime billRegime) =>
-        shopRegime != TaxRegime.None || billRegime != TaxRegime.None;
+        shopRegime != TaxRegime.Unregistered || billRegime != TaxRegime.Unregistered;
 
     public static string NotPaidInFull(string docNo, TenderMode mode) =>
         docNo + " was not paid in full. Adjust the return in the customer's account, or ask a manager to approve a " + TenderNames.Name(mode) + " refund.";

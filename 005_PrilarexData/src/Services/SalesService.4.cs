@@ -6,8 +6,6 @@ namespace Prilarex.Data.Services;
 
 public partial class SalesService : ServiceBase
 {
-    public const string PrintedEvent = "document.print";
-
     internal sealed record ReturnAdjustment(Guid CreditNoteId, Guid BillId, string BillNo, decimal Amount);
 
     /// <summary>What SaleAsync returns for a request already answered.</summary>
@@ -193,6 +191,6 @@ public partial class SalesService : ServiceBase
         await tx.CommitAsync();
     }
 
-    internal static decimal SettledTotal(IEnumerable<Tender> ts)
-    => ts.Where(t => t.Mode is not (TenderMode.Credit or TenderMode.Return)).Sum(t => t.Amount);
+    internal static decimal MoneyTendered(IEnumerable<Tender> ts)
+    => ts.Where(t => t.Mode is not (TenderMode.Credit or TenderMode.Loyalty)).Sum(t => t.Amount);
 }

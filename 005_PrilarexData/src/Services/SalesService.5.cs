@@ -2,18 +2,19 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
 using Prilarex.Core.Sync;
-using Prilarex.Data.Plugins;
 
 namespace Prilarex.Data.Services;
 
+#if false // A repeat of ChallanRow in ChallanService.cs (same fields under other names), which the challan list reads.
 public record ChallanRow(Guid Id, DocType Type, string DocNo, DateOnly Date, Guid? PartyId, string Party,
     int Items, decimal Total, ChallanState State, string? BilledInDoc, int DaysOut = 0);
+#endif
 
-public class SalesService : ServiceBase
+public partial class SalesService : ServiceBase
 {
     // A challan has no pointer to the bill that consumed it (DocumentLine.OriginalLineId points back),
     // so bill lines are joined back to the challan lines and each challan resolves to its bill number.
-    private async Task<Dictionary<Guid, string>> BilledInDocAsync(PrilarexDb db, List<Guid> challanIds)
+    private static async Task<Dictionary<Guid, string>> BilledInAsync(PrilarexDb db, List<Guid> challanIds)
     {
         // An empty id list returns an empty map without running the query.
         if (challanIds.Count == 0) return new();
@@ -30,6 +31,7 @@ public class SalesService : ServiceBase
         return map.GroupBy(x => x.Challan).ToDictionary(g => g.Key, g => g.Select(x => x.DocNo).Order().First());
     }
 
+#if false // Another version of ChallansAsync (SalesService.7), on a Document.SaleKind the entities do not have; called nowhere.
     public async Task<List<ChallanRow>> UninvoicedChallansAsync(Guid storeId, Guid? partyId, int? days, int limit = 500)
     {
         using var db = NewDb();
@@ -48,4 +50,5 @@ public class SalesService : ServiceBase
             d.Status == DocStatus.Cancelled ? ChallanState.Void : billed.ContainsKey(d.Id) ? ChallanState.Partial : ChallanState.Open,
             billed.GetValueOrDefault(d.Id) ?? "", Math.Max(0, today.DayNumber - d.BusinessDate.DayNumber))).ToList();
     }
+#endif
 }

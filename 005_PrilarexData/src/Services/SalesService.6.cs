@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Core.Printing;
 using Prilarex.Core.Sync;
 using static Prilarex.Core.Inv;
 
@@ -15,7 +14,7 @@ public partial class SalesService : ServiceBase
     /// anything is written, so a refused cancel leaves no hole in the X or return series. With
     /// creditNote the sale stays posted and a sale return is raised against it instead.
     /// </summary>
-    public async Task<Document> CancelAsync(PrilarexDbContext db, PostingScope scope, Session s, Guid docId, DateOnly? onDate, string reason, string? idempotencyKey, User? approver = null, bool creditNote = false)
+    public async Task<Document> CancelCoreAsync(PrilarexDb db, PostingScope scope, Session s, Guid docId, string reason, User? approver, string? idempotencyKey, DateOnly? onDate = null, bool creditNote = false)
     {
         Store cancelStore = await StoreAsync(db, s.StoreId);
         StorePolicy cancelPolicy = await SettingsStore.LoadPolicyAsync(db);
@@ -28,7 +27,7 @@ public partial class SalesService : ServiceBase
         await FreezeData.EnsureOpenAsync(db, orig.BusinessDate, orig.DocNo);
         DateOnly businessDate = await ResolveBusinessDateAsync(db, cancelStore, onDate);
         if (orig.Status == DocStatus.Cancelled) throw new PrilarexException(orig.DocNo + " is already cancelled.");
-        if (orig.Type is DocType.OpenCredit or DocType.Cancellation or DocType.FreeSupply) throw new PrilarexException("This entry cannot be cancelled.");
+        if (orig.Type is DocType.Opening or DocType.Cancellation) throw new PrilarexException("This entry cannot be cancelled.");
         if (MrpLots.IsRecord(orig)) throw new PrilarexException("This is the record of an MRP change in Item Master. It moves no money and no stock value, so it cannot be cancelled or modified. To change the MRP again, use Masters › Item Master.");
         if (creditNote && orig.Type != DocType.Sale) throw new InvalidOperationException("A credit note is made only for a sale bill.");
         // A challan that was billed is cancelled only after its bill; the challan then opens again.
@@ -184,7 +183,7 @@ public partial class SalesService : ServiceBase
                     rev.Remaining = 0;
                     if (drop > 0) await ConsumePointsAsync(db, pid, drop);
                 }
-                else if (k is LoyaltyKind.Redeem or LoyaltyKind.Expired)
+                else if (k is LoyaltyKind.Redeem or LoyaltyKind.Expire)
                 {
                     // Points spent or expired on this document are given back as a fresh entry,
                     // open in full for the policy's expiry window from the cancellation date.

@@ -1,15 +1,12 @@
 using System.Text.Json;
 
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Enums;
-using Prilarex.Core.Tax;
-using Prilarex.Data.Models;
 
 namespace Prilarex.Data.Services;
 
 public partial class SalesService : ServiceBase
 {
-    private static async Task<List<string>> SourceChallanNosAsync(PrilarexDb db, Guid billId)
+    internal static async Task<List<string>> ChallanNosAsync(PrilarexDb db, Guid billId)
     {
         // Bill lines with no OriginalLineId were not drawn from another document and are excluded
         // before the join.
@@ -29,34 +26,34 @@ public partial class SalesService : ServiceBase
             .ToList();
     }
 
-    public async Task<List<ChallanRow>> ChallansAsync(Session s, Guid? partyId, bool openOnly)
+    public async Task<List<ChallanRow>> ChallansAsync(Session s, Guid? partyId, bool onlyOpen)
     {
         await using var db = Dbs.Create();
         var store = await StoreAsync(db, s.StoreId);
         var today = FinancialYear.Today(Clock, store.TimeZone);
         var q = db.Documents.AsNoTracking().Where(d => d.StoreId == s.StoreId && (d.Type == DocType.SaleChallan || d.Type == DocType.CounterChallan));
         if (partyId is { } pid) q = q.Where(d => d.PartyId == pid);
-        if (openOnly) q = q.Where(d => d.Status == DocStatus.Posted);
+        if (onlyOpen) q = q.Where(d => d.Status == DocStatus.Posted);
         var docs = await q.OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt).Select(d => new { d.Id, d.Type, d.DocNo, d.BusinessDate, d.PartyId, d.PartyName, d.Total, d.Status, Items = d.Lines.Count() }).ToListAsync();
         var billed = await BilledInAsync(db, docs.Select(d => d.Id).ToList());
-        var rows = docs.Select(d => new ChallanRow
-        {
-            Id = d.Id,
-            Type = d.Type,
-            DocNo = d.DocNo,
-            BusinessDate = d.BusinessDate,
-            PartyId = d.PartyId,
-            PartyName = d.PartyName,
-            Total = d.Total,
-            Status = d.Status,
-            Items = d.Items,
-            BilledIn = billed.GetValueOrDefault(d.Id),
-            AgeDays = today.DayNumber - d.BusinessDate.DayNumber,
-            State = billed.ContainsKey(d.Id) ? ChallanState.Billed : ChallanState.Open
-        }).ToList();
+        // The row carries no status of its own: a cancelled challan reads as its state, which the
+        // list shows as "Cancelled".
+        var rows = docs.Select(d => new ChallanRow(
+            Id: d.Id,
+            Type: d.Type,
+            DocNo: d.DocNo,
+            Date: d.BusinessDate,
+            PartyId: d.PartyId,
+            PartyName: d.PartyName,
+            Items: d.Items,
+            Total: d.Total,
+            State: d.Status == DocStatus.Cancelled ? ChallanState.Cancelled
+                : billed.ContainsKey(d.Id) ? ChallanState.Billed : ChallanState.Open,
+            BilledIn: billed.GetValueOrDefault(d.Id) ?? "",
+            AgeDays: today.DayNumber - d.BusinessDate.DayNumber)).ToList();
         // Status Posted alone does not mean open: a posted challan that already appears in a bill
         // is marked Billed and is dropped here, so openOnly filters twice.
-        if (openOnly) rows = rows.Where(x => x.State == ChallanState.Open).ToList();
+        if (onlyOpen) rows = rows.Where(x => x.State == ChallanState.Open).ToList();
         return rows;
     }
 }

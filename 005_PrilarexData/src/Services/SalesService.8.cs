@@ -12,7 +12,7 @@ public partial class SalesService : ServiceBase
     {
         List<LoyaltyEntry> open = await db.LoyaltyEntries
             .Where(e => e.PartyId == partyId
-                        && (e.Kind == LoyaltyEntryKind.Earn || e.Kind == LoyaltyEntryKind.Adjustment)
+                        && (e.Kind == LoyaltyKind.Earn || e.Kind == LoyaltyKind.RedeemReversal)
                         && e.Remaining > decimal.Zero)
             .OrderBy(e => e.BusinessDate)
             .ThenBy(e => e.Id)
@@ -39,7 +39,7 @@ public partial class SalesService : ServiceBase
     /// back until a document has none, at most <c>MaxExchangeLinks</c> links deep. A bill with no
     /// original maps to itself.
     /// </summary>
-    private static async Task<Dictionary<Guid, Guid>> ResolveRootSaleIdsAsync(PrilarexDb db, IReadOnlyList<Guid> billIds)
+    private static async Task<Dictionary<Guid, Guid>> FirstBillsAsync(PrilarexDb db, IReadOnlyList<Guid> billIds)
     {
         Dictionary<Guid, Guid?> before = new();
         List<Guid> frontier = billIds.ToList();

@@ -1,6 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Core.Enums;
-using Prilarex.Core.Data.Entities.Sales;
 
 namespace Prilarex.Data.Services;
 
@@ -12,14 +10,14 @@ public partial class SalesService : ServiceBase
     /// per-return-date flagged counts. <paramref name="docs"/> is the
     /// already-filtered set.
     /// </summary>
-    private static async Task<(HashSet<Guid> AgedReturnIds, Dictionary<DateOnly, int> AgedCountByReturnDate)>
-        ReturnAgingAsync(IReadOnlyCollection<Document> docs, PrilarexDb db)
+    internal static async Task<(HashSet<Guid> AgedReturnIds, Dictionary<DateOnly, int> AgedCountByReturnDate)>
+        ModifyPairsAsync(PrilarexDb db, IReadOnlyCollection<Document> docs)
     {
         var aged = new HashSet<Guid>();
         var counts = new Dictionary<DateOnly, int>();
         if (docs.Count == 0) return (aged, counts);
 
-        var returns = docs.Where(d => d.Type == DocumentType.SalesReturn && d.OriginalDocId != null).ToList();
+        var returns = docs.Where(d => d.Type == DocType.SaleReturn && d.OriginalDocId != null).ToList();
         if (returns.Count > 0)
         {
             var billIds = returns.Select(d => d.OriginalDocId!.Value).Distinct().ToList();
@@ -31,7 +29,7 @@ public partial class SalesService : ServiceBase
 
             // Every return posted against one of the referenced bills.
             var next = await db.Documents.AsNoTracking()
-                .Where(d => d.Type == DocumentType.SalesReturn && d.OriginalDocId != null && billIds.Contains(d.OriginalDocId.Value))
+                .Where(d => d.Type == DocType.SaleReturn && d.OriginalDocId != null && billIds.Contains(d.OriginalDocId.Value))
                 .Select(d => new { d.OriginalDocId, d.DocNo })
                 .ToListAsync();
             // Only bills with at least one return row are kept for lookup.
@@ -60,7 +58,7 @@ public partial class SalesService : ServiceBase
         // This query covers every return in the selection's stores and date span, not just the
         // returns in docs, so counts can include returns outside the selection.
         var returnRows = await db.Documents.AsNoTracking()
-            .Where(d => d.Type == DocumentType.SalesReturn && d.OriginalDocId != null
+            .Where(d => d.Type == DocType.SaleReturn && d.OriginalDocId != null
                 && d.BusinessDate >= from && d.BusinessDate <= to && stores.Contains(d.StoreId))
             .Select(d => new { d.BusinessDate, d.OriginalDocId })
             .ToListAsync();

@@ -3,7 +3,7 @@ using Microsoft.EntityFrameworkCore.Storage;
 
 namespace Prilarex.Data.Services;
 
-public partial class SalesService(Session session, IHostInfo hostInfo) : ServiceBase(session, hostInfo)
+public partial class SalesService : ServiceBase
 {
     /// <summary>The audit entry a challan cancel saved unapproved leaves for the owner.</summary>
     public const string ChallanReviewAction = "challan.review";

@@ -62,6 +62,59 @@ public partial class SetupService
         return table;
     }
 
+    /// <summary>Who is signed in now, for the band above the operator logbook: each person on each computer
+    /// whose last sign-in there, within <see cref="OperatorLog.SignedInFor"/>, has no sign-out after it.
+    /// A row's cells are the operator, the computer, the time signed in and the time of the last entry
+    /// since, empty when nothing was entered. Owner only, like the logbook.</summary>
+    public virtual async Task<ReportTable> SignedInNowAsync(Session s)
+    {
+        RequireRole(s, UserRole.Owner, "Operator logbook");
+        await using var db = Dbs.Create();
+        var zone = await ShopTime.ZoneNameAsync(db);
+        var since = Clock.UtcNow - OperatorLog.SignedInFor;
+        var users = await db.Users.AsNoTracking().ToDictionaryAsync(u => u.Id, u => u.Username);
+        var logins = await db.AuditLogs.AsNoTracking()
+            .Where(a => a.At >= since && a.UserId != null
+                        && (a.Action == OperatorLog.SignIn || a.Action == OperatorLog.SignOut))
+            .OrderBy(a => a.At).ThenBy(a => a.Id)
+            .Select(a => new { a.At, UserId = a.UserId!.Value, a.Action, a.Details })
+            .ToListAsync();
+        // Sign-in and sign-out both name the computer in their details, so the last of the two for a
+        // person on a computer says whether they are still there.
+        var standing = logins.GroupBy(a => (a.UserId, a.Details)).Select(g => g.Last())
+            .Where(a => a.Action == OperatorLog.SignIn).OrderBy(a => a.At).ToList();
+        string Time(DateTime at) => ShopTime.Local(at, zone).ToString("HH:mm", CultureInfo.InvariantCulture);
+
+        var table = new ReportTable
+        {
+            Title = "Signed in now",
+            Columns =
+            [
+                new("Operator", ColKind.Text), new("Computer", ColKind.Text),
+                new("Signed in", ColKind.Text), new("Last entry", ColKind.Text)
+            ],
+        };
+        foreach (var a in standing)
+        {
+            // The last entry is whichever came later since the sign-in: a logbook row other than a
+            // login, or a posted document.
+            var audit = await db.AuditLogs.AsNoTracking()
+                .Where(x => x.UserId == a.UserId && x.At > a.At && !OperatorLog.Logins.Contains(x.Action))
+                .MaxAsync(x => (DateTime?)x.At);
+            var posted = await db.Documents.AsNoTracking()
+                .Where(d => d.UserId == a.UserId && d.PostedAt > a.At)
+                .MaxAsync(d => (DateTime?)d.PostedAt);
+            var last = posted is null || audit > posted ? audit : posted;
+            table.Rows.Add(new ReportRow([
+                users.GetValueOrDefault(a.UserId, "?"),
+                a.Details != "" ? a.Details : OperatorLog.UnnamedCounter,
+                Time(a.At),
+                last is { } l ? Time(l) : ""
+            ]));
+        }
+        return table;
+    }
+
     /// <summary>The operator logbook for a period of shop days: the audit rows and the posted
     /// documents, in shop time, filtered by operator and time of day. Owner only.</summary>
     public virtual async Task<ReportTable> OperatorLogbookAsync(Session s, LogbookQuery q)

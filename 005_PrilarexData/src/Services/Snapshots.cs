@@ -26,7 +26,7 @@ public static class Snapshots
         var batchIds = d.Lines.Where(l => l.BatchId.HasValue).Select(l => l.BatchId!.Value)
             .Concat(movements.Where(m => m.BatchId.HasValue).Select(m => m.BatchId!.Value)).ToHashSet();
         batchIds.UnionWith(await LotsCarriedAsync(db, d, movements));
-        var batches = new List<Core.Entities.Batch>();
+        var batches = new List<Batch>();
         foreach (var id in batchIds)
             if (await db.Batches.FindAsync(id) is { } b) batches.Add(b);
         return new DocumentPayload(
@@ -60,7 +60,7 @@ public static class Snapshots
     {
         // Only sale-price edits on tracked batches are picked here, so branches receive the new
         // price alongside this document.
-        var frozen = db.ChangeTracker.Entries<Core.Entities.Batch>()
+        var frozen = db.ChangeTracker.Entries<Batch>()
             .Where(e => e.State == EntityState.Modified &&
                         e.Property(b => b.SalePrice).IsModified)
             .Select(e => e.Entity.Id).ToList();
@@ -96,10 +96,10 @@ public static class Snapshots
         d.RefDate, d.Regime.ToString(), d.PriceMode.ToString(), d.Supply.ToString(),
         d.IdempotencyKey, d.WalkInAddress, d.WalkInStateCode, d.ExchangeLinkId);
 
-    public static StorePayload Store(Core.Entities.Store s) => new(s.Id,
+    public static StorePayload Store(Store s) => new(s.Id,
         s.Code, s.Name, s.StateCode, s.Gstin, s.Regime.ToString(), s.TimeZone, s.IsDemo);
 
-    public static ProductPayload Product(Core.Entities.Product p, string category) => new(p.Id,
+    public static ProductPayload Product(Product p, string category) => new(p.Id,
         p.Sku, p.Name, category, p.Brand, p.Rack, p.BaseUnit, p.IsLoose, p.SalePrice,
         p.Mrp, p.LastPurchaseCost, p.TaxRate, p.CessRate, p.Hsn, p.ReorderLevel, p.Active, p.Version, p.UpdatedAt,
         p.Barcodes.Select(b => b.Code).ToList(), p.TrackBatches,
@@ -110,7 +110,7 @@ public static class Snapshots
             p.MaxQty, p.ReorderQty, p.ReorderDays, p.MaxDiscountPercent,
             p.MinMarginPercent, p.PurchaseDiscountPercent));
 
-    public static PartyPayload Party(Core.Entities.Party p) => new(p.Id,
+    public static PartyPayload Party(Party p) => new(p.Id,
         p.Kind.ToString(), p.Name, p.Phone, p.Gstin, p.StateCode, p.CreditLimit, p.Active, p.Version,
         p.UpdatedAt, p.RegType.ToString(), p.Area, p.Route, p.CreditDays, p.RateLevel.ToString(),
         p.Address, p.Phone2, p.Email);

@@ -154,7 +154,7 @@ public class StatementService : ServiceBase
             : $"Every entry up to {upto:dd-MM-yyyy}, by primary group. Net Profit is this financial year's, from {year:dd-MM-yyyy}. "
             + "Opening Difference is what the opening balances entered do not tally by (Masters › Opening stock & balances, or a ledger's opening).";
         return new Statement(
-            openingOnly ? StatementKind.OpeningBalances : StatementKind.BalanceSheet,
+            openingOnly ? StatementKind.Opening : StatementKind.BalanceSheet,
             $"{(openingOnly ? "Opening balances" : "Balance Sheet")} upto {upto:dd-MM-yyyy}", foot, "Liabilities", "Assets",
             left, right, Top(left), Top(right), null, upto, null, profit);
     }

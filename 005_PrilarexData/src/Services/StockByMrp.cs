@@ -51,8 +51,8 @@ internal static class StockByMrpColumns
         new(new ReportColumn("MRP", ColKind.Money), r => r.Mrp),
         new(new ReportColumn("Stock", ColKind.Qty), r => r.Qty),
         new(new ReportColumn("Rate", ColKind.Money), r => r.Rate),
-        new(new ReportColumn("Lot cost", ColKind.Money, PartnerOnly: true), r => r.LotCost),
-        new(new ReportColumn("Value at cost", ColKind.Money, PartnerOnly: true), r => r.Value, rs => rs.Sum(r => r.Value)),
+        new(new ReportColumn("Lot cost", ColKind.Money, Cost: true), r => r.LotCost),
+        new(new ReportColumn("Value at cost", ColKind.Money, Cost: true), r => r.Value, rs => rs.Sum(r => r.Value)),
         new(new ReportColumn("Value at MRP", ColKind.Money), r => r.MrpValue, rs => rs.Sum(r => r.MrpValue))
     ];
 

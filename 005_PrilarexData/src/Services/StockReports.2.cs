@@ -9,8 +9,8 @@ internal static class StockColumns
             r => r.Unit,
             rs => $"{rs.Count} items"),
         new StockCol<StockStatusRow>(new("Stock", ColKind.Qty), r => r.Qty),
-        new StockCol<StockStatusRow>(new("Rate", ColKind.Money, Hidden: true), r => r.Rate),
-        new StockCol<StockStatusRow>(new("Value", ColKind.Money, Hidden: true),
+        new StockCol<StockStatusRow>(new("Rate", ColKind.Money, Cost: true), r => r.Rate),
+        new StockCol<StockStatusRow>(new("Value", ColKind.Money, Cost: true),
             r => r.Value, rs => rs.Sum(r => r.Value)),
     };
 
@@ -41,7 +41,7 @@ internal static class StockColumns
             r => r.Name),
         new StockCol<StockStatusRow>(new("Items", ColKind.Int),
             r => r.Items, rs => rs.Sum(r => r.Items)),
-        new StockCol<StockStatusRow>(new("Value", ColKind.Money, Hidden: true),
+        new StockCol<StockStatusRow>(new("Value", ColKind.Money, Cost: true),
             r => r.Value, rs => rs.Sum(r => r.Value)),
     };
 
@@ -67,7 +67,7 @@ internal static class StockColumns
             r => r.Closing, rs => rs.Sum(r => r.Closing)),
         new StockCol<StockSalesRow>(new("Sale value", ColKind.Money),
             r => r.SaleValue, rs => rs.Sum(r => r.SaleValue)),
-        new StockCol<StockSalesRow>(new("Closing value", ColKind.Money, Hidden: true),
+        new StockCol<StockSalesRow>(new("Closing value", ColKind.Money, Cost: true),
             r => r.ClosingValue, rs => rs.Sum(r => r.ClosingValue)),
     };
 
@@ -108,8 +108,8 @@ internal static class StockColumns
             new(new("Batch", ColKind.Text), r => r.Batch),
             new(new("In", ColKind.Qty), r => Nz(r.In), totIn),
             new(new("Out", ColKind.Qty), r => Nz(r.Out), totOut),
-            new(new("Rate", ColKind.Money, Hidden: true), r => r.Rate),
-            new(new("Amount", ColKind.Money, Hidden: true), r => r.Amount),
+            new(new("Rate", ColKind.Money, Cost: true), r => r.Rate),
+            new(new("Amount", ColKind.Money, Cost: true), r => r.Amount),
         });
         return cols;
     }
@@ -117,7 +117,7 @@ internal static class StockColumns
     public static IReadOnlyList<StockCol<GrossProfitRow>> GrossProfit(GrossProfitView view)
     {
         var cols = new List<StockCol<GrossProfitRow>>();
-        if (view is GrossProfitView.Item or GrossProfitView.ItemBills)
+        if (view is GrossProfitView.Bills or GrossProfitView.ItemBills)
             cols.AddRange(new StockCol<GrossProfitRow>[]
             {
                 new(new("Date", ColKind.Date), r => r.Date),
@@ -130,7 +130,7 @@ internal static class StockColumns
         // The Item view is a single item's bills and carries no quantity column; in ItemBills
         // every row is the same item, so the quantity total is kept, while in the item-wise view
         // it is left out because it would add different units.
-        if (view != GrossProfitView.Item)
+        if (view != GrossProfitView.Bills)
             cols.Add(new(new("Qty", ColKind.Qty), r => r.Qty,
                 view == GrossProfitView.ItemBills ? rs => rs.Sum(r => r.Qty) : null));
         cols.AddRange(new StockCol<GrossProfitRow>[]

@@ -76,6 +76,9 @@ public static class StockReports
         _ => "",
     };
 
+    /// <summary>How a stock line names its document: the voucher type's name and its number.</summary>
+    public static string DocRef(Document d) => (TypeWord(d.Type) + " " + d.DocNo).Trim();
+
     /// <summary>Reports that take no dates.</summary>
     public static bool NoDates(string key) => key is ByMrp or OldMrp;
 
@@ -194,4 +197,18 @@ public static class StockDrills
 
     public static DrillTo ItemBills(Guid productId, DateOnly from, DateOnly to) =>
         new(StockReports.GrossProfitItem, new StockArgs { Item = productId }.ToArg(), from, to);
+
+    /// <summary>One group's (or company's) row of the stock and sales analysis: its items' figures
+    /// added up, drilling to the same analysis item by item, narrowed to that group.</summary>
+    public static StockSalesRow Rows(IGrouping<string, (Product Product, StockSalesRow Row)> g, StockArgs a, DateOnly from, DateOnly to)
+    {
+        var rows = g.Select(x => x.Row).ToList();
+        var company = a.By == StockBy.Company;
+        // The blank key is the items with no group (or no company), named as Scope names them.
+        var name = g.Key == "" ? (company ? StockReports.NoCompany : StockReports.NoGroup) : g.Key;
+        var items = a with { By = StockBy.Item, Group = company ? a.Group : g.Key, Company = company ? g.Key : a.Company };
+        return new StockSalesRow(name, "", rows.Sum(r => r.Opening), rows.Sum(r => r.Purchase), rows.Sum(r => r.PurchaseReturn),
+            rows.Sum(r => r.Sale), rows.Sum(r => r.SaleReturn), rows.Sum(r => r.Adjust), rows.Sum(r => r.Closing),
+            rows.Sum(r => r.SaleValue), rows.Sum(r => r.ClosingValue), rows.Count, null, Analysis(items, from, to));
+    }
 }

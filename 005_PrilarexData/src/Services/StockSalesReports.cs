@@ -24,7 +24,7 @@ public sealed record StockSalesReport(
                 "Closing = Opening + Purchase − Pur. return − Sale + Sale return + Adjust. (stock counts and adjustments). " +
                 "Sale value = taxable value after discounts, less returns, without GST. A bill and its cancellation in the period, and a bill changed with Modify Bill the same day, count once, as they stand. A bill cancelled on a later day is taken off on that day. " +
                 $"Items with nothing in the period are left out. " + StockReports.ValueWords(Args.Rate, cost) + StockReports.LeftOutWords(LeftOut, cost ? LeftOutValue : null, Args.All),
-            Args.By == StockGroupBy.Item ? StockColumns.AnalysisItems : StockColumns.AnalysisGroups(Args.By),
+            Args.By == StockBy.Item ? StockColumns.AnalysisItems : StockColumns.AnalysisGroups(Args.By),
             Rows, static r => r.Below, static _ => null, static r => r.ProductId);
 }
 
@@ -50,6 +50,6 @@ public sealed record ItemDayBookReport(
     public ReportTable ToTable(bool cost = true) => StockTables.Build(
         ItemName is { Length: > 0 } name ? name : "Day book",
         "Every line the item was in, on its date, with the stock at that line: sales and sale returns go out, purchases and purchase returns come in, adjustments either way; FG or Conv. in brackets. A cancelled bill's pair, and a bill re-marked in Modify Bill, show nothing, as they stand on the register. Rate and amount are the bill's, per the item's unit.",
-        cost ? StockColumns.DayBook : StockColumns.DayBook.Where(c => c.Key != "amount" && c.Key != "rate").ToList(),
+        cost ? StockColumns.DayBook(ProductId is not null, From == To) : StockColumns.DayBook(ProductId is not null, From == To).Where(c => c.Column.Name != "Amount" && c.Column.Name != "Rate").ToList(),
         Rows, static r => null, a => a.DocumentId, r => r.ProductId);
 }

@@ -1,5 +1,4 @@
 using System.Globalization;
-using Prilarex.Core.Entities;
 
 namespace Prilarex.Data.Services;
 
@@ -26,14 +25,14 @@ public sealed record StockStatusReport(
         // Per item, where batches carry their own rates, the footnote says how
         // the rate column is derived.
         string costing = StockReports.ValueWords(Args.Rate, cost) +
-            (cost && Args.By == StockGrouping.ByItem
+            (cost && Args.By == StockBy.Item
                 ? " Rate = value ÷ stock where batches carry their own rates." : "");
         // Item view uses the fixed item columns, group views take columns for the chosen grouping.
         // Each row drills through its Below and links to its ProductId.
         return StockTables.Build(title,
             costing + StockReports.LeftOutWords(LeftOut, cost ? LeftOutValue : null,
                 Args.All),
-            Args.By == StockGrouping.ByItem ? StockColumns.StatusItems
+            Args.By == StockBy.Item ? StockColumns.StatusItems
                 : StockColumns.StatusGroups(Args.By), Rows, r => r.Below,
             _ => null, r => r.ProductId);
     }

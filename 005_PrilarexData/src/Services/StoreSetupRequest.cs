@@ -10,5 +10,5 @@ public sealed record StoreSetupRequest(
     string Code, string Name, string Address, string Phone,
     string Gstin, string StateCode, TaxRegime Regime,
     string OwnerName, string OwnerUsername, string OwnerPin, string DeviceName,
-    bool IsDemo = false, PriceMode PriceMode = PriceMode.Fixed,
+    bool IsDemo = false, PriceMode PriceMode = PriceMode.TaxInclusive,
     Guid? StoreId = null, Guid? InstallationId = null);

@@ -50,7 +50,7 @@ public static class SupplierTax
     /// </summary>
     public static TaxFigures Split(decimal gst, SupplyType supply, decimal cess = 0)
     {
-        if (supply == SupplyType.Interstate)
+        if (supply == SupplyType.InterState)
             return new(0, 0, gst, cess);
         // Halve and round to money, then give SGST the remainder so the two always add back to the
         // typed figure exactly; e.g. ₹10.05 splits as CGST ₹5.02 or ₹5.03 and SGST the other,
@@ -71,11 +71,11 @@ public static class SupplierTax
             return $"{what}: GST cannot be less than zero.";
         // The type check comes before the tolerance check, so a figure under the wrong head is
         // reported as that and not as a gap.
-        if (supply == SupplyType.InState && typed.Igst != 0)
-            return $"{what}: IGST ₹{typed.Igst.Inr()} is typed, but this supplier " +
+        if (supply == SupplyType.IntraState && typed.Igst != 0)
+            return $"{what}: IGST ₹{Inv.Inr(typed.Igst)} is typed, but this supplier " +
                    "is in your state, so their bill has CGST and SGST. Type " +
                    "those, or put the supplier's state right in the supplier list.";
-        if (supply == SupplyType.Interstate && (typed.Cgst != 0 || typed.Sgst != 0))
+        if (supply == SupplyType.InterState && (typed.Cgst != 0 || typed.Sgst != 0))
             return $"{what}: CGST and SGST are typed, but this supplier is in " +
                    "another state, so their bill has IGST. Type that, or put " +
                    "the supplier's state right in the supplier list.";
@@ -89,11 +89,11 @@ public static class SupplierTax
         {
             var gap = Math.Abs(entered - kit);
             if (gap > tolerance)
-                return $"{what}: {name} ₹{entered.Inr()} is ₹{gap.Inr()} away " +
-                       $"from ₹{kit.Inr()}, which is what the rates and GST % " +
+                return $"{what}: {name} ₹{Inv.Inr(entered)} is ₹{Inv.Inr(gap)} away " +
+                       $"from ₹{Inv.Inr(kit)}, which is what the rates and GST % " +
                        $"entered come to. Check the GST %, the rate and the " +
                        $"figure typed (a supplier's rounding is at most " +
-                       $"₹{tolerance.Inr()} away).";
+                       $"₹{Inv.Inr(tolerance)} away).";
         }
         // Null means the typed figures are accepted.
         return null;
@@ -177,7 +177,7 @@ public static class SupplierTax
         // Price-included: the item is a pack slot, unchanged in total; the
         // tax given goes off the amount. Price-excluded: what you type is
         // the amount, and tax goes on top.
-        var taxable = mode == PriceMode.PriceIncluded ? b.LineTotal - t.Total : b.Taxable;
+        var taxable = mode == PriceMode.TaxInclusive ? b.LineTotal - t.Total : b.Taxable;
         // Only price-included lines can go below zero here, when typed tax is more than the line
         // total.
         if (taxable < 0)

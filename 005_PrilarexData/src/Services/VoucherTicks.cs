@@ -66,6 +66,23 @@ public static class VoucherChecks
         return new VoucherTick(doc.Id, doc.DocNo, tick, s.UserName, now);
     }
 
+    /// <summary>
+    /// The posted vouchers dated from-to whose newest flag row is not a tick, oldest first; with a
+    /// user, only the ones that user made.
+    /// </summary>
+    public static IQueryable<Document> Unticked(PrilarexDb db, DateOnly from, DateOnly to, Guid? madeBy)
+    {
+        var q = db.Documents.AsNoTracking()
+            .Where(d => d.Status == DocStatus.Posted && d.BusinessDate >= from && d.BusinessDate <= to);
+        // Guid.Empty (a name that matched no user) matches no voucher, so the list comes back empty.
+        if (madeBy is { } user) q = q.Where(d => d.UserId == user);
+        // The same rule as TickAsync: the newest row by Id is the state, and no row at all is unticked.
+        return q.Where(d => db.AuditLogs
+                .Where(a => a.EntityType == EntityType && a.EntityId == d.Id && (a.Action == Checked || a.Action == Unchecked))
+                .OrderByDescending(a => a.Id).Select(a => a.Action).FirstOrDefault() != Checked)
+            .OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt);
+    }
+
     /// <summary>The money side a voucher of this type writes for the amount: debit, credit, or neither.</summary>
     public static (decimal? Debit, decimal? Credit) Sides(DocType type, decimal amount) => type switch
     {

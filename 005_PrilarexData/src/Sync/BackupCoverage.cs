@@ -5,7 +5,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.EntityFrameworkCore.Metadata;
 using Prilarex.Core;
 using Prilarex.Core.Sync;
-using Prilarex.Data.Entities;
 
 namespace Prilarex.Data.Sync;
 
@@ -512,7 +511,7 @@ public static class BackupCoverage
             // An Upsert inserts whole rows, so every column of the table must travel with it.
             // Columns the set does not carry would be left at their defaults on a new row. A Patch
             // only updates columns of a row that already exists, so it may carry fewer.
-            if (set.Mode == RowSetKind.Upsert && tables.TryGetValue(set.Entity, out var all) &&
+            if (set.Mode == RowMode.Upsert && tables.TryGetValue(set.Entity, out var all) &&
                 all.Except(columns).ToList() is { Count: > 0 } left)
                 problems.Add(
                     $"Row set {set.Name} adds whole {set.Entity.Name} rows, and does not carry {string.Join(", ", left)}. Classify them Rows({set.Name}, …), " +

@@ -1,5 +1,3 @@
-using Prilarex.Core.Domain;
-
 namespace Prilarex.Data.Sync;
 
 // The shop computer's own clock. A bill's date and time come from this computer, and the cloud tells the shop how far its clock is off. This check reports a clock the shop has to set right itself.

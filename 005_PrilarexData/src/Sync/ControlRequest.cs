@@ -194,7 +194,7 @@ public sealed class LocalSyncControl : ISyncControl
     public Task<SyncStatus> StatusAsync() => _sync.StatusAsync();
 
     /// <inheritdoc />
-    public Task<SyncConfig> ConfigAsync() => _sync.ConfigAsync();
+    public Task<SyncConfig?> ConfigAsync() => _sync.ConfigAsync();
 
     /// <inheritdoc />
     public Task<MelrotroLinkInfo?> MelrotroLinkAsync() => _sync.MelrotroLinkAsync();

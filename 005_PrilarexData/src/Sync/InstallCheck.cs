@@ -58,9 +58,9 @@ public sealed class InstallCheck {
 		if (probe.DataAcl() is { } acl && ShopAccess.Verify(acl) is { } detail) { lines.Add(NotLocked); Log(NotLocked, detail, day); }
 
 		// Without the service check the service counts as unsupported and adds no line.
-		var service = this.service ? probe.Service() : ServiceCondition.Unsupported;
+		var service = this.service ? probe.Service() : ServiceCondition.NotWindows;
 		// Only these three states add the line; Unsupported and any other state add none.
-		if (service is ServiceCondition.Missing or ServiceCondition.Stopped or ServiceCondition.Other) { lines.Add(ServiceDown); Log(ServiceDown, $"Prilarex Sync: {service}", day); }
+		if (service is ServiceCondition.NotInstalled or ServiceCondition.Stopped or ServiceCondition.Other) { lines.Add(ServiceDown); Log(ServiceDown, $"Prilarex Sync: {service}", day); }
 		return lines;
 	}
 

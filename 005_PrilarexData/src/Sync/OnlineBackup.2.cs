@@ -11,4 +11,4 @@ public sealed record OnlinePendingUpload(Guid UploadId, Guid VersionId, string K
 public sealed record OnlineTrouble(bool TooBig, DateTime Since, bool Elsewhere = false);
 
 /// <summary>Someone else's restore waiting for this device to say yes or no.</summary>
-public sealed record UnclaimedRestore(Guid StoreId, Guid VersionId, DateTime TakenAt, int Epoch);
+public sealed record UnclaimedRestore(Guid StoreId, Guid VersionId, DateTime TakenAt = default, int Epoch = 0);

@@ -1,7 +1,9 @@
 namespace Prilarex.Data.Sync;
 
 // One upload's answer.
+#if OTHER_VERSION // another version of OnlineBackupOutcome (Sync.cs), used nowhere: Sync.cs's fits every use
 public enum OnlineBackupOutcome { Saved, Success, Unchanged }
+#endif
 /// <summary>
 /// Kind is null unless the upload says otherwise, and Message is empty by default.
 /// </summary>

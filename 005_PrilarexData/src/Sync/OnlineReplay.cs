@@ -95,7 +95,7 @@ public static class OnlineReplay
                         .Select(e => new RecoveredEvent(e.Epoch, e.Seq, e.EventId,
                             e.EventType, e.EntityId, e.CreatedAt, e.Payload))
                 ],
-                discardLocalPending: true, ct);
+                replayed: true, ct);
             await TablesAfterAsync(dbs, storeId, instId, inc, ct);
             // Becomes the LastOutboxSeq written to the manifest.
             beforeMax = inc.ToSeq;
@@ -174,7 +174,7 @@ public static class OnlineReplay
             user.CreatedAt = u.CreatedAt;
             await db.SaveChangesAsync(ct);
         }
-        await BackupCoverage.ApplyRowsAsync(db, t.Rows ?? [], auth: true, ct);
+        await BackupCoverage.ApplyRowsAsync(db, t.Rows ?? [], before: true, ct);
         await db.SaveChangesAsync(ct);
         await tx.CommitAsync(ct);
     }
@@ -333,7 +333,7 @@ public static class OnlineReplay
             if (Enum.TryParse(shop.Regime, out TaxRegime regime)) row.Regime = regime;
         }
         await db.SaveChangesAsync(ct);
-        await BackupCoverage.ApplyRowsAsync(db, t.Rows ?? [], auth: false, ct);
+        await BackupCoverage.ApplyRowsAsync(db, t.Rows ?? [], before: false, ct);
         await db.SaveChangesAsync(ct);
         foreach (IncrementEvent ev in inc.Events)
         {

@@ -59,9 +59,9 @@ public sealed class PipeSyncControl : ISyncControl
 
     public Task<SyncStatus> StatusAsync() => cmd.StatusAsync();
 
-    public Task<SyncConfig> ConfigAsync() => cmd.ConfigAsync();
+    public Task<SyncConfig?> ConfigAsync() => cmd.ConfigAsync();
 
-    public Task<MelrotroLinkInfo> MelrotroLinkAsync() => cmd.MelrotroLinkAsync();
+    public Task<MelrotroLinkInfo?> MelrotroLinkAsync() => cmd.MelrotroLinkAsync();
 
     public Task<int> RetryQuarantinedAsync() => cmd.RetryQuarantinedAsync();
 

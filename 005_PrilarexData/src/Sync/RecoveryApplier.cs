@@ -145,10 +145,10 @@ public static class RecoveryApplier
             x.Discontinued = m.Discontinued; x.Hidden = m.Hidden; x.FastCode = m.FastCode;
             // An unknown or missing supply or negative-stock setting falls back to a default
             // instead of failing the replay.
-            x.GstSupply = Enum.TryParse<GstSupply>(m.GstSupply, out var gs) ? gs : GstSupply.Both;
+            x.GstSupply = Enum.TryParse<GstSupply>(m.GstSupply, out var gs) ? gs : GstSupply.Taxable;
             x.RateA = m.RateA; x.RateB = m.RateB; x.RateC = m.RateC;
             x.BuyInPack = m.BuyInPack; x.DefaultSaleQty = m.DefaultSaleQty;
-            x.NegativeStock = Enum.TryParse<NegativeStock>(m.NegativeStock, out var ns) ? ns : NegativeStock.Default;
+            x.NegativeStock = Enum.TryParse<NegativeStock>(m.NegativeStock, out var ns) ? ns : NegativeStock.Shop;
             x.MaxQty = m.MaxQty; x.ReorderQty = m.ReorderQty; x.ReorderDays = m.ReorderDays;
             x.MaxDiscountPercent = m.MaxDiscountPercent; x.MinMarginPercent = m.MinMarginPercent;
             x.PurchaseDiscountPercent = m.PurchaseDiscountPercent;
@@ -189,7 +189,7 @@ public static class RecoveryApplier
         x.Name = p.Name; x.Gstin = p.Gstin; x.StateCode = p.StateCode;
         x.CreditLimit = p.CreditLimit; x.Active = p.Active;
         x.RateLevel = Enum.TryParse<PriceLevel>(p.RateLevel, out var lv) ? lv : PriceLevel.A;
-        x.RegType = Enum.TryParse<GstRegistration>(p.RegType, out var rg) ? rg : GstRegistration.Regular;
+        x.RegType = Enum.TryParse<GstRegistration>(p.RegType, out var rg) ? rg : GstRegistration.Registered;
         x.Area = p.Area; x.Route = p.Route; x.CreditDays = p.CreditDays;
         x.Version = p.Version; x.UpdatedAt = p.UpdatedAt;
         return 1;
@@ -227,7 +227,7 @@ public static class RecoveryApplier
             PartyGstin = h.PartyGstin ?? "", RefNo = h.RefNo, RefDate = h.RefDate,
             Status = DocStatus.Posted, OriginalDocId = h.OriginalDocId,
             Regime = Parsed(h.Regime, store.Regime), PriceMode = Parsed(h.PriceMode, store.PriceMode),
-            Supply = Parsed(h.Supply, h.Igst != 0 ? SupplyType.Inter : SupplyType.Intra),
+            Supply = Parsed(h.Supply, h.Igst != 0 ? SupplyType.InterState : SupplyType.IntraState),
             Gross = h.Gross, ItemDiscount = h.ItemDiscount, SchemeDiscount = h.SchemeDiscount,
             BillDiscount = h.BillDiscount, Taxable = h.Taxable, Cgst = h.Cgst, Sgst = h.Sgst,
             Igst = h.Igst, Cess = h.Cess, OtherCharges = h.OtherCharges, RoundOff = h.RoundOff,

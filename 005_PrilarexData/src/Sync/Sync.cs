@@ -13,21 +13,15 @@ public enum Carry
 
 public interface ICredentialStore
 {
-  string Read();
-  void Write(string token);
-}
-
-public interface IInstallProbe
-{
-  DataAcl DataAcl();
-  ServiceCondition Service();
+  string? Read();
+  void Write(string? token);
 }
 
 public interface ISyncControl
 {
   Task<SyncStatus> StatusAsync();
-  Task<SyncConfig> ConfigAsync();
-  Task<MelrotroLinkInfo> MelrotroLinkAsync();
+  Task<SyncConfig?> ConfigAsync();
+  Task<MelrotroLinkInfo?> MelrotroLinkAsync();
   Task<SyncStatus> RunOnceAsync();
   Task PairAsync(Session s, string ownerSecret, string baseUrl, string pairingCode);
   Task<Prilarex.Core.Sync.MelrotroConnectResponse> ConnectMelrotroAsync(Session s, string ownerSecret, string baseUrl, string melrotroAccessToken, string workspaceId, string phone, bool replaceOtherComputer);
@@ -40,7 +34,7 @@ public interface ISyncControl
   /// The pause stays in effect until the returned handle is disposed, so callers should hold it in
   /// an await using.
   /// </summary>
-  Task<IAsyncDisposable> PauseAsync();
+  Task<IAsyncDisposable?> PauseAsync();
   Task<string> ServiceStateAsync();
 }
 

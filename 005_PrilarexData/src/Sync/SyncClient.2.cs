@@ -17,19 +17,19 @@ public sealed partial class SyncClient
     public SyncClient(DbFactory dbs, ICredentialStore credentials,
         HttpMessageHandler? handler = null, IClock? clock = null, LicenceService? licence = null)
     {
-        cjc = dbs;
-        cjd = credentials;
-        cje = handler;
-        cjf = licence;
+        _dbFactory = dbs;
+        _credentials = credentials;
+        _handler = handler;
+        _licences = licence;
         _clock = clock ?? new SystemClock();
     }
 
-    private DbFactory Dbs => cjc;
-    private ICredentialStore Credentials => cjd;
-    private HttpMessageHandler? Handler => cje;
-    private LicenceService? LicenceHere => cjf;
+    private DbFactory Dbs => _dbFactory;
+    private ICredentialStore Credentials => _credentials;
+    private HttpMessageHandler? Handler => _handler;
+    private LicenceService? LicenceHere => _licences;
 
-    private HttpClient Http(string baseUrl, string? token)
+    private HttpClient Http(string baseUrl, string? token = null)
     {
         // disposeHandler is false, so disposing each short-lived HttpClient leaves the shared
         // injected handler usable.
@@ -59,7 +59,7 @@ public sealed partial class SyncClient
             bool configured = await SettingsStore.GetAsync(db, ConfigKey) is not null;
             // With no sync configuration, the state reads as Local whatever was stored. The
             // pending and quarantined counts are always counted fresh from the outbox.
-            return s with { Pending = pending, Quarantined = quarantined, State = configured ? s.State : SyncState.Local };
+            return s with { Pending = pending, Quarantined = quarantined, State = configured ? s.State : SyncState.NotConfigured };
         }
         finally { await db.DisposeAsync(); }
     }
@@ -129,7 +129,7 @@ public sealed partial class SyncClient
         => ReadJson<OnlineBackupState>(await SettingsStore.GetAsync(db, "backup.online"));
 
     /// <summary>The "error" text of a JSON answer, when it has one.</summary>
-    internal static async Task<string?> ErrorAsync(HttpResponseMessage resp, CancellationToken ct)
+    internal static async Task<string?> ErrorAsync(HttpResponseMessage resp, CancellationToken ct = default)
     {
         try
         {

@@ -4,7 +4,6 @@ using System.Runtime.InteropServices;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core.Sync;
-using Prilarex.Data.Repositories;
 
 namespace Prilarex.Data.Sync;
 
@@ -25,17 +24,17 @@ public sealed partial class SyncClient
             && !baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase))
             throw new PrilarexException("The online address must start with https://");
 
-        await using var db = cjc.Create();
+        await using var db = _dbFactory.Create();
         var store = await db.Stores.AsNoTracking().SingleAsync();
         var inst = await db.Installations.AsNoTracking().SingleAsync();
         using var http = Http(baseUrl);
         SayVersion(http);
         // Prefers the stored credential; without one, the secret from a licence renewal is sent
         // instead. Both may be null.
-        var secret = cjd.Read() ?? (LicenceHere != null ? (await LicenceHere.RenewalAsync())?.Secret : null);
+        var secret = _credentials.Read() ?? (LicenceHere != null ? (await LicenceHere.RenewalAsync())?.Secret : null);
         var body = new MelrotroConnectRequest(melrotroAccessToken, workspaceId, phone,
             inst.Id, store.Id, store.Code, store.Name, inst.DeviceName, replaceOtherComputer,
-            cjf != null ? cjf.MachineId() ?? "" : null, secret);
+            _licences != null ? _licences.MachineId() ?? "" : null, secret);
         var resp = await http.PostAsJsonAsync("api/v1/melrotro/connect", body, Core.Json.Options);
         if (!resp.IsSuccessStatusCode)
         {
@@ -66,12 +65,12 @@ public sealed partial class SyncClient
 
         // The credential is written before the settings are saved, so a later failure in this
         // method leaves it stored without a saved connection.
-        cjd.Write(r.Token);
+        _credentials.Write(r.Token);
         // The same answer usually names the licence. Keep it on this computer.
-        if (r.Licence is string licence && cjf != null)
+        if (r.Licence is string licence && _licences != null)
         {
-            var kept = await cjf.KeepAsync(licence);
-            await cjf.NoteCheckAsync(
+            var kept = await _licences.KeepAsync(licence);
+            await _licences.NoteCheckAsync(
                 kept, kept ? "Licence received for this computer"
                                   : "Not renewed: Prilarex Cloud's licence was not for this shop on this computer");
         }
@@ -102,7 +101,7 @@ public sealed partial class SyncClient
         // activate.
         Guid storeId, installationId;
         string code, name;
-        await using (var db = cjc.Create())
+        await using (var db = _dbFactory.Create())
         {
             var store = await db.Stores.AsNoTracking().SingleAsync();
             var inst = await db.Installations.AsNoTracking().SingleAsync();
@@ -113,7 +112,7 @@ public sealed partial class SyncClient
         }
         var a = await lic.ActivateAsync(baseUrl, licenceKey,
             storeId, installationId, code, name, ownerPhone,
-            readCredential: cjd.Read());
+            deviceProof: _credentials.Read());
         if (!await lic.KeepAsync(a))
             throw new PrilarexException("The licence could not be kept. Contact Melrotro support.");
     }
@@ -126,12 +125,12 @@ public sealed partial class SyncClient
             && !baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase))
             throw new PrilarexException("The online address must start with https://");
 
-        await using var db = cjc.Create();
+        await using var db = _dbFactory.Create();
         var store = await db.Stores.AsNoTracking().SingleAsync();
         var inst = await db.Installations.AsNoTracking().SingleAsync();
         using var http = Http(baseUrl);
         var req = new PairRequest(pairingCode.Trim(), inst.Id, store.Id, store.Code, inst.DeviceName,
-            cjd.Read() ?? (LicenceHere != null ? (await LicenceHere.RenewalAsync())?.Secret : null));
+            _credentials.Read() ?? (LicenceHere != null ? (await LicenceHere.RenewalAsync())?.Secret : null));
         var resp = await http.PostAsJsonAsync("api/v1/pair", req, Core.Json.Options);
 
         // A refusal in the service's own words is shown as it is; anything else is the familiar
@@ -158,7 +157,7 @@ public sealed partial class SyncClient
         resp.EnsureSuccessStatusCode();
         var pr = await resp.Content.ReadFromJsonAsync<PairResponse>(Core.Json.Options)!;
 
-        cjd.Write(pr.Token);
+        _credentials.Write(pr.Token);
         await SettingsStore.SetAsync(db, ConfigKey,
             System.Text.Json.JsonSerializer.Serialize(new SyncConfig(baseUrl), Core.Json.Options));
 
@@ -175,8 +174,8 @@ public sealed partial class SyncClient
     {
         if (!s.IsAtLeast(UserRole.Owner)) throw new PrilarexException("Only the owner can disconnect.");
         // Delete both the stored credential and the connection settings.
-        cjd.Write(null);
-        await using var db = cjc.Create();
+        _credentials.Write(null);
+        await using var db = _dbFactory.Create();
         // Both connection settings are deleted straight in the database, apart from the audit
         // entry saved below.
         await db.Settings.Where(x => x.Key == ConfigKey || x.Key == MelrotroLinkKey).ExecuteDeleteAsync();
@@ -191,13 +190,13 @@ public sealed partial class SyncClient
     public async Task RotateAsync()
     {
         var cfg = await ConfigAsync() ?? throw new PrilarexException("Not connected.");
-        using var http = Http(cfg.BaseUrl, cjd.Read());
+        using var http = Http(cfg.BaseUrl, _credentials.Read());
         var resp = await http.PostAsync("api/v1/sync/rotate", null);
         resp.EnsureSuccessStatusCode();
         var r = await resp.Content.ReadFromJsonAsync<RotateResponse>(Core.Json.Options)!;
         // The new credential is stored at once, before the check, because the old one no longer
         // works whatever the check finds.
-        cjd.Write(r.Token);
+        _credentials.Write(r.Token);
         // The old credential is already invalid; check the new one reaches the hub before we walk
         // away from it.
         using var check = Http(cfg.BaseUrl, r.Token);
@@ -210,12 +209,12 @@ public sealed partial class SyncClient
     {
         // Needs the marker, a saved connection and a stored credential. Otherwise it returns false
         // and leaves the marker in place for a later run.
-        if (!File.Exists(markerPath) || await ConfigAsync() is null || cjd.Read() == null) return false;
+        if (!File.Exists(markerPath) || await ConfigAsync() is null || _credentials.Read() == null) return false;
         await RotateAsync();
         // The marker is deleted only after the rotation succeeds, so a failed rotation is tried
         // again next time.
         File.Delete(markerPath);
-        await using var db = cjc.Create();
+        await using var db = _dbFactory.Create();
         var inst = await db.Installations.AsNoTracking().SingleAsync();
         db.AuditLogs.Add(new AuditLog
         {
@@ -304,7 +303,7 @@ public sealed partial class SyncClient
         string zone;
         DateTime? lastBill;
         Installation? inst;
-        await using (var db = cjc.Create())
+        await using (var db = _dbFactory.Create())
         {
             zone = await ShopTime.ZoneNameAsync(db, ct);
             lastBill = await db.Documents.AsNoTracking()
@@ -323,7 +322,7 @@ public sealed partial class SyncClient
 
         // Once, when the computer moves into or out of trouble: the change has to be attributable.
         if ((before.ClockWarning == "") == (warning == "") || inst == null) return;
-        await using var audit = cjc.Create();
+        await using var audit = _dbFactory.Create();
         audit.AuditLogs.Add(new AuditLog
         {
             StoreId = inst.StoreId, At = _clock.UtcNow,
@@ -403,7 +402,7 @@ public sealed partial class SyncClient
 
     private async Task MovedAwayAsync(DateTime movedAt)
     {
-        if (cjf != null) await cjf.NoteRestoredElsewhereAsync(movedAt);
+        if (_licences != null) await _licences.NoteRestoredElsewhereAsync(movedAt);
         // The next attempt is pushed back by the full maximum backoff so a shop that has moved is
         // not retried at once.
         await SaveStatusAsync(s => s with

@@ -1,8 +1,6 @@
 using System.Net.Http.Json;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Core.Entities;
-using Prilarex.Core.Enums;
 using Prilarex.Core.Sync;
 using Prilarex.Data.Services;
 
@@ -77,6 +75,152 @@ public sealed partial class SyncClient
         NextAttemptAt = _clock.UtcNow + MaxBackoff
     };
 
+    /// <summary>
+    /// One pass of the sync cycle, in the order above: the cloud's state (and the clock beside it),
+    /// healing what the cloud lacks, the outbox, then the licence. Connectivity loss is not an error
+    /// to the caller: the status says what happened and when the next pass is due.
+    /// </summary>
+    public async Task<SyncStatus> RunOnceAsync(CancellationToken ct = default)
+    {
+        var config = await ConfigAsync();
+        // Without a link there is nothing to send; the licence may still be renewed through the
+        // renewal its activation left.
+        if (config is null)
+        {
+            await RenewLicenceIfDueAsync(ct);
+            return await StatusAsync();
+        }
+        await SaveStatusAsync(Attempted);
+        if (Credentials.Read() is not { } token)
+        {
+            await SaveStatusAsync(NeedsPairing);
+            return await StatusAsync();
+        }
+        try
+        {
+            using var http = Http(config.BaseUrl, token);
+            var (state, offset) = await GetStateAsync(http, ct);
+            await CheckClockAsync(offset, ct);
+            await HealAsync(http, state, ct);
+            await SyncBatchAsync(http, ct);
+            await SaveStatusAsync(Reset);
+        }
+        catch (RestoredElsewhereException moved)
+        {
+            await MovedAwayAsync(moved.MovedAt);
+        }
+        catch (HttpRequestException e) when (e.StatusCode is System.Net.HttpStatusCode.Unauthorized or System.Net.HttpStatusCode.Forbidden)
+        {
+            await SaveStatusAsync(Unauthorized);
+        }
+        catch (HttpRequestException e)
+        {
+            // An answer with a status is the cloud refusing; no answer at all is the network.
+            await Backoff(e.StatusCode is null ? SyncState.Offline : SyncState.Error, Safe(e.Message));
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            await Backoff(SyncState.Offline, "Prilarex Cloud did not answer in time");
+        }
+        catch (Exception e) when (e is SyncProtocolException or PrilarexException or System.Text.Json.JsonException)
+        {
+            await Backoff(SyncState.Error, Safe(e.Message));
+        }
+        // The licence is renewed whatever the outbox did: a change the cloud refused must not let
+        // the licence run out.
+        await RenewLicenceIfDueAsync(ct);
+        return await StatusAsync();
+    }
+
+    /// <summary>What a restore from a backup left for the sync to pick up (<see cref="BackupService"/> writes it).</summary>
+    sealed record RestorePending(int BackupEpoch, long NextSeq, DateTime TakenAt, int NewEpoch);
+
+    /// <summary>
+    /// Puts the cloud's picture and this computer's in line before anything new goes up. A shop
+    /// restored from a backup here continues under a new epoch the cloud must be told about; within
+    /// an epoch, changes this computer counts as delivered but the cloud does not hold go again.
+    /// </summary>
+    async Task HealAsync(HttpClient http, SyncStateResponse state, CancellationToken ct)
+    {
+        int epoch;
+        RestorePending? restored;
+        await using (var db = _dbFactory.Create())
+        {
+            epoch = (await db.Installations.AsNoTracking().SingleAsync(ct)).Epoch;
+            restored = ReadJson<RestorePending>(await SettingsStore.GetAsync(db, "restore.pending"));
+        }
+        var known = state.Epochs.FirstOrDefault(e => e.Epoch == epoch);
+        if (known is null && restored is not null && restored.NewEpoch == epoch)
+        {
+            await SaveStatusAsync(s => s with { State = SyncState.Recovering });
+            // NextSeq is the last change the backup held (its manifest's LastOutboxSeq), so the new
+            // epoch continues from there.
+            var start = new StartEpochRequest(epoch, restored.BackupEpoch, restored.NextSeq, Utc(restored.TakenAt));
+            using var resp = await http.PostAsJsonAsync("api/v1/sync/epoch", start, Json.Options, ct);
+            if (await MovedAtAsync(resp, ct) is { } movedAt) throw new RestoredElsewhereException(movedAt);
+            resp.EnsureSuccessStatusCode();
+            await SaveStatusAsync(s => s with
+            {
+                RecoveryReport = $"Restored from a backup: epoch {restored.BackupEpoch} up to change #{restored.NextSeq} continues as epoch {epoch}.",
+            });
+            return;
+        }
+        // The cloud's last change of this epoch; everything acknowledged after it never arrived
+        // there (the cloud restored its own copy, say) and is sent again. As with a refused batch,
+        // only rows that still hold their content can go again; for the others the cloud's next
+        // answer names the gap.
+        var through = known?.LastSeq ?? 0L;
+        int reopened;
+        await using (var db = _dbFactory.Create())
+            reopened = await db.Outbox
+                .Where(o => o.Epoch == epoch && o.Seq > through && o.Status == OutboxStatus.Acked && o.PayloadJson != "")
+                .ExecuteUpdateAsync(u => u.SetProperty(o => o.Status, OutboxStatus.Pending), ct);
+        if (reopened > 0)
+            await SaveStatusAsync(s => s with
+            {
+                State = SyncState.Recovering,
+                RecoveryReport = $"Prilarex Cloud was missing {reopened} changes after change #{through}; they are sent again.",
+            });
+    }
+
+    /// <summary>
+    /// Renews this computer's licence with the cloud once every <see cref="LicenceRenewal"/>, through
+    /// the installed link or the renewal its activation left. Nothing is asked for a practice shop,
+    /// before the shop is set up, or when there is no way to ask.
+    /// </summary>
+    async Task RenewLicenceIfDueAsync(CancellationToken ct)
+    {
+        if (LicenceHere is not { } licence) return;
+        var now = _clock.UtcNow;
+        // A clock set back before the last ask does not hold renewals back.
+        if (_licenceAskedAt is { } asked && now >= asked && now - asked < LicenceRenewal) return;
+        if ((await licence.CheckAsync()).State is LicenceState.NoShop or LicenceState.Practice) return;
+        var (baseUrl, bearer, _) = await OnlineBearerAsync(licence);
+        if (bearer is null) return;
+        _licenceAskedAt = now;
+        try
+        {
+            using var http = Http(baseUrl, bearer);
+            using var resp = await http.PostAsJsonAsync("api/v1/licence/renew",
+                new LicenceRequest(licence.MachineId() ?? ""), Json.Options, ct);
+            if (await MovedAtAsync(resp, ct) is { } movedAt)
+            {
+                await MovedAwayAsync(movedAt);
+                await licence.NoteCheckAsync(false, LicenceService.CheckMovedAway);
+                return;
+            }
+            await RenewedAsync(licence, resp, ct);
+        }
+        catch (Exception e) when (e is HttpRequestException || (e is TaskCanceledException && !ct.IsCancellationRequested))
+        {
+            await licence.NoteCheckAsync(false, LicenceService.CheckOffline);
+        }
+        catch (Exception e) when (e is System.Text.Json.JsonException or NotSupportedException)
+        {
+            await licence.NoteCheckAsync(false, LicenceService.CheckUnreadable);
+        }
+    }
+
     sealed record OnlineRun(BackupService Backups, string BaseUrl, string Bearer, BackupKeyInfo? Key,
         BackupVerifier Verifier, bool Connected, DateTime Now);
 
@@ -125,7 +269,7 @@ public sealed partial class SyncClient
     /// poison event parks its batch and the stream goes quiet with no way to restart it.</summary>
     public async Task<int> RetryQuarantinedAsync()
     {
-        await using var db = cjc.Create();
+        await using var db = _dbFactory.Create();
         // This is one set-based update run in the database. It requeues every quarantined row at
         // once, whatever its cause.
         return await db.Outbox.Where(o => o.Status == OutboxStatus.Quarantined)
@@ -139,7 +283,7 @@ public sealed partial class SyncClient
     /// </summary>
     public async Task<int> PruneAsync(int days = 90)
     {
-        await using var db = cjc.Create();
+        await using var db = _dbFactory.Create();
         // A zero days value prunes every Acked row whose AckedAt is earlier than now.
         var cutoff = _clock.UtcNow.AddDays(-days);
         // The PayloadJson != "" test skips rows that are already pruned, so the count covers only

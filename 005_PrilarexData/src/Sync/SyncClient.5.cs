@@ -12,6 +12,7 @@ namespace Prilarex.Data.Sync;
 /// </summary>
 public sealed partial class SyncClient
 {
+#if OTHER_VERSION // another version of SyncBatchAsync (.9), on types that exist nowhere (Guard, SyncBatchResult, OutboxStatus.Synced): left out of the build
     /// <summary>Drains pending outbox events, oldest first, in batches of at most 1 MB (the first event always goes).</summary>
     private async Task DrainOutboxHttp()
     {
@@ -71,9 +72,10 @@ public sealed partial class SyncClient
             await db.SaveChangesAsync();
         }
     }
+#endif
 
     /// <summary>Whether anything changed since the last online backup, and the oldest such change.</summary>
-    private static async Task<(bool Changed, DateTime? Oldest)> OnlineChangesSince(PrilarexDb db, OnlineBackupState state, CancellationToken ct)
+    private static async Task<(bool Changed, DateTime? Oldest)> ChangesAfterAsync(PrilarexDb db, OnlineBackupState state, CancellationToken ct)
     {
         var outbox = await db.Outbox.Where(o => o.Seq > state.Seq).MinAsync(o => (DateTime?)o.CreatedAt, ct);
         // The backup's own audit entries are skipped so recording a backup does not count as a

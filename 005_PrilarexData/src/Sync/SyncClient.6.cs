@@ -13,7 +13,7 @@ public sealed partial class SyncClient
     /// go, and the audit log says what was sent. After a whole copy, with no
     /// online login set, bill copies in the outbox older than a week are emptied.
     /// </summary>
-    async Task<OnlineBackupResult> FinishOnlineUploadAsync(OnlinePendingUpload p, OnlineBackupState? state, OnlineRun run, CancellationToken ct)
+    async Task<OnlineBackupResult> DoneAsync(OnlinePendingUpload p, OnlineBackupState? state, OnlineRun run, CancellationToken ct)
     {
         // The longer label only shows when a base replaces a state that had a version but lacked
         // Fingerprint coverage.
@@ -81,7 +81,7 @@ public sealed partial class SyncClient
 
         // The local file is deleted only after the database work succeeds.
         TryDelete(Path.Combine(run.Backups.BackupDir, p.File));
-        return new OnlineBackupResult(OnlineBackupOutcome.Done,
+        return new OnlineBackupResult(OnlineBackupOutcome.Uploaded,
             $"{(p.Kind == "base" ? what : $"changes #{p.FromSeq} to #{p.ToSeq}")}, {p.Bytes} bytes", p.Kind);
     }
 }

@@ -10,7 +10,7 @@ public sealed partial class SyncClient
     /// <summary>Packs every move made after <paramref name="state"/> into one
     /// increment measured at <paramref name="now"/>, with the tables that ride
     /// along with it. Null when this computer has changed nothing since.</summary>
-    static async Task<IncrementMade?> IncrementMiddleAsync(PrilarexDbSet dbs, OnlineBackupState state, DateTime now, CancellationToken ct)
+    static async Task<IncrementMade?> IncrementOfAsync(DbFactory dbs, OnlineBackupState state, DateTime now, CancellationToken ct)
     {
         await using var db = dbs.Create();
 

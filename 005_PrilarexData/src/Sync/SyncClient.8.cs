@@ -1,9 +1,7 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Entities;
 using Prilarex.Core.Sync;
 using Prilarex.Data.Services;
-using Document = Prilarex.Core.Entities.Document;
 
 namespace Prilarex.Data.Sync;
 
@@ -15,7 +13,7 @@ public sealed partial class SyncClient
     /// trouble is reported only once the backup is overdue by at least the stuck limit and
     /// posted receipts are still waiting to be sent.
     /// </summary>
-    public static async Task<OnlineTrouble?> GetOnlineTroubleAsync(PrilarexDb db, DateTime now, CancellationToken ct)
+    public static async Task<OnlineTrouble?> OnlineTroubleAsync(PrilarexDb db, DateTime now, CancellationToken ct = default)
     {
         // A too-big flag wins over the elsewhere flag and needs no overdue check; the till clock
         // is used as the report time.
@@ -43,7 +41,7 @@ public sealed partial class SyncClient
 
         // Posted quotations don't count as waiting receipts.
         var waiting = await candidates.AnyAsync(o => o.EventType == "document.posted"
-            && !db.Documents.Any(d => d.Id == o.EntityId && d.Type == DocumentType.Quotation), ct);
+            && !db.Documents.Any(d => d.Id == o.EntityId && d.Type == DocType.Estimate), ct);
         return waiting ? new OnlineTrouble(false, state?.At ?? dueAt, false) : null;
     }
 }

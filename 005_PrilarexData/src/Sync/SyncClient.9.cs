@@ -12,13 +12,13 @@ public sealed partial class SyncClient
 {
     /// <summary>Pushes the outbox batch by batch: build the next run, hydrate its payloads,
     /// post it, apply the outcomes. Stops when nothing is pending or the token is cancelled.</summary>
-    private async Task SyncBatchAsync(CancellationToken ct)
+    private async Task SyncBatchAsync(HttpClient http, CancellationToken ct)
     {
         while (!ct.IsCancellationRequested)
         {
             // 1. Build the next batch from a short-lived context.
             List<OutboxEvent> batch;
-            await using (var scan = cjc.Create())
+            await using (var scan = _dbFactory.Create())
             {
                 var first = await scan.Outbox.AsNoTracking()
                     .Where(o => o.Status == OutboxStatus.Pending).OrderBy(o => o.Seq).FirstOrDefaultAsync(ct);
@@ -65,7 +65,7 @@ public sealed partial class SyncClient
 
             // Counts pending rows across all epochs, not only this batch.
             int pending;
-            await using (var scan = cjc.Create())
+            await using (var scan = _dbFactory.Create())
                 pending = await scan.Outbox.CountAsync(o => o.Status == OutboxStatus.Pending, ct);
 
             using var httpReq = new HttpRequestMessage(HttpMethod.Post, "api/v1/sync/batch");
@@ -86,7 +86,7 @@ public sealed partial class SyncClient
                 var conflict = await res.Content.ReadFromJsonAsync<SyncBatchResponse>(Prilarex.Core.Json.Options, ct);
                 if (conflict?.ExpectedSeq is { } exp)
                 {
-                    await using (var scan = cjc.Create())
+                    await using (var scan = _dbFactory.Create())
                     {
                         // Rows from the server's expected seq onward that were taken as sent go
                         // back to pending so the next pass sends them again.
@@ -109,7 +109,7 @@ public sealed partial class SyncClient
 
             var result = await res.Content.ReadFromJsonAsync<SyncBatchResponse>(Prilarex.Core.Json.Options, ct);
 
-            await using (var scan3 = cjc.Create())
+            await using (var scan3 = _dbFactory.Create())
             {
                 // All outcomes commit together. If the process dies before commit, the rows stay
                 // pending and are sent again; the server then answers Duplicate, which counts as
@@ -122,7 +122,7 @@ public sealed partial class SyncClient
                     row.Attempts++;
                     // Duplicate means the server already holds the event, so it counts as
                     // accepted.
-                    if (r.Outcome is EventOutcome.Acked or EventOutcome.Duplicate)
+                    if (r.Outcome is EventOutcome.Applied or EventOutcome.Duplicate)
                     {
                         row.Status = OutboxStatus.Acked;
                         row.AckedAt = now;

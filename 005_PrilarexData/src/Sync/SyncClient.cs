@@ -14,7 +14,7 @@ public sealed partial class SyncClient
     private DbFactory _dbFactory;
     private ICredentialStore _credentials;
     private HttpMessageHandler? _handler;
-    private LicenceService _licences;
+    private LicenceService? _licences;
 
     public const string StatusKey = "sync.status";
     public const string ConfigKey = "sync.config";
@@ -30,7 +30,8 @@ public sealed partial class SyncClient
     private readonly IClock _clock;
     public const string UploadedAction = "backup.online";
     private DateTime? _onlineFailedAt;
-    private OnlineFailure _onlineFailure;
+    // Null after a failure that was not the network's (an answer that refused, say).
+    private OnlineFailure? _onlineFailure;
     private DateTime _onlineLookedAt;
     private DateTime? _licenceAskedAt;
     private bool _pauseLogged;
@@ -51,7 +52,7 @@ public sealed partial class SyncClient
         var waiting = new OnlineBackupResult(OnlineBackupOutcome.NotDue, "waiting after the last upload failed", null);
         // A failure not caused by connectivity, or a reachability check made within
         // RetryWhenOffline, simply keeps waiting without contacting the server again.
-        if (_onlineFailure == OnlineFailure.None || (now >= _onlineLookedAt && now - _onlineLookedAt < OnlineBackup.RetryWhenOffline))
+        if (_onlineFailure is null || (now >= _onlineLookedAt && now - _onlineLookedAt < OnlineBackup.RetryWhenOffline))
             return waiting;
         // Once the connection is known lost, the wait is lifted so the next attempt itself tells
         // whether the connection came back.
@@ -64,7 +65,7 @@ public sealed partial class SyncClient
         return new OnlineBackupResult(OnlineBackupOutcome.Offline, OnlineUnreachable, null);
     }
 
-    private OnlineBackupResult Failed(DateTime now, OnlineFailure how, OnlineBackupResult result)
+    private OnlineBackupResult Failed(DateTime now, OnlineFailure? how, OnlineBackupResult result)
     {
         (_onlineFailedAt, _onlineFailure, _onlineLookedAt) = (now, how, now);
         return result;
@@ -151,6 +152,91 @@ public sealed partial class SyncClient
         return (hashes, changed, before.Keys.Where(k => !hashes.ContainsKey(k)).ToList());
     }
 
+    /// <summary>
+    /// Sends the online backup when one is due: a whole copy (base) or the changes since the last
+    /// one (increment), continuing an upload an earlier run left half done. <paramref name="daily"/>
+    /// is the daily backup just taken, used as the base instead of taking another. Only a licensed
+    /// shop with a recovery key is backed up online, and after a failure the next try waits.
+    /// </summary>
+    public async Task<OnlineBackupResult> UploadBackupIfDueAsync(BackupService backups, BackupManifest? daily, CancellationToken ct = default)
+    {
+        var now = _clock.UtcNow;
+        if (LicenceHere is not { } licence)
+            return new OnlineBackupResult(OnlineBackupOutcome.NotLicensed, "licences cannot be checked here", null);
+        var status = await licence.CheckAsync();
+        if (status.RestoredElsewhereOn is not null)
+            return new OnlineBackupResult(OnlineBackupOutcome.RestoredElsewhere, OnlineBackup.RestoredElsewhere, null);
+        if (status.State != LicenceState.Licensed || status.Expired)
+            return new OnlineBackupResult(OnlineBackupOutcome.NotLicensed,
+                "This shop has no Melrotro Prilarex licence, so Melrotro keeps no online backup of it.", null);
+        var (baseUrl, bearer, connected) = await OnlineBearerAsync(licence);
+        if (bearer is null)
+            return new OnlineBackupResult(OnlineBackupOutcome.NotLicensed, "no link with Prilarex Cloud and no licence renewal to send it with", null);
+        if (await WaitAfterFailureAsync(baseUrl, now, ct) is { } waiting)
+            return waiting;
+
+        BackupKeyInfo? key;
+        BackupVerifier? verifier;
+        OnlineBackupState? state;
+        OnlinePendingUpload? pending;
+        string? plan = null;
+        await using (var db = Dbs.Create())
+        {
+            key = await BackupCrypto.LoadAsync(db);
+            if (key is null)
+                return new OnlineBackupResult(OnlineBackupOutcome.NoRecoveryKey, "no backup recovery key is set on this computer", null);
+            verifier = await BackupCrypto.LoadVerifierAsync(db);
+            if (verifier is null)
+                return new OnlineBackupResult(OnlineBackupOutcome.NoVerifier, "the backup recovery key has not been typed back once", null);
+            var epoch = (await db.Installations.AsNoTracking().SingleAsync(ct)).Epoch;
+            var lastSeq = await db.Outbox.MaxAsync(o => (long?)o.Seq, ct) ?? 0L;
+            state = await OnlineStateAsync(db);
+            pending = ReadJson<OnlinePendingUpload>(await SettingsStore.GetAsync(db, OnlinePendingKey));
+            if (pending is not null && StalePending(pending, state, key, epoch, lastSeq, backups.BackupDir))
+            {
+                await DropPendingAsync(db, backups.BackupDir, pending, ct);
+                pending = null;
+            }
+            // An upload left half done is finished first, whatever the schedule says.
+            if (pending is null)
+            {
+                plan = await PlanAsync(db, state, key, epoch, lastSeq, daily, now, ct);
+                if (plan is null)
+                    return new OnlineBackupResult(OnlineBackupOutcome.NotDue, "not due yet", null);
+            }
+            // The moment the backup first fell due, kept until one goes through, tells how long
+            // the shop has gone without one.
+            if (await SettingsStore.GetAsync(db, OnlineDueKey) is null)
+                await SettingsStore.SetAsync(db, OnlineDueKey, now.ToString("O", CultureInfo.InvariantCulture));
+        }
+
+        var run = new OnlineRun(backups, baseUrl, bearer, key, verifier, connected, now);
+        try
+        {
+            var result = await OnlineUploadAsync(run, state, pending, plan, daily, ct);
+            if (result.Outcome is OnlineBackupOutcome.Uploaded or OnlineBackupOutcome.NotDue)
+            {
+                _onlineFailedAt = null;
+                return result;
+            }
+            // Refusals come from an answer, so the wait after them does not ask whether the
+            // network is there.
+            return Failed(now, null, result);
+        }
+        catch (HttpRequestException e) when (e.StatusCode is null)
+        {
+            return Failed(now, OnlineFailure.Refused, new OnlineBackupResult(OnlineBackupOutcome.Offline, OnlineUnreachable, null));
+        }
+        catch (HttpRequestException e)
+        {
+            return Failed(now, null, new OnlineBackupResult(OnlineBackupOutcome.Refused, $"Prilarex Cloud answered {(int)e.StatusCode!}", null));
+        }
+        catch (TaskCanceledException) when (!ct.IsCancellationRequested)
+        {
+            return Failed(now, OnlineFailure.TimedOut, new OnlineBackupResult(OnlineBackupOutcome.Offline, "Prilarex Cloud did not answer in time", null));
+        }
+    }
+
     private async Task<OnlineBackupResult> OnlineUploadAsync(
         OnlineRun run, OnlineBackupState? state, OnlinePendingUpload? pending, string? plan,
         BackupManifest? daily, CancellationToken ct)
@@ -215,7 +301,7 @@ public sealed partial class SyncClient
             if (sent.Result is not null)
                 return sent.Result;
             if (sent.Done)
-                return await DoneAsync(run, state, pending, ct);
+                return await DoneAsync(pending, state, run, ct);
             // The upload ended without success or result, so the saved pending upload and its file
             // are dropped and the next pass rebuilds the same kind, or whatever the refusal asks
             // for.

@@ -5,6 +5,7 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Prilarex.Core;
 
 namespace Prilarex.Data.Services.Exports;
 
@@ -314,11 +315,11 @@ public class ExportService(DbFactory dbs, IClock clock)
     /// <summary>The report a register export is taken from: the same table the Reports page shows.</summary>
     public async Task<ReportTable> RegisterTableAsync(RegisterKind kind, DateOnly from, DateOnly to) => kind switch
     {
-        RegisterKind.Sales => await _reports.RegisterAsync(from, to, [DocType.Sale]),
-        RegisterKind.SaleReturns => await _reports.RegisterAsync(from, to, [DocType.SaleReturn]),
-        RegisterKind.Purchases => await _reports.RegisterAsync(from, to, [DocType.Purchase, DocType.PurchaseReturn]),
-        RegisterKind.Receipts => await _reports.RegisterAsync(from, to, [DocType.Receipt]),
-        RegisterKind.Payments => await _reports.RegisterAsync(from, to, [DocType.Payment]),
+        RegisterKind.Sales => await VoucherRegisterAsync(from, to, [DocType.Sale]),
+        RegisterKind.SaleReturns => await VoucherRegisterAsync(from, to, [DocType.SaleReturn]),
+        RegisterKind.Purchases => await VoucherRegisterAsync(from, to, [DocType.Purchase, DocType.PurchaseReturn]),
+        RegisterKind.Receipts => await VoucherRegisterAsync(from, to, [DocType.Receipt]),
+        RegisterKind.Payments => await VoucherRegisterAsync(from, to, [DocType.Payment]),
         RegisterKind.Expenses => await ExpenseTableAsync(from, to),
         RegisterKind.StockSummary => await StockSummaryAsync(from, to),
         _ => throw new ArgumentOutOfRangeException(nameof(kind))
@@ -338,7 +339,7 @@ public class ExportService(DbFactory dbs, IClock clock)
             foreach (var (kind, table) in tables) n += WriteTable(w, table, Title(kind), true);
             return Task.FromResult(n);
         });
-        return new ExportResult([path], rows, $"{string.Join(", ", Registers.Select(Title))} from {from:dd-MM-yyyy} to {to:dd-MM-yyyy}: {rows} rows saved in {path}, a sheet each.");
+        return new ExportResult([path], rows, $"{string.Join(", ", Registers.Select(Title))} from {from:dd-MM-yyyy} to {to:dd-MM-yyyy}: {rows} rows saved in {path}, a sheet each.", []);
     }
 
     public async Task<ExportResult> RegisterAsync(Session s, RegisterKind kind, DateOnly from, DateOnly to
@@ -351,7 +352,7 @@ public class ExportService(DbFactory dbs, IClock clock)
         // The title row is written only in the spreadsheet form, because a text file carries a
         // single table that starts at its header.
         int rows = await WriteFileAsync(path, format, w => Task.FromResult(WriteTable(w, table, Title(kind), format == ExportFormat.Xlsx)));
-        return new ExportResult([path], rows, $"{Title(kind)} {from:dd-MM-yyyy} to {to:dd-MM-yyyy}: {rows} rows saved in {path}.");
+        return new ExportResult([path], rows, $"{Title(kind)} {from:dd-MM-yyyy} to {to:dd-MM-yyyy}: {rows} rows saved in {path}.", []);
     }
 
     // ----- Expenses: the vouchers as written, and the same books by head -----
@@ -377,7 +378,7 @@ public class ExportService(DbFactory dbs, IClock clock)
             if (format == ExportFormat.Xlsx) WriteTable(w, ByHead(table), "By head", true);
             return Task.FromResult(n);
         });
-        return new ExportResult([path], rows, $"Expenses {from:dd-MM-yyyy} to {to:dd-MM-yyyy}: {rows} vouchers saved in {path}.");
+        return new ExportResult([path], rows, $"Expenses {from:dd-MM-yyyy} to {to:dd-MM-yyyy}: {rows} vouchers saved in {path}.", []);
     }
 
     /// <summary>Writes a report table as a sheet: the title when asked for, the column names, the rows, and the totals row when it has one. Returns the number of rows.</summary>
@@ -389,6 +390,40 @@ public class ExportService(DbFactory dbs, IClock clock)
         foreach (var row in t.Rows) w.WriteRow(row.Cells);
         if (t.Totals is { } totals) w.WriteRow(totals, true);
         return t.Rows.Count;
+    }
+
+    /// <summary>
+    /// Every voucher of the given kinds in the period, one per row in the order they were numbered: the
+    /// party, the taxable value and its GST, the total and how it was paid. Cancelled vouchers are listed
+    /// and left out of the totals, the way the expense list keeps them.
+    /// </summary>
+    private async Task<ReportTable> VoucherRegisterAsync(DateOnly from, DateOnly to, DocType[] types)
+    {
+        await using var db = dbs.Create();
+        var vouchers = await db.Documents.AsNoTracking().Include(d => d.Tenders)
+            .Where(d => types.Contains(d.Type) && d.BusinessDate >= from && d.BusinessDate <= to)
+            .OrderBy(d => d.BusinessDate).ThenBy(d => d.Series).ThenBy(d => d.Number).ToListAsync();
+        var table = new ReportTable
+        {
+            Title = $"{string.Join(" and ", types.Select(DocTypes.Name))} {from:dd-MM-yyyy} to {to:dd-MM-yyyy}",
+            Columns = [
+                new("Date", ColKind.Date), new("No.", ColKind.Text), new("Type", ColKind.Text), new("Party", ColKind.Text),
+                new("GSTIN", ColKind.Text), new("Taxable", ColKind.Money), new("GST", ColKind.Money), new("Total", ColKind.Money),
+                new("Paid by", ColKind.Text), new("Narration", ColKind.Text), new("Status", ColKind.Text)
+            ],
+            Basis = "Vouchers as they were saved. Cancelled vouchers are listed and left out of the totals."
+        };
+        foreach (var d in vouchers)
+            table.Rows.Add(new ReportRow([d.BusinessDate, d.DocNo, DocTypes.Name(d.Type), d.PartyName, d.PartyGstin,
+                d.Taxable, d.Cgst + d.Sgst + d.Igst + d.Cess, d.Total,
+                string.Join("+", d.Tenders.Where(x => x.Amount != 0).Select(x => x.Mode.ToString())), d.Narration,
+                d.Status == DocStatus.Cancelled ? "CANCELLED" : ""], d.Id));
+        // Column 10 is Status; 5, 6 and 7 are Taxable, GST and Total, in the order of the Columns above.
+        var live = table.Rows.Where(r => (string?)r.Cells[10] != "CANCELLED").ToList();
+        table.Totals = ["Total", $"{live.Count} vouchers", null, null, null,
+            live.Sum(r => (decimal)r.Cells[5]!), live.Sum(r => (decimal)r.Cells[6]!), live.Sum(r => (decimal)r.Cells[7]!),
+            null, null, "excl. cancelled"];
+        return table;
     }
 
     /// <summary>The expense vouchers of the period as one table, with a total that leaves out the cancelled ones.</summary>

@@ -1,7 +1,6 @@
 using System.Collections.Frozen;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Domain;
 
 namespace Prilarex.Data.Services.Exports;
 
@@ -259,7 +258,7 @@ public static class TallyBooks
     /// The duty head a GST ledger's master carries under a given Tally version:
     /// Tally.ERP 9 takes the short forms, TallyPrime the head as it is.
     /// </summary>
-    public static string DutyHead(string head, TallyVersion version) => version == TallyVersion.Erp9
+    public static string DutyHead(string head, TallyVersion version) => version == TallyVersion.TallyErp9
         ? head switch
         {
             "Central Tax" => "CGST",

@@ -335,7 +335,7 @@ internal sealed partial class TallyExport
             return;
         // Only cancellations of entries dated before the export period get reversal vouchers.
         // Entries inside the period are sent as cancelled vouchers in their own place.
-        if (original.BusinessDate >= eti.From)
+        if (original.BusinessDate >= _r.From)
             return;
 
         string narration = $"Cancellation of {original.DocNo} of {original.BusinessDate:dd-MM-yyyy}"
@@ -435,7 +435,7 @@ internal sealed partial class TallyExport
 
         // On TallyPrime a Receipt or Payment that is not an invoice marks its cash and bank
         // ledgers as party entries; invoices keep their own party ledger.
-        if (eti.Version == TallyVersion.Prime && !v.Invoice && v.Type is "Receipt" or "Payment")
+        if (_r.Version == TallyVersion.TallyPrime && !v.Invoice && v.Type is "Receipt" or "Payment")
             CashBankParty(v);
 
         foreach (var entry in v.Ledgers)
@@ -518,7 +518,7 @@ internal sealed partial class TallyExport
             string freight = Sys("freight");
             _noteNames.Add(freight);
             _notes.Add("Purchase bills in this period carry ₹" + Rupees(_freight) + " of freight and other charges. Prilarex adds them to the cost of the goods; "
-                + (eti.Version == TallyVersion.Prime
+                + (_r.Version == TallyVersion.TallyPrime
                     ? "the masters file asks Tally to do the same, by value, through the ledger " + freight + ". If Tally's stock value is still lower than Prilarex's, the difference is this freight: "
                     : "Tally books them to the ledger " + freight + ", so Tally's stock value can be lower than Prilarex's by up to that amount: ")
                 + "Prilarex's value stays as it is.");

@@ -5,7 +5,6 @@ using System.Text.RegularExpressions;
 using System.Xml;
 using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
-using Prilarex.Data.Entities;
 using static Prilarex.Data.Services.Exports.TallyBooks;
 
 namespace Prilarex.Data.Services.Exports;
@@ -20,7 +19,7 @@ internal sealed partial class TallyExport
     private void WriteVoucher(TallyXml x, Voucher v)
     {
         var w = x.W;
-        var prime = eti.Version == TallyVersion.TallyPrime;
+        var prime = _r.Version == TallyVersion.TallyPrime;
         var stockJournal = v.Type == "Stock Journal";
         var view = stockJournal ? ConsumptionView : v.Invoice ? InvoiceView : AccountingView;
         x.BeginMessage();
@@ -189,7 +188,7 @@ internal sealed partial class TallyExport
     /// quantity or value, so dormant items with stock still appear.
     /// </summary>
     private bool Emitted(ItemInfo i) => i.Active || _itemsUsed.Contains(i.Id)
-        || (_stockOpen.TryGetValue(i.Id, out var o) && (o.Qty != 0 || o.Value != 0));
+        || (_stockOpen.TryGetValue(i.Id, out var o) && (o.Qty != 0 || o.TaxableValue != 0));
 
     /// <summary>
     /// Ledgers without a party come before party ledgers, and each set is sorted by name ignoring
@@ -203,7 +202,7 @@ internal sealed partial class TallyExport
     {
         using var xml = new TallyXml(output, "All Masters");
         var w = xml.W;
-        var prime = eti.Version == TallyVersion.TallyPrime;
+        var prime = _r.Version == TallyVersion.TallyPrime;
         // The profit brought forward ledger is left out unless openings are asked for or vouchers
         // use it.
         var profitBroughtForward = Name("profit-bf", TallyBooks.Find("profit-bf").Name);
@@ -271,7 +270,7 @@ internal sealed partial class TallyExport
             // An opening is written only when quantity or value is nonzero. Without openings, it
             // is written only for items not already carried before the range, so balances are not
             // counted twice.
-            var open = _stockOpen.TryGetValue(i.Id, out var o) && (o.Qty != 0 || o.Value != 0);
+            var open = _stockOpen.TryGetValue(i.Id, out var o) && (o.Qty != 0 || o.TaxableValue != 0);
             bool PositionAtStart() => !openings && !_stockBefore.Contains(i.Id);
             // The same test guards the batch allocation below; the two must stay in step so
             // TallyPrime's item and batch openings match.
@@ -418,7 +417,7 @@ internal sealed partial class TallyExport
 
             if (l.DutyHead != null)
             {
-                w.WriteElementString("GSTDUTYHEAD", TallyBooks.DutyHead(l.DutyHead, eti.Version));
+                w.WriteElementString("GSTDUTYHEAD", TallyBooks.DutyHead(l.DutyHead, _r.Version));
             }
 
             if (prime && l.CostOfStock)
@@ -597,7 +596,7 @@ internal sealed partial class TallyExport
     private void PriceList(XmlWriter w, string list, decimal rate, string unit)
     {
         w.WriteStartElement(list);
-        w.WriteElementString("DATE", Date(eti.From));
+        w.WriteElementString("DATE", Date(_r.From));
         // Up to four decimals are kept, so 12.5 gives "12.50" and 12.3456 gives "12.3456".
         w.WriteElementString("RATE", rate.ToString("0.00##", CultureInfo.InvariantCulture) + "/" + unit);
         w.WriteEndElement();
@@ -633,7 +632,7 @@ internal sealed partial class TallyExport
         }
 
         // Tally9 has a single combined value for every party without a GSTIN.
-        if (eti.Version == TallyVersion.Tally9)
+        if (_r.Version == TallyVersion.TallyErp9)
         {
             return "Unregistered/Consumer";
         }

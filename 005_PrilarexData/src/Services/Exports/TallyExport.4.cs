@@ -12,20 +12,20 @@ internal sealed partial class TallyExport
     private void WriteMap(Stream output)
     {
         using var sheet = new XlsxWriter(output, true);
-        string product = eti.Version == TallyVersion.Prime ? "TallyPrime" : "Tally.ERP 9";
+        string product = _r.Version == TallyVersion.TallyPrime ? "TallyPrime" : "Tally.ERP 9";
 
         sheet.AddSheet("How to import", new ColKind[2], 0);
-        sheet.WriteRow([$"Prilarex to {product}: {_store.Name}, {eti.From:dd-MM-yyyy} to {eti.To:dd-MM-yyyy}"], true);
-        sheet.WriteRow(["1", $"In Tally, open the shop's company (books beginning on or before {eti.From:dd-MM-yyyy}). Back up the Tally company first."], false);
-        sheet.WriteRow(["2", string.Concat(eti.Version == TallyVersion.Prime ? "Gateway of Tally › Import › Masters." : "Gateway of Tally › Import of Data › Masters.",
-            $" A new Tally company, or the first period sent to it: choose the file whose name starts with Tally 1a. It carries the openings as on {eti.From:dd-MM-yyyy}.")], false);
+        sheet.WriteRow([$"Prilarex to {product}: {_store.Name}, {_r.From:dd-MM-yyyy} to {_r.To:dd-MM-yyyy}"], true);
+        sheet.WriteRow(["1", $"In Tally, open the shop's company (books beginning on or before {_r.From:dd-MM-yyyy}). Back up the Tally company first."], false);
+        sheet.WriteRow(["2", string.Concat(_r.Version == TallyVersion.TallyPrime ? "Gateway of Tally › Import › Masters." : "Gateway of Tally › Import of Data › Masters.",
+            $" A new Tally company, or the first period sent to it: choose the file whose name starts with Tally 1a. It carries the openings as on {_r.From:dd-MM-yyyy}.")], false);
         // Behaviour must be "Modify with New Data" because Tally's default adds openings to
         // existing ones, so a second import of the same file doubles every opening balance.
         sheet.WriteRow(["", "A company that already has the earlier periods from Prilarex: choose the file whose name starts with Tally 1b. It leaves the openings of masters the company already has as they are; a master new in this period comes with its opening. If the Tally company already has any of these masters (from an earlier import, or made by hand), set Behaviour to \"Modify with New Data\" on Tally's import screen: its default, Combine Opening Balances, adds the openings to those already there, and importing the same file twice doubles every opening balance."], false);
         sheet.WriteRow(["", "If an opening was corrected in Prilarex after an earlier period went to Tally, correct it in Tally by hand, or import Tally 1a into a new company."], false);
         // Vouchers go under Prilarex's own voucher types, made by the masters file, so each keeps
         // Prilarex's number without changing the company's voucher types.
-        sheet.WriteRow(["3", (eti.Version == TallyVersion.Prime ? "Then Import › Transactions: choose the file whose name starts with Tally 2 vouchers." : "Then Import of Data › Vouchers: choose the file whose name starts with Tally 2 vouchers.")
+        sheet.WriteRow(["3", (_r.Version == TallyVersion.TallyPrime ? "Then Import › Transactions: choose the file whose name starts with Tally 2 vouchers." : "Then Import of Data › Vouchers: choose the file whose name starts with Tally 2 vouchers.")
             + " The vouchers go under Prilarex's own voucher types (" + TallyBooks.VoucherType("Sales") + " under Sales, and so on), which the masters file makes, so each keeps Prilarex's number. The company's own voucher types are not changed."], false);
         sheet.WriteRow(["4", "A ledger the company already has under another name: in Tally, rename that ledger to the name on the sheet Ledger names (or Parties), then import."], false);
         sheet.WriteRow(["5", "Credit and debit notes for goods are invoices with items; those with no goods are accounting vouchers. In Tally.ERP 9 turn on F11 › Accounting features › Use debit/credit notes, and Use invoice mode for credit/debit notes. Free items a customer brought back on their own, with no money, are a "
@@ -33,7 +33,7 @@ internal sealed partial class TallyExport
         sheet.WriteRow(["6", "Opening balances (in Tally 1a) are as at the first day. Stock in Tally comes from the stock items' openings and the vouchers. Your own ledgers go under their groups; a group Tally does not have is made under its parent."], false);
         sheet.WriteRow(["7", "What Prilarex did not send is on the sheet Not sent to Tally."], false);
         // Step 8 appears only for Tally.ERP 9, so the TallyPrime guide stops at step 7.
-        if (eti.Version != TallyVersion.Prime)
+        if (_r.Version != TallyVersion.TallyPrime)
         {
             sheet.WriteRow(["8", "These files were checked by importing them into TallyPrime 7.2 only, not Tally.ERP 9: check the first import with your CA."], false);
         }

@@ -10,7 +10,7 @@ internal sealed partial class TallyExport
         PrilarexDb db, DateOnly start, CancellationToken ct)
     {
         var challans = await db.Documents.AsNoTracking()
-            .Where(d => (d.Type == DocType.SalesChallan || d.Type == DocType.PartyDelivery) && d.BusinessDate < start)
+            .Where(d => (d.Type == DocType.SaleChallan || d.Type == DocType.CounterChallan) && d.BusinessDate < start)
             .Select(d => d.Id)
             .ToListAsync(ct);
         // With no challans before start there is nothing to link, so both sets come back empty and
@@ -24,7 +24,7 @@ internal sealed partial class TallyExport
                                on (Guid?)cl.Id equals bl.OriginalLineId
                            select new { Challan = cl.DocumentId, Bill = bl.DocumentId } into x
                            join b in db.Documents.Where(b =>
-                                   b.Type == DocType.TaxInvoice
+                                   b.Type == DocType.Sale
                                    && b.BusinessDate < start)
                                on x.Bill equals b.Id
                            select new

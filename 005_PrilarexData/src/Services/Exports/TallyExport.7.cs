@@ -6,7 +6,7 @@ internal sealed partial class TallyExport
 {
     private async Task LoadAsync(CancellationToken ct)
     {
-        await using var db = eth.Dbs.Create();
+        await using var db = _svc.Dbs.Create();
 
         _store = await db.Stores.AsNoTracking().FirstAsync(ct);
         _shopState = TallyBooks.StateName(_store.StateCode);
@@ -223,5 +223,47 @@ internal sealed partial class TallyExport
         // clashing category takes a qualifier.
         foreach (var c in _items.Values.Select(i => i.Category).Where(c => c != "").Distinct(StringComparer.OrdinalIgnoreCase))
             _groupNames[c] = productSeen.Contains(c) ? Short(c, " (group)") : Short(c, "");
+    }
+
+    /// <summary>
+    /// The books as they stood the day before the period: each ledger's balance (Dr positive) and whether
+    /// it had any entry at all, and each item's saleable stock and its value. Income and expense before
+    /// the period are one profit or loss, brought forward on its own ledger, since Tally carries no
+    /// opening on those ledgers. The inventory account has no ledger: its value is the items' openings.
+    /// </summary>
+    private async Task OpeningsAsync(CancellationToken ct)
+    {
+        await using var db = _svc.Dbs.Create();
+        // Amounts are stored scaled, so they are summed here rather than in the query.
+        var lines = await (from l in db.JournalLines.AsNoTracking()
+                           join e in db.JournalEntries.Where(e => e.BusinessDate < _r.From) on l.EntryId equals e.Id
+                           select new { l.AccountId, l.PartyId, l.Debit, l.Credit })
+            .ToListAsync(ct);
+        var before = lines.GroupBy(l => (l.AccountId, l.PartyId))
+            .Select(g => new { g.Key.AccountId, g.Key.PartyId, Balance = g.Sum(l => l.Debit - l.Credit) });
+        foreach (var b in before)
+        {
+            var (code, type) = _accounts[b.AccountId];
+            var ledger = code switch
+            {
+                "1100" => PartyLedger(b.PartyId, PartyKind.Customer),
+                "2000" => PartyLedger(b.PartyId, PartyKind.Supplier),
+                _ when type is AccountType.Income or AccountType.Expense => Sys("profit-bf"),
+                _ => AccountLedger(b.AccountId),
+            };
+            if (ledger is null || !_ledgers.TryGetValue(ledger, out var use)) continue;
+            use.Opening += b.Balance;
+            use.HadBefore = true;
+        }
+
+        var moves = await db.StockMovements.AsNoTracking()
+            .Where(m => m.BusinessDate < _r.From && m.Location == StockLocation.Saleable)
+            .Select(m => new { m.ProductId, m.Qty, m.Value })
+            .ToListAsync(ct);
+        foreach (var s in moves.GroupBy(m => m.ProductId).Select(g => new { ProductId = g.Key, Qty = g.Sum(m => m.Qty), Value = g.Sum(m => m.Value) }))
+        {
+            _stockBefore.Add(s.ProductId);
+            _stockOpen[s.ProductId] = (s.Qty, s.Value);
+        }
     }
 }

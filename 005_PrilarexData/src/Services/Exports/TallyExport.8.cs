@@ -1,22 +1,21 @@
 using Microsoft.EntityFrameworkCore;
-using Prilarex.Core.Domain;
 
 namespace Prilarex.Data.Services.Exports;
 
 /// <summary>Streams each day's documents in the filter range as Tally vouchers.</summary>
-internal sealed partial class TallyExport(ExportService exports, ExFilter filter)
+internal sealed partial class TallyExport
 {
-    public async Task StreamAsync(Stream output, CancellationToken ct)
+    private async Task WriteVouchersAsync(Stream output, CancellationToken ct)
     {
         using var w = new TallyXml(output, "Vouchers");
-        for (var day = filter.From; day <= filter.To; day = day.AddDays(1))
+        for (var day = _r.From; day <= _r.To; day = day.AddDays(1))
         {
             ct.ThrowIfCancellationRequested();
             // A fresh context per day keeps each day's queries separate and releases tracked state
             // before the next day.
-            await using var ctx = exports.Dbs.Create();
+            await using var ctx = _svc.Dbs.Create();
             var posted = await ctx.Documents.AsNoTracking().Include(d => d.Lines).Include(d => d.Tenders)
-                .Where(d => d.BusinessDate == day && d.Type != DocType.Challan).OrderBy(d => d.PostedAt).ThenBy(d => d.Number).AsSplitQuery()
+                .Where(d => d.BusinessDate == day && d.Type != DocType.SaleChallan).OrderBy(d => d.PostedAt).ThenBy(d => d.Number).AsSplitQuery()
                 .ToListAsync(ct);
             // Days with no documents write nothing and skip every lookup.
             if (posted.Count == 0) continue;
@@ -42,7 +41,7 @@ internal sealed partial class TallyExport(ExportService exports, ExFilter filter
             if (freeOnly.Count > 0)
             {
                 var freeLines = returns.SelectMany(d => d.Lines.Where(FreeLine)).Select(l => l.Id).ToHashSet();
-                var moves = await ctx.StockMovements.AsNoTracking().Where(sm => freeOnly.Contains(sm.DocumentId) && sm.Location == Loc.Saleable && sm.DocumentLineId != null)
+                var moves = await ctx.StockMovements.AsNoTracking().Where(sm => freeOnly.Contains(sm.DocumentId) && sm.Location == StockLocation.Saleable && sm.DocumentLineId != null)
                     .Select(sm => new { Line = sm.DocumentLineId!.Value, sm.Value }).ToListAsync(ct);
                 // Only moves tied to free lines count; several moves on one line are summed into a
                 // single value per line.
@@ -63,8 +62,8 @@ internal sealed partial class TallyExport(ExportService exports, ExFilter filter
                     // A cancelled document whose cancellation falls after the filter's end date is
                     // still live within this export, so it is written as originally saved rather
                     // than skipped or marked cancelled.
-                    if ((d.CancelledByDocId is { } c && cancelDays.TryGetValue(c, out var cd) ? cd : d.BusinessDate) > filter.To) AsSaved(w, d, journal);
-                    else if (filter.IncludeCancelled) Write(w, Cancelled(d));
+                    if ((d.CancelledByDocId is { } c && cancelDays.TryGetValue(c, out var cd) ? cd : d.BusinessDate) > _r.To) AsSaved(w, d, journal);
+                    else if (_r.IncludeCancelled) Write(w, Cancelled(d));
                 }
                 else AsSaved(w, d, journal);
             }

@@ -36,7 +36,7 @@ public static class TallyGst
             var taxable = bucket.Sum(l => l.Taxable);
             // Only Inter is checked on IGST; every other supply type falls to the CGST and SGST
             // branch.
-            if (supply == SupplyType.Inter)
+            if (supply == SupplyType.InterState)
                 Compare(bucket.Key, Igst, bucket.Sum(l => l.Igst), Rounding.Money(taxable * bucket.Key / 100m));
             else
             {

@@ -359,9 +359,9 @@ public abstract class ExcelExportReader : IOldSoftwareReader
     }
 
     private IEnumerable<ImportProblem> FooterProblems(ExportReport report) =>
-        report.CheckFooter().Select(f => new ImportProblem(report.FooterRow, f.Field,
-            ExportValues.Plain(f.Reported),
-            $"{Software}'s own total of {report.Label(f.Field)} is {ExportValues.Plain(f.Reported)}, but the rows above it add up to {ExportValues.Plain(f.Covered)}. A row may be missing from the file: export it again from {Software}."));
+        report.CheckFooter().Select(f => new ImportProblem(report.FooterRow, f.Total,
+            ExportValues.Plain(f.Shown),
+            $"{Software}'s own total of {report.Label(f.Total)} is {ExportValues.Plain(f.Shown)}, but the rows above it add up to {ExportValues.Plain(f.Computed)}. A row may be missing from the file: export it again from {Software}."));
 
     /// <summary>
     /// Customers or Suppliers where the words say one of them and not the other.
@@ -409,7 +409,7 @@ public abstract class ExcelExportReader : IOldSoftwareReader
         if (!hasGroup && side is null)
             throw new PrilarexException(
                 $"This {Software} list does not say whether it lists customers (debtors) or suppliers (creditors). Nothing has been changed. Say which it is, then choose the file again.",
-                kind: SideNotSaid);
+                code: SideNotSaid);
 
         var parties = new Dictionary<(ImportKind Side, string Key), Party>();
         var order = new List<(ImportKind Side, string Key)>();

@@ -213,6 +213,69 @@ public sealed partial class TallyXmlReader : IOldSoftwareReader
     }
 
     /// <summary>
+    /// Reads one chosen file whole: the masters it holds, or the lines of its Trial Balance or Stock
+    /// Summary. Tally writes each report line's name (DSPACCNAME) just before its figures, so a name is
+    /// kept until the figures after it are read. The first telling element decides the kind, as in
+    /// <see cref="ExportOf"/>; a file that is none of the three is refused.
+    /// </summary>
+    private Parsed Parse(string path)
+    {
+        var parsed = new Parsed(Path.GetFileName(path));
+        try
+        {
+            using var xml = Open(path);
+            var name = "";
+            xml.MoveToContent();
+            while (!xml.EOF)
+            {
+                if (xml.NodeType != XmlNodeType.Element)
+                {
+                    xml.Read();
+                    continue;
+                }
+                switch (xml.LocalName)
+                {
+                    case var tag when MasterTags.Contains(tag):
+                        // ReadFrom moves the reader past the element, so the loop goes on after it.
+                        var master = (XElement)XNode.ReadFrom(xml);
+                        if (parsed.Kind == TallyExport.None) parsed.Kind = TallyExport.Masters;
+                        Add(parsed.Raw, master);
+                        break;
+                    case "DSPACCNAME":
+                        name = Deep((XElement)XNode.ReadFrom(xml), "DSPDISPNAME");
+                        break;
+                    case "DSPACCINFO":
+                        var account = (XElement)XNode.ReadFrom(xml);
+                        if (parsed.Kind == TallyExport.None) parsed.Kind = TallyExport.TrialBalance;
+                        parsed.Balances.Add(new ClosingBalance(name, TrialBalanceAmount(account)));
+                        name = "";
+                        break;
+                    case "DSPSTKINFO":
+                        var item = (XElement)XNode.ReadFrom(xml);
+                        if (parsed.Kind == TallyExport.None) parsed.Kind = TallyExport.StockSummary;
+                        parsed.Stock.Add(new ClosingStock(name, Deep(item, "DSPCLQTY"), Deep(item, "DSPCLRATE"), Deep(item, "DSPCLAMTA")));
+                        name = "";
+                        break;
+                    case "BOOKSFROM":
+                        // Only a company master carries it; a masters export usually does not, and the
+                        // user is then asked for the day.
+                        parsed.BooksFrom ??= DateOf(Clean(xml.ReadElementContentAsString()));
+                        break;
+                    default:
+                        xml.Read();
+                        break;
+                }
+            }
+        }
+        catch (XmlException)
+        {
+            throw NotTally(parsed.File);
+        }
+        if (parsed.Kind == TallyExport.None) throw NotTally(parsed.File);
+        return parsed;
+    }
+
+    /// <summary>
     /// Names the first two files only; a third is left to the next try.
     /// </summary>
     private static PrilarexException Twice(List<Parsed> files, string what, string choose) =>
@@ -814,7 +877,7 @@ public sealed partial class TallyXmlReader : IOldSoftwareReader
                 // Stock from a Stock Summary is as on the cut-over date and carries no date of its
                 // own; masters' stock is as on the day the books began, once that date is
                 // confirmed.
-                Openings = stockSheet is not null ? OpeningsAsOf.CutOver : OpeningsAsOf.BooksBeginning,
+                Openings = stockSheet is not null ? OpeningsAsOf.Current : OpeningsAsOf.YearStart,
                 OpeningsDate = stockSheet is not null ? null : masters.BooksFrom,
                 CurrentFiguresFrom = stockSheet is null ? StockSummarySteps : "",
             });
@@ -915,7 +978,7 @@ public sealed partial class TallyXmlReader : IOldSoftwareReader
                 { Kind = ProblemKind.Note });
         }
 
-        var openings = fromTrialBalance ? OpeningsAsOf.CutOver : OpeningsAsOf.BooksBeginning;
+        var openings = fromTrialBalance ? OpeningsAsOf.Current : OpeningsAsOf.YearStart;
         var openingsDate = fromTrialBalance ? null : masters.BooksFrom;
         var currentFrom = fromTrialBalance ? "" : TrialBalanceSteps;
 
