@@ -118,7 +118,7 @@ public sealed class SyncWorker(
                         // Rotation is tried only after a sync that ends idle, so a credential
                         // replacement is not started while records are still pending or the sync
                         // has failed.
-                        if (status is { State: SyncState.Idle })
+                        if (status is { State: SyncState.Ok })
                         {
                             try
                             {
@@ -226,14 +226,14 @@ public sealed class SyncWorker(
             await OnlineBackupAsync(sync, backup, made, ct);
 
         // Expire loyalty points. The run is attributed to the earliest
-        // active admin account.
+        // active owner account.
         if (policy.EnableLoyalty)
         {
-            // FirstAsync throws when there is no active admin, and SingleAsync throws unless there
+            // FirstAsync throws when there is no active owner, and SingleAsync throws unless there
             // is exactly one installation row. Neither exception is caught here, so the cycle's
             // handler logs it and the rest of the daily work is skipped.
             var owner = await db.Users.AsNoTracking()
-                .Where(u => u.Role == UserRole.Admin && u.Active)
+                .Where(u => u.Role == UserRole.Owner && u.Active)
                 .OrderBy(u => u.CreatedAt).FirstAsync(ct);
             var install = await db.Installations.AsNoTracking().SingleAsync(ct);
             var svc = new Prilarex.Data.Services.AccountsService(dbs, clock);
@@ -242,7 +242,7 @@ public sealed class SyncWorker(
                 var ctx = new Prilarex.Data.Session
                 {
                     StoreId = owner.StoreId, InstallationId = install.Id,
-                    UserId = owner.Id, Role = UserRole.Admin,
+                    UserId = owner.Id, Role = UserRole.Owner,
                     UserName = "system",
                 };
                 // The key carries the shop day, for example loyalty-expiry:20240131, so each day's

@@ -270,13 +270,15 @@ public sealed class AppServices {
     public AppServices(AppPaths paths, IClock? clock = null,
         IReceiptPrinter? printer = null, ICashDrawer? drawer = null, IScale? scale = null,
         System.Net.Http.HttpMessageHandler? http = null, DbFactory? dbs = null,
-        bool useService = false, ServerConnection? server = null,
+        bool dockOwnsSync = false, ServerConnection? remoteLink = null,
         Func<string?>? machineId = null, IReadOnlyList<string>? licenceKeys = null,
         Action<string>? log = null) {
         Paths = paths;
         Clock = clock ?? new SystemClock();
         Log = log;
         _http = http;
+        // The link to the shop's server, on a counter: the Desktop reads it from counter.json.
+        var server = remoteLink;
         Server = server;
         Counter = CounterSettings.Load(
             System.IO.Path.Combine(paths.DataDir, "counter-devices.json"));
@@ -326,7 +328,7 @@ public sealed class AppServices {
             // Party statements (DESIGN §15): read-only over the books, the same service a counter talks to the server for.
             Statements = new StatementService(Dbs, Clock);
             // The licence reads the sync token; when the service runs sync, it gets none.
-            Func<string?>? serviceToken = useService ? null
+            Func<string?>? serviceToken = dockOwnsSync ? null
                 : () => {
                     // A corrupt token file must not crash the app — it reads as no token.
                     try { return new FileCredentialStore(paths.Token).Read(); }
@@ -335,7 +337,7 @@ public sealed class AppServices {
                 };
             Licence = new LicenceService(Dbs, Clock, machineId, licenceKeys, log, http, serviceToken);
             ISyncControl control;
-            if (!useService)
+            if (!dockOwnsSync)
                 control = new LocalSyncControl(Dbs,
                     new SyncClient(Dbs, new FileCredentialStore(paths.Token), http, Clock, Licence)
                         { FreeDiskBytes = () => Disk?.FreeBytes() },
@@ -343,8 +345,8 @@ public sealed class AppServices {
             else
                 // The service's own run refuses while the setup is refused.
                 control = new PipeSyncControl(PipeSyncControl.PipeName(paths.IsDemo),
-                    new SyncClient(Dbs, NoCredentials.Instance, http, Clock, licence: null)
-                        { MayStart = () => !SetupRefused });
+                    new SyncClient(Dbs, NoCredentials.Instance, http, Clock, licence: null))
+                        { MayStart = () => !SetupRefused };
             Sync = control;
         }
         // These are built after both branches, so on a counter they also sit over the NoDatabase

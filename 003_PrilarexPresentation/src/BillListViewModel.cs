@@ -127,7 +127,7 @@ public sealed partial class BillListViewModel : ObservableObject
         if (bound == "detail" && (k.Key != K.Tab || Field is null)) { ShowDetail = !ShowDetail; return BillListStep.Handled; }
         if (bound == "new") return BillListStep.NewSale;
         if (bound == "modify") return Selected is null ? BillListStep.Handled : BillListStep.Edit;
-        if (k.Mods == Mod.None)
+        if (k.Mods == Mods.None)
         {
             if (k.Key is K.Down or K.Up) return Arrow(k.Key == K.Down ? 1 : -1);
             // Typing outside a field starts a fresh search with that character and returns focus
@@ -191,10 +191,10 @@ public sealed partial class BillListViewModel : ObservableObject
         _started = true;
         var docs = await _queries.DocumentsAsync(session, new DocumentQuery(ModifyOnly,
             ImportService.TryDate(Date, out var a) ? a : null, Search, 200,
-            PurchasesOnly: Purchases, To: ImportService.TryDate(To, out var b) ? b : null, Party: Party));
+            Purchases: Purchases, To: ImportService.TryDate(To, out var b) ? b : null, Party: Party));
         // After every await, a superseded refresh stops before it touches Bills.
         if (!last()) return;
-        var sales = docs.Where(d => d.Type == DocType.Sale && d.Status == DocStatus.Active).Select(d => d.Id).ToList();
+        var sales = docs.Where(d => d.Type == DocType.Sale && d.Status == DocStatus.Posted).Select(d => d.Id).ToList();
         var replaced = await _queries.ReplacedByNumbersAsync(sales);
         if (!last()) return;
         var prints = await _queries.AllPrintsAsync(docs.Select(d => d.Id).ToList());

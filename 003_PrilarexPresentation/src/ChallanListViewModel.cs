@@ -397,7 +397,7 @@ public sealed partial class ChallanListViewModel(AppServices app, Session sessio
 
         try
         {
-            var res = await app.Sales.CancelChallanAsync(session, r.Id, reason, null, key: _key);
+            var res = await app.Sales.CancelChallanAsync(session, r.Id, reason, null, idempotencyKey: _key);
             // A fresh key is made only after the call returns; when the call throws, the same key
             // stays, so trying Enter again repeats this post rather than making a new one.
             _key = Guid.NewGuid().ToString("N"); // the next cancel is a new post, not this one asked again

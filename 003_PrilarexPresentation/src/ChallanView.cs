@@ -186,11 +186,11 @@ public sealed partial class ChallanViewModel : ObservableObject
     {
         if (Lines.Count == 0) return;
         var own = await RetotalAsync();
-        if (own > 0) Status += " " + Repriced(own, Party?.RateLevel ?? PriceLevel.Sale);
+        if (own > 0) Status += " " + Repriced(own, Party?.RateLevel ?? PriceLevel.None);
     }
 
     public static string Repriced(int lines, PriceLevel level) =>
-        $"{lines} item{(lines == 1 ? "" : "s")} now at this party's {(level == PriceLevel.Sale ? "sale rate" : Prices.Name(level))}; typed rates stay.";
+        $"{lines} item{(lines == 1 ? "" : "s")} now at this party's {(level == PriceLevel.None ? "sale rate" : Prices.Name(level))}; typed rates stay.";
 
     private async Task<bool> PartyKeyAsync(KeyInput k)
     {
@@ -325,7 +325,7 @@ public sealed partial class ChallanViewModel : ObservableObject
                 // NotHere opens the other lots instead of ending the choice.
                 if (chosen.Kind == LotChoiceKind.NotHere) { ShowLots(ask with { Others = true }); break; }
                 EndLots();
-                if (chosen is { Kind: LotChoiceKind.Named, Lot: { } named })
+                if (chosen is { Kind: LotChoiceKind.Lot, Lot: { } named })
                 {
                     TakeItem(ask.Item, ask.Unit, named);
                     break;
@@ -344,14 +344,14 @@ public sealed partial class ChallanViewModel : ObservableObject
         // saleUnit stays null when the unit is the product's base unit. null then means a
         // base-unit line, with a factor of 1.
         saleUnit = unit is null || string.Equals(unit, p.Unit, StringComparison.OrdinalIgnoreCase) ? null : unit;
-        var u = saleUnit is null ? default : p.Units.FirstOrDefault(x => string.Equals(x.Unit, saleUnit, StringComparison.OrdinalIgnoreCase));
+        var u = saleUnit is null ? default : p.Units.FirstOrDefault(x => string.Equals(x.UnitName, saleUnit, StringComparison.OrdinalIgnoreCase));
         this.lot = lot; // the lot's own MRP stops the rate being typed upward against it
         // The master rate is worked out for this party's price level, the unit's factor and
         // conversion, and the chosen lot's rate and MRP. It is the "own" rate that a typed rate is
         // compared with.
         itemRate = BillingViewModel.MasterFor(
-            p, Party?.RateLevel ?? PriceLevel.Sale, saleUnit is null ? 1m : u.Factor,
-            u.Conv, saleUnit is not null, lot?.Rate ?? 0, lot?.Mrp ?? 0).Rate;
+            p, Party?.RateLevel ?? PriceLevel.None, saleUnit is null ? 1m : u.QtyPerBase,
+            u.Mrp, saleUnit is not null, lot?.Rate ?? 0, lot?.Mrp ?? 0).Master;
         Item = p; // the box shows the item's name, not the code scanned
         settingItem = true; try { ItemText = p.Name; } finally { settingItem = false; }
         ItemListOpen = false;
@@ -611,7 +611,7 @@ public sealed partial class ChallanViewModel : ObservableObject
                 case K.Esc: ItemListOpen = false; return true;
                 case K.Enter:
                     // An exact item name or code wins over the highlighted match.
-                    if (app.Index.Code(ItemText) is { } exact) await TakeItemAsync(exact.Item, exact.Unit);
+                    if (app.Index.Code(ItemText) is { } exact) await TakeItemAsync(exact.Product, exact.Form);
                     else await TakeItemAsync(ItemMatches[ItemIndex], null);
                     return true;
             }
@@ -722,8 +722,8 @@ public sealed partial class ChallanViewModel : ObservableObject
     private decimal LineFactor()
     {
         if (saleUnit is not null && Item is { } p &&
-            p.Units.FirstOrDefault(u => string.Equals(u.Unit, saleUnit, StringComparison.OrdinalIgnoreCase)) is { Unit: not null } own)
-            return own.Factor;
+            p.Units.FirstOrDefault(u => string.Equals(u.UnitName, saleUnit, StringComparison.OrdinalIgnoreCase)) is { UnitName: not null } own)
+            return own.QtyPerBase;
         return 1;
     }
 

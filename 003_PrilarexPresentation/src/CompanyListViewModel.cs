@@ -191,25 +191,25 @@ public sealed partial class CompanyListViewModel : ObservableObject
         if (Finder.Type(k)) { Seek(); return CompanyChoice.None; }
         switch (k.Key)
         {
-            case K.Down when k.Mods == Mod.None: Move(1); return CompanyChoice.None;
-            case K.Up when k.Mods == Mod.None: Move(-1); return CompanyChoice.None;
-            case K.PageDown when k.Mods == Mod.None: Move(10); return CompanyChoice.None;
-            case K.PageUp when k.Mods == Mod.None: Move(-10); return CompanyChoice.None;
-            case K.Home when k.Mods == Mod.None: Move(-Rows.Count); return CompanyChoice.None;
-            case K.End when k.Mods == Mod.None: Move(Rows.Count); return CompanyChoice.None;
+            case K.Down when k.Mods == Mods.None: Move(1); return CompanyChoice.None;
+            case K.Up when k.Mods == Mods.None: Move(-1); return CompanyChoice.None;
+            case K.PageDown when k.Mods == Mods.None: Move(10); return CompanyChoice.None;
+            case K.PageUp when k.Mods == Mods.None: Move(-10); return CompanyChoice.None;
+            case K.Home when k.Mods == Mods.None: Move(-Rows.Count); return CompanyChoice.None;
+            case K.End when k.Mods == Mods.None: Move(Rows.Count); return CompanyChoice.None;
             // The Mods guard binds to the whole pattern, so Enter and F8 both select only when
             // pressed without modifiers.
-            case K.Enter or K.F8 when k.Mods == Mod.None: return Select();
-            case K.F2 when k.Mods == Mod.None:
+            case K.Enter or K.F8 when k.Mods == Mods.None: return Select();
+            case K.F2 when k.Mods == Mods.None:
                 Status = app.IsRemote ? NewWordsCounter : NewWords; return CompanyChoice.None;
-            case K.F3 when k.Mods == Mod.None: return OwnerScreen("shop", "Shop details & GST", "F3");
-            case K.F5 when k.Mods == Mod.None: Status = IndexWords; return CompanyChoice.None;
-            case K.F6 when k.Mods == Mod.None: Status = app.IsRemote ? HideWordsCounter : HideWords; return CompanyChoice.None;
+            case K.F3 when k.Mods == Mods.None: return OwnerScreen("shop", "Shop details & GST", "F3");
+            case K.F5 when k.Mods == Mods.None: Status = IndexWords; return CompanyChoice.None;
+            case K.F6 when k.Mods == Mods.None: Status = app.IsRemote ? HideWordsCounter : HideWords; return CompanyChoice.None;
             // In the start-up list F7 answers like F2; in the other modes it only says every
             // company is shown.
-            case K.F7 when k.Mods == Mod.None: Status = mode == CompanyListMode.StartUp
+            case K.F7 when k.Mods == Mods.None: Status = mode == CompanyListMode.StartUp
                     ? (app.IsRemote ? NewWordsCounter : NewWords) : AllWords; return CompanyChoice.None;
-            case K.F9 when k.Mods == Mod.None: return OwnerScreen("restore", "Restore backup", "F9");
+            case K.F9 when k.Mods == Mods.None: return OwnerScreen("restore", "Restore backup", "F9");
             case K.Char when k.Alt && k.Ch == 'P': Status = await LicenceInfoAsync(); return CompanyChoice.None;
             // Esc closes whatever modifiers are held.
             case K.Esc:
@@ -317,8 +317,8 @@ public sealed partial class CompanyListViewModel : ObservableObject
             // A practice state answers before any band is worked out.
             if (status.State == LicenceState.Practice) return "Practice needs no licence. It is for learning; its bills are not the shop's.";
 
-            var band = LicenceWords.Band(status, app.Clock.UtcNow);
-            if (status is { State: LicenceState.Active, Licence: { } body })
+            var band = LicenceWords.Band(status, app.Clock.UtcNow, Prilarex.Core.Licence.TestKey);
+            if (status is { State: LicenceState.Licensed, Licence: { } body })
                 return $"Licensed for this shop on this computer until {ShopTime.Local(body.ValidUntil, app.TimeZone):dd-MM-yyyy}."
                         + (band is null ? "" : " " + band);
             // With no active licence the band, when there is one, speaks for the state; only

@@ -25,33 +25,33 @@ public static class ControlRoom
   public static readonly IReadOnlyList<SetupPage> Pages = new[]
   {
     new SetupPage(SearchPage, 'A', "Search all settings", Array.Empty<SetupRow>(),
-      note: "Type a word: every setting whose name or help has it."),
+      Note: "Type a word: every setting whose name or help has it."),
     new SetupPage("calculation", 'B', "Calculation", new SetupRow[] {new("RoundOffStep",""),new("EnableLoyalty",""),new("LoyaltyRupeesPerPoint",""),new("LoyaltyPointValue",""),new("LoyaltyExpiryMonths","")}),
     new SetupPage("general", 'C', "General & accounts", new SetupRow[] {
     new("CashierModifyLimit",""),new("CashierMaxDiscountPercent",""),new("CashierCanOverridePrice",""),new("CashierCanReturn",""),new("CashierReturnDays",""),new("CashierBalances",""),new("EnableDelivery",""),new("BackupFolder",""),new("BackupKeep",""),new("ShowHindi","")},
-      note:   "The shop's name, address and GST registration are in Masters › Shop details & GST (J here)."),
+      Note:   "The shop's name, address and GST registration are in Masters › Shop details & GST (J here)."),
     new SetupPage("inventory", 'D', "Inventory & billing", new SetupRow[] {
     new("AllowNegativeStock",""),new("AskDate",""),new("AskParty",""),new("DefaultQty",""),new("AskFreeQty",""),new("MergeSameItem",""),new("ConfirmSave",""),new("EnableSchemes",""),new("PurchaseTwoDiscounts",""),
       new("PrintFormat",""),new("PrintB2bOnA4",""),new("PrintRsForRupee",""),new("PrintAfterSave",""),new("OpenDrawerOnCash",""),new("ReceiptFooter",""),new("ScalePort","")},
-      note: "The terms printed on every bill are in Masters › Invoice Terms & Conditions."),
+      Note: "The terms printed on every bill are in Masters › Invoice Terms & Conditions."),
     new SetupPage("batch", 'E', "Batch & expiry", new SetupRow[] {new("EnableBatches",""),new("EnableExpiry","")}),
-    new SetupPage("gst", 'J', "GST setup", Array.Empty<SetupRow>(), gate:"shop"),
-    new SetupPage("history", 'O', "Changes history", Array.Empty<SetupRow>(), gate: "report:audit"),
+    new SetupPage("gst", 'J', "GST setup", Array.Empty<SetupRow>(), Opens:"shop"),
+    new SetupPage("history", 'O', "Changes history", Array.Empty<SetupRow>(), Opens: "report:audit"),
 
     new SetupPage(TermsPage, null, "INVOICE TERMS & CONDITIONS", new SetupRow[] {new("PrintFormat", ""),
       new("BillTerms1", "Bill terms, line 1", "Printed on every bill, numbered, above E.&O.E. Blank = left out."),
       new("BillTerms2", "Bill terms, line 2", ""), new("BillTerms3", "Bill terms, line 3", ""),
       new("BillTerms4", "Bill terms, line 4", ""), new("ReceiptFooter", "")},
-      note: "Printed on every bill, from the next bill on."),
+      Note: "Printed on every bill, from the next bill on."),
 
     new SetupPage(BankPage, null, "BANK DETAILS", new SetupRow[] {
       new("UpiId", ""), new("BankName", ""), new("BankAddress1", ""), new("BankAddress2", ""),
       new("BankAccountNo", ""), new("BankIfsc", ""), new("BankSwift", "")},
-      note: "The shop's own account, for customers paying by UPI or bank transfer."),
+      Note: "The shop's own account, for customers paying by UPI or bank transfer."),
 
     new SetupPage(PowersPage, null, "OPERATOR POWERS", new SetupRow[] {
       new("CashierModifyLimit",""),new("CashierMaxDiscountPercent",""),new("CashierCanOverridePrice",""),new("CashierCanReturn",""),new("CashierReturnDays",""),new("CashierBalances","")},
-      note: "What a cashier may do without a manager's PIN, and the balances a cashier sees while billing. A manager and the owner may do all of it and see every balance. Each person's role is set in Masters › Users & PINs."),
+      Note: "What a cashier may do without a manager's PIN, and the balances a cashier sees while billing. A manager and the owner may do all of it and see every balance. Each person's role is set in Masters › Users & PINs."),
   };
   /// <summary>
   /// Built once from Pages when the class is first used: unlettered pages drop out and the rest
@@ -71,7 +71,7 @@ public static class ControlRoom
 
   // A page's rows, in the order the page lists them: its own words where it gives them,
   // otherwise the catalogue's. Keys this build doesn't have are left out.
-  public static IEnumerable<(string Key, string Label, string Help)> Rows(SetupPage page)
+  public static IEnumerable<(string Key, string Label, string Hint)> Rows(SetupPage page)
   {
     // A key can appear on more than one page (the cashier rows sit under both C and the powers
     // page), so each page keeps its own copy of the row list.

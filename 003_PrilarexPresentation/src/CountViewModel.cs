@@ -44,7 +44,7 @@ public sealed partial class CountViewModel : ObservableObject
         // A blank rack lists every active sale item up to 2000 rows; otherwise the search is
         // narrowed with the "r:" rack filter.
         foreach (var product in app.Index.Search(Rack.Trim() == "" ? "" : "r:" + Rack.Trim(),
-            limit: 2000, includeInactive: false, forSale: true))
+            take: 2000))
         {
             Rows.Add(new CountRow(product));
         }
@@ -56,7 +56,7 @@ public sealed partial class CountViewModel : ObservableObject
         // empty.
         var lines = Rows
             .Where(r => r.Counted.Trim() != "")
-            .Select(r => new AdjustmentLine(r.Product.Id, Counted: Num.D(r.Counted)))
+            .Select(r => new AdjustmentLine(r.Product.Id, null, CountedQty: Num.D(r.Counted)))
             .ToList();
         if (lines.Count == 0)
         {

@@ -765,7 +765,7 @@ public sealed partial class DataImportExportViewModel : ObservableObject
             {
                 Path = file.Path,
                 Source = ByColumnsSource,
-                Kind = ImportKind.Parties,
+                Kind = ImportKind.Customers,
                 AskParties = true,
                 Refusal = "Customers or suppliers? The file does not say. F4: once for Customers, twice for Suppliers. "
                           + "Nothing in it is imported until you say.",
@@ -826,7 +826,7 @@ public sealed partial class DataImportExportViewModel : ObservableObject
             r = r with
             {
                 Tables = r.Tables
-                    .Select(t => t is { Openings: OpeningsAsOf.Stated, OpeningsDate: null } ? t with { OpeningsDate = day } : t)
+                    .Select(t => t is { Openings: OpeningsAsOf.YearStart, OpeningsDate: null } ? t with { OpeningsDate = day } : t)
                     .ToList(),
             };
 
@@ -883,7 +883,7 @@ public sealed partial class DataImportExportViewModel : ObservableObject
         // A today's-stock table is offered only for an items table whose openings are today's
         // stock, that has rows skipped as already present, and that has at least one row with a
         // "stock" column.
-        if (t.Kind != ImportKind.Items || preview.Openings != OpeningsAsOf.TodaysStock
+        if (t.Kind != ImportKind.Items || preview.Openings != OpeningsAsOf.Current
                                        || preview.Skipped == 0
                                        || !t.Rows.Any(r => r.ContainsKey("stock")))
             return null;
@@ -939,11 +939,11 @@ public sealed partial class DataImportExportViewModel : ObservableObject
             return;
         }
 
-        ImportKind[] next = [ImportKind.Items, ImportKind.Parties, ImportKind.Bills, ImportKind.PartyWise];
+        ImportKind[] next = [ImportKind.Items, ImportKind.Customers, ImportKind.Suppliers, ImportKind.BankStatement];
         // A list that asks customers-or-suppliers always goes to Parties on its first F4.
         // Otherwise the kind moves to the next one in the array, wrapping from PartyWise back to
         // Items. A kind outside the array gives IndexOf -1, which becomes index 0 (Items).
-        var kind = t.AskParties ? ImportKind.Parties : next[(Array.IndexOf(next, t.Kind) + 1) % next.Length];
+        var kind = t.AskParties ? ImportKind.Customers : next[(Array.IndexOf(next, t.Kind) + 1) % next.Length];
 
         Working = true;
         CheckedTable replacement;
@@ -1071,23 +1071,23 @@ public sealed partial class DataImportExportViewModel : ObservableObject
                 list.Add(alone
                     ? ImportCheck.Rows(ImportKind.Items, items)
                     : ImportCheck.Rows(ImportKind.Items, items) + " with opening stock of ₹" + Inv.Inr(Total("stock_value")));
-            var debtors = New(ImportKind.Parties);
+            var debtors = New(ImportKind.Customers);
             if (debtors > 0)
                 list.Add(alone
-                    ? ImportCheck.Rows(ImportKind.Parties, debtors)
-                    : $"{ImportCheck.Rows(ImportKind.Parties, debtors)} {(debtors == 1 ? "who owes" : "who owe")} ₹{Inv.Inr(Total("debtors"))}");
-            var creditors = New(ImportKind.Bills);
+                    ? ImportCheck.Rows(ImportKind.Customers, debtors)
+                    : $"{ImportCheck.Rows(ImportKind.Customers, debtors)} {(debtors == 1 ? "who owes" : "who owe")} ₹{Inv.Inr(Total("debtors"))}");
+            var creditors = New(ImportKind.Suppliers);
             if (creditors > 0)
                 list.Add(alone
-                    ? ImportCheck.Rows(ImportKind.Bills, creditors)
-                    : ImportCheck.Rows(ImportKind.Bills, creditors) + " owed ₹" + Inv.Inr(Total("creditors")));
+                    ? ImportCheck.Rows(ImportKind.Suppliers, creditors)
+                    : ImportCheck.Rows(ImportKind.Suppliers, creditors) + " owed ₹" + Inv.Inr(Total("creditors")));
             // The "alone" words are added once, to the last of the item, party and bill lines.
             // Today's stock and statements come after and are not marked.
             if (alone && list.Count > 0) list[^1] += " alone, without their stock and dues";
             var trued = New(ImportKind.Items, todays: true);
             if (trued > 0) list.Add($"today's stock of ₹{Inv.Inr(Total("stock_value", todays: true))} for {ImportCheck.Rows(ImportKind.Items, trued)} already in Melrotro Prilarex");
-            var statement = New(ImportKind.PartyWise);
-            if (statement > 0) list.Add(ImportCheck.Rows(ImportKind.PartyWise, statement));
+            var statement = New(ImportKind.BankStatement);
+            if (statement > 0) list.Add(ImportCheck.Rows(ImportKind.BankStatement, statement));
             return list.Count == 0
                 ? "Nothing new to import."
                 : $"Enter imports {string.Join(", ", list)}, as on the cut-over date. Nothing is changed in {Chosen.Name}.";
@@ -1106,7 +1106,7 @@ public sealed partial class DataImportExportViewModel : ObservableObject
         }
 
         // Nothing that needs a cut-over date: import straight away.
-        if (ready.All(t => t.Kind == ImportKind.PartyWise || t.Preview!.AlreadyImported))
+        if (ready.All(t => t.Kind == ImportKind.BankStatement || t.Preview!.AlreadyImported))
         {
             await ImportAsync();
             return;
@@ -1126,7 +1126,7 @@ public sealed partial class DataImportExportViewModel : ObservableObject
         DateOnly? cutOver = null;
         // A date is asked for only when some previewed table is not PartyWise. An import of
         // party-wise statements alone commits with a null cut-over date.
-        if (Tables.Any(t => t.Preview is not null && t.Kind != ImportKind.PartyWise))
+        if (Tables.Any(t => t.Preview is not null && t.Kind != ImportKind.BankStatement))
         {
             if (!Dates.TryParse(CutOverText, today, out var asked))
             {
@@ -1245,18 +1245,18 @@ public sealed partial class DataImportExportViewModel : ObservableObject
                                         + ImportCheck.ErrorCount(t.Table);
         var detail = (o.Skipped > 0 ? $", {o.Skipped} already there" : "")
                      + (left > 0 ? $", {left} left out (see the check)" : "");
-        if (alone && t.Kind != ImportKind.PartyWise)
+        if (alone && t.Kind != ImportKind.BankStatement)
             detail += ", alone, without their stock and dues";
 
         return t.Kind switch
         {
             ImportKind.Items when alone => $"{t.Title}: {ImportCheck.Rows(ImportKind.Items, o.Created)} added{detail}.",
             ImportKind.Items => $"{t.Title}: {ImportCheck.Rows(ImportKind.Items, o.Created)} added{detail}. Opening stock ₹{Inv.Inr(o.OpeningStockValue)}.",
-            ImportKind.Parties when alone => $"{t.Title}: {ImportCheck.Rows(ImportKind.Parties, o.Created)} added{detail}.",
-            ImportKind.Parties => $"{t.Title}: {ImportCheck.Rows(ImportKind.Parties, o.Created)} added{detail}. They owe ₹{Inv.Inr(o.OpeningDues)}.",
-            ImportKind.Bills when alone => $"{t.Title}: {ImportCheck.Rows(ImportKind.Bills, o.Created)} added{detail}.",
-            ImportKind.Bills => $"{t.Title}: {ImportCheck.Rows(ImportKind.Bills, o.Created)} added{detail}. The shop owes them ₹{Inv.Inr(o.OpeningDues)}.",
-            _ => $"{t.Title}: {ImportCheck.Rows(ImportKind.PartyWise, o.Created)} added{detail}.",
+            ImportKind.Customers when alone => $"{t.Title}: {ImportCheck.Rows(ImportKind.Customers, o.Created)} added{detail}.",
+            ImportKind.Customers => $"{t.Title}: {ImportCheck.Rows(ImportKind.Customers, o.Created)} added{detail}. They owe ₹{Inv.Inr(o.OpeningDues)}.",
+            ImportKind.Suppliers when alone => $"{t.Title}: {ImportCheck.Rows(ImportKind.Suppliers, o.Created)} added{detail}.",
+            ImportKind.Suppliers => $"{t.Title}: {ImportCheck.Rows(ImportKind.Suppliers, o.Created)} added{detail}. The shop owes them ₹{Inv.Inr(o.OpeningDues)}.",
+            _ => $"{t.Title}: {ImportCheck.Rows(ImportKind.BankStatement, o.Created)} added{detail}.",
         };
     }
 

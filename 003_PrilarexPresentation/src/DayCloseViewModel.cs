@@ -165,7 +165,7 @@ public sealed partial class DayCloseViewModel : ObservableObject
     {
 		// Reopening a closed day lets bills be edited again — in a strict
 		// business that should leave a reason, not just a name.
-		if (_session.IsAtLeast(UserRole.Admin) && ReopenReason.Trim() == "")
+		if (_session.IsAtLeast(UserRole.Owner) && ReopenReason.Trim() == "")
 		{
 			Status = "Type why the day is reopened: it goes in the audit log.";
 			return false;

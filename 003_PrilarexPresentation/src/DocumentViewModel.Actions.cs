@@ -18,16 +18,16 @@ public sealed partial class DocumentViewModel
             // Read once so every check below sees the same revision.
             var d = Doc;
             if (d is null) return [];
-            var draft = d.Status == DocStatus.Draft;
+            var draft = d.Status == DocStatus.Posted;
             var list = new List<DocAction>();
             // Only drafts of bills and invoices can be modified; other types and cancelled bills
             // never offer it.
-            if (draft && d.Type is DocType.Bill or DocType.Invoice) list.Add(DocAction.Modify);
+            if (draft && d.Type is DocType.Sale) list.Add(DocAction.Modify);
             list.Add(DocAction.Print);
             // Cancel only where nothing refuses it.
             if (CancelRefusal() is null) list.Add(DocAction.Cancel);
             // A changed bill is never offered for return.
-            if (draft && d.Type == DocType.Bill && ReplacedBy is null) list.Add(DocAction.Return);
+            if (draft && d.Type == DocType.Sale && ReplacedBy is null) list.Add(DocAction.Return);
             // Print and Exit are always offered once a bill is loaded.
             list.Add(DocAction.Exit);
             return list;

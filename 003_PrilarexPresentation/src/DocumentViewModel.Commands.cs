@@ -18,8 +18,8 @@ public sealed partial class DocumentViewModel
         if (d is null) return null;
         // Checked in this order so an already cancelled entry gets that reason before any type or
         // change reason.
-        if (d.Status == DocStatus.Cancel) return $"{d.DocNo} is already cancelled.";
-        if (d.Type is DocType.Payment or DocType.Receipt or DocType.CashAdjustment)
+        if (d.Status == DocStatus.Cancelled) return $"{d.DocNo} is already cancelled.";
+        if (d.Type is DocType.Payment or DocType.Receipt or DocType.Contra)
             return "This entry cannot be cancelled.";
         // A change credit note and a replaced bill are both refused, and each refusal names the
         // bill to act on.
@@ -39,7 +39,7 @@ public sealed partial class DocumentViewModel
         if (Doc is null) return;
         id = Doc.Id;
         // Only bills can be replaced; other types clear any earlier replacement.
-        ReplacedBy = Doc.Type == DocType.Bill ? await app.Queries.ReplacedByAsync(id) : null;
+        ReplacedBy = Doc.Type == DocType.Sale ? await app.Queries.ReplacedByAsync(id) : null;
         if (ReplacedBy is { } c && Status == "")
             Status = $"{Doc.DocNo} was changed (GST rule): " +
                      $"credit note {c.CreditNoteNo} and new bill {c.NewBillNo}. F3 opens {c.NewBillNo}.";
@@ -194,7 +194,7 @@ public sealed partial class DocumentViewModel
     public async Task<bool> OpenModifyAsync()
     {
         // Only bills are checked; every other type may always be modified.
-        if (Doc is not { Type: DocType.Bill } b) return true;
+        if (Doc is not { Type: DocType.Sale } b) return true;
         var refusal = await app.Queries.ModifyRefusalAsync(b.Id);
         if (refusal is null) return true;
         Status = refusal;
@@ -208,7 +208,7 @@ public sealed partial class DocumentViewModel
         // A changed bill lives on in the bill it was changed into.
         if (ReplacedBy is not null && await ChangedIntoAsync(Doc.Id) is { } next)
         {
-            Status = next.Status == DocStatus.Cancel
+            Status = next.Status == DocStatus.Cancelled
                 ? $"{Doc.DocNo} was changed into {next.DocNo}, which is cancelled. There is nothing left to cancel."
                 : $"{Doc.DocNo} was changed into {next.DocNo}. Cancel {next.DocNo} instead.";
             return false;

@@ -168,7 +168,7 @@ public sealed partial class GstBulkViewModel : ObservableObject
         }
 
         DateOnly day = default;
-        if (!ImportService.TryDate(EffectiveFrom, ref day))
+        if (!ImportService.TryDate(EffectiveFrom, out day))
         {
             Status = "Type the day it starts from as dd-mm-yyyy.";
             return null;
@@ -324,7 +324,7 @@ public sealed partial class GstBulkViewModel : ObservableObject
         var change = Changes[ChangeIndex];
         // Only a change still to come can be cancelled. A change already made or cancelled is
         // refused here, without a call to the catalog.
-        if (change.Status != GstScheduleStatus.Scheduled)
+        if (change.Status != GstScheduleStatus.Pending)
         {
             Status = "That change is already " + change.Status.ToString().ToLowerInvariant() +
                      ": only a change still to come can be cancelled.";

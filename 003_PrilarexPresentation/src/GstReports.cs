@@ -1,5 +1,6 @@
 using Prilarex.Core;
 using Prilarex.Data.Services;
+using Prilarex.Data;
 
 namespace Prilarex.Presentation;
 
@@ -59,20 +60,21 @@ public static class GstReports
     }
 
     // The next buyers (F4) and the next rate filter, each in turn and round again.
-    internal static GstBuyers NextBuyers(GstBuyers b) => b == GstBuyers.All ? GstBuyers.B2B
-        : b == GstBuyers.B2B ? GstBuyers.B2C : GstBuyers.All;
+    internal static GstBuyers NextBuyers(GstBuyers b) => b == GstBuyers.All ? GstBuyers.B2b
+        : b == GstBuyers.B2b ? GstBuyers.B2c : GstBuyers.All;
 
     /// <summary>
-    /// Cycles All, HasTax, NoTax, ReverseCharge and back to All; an unknown value restarts at All.
+    /// Cycles All, NoHsn, RateNotOnList, DiffersFromGroup and back to All (the checks the rates
+    /// report knows); an unknown value restarts at All.
     /// </summary>
-    internal static GstRateFilter NextFilter(GstRateFilter f) => f == GstRateFilter.All ? GstRateFilter.HasTax
-        : f == GstRateFilter.HasTax ? GstRateFilter.NoTax
-        : f == GstRateFilter.NoTax ? GstRateFilter.ReverseCharge : GstRateFilter.All;
+    internal static GstRateFilter NextFilter(GstRateFilter f) => f == GstRateFilter.All ? GstRateFilter.NoHsn
+        : f == GstRateFilter.NoHsn ? GstRateFilter.RateNotOnList
+        : f == GstRateFilter.RateNotOnList ? GstRateFilter.DiffersFromGroup : GstRateFilter.All;
 
     private static string BuyersWords(GstBuyers b) => b switch
     {
-        GstBuyers.B2B => "B2B bills only (a GSTIN on the bill)",
-        GstBuyers.B2C => "B2C bills only (no GSTIN on the bill)",
+        GstBuyers.B2b => "B2B bills only (a GSTIN on the bill)",
+        GstBuyers.B2c => "B2C bills only (no GSTIN on the bill)",
         _ => "all bills",
     };
 

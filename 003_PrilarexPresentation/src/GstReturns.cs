@@ -3,7 +3,6 @@ using System.IO;
 using System.Runtime.CompilerServices;
 using Prilarex.Data;
 using Prilarex.Data.Remote;
-using Prilarex.Data.Security;
 using Prilarex.Data.Services;
 
 namespace Prilarex.Presentation;

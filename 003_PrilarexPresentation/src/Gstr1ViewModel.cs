@@ -1,6 +1,5 @@
 using Prilarex.Data;
 using Prilarex.Data.Remote;
-using Prilarex.Data.Security;
 using Prilarex.Data.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 

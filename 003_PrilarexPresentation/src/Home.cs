@@ -44,11 +44,11 @@ public static class HomeJobs
     /// </summary>
     public static readonly IReadOnlyList<HomeJob> All =
     [
-        new HomeJob(1, "New Bill", "sale", UserRole.Staff),
+        new HomeJob(1, "New Bill", "sale", UserRole.Cashier),
         new HomeJob(2, "Purchase", "purchase", UserRole.Manager),
-        new HomeJob(3, "Party", "ledger", UserRole.Staff),
-        new HomeJob(4, "Stock", "stock-report", UserRole.Staff),
-        new HomeJob(5, "Reports", "report:daily", UserRole.Staff),
+        new HomeJob(3, "Party", "ledger", UserRole.Cashier),
+        new HomeJob(4, "Stock", "stock-report", UserRole.Cashier),
+        new HomeJob(5, "Reports", "report:daily", UserRole.Cashier),
         new HomeJob(6, "Close Day", "dayclose", UserRole.Manager),
     ];
 }
@@ -94,7 +94,7 @@ public static class TodayTakings
 
         // Points, Bank and Cheque appear only when non-zero; Cash, UPI, Card and Credit always
         // show, even at ₹0.
-        foreach ((TenderMode mode, string label) in new[] { (TenderMode.Points, "Points"), (TenderMode.Bank, "Bank"), (TenderMode.Cheque, "Cheque") })
+        foreach ((TenderMode mode, string label) in new[] { (TenderMode.Loyalty, "Points"), (TenderMode.Bank, "Bank"), (TenderMode.Cheque, "Cheque") })
         {
             if (Of(mode) != 0m)
             {

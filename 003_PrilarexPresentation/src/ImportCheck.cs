@@ -286,7 +286,7 @@ public static class ImportCheck
         if (t.Table is not { } table || t.TodaysStock) return summary;
         var difference = DifferenceNote(table);
         // The difference note is left out by reference, because it is shown among the totals.
-        return [.. summary, .. table.Problems.Where(n => n.Kind == ProblemKind.Notice && !ReferenceEquals(n, difference)).Select(n => n.Message)];
+        return [.. summary, .. table.Problems.Where(n => n.Kind == ProblemKind.Note && !ReferenceEquals(n, difference)).Select(n => n.Message)];
     }
 
     /// <summary>
@@ -323,7 +323,7 @@ public static class ImportCheck
     /// something and names no date at all.
     /// </summary>
     public static bool NeedsBooksFrom(SourceTable? t)
-        => t is { Openings: OpeningsAsOf.FirstTransaction, OpeningsDate: null } && HasOpeningFigures(t);
+        => t is { Openings: OpeningsAsOf.YearStart, OpeningsDate: null } && HasOpeningFigures(t);
 
     /// <summary>
     /// What a row's stock is worth: the quantity times the cost price, or its
@@ -359,7 +359,7 @@ public static class ImportCheck
                 if (prilarex.ContainsKey(key)) { shown.Add(key); prilarex[key] += amount; }
 
         // The old book's own totals, each table counted once.
-        var old = all.Where(t => t.Table is not null).Select(t => t.Table!).Distinct(ReferenceEqualityComparer.Instance!)
+        var old = all.Where(t => t.Table is not null).Select(t => t.Table!).Distinct<SourceTable>(ReferenceEqualityComparer.Instance)
             .SelectMany(t => t.SourceTotals).GroupBy(x => x.Key).ToDictionary(g => g.Key, g => g.Sum(x => x.Value));
 
         // A total is listed when the rows place it or the old reports give it. A missing old

@@ -188,7 +188,7 @@ public sealed class CheckedTable
     public bool TodaysStock => Preview?.TodaysStock ?? false;
 
     /// <summary>True when the file carries opening figures for the year and the import keeps them.</summary>
-    public bool YearStart => this.Preview?.Openings == OpeningsAsOf.Prilarex && this.ToImport is { } import && ImportCheck.HasOpenings(import);
+    public bool YearStart => this.Preview?.Openings == OpeningsAsOf.YearStart && this.ToImport is { } import && ImportCheck.HasOpenings(import);
 
     /// <summary>Just the file's name.</summary>
     public string FileName => System.IO.Path.GetFileName(Path);
@@ -255,7 +255,7 @@ public sealed class CheckedTable
     public string Counts => this.Refusal
         ?? (this.TodaysStock ? this.Preview!.Summary + (this.Preview.AlreadyImported ? " · This exact file was imported before: importing it again changes nothing." : "")
         : $"New: {this.New} · Already in Melrotro Prilarex (skipped): {this.Present} · Errors: {this.Errors}"
-            + (this.Kind == ImportKind.Masters ? $" · No GST %: {this.NoGst.Count}" : "") + ImportCheck.MergedCount(this)
+            + (this.Kind == ImportKind.Items ? $" · No GST %: {this.NoGst.Count}" : "") + ImportCheck.MergedCount(this)
             + (this.Preview is { AlreadyImported: true } ? " · This exact file was imported before: importing it again changes nothing." : "")
             + (this.NeedsMapping ? " · F6: say which column is which." : "")
             + (this.YearStart ? $" · {ImportCheck.YearStartWords(this.Kind)}" + (this.Preview!.CurrentFiguresFrom is { Length: > 0 } from ? " " + from : "") : ""));

@@ -284,8 +284,8 @@ public sealed partial class ItemEditViewModel : ObservableObject
                 ? "Purchase cost / unit (before GST)"
                 : "Purchase cost / unit (with GST, as paid)";
             _costBeforeGst = store.Regime == TaxRegime.Regular;
-            _priceWithGst = store.PriceMode == PriceMode.FixedPriceWithGst;
-            SaleRateLabel = store.PriceMode == PriceMode.FixedPriceWithGst
+            _priceWithGst = store.PriceMode == PriceMode.TaxInclusive;
+            SaleRateLabel = store.PriceMode == PriceMode.TaxInclusive
                 ? "Sale rate"
                 : "Sale rate (before GST)";
         }
@@ -600,7 +600,7 @@ public sealed partial class ItemEditViewModel : ObservableObject
         if (ItemRules.Supply(Supply) is { } supplyNow and not GstSupply.Taxable && Num.D(Gst) != 0)
             return Fail(ItemRules.NeedsZeroGst(supplyNow), nameof(Gst));
 
-        var negative = ItemRules.Negative(Negative) ?? NegativeStock.InheritShop;
+        var negative = ItemRules.Negative(Negative) ?? NegativeStock.Shop;
 
         var barcodes = Barcodes.Split(',', ' ', ';', StringSplitOptions.RemoveEmptyEntries).ToList();
         if (NewBarcode.Trim() != "" && !barcodes.Contains(NewBarcode.Trim())) barcodes.Add(NewBarcode.Trim());

@@ -91,7 +91,7 @@ public sealed class LicenceInfoViewModel
                     : NoKey),
             new LicenceInfoRow("This computer",
                 (machine is { Length: >= 4 } ? "…" + machine[^4..] : "Not known: Windows gives this computer no id")
-                + (status is { State: LicenceState.ForAnotherComputer, Licence.MachineId: { Length: >= 4 } moves }
+                + (status is { State: LicenceState.Moved, Licence.MachineId: { Length: >= 4 } moves }
                     ? " (the licence is for computer …" + moves[^4..] + ")"
                     : "")),
             new LicenceInfoRow("Last move",
@@ -128,16 +128,16 @@ public sealed class LicenceInfoViewModel
         var words = s switch
         {
             null => "No licence on this computer yet",
-            { State: LicenceState.TestBuild } => "Practice mode: no licence needed",
+            { State: LicenceState.Practice } => "Practice mode: no licence needed",
             { HeldBack: "revoked" } => "Paused: the licence key was withdrawn",
             { HeldBack: not null } => "Paused: the licence key has ended",
-            { State: LicenceState.ForAnotherComputer } => "For another computer: the licence key must be moved here",
-            { State: LicenceState.WrongShop } => "Not this shop's licence",
-            { State: LicenceState.Restored, RestoredElsewhereOn: { } on, PausesOn: { } pauses } =>
+            { State: LicenceState.Moved } => "For another computer: the licence key must be moved here",
+            { State: LicenceState.Refused } => "Not this shop's licence",
+            { State: LicenceState.Licensed, RestoredElsewhereOn: { } on, PausesOn: { } pauses } =>
                 "The shop was restored on another computer on " + day(on) + "; new bills here pause on " + day(pauses),
-            { State: LicenceState.Restored, Expired: true } => "Ended: new bills are paused",
-            { State: LicenceState.Restored, EndsSoon: true } => "Active, ends soon",
-            { State: LicenceState.Restored } => "Active",
+            { State: LicenceState.Licensed, Expired: true } => "Ended: new bills are paused",
+            { State: LicenceState.Licensed, EndsSoon: true } => "Active, ends soon",
+            { State: LicenceState.Licensed } => "Active",
             { Expired: true } => "No licence: new bills are paused",
             _ => "No licence on this computer yet",
         };

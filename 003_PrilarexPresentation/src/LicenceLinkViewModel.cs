@@ -1,4 +1,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
+using Prilarex.Data;
+using Prilarex.Data.Sync;
 
 namespace Prilarex.Presentation;
 
@@ -36,5 +38,37 @@ public sealed partial class LicenceLinkViewModel : ObservableObject
         // Text fields start empty rather than null, so bindings never see null.
         _licenceKeyText = "";
         _status = "";
+    }
+
+    /// <summary>
+    /// Sends the typed key to Prilarex Cloud through this computer's sync control, which keeps
+    /// the licence it answers with. <see cref="Linked"/> only once the licence is on file; on a
+    /// refusal the screen stays open with the reason, so the key can be typed again.
+    /// </summary>
+    public async Task ActivateAsync()
+    {
+        // A second press while the first is on its way sends nothing more.
+        if (Busy) return;
+        Busy = true;
+        Status = "";
+        try
+        {
+            // No phone number is asked on this screen: the owner's number was given at setup.
+            await _app.Sync.ActivateLicenceAsync(OnlineDefaults.CloudUrl, LicenceKeyText.Trim(), "");
+            Linked = true;
+            Status = Done;
+        }
+        catch (PrilarexException e)
+        {
+            Status = e.Message;
+        }
+        catch (Exception e) when (e is HttpRequestException or TaskCanceledException)
+        {
+            Status = NoInternet;
+        }
+        finally
+        {
+            Busy = false;
+        }
     }
 }

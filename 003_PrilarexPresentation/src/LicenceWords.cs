@@ -77,7 +77,7 @@ public static class LicenceWords
 
     /// <summary>The key-withdrawn words for a running licence whose key was withdrawn; null for every other status.</summary>
     private static string? Withdrawn(LicenceStatus? s)
-        => s is { HeldBack: "revoked", State: LicenceState.Restored, Licence: { } } ? s.Expired ? KeyWithdrawnPaused
+        => s is { HeldBack: "revoked", State: LicenceState.Licensed, Licence: { } } ? s.Expired ? KeyWithdrawnPaused
             : s is { EndsSoon: true, PausesOn: { } pauses } ? KeyWithdrawnEnded(s.Licence.ValidUntil, pauses)
             : KeyWithdrawn(s.Licence.ValidUntil)
         : null;
@@ -97,9 +97,9 @@ public static class LicenceWords
         // Reached only when every check above gave null; the code assumes s is not null here.
         var block = s!.State switch
         {
-            LicenceState.ForAnotherComputer => s.Connected ? Moved : Moved + OrKey,
-            LicenceState.WrongShop => s.Connected ? Refused : RefusedKey,
-            LicenceState.NoLicence or LicenceState.NotReached => Unlicensed(s),
+            LicenceState.Moved => s.Connected ? Moved : Moved + OrKey,
+            LicenceState.Refused => s.Connected ? Refused : RefusedKey,
+            LicenceState.NotLinked or LicenceState.Pending => Unlicensed(s),
             _ => null,
         };
         // The end-date words come first and the state's block after, joined with " · "; either may
@@ -117,15 +117,15 @@ public static class LicenceWords
     {
         // With no deadline there is nothing to warn of, and bills are not refused.
         if (s.Deadline is not { } by) return null;
-        return s.State == LicenceState.NoLicence
+        return s.State == LicenceState.NotLinked
             ? (s.Expired ? NoLicencePaused : s.EndsSoon ? NoLicence(by) : null)
             : (s.Expired ? NotReachedPaused : s.EndsSoon ? NotReached(by) : null);
     }
 
     /// <summary>Whether the licence state asks something of the owner.</summary>
     public static bool NeedsOwner(LicenceStatus s)
-        => s.State is LicenceState.NoLicence
-            or LicenceState.ForAnotherComputer or LicenceState.WrongShop
+        => s.State is LicenceState.NotLinked
+            or LicenceState.Moved or LicenceState.Refused
             || s.Expired || s.EndsSoon || s.HeldBack is not null;
 
     /// <summary>Which act the opening notice offers: "key" or "connect"; null when the owner need do nothing.</summary>
@@ -138,7 +138,7 @@ public static class LicenceWords
     /// missing, not reached or running out.</summary>
     public static bool KeyToo(LicenceStatus s)
         => s is { Connected: true, HeldBack: null, RestoredElsewhereOn: null }
-           && s.State is LicenceState.NoLicence or LicenceState.NotReached or LicenceState.Restored
+           && s.State is LicenceState.NotLinked or LicenceState.Pending or LicenceState.Licensed
            && (s.Expired || s.EndsSoon);
 
     /// <summary>The words a new bill is refused with; null where the state refuses no bill.</summary>
@@ -153,10 +153,10 @@ public static class LicenceWords
             : s.RestoredElsewhereOn is { } on ? RestoredElsewherePaused(on)
             : s.State switch
             {
-                LicenceState.Restored or LicenceState.ForAnotherComputer when s.Licence is { } l
+                LicenceState.Licensed or LicenceState.Moved when s.Licence is { } l
                     => Prilarex.Data.Services.LicenceService.EndWords(l.ValidUntil, s.Connected),
-                LicenceState.NoLicence => NoLicencePaused,
-                LicenceState.NotReached => NotReachedPaused,
+                LicenceState.NotLinked => NoLicencePaused,
+                LicenceState.Pending => NotReachedPaused,
                 _ => null,
             });
     }

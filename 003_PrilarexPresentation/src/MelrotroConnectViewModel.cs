@@ -208,12 +208,12 @@ public sealed partial class MelrotroConnectViewModel : ObservableObject
         {
             null => "",
             SyncState.Offline => "Waiting for internet. Bills are safe on this computer and go up when it is back.",
-            SyncState.Blocked => "Needs attention: this computer's connection was cancelled. Connect again.",
-            SyncState.Moved => "Paused: this computer was moved or restored. Connect again, or sign in with Melrotro "
+            SyncState.NeedsPairing => "Needs attention: this computer's connection was cancelled. Connect again.",
+            SyncState.Paused => "Paused: this computer was moved or restored. Connect again, or sign in with Melrotro "
                              + "from the band, to link it.",
-            SyncState.RemovedServerSide => "Stopped: this shop was restored on another computer. Bills already saved "
+            SyncState.MovedAway => "Stopped: this shop was restored on another computer. Bills already saved "
                              + "here are safe.",
-            SyncState.Failing or SyncState.Error => "Needs attention: " + (Sync.LastError is { Length: > 0 } e ? e : "the last upload did not finish."),
+            SyncState.Error => "Needs attention: " + (Sync.LastError is { Length: > 0 } e ? e : "the last upload did not finish."),
             _ when Sync?.Pending > 0 => "Updating: " + Counts.Of(Sync.Pending, "change") + " to upload.",
             _ when Sync?.LastSuccessAt is null => "Updating: the first upload has not finished yet.",
             _ => "Up to date.",
@@ -236,7 +236,7 @@ public sealed partial class MelrotroConnectViewModel : ObservableObject
     /// <summary>
     /// Any sync state except Blocked counts as connected, including Offline and Failing.
     /// </summary>
-    public bool ComputerConnected => Link is not null && Sync is { State: not SyncState.Blocked };
+    public bool ComputerConnected => Link is not null && Sync is { State: not SyncState.NeedsPairing };
     /// <summary>
     /// Needs at least one finished upload and nothing queued; new bills make this false again until
     /// they go up.

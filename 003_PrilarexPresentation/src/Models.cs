@@ -43,8 +43,6 @@ public enum DataEntryKind { Find, Choose, Steps, Export }
 public enum DataStep { Menu, Steps, Files, Map, Check, CutOver, Done, Export, BooksFrom }
 public enum ReportOptionKind { Date, Amount, Choice, Time }
 
-public enum ReportBoxKind { Ledger, AsOn, Options }
-
 public enum PopupKind
 {
     None, ItemList, PartyList, BatchList, Payment, Prompt, Help, TaxDetail, Profit, HeldList,

@@ -36,7 +36,7 @@ public sealed partial class NarrationViewModel : ObservableObject
     }
 
     /// <summary>Changing these is an owner's decision.</summary>
-    public bool CanChange => session.IsAtLeast(UserRole.Admin);
+    public bool CanChange => session.IsAtLeast(UserRole.Owner);
 
     /// <summary>Whether the screen holds wording the table has not been given, that Esc would throw away.
     /// A narration is a habit built up over weeks: losing one without meaning to is the cost here.</summary>

@@ -92,7 +92,7 @@ public sealed partial class NoteViewModel: ObservableObject
             // still reads while typing.
             var amount = Num.TryD(Amount, out var a) && a > 0 ? SingleEntryViewModel.Money(a) : "the amount";
             // Any kind other than C is worded as a supplier.
-            var party = p.Kind == PartyKind.C;
+            var party = p.Kind == PartyKind.Customer;
             if (Debit)
                 return party ? $"{p.Name} will owe {amount} more (now {p.BalanceDrCr})."
                              : $"The shop will owe {p.Name} {amount} less (now {p.BalanceDrCr}).";
@@ -129,8 +129,8 @@ public sealed partial class NoteViewModel: ObservableObject
         // Blank text lists nobody rather than every party.
         if (text.Trim() == "") return [];
         // Up to 15 of each kind, so at most 30 rows, customers first.
-        var customers = await app.Catalog.SearchPartiesAsync(PartyKind.C, text.Trim(), 15, false);
-        var suppliers = await app.Catalog.SearchPartiesAsync(PartyKind.S, text.Trim(), 15, false);
+        var customers = await app.Catalog.SearchPartiesAsync(PartyKind.Customer, text.Trim(), 15, false);
+        var suppliers = await app.Catalog.SearchPartiesAsync(PartyKind.Supplier, text.Trim(), 15, false);
         var all = new List<Party>(customers.Count + suppliers.Count);
         all.AddRange(customers);
         all.AddRange(suppliers);
@@ -178,7 +178,7 @@ public sealed partial class NoteViewModel: ObservableObject
         PartyText = fresh.Name;
         PartyMatches.Clear();
         PartyIndex = -1;
-        Status = $"{fresh.Name} ({(fresh.Kind == PartyKind.C ? "customer" : "supplier")}): balance {fresh.BalanceDrCr}. Now the ledger (↑ ↓).";
+        Status = $"{fresh.Name} ({(fresh.Kind == PartyKind.Customer ? "customer" : "supplier")}): balance {fresh.BalanceDrCr}. Now the ledger (↑ ↓).";
     }
 
     // The ledger slot cycles in both directions and wraps at the ends.

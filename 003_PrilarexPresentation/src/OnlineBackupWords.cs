@@ -66,7 +66,7 @@ public static class OnlineBackupWords
         var status = await licence.CheckAsync();
         // Trial and expired states have no online backup to speak of, so they say nothing rather
         // than the not-licensed line.
-        if (status.State is LicenceState.Trial or LicenceState.Expired) return "";
+        if (status.State is LicenceState.Practice) return "";
         if (status.State != LicenceState.Licensed || status.Expired) return NotHere;
         var zone = await app.TimeZoneAsync();
         await using var db = app.Dbs.Create();
@@ -92,7 +92,7 @@ public static class OnlineBackupWords
 
     /// <summary>Whether the shop is owed telling about the recovery key: its licence state relies on the online backup, and it has not been restored elsewhere.</summary>
     public static bool Reminds(LicenceStatus s) =>
-        s.State is (LicenceState.Licensed or LicenceState.ReadOnly or LicenceState.Locked)
+        s.State is LicenceState.Licensed
         && s.RestoredElsewhereOn is null;
 
     /// <summary>

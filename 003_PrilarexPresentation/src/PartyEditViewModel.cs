@@ -100,7 +100,7 @@ public sealed partial class PartyEditViewModel : ObservableObject
         CreditLimit = Num.S(p.CreditLimit);
         Active = p.Active;
         // Sale is shown as blank, which matches the blank-means-sale rule in SaveAsync.
-        RateLevel = p.RateLevel != PriceLevel.Sale ? p.RateLevel.ToString() : "";
+        RateLevel = p.RateLevel != PriceLevel.None ? p.RateLevel.ToString() : "";
         Phone2 = p.Phone2;
         Email = p.Email;
         Area = p.Area;
@@ -152,7 +152,7 @@ public sealed partial class PartyEditViewModel : ObservableObject
         ErrorField = "";
         var rateLevel = RateLevel.Trim().ToUpperInvariant() switch
         {
-            "" => PriceLevel.Sale,
+            "" => PriceLevel.None,
             "A" => PriceLevel.A,
             "B" => PriceLevel.B,
             "C" => PriceLevel.C,

@@ -176,8 +176,8 @@ public sealed partial class PartyListViewModel : ObservableObject
    {
       IEnumerable<PartyListRow> q = _filter switch
       {
-         LedgerFilter.Customers => _all.Where(r => r.Group == LedgerGroup.Customers),
-         LedgerFilter.Suppliers => _all.Where(r => r.Group == LedgerGroup.Suppliers),
+         LedgerFilter.Customers => _all.Where(r => r.Group == LedgerGroup.Customer),
+         LedgerFilter.Suppliers => _all.Where(r => r.Group == LedgerGroup.Supplier),
          LedgerFilter.Accounts => _all.Where(r => r.PartyId is null),
          _ => _all,
       };
@@ -251,7 +251,7 @@ public sealed partial class PartyListViewModel : ObservableObject
       var money = new StringBuilder();
       money.AppendLine(r.GroupName);
       if (!r.BalanceLeftOut) money.AppendLine($"Balance  {r.BalanceDrCr}");
-      if (r.Group == LedgerGroup.Customers && r.CreditLimit > 0) money.AppendLine($"Credit limit  {Inv.Inr(r.CreditLimit)}");
+      if (r.Group == LedgerGroup.Customer && r.CreditLimit > 0) money.AppendLine($"Credit limit  {Inv.Inr(r.CreditLimit)}");
       StatusPane = money.ToString().TrimEnd();
       // Only cards with a PartyId fetch last bill and payment; the shop's own accounts stop at the
       // balance pane, and CustomerStatus stays as cleared above.

@@ -134,8 +134,9 @@ public sealed partial class PurchaseLine : ObservableObject
         if (Qty <= 0m) return null;
 
         // A billing refusal counts as "cannot be worked", so Net, Amount and CostBeforeGst all
-        // read 0 instead of throwing.
-        try { return PurchaseService.Work([PurchaseService.LineInput(Qty, Rate, Disc, Gst, CessRate, Disc2)], RateIncludesGst ? PriceMode.GstInclusive : PriceMode.NetThenGst).Lines[0]; }
+        // read 0 instead of throwing. The line does not know the supplier's state; its net, cost
+        // and total are the same whichever way the tax splits, so it is worked as a local supply.
+        try { return PurchaseService.Work([PurchaseService.LineInput(Qty, Rate, Disc, Gst, CessRate, Disc2)], RateIncludesGst ? PriceMode.TaxInclusive : PriceMode.TaxExclusive, SupplyType.IntraState).Lines[0]; }
         catch (Prilarex.Core.BillingException) { return null; }
     }
 

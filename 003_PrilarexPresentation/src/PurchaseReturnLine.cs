@@ -37,6 +37,10 @@ public sealed partial class PurchaseReturnLine : ObservableObject
     /// line amount.</summary>
     public required Document Bill { get; init; }
 
+    /// <summary>The shop's round off step, read from the policy when the bill was opened, so this
+    /// line is worked out the same way as the screen's totals.</summary>
+    public decimal RoundOffStep { get; init; }
+
     /// <summary><see cref="Received"/> minus <see cref="ReturnedBefore"/>.</summary>
     public decimal Remaining => Received - ReturnedBefore;
 
@@ -55,5 +59,6 @@ public sealed partial class PurchaseReturnLine : ObservableObject
         : PurchaseService.CalculateReturn(
             Bill,
             new[] { (OriginalLineId, Qty) },
-            new Dictionary<Guid, decimal> { [OriginalLineId] = ReturnedBefore }).Lines[0].LineTotal;
+            new Dictionary<Guid, decimal> { [OriginalLineId] = ReturnedBefore },
+            RoundOffStep).Lines[0].LineTotal;
 }

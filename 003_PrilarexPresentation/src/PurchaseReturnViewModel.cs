@@ -240,7 +240,7 @@ public sealed partial class PurchaseReturnViewModel : ObservableObject
          * looks the bill up.
          */
         if (id == "bills"
-          || (k.Key == K.Down && k.Mods == ModKeys.None)
+          || (k.Key == K.Down && k.Mods == Mods.None)
           || (id == "reason" && BillNoText.Trim() == ""))
         {
           await ListBillsAsync();
@@ -428,7 +428,8 @@ public sealed partial class PurchaseReturnViewModel : ObservableObject
         Mrp = l.Mrp,
         Received = l.Qty + l.FreeQty,
         ReturnedBefore = before.GetValueOrDefault(l.Id),
-        Bill = doc
+        Bill = doc,
+        RoundOffStep = _roundOffStep
       };
 
       // Any change on a line recalculates the total and its round off text.

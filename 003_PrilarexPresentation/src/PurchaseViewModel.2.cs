@@ -216,13 +216,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     /// master screen.</summary>
     public Party? EditParty { get; private set; }
 
-    [ObservableProperty]
-    private string _historyText = "";
-
     public ObservableCollection<ImportNewItem> ImportNewItems { get; } = [];
-
-    [ObservableProperty]
-    private string _importSummary = "";
 
     private string _storeStateCode = "";
 
@@ -234,39 +228,6 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     /// <summary>The open list's rows.</summary>
     public ObservableCollection<object> PopupItems { get; } = [];
-
-    [ObservableProperty]
-    private string _supplierText = "";
-
-    [ObservableProperty]
-    private string _billNo = "";
-
-    [ObservableProperty]
-    private string _billDate = "";
-
-    [ObservableProperty]
-    private string _itemText = "";
-
-    [ObservableProperty]
-    private string _cellText = "";
-
-    [ObservableProperty]
-    private string _freight = "";
-
-    [ObservableProperty]
-    private string _paidNow = "";
-
-    [ObservableProperty]
-    private string _status = "";
-
-    [ObservableProperty]
-    private string _heading = "PURCHASE BILL";
-
-    [ObservableProperty]
-    private string _pickerDetail = "";
-
-    [ObservableProperty]
-    private string _pickerTitle = "";
 
     public ListFind SupplierFind { get; } = new ListFind("Type the name:", FindMode.Seek);
 
@@ -423,6 +384,10 @@ public sealed partial class PurchaseViewModel : ObservableObject
         await Task.CompletedTask;
     }
 
+    /// <summary>A box's text after a typed character: the character alone when the box was just entered (its
+    /// prefilled text gives way to the first key), else added to the end.</summary>
+    private static string Append(string current, string text, bool fresh) => (fresh ? "" : current) + text;
+
     /// <summary>Look the typed text up among the suppliers and show the list; an older
     /// answer than the latest keystroke's is dropped.</summary>
     private async Task SearchSuppliersAsync(string text, bool always = false, bool quiet = false, Guid? highlight = null)
@@ -555,7 +520,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 if (party is null) return true;
                 if (_showingBills) { _showingBills = false; ShowSupplierDetail(); return true; } // pressing again takes it away
                 if (_accounts is null) { Status = "Unpaid bills: Books › Party ledger."; return true; }
-                try { var line = party; var bills = await _accounts.OutstandingBillsAsync(party.Id); PickerDetail = PartyPicker.Bills(line, bills, standing: true); _showingBills = true; }
+                try { var line = party; var bills = await _accounts.OutstandingBillsAsync(party.Id); PickerDetail = PartyPicker.Bills(line, bills, amounts: true); _showingBills = true; }
                 catch (PrilarexException ex) { Status = ex.Message; }
                 return true;
             default: return false; // a letter or digit: the query takes it

@@ -128,7 +128,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                         if (c == 'Y') Navigate?.Invoke("close");
                         else Status = "Carry on. End on an empty item line saves the change.";
                         return Task.CompletedTask;
-                    }, confirmEnterIsNo: true);
+                    }, enterIsNo: true);
                 return true;
             }
             Ask($"Leave this purchase without saving? {notsaved} will be lost. Y = leave, N or Enter = stay (End saves it).", async c =>
@@ -137,7 +137,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 // N keeps it.
                 if (c == 'Y') { await ClearAutosaveAsync(); Navigate?.Invoke("close"); }
                 else Status = "Carry on. End on an empty item line (or the Save purchase button) saves.";
-            }, confirmEnterIsNo: true);
+            }, enterIsNo: true);
             return true;
         }
         if (k.Key == K.Char && k.Ctrl && k.Ch == 'D')
@@ -331,7 +331,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         if (box && k.Key == K.Enter)
         {
             // Open the item list rather than sitting on an empty box.
-            ShowList(_index.Search("", limit: 500));
+            ShowList(_index.Search("", take: 500));
             Status = Lines.Count == 0
                 ? "Item list: type to search, ↑↓ Enter to choose (or scan the barcode). F2 = new item."
                 : "Item list: type to search, ↑↓ Enter to choose. End = save the purchase · Ctrl+W = freight / paid now.";
@@ -418,7 +418,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
             }
             else Status = "Barcode not saved.";
             if (Current is not null) StartCell(cell);
-        }, confirmGivesWayToDigits: true);
+        }, givesWayToDigits: true);
     }
 
     private async Task AddAsync(IndexedProduct p)

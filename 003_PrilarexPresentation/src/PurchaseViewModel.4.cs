@@ -14,14 +14,14 @@ public sealed partial class PurchaseViewModel : ObservableObject
     private bool CommitCell(PurchaseLine l)
     {
         var t = CellText.Trim();
-        decimal n = Num(t);
+        decimal n = Num.D(t);
         // The figures that the supplier's typed tax was built on are captured here and compared
         // after the edit, to decide whether that tax still holds.
         var before = (l.Qty, l.Rate, l.Disc, l.Disc2, l.Gst);
         switch (Focus)
         {
         case PurchaseField.Unit:
-            var choices = new[] { l.BaseUnit }.Concat(l.Packs.Select(p => p.Unit));
+            var choices = new[] { l.BaseUnit }.Concat(l.Packs.Select(p => p.Name));
             var unit = choices
                 .FirstOrDefault(u => string.Equals(u, t, StringComparison.OrdinalIgnoreCase));
             if (unit == null) { Status = "Unit must be one of: " + string.Join(", ", choices) + ". Space cycles."; return false; }
@@ -33,7 +33,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 // A pack that is not found yields a default whose Factor is 0, so the fallback
                 // below treats the base unit as factor 1; for example, a rate of 120 per box of 12
                 // moved to the base unit becomes 10.
-                var into = l.Packs.FirstOrDefault(p => p.Unit == unit).Factor;
+                var into = l.Packs.FirstOrDefault(p => p.Name == unit).Each;
                 l.Rate = Rounding.UnitPrice(perUnit * (into > 0 ? into : 1));
             }
             l.Unit = unit;
@@ -175,7 +175,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 await Task.Delay(400, cts.Token);
                 // A cancelled delay throws before this line, so only the newest queued save
                 // reaches the store; failures are swallowed, so autosave never interrupts entry.
-                if (work) await _drafts.SaveAsync(_session, AutosaveKind, label, snap);
+                if (work) await _drafts.SaveAsync(_session, AutosaveKind, label, snap, held: false);
                 else await _drafts.ClearAutosaveAsync(_session, AutosaveKind);
             }
             catch (Exception) { }
@@ -188,7 +188,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         // it with an older snapshot.
         _autosaveCts?.Cancel();
         if (_drafts == null) return;
-        if (HasWork) await _drafts.SaveAsync(_session, AutosaveKind, "purchase", Snapshot());
+        if (HasWork) await _drafts.SaveAsync(_session, AutosaveKind, "purchase", Snapshot(), held: false);
         else await _drafts.ClearAutosaveAsync(_session, AutosaveKind);
     }
 
@@ -227,7 +227,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     public async Task LoadForModifyAsync(Guid docId)
     {
         var doc = _queries == null ? null : await _queries.LatestRevisionAsync(docId);
-        if (doc == null || doc.Type != DocType.Purchase || doc.Status != DocStatus.Committed)
+        if (doc == null || doc.Type != DocType.Purchase || doc.Status != DocStatus.Posted)
         { Status = "This purchase bill cannot be changed (it is cancelled or not a purchase)."; return; }
         Modifying = doc;
         // This also stops a later OfferRecoveryAsync call from loading an autosaved draft over the
@@ -236,7 +236,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         Heading = "CHANGE PURCHASE BILL " + doc.DocNo;
 
         // Only what was paid in money becomes Paid now; credit-note tenders are left out.
-        var paid = doc.Tenders.Where(x => x.Mode != TenderMode.CreditNote).Sum(x => x.Amount);
+        var paid = doc.Tenders.Where(x => x.Mode != TenderMode.Credit).Sum(x => x.Amount);
         var lines = doc.Lines.OrderBy(l => l.LineNo).ToList();
         var typed = SavedSupplierTax(doc, lines);
         await RestoreAsync(new Draft(
@@ -245,13 +245,16 @@ public sealed partial class PurchaseViewModel : ObservableObject
             doc.OtherCharges > 0 ? doc.OtherCharges.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "",
             paid > 0 ? paid.ToString("0.00", System.Globalization.CultureInfo.InvariantCulture) : "",
             Guid.NewGuid().ToString("N"),
+            // A saved line keeps no sale rate, supplier's item code or rate levels of its own: the
+            // item's current sale rate is shown, so none is changed unless typed, and null levels
+            // fall back to the item's own when restored.
             lines.Select((l, i) => new DraftLine(
-                l.ProductId, l.UnitName, l.BatchNo, l.Expiry?.ToString("dd-MM-yyyy") ?? "",
-                l.Qty, l.FreeQty, l.BasePrice, l.DiscountPercent, l.TaxRatePercent ?? 0,
-                l.Mrp, l.SalePrice, typed[i].SupplierItemCode,
-                typed[i].Tax, l.Discount2Percent,
-                typed[i].RateA, typed[i].RateB, typed[i].RateC, l.MfgDate)).ToList(),
-            doc.PriceMode == PriceMode.WithGst, doc.BillDiscount, BillTax: null));
+                l.ProductId, l.Unit, l.BatchNo, l.Expiry?.ToString("dd-MM-yyyy") ?? "",
+                l.Qty, l.FreeQty, l.UnitPrice, l.DiscountPercent, l.TaxRate,
+                l.Mrp, _index.Get(l.ProductId)?.SalePrice ?? 0m, "",
+                typed[i], l.Discount2Percent,
+                null, null, null, l.MfgDate is { } made ? Dates.Show(made) : "")).ToList(),
+            doc.PriceMode == PriceMode.TaxInclusive, doc.BillDiscount, BillTax: null));
         // The bill number already belongs to the document being changed, so the duplicate-number
         // check would refuse it if this flag were not set.
         _allowDuplicate = true;
@@ -305,7 +308,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         if (_lastRemoved is not { } r) { Status = "Nothing to put back."; return; }
         // The row is clamped to the end, because lines may have been removed since, which would
         // leave the old index out of range.
-        Lines.Insert(Math.Min(r.Row, Lines.Count), r.Line);
+        Lines.Insert(Math.Min(r.Index, Lines.Count), r.Line);
         _lastRemoved = null;
         Row = Lines.Count;
         Focus = PurchaseField.Item;
@@ -331,7 +334,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     /// <summary>Header and footer boxes, as against a line's cells.</summary>
     private static bool IsHeaderOrFooter(PurchaseField f) =>
         f is <= PurchaseField.Date or PurchaseField.Supplier or PurchaseField.BillNo or PurchaseField.BillDate
-            or PurchaseField.FreightBox or PurchaseField.Paid;
+            or PurchaseField.Freight or PurchaseField.PaidNow;
 
     /// <summary>Save: asked first, once there are items.</summary>
     public Task RequestSaveAsync()
@@ -402,12 +405,12 @@ public sealed partial class PurchaseViewModel : ObservableObject
         SupplierInvoiceDate = billDate,
         BusinessDate = date,
         AllowDuplicateInvoiceNo = _allowDuplicate,
-        OtherCharges = Num(Freight),
+        OtherCharges = Num.D(Freight),
         RatesIncludeGst = RatesIncludeGst,
         BillDiscountAmount = BillDiscount,
         SupplierTax = BillTax,
-        PaidNow = Num(PaidNow) > 0 ? [new TenderRequest(TenderMode.Cash, Num(PaidNow),
-            Verification: PaymentVerification.OfflineRecorded)] : [],
+        PaidNow = Num.D(PaidNow) > 0 ? [new TenderRequest(TenderMode.Cash, Num.D(PaidNow),
+            Verification: PaymentVerification.CashierConfirmed)] : [],
         Lines = Lines.Select(l => new PurchaseLineRequest
         {
             ProductId = l.ProductId, Unit = l.Unit, Qty = l.Qty, FreeQty = l.Free,

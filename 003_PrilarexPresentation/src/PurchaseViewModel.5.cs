@@ -6,7 +6,6 @@ using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
 using Prilarex.Data;
 using Prilarex.Data.Services;
-using Prilarex.Ports.Services;
 
 namespace Prilarex.Presentation;
 
@@ -21,8 +20,9 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     [ObservableProperty] private string _dateText;
 
-    [ObservableProperty] private string _supplierText;
+    [ObservableProperty] private string _supplierText = "";
 
+    /// <summary>The supplier chosen on the bill, or null while none is chosen.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SupplyText))]
     private Party? _supplier;
@@ -43,18 +43,26 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     [ObservableProperty] private bool _ratesIncludeGst;
 
+    /// <summary>
+    /// Whether the question about a supplier's bill file is open (Manual 8.53.11-12): the banner shows
+    /// it and the keys answer it.
+    /// </summary>
     [ObservableProperty] private bool _importOpen;
 
     [ObservableProperty] private int _importIndex;
 
-    [ObservableProperty] private string _importSummary;
+    [ObservableProperty] private string _importSummary = "";
 
+    /// <summary>The bill discount of the purchase, in rupees.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Total))]
     [NotifyPropertyChangedFor(nameof(BillDiscountText))]
     private decimal _billDiscount;
 
-    /// <summary>The bill's own tax figures, or none.</summary>
+    /// <summary>
+    /// The bill's own tax as printed on the supplier's bill (IGST in another state, CGST+SGST in
+    /// the shop's). Null keeps every line at its own rate.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(Total))]
     private TaxFigures? _billTax;
@@ -70,8 +78,9 @@ public sealed partial class PurchaseViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EditorOpen))]
     [NotifyPropertyChangedFor(nameof(EditorInfo))]
-    private int _row;
+    private int _row;                       // 0 = the pending item line, 1..n the saved ones
 
+    /// <summary>The pick list is open: suppliers, items, or the batches of an item.</summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(SupplierListOpen))]
     [NotifyPropertyChangedFor(nameof(ItemListOpen))]
@@ -79,15 +88,15 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     [ObservableProperty] private int _listIndex;
 
-    [ObservableProperty] private string _status;
+    [ObservableProperty] private string _status = "";
 
     [ObservableProperty] private bool _confirming;
 
-    [ObservableProperty] private string _heading;
+    [ObservableProperty] private string _heading = "PURCHASE BILL";
 
-    [ObservableProperty] private string _pickerDetail;
+    [ObservableProperty] private string _pickerDetail = "";
 
-    [ObservableProperty] private string _pickerTitle;
+    [ObservableProperty] private string _pickerTitle = "";
 
     #endregion
 

@@ -2,7 +2,6 @@ using System.Globalization;
 using System.Text.RegularExpressions;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Prilarex.Core;
-using Prilarex.Core.Entities;
 using Prilarex.Data.Services;
 using Prilarex.Data.Services.Purchases;
 using Prilarex.Data;

@@ -23,7 +23,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     /// Adds a row for the product, priced at its last purchase cost (per pack when it is
     /// bought in packs) and seeded from the chosen batch when there is one.
     /// </summary>
-    private async Task AddProductLineAsync(IndexedProduct p, MrpChoice? batch)
+    private async Task AddLineAsync(IndexedProduct p, MrpChoice? batch)
     {
         // The indexed entry supplies names, units and rates even when the catalog lookup returns
         // null; only the last cost and the A/B/C rates depend on the fetched product.

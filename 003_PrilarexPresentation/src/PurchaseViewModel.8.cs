@@ -31,7 +31,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
             bill = new MargInvoiceCsvReader().Read(path);
             // A GSTIN's first two characters are its state code. A shorter GSTIN gives "", so the
             // state is not taken from it.
-            match = await _purchases.MatchSupplierBillAsync(_session, new SupplierBillQuery(
+            match = await _purchases.MatchSupplierBillAsync(new SupplierBillQuery(
                 Supplier?.Id,
                 bill.SupplierGstin,
                 bill.SupplierPhone,
@@ -40,7 +40,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 bill.BillNo,
                 bill.Lines.Select(l => new SupplierBillItem(l.Barcode, l.ItemCode, l.Name)).ToList(),
                 bill.BillType == 'S' ? bill.PartyName : "",
-                bill.BillType == 'S' ? bill.PartyGstin : ""));
+                bill.BillType == 'S' ? bill.PartyGstin : ""), _session);
         }
         catch (PrilarexException e)
         {
@@ -53,7 +53,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
             return;
         }
 
-        if (match.Buyer == BuyerFound.SomeoneElse)
+        if (match.Buyer == BuyerFound.OtherGstin)
         {
             Status = $"This bill is made out to {bill.PartyName} (GSTIN {bill.PartyGstin}), not to your shop, so it is not imported. Ask the supplier for the bill made out to your shop.";
             return;
@@ -162,7 +162,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
             newItemOf[index] = at;
         }
 
-        var mode = bill.RatesIncludeGst ? PriceMode.Inclusive : PriceMode.Exclusive;
+        var mode = bill.RatesIncludeGst ? PriceMode.TaxInclusive : PriceMode.TaxExclusive;
         var notCharged = bill.NotChargedLines.ToHashSet();
         var discount = bill.Unexplained > 0m ? bill.Unexplained : 0m;
         var charges = bill.Unexplained < 0m ? -bill.Unexplained : 0m;
@@ -232,7 +232,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
             summary.Add($"The bill is from {bill.SupplierName}; it goes on {match.Supplier!.Name}, the supplier you chose.");
         }
 
-        var otherBuyerName = match.Buyer == BuyerFound.NameDiffers;
+        var otherBuyerName = match.Buyer == BuyerFound.OtherName;
         if (otherBuyerName)
         {
             summary.Add("The bill is made out to " + bill.PartyName + ", which is not your shop's name in Prilarex. Check it is your shop's bill before you accept it.");
@@ -316,6 +316,15 @@ public sealed partial class PurchaseViewModel : ObservableObject
         Status = ImportKeys;
     }
 
+    /// <summary>The billing engine's input for line <paramref name="i"/> of a supplier's bill, worked as <see cref="Fill"/>
+    /// will put it on the purchase: the bill's quantity, rate and GST, rate 0 on a line not charged, and the cess of the
+    /// matched item (none for an item still to be added).</summary>
+    private BillLineInput ImportLine(MargInvoiceLine l, int i, Guid?[] products, IReadOnlySet<int> notCharged)
+    {
+        var cess = products[i] is { } id && _index.Get(id) is { } p ? p.CessRate : 0m;
+        return PurchaseService.LineInput(l.Qty, notCharged.Contains(i) ? 0m : l.Rate, 0m, l.GstRate, cess);
+    }
+
     /// <summary>Re-reads the chosen supplier if it is the one given, and re-runs the supplier search when Supplier has focus.</summary>
     private async Task RefreshSupplierAsync(Guid id)
     {
@@ -357,7 +366,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     /// <summary>Puts a saved draft back on screen. A line whose item is no longer on the item master is left out, with the
     /// count in the status line.</summary>
-    private async Task Restore(Draft d)
+    private async Task RestoreAsync(Draft d)
     {
         // _restoring stays set for the whole restore and is cleared in finally even on failure.
         // The total is raised and the autosave queued only after it is cleared.

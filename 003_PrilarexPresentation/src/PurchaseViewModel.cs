@@ -13,29 +13,12 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     //  ---------------------------------------------------------------------------------------------
 
-    /// <summary>
-    /// Whether the question about a supplier's bill file is open (Manual 8.53.11-12): the banner shows
-    /// it and the keys answer it.
-    /// </summary>
-    [ObservableProperty] private bool _importOpen;
     public const string ImportKeys =
         "Y or PgDn = add them and fill the purchase (nothing is saved until End) · N or Esc = do not import";
-    [ObservableProperty] private int _importIndex;
-    [ObservableProperty] private bool _ratesIncludeGst;
-
-    /// <summary>The bill discount of the purchase, in rupees.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Total), nameof(BillDiscountText))]
-    private decimal _billDiscount;
     private ImportPlan? _plan;
 
     public const string MfgLabel = "Mfg date";
     private IndexedProduct? _choosing;
-    /// <summary>
-    /// The bill's own tax as printed on the supplier's bill (IGST in another state, CGST+SGST in
-    /// the shop's). Null keeps every line at its own rate.
-    /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(Total))]
-    private TaxFigures? _billTax;
 
     private readonly PurchaseService _purchases;
     private readonly CatalogService _catalog;
@@ -46,21 +29,6 @@ public sealed partial class PurchaseViewModel : ObservableObject
 
     //  ---------------------------------------------------------------------------------------------
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(EditorOpen), nameof(EditorInfo), nameof(SupplierListOpen), nameof(ItemListOpen))]
-    private PurchaseField _focus;
-    [ObservableProperty] private string _dateText;
-
-    /// <summary>The supplier chosen on the bill, or null while none is chosen.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(SupplyText))]
-    private Party? _supplier;
-
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(EditorOpen), nameof(EditorInfo))]
-    private int _row;                       // 0 = the pending item line, 1..n the saved ones
-    /// <summary>The pick list is open: suppliers, items, or the batches of an item.</summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(SupplierListOpen), nameof(ItemListOpen))]
-    private bool _listOpen;
-    [ObservableProperty] private int _listIndex;
-    [ObservableProperty] private bool _confirming;
     private bool _allowDuplicate;
     private Func<char, Task>? _confirm;
 
@@ -483,6 +451,17 @@ public sealed partial class PurchaseViewModel : ObservableObject
         catch (Exception e) when (e is PrilarexException or IOException or Microsoft.Data.Sqlite.SqliteException) { return ""; }
     }
 
+    /// <summary>The words to add to a closing message when the money paid now has left cash in hand (with
+    /// <paramref name="bank"/>, the bank account) below zero in the books; empty when nothing was paid now or the
+    /// account stands at zero or above.</summary>
+    private async Task<string> NoteAsync(bool bank)
+    {
+        // A purchase left wholly on the supplier's account moves no money, so there is nothing to note.
+        if (Num.D(PaidNow) <= 0) return "";
+        var notice = await MoneyNotice.AfterSaveAsync(_queries, MoneyNotice.From(bank ? TenderMode.Bank : TenderMode.Cash));
+        return notice is null ? "" : " " + notice;
+    }
+
     /// <summary>The batches of a batched item that carry stock, with a new batch first, when they are at more than one MRP; null otherwise (Manual 8.52.21).</summary>
     private async Task<List<object>?> MrpChoicesAsync(IndexedProduct p)
     {
@@ -539,23 +518,23 @@ public sealed partial class PurchaseViewModel : ObservableObject
     }
 
     /// <summary>CENTRAL when the supplier is in another state, LOCAL in the shop's own; empty while no supplier is chosen.</summary>
-    public string SupplyText => Supplier is null ? "" : Supply == Prilarex.Core.SupplyType.CentralGst ? "CENTRAL" : "LOCAL";
+    public string SupplyText => Supplier is null ? "" : Supply == Prilarex.Core.SupplyType.InterState ? "CENTRAL" : "LOCAL";
 
     //  ---------------------------------------------------------------------------------------------
 
     private SupplyType Supply => PurchaseService.SupplyFrom(StoreStateCode, Supplier?.StateCode ?? "");
 
     /// <summary>Whether the lines' rates include tax, to work the tax columns.</summary>
-    private PriceMode Mode => RatesIncludeGst ? PriceMode.TaxIncluded : PriceMode.TaxExcluded;
+    private PriceMode Mode => RatesIncludeGst ? PriceMode.TaxInclusive : PriceMode.TaxExclusive;
 
     /// <summary>The tax columns of a line: IGST from another state, CGST and SGST in the shop's own, with cess either way.</summary>
     private IReadOnlyList<PurchaseField> LineTaxFields =>
-        Supply == SupplyType.CentralGst
+        Supply == SupplyType.InterState
             ? new[] { PurchaseField.Igst, PurchaseField.Cess }
             : new[] { PurchaseField.Cgst, PurchaseField.Sgst, PurchaseField.Cess };
 
     private IReadOnlyList<PurchaseField> BillTaxFields =>
-        Supply == SupplyType.CentralGst
+        Supply == SupplyType.InterState
             ? new[] { PurchaseField.BillIgst, PurchaseField.BillCess }
             : new[] { PurchaseField.BillCgst, PurchaseField.BillSgst, PurchaseField.BillCess };
 
@@ -606,7 +585,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         get
         {
             var (_, items) = WorkedAll();
-            var figures = Supply == SupplyType.CentralGst
+            var figures = Supply == SupplyType.InterState
                 ? $"IGST ₹{Inv.Inr(items.Igst)}"
                 : $"CGST ₹{Inv.Inr(items.Cgst)}, SGST ₹{Inv.Inr(items.Sgst)}";
             return $"The items come to {figures}" + (items.Cess != 0 ? $", cess ₹{Inv.Inr(items.Cess)}" : "") +

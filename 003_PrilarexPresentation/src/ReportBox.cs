@@ -12,10 +12,13 @@ public enum ReportBoxKind
     /// <summary>Any other stock report.</summary>
     Options,
 }
+// Another version of BoxButton: ReportMenu.cs holds the one the report screen reads (Caption).
+#if false
 /// <summary>One button of a Custom Report Options screen.</summary>
 /// <param name="Key">The button's key letter.</param>
 /// <param name="Label">E.g. <c>"Ledger"</c>, <c>"Ok"</c>.</param>
 public sealed record BoxButton(char Key, string Label);
+#endif
 /// <summary>A Report Parameters screen: its entries, its
 /// <see cref="From"/>/<see cref="To"/> pair and the buttons for its kind.</summary>
 public sealed partial class ReportBox(

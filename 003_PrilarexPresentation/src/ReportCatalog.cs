@@ -1,5 +1,7 @@
 namespace Prilarex.Presentation;
 
+// Another version of OptionChoice and ReportOption: ReportMenu.cs holds the ones every caller fits.
+#if false
 /// <summary>One entry of a Custom Report item's pick list: a <paramref name="Name"/>
 /// shown beside the box and an optional <paramref name="Description"/> shown after it.</summary>
 /// <param name="Value">What the field receives when the entry is picked.</param>
@@ -12,6 +14,7 @@ public sealed record OptionChoice(string Name, string Description, string Value)
 /// <summary>One entry of a Custom Report's item list: its option name, its report,
 /// and optionally a pick list of suggested entries.</summary>
 public sealed record ReportOption(string Name, ReportOptions Reports, IReadOnlyList<OptionChoice>? Choices = null);
+#endif
 /// <summary>A Custom Report item's name and its Options:
 /// <paramref name="Title"/> is the caption beside the item's box and
 /// <paramref name="Fields"/> the entries offered, in order.</summary>

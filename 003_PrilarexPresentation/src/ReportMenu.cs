@@ -6,7 +6,7 @@ namespace Prilarex.Presentation;
 /// <param name="Label">The line on the menu, tallied with the caption on the found Ctrl+F menu (W1 whole, P2 party wise).</param>
 /// <param name="Screen">The key the front end's dialog registry knows.</param>
 /// <param name="MinRole">The least role that sees the line: item wise sales is the administrator's alone (B-64: Operators have no working item report).</param>
-public sealed record ReportMenuItem(string Keys, string Label, string Screen, UserRole MinRole = UserRole.Operator);
+public sealed record ReportMenuItem(string Keys, string Label, string Screen, UserRole MinRole = UserRole.Cashier);
 /// <summary>
 /// One of the report menus (outstandings; entry books; analytics; collections; auditor). Each is reachable at any time with the ALT+Function key printed with it,
 /// the same one from whatever screen the user is on, so reports are not walked to through the structure tree; the structure keeps its own lines to the same screens,
@@ -58,7 +58,7 @@ public static class ReportMenus
         new("P1", "Party wise sales", "report:sum.party"),
         new("C2", "Company wise sales", "report:sum.company"),
         // B-64: the administrator's alone.
-        new("I3", "Item wise sales", "report:items", UserRole.Administrator),
+        new("I3", "Item wise sales", "report:items", UserRole.Owner),
         new("O4", "Operator wise sales", "report:sum.operator"),
     ]);
     /// <summary>Collections.</summary>
@@ -70,7 +70,7 @@ public static class ReportMenus
     /// <summary>The auditor's reports: the unchecked vouchers (what has to be looked at to release them) and the cash ones above a sum.</summary>
     public static readonly ReportMenu Auditor = new("auditor", "Auditor reports",
     [
-        new("U1", "Unchecked vouchers", "unchecked", UserRole.Auditor),
+        new("U1", "Unchecked vouchers", "unchecked", UserRole.Manager),
         new("C2", "Cash transaction above", "report:cash.above"),
         new("P3", "Party cash receipt", "report:cash.party"),
         new("S4", "Supplier cash payment", "report:cash.supplier"),

@@ -938,7 +938,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
             case K.F6:
                 await GoAsync(GstReports.Drill(
                     Data.Services.GstLevel.Register(Data.Services.GstSide.Sales,
-                        Data.Services.TaxRegisterFormat.Detail, Data.Services.GstBuyers.All,
+                        Data.Services.TaxRegisterFormat.A, Data.Services.GstBuyers.All,
                         from, to, null)));
                 return true;
             case K.F7:

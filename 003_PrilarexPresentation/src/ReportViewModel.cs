@@ -195,11 +195,11 @@ public sealed partial class ReportViewModel(AppServices app) : ObservableObject
             if (level.Party is not null) { Status = "This register is for one party. Esc back to the parties, then F6."; return true; }
             // F6 on a tax register flips to the other register by key rather than by argument, so
             // the argument carries over with its format and buyers.
-            shown = level.Side == GstSide.Sold ? "gst-purchases" : "gst-sales";
+            shown = level.Side == GstSide.Sales ? "gst-purchases" : "gst-sales";
         }
         else if (Key is "gst-registers" or "gst-rate" or "gst-rate-month" or "gst-hsn")
         {
-            words = GstReports.With(Arg, "side", GstReports.SideOf(Arg) == GstSide.Sold ? "purchases" : null);
+            words = GstReports.With(Arg, "side", GstReports.SideOf(Arg) == GstSide.Sales ? "purchases" : null);
         }
         else if (Key == "gst-hub") return false;
         else
@@ -442,7 +442,7 @@ public sealed partial class ReportViewModel(AppServices app) : ObservableObject
             table.Rows.Add(new ReportRow(
                 [r.DrillDocId is { } id && _ticks.ContainsKey(id) ? "✓" : "", .. r.Cells],
                 r.DrillDocId, DrillPartyId: r.DrillDocId is null ? r.DrillPartyId : null,
-                Narration: r.Cells.Length > 3 ? r.Cells[3] as string ?? "" : ""));
+                Note: r.Cells.Length > 3 ? r.Cells[3] as string ?? "" : ""));
         return table;
     }
 
@@ -668,7 +668,7 @@ public sealed partial class ReportViewModel(AppServices app) : ObservableObject
             "ledger.monthly" => LedgerView.Monthly,
             "ledger.daily" => LedgerView.Daily,
             "ledger.summary" => LedgerView.Summary,
-            _ => LedgerView.Transactions,
+            _ => LedgerView.Ledger,
         };
         // A rate argument reads the rate ledger; anything else reads the account, narrowed to the
         // party where one is given.

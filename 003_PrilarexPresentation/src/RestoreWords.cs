@@ -117,7 +117,7 @@ public static class RestoreWords
         // Full even when the exception looked like a plain I/O error.
         var diskFull = e is IOException { HResult: HandleDiskFull or DiskFull or NoSpace }
             || e is SqliteException { SqliteErrorCode: SqliteFull }
-            || disk?.Check().Level == DiskLevel.Full;
+            || disk?.Check().level == DiskLevel.Full;
         if (diskFull)
         {
             // Room(0) is asked only for the volume name and free space; without it the message

@@ -160,7 +160,7 @@ public sealed partial class ReturnViewModel : ObservableObject
             SetParty(await queries.PartyAsync(pid));
             // The refund goes to the customer's account by default only outside a bill. Inside
             // one, the mode is ignored and cash is sent.
-            if (!InBill) RefundMode = TenderMode.Account; // default refund to the credit account
+            if (!InBill) RefundMode = TenderMode.Credit; // default refund to the credit account
         }
         Row = 0; OnFree = false; Focus = ReturnField.Grid;
         // Raised by hand because the setter does not notify when Row is already 0. Setting Row
@@ -346,7 +346,7 @@ public sealed partial class ReturnViewModel : ObservableObject
             case ReturnField.Reason:
                 // End with Ctrl, Alt or Shift counts as an ordinary key here. Only a plain End
                 // saves.
-                if (k.Key != K.End || k.Mods != Modifiers.None)
+                if (k.Key != K.End || k.Mods != Mods.None)
                 {
                     if (k.Key == K.Enter)
                     {
@@ -369,7 +369,7 @@ public sealed partial class ReturnViewModel : ObservableObject
                     TenderMode? picked = char.ToUpperInvariant(k.Ch) switch
                     {
                         'C' => TenderMode.Cash, 'U' => TenderMode.Upi,
-                        'K' => TenderMode.Card, 'A' => TenderMode.Account, _ => null,
+                        'K' => TenderMode.Card, 'A' => TenderMode.Credit, _ => null,
                     };
                     // Inside a bill, every refund key leaves the mode at cash. UPI, card and
                     // account only explain where to go instead.
@@ -379,7 +379,7 @@ public sealed partial class ReturnViewModel : ObservableObject
                     {
                         // An account refund needs a customer. A bill without one can only be
                         // refunded by cash, UPI or card.
-                        if (m == TenderMode.Account && Party is null) { Status = "Cash bill: refund in cash, UPI or card."; return true; }
+                        if (m == TenderMode.Credit && Party is null) { Status = "Cash bill: refund in cash, UPI or card."; return true; }
                         RefundMode = m;
                         Status = $"Refund by {TenderNames.Name(m)}. End = save.";
                     }
@@ -493,7 +493,7 @@ public sealed partial class ReturnViewModel : ObservableObject
                 }
                 break;
             case K.Enter: return ToReason();
-            case K.End when k.Mods == Modifiers.None:
+            case K.End when k.Mods == Mods.None:
                 // Saving from the grid needs at least one marked line and a reason. A blank reason
                 // sends focus to the reason box instead of saving.
                 if (Lines.All(static l => !l.Marked)) { Status = NothingMarked; return true; }
@@ -511,7 +511,7 @@ public sealed partial class ReturnViewModel : ObservableObject
         if (Bill is null) { Status = "Choose the bill first."; return; }
         try
         {
-            Result = await sales.PostReturnAsync(session, new SaleReturnRequest
+            Result = await sales.ReturnAsync(session, new SaleReturnRequest
             {
                 IdempotencyKey = _key, OriginalDocId = Bill.Id,
                 RefundMode = InBill ? TenderMode.Cash : RefundMode, Reason = Reason.Trim(),

@@ -2,8 +2,10 @@ using System.Collections.Generic;
 using CommunityToolkit.Mvvm.ComponentModel;
 namespace Prilarex.Presentation;
 
+#if false // A repeat: the same SaveAnswer stands in Models.cs.
 /// <summary>Where the cursor rests in the dialog.</summary>
 public enum SaveAnswer { No, Yes, Quit }
+#endif
 
 public sealed partial class SaveChangesPrompt :ObservableObject
 {

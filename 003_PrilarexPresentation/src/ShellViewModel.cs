@@ -247,7 +247,7 @@ public sealed partial class ShellViewModel : ObservableObject
                 // The backup reminder is asked for only when the licence status calls for it.
                 var backup = OnlineBackupWords.Reminds(status)
                     ? await BackupReminderAsync() : null;
-                var trouble = status.State == LicenceState.ServerUnreachable
+                var trouble = status.State == LicenceState.Licensed
                     ? await OnlineBackupWords.TroubleAsync(App) : null;
                 // Null parts are dropped and the rest joined with a middle dot; with none the band
                 // is hidden.
@@ -378,7 +378,7 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         // Operator and up see every change that came due today; lower roles see only those this
         // counter applied.
-        var seen = _gstToday.Where(n => s.IsAtLeast(UserRole.Operator) || _gstHere.Contains(n.ScheduleId)).ToList();
+        var seen = _gstToday.Where(n => s.IsAtLeast(UserRole.Cashier) || _gstHere.Contains(n.ScheduleId)).ToList();
         return seen.Count == 0 ? null : string.Join(" ", seen.Select(n => n.Words));
     }
 
@@ -398,7 +398,7 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Suppliers", "parties-s"),
             new("Ledgers / Accounts", "ledgers", MinRole: UserRole.Manager),
             new("Account groups", "groups", MinRole: UserRole.Manager),
-            new("Schemes (buy X get Y)", "schemes", MinRole: UserRole.Operator),
+            new("Schemes (buy X get Y)", "schemes", MinRole: UserRole.Cashier),
             new("Barcode labels", "labels"),
             new("Opening stock & balances", "opening", MinRole: UserRole.Manager),
             new("Users & PINs", "users", MinRole: UserRole.Manager),
@@ -411,7 +411,7 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Operator login history", "logins", MinRole: UserRole.Manager),
             new("Operator powers", "powers", MinRole: UserRole.Manager),
             new("Item GST% / HSN updation", "gst-bulk", MinRole: UserRole.Manager),
-            new("Party GST No. / State", "party-gst", MinRole: UserRole.Operator)
+            new("Party GST No. / State", "party-gst", MinRole: UserRole.Cashier)
         }),
         new("Transactions", new MenuEntry[]
         {
@@ -422,30 +422,30 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Counter Challan", "counter-challan", HotKey: "Alt+Ins"),
             new("Challans to bill", "challans"),
             new("Sale Return (credit note)", "return"),
-            new("Purchase Bill", "purchase", MinRole: UserRole.Operator, HotKey: "Alt+P"),
-            new("Change a purchase bill", "purchaselist:modify", MinRole: UserRole.Operator),
-            new("Purchase Return (debit note)", "purchase-return", MinRole: UserRole.Operator),
+            new("Purchase Bill", "purchase", MinRole: UserRole.Cashier, HotKey: "Alt+P"),
+            new("Change a purchase bill", "purchaselist:modify", MinRole: UserRole.Cashier),
+            new("Purchase Return (debit note)", "purchase-return", MinRole: UserRole.Cashier),
             new("Held bills", "held"),
-            new("Stock adjustment", "stock", MinRole: UserRole.Operator),
-            new("Physical stock count", "count", MinRole: UserRole.Operator),
+            new("Stock adjustment", "stock", MinRole: UserRole.Cashier),
+            new("Physical stock count", "count", MinRole: UserRole.Cashier),
             new("Home delivery orders", "deliveries"),
         }),
         new("Accounts", new MenuEntry[]
         {
             new("Receipt (from customer)", "receipt", HotKey: "Alt+U"),
-            new("Payment (to supplier)", "payment", MinRole: UserRole.Operator),
+            new("Payment (to supplier)", "payment", MinRole: UserRole.Cashier),
             new("Expense", "expense"),
-            new("Cash / bank transfer", "contra", MinRole: UserRole.Operator),
+            new("Cash / bank transfer", "contra", MinRole: UserRole.Cashier),
             new("Journal voucher", "journal", MinRole: UserRole.Manager),
             new("All vouchers", "vouchers", HotKey: "Alt+V"),
-            new("Bank statement & reconciliation", "bank", MinRole: UserRole.Operator),
-            new("Single entry (cash & bank)", "single-entry", MinRole: UserRole.Operator),
+            new("Bank statement & reconciliation", "bank", MinRole: UserRole.Cashier),
+            new("Single entry (cash & bank)", "single-entry", MinRole: UserRole.Cashier),
             new("Shift in shortage", "shift-shortage", MinRole: UserRole.Manager),
             new("Standard narration", "narration", MinRole: UserRole.Manager, HotKey: "Ctrl+F12"),
-            new("Debit note", "debit-note", MinRole: UserRole.Operator),
-            new("Credit note", "credit-note", MinRole: UserRole.Operator),
-            new("GST payment", "gst-payment", MinRole: UserRole.Operator),
-            new("GST refund", "gst-refund", MinRole: UserRole.Operator),
+            new("Debit note", "debit-note", MinRole: UserRole.Cashier),
+            new("Credit note", "credit-note", MinRole: UserRole.Cashier),
+            new("GST payment", "gst-payment", MinRole: UserRole.Cashier),
+            new("GST refund", "gst-refund", MinRole: UserRole.Cashier),
         }),
         new("Books", new MenuEntry[]
         {
@@ -460,10 +460,10 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Debtors outstanding", "report:custdues"),
             new("Creditors outstanding", "report:supdues"),
             new("Outstandings", "menu:outstandings", HotKey: "Alt+O"),
-            new("Analytical summaries", "menu:analytics", MinRole: UserRole.Operator),
-            new("Collection reports", "menu:collections", MinRole: UserRole.Operator),
-            new("UPI collection", "report:upi", MinRole: UserRole.Operator),
-            new("Duties & Taxes", "gst-duties", MinRole: UserRole.Operator),
+            new("Analytical summaries", "menu:analytics", MinRole: UserRole.Cashier),
+            new("Collection reports", "menu:collections", MinRole: UserRole.Cashier),
+            new("UPI collection", "report:upi", MinRole: UserRole.Cashier),
+            new("Duties & Taxes", "gst-duties", MinRole: UserRole.Cashier),
         }),
         new("Stocks", new MenuEntry[]
         {
@@ -476,7 +476,7 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Stock Status", "report:stockstatus"),
             new("Stock & Sales Analysis", "report:stocksales"),
             new("Item Day Book", "report:itemdaybook"),
-            new("Today's Gross Profit", "report:grossprofit", MinRole: UserRole.Operator),
+            new("Today's Gross Profit", "report:grossprofit", MinRole: UserRole.Cashier),
             new("Stock by MRP", "report:stockbymrp"),
             new("Old MRP stock", "report:oldmrp"),
         }),
@@ -485,12 +485,12 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Daily sales", "report:daily"),
             new("Mode of payment report", "report:paymodes"),
             new("Sale returns", "report:returns"),
-            new("Day closing", "dayclose", MinRole: UserRole.Operator),
+            new("Day closing", "dayclose", MinRole: UserRole.Cashier),
         }),
         new("Reports", new MenuEntry[]
         {
-            new("Item-wise sales & margin", "report:items", MinRole: UserRole.Operator),
-            new("Category-wise", "report:categories", MinRole: UserRole.Operator),
+            new("Item-wise sales & margin", "report:items", MinRole: UserRole.Cashier),
+            new("Category-wise", "report:categories", MinRole: UserRole.Cashier),
             new("Audit log", "report:audit", MinRole: UserRole.Manager),
             new("Cut-over reconciliation", "report:cutover", MinRole: UserRole.Manager)
         }),
@@ -502,32 +502,32 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Profit & loss (by group)", "statement:pl", MinRole: UserRole.Manager),
             new("Trial balance (by group)", "statement:tb", MinRole: UserRole.Manager),
             new("Opening balances", "statement:opening", MinRole: UserRole.Manager),
-            new("Auditor reports", "menu:auditor", MinRole: UserRole.Operator),
+            new("Auditor reports", "menu:auditor", MinRole: UserRole.Cashier),
             new("Unchecked vouchers", "unchecked", MinRole: UserRole.Manager)
         }),
         new("GST", new MenuEntry[]
         {
-            new("GST summary (sales & purchase)", "report:gst", MinRole: UserRole.Operator),
-            new("GSTR-1 (sales)", "gstr1", MinRole: UserRole.Operator),
-            new("GSTR-3B", "gstr3b", MinRole: UserRole.Operator),
-            new("GSTR-2 (purchases & 2B match)", "gstr2", MinRole: UserRole.Operator),
+            new("GST summary (sales & purchase)", "report:gst", MinRole: UserRole.Cashier),
+            new("GSTR-1 (sales)", "gstr1", MinRole: UserRole.Cashier),
+            new("GSTR-3B", "gstr3b", MinRole: UserRole.Cashier),
+            new("GSTR-2 (purchases & 2B match)", "gstr2", MinRole: UserRole.Cashier),
             new("e-Invoice / e-Way bill status", "einvoice", MinRole: UserRole.Manager),
-            new("GST Register & Returns", "gst-hub", MinRole: UserRole.Operator),
-            new("Tax Registers & Summaries", "gst-registers", MinRole: UserRole.Operator),
-            new("Internal Audit (GST checks)", "gst-checks", MinRole: UserRole.Operator),
-            new("GST Tax Rates", "gst-rates", MinRole: UserRole.Operator),
-            new("Misc. GST Returns (CMP-08, GSTR-4)", "gst-misc", MinRole: UserRole.Operator),
-            new("GSTR Settings", "gst-settings", MinRole: UserRole.Operator)
+            new("GST Register & Returns", "gst-hub", MinRole: UserRole.Cashier),
+            new("Tax Registers & Summaries", "gst-registers", MinRole: UserRole.Cashier),
+            new("Internal Audit (GST checks)", "gst-checks", MinRole: UserRole.Cashier),
+            new("GST Tax Rates", "gst-rates", MinRole: UserRole.Cashier),
+            new("Misc. GST Returns (CMP-08, GSTR-4)", "gst-misc", MinRole: UserRole.Cashier),
+            new("GSTR Settings", "gst-settings", MinRole: UserRole.Cashier)
         }),
         new("Utilities", new MenuEntry[]
         {
             new("Backup now", "backup"),
             new("Restore backup", "restore", MinRole: UserRole.Manager),
-            new("Printer setup", "printer", MinRole: UserRole.Operator, HotKey: "Ctrl+F11"),
+            new("Printer setup", "printer", MinRole: UserRole.Cashier, HotKey: "Ctrl+F11"),
             new("Connect to Melrotro (WhatsApp)", "connect", MinRole: UserRole.Manager),
             new("Data Import / Export", "import", MinRole: UserRole.Manager),
             new("Advanced support", "support", MinRole: UserRole.Manager),
-            new("Licence information", "licence-info", MinRole: UserRole.Operator),
+            new("Licence information", "licence-info", MinRole: UserRole.Cashier),
             new("Operator logbook", "logbook", MinRole: UserRole.Manager)
         }),
         new("Help & Shortcuts", new MenuEntry[]
@@ -536,13 +536,13 @@ public sealed partial class ShellViewModel : ObservableObject
             new("Change Financial Year", "year"),
             new("Change User", "logout", HotKey: "Ctrl+U"),
             new("Counter Challan", "counter-challan", HotKey: "Alt+Ins"),
-            new("Data Entry (bill profit)", "billprofit", MinRole: UserRole.Operator, HotKey: "Ctrl+F7"),
+            new("Data Entry (bill profit)", "billprofit", MinRole: UserRole.Cashier, HotKey: "Ctrl+F7"),
             new("Modify Bill", "billlist", HotKey: "Ctrl+F3"),
             new("Bill-Adjustments", "billstatus", HotKey: "Ctrl+F9"),
             new("Party List (every ledger)", "partylist", HotKey: "Ctrl+L"),
             new("Calendar", "calendar", HotKey: "Ctrl+F10"),
             new("Calculator", "calculator", HotKey: "F12"),
-            new("Printer Setup", "printer", MinRole: UserRole.Operator, HotKey: "Ctrl+F11"),
+            new("Printer Setup", "printer", MinRole: UserRole.Cashier, HotKey: "Ctrl+F11"),
             new("Switch Over", "switchover", HotKey: "Ctrl+J"),
             new("Standard narration", "narration", MinRole: UserRole.Manager, HotKey: "Ctrl+F12"),
             new("Change Language", "language"),
@@ -561,15 +561,15 @@ public sealed partial class ShellViewModel : ObservableObject
     {
         new("New sale bill", "sale", HotKey: "Alt+N"),
         new("Change a saved bill", "billlist:modify"),
-        new("Purchase bill", "purchase", MinRole: UserRole.Operator, HotKey: "Alt+P"),
-        new("Change a purchase bill", "purchaselist:modify", MinRole: UserRole.Operator),
+        new("Purchase bill", "purchase", MinRole: UserRole.Cashier, HotKey: "Alt+P"),
+        new("Change a purchase bill", "purchaselist:modify", MinRole: UserRole.Cashier),
         new("Money received", "receipt", HotKey: "Alt+U"),
-        new("Money paid", "payment", MinRole: UserRole.Operator),
+        new("Money paid", "payment", MinRole: UserRole.Cashier),
         new("Cash and bank book", "report:cashbook"),
         new("Party khata (ledger)", "ledger"),
         new("Dues to collect", "report:custdues"),
         new("Stock in hand", "stock-report"),
-        new("Item sales and margin", "report:items", MinRole: UserRole.Operator),
+        new("Item sales and margin", "report:items", MinRole: UserRole.Cashier),
         new("Items to reorder", "report:lowstock"),
         new("Sale register", "report:salereg"),
         new("Today's sales summary", "report:daily"),

@@ -42,7 +42,7 @@ public sealed partial class ShopDetailsViewModel : ObservableObject
         this.session = session;
         // Fields start empty, never null, so bindings and Trim calls work before LoadAsync runs.
         _name = ""; _address = ""; _phone = ""; _gstin = ""; _stateCode = ""; _status = "";
-        Regimes = [TaxRegime.Gst, TaxRegime.Exempt, TaxRegime.Unregistered];
+        Regimes = [TaxRegime.Regular, TaxRegime.Composition, TaxRegime.Unregistered];
         Missing = "";
         _email = ""; _drugLicenceNo = ""; _drugLicenceExpiry = ""; _foodLicenceNo = ""; _foodLicenceExpiry = "";
         _jurisdiction = "";
@@ -50,7 +50,7 @@ public sealed partial class ShopDetailsViewModel : ObservableObject
 
     public async Task LoadAsync()
     {
-        var store = (await app.Setup.ContextAsync()).Shop;
+        var store = (await app.Setup.ContextAsync()).Store;
         Name = store.Name;
         Address = store.Address;
         Phone = store.Phone;
@@ -94,7 +94,7 @@ public sealed partial class ShopDetailsViewModel : ObservableObject
             StateCode = store.StateCode;
             var change = _saved != store.Regime
                 ? $"Saved. From the next bill the shop is {store.Regime}: " +
-                  (store.Regime == TaxRegime.Gst ? "bills are TAX INVOICEs with GST." : "bills are BILLs OF SUPPLY with no GST.")
+                  (store.Regime == TaxRegime.Regular ? "bills are TAX INVOICEs with GST." : "bills are BILLs OF SUPPLY with no GST.")
                 : "Saved. The next bill prints these details.";
             // The Modify Bill line is built from the old _saved, so _saved must only be updated
             // after this line or the change would never be reported.

@@ -119,13 +119,13 @@ public sealed partial class StatementViewModel : ObservableObject
             // date, otherwise the group is taken as at To alone; a "group" kind with no stored
             // group falls through to the other reports.
             Statement s = this.Kind == "tb" ? await stm.TrialBalanceAsync(to, this.Detailed, this.BalanceOnly)
-                : this.Kind == "opening" ? await stm.BalanceSheetAsync(to, this.Detailed, this.BalanceOnly, opening: true)
+                : this.Kind == "opening" ? await stm.BalanceSheetAsync(to, this.Detailed, this.BalanceOnly, openingOnly: true)
                 : this.Kind == "group" && this._group is Guid gid
                     ? await stm.GroupAsync(gid, this._groupFromPl ? from : null, to, this._groupOpening, this.BalanceOnly)
                     : this.Kind == "pl" ? await stm.ProfitAndLossAsync(from, to, this.Detailed, this.BalanceOnly)
                     : await stm.BalanceSheetAsync(to, this.Detailed, this.BalanceOnly);
             this.Statement = s;
-            this.LeftRows = StatementViewModel.Cells(s.Left, twoColumns: s.Kind is StatementKind.Tb or StatementKind.Group);
+            this.LeftRows = StatementViewModel.Cells(s.Left, twoColumns: s.Kind is StatementKind.TrialBalance or StatementKind.Group);
             this.RightRows = StatementViewModel.Cells(s.Right, twoColumns: false);
             // One-column reports (tb and group) show only the left rows, so the side is forced
             // back to 0 or Rows would point at an empty right column.
@@ -294,7 +294,7 @@ public sealed partial class StatementViewModel : ObservableObject
         }
         // The balance sheet's profit or loss line opens P&L for the year holding To, which resets
         // From to that year's start.
-        if (row.Line == StatementLine.ProfitLoss && this.Kind == "bs")
+        if (row.Line == StatementLine.Profit && this.Kind == "bs")
         {
             this.Push();
             this.Kind = "pl";

@@ -83,7 +83,7 @@ public sealed partial class StockAdjustViewModel : ObservableObject
                 Guid.NewGuid().ToString("N"),
                 counted is null ? Reason : AdjustmentReason.Count,
                 [new AdjustmentLine(Product.Id, counted is null ? change : null, counted,
-                    LotId: Lot?.Id)],
+                    BatchId: Lot?.Id)],
                 Narration, approval));
             // The index is reloaded after posting so searches and on-hand figures reflect the new
             // stock.

@@ -47,7 +47,7 @@ public sealed partial class SupportViewModel : ObservableObject
                 return "";
             }
             string folder = "Data folder: " + _app.Paths.DataDir;
-            if (status.State == SyncState.Off)
+            if (status.State == SyncState.NotConfigured)
             {
                 return "Online connection: not connected to Melrotro. Bills are saved on this computer only; nothing is uploaded.\n" + folder;
             }
@@ -84,12 +84,12 @@ public sealed partial class SupportViewModel : ObservableObject
 
     private static string StateWords(SyncStatus x) => x.State switch
     {
-        SyncState.Idle => "connected.",
-        SyncState.WaitingForNetwork => "connected, waiting for the internet. Bills are saved on this computer and go up when it is back.",
-        SyncState.AttentionNeeded => "needs attention: this computer's connection was cancelled. Connect again (Utilities › Connect to Melrotro (WhatsApp)).",
+        SyncState.Ok => "connected.",
+        SyncState.Offline => "connected, waiting for the internet. Bills are saved on this computer and go up when it is back.",
+        SyncState.NeedsPairing => "needs attention: this computer's connection was cancelled. Connect again (Utilities › Connect to Melrotro (WhatsApp)).",
         SyncState.Recovering => "connected, checking the online copy.",
-        SyncState.Moved => "paused: this computer was moved or restored. The owner signs in once to link it.",
-        SyncState.Reset => "stopped: this shop was restored on another computer. Bills already saved here are safe.",
+        SyncState.Paused => "paused: this computer was moved or restored. The owner signs in once to link it.",
+        SyncState.MovedAway => "stopped: this shop was restored on another computer. Bills already saved here are safe.",
         _ => "connected, the last upload did not finish. It is tried again by itself.",
     };
 
@@ -184,7 +184,7 @@ public sealed partial class SupportViewModel : ObservableObject
     /// the internet. Bills are…" becomes "connected, waiting for the internet". "connected." has no
     /// ". " to split on, so TrimEnd alone turns it into "connected".
     /// </summary>
-    private static string ShortWords(SyncStatus x) => x.State == SyncState.Off
+    private static string ShortWords(SyncStatus x) => x.State == SyncState.NotConfigured
         ? "not connected to Melrotro"
         : StateWords(x).Split(". ")[0].TrimEnd('.');
 
@@ -518,7 +518,7 @@ public sealed partial class SupportViewModel : ObservableObject
         IntegrityReport report = await _app.Queries.IntegrityAsync(_session);
         // Reads a fresh status instead of the cached Sync. The upload backlog is mentioned only
         // when the online connection is not Off.
-        string backlog = (await _app.Sync.StatusAsync()).State != SyncState.Off
+        string backlog = (await _app.Sync.StatusAsync()).State != SyncState.NotConfigured
             ? ", " + Counts.Of(report.Counts["outboxPending"], "change") + " waiting to upload" : "";
         Integrity = report.Ok
             ? $"All checks passed ({Counts.Of(report.Counts["documents"], "document")}{backlog}) in {report.Took.TotalSeconds:0.0}s."

@@ -70,7 +70,7 @@ public static class UpdateNotice
     public static async Task<(string Text, string? Notes)?> ForAsync(AppServices app, Session? who)
     {
         // Only accountants and above see the notice, and remote seats never do.
-        if (who is null || !who.IsAtLeast(UserRole.Accountant) || app.IsRemote) return null;
+        if (who is null || !who.IsAtLeast(UserRole.Manager) || app.IsRemote) return null;
         try
         {
             await using var db = app.Dbs.Create();

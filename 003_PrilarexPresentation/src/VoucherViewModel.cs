@@ -182,7 +182,7 @@ public sealed partial class VoucherViewModel : ObservableObject
                 }
                 break;
             case VoucherKind.Journal:
-                if (_session.IsAtLeast(UserRole.Admin))
+                if (_session.IsAtLeast(UserRole.Owner))
                 {
                     // Only admins get journal ledgers; for anyone else the list stays empty.
                     foreach (var l in await _app.Ledgers.JournalLedgersAsync()) { JournalLedgers.Add(l.Name); _journalCodes[l.Name] = l.Code; }

@@ -201,7 +201,7 @@ public sealed partial class AboutWhatsAppViewModel(
     /// <summary>
     /// Admin or above may link; below that the linking stays closed.
     /// </summary>
-    public bool CanLink => session.IsAtLeast(Prilarex.Data.UserRole.Admin);
+    public bool CanLink => session.IsAtLeast(Prilarex.Data.UserRole.Owner);
 
     public TimeSpan PollEvery { get; set; } = TimeSpan.FromSeconds(3);
 

@@ -140,6 +140,8 @@ public enum ReturnDisposition
   Restock = 0,
   Damaged = 1,
   Expired = 2,
+  // A purchase return's goods go back to the supplier: the debit note's lines are marked so.
+  ReturnToSupplier = 3,
 }
 
 public enum StockLocation

@@ -76,4 +76,24 @@ public sealed class PgDbFactory(string connectionString, string name) : DbFactor
   public override string Spec => "pg:" + ConnectionString;
 
   public override PrilarexDb Create() => new(PrilarexDb.PgOptions(ConnectionString));
+
+  /// <summary>Open a connection to the server, retried until the deadline while the server
+  /// does not answer yet; returns how many retries it took. There is no file to read here.</summary>
+  public override async Task<int> WaitUntilOpenableAsync(TimeSpan timeout)
+  {
+    var until = DateTime.UtcNow + timeout;
+    for (int attempt = 0; ; attempt++)
+    {
+      try
+      {
+        await using var db = Create();
+        await db.Database.OpenConnectionAsync();
+        return attempt;
+      }
+      catch (NpgsqlException ex) when (ex.IsTransient && DateTime.UtcNow < until)
+      {
+        await Task.Delay(Math.Min(100 * (attempt + 1), 1000));
+      }
+    }
+  }
 }

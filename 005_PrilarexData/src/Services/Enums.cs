@@ -175,6 +175,10 @@ public enum StatementLine
   Difference = 3,
   Total = 4,
   Blank = 5,
+  // The report screen also knows a heading line and a memo line (its amount shown even at zero
+  // in one column).
+  Header = 6,
+  Memo = 7,
 }
 
 public enum StockBy

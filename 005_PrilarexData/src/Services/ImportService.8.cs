@@ -15,7 +15,7 @@ public sealed partial class ImportService
     /// as it is, and one Prilarex has never heard of is reported rather than invented - import the
     /// item master from the software first. Nothing in Prilarex is changed.
     /// </summary>
-    public async Task<ImportPreview> PreviewStockAsync(SourceTable table)
+    public async Task<ImportPreview> PreviewTodaysStockAsync(SourceTable table)
     {
         // The file must be an item list in which at least one row has a stock column.
         if (table.Kind != ImportKind.Items || table.Rows.Any(r => r.ContainsKey("stock")) is false)

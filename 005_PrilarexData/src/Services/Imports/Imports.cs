@@ -21,6 +21,8 @@ public enum OldSoftware
   Tally = 1,
   Busy = 2,
   Other = 3,
+  // No program named or detected yet: the import screen's general steps.
+  None = 4,
 }
 
 public enum OpeningsAsOf
