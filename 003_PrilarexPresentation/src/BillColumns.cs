@@ -56,7 +56,7 @@ public static class BillColumns
         columns.AddRange([Mrp, Qty, Unit, Free, Rate, Disc]);
         // Only the intrastate regime adds Tax%, so any other regime gets a grid one column
         // narrower.
-        if (regime is TaxRegime.Intrastate)
+        if (regime is TaxRegime.Regular)
             columns.Add(Tax);
         // Amount always closes the row, after Tax% when that is present.
         columns.Add(Amount);

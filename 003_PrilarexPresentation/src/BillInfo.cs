@@ -89,7 +89,7 @@ public static class BillInfo
     public static IReadOnlyList<(string Label, string Value)> TaxLines(IEnumerable<BillLine> lines, BillResult? totals, TaxRegime regime)
     {
         // Every regime but intrastate gets the single NoGst line, whatever the totals hold.
-        if (regime is not TaxRegime.Intrastate) return [(NoGst, "")];
+        if (regime is not TaxRegime.Regular) return [(NoGst, "")];
 
         var rows = new List<(string, string)>();
         // A bill carries either IGST or SGST with CGST; a non-zero IGST decides which pair is

@@ -240,14 +240,14 @@ public static class BillPrinting
         var windowsDefault = printer.WindowsDefault;
         // The job is first built as the policy wants it, B2B on A4 included; that shows whether an
         // invoice is being asked for at all.
-        var job = await receipts.ForPrinterAsync(docId, policy.PrintFormat, policy.PrintB2bOnA4);
+        var job = await receipts.ForPrinterAsync(docId, policy.PrintFormat, policy.PrintB2bOnA4, false);
         // GST invoices need a page printer: when there isn't one, the bill prints on the roll
         // instead, and the words after the save say so.
         var onRoll = job.Invoice is not null && !HasPagePrinter(policy, printer);
         // The job is rebuilt without B2B-on-A4, so it comes out in the roll format rather than as
         // an invoice.
         if (onRoll)
-            job = await receipts.ForPrinterAsync(docId, policy.PrintFormat, false);
+            job = await receipts.ForPrinterAsync(docId, policy.PrintFormat, false, false);
 
         // An invoice job is checked against its layout; a roll job is checked against its format.
         // The sale is already saved, so a refusal only changes the words.

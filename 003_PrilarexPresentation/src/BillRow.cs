@@ -11,7 +11,7 @@ namespace Prilarex.Presentation
 		public int Changes => Doc.Revision;
 
 		/// <summary> Status of a bill line in one look: X = never printed, M = modified since printing. </summary>
-		public string Flag => Doc.Type == DocType.Bill
+		public string Flag => Doc.Type == DocType.Sale
 			? string.Join(" ", new[]
 			{
 				Doc.PrintCount == 0 ? "X" : "",

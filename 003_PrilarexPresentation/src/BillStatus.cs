@@ -61,7 +61,7 @@ public sealed partial class BillStatusViewModel : ObservableObject
     public static string ModeWords(TenderMode m) => m switch
     {
         TenderMode.Upi => "UPI",
-        TenderMode.Points => "Points",
+        TenderMode.Loyalty => "Points",
         TenderMode.Credit => "Credit (udhaar)",
         _ => m.ToString(),
     };

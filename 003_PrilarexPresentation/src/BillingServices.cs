@@ -1,5 +1,4 @@
 using Prilarex.Data;
-using Prilarex.Data.Models;
 using Prilarex.Data.Services;
 
 namespace Prilarex.Presentation;

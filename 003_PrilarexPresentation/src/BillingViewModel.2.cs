@@ -351,7 +351,7 @@ public sealed partial class BillingViewModel : ObservableObject
 
         string A(string v) => fresh ? text : v + text;
         // The amount fields refuse what is not money.
-        string M(string v) => Describe.MoneyKey(fresh ? text : v + text) ?? v;
+        string M(string v) => Num.IsMoney(A(v)) ? A(v) : v;
     }
 
     private void OnItemTextChanged()
@@ -403,7 +403,7 @@ public sealed partial class BillingViewModel : ObservableObject
     /// a new item is <c>F2</c>.</summary>
     private void ShowSearch(string t)
     {
-        var matches = _s.Index.Search(t, limit: 40);
+        var matches = _s.Index.Search(t, take: 40);
         if (matches.Count > 0) ShowFound(t, matches);
         else
         {
@@ -463,7 +463,7 @@ public sealed partial class BillingViewModel : ObservableObject
         }
         if (Popup == PopupKind.Prompt) return await PromptKeyAsync(k);
         // These popups only display. Every key is consumed, and Esc or Enter just closes them.
-        if (Popup is PopupKind.ProfitReport or PopupKind.TaxDetail or PopupKind.Help)
+        if (Popup is PopupKind.Profit or PopupKind.TaxDetail or PopupKind.Help)
         {
             // These read and close.
             if (k.Key is K.Esc or K.Enter) Popup = PopupKind.None;
@@ -477,7 +477,7 @@ public sealed partial class BillingViewModel : ObservableObject
             return true;
 
         // The modal item list is open: arrows move, Enter picks, Esc closes.
-        if ((Popup is PopupKind.ItemList or PopupKind.ItemSearch or PopupKind.RefList or PopupKind.HeldList) && await ListKeyAsync(k)) return true;
+        if ((Popup is PopupKind.ItemList or PopupKind.BatchList or PopupKind.HeldList) && await ListKeyAsync(k)) return true;
 
         // ---- Function keys (global, work in every field) --------------------
         if (k.Key == K.Char && k.Ctrl && !k.Alt && k.Ch == 'L') { await OpenPartyListAsync(); return true; }
@@ -511,7 +511,7 @@ public sealed partial class BillingViewModel : ObservableObject
         if (k.Key == K.F10 && k.Alt) { ShowProfit(); return true; }
         if (k.Key == K.F10) { Popup = PopupKind.TaxDetail; return true; }
         if (k.Key == K.F1 && k.Ctrl) { Popup = PopupKind.Help; return true; }
-        if (k.Key == K.F12 && k.Mods == KMods.None) { Navigate?.Invoke("calculator"); return true; }
+        if (k.Key == K.F12 && k.Mods == Mods.None) { Navigate?.Invoke("calculator"); return true; }
         if (k.Key == K.Char && k.Alt && k.Ch == 'H') { await HoldAsync(); return true; }
         // Alt+R and Ctrl+P both open the held bills list.
         if (k.Key == K.Char && (k.Alt ? k.Ch == 'R' : k.Ctrl && k.Ch == 'P')) { await ShowHeldAsync(); return true; }  // "hold & reload"
@@ -605,7 +605,7 @@ public sealed partial class BillingViewModel : ObservableObject
 
     private (decimal Master, string RateName) MasterFor(IndexedProduct p, decimal factor, decimal? packPrice,
         bool isPack, decimal batchPrice, decimal lotMrp = 0m)
-        => MasterFor(p, Party?.RateLevel ?? PriceLevel.Retail, factor, packPrice, isPack, batchPrice, lotMrp);
+        => MasterFor(p, Party?.RateLevel ?? PriceLevel.None, factor, packPrice, isPack, batchPrice, lotMrp);
 
     /// <summary>The shelf rate for a product at a price <i>level</i>, and the level's name.</summary>
     public static (decimal Master, string RateName) MasterFor(IndexedProduct p, PriceLevel level,

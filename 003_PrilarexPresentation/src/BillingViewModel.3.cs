@@ -490,7 +490,7 @@ public sealed partial class BillingViewModel : ObservableObject
         PartyFind.NotFound = false;
         string due = DueWords(p);
         string points = _policy.EnableLoyalty && p.LoyaltyPoints > 0m ? $" · Points {p.LoyaltyPoints:0}" : "";
-        string prices = p.RateLevel != PriceLevel.Retail
+        string prices = p.RateLevel != PriceLevel.None
             ? " · " + Prices.Name(p.RateLevel) + " prices" + (_repriced > 0 ? $" ({_repriced} line(s) changed)" : "")
             : "";
         string limit = Shown(p).LimitNote;
@@ -665,7 +665,7 @@ public sealed partial class BillingViewModel : ObservableObject
         }
 
         // An exact code match adds the item at once without a list.
-        if (await _s.Index.CodeAsync(t, _s.Catalog) is { } hit)
+        if (_s.Index.Code(t) is { } hit)
         {
             ItemText = "";
             Popup = PopupKind.None;

@@ -445,7 +445,7 @@ public sealed partial class BillingViewModel : ObservableObject
     }
 
     /// <summary>GST: taxable ₹50,000 or more with no party chosen and the buyer's name or address still missing.</summary>
-    private bool NeedsBuyerDetails => _store.Regime == TaxRegime.Gst && Party is null && (Totals?.Taxable ?? 0) >= 50000m
+    private bool NeedsBuyerDetails => _store.Regime == TaxRegime.Regular && Party is null && (Totals?.Taxable ?? 0) >= 50000m
         && (BuyerName.Trim() == "" || BuyerAddress.Trim() == "");
 
     /// <summary>Why the name/address are being asked for — shown when a buyer field is refused.</summary>
@@ -543,10 +543,10 @@ public sealed partial class BillingViewModel : ObservableObject
                 ProductId = l.ProductId,
                 Unit = l.Unit,
                 Qty = l.Qty,
-                Rate = l.Rate,
+                UnitPrice = l.Rate,
                 DiscountPercent = l.DiscPercent,
                 BatchId = l.BatchId,
-                TypedFree = l.TypedFree,
+                TypedFreeQty = l.TypedFree,
             }).ToList(),
             BillDiscountPercent = itemPct,
             BillDiscountAmount = itemAmt,

@@ -29,7 +29,7 @@ public sealed partial class BillingViewModel : ObservableObject
         // held.
         if (Lines.Count > 0 || ReturnCredit > 0)
             await _s.Drafts.SaveAsync(_session, "sale-autosave", "autosave",
-                Snapshot());
+                Snapshot(), false);
     }
 
     /// <summary>
@@ -51,19 +51,19 @@ public sealed partial class BillingViewModel : ObservableObject
     {
         var doc = await _s.Sales.FindAsync(docId);
         // The document's store mark is registered before the document is applied to the screen.
-        _watermarks.AddMark(docId, doc.StoreMark);
+        _watermarks[docId] = doc.Version;
         Modifying = doc;
-        ModifyRequestedAt = doc.CreatedAt;
+        ModifyRequestedAt = doc.PostedAt;
         ModifyPriceNote = string.Join(" · ",
-            new[] { doc.CashMinor, doc.UpiMinor, doc.CardMinor, doc.CreditMinor }
-                .Where(m => m > 0).Select(m => "₹" + Inv.Inr(m / 100m)));
-        ModifyHint = "Modifying " + doc.DocNo + " · " + LocalDate(doc.BillAt ?? doc.CreatedAt)
+            doc.Tenders.Select(t => t.Amount)
+                .Where(m => m > 0).Select(m => "₹" + Inv.Inr(m)));
+        ModifyHint = "Modifying " + doc.DocNo + " · " + LocalDate(doc.PostedAt)
             + " · F10 saves the " + ModifyPriceNote
             + " · its GST adjustment moves only if a tax rate changes · Esc cancels";
         ModifyStoreMark = await _s.Sales.StoreMarkAsync(_session,
-            doc.BillAt ?? doc.CreatedAt);
+            doc.PostedAt);
         // keepAt keeps the document's own date and time rather than taking today's.
-        ApplyDocument(doc, keepAt: true);
+        await ApplyDocument(doc, keepAt: true);
     }
 
     /// <summary>
@@ -450,10 +450,10 @@ public sealed partial class BillingViewModel : ObservableObject
     private bool Sees(BalanceOf of) => BalanceRule.Sees(_session, _policy, of);
 
     /// <summary>True when this till sees customer balances: the picker-header toggle's 'shown'.</summary>
-    public bool PickerShowsBalances => Sees(BalanceOf.Customer);
+    public bool PickerShowsBalances => Sees(BalanceOf.Party);
 
     /// <summary>The cash figure when this till may see it, else null.</summary>
-    private decimal? CashShown(decimal cash) => Sees(BalanceOf.Cash) ? cash : null;
+    private decimal? CashShown(decimal cash) => Sees(BalanceOf.CashAndBank) ? cash : null;
 
     /// <summary>
     /// The party the billing screen keeps, as policy lets this till see it.
@@ -462,24 +462,24 @@ public sealed partial class BillingViewModel : ObservableObject
 
     private bool LedgerRefused(object row) => row switch
     {
-        CashLedger => !Sees(BalanceOf.Cash),
-        Prilarex.Data.Party => !Sees(BalanceOf.Customer),
+        CashLedger => !Sees(BalanceOf.CashAndBank),
+        Prilarex.Data.Party => !Sees(BalanceOf.Party),
         _ => false,
     };
 
-    private bool BillAmountsShown => Sees(BalanceOf.Customer);
+    private bool BillAmountsShown => Sees(BalanceOf.Party);
 
     /// <summary>A till that may not see the due gets no trace of it.</summary>
-    private string DueWords(Party p) => p.Balance == 0 || !Sees(BalanceOf.Customer)
+    private string DueWords(Party p) => p.Balance == 0 || !Sees(BalanceOf.Party)
         ? ""
         : " · Due ₹" + Inv.Inr(p.Balance);
 
     /// <summary>A till that may not see figures gets policy's wording, which names no money.</summary>
-    private string LimitWords(Party p, decimal due) => Sees(BalanceOf.Customer)
+    private string LimitWords(Party p, decimal due) => Sees(BalanceOf.Party)
         ? $"{p.Name} will cross the credit limit of ₹{Inv.Inr(p.CreditLimit)}: ₹{Inv.Inr(due)} due after this bill, ₹{Inv.Inr(due - p.CreditLimit)} over."
         : BalanceRule.LimitCrossed(p);
 
-    private string NowOverWords(Party p, decimal due) => Sees(BalanceOf.Customer)
+    private string NowOverWords(Party p, decimal due) => Sees(BalanceOf.Party)
         ? $" · {p.Name} is now over the credit limit (₹{Inv.Inr(due)} of ₹{Inv.Inr(p.CreditLimit)})"
         : " · " + p.Name + " is now over the credit limit of ₹" + Inv.Inr(p.CreditLimit);
 
@@ -488,6 +488,7 @@ public sealed partial class BillingViewModel : ObservableObject
     /// </summary>
     private BillClipboard Clipboard => _s.Clipboard ?? (_ownClipboard ??= new BillClipboard());
 
+#if OTHER_VERSION // another version of CopyBillAsync (.8, Ctrl+T, fits CopyBill.cs), on Clipboard.Copy, CopyBillText.CannotCopyThis and LineKind that exist nowhere: left out of the build
     /// <summary>
     /// Ctrl+C: copies the current line, or the item line above it.
     /// </summary>
@@ -549,6 +550,7 @@ public sealed partial class BillingViewModel : ObservableObject
             ? ", their own rate in either case. Ctrl+V pastes the same lines."
             : ". Ctrl+V pastes them."), Severity.Info);
     }
+#endif
 
     /// <summary>
     /// Ctrl+V: pastes the copied lines onto this bill, one by one, pausing where
@@ -608,15 +610,15 @@ public sealed partial class BillingViewModel : ObservableObject
         {
             // Lines are only dequeued after they land, so a line that pauses is tried again on the
             // next resume.
-            var next = run.Lines.Peek();
+            var next = run.Next.Peek();
             if (next.ProductId == Guid.Empty)
             {
-                run.Lines.Dequeue();                     // nothing to paste onto
+                run.Next.Dequeue();                     // nothing to paste onto
                 continue;
             }
             if (!await PasteLineAsync(run, next))
                 return;                                  // this line waits: it stays on the clipboard
-            run.Lines.Dequeue();
+            run.Next.Dequeue();
         }
         EndPaste();
     }
@@ -633,7 +635,7 @@ public sealed partial class BillingViewModel : ObservableObject
         // A unit other than the item's own must still be one of its packs.
         var differentUnit = !string.Equals(c.Unit, p.Unit, StringComparison.OrdinalIgnoreCase);
         if (differentUnit && !p.Units.Any(u =>
-                string.Equals(u.Unit, c.Unit, StringComparison.OrdinalIgnoreCase)))
+                string.Equals(u.UnitName, c.Unit, StringComparison.OrdinalIgnoreCase)))
         {
             run.LeftOut.Add(CopyBillText.PackGone(p.Name, c.Unit));
             return true;

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using Prilarex.Core;
 using Prilarex.Data;
 using Prilarex.Data.Services;
-using Prilarex.Platform;
 
 namespace Prilarex.Presentation;
 
@@ -225,7 +224,7 @@ public sealed partial class BillingViewModel
     /// order. Space cycles through the units in this order.
     /// </summary>
     private IReadOnlyList<string> UnitsOf(BillLine l) => _s.Index.Get(l.ProductId) is { } p
-        ? p.Units.Select(u => u.Unit).Prepend(p.Unit).ToList()
+        ? p.Units.Select(u => u.UnitName).Prepend(p.Unit).ToList()
         : [l.Unit];     // a line this index doesn't know gets its own unit — never stepped past
 
     /// <summary>
@@ -273,7 +272,7 @@ public sealed partial class BillingViewModel
         if (Focus != BillField.Unit) return null;
         switch (k.Key)
         {
-            case K.Enter or K.End when k.Mods is KeyMods.None:
+            case K.Enter or K.End when k.Mods is Mods.None:
                 // Focus goes back to the qty, but null lets the caller still act on Enter/End, for
                 // example to take the line.
                 Focus = BillField.Qty; return null;
@@ -310,19 +309,19 @@ public sealed partial class BillingViewModel
         int k = Lines.IndexOf(line);
         if (k < 0 || _s.Index.Get(line.ProductId) is not { } p) return;
 
-        var sold = p.Units.FirstOrDefault(u => string.Equals(u.Unit, unit, StringComparison.OrdinalIgnoreCase));
+        var sold = p.Units.FirstOrDefault(u => string.Equals(u.UnitName, unit, StringComparison.OrdinalIgnoreCase));
         // Only a pack unit matches an entry in p.Units. The default tuple has a null Unit, so the
         // base unit gives isPack false, factor 1 and no pack price.
-        bool isPack = sold.Unit is not null;
-        decimal factor = isPack ? sold.Factor : 1m;
-        decimal? packPrice = isPack ? sold.Rate : null;
+        bool isPack = sold.UnitName is not null;
+        decimal factor = isPack ? sold.QtyPerBase : 1m;
+        decimal? packPrice = isPack ? sold.Mrp : null;
         (decimal rate, string rateName) = MasterFor(p, factor, packPrice, isPack, line.BatchPrice, line.LotMrp);
         // For a batch line, the stored MRP is brought back to a per-base-unit figure by dividing
         // by the old factor. This is skipped when the factor is zero, to avoid a division by zero.
         decimal mrp = LinePrice.Mrp(p.Mrp, factor, line.BatchId is not null && line.Factor > 0 ? line.Mrp / line.Factor : null);
         var unitRow = new BillLine
         {
-            ProductId = line.ProductId, Name = line.Name, Unit = isPack ? sold.Unit : p.Unit,
+            ProductId = line.ProductId, Name = line.Name, Unit = isPack ? sold.UnitName : p.Unit,
             IsLoose = line.IsLoose, MasterRate = rate, RateName = rateName, TaxRate = line.TaxRate, CessRate = line.CessRate,
             Qty = line.Qty, Rate = rate, Mrp = mrp, BatchId = line.BatchId, BatchNo = line.BatchNo,
             MasterDisc = line.MasterDisc, DiscPercent = line.DiscPercent,

@@ -93,7 +93,7 @@ public sealed partial class BillingViewModel : ObservableObject
         if (Popup == PopupKind.PartyList && (_partySearch?.IsCompleted ?? true)
             && PartyPicker.FilterText(q) == _pickQuery)
         {
-            SeekParty(atEdge: false);
+            SeekParty(quiet: false);
         }
         else if (Popup == PopupKind.PartyList || q.Length >= 2)
         {

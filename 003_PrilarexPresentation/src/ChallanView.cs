@@ -241,8 +241,8 @@ public sealed partial class ChallanViewModel : ObservableObject
                 }
                 // Runs only when the match list is closed. The text is then tried as a barcode or
                 // item code, which can also give a unit other than the base one.
-                var byCode = await app.Index.CodeAsync(text, app.Catalog);
-                if (byCode is not null) { await TakeItemAsync(byCode.Value.Item, byCode.Value.Unit); return true; }
+                var byCode = app.Index.Code(text);
+                if (byCode is not null) { await TakeItemAsync(byCode.Value.Product, byCode.Value.Form); return true; }
                 Status = "No item matches '" + text + "'.";
                 return true;
             // Up, Down and Delete act on the line list only while the item box is empty, so they

@@ -20,6 +20,18 @@ public sealed class CounterDrafts : DraftService
     readonly IClock _clock;
 
     /// <summary>
+    /// Wraps the server's drafts. The base service is given no database: every call it would
+    /// answer is passed on to <paramref name="inner"/>, and only the sale autosave stays here.
+    /// </summary>
+    public CounterDrafts(DraftService inner, string folder, Func<Guid?> companyId, IClock clock) : base(null!, clock)
+    {
+        this.inner = inner;
+        this.folder = folder;
+        this.companyId = companyId;
+        _clock = clock;
+    }
+
+    /// <summary>
     /// Returns null when no company is selected, which makes callers fall back to the server. The
     /// file sits under the company id and is named per user and kind, so two users or companies
     /// never share one autosave.

@@ -122,7 +122,7 @@ public static class ItemDetail
         // every other case the sale rate is taken as it stands.
         var margin = MarginOnCost(
             p.SalePrice, cost, p.TaxRate,
-            rules is { Regime: PrilarexCore.TaxRegime.NotBillable, PriceMode: PrilarexCore.PriceMode.GstInclusive });
+            rules is { Regime: PrilarexCore.TaxRegime.Regular, PriceMode: PrilarexCore.PriceMode.TaxInclusive });
         var lines = new List<(string, string)>
         {
             ("Purchase rate", Money(full.LastPurchaseCost)),
@@ -141,7 +141,7 @@ public static class ItemDetail
             ("Rate", BillInfo.Money(p.SalePrice)),
         };
         // Tax lines appear only under the NotBillable regime.
-        if (rules.Regime == PrilarexCore.TaxRegime.NotBillable)
+        if (rules.Regime == PrilarexCore.TaxRegime.Regular)
         {
             // The rate is always shown as the sale figure, even when it is zero, while MRP passes
             // through Money and shows a dash for zero.

@@ -211,7 +211,7 @@ public sealed partial class ItemEditViewModel : ObservableObject
                 {
                     await Task.Delay(400, cts.Token);
                     if (work)
-                        await app.Drafts.SaveAsync(session, AutosaveKind, snap.Name, snap);
+                        await app.Drafts.SaveAsync(session, AutosaveKind, snap.Name, snap, false);
                     else
                         await app.Drafts.ClearAutosaveAsync(session, AutosaveKind);
                 }
@@ -227,7 +227,7 @@ public sealed partial class ItemEditViewModel : ObservableObject
         // The pending delayed save is cancelled first, then the current state is written straight
         // away, so closing the form loses no typing.
         if (Id != null || (Name.Trim() == "" && Barcodes.Trim() == "")) return Task.CompletedTask;
-        return app.Drafts.SaveAsync(session, AutosaveKind, Name, Snapshot());
+        return app.Drafts.SaveAsync(session, AutosaveKind, Name, Snapshot(), false);
     }
 
     /// <summary>Throw the recovered item away.</summary>
@@ -279,7 +279,7 @@ public sealed partial class ItemEditViewModel : ObservableObject
     {
         try
         {
-            var store = (await app.Setup.ContextAsync()).store;
+            var store = (await app.Setup.ContextAsync()).Store;
             CostLabel = store.Regime == TaxRegime.Regular
                 ? "Purchase cost / unit (before GST)"
                 : "Purchase cost / unit (with GST, as paid)";
@@ -316,8 +316,8 @@ public sealed partial class ItemEditViewModel : ObservableObject
                 // barcodes, or its exact name ignoring case, is already an item, it was saved and
                 // is discarded.
                 var (_, d) = autosave;
-                if (d.Barcodes.Split(',', ' ', ';', StringSplitOptions.RemoveEmptyEntries).Any(c =>
-                        app.Index.ByBarcode(c) != null)
+                if (d.Barcodes.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries).Any(c =>
+                        app.Index.Code(c) != null)
                     || (d.Name.Trim() != "" && app.Index.Search(d.Name.Trim(), 40, false, true)
                         .Any(i => string.Equals(i.Name, d.Name.Trim(), StringComparison.OrdinalIgnoreCase))))
                     await DiscardDraftAsync();
@@ -602,7 +602,7 @@ public sealed partial class ItemEditViewModel : ObservableObject
 
         var negative = ItemRules.Negative(Negative) ?? NegativeStock.Shop;
 
-        var barcodes = Barcodes.Split(',', ' ', ';', StringSplitOptions.RemoveEmptyEntries).ToList();
+        var barcodes = Barcodes.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries).ToList();
         if (NewBarcode.Trim() != "" && !barcodes.Contains(NewBarcode.Trim())) barcodes.Add(NewBarcode.Trim());
         // A barcode usually means a packet, which is counted, not weighed. Warn once when a new
         // item, or one whose unit changed, is weighed in KG/G/L/ML and has a barcode; a second
@@ -676,7 +676,7 @@ public sealed partial class ItemEditViewModel : ObservableObject
         // settles whether it is an addition or a change of pack.
         List<(string unit, decimal factor, decimal? price)> packs = PackUnit.Trim() == ""
             ? [] : [(PackUnit.Trim().ToUpperInvariant(), Num.D(PackFactor), PackPrice.Trim() == "" ? null : Num.D(PackPrice))];
-        var packBarcodes = PackBarcodes.Split(',', ' ', ';', StringSplitOptions.RemoveEmptyEntries)
+        var packBarcodes = PackBarcodes.Split([',', ' ', ';'], StringSplitOptions.RemoveEmptyEntries)
             .Select(c => (c, PackUnit.Trim().ToUpperInvariant())).ToList();
         // Typing the unit of a pack that is not shown would send that unit twice, so it is refused
         // with its existing factor.

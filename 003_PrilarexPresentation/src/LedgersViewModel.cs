@@ -19,7 +19,7 @@ public sealed partial class LedgersViewModel(AppServices app, LedgerService? led
     /// A given LedgerService takes the place of the app's one for listing; deletion still goes
     /// through the app's.
     /// </summary>
-    private readonly AppServices _app = app; private readonly LedgerService _ledgers = ledgers ?? _app.Ledgers;
+    private readonly AppServices _app = app; private readonly LedgerService _ledgers = ledgers ?? app.Ledgers;
     public ObservableCollection<LedgerRow> Items { get; } = new();
     [ObservableProperty] private string? _search = "";
     [ObservableProperty] private int _index = -1;

@@ -33,8 +33,6 @@ public enum PurchaseReturnField { Supplier, BillNo, Grid, Reason }
 
 public enum DocAction { Modify, Print, Cancel, Return, Exit, Next, Previous, Detail }
 
-public enum PickerAction { None, New, Edit, Ledger, Sort, All, Bills, BalanceOnly, Area }
-
 public enum LotChoiceKind { Lot, NotHere, NotInList }
 
 public enum DataEntryKind { Find, Choose, Steps, Export }
@@ -85,8 +83,6 @@ public enum VoucherKind { Receipt, Payment, Expense, Contra, Journal }
 public enum ModifyField { Type, No, For, Period, From, To, Filter }
 
 public enum ModifyFor { Edit, Reprint, Return }
-
-public enum ChallanField { Party, Item, Qty, Rate, Disc }
 
 public enum FindMode { Seek, Filter }
 

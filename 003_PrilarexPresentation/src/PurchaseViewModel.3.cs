@@ -340,7 +340,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         // Every other key on a non-empty box is left to the text box.
         if (k.Key != K.Enter || box) return false;
         // Only the product from the code lookup is used. Its second value is ignored here.
-        if (await _index.CodeAsync(ItemText, _catalog) is (var product, _))
+        if (_index.Code(ItemText) is (var product, _))
         {
             ItemText = "";
             await AddAsync(product);

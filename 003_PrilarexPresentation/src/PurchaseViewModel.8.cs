@@ -326,7 +326,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     }
 
     /// <summary>Re-reads the chosen supplier if it is the one given, and re-runs the supplier search when Supplier has focus.</summary>
-    private async Task RefreshSupplierAsync(Guid id)
+    public async Task PartyEditedAsync(Guid id)
     {
         Party? fresh = null;
         var found = Supplier?.Id == id && _queries != null;

@@ -76,12 +76,11 @@ public static class RemoteServices
     /// </summary>
     static (RemoteCall Call, CancellationToken Token) Wire(MethodInfo method, object?[] arguments)
     {
-        var all = method.GetParameters();
         var wire = Rpc.WireParameters(method);
-        // The wire parameters keep their order among all of them, so the values are picked in step.
-        object?[] values = [.. all.Select((p, i) => (p, i)).Where(x => wire.Contains(x.p)).Select(x => arguments[x.i])];
-        var ct = all.Select((p, i) => (p, i)).Where(x => x.p.ParameterType == typeof(CancellationToken))
-            .Select(x => (CancellationToken)arguments[x.i]!).FirstOrDefault();
+        // A parameter's position is its place in the full argument list, so the values are picked in step.
+        object?[] values = [.. wire.Select(p => arguments[p.Position])];
+        var ct = method.GetParameters().Where(p => p.ParameterType == typeof(CancellationToken))
+            .Select(p => (CancellationToken)arguments[p.Position]!).FirstOrDefault();
         var json = "[" + string.Join(",", wire.Select((p, i) => JsonSerializer.Serialize(values[i], p.ParameterType, Rpc.Json))) + "]";
         using var doc = JsonDocument.Parse(json);
         return (new RemoteCall([.. wire.Select(p => p.Name ?? "")], doc.RootElement.Clone(), Rpc.OperationId(method, values), Rpc.Hash(json)), ct);

@@ -499,7 +499,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
     }
 
     /// <summary>The open table's highlighted row, if any.</summary>
-    private Data.Services.ReportRow? Row()
+    private Data.ReportRow? Row()
     {
         var c = Current;
         // An Index outside the shown rows, as on an empty table, counts as no row.
@@ -564,7 +564,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
     }
 
     /// <summary>Drills one level deeper; a drill to the ledger asks its dates first.</summary>
-    public async Task GoAsync(Data.Services.DrillTo to)
+    public async Task GoAsync(Data.DrillTo to)
     {
         if (to.Report == "ledger-box")
         {
@@ -713,7 +713,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
                     // F6 is consumed on a register even when the row has no drill, so it never
                     // reaches typing.
                     if (Row()?.Next is { } y)
-                        await GoAsync(new Data.Services.DrillTo(c.Key + ".bills", "", y.From, y.To));
+                        await GoAsync(new Data.DrillTo(c.Key + ".bills", "", y.From, y.To));
                     return true;
                 }
 
@@ -729,7 +729,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
             case K.Char when IsRegister(c.Key) && plain && char.ToUpperInvariant(k.Ch) is 'D':
                 // D on a registers row goes to that month's days.
                 if (Row()?.Next is { } attr)
-                    await GoAsync(new Data.Services.DrillTo(c.Key + ".days", "", attr.From, attr.To));
+                    await GoAsync(new Data.DrillTo(c.Key + ".days", "", attr.From, attr.To));
                 return true;
             // Only a row whose Note is set takes F4; a null Note leaves the key to other cases,
             // while an empty one reports no narration.
@@ -743,7 +743,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
             case K.F5 when plain && c.Key.StartsWith("ledger", StringComparison.Ordinal) && LedgerParty(c) is { } pid
                 && Data.Services.ImportService.TryDate(c.To, out var atDate):
                 // F5 on the ledger shows the party's bills outstanding on its last date.
-                await GoAsync(new Data.Services.DrillTo("dues.bills", pid.ToString(), null, atDate));
+                await GoAsync(new Data.DrillTo("dues.bills", pid.ToString(), null, atDate));
                 return true;
             case K.F7 or K.F10 when k.Mods == 0 && !k.NumLockOff:
                 c.HandleKey(k);
@@ -942,7 +942,7 @@ public sealed partial class ReportShellViewModel : ObservableObject
                         from, to, null)));
                 return true;
             case K.F7:
-                await GoAsync(new Data.Services.DrillTo("gst-checks", "", from, to));
+                await GoAsync(new Data.DrillTo("gst-checks", "", from, to));
                 return true;
         }
 

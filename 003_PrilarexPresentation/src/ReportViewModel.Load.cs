@@ -101,7 +101,7 @@ public sealed partial class ReportViewModel
             case "expiry": return await reports.ExpiringStockAsync(today, Whole("days", ExpiryDays));
             case "slow": return await reports.SlowMovingAsync(today, Whole("days", SlowDays));
             case "cutover": return await reports.CutoverReconciliationAsync();
-            case "deliveries": return await reports.DeliveriesAsync(null);
+            case "deliveries": return await reports.Delivery(null);
             case "stockledger":
                 return (ProductId ?? ReportArgs.Id(Arg, "item")) is { } item ? await reports.StockLedgerAsync(item, from, to) : null;
             // Outstandings are as on one date.

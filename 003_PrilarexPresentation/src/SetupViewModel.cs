@@ -38,7 +38,7 @@ public sealed partial class SetupViewModel : ObservableObject
     public const string PinsDiffer = "The two passphrases are not the same. Type them again.";
     public const string UserNeeded = "Type the owner's user name: the name the owner signs in with.";
     public const string MobileNeeded = "Type the owner's WhatsApp number.";
-    public const string NotKept = "The licence could not be kept on this computer. Enter the licence key again in Help › Licence, or contact Melrotro support.";
+    public const string NotKept = "The licence could not be kept on this computer. Enter the licence key again from the licence band, or contact Melrotro support.";
 
     public SetupViewModel(AppServices app)
     {

@@ -115,7 +115,7 @@ public static class NarrationPresets {
     /// <summary>The slot an unmodified F2-F9 stands for, or nothing for any other key.</summary>
     public static int? Slot(KeyInput k) {
         // Any modifier, or NumLock off, gives no slot, so only a bare F2-F9 picks a narration.
-        if (k.Mods != KMod.None || k.NumLockOff) return null;
+        if (k.Mods != Mods.None || k.NumLockOff) return null;
         // F2 is slot 0 through F9 slot 7; Empty reverses this, so slot 3 reads as F5.
         return k.Key switch {
             K.F2 => 0, K.F3 => 1, K.F4 => 2, K.F5 => 3,

@@ -32,7 +32,7 @@ public static class TestPrint
     {
         // With GST, 118 splits into 100 taxable plus 9 CGST and 9 SGST at 18%. Under any other
         // regime the whole 118 is taxable, with no tax.
-        var gst = store.Regime == TaxRegime.Gst;
+        var gst = store.Regime == TaxRegime.Regular;
         var test = new Document
         {
             Type = DocType.Sale, DocNo = "TEST", BusinessDate = DateOnly.FromDateTime(DateTime.Now),

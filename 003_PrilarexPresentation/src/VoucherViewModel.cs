@@ -30,7 +30,8 @@ public sealed partial class VoucherViewModel : ObservableObject
         PartyMatches = new ObservableCollection<Party>();
         LedgerMatches = new ObservableCollection<LedgerRow>();
         Bills = new ObservableCollection<SelectableBill>();
-        Modes = [TenderMode.Cash, TenderMode.Neft, TenderMode.Upi, TenderMode.Card, TenderMode.Gateway];
+        // A NEFT transfer and a payment gateway both land in the bank, so both are the one Bank mode.
+        Modes = [TenderMode.Cash, TenderMode.Bank, TenderMode.Upi, TenderMode.Card];
         Heads = new ObservableCollection<string>(AccountsService.ExpenseHeads);
         ContraAccounts = new ObservableCollection<string> { "1000", "1010", "1020", "1030" };
         JournalLedgers = new ObservableCollection<string>();
@@ -133,7 +134,7 @@ public sealed partial class VoucherViewModel : ObservableObject
         if (_cashCodes.Contains(value.Code))
         { if (Mode != TenderMode.Cash) Mode = TenderMode.Cash; }
         else if (Mode == TenderMode.Cash)
-            Mode = value.Code switch { "1020" => TenderMode.Upi, "1030" => TenderMode.Card, _ => TenderMode.Neft };
+            Mode = value.Code switch { "1020" => TenderMode.Upi, "1030" => TenderMode.Card, _ => TenderMode.Bank };
     }
 
     partial void OnModeChanged(TenderMode value)

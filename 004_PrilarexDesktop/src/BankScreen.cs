@@ -32,7 +32,7 @@ public sealed class BankScreen : Screen
                     await vm.ConfirmAsync(b);
                     return true;
                 }
-                if (k.Key == K.Menu && (k.Ch == 'S' || k.Ch == 's'))
+                if (k.Key == K.Char && (k.Ch == 'S' || k.Ch == 's'))
                 {
                     // Settlement always uses the fixed value "1020", here and on the button below.
                     await vm.SettleAsync(b, "1020");

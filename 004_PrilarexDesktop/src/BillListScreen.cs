@@ -62,17 +62,17 @@ public sealed class BillListScreen : Screen
                 case BillListStep.Open:
                     OpenSelected(_vm.OpensOn);
                     return true;
-                case BillListStep.Change:
-                    OpenSelected(DocAction.EditDocument);
+                case BillListStep.Edit:
+                    OpenSelected(DocAction.Modify);
                     return true;
-                case BillListStep.New:
+                case BillListStep.NewSale:
                     // A new bill opens blank on the sale or purchase screen, matching which list
                     // this is.
                     win.Go(_vm.Purchases ? "purchase" : "sale", null); return true;
-                case BillListStep.Unchanged:
+                case BillListStep.Handled:
                     // An Unchanged step is still counted as handled, so the key does not reach
                     // HandleKeyAsync.
-                    if (_vm.Field == ModifyField.Search && k.Key == K.F2)
+                    if (_vm.Field == ModifyField.No && k.Key == K.F2)
                     {
                         // F2 in the search box puts the caret after the text.
                         search.CaretIndex = search.Text.Length;
@@ -148,8 +148,8 @@ public sealed class BillListScreen : Screen
         form.Children.Add(Ui.Bound("Caption", 14, bold: true));
         form.Children.Add(Ui.Bound("Note", 12));
 
-        fields = [(ModifyField.Kind, kindBox), (ModifyField.Search, search), (ModifyField.Purpose, purposeBox), (ModifyField.Period, periodBox),
-            (ModifyField.DateFrom, date), (ModifyField.DateTo, to), (ModifyField.Party, party)];
+        fields = [(ModifyField.Type, kindBox), (ModifyField.No, search), (ModifyField.For, purposeBox), (ModifyField.Period, periodBox),
+            (ModifyField.From, date), (ModifyField.To, to), (ModifyField.Filter, party)];
         foreach (var (field, box) in fields)
         {
             // Focus drives Field here, and FollowField drives focus from Field. Setting the same

@@ -36,12 +36,12 @@ public sealed class BillProfitScreen : Screen
         summary.MaxWidth = 900;
         summary.HorizontalAlignment = HorizontalAlignment.Left;
         var grid = Ui.Grid(vm.Lines,
-            ("ITEM", nameof(ProfitItemLine.Item), 0, null),
-            ("QTY", nameof(ProfitItemLine.Qty), 90, null),
-            ("SALE VALUE", nameof(ProfitItemLine.SaleValue), 120, null),
-            ("COST", nameof(ProfitItemLine.Cost), 120, null),
-            ("GROSS PROFIT", nameof(ProfitItemLine.Profit), 120, null),
-            ("%", nameof(ProfitItemLine.Percent), 80, null));
+            ("ITEM", nameof(BillProfitRow.Item), 0, null),
+            ("QTY", nameof(BillProfitRow.Qty), 90, null),
+            ("SALE VALUE", nameof(BillProfitRow.SaleValue), 120, null),
+            ("COST", nameof(BillProfitRow.Cost), 120, null),
+            ("GROSS PROFIT", nameof(BillProfitRow.Profit), 120, null),
+            ("%", nameof(BillProfitRow.Percent), 80, null));
         // The grid cannot take focus, so Enter and Escape always reach the number box's handlers.
         grid.Focusable = false;
 
@@ -52,7 +52,7 @@ public sealed class BillProfitScreen : Screen
                 _box.Focus();
                 _box.SelectAll();
                 return true;
-            case K.Escape when k.Mods == Mods.None:
+            case K.Esc when k.Mods == Mods.None:
                 // Escape opens the calculator rather than closing; F10 closes.
                 CalculatorWindow.Open(owner);
                 return true;

@@ -92,7 +92,7 @@ public sealed class BillStatusScreen : Screen
                     _box.Focus();
                     _box.SelectAll();
                     return true;
-                case K.Escape when k.Mods == Mods.None:
+                case K.Esc when k.Mods == Mods.None:
                     // Escape with no modifiers opens the calculator; leaving the screen is F10.
                     return OpenCalculator();
                 case K.F10:

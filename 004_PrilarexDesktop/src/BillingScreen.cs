@@ -83,7 +83,7 @@ public sealed class BillingScreen : Screen
         // a click re-syncs the keyboard flow to the clicked box).
         foreach (var (tb, f) in new (TextBox tb, BillField f)[]
         {
-            (_date, BillField.Date), (_party, BillField.Party), (_item, BillField.Item), (_qty, BillField.Qty), (_unit, BillField.Unit), (_free, BillField.FreeQty), (_rate, BillField.Rate),
+            (_date, BillField.Date), (_party, BillField.Party), (_item, BillField.Item), (_qty, BillField.Qty), (_unit, BillField.Unit), (_free, BillField.Free), (_rate, BillField.Rate),
             (_disc, BillField.Disc), (_billDisc, BillField.BillDisc), (_cash, BillField.PayCash), (_upi, BillField.PayUpi),
             (_upiRef, BillField.PayUpiRef), (_card, BillField.PayCard), (_credit, BillField.PayCredit),
             (_points, BillField.PayPoints), (_buyerName, BillField.BuyerName), (_buyerAddress, BillField.BuyerAddress), (_buyerState, BillField.BuyerState)
@@ -169,7 +169,7 @@ public sealed class BillingScreen : Screen
             TextWrapping = TextWrapping.Wrap };
         status.SetBinding(TextBlock.TextProperty, new Binding(nameof(Vm.Status)));
         Action paintStatus = () => status.Foreground = Vm.StatusSeverity switch
-        { Severity.Error => Ui.ErrorBrush, Severity.Warning => Ui.WarnBrush, Severity.Success => Ui.OkBrush, _ => Brushes.Black };
+        { Severity.Error => Ui.ErrorBrush, Severity.Warn => Ui.WarnBrush, Severity.Ok => Ui.OkBrush, _ => Brushes.Black };
         paintStatus(); Vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(Vm.StatusSeverity)) paintStatus(); };
         // Back on the customer box: select its text so the next keystroke replaces it.
         Vm.Reselect += () => { if (Vm.Focus == BillField.Party) _party.SelectAll(); };
@@ -308,7 +308,7 @@ public sealed class BillingScreen : Screen
         TextBox? target = Vm.Focus switch
         {
             BillField.Date => _date, BillField.Party => _party, BillField.Item => _item, BillField.Qty => _qty,
-            BillField.Unit => _unit, BillField.FreeQty => _free, BillField.Rate => _rate, BillField.Disc => _disc, BillField.BillDisc => _billDisc,
+            BillField.Unit => _unit, BillField.Free => _free, BillField.Rate => _rate, BillField.Disc => _disc, BillField.BillDisc => _billDisc,
             BillField.PayCash => _cash, BillField.PayUpi => _upi, BillField.PayUpiRef => _upiRef, BillField.PayCard => _card,
             BillField.PayCredit => _credit, BillField.PayPoints => _points,
             BillField.BuyerName => _buyerName, BillField.BuyerAddress => _buyerAddress, BillField.BuyerState => _buyerState,
@@ -358,15 +358,15 @@ public sealed class BillingScreen : Screen
         _popupGrid = null;
         UIElement? content = Vm.Popup switch
         {
-            PopupKind.ItemFind => List("Select item (↑↓ Enter)   F3 = change item / barcode   + = labels   Esc",
+            PopupKind.ItemList => List("Select item (↑↓ Enter)   F3 = change item / barcode   + = labels   Esc",
                 ItemList(Vm.PopupItems), ItemListHeight, _itemFind ??= FindLine.Line(Vm.ItemFind), _itemDetail ??= Boxes(DetailHeight, _detailBuy, _detailSale, _detailMore)),
-            PopupKind.PartyFilter => Picker(),
+            PopupKind.PartyList => Picker(),
             PopupKind.Buyer => Buyer(),
-            PopupKind.Lots => Vm.LotTitle is { } lotTitle
+            PopupKind.BatchList => Vm.LotTitle is { } lotTitle
                 ? List(lotTitle, Ui.Grid(Vm.PopupItems, ("No.", "No", 40, null), ("MRP", "Mrp", 0, null), ("Rate", "Rate", 90, null), ("Stock", "Stock", 80, null), ("Mfg", "Mfg", 80, null)), 460)
                 : List("Select batch — earliest expiry first",
                 Ui.Grid(Vm.PopupItems, ("Batch", "BatchNo", 120, null), ("Expiry", "Expiry", 100, "dd-MM-yyyy"), ("MRP", "Mrp", 80, "0.00"), ("Stock", "OnHand", 70, "0.###")), 460),
-            PopupKind.HeldPick => List("Held bills — Enter to resume",
+            PopupKind.HeldList => List("Held bills — Enter to resume",
                 Ui.Grid(Vm.PopupItems, ("Bill", "Label", 0, null), ("Held at", "HeldAt", 150, null)), 460),
             PopupKind.Payment => Payment(),
             PopupKind.Prompt => Prompt(),
@@ -443,7 +443,7 @@ public sealed class BillingScreen : Screen
         detailBox.SetBinding(TextBlock.TextProperty, new Binding(nameof(Vm.PickerDetail)) { Mode = BindingMode.OneWay });
         // A key is shown as active only when its table entry leads to a pick outcome other than
         // None.
-        var keyLine = Ui.KeyLine(PartyPicker.KeyTable.Select(k => (k.Keys, k.Action, k.Does != PartyPickOutcome.None)), Vm.PickerKeys);
+        var keyLine = Ui.KeyLine(PartyPicker.KeyTable.Select(k => (k.Keys, k.Action, k.Does != PickerAction.None)), Vm.PickerKeys);
         keyLine.MaxWidth = 880;
         var stack = new DockPanel();
         DockPanel.SetDock(title, Dock.Top); stack.Children.Add(title);

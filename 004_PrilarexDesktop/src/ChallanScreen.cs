@@ -41,7 +41,7 @@ public sealed class ChallanScreen : Screen
         var qty = Ui.Box("QtyText", 80, numeric: true);
         var rate = Ui.Box("RateText", 100, numeric: true);
         var disc = Ui.Box("DiscText", 70, numeric: true);
-        var boxes = new[] { (party, ChallanField.Party), (item, ChallanField.Item), (qty, ChallanField.Quantity), (rate, ChallanField.Rate), (disc, ChallanField.Discount) };
+        var boxes = new[] { (party, ChallanField.Party), (item, ChallanField.Item), (qty, ChallanField.Qty), (rate, ChallanField.Rate), (disc, ChallanField.Disc) };
 
         var apUser = Ui.Box("ApproverUser", 140);
         var apPin = Ui.Pin(p => vm.ApproverPin = p, 140);

@@ -29,7 +29,7 @@ public sealed class CompanyListScreen : Screen
             case CompanyAction.Close:
                 Close();
                 break;
-            case CompanyAction.SignIn:
+            case CompanyAction.ViewYear:
                 // The window title follows the working year of the chosen company.
                 var msg = Vm.Status;
                 // Only the working year in the title changes; the rest of the title is kept.
@@ -37,11 +37,11 @@ public sealed class CompanyListScreen : Screen
                 Close();
                 shell.Message = msg; // Close() discards this screen's status line
                 break;
-            case CompanyAction.SignOut:
+            case CompanyAction.SignInTo:
                 Close();
                 win.Go("logout");
                 break;
-            case CompanyAction.Go:
+            case CompanyAction.Open:
                 // The list is closed before navigating, so the new screen does not open on top of
                 // it.
                 Close();
@@ -142,14 +142,14 @@ public sealed class CompanyListWindow : Window
         ShowInTaskbar = false;
         Background = Ui.Paper;
         // There is no session yet, so the list runs in Pick mode with no working company.
-        var list = new CompanyListScreen(app, null, CompanyListMode.Pick, (self, c) =>
+        var list = new CompanyListScreen(app, null, CompanyListMode.Change, (self, c) =>
         {
             // The choice is recorded before any closing, so Open returns it even for Close or
             // SignOut.
             Choice = c;
             switch (c.Action)
             {
-                case CompanyAction.SignIn:
+                case CompanyAction.ViewYear:
                     // Every open shell window takes the new working year, because this dialog has
                     // no single shell it belongs to.
                     foreach (var sw in Application.Current.Windows.OfType<ShellWindow>())
@@ -157,8 +157,8 @@ public sealed class CompanyListWindow : Window
                     self.Close();
                     break;
                 case CompanyAction.Close:
-                case CompanyAction.SignOut:
-                case CompanyAction.Go:
+                case CompanyAction.SignInTo:
+                case CompanyAction.Open:
                     self.Close();
                     break;
             }
@@ -167,7 +167,7 @@ public sealed class CompanyListWindow : Window
         list.Closed += Close;
 
         // The screen has no shell hint bar here, so the window builds its own for Pick mode.
-        var bar = Ui.KeyBar(CompanyListViewModel.HintsFor(CompanyListMode.Pick));
+        var bar = Ui.KeyBar(CompanyListViewModel.HintsFor(CompanyListMode.Change));
         var panel = new DockPanel();
         DockPanel.SetDock(bar, Dock.Bottom);
         panel.Children.Add(bar);

@@ -56,7 +56,7 @@ public sealed class ConnectScreen : Screen
 
         // The ten-second poll reloads only while synced, so sync status stays fresh without
         // reloading in the middle of sign-in or approval.
-        _refresh.Tick += async (_, _) => { if (vm.Step == MelrotroStep.Synced) await vm.LoadAsync(); };
+        _refresh.Tick += async (_, _) => { if (vm.Step == MelrotroStep.Connected) await vm.LoadAsync(); };
 
         // Render runs only after the first load, so the first step drawn is the one loaded and not
         // the view model's starting value.
@@ -97,7 +97,7 @@ public sealed class ConnectScreen : Screen
 
         switch (vm.Step)
         {
-            case MelrotroStep.Intro:
+            case MelrotroStep.Number:
                 var phone = Ui.Box("Phone", 220);
                 phone.FontSize = 18;
                 _body.Children.Add(Ui.Form(("Owner's WhatsApp number", phone)));
@@ -129,7 +129,7 @@ public sealed class ConnectScreen : Screen
                 Dispatcher.BeginInvoke(phone.Focus, System.Windows.Threading.DispatcherPriority.Input);
                 break;
 
-            case MelrotroStep.SignIn:
+            case MelrotroStep.SigningIn:
                 _body.Children.Add(Line("Melrotro's sign-in is open in your browser.", 16, true));
                 _body.Children.Add(Muted("Sign in there with the owner's WhatsApp number (Melrotro sends a code on WhatsApp, or shows a QR to scan). Then come back here."));
                 _body.Children.Add(Ui.Btn("Cancel", () => _signIn?.Cancel(), false).Left());
@@ -183,13 +183,13 @@ public sealed class ConnectScreen : Screen
                 Dispatcher.BeginInvoke(pin.Focus, System.Windows.Threading.DispatcherPriority.Input);
                 break;
 
-            case MelrotroStep.Running:
+            case MelrotroStep.Connecting:
                 _body.Children.Add(Line("Connecting this computer and preparing your shop's data in Melrotro…", 16, true));
                 _body.Children.Add(new System.Windows.Controls.ProgressBar { IsIndeterminate = true, Height = 8, Width = 360, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 8) });
                 _body.Children.Add(status);
                 break;
 
-            case MelrotroStep.Synced:
+            case MelrotroStep.Connected:
                 _body.Children.Add(Ui.Form(
                     ("Shop", Ui.Text(vm.ShopName, 14, true)),
                     ("Melrotro workspace", Ui.Text(vm.Link?.WorkspaceName ?? "", 14, true)),

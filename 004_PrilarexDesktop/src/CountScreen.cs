@@ -37,7 +37,7 @@ public sealed class CountScreen : Screen
         {
             // Both the key and the typed character must be W with Ctrl held before the count is
             // posted.
-            if (k.Key == Prilarex.Presentation.K.W && k.Ctrl && k.Ch == 'W') { await vm.PostAsync(); return true; }
+            if (k.Key == Prilarex.Presentation.K.Char && k.Ctrl && k.Ch == 'W') { await vm.PostAsync(); return true; }
             // Enter loads the rack only while the rack box has the focus; elsewhere Enter falls
             // through to the grid.
             if (k.Key == Prilarex.Presentation.K.Enter && rack.IsKeyboardFocused) { vm.Load(); return true; }

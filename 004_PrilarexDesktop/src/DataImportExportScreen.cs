@@ -118,10 +118,10 @@ public sealed class DataImportExportScreen : Screen
         };
         _panels = new Dictionary<DataStep, UIElement>
         {
-            [DataStep.Menu] = menu, [DataStep.Chosen] = steps,
+            [DataStep.Menu] = menu, [DataStep.Steps] = steps,
             [DataStep.Files] = files,
             [DataStep.Map] = map, [DataStep.Check] = check,
-            [DataStep.Confirm] = importing, [DataStep.Done] = done,
+            [DataStep.CutOver] = importing, [DataStep.Done] = done,
             [DataStep.Export] = exporting, [DataStep.BooksFrom] = history,
         };
 
@@ -145,7 +145,7 @@ public sealed class DataImportExportScreen : Screen
                     }
                     break;
                 case nameof(DataImportExportViewModel.Picked):
-                    if (_vm.Step == DataStep.Chosen)
+                    if (_vm.Step == DataStep.Steps)
                     {
                         FillSteps();
                     }
@@ -206,7 +206,7 @@ public sealed class DataImportExportScreen : Screen
             {
                 return true;
             }
-            if (k.Key == K.Escape)
+            if (k.Key == K.Esc)
             {
                 Close();
                 return true;
@@ -284,7 +284,7 @@ public sealed class DataImportExportScreen : Screen
     /// </summary>
     public override void FocusDefault() => Keyboard.Focus(_vm.Step switch
     {
-        DataStep.Confirm => _cutOver,
+        DataStep.CutOver => _cutOver,
         DataStep.BooksFrom => _booksFrom,
         DataStep.Export when _vm.CurrentExport is { Period: true } && _vm.ExportResult.Count == 0 => _from,
         _ => this,
@@ -525,7 +525,7 @@ public sealed class DataImportExportScreen : Screen
             case DataStep.Menu:
                 FillMenu();
                 break;
-            case DataStep.Chosen:
+            case DataStep.Steps:
                 FillSteps();
                 break;
             case DataStep.Check:

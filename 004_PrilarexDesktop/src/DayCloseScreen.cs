@@ -111,7 +111,7 @@ public sealed class DayCloseScreen : Screen
         Keys = async (k) =>
         {
             // PgDn and the other form-save keys close the day the same way as Ctrl+W.
-            if ((k.Key == Prilarex.Presentation.K.W && k.Ctrl && k.Ch == 'W') || Ui.SavesForm(k)) { await close(); return true; }
+            if ((k.Key == Prilarex.Presentation.K.Char && k.Ctrl && k.Ch == 'W') || Ui.SavesForm(k)) { await close(); return true; }
             if (k.Key == Prilarex.Presentation.K.Esc) { this.Close(); return true; }
             return false;
         };

@@ -186,13 +186,13 @@ public sealed class DocumentScreen : Screen
                 // A bill that has been replaced is not changed in place; Modify opens the newer
                 // bill instead.
                 if (vm.ReplacedBy is not null) { await OpenNewBillAsync(); return; }
-                if (vm.Doc is { Type: DocType.Sale, Status: DocStatus.Saved } sale)
+                if (vm.Doc is { Type: DocType.Sale, Status: DocStatus.Posted } sale)
                 {
                     // The flag is set only after the view model agrees, so OnShown reloads through
                     // AfterChangeAsync just for a real change.
                     if (await vm.OpenModifyAsync()) { _modifying = true; win.ModifyBill(sale.Id); }
                 }
-                else if (vm.Doc is { Type: DocType.Purchase, Status: DocStatus.Saved } buy)
+                else if (vm.Doc is { Type: DocType.Purchase, Status: DocStatus.Posted } buy)
                 {
                     // A purchase bill can be changed only under a Manager sign-in; anyone else
                     // gets a status message and nothing opens.
@@ -208,7 +208,7 @@ public sealed class DocumentScreen : Screen
         };
         // Back is added outside the initializer but must still be present before any key or button
         // can look it up.
-        all[DocAction.Back] = () => { Close(); return Task.CompletedTask; };
+        all[DocAction.Exit] = () => { Close(); return Task.CompletedTask; };
 
         Func<DocAction, (string Label, Func<Task> Run)> forDoc = a => (DocumentViewModel.Label(a), all[a]);
 

@@ -40,7 +40,7 @@ public static class FindLine {
         };
         list.SelectionChanged += (_, _) => {
             // A selection change from outside a seek, such as a click, ends a narrow-mode find.
-            if (!seeking && find.Mode == FindMode.Narrow) {
+            if (!seeking && find.Mode == FindMode.Filter) {
                 find.Clear(); // a click along the way isn't a find
             }
         };
@@ -49,7 +49,7 @@ public static class FindLine {
 
         // Moves the list only in narrow mode; other modes leave the cursor where it is.
         void Seek(Selector list) {
-            if (find.Mode != FindMode.Narrow) {
+            if (find.Mode != FindMode.Filter) {
                 return;
             }
 

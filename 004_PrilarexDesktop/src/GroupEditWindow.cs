@@ -133,7 +133,7 @@ public sealed class GroupEditWindow : Window
                 // saves.
                 if (k.Key == K.Enter) { e.Handled = true; if (vm.Under.Pick()) save.Focus(); return; }
             }
-            if (k.Key == K.Escape && k.Mods == Mods.None)
+            if (k.Key == K.Esc && k.Mods == Mods.None)
             {
                 e.Handled = true;
                 DialogResult = false;

@@ -76,7 +76,7 @@ public sealed class GstBulkScreen : Screen
                 return true;
             }
             // Apply needs Ctrl+W so that a stray key cannot change GST for many items.
-            if (k.Key == K.W && k.Ctrl && k.Ch == 'W') // Apply
+            if (k.Key == K.Char && k.Ctrl && k.Ch == 'W') // Apply
             {
                 await ApplyAsync();
                 return true;
@@ -214,7 +214,7 @@ public sealed class GstBulkScreen : Screen
         // Only an open change is confirmed; any other status, or no highlighted change, goes
         // straight to the view model, which decides what to do.
         if (vm.ShowingChanges && vm.ChangeIndex >= 0 && vm.ChangeIndex < vm.Changes.Count
-            && vm.Changes[vm.ChangeIndex] is { Status: GstScheduleStatus.Open } c
+            && vm.Changes[vm.ChangeIndex] is { Status: GstScheduleStatus.Pending } c
             && !uw($"Cancel this GST change from {c.EffectiveFrom:dd-MM-yyyy}?\n\n{c.What}\n\nThe items keep their GST."))
             return;
         await vm.CancelChangeAsync();

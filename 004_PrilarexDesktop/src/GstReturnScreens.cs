@@ -55,10 +55,10 @@ public sealed class Gstr3bScreen : Screen
             if (k.Key == K.Enter && inPeriod) { await vm.LoadAsync(); grid.Focus(); return true; }
             if (k.Key == K.F9) { from.Focus(); return true; }
             if (!inPeriod && GstReturnUi.Move(grid, vm.Table, k)) return true;
-            if (k.Key == K.S) { await vm.SaveJsonAsync(GstReturns.ReportsFolder); return true; }
+            if (k.Key == K.Char && k.Ch is 's' or 'S') { await vm.SaveJsonAsync(GstReturns.ReportsFolder); return true; }
             // Printing needs Alt together with a typed 'P', so a bare P key does nothing here.
-            if (k.Key == K.P && k.Alt && k.Ch == 'P') { await GstReturnUi.PrintOrExcelAsync(vm.Table, vm.Notes, vm.SaveCsvAsync); return true; }
-            if (k.Key == K.Escape) { Close(); return true; }
+            if (k.Key == K.Char && k.Alt && k.Ch == 'P') { await GstReturnUi.PrintOrExcelAsync(vm.Table, vm.Notes, vm.SaveCsvAsync); return true; }
+            if (k.Key == K.Esc) { Close(); return true; }
             return false;
         };
 
@@ -126,9 +126,9 @@ public sealed class Gstr2Screen : Screen
             // Enter drills only when neither the view model nor grid movement consumed it, and
             // never from a period box, where Enter reloads instead.
             if (k.Key == K.Enter && !inPeriod) { Drill(win, app, s, vm, grid); return true; }
-            if (k.Key == K.S) { await vm.SaveMismatchesAsync(GstReturns.ReportsFolder); return true; }
-            if (k.Key == K.P && k.Alt && k.Ch == 'P') { await GstReturnUi.PrintOrExcelAsync(vm.Table, vm.Notes, vm.SaveCsvAsync); return true; }
-            if (k.Key == K.Escape) { Close(); return true; }
+            if (k.Key == K.Char && k.Ch is 's' or 'S') { await vm.SaveMismatchesAsync(GstReturns.ReportsFolder); return true; }
+            if (k.Key == K.Char && k.Alt && k.Ch == 'P') { await GstReturnUi.PrintOrExcelAsync(vm.Table, vm.Notes, vm.SaveCsvAsync); return true; }
+            if (k.Key == K.Esc) { Close(); return true; }
             return false;
         };
 

@@ -48,7 +48,7 @@ namespace Prilarex.Desktop
             {
                 var col = new DataGridTextColumn { Header = t.Columns[c].Name, Binding = new Binding($"[{c}]") };
                 // Numeric kinds are right-aligned so digits line up by place value.
-                if (t.Columns[c].Kind is ColKind.Amount or ColKind.Count or ColKind.Money or ColKind.Qty)
+                if (t.Columns[c].Kind is ColKind.Money or ColKind.Int or ColKind.Money or ColKind.Qty)
                     col.ElementStyle = new Style(typeof(TextBlock))
                     { Setters = { new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right) } };
                 grid.Columns.Add(col);

@@ -193,12 +193,12 @@ public sealed class GstVoucherScreen : Screen
             if (awaitingSave)
             {
                 // Confirms on Enter, any save key, or Y/S in either case.
-                if (k.Key == K.Enter || VoucherViewModel.IsSaveKey(k) || (k.Key == K.Letter && k.Ch is 'Y' or 'S' or 'y' or 's'))
+                if (k.Key == K.Enter || VoucherViewModel.IsSaveKey(k) || (k.Key == K.Char && k.Ch is 'Y' or 'S' or 'y' or 's'))
                 {
                     await DoSaveAsync();
                     return true;
                 }
-                if (k.Key == K.Esc || (k.Key == K.Letter && k.Ch is 'N' or 'n'))
+                if (k.Key == K.Esc || (k.Key == K.Char && k.Ch is 'N' or 'n'))
                 {
                     awaitingSave = false;
                     prompt.Text = "";

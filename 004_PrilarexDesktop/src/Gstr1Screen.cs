@@ -114,7 +114,7 @@ namespace Prilarex.Desktop
                     return true;
                 }
                 // Escape closes the screen only after every other handler has declined the key.
-                if (k.Key == K.Escape) { Close(); return true; }
+                if (k.Key == K.Esc) { Close(); return true; }
                 return false;
             };
 
@@ -187,7 +187,7 @@ namespace Prilarex.Desktop
             {
                 // Each row is a string array, so column c binds to index c of that array.
                 var col = new DataGridTextColumn { Header = t.Columns[c].Name, Binding = new Binding($"[{c}]") };
-                if (t.Columns[c].Kind is ColKind.Amount or ColKind.Count or ColKind.Money or ColKind.Qty)
+                if (t.Columns[c].Kind is ColKind.Money or ColKind.Int or ColKind.Money or ColKind.Qty)
                     col.ElementStyle = new Style(typeof(TextBlock))
                     { Setters = { new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right) } };
                 grid.Columns.Add(col);

@@ -119,7 +119,7 @@ public sealed class HomeScreen : Screen
             // label all the remaining width.
             DockPanel.SetDock(hot, Dock.Right);
             row.Children.Add(hot);
-            row.Children.Add(Bilingual.Line(entry.Label, CaptionSlot.PageTitle, 15));
+            row.Children.Add(Bilingual.Line(entry.Label, CaptionSlot.Title, 15));
             _quick.Items.Add(new ListBoxItem
             {
                 Content = row,
@@ -167,7 +167,7 @@ public sealed class HomeScreen : Screen
         }
 
         // The quick list goes into a box so it can be picked out from the shop panel.
-        var find = FindLine.Attach(_quick, new ListFind("Type to find:", FindMode.FirstLetters),
+        var find = FindLine.Attach(_quick, new ListFind("Type to find:", FindMode.Seek),
                                    static item => item is ListBoxItem { Tag: MenuEntry e, IsEnabled: true }
                                        ? e.Label : null);
         var list = new DockPanel();
@@ -271,7 +271,7 @@ public sealed class HomeScreen : Screen
                 Children =
                 {
                     new TextBlock { Text = job.Button, FontSize = 15, FontWeight = FontWeights.Bold },
-                    new HindiLine(job.Caption, CaptionSlot.PageTitle)
+                    new HindiLine(job.Caption, CaptionSlot.Title)
                     {
                         FontSize = 13, Foreground = Ui.Muted
                     },
@@ -313,7 +313,7 @@ public sealed class HomeScreen : Screen
             Content = new StackPanel
             {
                 Orientation = Orientation.Horizontal,
-                Children = { Bilingual.Line(e.Label, CaptionSlot.PageTitle, 13), shelf }
+                Children = { Bilingual.Line(e.Label, CaptionSlot.Title, 13), shelf }
             }
         };
         button.Tag = e;

@@ -442,7 +442,7 @@ public sealed class ItemEditWindow : Window
                 case ItemFormCommand.Cancel:
                     DialogResult = false;
                     break;
-                case ItemFormCommand.Item:
+                case ItemFormCommand.ItemCode:
                     // Flips between the code and the fast code.
                     if (sku.IsKeyboardFocusWithin) fast.Focus(); else sku.Focus();
                     break;
@@ -452,11 +452,11 @@ public sealed class ItemEditWindow : Window
                     // an empty list just moves the focus.
                     company.IsDropDownOpen = vm.Companies.Count > 0;
                     break;
-                case ItemFormCommand.Rate:
+                case ItemFormCommand.RateChange:
                     rateChangeRow.Visibility = Visibility.Visible;
                     rateChange.Focus();
                     break;
-                case ItemFormCommand.GenerateBarcode:
+                case ItemFormCommand.NewBarcode:
                     // After a barcode is generated, focus goes to the scan box, where the
                     // generated code can be checked or replaced before saving.
                     await vm.GenerateBarcodeAsync();

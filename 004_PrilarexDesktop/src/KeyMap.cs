@@ -48,14 +48,14 @@ public static class KeyMap
         var k = key switch
         {
             Key.Enter => K.Enter, Key.Tab => K.Tab, Key.Escape => K.Esc,
-            Key.Home => K.Home, Key.End => K.End, Key.Prior => K.PgUp, Key.Next => K.PgDn,
-            Key.Insert => K.Ins, Key.Delete => K.Del, Key.Back => K.Back, Key.Space => K.Space,
+            Key.Home => K.Home, Key.End => K.End, Key.Prior => K.PageUp, Key.Next => K.PageDown,
+            Key.Insert => K.Insert, Key.Delete => K.Delete, Key.Back => K.Backspace, Key.Space => K.Space,
             Key.Up => K.Up, Key.Down => K.Down, Key.Left => K.Left, Key.Right => K.Right,
             Key.Clear => K.Clear,
-            Key.Multiply => K.NumMultiply,
-            Key.Add => K.NumPlus,
-            Key.OemPlus when mods.HasFlag(Mods.Shift) => K.NumPlus,
-            Key.D8 when mods.HasFlag(Mods.Shift) => K.NumMultiply,
+            Key.Multiply => K.Star,
+            Key.Add => K.Plus,
+            Key.OemPlus when mods.HasFlag(Mods.Shift) => K.Plus,
+            Key.D8 when mods.HasFlag(Mods.Shift) => K.Star,
             >= Key.F1 and <= Key.F12 => K.F1 + (key - Key.F1),
             Key.D0 or Key.D1 or Key.D2 or Key.D3 or Key.D4 or Key.D5 or Key.D6 or Key.D7 or Key.D8 or Key.D9
             or Key.A or Key.B or Key.C or Key.D or Key.E or Key.F or Key.G or Key.H or Key.I or Key.J
@@ -150,11 +150,11 @@ public static class KeyMap
             {
                 K.Enter => Key.Enter, K.Tab => Key.Tab, K.Esc => Key.Escape,
                 K.Up => Key.Up, K.Down => Key.Down, K.Left => Key.Left, K.Right => Key.Right,
-                K.Home => Key.Home, K.End => Key.End, K.PgUp => Key.Prior, K.PgDn => Key.Next,
-                K.Ins => Key.Insert, K.Del => Key.Delete, K.Back => Key.Back, K.Space => Key.Space,
+                K.Home => Key.Home, K.End => Key.End, K.PageUp => Key.Prior, K.PageDown => Key.Next,
+                K.Insert => Key.Insert, K.Delete => Key.Delete, K.Backspace => Key.Back, K.Space => Key.Space,
                 >= K.F1 and <= K.F12 => Key.F1 + (k.Key - K.F1),
-                K.NumPlus => Key.Add,
-                K.NumMultiply => Key.Multiply,
+                K.Plus => Key.Add,
+                K.Star => Key.Multiply,
                 K.Question => Key.OemQuestion,
                 _ => null,
             };
@@ -186,10 +186,10 @@ public static class KeyMap
         K? named = t switch
         {
             "Enter" => K.Enter, "Tab" => K.Tab, "Esc" => K.Esc, "Home" => K.Home, "End" => K.End,
-            "PgUp" => K.PgUp, "PgDn" => K.PgDn, "Ins" or "Insert" => K.Ins, "Del" or "Delete" => K.Del,
-            "Space" => K.Space, "Backspace" => K.Back,
+            "PgUp" => K.PageUp, "PgDn" => K.PageDown, "Ins" or "Insert" => K.Insert, "Del" or "Delete" => K.Delete,
+            "Space" => K.Space, "Backspace" => K.Backspace,
             "Up" or "↑" => K.Up, "Down" or "↓" => K.Down, "Left" or "←" => K.Left, "Right" or "→" => K.Right,
-            "+" => K.NumPlus, "*" => K.NumMultiply, "?" => K.Question,
+            "+" => K.Plus, "*" => K.Star, "?" => K.Question,
             _ => null,
         };
         // Accepts F1..F12 only: "F0", "F13" and "Fx" give null.

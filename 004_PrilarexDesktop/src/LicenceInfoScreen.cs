@@ -29,7 +29,7 @@ public sealed class LicenceInfoScreen : Screen
         Keys = k =>
         {
             // Only Escape is taken; returning false lets every other key pass on to the shell.
-            if (k.Key == K.Escape) { Close(); return Task.FromResult(true); }
+            if (k.Key == K.Esc) { Close(); return Task.FromResult(true); }
             return Task.FromResult(false);
         };
 

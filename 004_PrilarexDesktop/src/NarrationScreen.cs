@@ -30,7 +30,7 @@ public sealed class NarrationScreen : Screen
         var prompt = new LeavePrompt();     // the keep-typing / leave choice
         Keys = async k =>
         {
-            if (k.Key == K.Leave)
+            if (k.Key == K.Esc)
             {
                 // With unsaved text the leave prompt decides; declining keeps the screen open, and
                 // the key still counts as handled so it goes no further.

@@ -52,7 +52,7 @@ public sealed class OpeningScreen : Screen
         // keystroke never posts stock, balance and cash together.
         Keys = async k =>
         {
-            if (k.Key == K.Escape) { Close(); return true; }
+            if (k.Key == K.Esc) { Close(); return true; }
             if (!Ui.SavesForm(k)) return false;
             if (stock.IsKeyboardFocusWithin) { await StockNowAsync(); return true; }
             if (balance.IsKeyboardFocusWithin) { await BalanceNowAsync(); return true; }

@@ -65,7 +65,7 @@ public sealed class PartiesScreen : Screen
         {
             // Before Enter, F3, F5 or a Del that acts, the vm's AnsweredAsync is awaited first, so
             // Selected below reflects any pending search.
-            if (k.Key is K.Enter or K.F3 or K.F5 || k.Key == K.Del && Ui.CaretAtEnd(search)) await vm.AnsweredAsync();
+            if (k.Key is K.Enter or K.F3 or K.F5 || k.Key == K.Delete && Ui.CaretAtEnd(search)) await vm.AnsweredAsync();
             switch (k.Key)
             {
                 // Clamped to the list; on an empty list this gives −1, meaning no row.
@@ -83,7 +83,7 @@ public sealed class PartiesScreen : Screen
                 case K.F9: vm.ShowRemoved = !vm.ShowRemoved; return true;
                 // Del removes only with the caret at the end of the search box, so it still
                 // deletes text elsewhere in the search.
-                case K.Del when vm.Selected is not null && Ui.CaretAtEnd(search):
+                case K.Delete when vm.Selected is not null && Ui.CaretAtEnd(search):
                     // The vm decides from the selected row whether this removes it or restores it,
                     // and asks the matching question first.
                     return await Ui.ConfirmRemoveAsync(this, vm.RemoveQuestion(), () => vm.RemoveOrRestoreAsync(s));
@@ -122,17 +122,17 @@ public static class Ledgers
         // expense or income groups, or for a manager or higher; everything else goes to the trial
         // balance.
         if (row.PartyId is { } id) ReportScreen.OpenLedger(win, app, s, LedgerRef.Party(id));
-        else if (row.AccountCode != "" && (row.Group is LedgerGroup.Expenses or LedgerGroup.Income || s.IsAtLeast(UserRole.Manager)))
+        else if (row.AccountCode != "" && (row.Group is LedgerGroup.Account || s.IsAtLeast(UserRole.Manager)))
             ReportScreen.OpenLedger(win, app, s, LedgerRef.Account(row.AccountCode));
         else win.Go("report:tb");
     }
 
     /// <summary>The customer/supplier master rows open the same khata.</summary>
     public static void Open(ShellWindow win, AppServices app, Session s, Party p)
-        => Open(win, app, s, new PartyListRow(p.Name, p.Kind == PartyKind.Customer ? LedgerGroup.Assets : LedgerGroup.Liabilities,
+        => Open(win, app, s, new PartyListRow(p.Name, p.Kind == PartyKind.Customer ? LedgerGroup.Customer : LedgerGroup.Supplier,
             p.Kind == PartyKind.Customer ? p.Balance : -p.Balance) { PartyId = p.Id });
 
     /// <summary>Opens the cash-in-hand ledger.</summary>
     public static void OpenCash(ShellWindow win, AppServices app, Session s)
-        => Open(win, app, s, new PartyListRow("Cash in hand", LedgerGroup.Income, 0) { AccountCode = "1000" });
+        => Open(win, app, s, new PartyListRow("Cash in hand", LedgerGroup.Cash, 0) { AccountCode = "1000" });
 }

@@ -41,9 +41,9 @@ public sealed class PartyListScreen : Screen
             if (to == "ledger-open") Ledgers.Open(win, app, s, row);
             else if (to == "party-edit" && row.PartyId is { } id)
             {
-                // Rows in the Employee group open the editor as an employee and every other group
+                // Rows in the Supplier group open the editor as a supplier and every other group
                 // as a customer.
-                var kind = row.Group == LedgerGroup.Employee ? PartyKind.Employee : PartyKind.Customer;
+                var kind = row.Group == LedgerGroup.Supplier ? PartyKind.Supplier : PartyKind.Customer;
                 var ok = new PartyEditWindow(app, s, kind, id, null, "", "") { Owner = Window.GetWindow(this) }.ShowDialog();
                 // The list reloads only when the dialog returns true; focus comes back to the
                 // screen either way.
@@ -58,9 +58,9 @@ public sealed class PartyListScreen : Screen
             // The view model sees each key first; Escape closes the screen only if it declined the
             // key.
             if (await Vm.KeyAsync(k)) return true;
-            if (k.Key is K.Escape) { Close(); return true; }
+            if (k.Key is K.Esc) { Close(); return true; }
             // Ctrl+L with the letter L and no Alt is swallowed here so it goes no further.
-            if (k.Key is K.L && k.Ctrl && !k.Alt && k.Ch == 'L') return true;
+            if (k.Key is K.Char && k.Ctrl && !k.Alt && k.Ch == 'L') return true;
             return false;
         };
 

@@ -72,7 +72,7 @@ public sealed class PrinterScreen : Screen
             ("Weighing scale port", port)));
         Keys = async k =>
         {
-            if (k.Key == K.Escape) { Close(); return true; }
+            if (k.Key == K.Esc) { Close(); return true; }
             if (!Ui.SavesForm(k)) return false;
             await SaveAsync();
             return true;

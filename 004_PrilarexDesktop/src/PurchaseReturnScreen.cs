@@ -59,11 +59,11 @@ public sealed class PurchaseReturnScreen : Screen
         var reason = Ui.Box("Reason", 320);
         // Both a click and keyboard focus report the field, so the view model knows where typing
         // goes whichever way the user arrives.
-        Ui.OnClick(supplier, () => Vm.ClickedInto(PurchaseReturnField.SupplierText));
-        Ui.OnClick(bill, () => Vm.ClickedInto(PurchaseReturnField.BillNoText));
+        Ui.OnClick(supplier, () => Vm.ClickedInto(PurchaseReturnField.Supplier));
+        Ui.OnClick(bill, () => Vm.ClickedInto(PurchaseReturnField.BillNo));
         Ui.OnClick(reason, () => Vm.ClickedInto(PurchaseReturnField.Reason));
-        supplier.GotKeyboardFocus += (_, _) => Vm.ClickedInto(PurchaseReturnField.SupplierText);
-        bill.GotKeyboardFocus += (_, _) => Vm.ClickedInto(PurchaseReturnField.BillNoText);
+        supplier.GotKeyboardFocus += (_, _) => Vm.ClickedInto(PurchaseReturnField.Supplier);
+        bill.GotKeyboardFocus += (_, _) => Vm.ClickedInto(PurchaseReturnField.BillNo);
         reason.GotKeyboardFocus += (_, _) => Vm.ClickedInto(PurchaseReturnField.Reason);
 
         var suppliers = Ui.Grid(Vm.Suppliers,
@@ -133,10 +133,10 @@ public sealed class PurchaseReturnScreen : Screen
                     {
                         switch (Vm.Focus)
                         {
-                            case PurchaseReturnField.SupplierText:
+                            case PurchaseReturnField.Supplier:
                                 supplier.Focus();
                                 break;
-                            case PurchaseReturnField.BillNoText:
+                            case PurchaseReturnField.BillNo:
                                 bill.Focus();
                                 // Selecting the bill number lets the next keystroke replace it
                                 // instead of appending to it.

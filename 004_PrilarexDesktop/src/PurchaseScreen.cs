@@ -99,8 +99,8 @@ public sealed class PurchaseScreen : Screen
         TextBox freight = Ui.Box("Freight", 100, true), paid = Ui.Box("PaidNow", 100, true);
         // Clicking a header or footer box tells the view model which field is active. Otherwise
         // keys would be routed to the previous field.
-        foreach (var (col, f) in (new[] { (date, PurchaseField.Date), (sup, PurchaseField.Supplier), (billNo, PurchaseField.SupplierBill),
-                (billDate, PurchaseField.SupplierBillDate), (item, PurchaseField.Item), (freight, PurchaseField.Freight), (paid, PurchaseField.PaidNow) }))
+        foreach (var (col, f) in (new[] { (date, PurchaseField.Date), (sup, PurchaseField.Supplier), (billNo, PurchaseField.BillNo),
+                (billDate, PurchaseField.BillDate), (item, PurchaseField.Item), (freight, PurchaseField.Freight), (paid, PurchaseField.PaidNow) }))
             Ui.OnClick(col, () => Vm.ClickedInto(f));
 
         // The editor box: the title, then the fields in two columns — the label in the first, the value in the second.
@@ -267,8 +267,8 @@ public sealed class PurchaseScreen : Screen
                 UpdateEditor();
                 TextBox field = Vm.Focus switch
                 {
-                    PurchaseField.Date => date, PurchaseField.Supplier => sup, PurchaseField.SupplierBill => billNo,
-                    PurchaseField.SupplierBillDate => billDate, PurchaseField.Item => item,
+                    PurchaseField.Date => date, PurchaseField.Supplier => sup, PurchaseField.BillNo => billNo,
+                    PurchaseField.BillDate => billDate, PurchaseField.Item => item,
                     PurchaseField.Freight => freight, PurchaseField.PaidNow => paid, _ => cell,
                 };
                 field.Focus();
@@ -305,8 +305,8 @@ public sealed class PurchaseScreen : Screen
                 UpdateEditor();
                 TextBox f = Vm.Focus switch
                 {
-                    PurchaseField.Date => date, PurchaseField.Supplier => sup, PurchaseField.SupplierBill => billNo,
-                    PurchaseField.SupplierBillDate => billDate, PurchaseField.Item => item,
+                    PurchaseField.Date => date, PurchaseField.Supplier => sup, PurchaseField.BillNo => billNo,
+                    PurchaseField.BillDate => billDate, PurchaseField.Item => item,
                     PurchaseField.Freight => freight, PurchaseField.PaidNow => paid, _ => cell,
                 };
                 f.Focus(); f.SelectAll();     // moving between fields selects the text
@@ -428,7 +428,7 @@ public sealed class PurchaseScreen : Screen
                 // Any IOException while reading the store settings is ignored. The view model then
                 // keeps its previous price mode and state code.
                 Store store = (await app.Setup.ContextAsync()).Item1;
-                Vm.SaleRateIncludesGst = store.PriceMode == PriceMode.SaleRateIncludesGst; Vm.StoreStateCode = store.StateCode;
+                Vm.SaleRateIncludesGst = store.PriceMode == PriceMode.TaxInclusive; Vm.StoreStateCode = store.StateCode;
             }
             catch (IOException) { }
             UpdateEditor();

@@ -125,7 +125,7 @@ public sealed class ReportScreen : Screen
                 // An open combo drop-down keeps its own keys, so Enter and the arrows pick an item
                 // instead of moving between fields or closing the box.
                 if (focused >= 0 && optionFields[focused] is ComboBox { IsDropDownOpen: true }) return false;
-                if (k.Key == K.Escape) { _shell.Back(); return true; }
+                if (k.Key == K.Esc) { _shell.Back(); return true; }
                 if (k.Key == K.Enter && focused >= 0)
                 {
                     if (focused + 1 < optionFields.Count) optionFields[focused + 1].Focus();
@@ -153,16 +153,16 @@ public sealed class ReportScreen : Screen
                 if (k.Key == K.Enter) { await _shell.ReloadAsync(); return true; }
                 // Esc in a header date box only hands focus back to the grid; the level is not
                 // popped.
-                if (k.Key == K.Escape) { FocusSoon(); return true; }     // leave the From/To box
+                if (k.Key == K.Esc) { FocusSoon(); return true; }     // leave the From/To box
                 return false;
             }
 
             if (_shell.Current is { } cur && ReportShellViewModel.DatesKey(cur.Key, k))
             { (ReportShellViewModel.OneDate(cur.Key) || ReportShellViewModel.UpTo(cur.Key) ? to : from).Focus(); return true; }
-            if (k.Key == K.P && k.Alt && k.Ch == 'P') { MenuPrint(); return true; }
+            if (k.Key == K.Char && k.Alt && k.Ch == 'P') { MenuPrint(); return true; }
             // Esc pops levels through the shell; only when no level is left does the screen close
             // itself.
-            if (k.Key == K.Escape && _shell.Current is null) { Close(); return true; }   // the root owns the screen
+            if (k.Key == K.Esc && _shell.Current is null) { Close(); return true; }   // the root owns the screen
             if (await _shell.KeyAsync(k)) return true;
             // F4 drills only with no modifiers and with NumLock on; any other F4 is left
             // unhandled.
@@ -291,7 +291,7 @@ public sealed class ReportScreen : Screen
                 var column = new DataGridTextColumn { Header = t.Columns[i].Name, Binding = new System.Windows.Data.Binding($"Cells[{i}]") };
                 // Anything other than text and day columns, such as amounts and quantities, is
                 // right-aligned.
-                if (t.Columns[i].Kind is not (ColKind.Text or ColKind.Day)) column.ElementStyle = new Style(typeof(TextBlock)) { Setters = { new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right) } };
+                if (t.Columns[i].Kind is not (ColKind.Text or ColKind.Date)) column.ElementStyle = new Style(typeof(TextBlock)) { Setters = { new Setter(TextBlock.TextAlignmentProperty, TextAlignment.Right) } };
                 _grid.Columns.Add(column);
             }
             // Cells past the column count show as empty strings, so a row longer than the columns
@@ -347,7 +347,7 @@ public sealed class ReportScreen : Screen
                     grid.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                     var caption = Ui.Text(field.Option.Caption, 13, false, Ui.Muted); caption.Margin = new Thickness(2, 2, 12, 2);
                     Control input;
-                    if (field.Option.Kind == ReportOptionKind.Selection)
+                    if (field.Option.Kind == ReportOptionKind.Choice)
                     {
                         var combo = new ComboBox
                         {
@@ -361,7 +361,7 @@ public sealed class ReportScreen : Screen
                         input = Ui.NameItems(combo);
                     }
                     else
-                        input = Ui.Box("Value", field.Option.Kind == ReportOptionKind.Text ? 140 : field.Option.Kind == ReportOptionKind.Number ? 70 : 110,
+                        input = Ui.Box("Value", field.Option.Kind == ReportOptionKind.Text ? 140 : field.Option.Kind == ReportOptionKind.Amount ? 70 : 110,
                             field.Option.Kind == ReportOptionKind.Text, field);
                     input.HorizontalAlignment = HorizontalAlignment.Left;
                     Grid.SetRow(caption, i);
@@ -376,12 +376,12 @@ public sealed class ReportScreen : Screen
             else
             {
                 var buttons = new WrapPanel { Margin = new Thickness(0, 8, 0, 8) };
-                if (b.Kind == ReportBoxKind.FromTo)
+                if (b.Kind == ReportBoxKind.Ledger)
                 {
                     buttons.Children.Add(Ui.Text("From", 13, false, Ui.Muted));
                     buttons.Children.Add(boxFrom = Ui.Box("From", 110));
                 }
-                buttons.Children.Add(Ui.Text(b.Kind == ReportBoxKind.FromTo ? "   To" : "As on", 13, false, Ui.Muted));
+                buttons.Children.Add(Ui.Text(b.Kind == ReportBoxKind.Ledger ? "   To" : "As on", 13, false, Ui.Muted));
                 buttons.Children.Add(boxTo = Ui.Box("To", 110));
                 boxPanel.Children.Add(buttons);
             }
@@ -405,7 +405,7 @@ public sealed class ReportScreen : Screen
             boxButton = first;
             // Focus goes first to From in a date range, to the first field in an options box, or
             // else to the default button; an options box with no fields falls back to the button.
-            _boxFocus = b.Kind is ReportBoxKind.FromTo ? boxFrom : b.Kind is ReportBoxKind.Options && optionFields.Count > 0 ? optionFields[0] : first;
+            _boxFocus = b.Kind is ReportBoxKind.Ledger ? boxFrom : b.Kind is ReportBoxKind.Options && optionFields.Count > 0 ? optionFields[0] : first;
         }
 
         void watch(ReportViewModel? l)
@@ -465,7 +465,7 @@ public sealed class ReportScreen : Screen
             if (band) row.FontWeight = FontWeights.Bold;
             // Cells past the column count are dropped, and short rows print fewer cells.
             for (var i = 0; i < cells.Length && i < t.Columns.Count; i++)
-                row.Cells.Add(new TableCell(new Paragraph(new Run(t.Format(i, cells[i]))) { TextAlignment = t.Columns[i].Kind is ColKind.Text or ColKind.Day ? TextAlignment.Left : TextAlignment.Right }));
+                row.Cells.Add(new TableCell(new Paragraph(new Run(t.Format(i, cells[i]))) { TextAlignment = t.Columns[i].Kind is ColKind.Text or ColKind.Date ? TextAlignment.Left : TextAlignment.Right }));
             rg.Rows.Add(row);
         }
         tb.RowGroups.Add(rg);

@@ -68,12 +68,12 @@ namespace Prilarex.Desktop
             var bill = Ui.Box("BillNoText", 160);
             var reason = Ui.Box("Reason", 320);
             Ui.OnClick(party, () => vm.ClickedInto(ReturnField.Party));
-            Ui.OnClick(bill, () => vm.ClickedInto(ReturnField.Bill));
+            Ui.OnClick(bill, () => vm.ClickedInto(ReturnField.BillNo));
             Ui.OnClick(reason, () => vm.ClickedInto(ReturnField.Reason));
             // Clicks and keyboard focus both report the field to the view model, so its idea of
             // the current field follows the mouse and Tab alike.
             party.GotKeyboardFocus += (_, _) => vm.ClickedInto(ReturnField.Party);
-            bill.GotKeyboardFocus += (_, _) => vm.ClickedInto(ReturnField.Bill);
+            bill.GotKeyboardFocus += (_, _) => vm.ClickedInto(ReturnField.BillNo);
             reason.GotKeyboardFocus += (_, _) => vm.ClickedInto(ReturnField.Reason);
 
             var grid = Ui.Grid(vm.Lines,
@@ -111,7 +111,7 @@ namespace Prilarex.Desktop
                 if (e.PropertyName == "Focus")
                     Dispatcher.BeginInvoke(() => { switch (vm.Focus)
                     { case ReturnField.Party: party.Focus(); break;
-                      case ReturnField.Bill: bill.Focus(); break;
+                      case ReturnField.BillNo: bill.Focus(); break;
                       case ReturnField.Reason: reason.Focus(); break;
                       // Any other field value sends focus to the screen itself, where the key
                       // handler reads the grid keys.

@@ -167,7 +167,7 @@ public sealed class SingleEntryScreen : Screen
         var boxes_ = new Dictionary<EntryFocus, UIElement>
         {
             [EntryFocus.Account] = accBox, [EntryFocus.Party] = party, [EntryFocus.Date] = date, [EntryFocus.Receipt] = receipt,
-            [EntryFocus.Payment] = payment, [EntryFocus.Short] = shortCol, [EntryFocus.Remark] = remark, [EntryFocus.Grid] = rows,
+            [EntryFocus.Payment] = payment, [EntryFocus.Short] = shortCol, [EntryFocus.Remark] = remark, [EntryFocus.Rows] = rows,
         };
         // The map is kept so FocusDefault can put the caret where Vm.Focus points.
         _boxes = boxes_;
@@ -237,7 +237,7 @@ public sealed class SingleEntryScreen : Screen
         if (!_boxes.TryGetValue(Vm.Focus, out var el)) return;
         el.Focus();
         // on the grid, the selected row takes the caret
-        if (Vm.Focus == EntryFocus.Grid && el is DataGrid grid && grid.SelectedIndex >= 0
+        if (Vm.Focus == EntryFocus.Rows && el is DataGrid grid && grid.SelectedIndex >= 0
             && grid.ItemContainerGenerator.ContainerFromIndex(grid.SelectedIndex) is DataGridRow row)
             row.Focus();
     }

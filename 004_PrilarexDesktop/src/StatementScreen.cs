@@ -53,7 +53,7 @@ public sealed class StatementScreen : Screen
                     await Run();
                     return true;
                 }
-                if (k.Key == K.Escape && k.Mods == Mods.None)
+                if (k.Key == K.Esc && k.Mods == Mods.None)
                 {
                     // Escape leaves the box without rerunning, so the old period stays shown.
                     Keyboard.Focus(this);

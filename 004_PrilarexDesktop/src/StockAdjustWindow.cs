@@ -67,7 +67,7 @@ public sealed class StockAdjustWindow : Window
         {
             // Keys that KeyMap can't map pass through to the focused control untouched.
             if (KeyMap.From(e) is not { } k) return;
-            if (k.Key == K.Save || Ui.SavesForm(k))
+            if (BookKeys.SavesForm(k) || Ui.SavesForm(k))
             {
                 e.Handled = true;
                 // On a failed save, focus goes to the field the vm names in Missing; the approver

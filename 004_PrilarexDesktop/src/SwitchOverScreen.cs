@@ -111,7 +111,7 @@ public sealed class SwitchOverScreen : Screen
         void Go(SwitchChoice? c)
         {
             if (c is null) return;
-            if (c.Action == SwitchAction.Exit) { Close(); return; }
+            if (c.Action == SwitchAction.Close) { Close(); return; }
             // Closing and opening wait until the current input handler has finished; this screen
             // closes before the chosen one opens.
             if (c.Action == SwitchAction.Open && c.Screen is { } screen)

@@ -633,7 +633,7 @@ public static class Ui
                 Background = Accent, CornerRadius = new CornerRadius(2), Padding = new Thickness(4, 0, 4, 0),
                 VerticalAlignment = VerticalAlignment.Top, Child = keys,
             });
-            item.Children.Add(new CaptionText(hint.Action, CaptionSlot.KeyHint, new System.Windows.Controls.TextBlock
+            item.Children.Add(new CaptionText(hint.Action, CaptionSlot.KeyChip, new System.Windows.Controls.TextBlock
             {
                 Text = " " + hint.Action, Foreground = Brushes.White, FontSize = 12, VerticalAlignment = VerticalAlignment.Center,
             }, 12, true));

@@ -119,7 +119,7 @@ public sealed class VoucherScreen : Screen
         if (kind is VoucherKind.Receipt or VoucherKind.Payment)
         {
             var who = (kind == VoucherKind.Receipt ? "Customer" : "Supplier")
-                + (s.IsAtLeast(UserRole.Accountant) ? " or ledger" : "") + " (type to search)";
+                + (s.IsAtLeast(UserRole.Cashier) ? " or ledger" : "") + " (type to search)";
             content.Children.Add(Ui.Form((who, _party), ("Amount", _amount), ("Mode (Space changes)", modeBox), ("Cheque / UTR ref.", reference)));
             content.Children.Add(matches);
             content.Children.Add(ledgerMatches);
@@ -166,17 +166,17 @@ public sealed class VoucherScreen : Screen
                 return true;   // the key never fires while the prompt is up
             if (awaitingSave)
             {
-                if (k.Key == K.Enter || VoucherViewModel.IsSaveKey(k) || (k.Key == K.Text && k.Ch is 'S' or 'Y' or 's' or 'y'))
+                if (k.Key == K.Enter || VoucherViewModel.IsSaveKey(k) || (k.Key == K.Char && k.Ch is 'S' or 'Y' or 's' or 'y'))
                 {
                     await ExecuteAsync(false);
                     return true;
                 }
-                if (k.Key == K.Text && k.Ch is 'P' or 'p')
+                if (k.Key == K.Char && k.Ch is 'P' or 'p')
                 {
                     await ExecuteAsync(true);
                     return true;
                 }
-                if (k.Key == K.Esc || (k.Key == K.Text && k.Ch is 'N' or 'n'))
+                if (k.Key == K.Esc || (k.Key == K.Char && k.Ch is 'N' or 'n'))
                 {
                     awaitingSave = false;
                     prompt.Text = "";

@@ -1,0 +1,104 @@
+using Microsoft.EntityFrameworkCore;
+
+namespace Prilarex.Data.Services;
+
+// The entry books (the Day book's named shelves: sale, purchase, receipt, payment, contra, the
+// notes and the journal) and the cash and bank book.
+
+public partial class ReportService
+{
+    /// <summary>
+    /// One of the <see cref="EntryBooks"/> for a period: one row per voucher in posting order,
+    /// with its cancellations, on the debit or the credit side as the voucher falls. Narrowed to
+    /// one party or to one user where given; <paramref name="users"/> adds who entered each
+    /// voucher, <paramref name="detail"/> the item lines under it.
+    /// </summary>
+    public virtual async Task<ReportTable> EntryBookAsync(string book, DateOnly from, DateOnly to,
+        Guid? partyId = null, Guid? userId = null, bool users = false, bool detail = false)
+    {
+        if (!EntryBooks.TryGetValue(book, out var shelf))
+            throw new PrilarexException("There is no such book.");
+        var types = shelf.Types;
+        await using var db = Dbs.Create();
+        var docs = await db.Documents.AsNoTracking().Include(d => d.Tenders)
+            .Where(d => d.BusinessDate >= from && d.BusinessDate <= to
+                && (types.Contains(d.Type) || d.Type == DocType.Cancellation)
+                && (partyId == null || d.PartyId == partyId)
+                && (userId == null || d.UserId == userId))
+            .OrderBy(d => d.PostedAt).ToListAsync();
+        // A cancellation belongs to the book of the voucher it cancels.
+        var cancelled = docs.Where(d => d.Type == DocType.Cancellation && d.OriginalDocId != null)
+            .Select(d => d.OriginalDocId!.Value).Distinct().ToList();
+        var originals = cancelled.Count == 0 ? new Dictionary<Guid, DocType>()
+            : await db.Documents.AsNoTracking().Where(d => cancelled.Contains(d.Id))
+                .ToDictionaryAsync(d => d.Id, d => d.Type);
+        docs = docs.Where(d => d.Type != DocType.Cancellation
+            || d.OriginalDocId is { } o && originals.TryGetValue(o, out var t) && types.Contains(t)).ToList();
+        var names = users ? await UserNamesAsync(db) : null;
+        // The item lines are read only when asked for, for the vouchers listed.
+        var ids = docs.Select(d => d.Id).ToList();
+        var lines = detail
+            ? (await db.DocumentLines.AsNoTracking().Where(l => ids.Contains(l.DocumentId)).ToListAsync())
+                .ToLookup(l => l.DocumentId)
+            : null;
+        var table = new ReportTable
+        {
+            Title = $"{shelf.Title} {from:dd-MM-yyyy} to {to:dd-MM-yyyy}",
+            Columns =
+            [
+                new("Date", ColKind.Date), new("Type"), new("Party / details"), new("No. / remark"),
+                new("Debit", ColKind.Money), new("Credit", ColKind.Money),
+                .. users ? new ReportColumn[] { new("Entered by") } : [],
+            ],
+        };
+        foreach (var d in docs)
+        {
+            var amount = BookAmount(d);
+            var debit = DebitSide(d);
+            object?[] cells = [d.BusinessDate, DocTypes.Name(d.Type), BookParty(d), BookRemark(d),
+                debit ? amount : null, debit ? null : amount];
+            if (names is not null) cells = [.. cells, names.GetValueOrDefault(d.UserId, "")];
+            table.Rows.Add(new ReportRow(cells, d.Id, DrillPartyId: d.PartyId, Note: d.Narration));
+            if (lines is null) continue;
+            foreach (var l in lines[d.Id].OrderBy(l => l.LineNo))
+            {
+                object?[] item = [null, "", "   " + l.ProductName, $"{l.Qty:0.###} × {l.UnitPrice:0.00} = {l.LineTotal:0.00}", null, null];
+                if (names is not null) item = [.. item, ""];
+                table.Rows.Add(new ReportRow(item, d.Id, l.ProductId));
+            }
+        }
+        return table;
+    }
+
+    /// <summary>
+    /// The cash and bank accounts and what each holds up to a date, one row a ledger; a row opens
+    /// its ledger for the month of that date.
+    /// </summary>
+    public virtual async Task<ReportTable> CashBankAsync(DateOnly upto)
+    {
+        await using var db = Dbs.Create();
+        var codes = await LedgerService.CashBankCodesAsync(db);
+        var accounts = await db.Accounts.AsNoTracking().Where(a => codes.Contains(a.Code))
+            .OrderBy(a => a.Code).ToListAsync();
+        var accountIds = accounts.Select(a => a.Id).ToList();
+        var sums = await db.JournalLines.AsNoTracking()
+            .Where(l => accountIds.Contains(l.AccountId))
+            .Join(db.JournalEntries.Where(e => e.BusinessDate <= upto), l => l.EntryId, e => e.Id, (l, e) => l)
+            .GroupBy(l => l.AccountId)
+            .Select(g => new { g.Key, Debit = g.Sum(l => l.Debit), Credit = g.Sum(l => l.Credit) })
+            .ToDictionaryAsync(x => x.Key);
+        var table = new ReportTable
+        {
+            Title = $"Cash & bank book up to {upto:dd-MM-yyyy}",
+            Columns = [new("Ledger"), new("Debit", ColKind.Money), new("Credit", ColKind.Money), new("Balance", ColKind.DrCr)],
+        };
+        var month = new DateOnly(upto.Year, upto.Month, 1);
+        foreach (var a in accounts)
+        {
+            var (dr, cr) = sums.TryGetValue(a.Id, out var s) ? (s.Debit, s.Credit) : (0m, 0m);
+            table.Rows.Add(new ReportRow([a.Name, dr, cr, dr - cr],
+                Next: new DrillTo("ledger-box", LedgerRef.Account(a.Code), month, upto)));
+        }
+        return table;
+    }
+}
