@@ -652,7 +652,8 @@ public sealed partial class BillingViewModel : ObservableObject
     {
         _autosaveCts?.Cancel();
         // Waiting for the cancelled task means no autosave can land after the draft is cleared;
-        // the task swallows every exception, so this await does not throw.
-        await _autosave;
+        // the task swallows every exception, so this await does not throw. A bill that never
+        // queued one (a bill being changed) has none to wait for.
+        if (_autosave is { } running) await running;
     }
 }

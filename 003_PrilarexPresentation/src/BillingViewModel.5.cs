@@ -606,7 +606,7 @@ public sealed partial class BillingViewModel : ObservableObject
 
     private async Task PasteOnAsync()
     {
-        while (_paste is { } run)
+        while (_paste is { Next.Count: > 0 } run)
         {
             // Lines are only dequeued after they land, so a line that pauses is tried again on the
             // next resume.

@@ -13,7 +13,7 @@ namespace Prilarex.Presentation;
 /// </summary>
 public sealed partial class BillingViewModel : ObservableObject
 {
-    /// <summary>What a manager's approval runs once given, and what a refusal runs.</summary>
+    /// <summary>What runs when the manager refuses (Esc); <see cref="_promptContinuation"/> runs on approval.</summary>
     private Func<Task>? _promptRefused;
 
     /// <summary>True when the prompt itself checks the manager's PIN; false when the service the
@@ -464,8 +464,25 @@ public sealed partial class BillingViewModel : ObservableObject
         Recalculate();
         QueueAutosave();
         var stock = BeyondStock(line);
-        Say($"{said}{line.Name} × {Q(line.Qty)} {line.Unit} = ₹{line.Amount:0.00}" + (stock is null ? "" : " · " + stock)
-            + ". Next item, or End = payment.", stock is null ? Severity.Info : Severity.Warn);
+        Say($"{said}{line.Name} × {Q(line.Qty)} {line.Unit} = ₹{line.Amount:0.00}. Next item, or End = payment."
+            + (stock is null ? "" : " " + stock), stock is null ? Severity.Info : Severity.Warn);
+        // Only an item with a margin floor is checked, against its cost read fresh; the check only warns.
+        if (line.HasMinMargin) _marginCheck = WarnBelowMarginAsync(line);
+    }
+
+    /// <summary>Says when a taken line's rate, after its discount, is under the item's minimum margin.</summary>
+    private async Task WarnBelowMarginAsync(BillLine line)
+    {
+        var net = line.Rate * (100m - line.DiscPercent) / 100m;
+        try
+        {
+            if (await _s.Queries.BelowMarginAsync(_session, line.ProductId, line.Factor, net) is { } below)
+                Say(below, Severity.Warn);
+        }
+        catch (Exception e) when (e is PrilarexException or IOException)
+        {
+            _s.Log?.Invoke("Margin check: " + e.Message);
+        }
     }
 
     /// <summary>Takes the line whose cells are being typed. True when there is none or it was taken;

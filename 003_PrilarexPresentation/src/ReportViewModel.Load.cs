@@ -77,7 +77,13 @@ public sealed partial class ReportViewModel
         switch (key)
         {
             case "daily": return await reports.DailySalesAsync(from, to);
-            case "daybook" or "book.day": return await reports.DayBookAsync(from, to);
+            case "daybook": return await reports.DayBookAsync(from, to);
+            // The entry books, narrowed to a party or a user by a drill; F9 and F11 turn on who
+            // entered each voucher and its item lines.
+            case not null when key.StartsWith("book.", StringComparison.Ordinal) && key != "book.ledgers":
+                return await reports.EntryBookAsync(key["book.".Length..], from, to, ReportArgs.Id(Arg, "party"),
+                    ReportArgs.Id(Arg, "user"), ReportArgs.Has(Arg, "users"), ReportArgs.Has(Arg, "detail"));
+            case "cashbank": return await reports.CashBankAsync(to);
             case "paymodes": return await reports.PaymentModesAsync(from, to);
             case "returns": return await reports.RegisterBillsAsync(DocType.SaleReturn, from, to);
             case "gst": return await reports.TaxSummaryAsync(from, to);
@@ -110,6 +116,16 @@ public sealed partial class ReportViewModel
             case "custdues.party": return await reports.PartyWiseAsync(PartyKind.Customer, to);
             case "supdues.party": return await reports.PartyWiseAsync(PartyKind.Supplier, to);
             case "custageing": return await reports.AgeingAsync(PartyKind.Customer, to);
+            case "pending":
+            {
+                // The suppliers' pending notes rest on the buy rate, so who sees them is asked of
+                // the parties chosen, as the options box does.
+                var parties = ReportArgs.Value(Arg, "parties") ?? "both";
+                if (Session is { } viewer && !CostRule.SeesReport(viewer, "report:pending", ReportService.PendingParties(parties)))
+                    throw new PrilarexException(CostRule.ReportRefused);
+                return await reports.PendingAsync(to, ReportArgs.Value(Arg, "kind") ?? "all", parties,
+                    ReportArgs.Value(Arg, "negative") != "no");
+            }
             case "supageing": return await reports.AgeingAsync(PartyKind.Supplier, to);
             // The ledger's F5 drill carries the party's id as its whole argument.
             case "dues.bills":
@@ -137,8 +153,7 @@ public sealed partial class ReportViewModel
             case "cash.party": return await reports.CashDealingsAsync(from, to, Amount("amount"), "party", ReportArgs.Value(Arg, "net") != "no");
             case "cash.supplier": return await reports.CashDealingsAsync(from, to, Amount("amount"), "supplier", ReportArgs.Value(Arg, "net") != "no");
             default:
-                // The other entry books, the pending notes and the cash and bank book have no
-                // reader in the report service.
+                // The ledger day book has no reader in the report service.
                 throw new PrilarexException(Titles.GetValueOrDefault(key, key) + ": this report cannot be read here.");
         }
     }

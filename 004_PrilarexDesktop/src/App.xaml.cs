@@ -111,7 +111,7 @@ public partial class App : System.Windows.Application
             {
                 // Sales are uploaded again only when ShopMove does not report this shop's data as
                 // moved.
-                var pair = new PairWindow(Services, reuploadSales: !ShopMove.IsMoved(paths));
+                var pair = new PairWindow(Services, move: !ShopMove.IsMoved(paths));
                 if (pair.ShowDialog() == true)
                     System.Windows.MessageBox.Show((pair.Result == "" ? "This PC is now a counter of the Melrotro Prilarex server." : pair.Result) + "\n\nStart Melrotro Prilarex again and sign in.",
                         "Melrotro Prilarex");

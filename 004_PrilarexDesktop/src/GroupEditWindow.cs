@@ -41,7 +41,7 @@ public sealed class GroupEditWindow : Window
         // form does not keep a blank gap.
         vm.Under.Matches.CollectionChanged += (_, _) =>
             matches.Visibility = vm.Under.Matches.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
-        BookUi.Follow(matches, vm.Under, nameof(UnderGroup.Index), () => vm.Under.Index);
+        BookUi.Follow(matches, vm.Under, nameof(GroupPicker.Index), () => vm.Under.Index);
 
         var error = Ui.Bound(nameof(GroupEditViewModel.Error), 13, true);
         error.Foreground = Ui.ErrorBrush;

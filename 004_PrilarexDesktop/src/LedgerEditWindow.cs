@@ -52,7 +52,7 @@ public sealed class LedgerEditWindow : Window
         // Matches is rebuilt while the user types, so visibility is worked out again on every
         // change instead of once.
         vm.Under.Matches.CollectionChanged += (_, _) => ShowMatches();
-        BookUi.Follow(matches, vm.Under, nameof(GroupAssignViewModel.Index),
+        BookUi.Follow(matches, vm.Under, nameof(GroupPicker.Index),
             () => vm.Under.Index);
 
         var opening = Ui.Box("Opening", 130, numeric: true);

@@ -21,11 +21,11 @@ public sealed class LedgersScreen : Screen
         var search = _search = Ui.Box("Search", 280);
         search.Name = "LedgerSearch";
         var grid = Ui.Grid(vm.Items,
-            ("Code", nameof(AccountHit.Code), 90, null),
-            ("Ledger", nameof(AccountHit.Name), 0, null),
-            ("Alias", nameof(AccountHit.Alias), 130, null),
-            ("Group", nameof(AccountHit.Group), 220, null),
-            ("Balance", nameof(AccountHit.BalanceDrCr), 160, "{0}"));
+            ("Code", nameof(LedgerRow.Code), 90, null),
+            ("Ledger", nameof(LedgerRow.Name), 0, null),
+            ("Alias", nameof(LedgerRow.Alias), 130, null),
+            ("Group", nameof(LedgerRow.Group), 220, null),
+            ("Balance", nameof(LedgerRow.BalanceDrCr), 160, "{0}"));
         // The grid cannot take focus, so typing always goes to the search box; clicking a row
         // moves the view model's cursor, and the cursor drives the selection.
         grid.Focusable = false;

@@ -67,10 +67,10 @@ public sealed class PurchaseReturnScreen : Screen
         reason.GotKeyboardFocus += (_, _) => Vm.ClickedInto(PurchaseReturnField.Reason);
 
         var suppliers = Ui.Grid(Vm.Suppliers,
-            ("Supplier", nameof(SupplierChoice.Name), 0, null),
-            ("Mobile", nameof(SupplierChoice.Phone), 120, null),
-            ("GSTIN", nameof(SupplierChoice.Gstin), 150, null),
-            ("Balance", nameof(SupplierChoice.BalanceDrCr), 120, null));
+            ("Supplier", nameof(Party.Name), 0, null),
+            ("Mobile", nameof(Party.Phone), 120, null),
+            ("GSTIN", nameof(Party.Gstin), 150, null),
+            ("Balance", nameof(Party.BalanceDrCr), 120, null));
         // The pick lists never take focus; keys stay in the boxes and the view model moves the
         // selection itself.
         suppliers.Focusable = false;
@@ -81,11 +81,11 @@ public sealed class PurchaseReturnScreen : Screen
         { Converter = new System.Windows.Controls.BooleanToVisibilityConverter() });
 
         var bills = Ui.Grid(Vm.Bills,
-            ("Purchase", nameof(BillChoice.DocNo), 140, null),
-            ("Supplier's bill", nameof(BillChoice.RefNo), 130, null),
-            ("Supplier", nameof(BillChoice.PartyName), 0, null),
-            ("Date", nameof(BillChoice.BusinessDate), 100, "dd-MM-yyyy"),
-            ("Total", nameof(BillChoice.Total), 100, "0.00"));
+            ("Purchase", nameof(Document.DocNo), 140, null),
+            ("Supplier's bill", nameof(Document.RefNo), 130, null),
+            ("Supplier", nameof(Document.PartyName), 0, null),
+            ("Date", nameof(Document.BusinessDate), 100, "dd-MM-yyyy"),
+            ("Total", nameof(Document.Total), 100, "0.00"));
         bills.Focusable = false;
         bills.MaxHeight = 280;
         bills.SetBinding(System.Windows.UIElement.VisibilityProperty, new System.Windows.Data.Binding(nameof(PurchaseReturnViewModel.BillListOpen))

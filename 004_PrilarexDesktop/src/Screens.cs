@@ -61,7 +61,7 @@ public class Screen : UserControl
             }
             // Escape closes the screen only when no Keys handler is set; with a handler, Escape is
             // that handler's to deal with.
-            if (key.Key == K.Escape) { e.Handled = true; Close(); }
+            if (key.Key == K.Esc) { e.Handled = true; Close(); }
         };
         PreviewTextInput += async (_, e) =>
         {
@@ -129,7 +129,7 @@ public sealed class LoginWindow : Window
         {
             form.Children.Add(Ui.Text(
                 $"{Brand.Name} server {app.Server.BaseAddress.Host} — shop network, works without internet", 12,
-                color: Ui.Muted));
+                fg: Ui.Muted));
             var company = Ui.NameItems(new ComboBox { Width = 240, FontSize = 16, ItemsSource = vm.Companies,
                 DisplayMemberPath = "Name" });
             company.SetBinding(Selector.SelectedItemProperty, new Binding("Company") { Mode = BindingMode.TwoWay });
@@ -138,7 +138,7 @@ public sealed class LoginWindow : Window
         else
         {
             form.Children.Add(Ui.Text(
-                $"Saved on this computer — works without internet", 12, color: Ui.Muted));
+                $"Saved on this computer — works without internet", 12, fg: Ui.Muted));
             form.Children.Add(SecretCaption(Ui.Form(("User", user), ("PIN", pin))));
         }
         var hint = Ui.Bound("SecretHint", 12, false);
@@ -147,7 +147,7 @@ public sealed class LoginWindow : Window
         form.Children.Add(hint);
         form.Children.Add(err);
         form.Children.Add(Ui.Btn("Sign in", async () => await GoAsync(vm, pin), primary: true));
-        form.Children.Add(Ui.Text("F1 Companies", 12, color: Ui.Muted));
+        form.Children.Add(Ui.Text("F1 Companies", 12, fg: Ui.Muted));
         Content = form;
         Ui.FitScreen(this);
 
@@ -183,7 +183,7 @@ public sealed class LoginWindow : Window
         var choice = CompanyListWindow.Open(this, app);
         // A company is chosen only when the list returned Enter with an id that is also in this
         // window's list; otherwise the selection stays as it was.
-        if (choice is { Action: CompanyAction.Enter, CompanyId: { } id } &&
+        if (choice is { Action: CompanyAction.SignInTo, CompanyId: { } id } &&
             vm.Companies.FirstOrDefault(c => c.Id == id) is { } company)
             vm.Company = company;
         // The list window may have closed this window too; focusing is attempted only while it is
@@ -294,12 +294,12 @@ public sealed class PairWindow : Window
         var form = new StackPanel { Margin = new Thickness(16) };
         form.Children.Add(Ui.Text(move ? "Move this shop to the Melrotro Prilarex server" : "Connect this PC to the Melrotro Prilarex server", 20, bold: true, Ui.Header));
         form.Children.Add(Ui.Text("At the server PC, an administrator runs  PrilarexServer pair-code  and reads out the code and the first characters of the certificate.",
-            12, color: Ui.Muted));
+            12, fg: Ui.Muted));
         if (move)
         {
             var note = Ui.Text(
                 "All bills, stock, dues and users on this PC are copied to the server and checked. Billing on this PC stops while it runs and continues on the server afterwards; this PC's data is kept read-only. For the migration code the administrator runs  PrilarexServer migration-code.",
-                12, color: Ui.Muted);
+                12, fg: Ui.Muted);
             note.TextWrapping = TextWrapping.Wrap;
             form.Children.Add(note);
         }
@@ -360,7 +360,7 @@ public static class RecoveryKeyPrompt
         var w = new Window { Title = "Backup recovery key", Owner = owner, SizeToContent = SizeToContent.WidthAndHeight,
             WindowStartupLocation = WindowStartupLocation.CenterOwner, ResizeMode = ResizeMode.NoResize };
         var panel = new StackPanel { Margin = new Thickness(16) };
-        panel.Children.Add(Ui.Text("Type the recovery key from the owner's paper copy (6 groups of 4).", 13, color: null));
+        panel.Children.Add(Ui.Text("Type the recovery key from the owner's paper copy (6 groups of 4).", 13, fg: null));
         panel.Children.Add(box);
         panel.Children.Add(Ui.Btn("Open backup", () => { result = box.Text; w.DialogResult = true; }, primary: true));
         w.Content = panel; Ui.FitScreen(w);

@@ -66,14 +66,14 @@ public sealed class SingleEntryScreen : Screen
 
         // the rows entered so far
         var rows = Ui.Grid(Vm.Rows, [
-            ("Party", nameof(EntryRow.Name), 0),
-            ("Type", nameof(EntryRow.What), 80),
-            ("Date", nameof(EntryRow.DateText), 95),
-            ("Receipt", nameof(EntryRow.ReceiptText), 110, "{0}"),
-            ("Payment", nameof(EntryRow.PaymentText), 110, "{0}"),
-            ("Short", nameof(EntryRow.ShortText), 90, "{0}"),
-            ("Remark", nameof(EntryRow.Remark), 190),
-            ("Balance", nameof(EntryRow.BalanceText), 125, "{0}"),
+            ("Party", nameof(SingleEntryGridRow.Name), 0),
+            ("Type", nameof(SingleEntryGridRow.What), 80),
+            ("Date", nameof(SingleEntryGridRow.DateText), 95),
+            ("Receipt", nameof(SingleEntryGridRow.ReceiptText), 110, "{0}"),
+            ("Payment", nameof(SingleEntryGridRow.PaymentText), 110, "{0}"),
+            ("Short", nameof(SingleEntryGridRow.ShortText), 90, "{0}"),
+            ("Remark", nameof(SingleEntryGridRow.Remark), 190),
+            ("Balance", nameof(SingleEntryGridRow.BalanceText), 125, "{0}"),
         ]);
         rows.MinHeight = 120;
         AutomationProperties.SetAutomationId(rows, "SingleEntryRows");

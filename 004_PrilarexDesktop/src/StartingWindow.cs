@@ -30,6 +30,6 @@ sealed class StartingWindow : Window
         panel.Children.Add(note);
         panel.Children.Add(new ProgressBar { IsIndeterminate = true, Height = 8, Margin = new(0, 12, 0, 0) });
         Content = panel;
-        Ui.FitScreen(this, center: true);
+        Ui.FitScreen(this, scroll: true);
     }
 }

@@ -90,8 +90,9 @@ app.MapPost("/api/v1/licence/activate", async (HttpRequest r) =>
     {
         if (asked is not null) { cloud.H.Activations.Add(new(DateTime.UtcNow, asked.StoreId, asked.InstallationId, asked.StoreCode)); cloud.Save(); }
     }
-    return Cloud.Err(403, "This licence key is not known to Prilarex Cloud, so it was not activated. "
-        + "Check the key, or ask Melrotro support.");
+    // No words of its own: LicenceService shows a cloud's "error" text in place of its own refusal,
+    // and a stand-in's text is not Prilarex Cloud's.
+    return Results.StatusCode(403);
 });
 
 // SyncClient.RenewLicenceIfDueAsync, with the device key (or a renewal secret, which this stand-in

@@ -101,4 +101,52 @@ public partial class ReportService
         }
         return table;
     }
+    /// <summary>
+    /// The credit notes, debit notes and advances not yet set against a bill, as on a date: what
+    /// each was for, what of it has been adjusted and what is still pending. <paramref name="kind"/>
+    /// is all, cn, dn or ad; <paramref name="parties"/> both, debtors or creditors; with
+    /// <paramref name="negative"/> the pending sums, being the party's credit, show as minus.
+    /// </summary>
+    public virtual async Task<ReportTable> PendingAsync(DateOnly asOf, string kind, string parties, bool negative)
+    {
+        if (kind is not ("all" or "cn" or "dn" or "ad")) throw new PrilarexException("Choose all, credit notes, debit notes or advances.");
+        if (parties is not ("both" or "debtors" or "creditors")) throw new PrilarexException("Choose customers, suppliers or both.");
+        DocType[] types = kind switch
+        {
+            "cn" => [DocType.CreditNote, DocType.SaleReturn],
+            "dn" => [DocType.DebitNote, DocType.PurchaseReturn],
+            "ad" => [DocType.Receipt, DocType.Payment],
+            _ => [DocType.CreditNote, DocType.SaleReturn, DocType.DebitNote, DocType.PurchaseReturn, DocType.Receipt, DocType.Payment],
+        };
+        await using var db = Dbs.Create();
+        var docs = await db.Documents.AsNoTracking()
+            .Where(d => types.Contains(d.Type) && d.Status == DocStatus.Posted && d.BusinessDate <= asOf && d.PartyId != null)
+            .OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt).ToListAsync();
+        var partyIds = docs.Select(d => d.PartyId!.Value).Distinct().ToList();
+        var kinds = await db.Parties.AsNoTracking().Where(p => partyIds.Contains(p.Id)).ToDictionaryAsync(p => p.Id, p => p.Kind);
+        // Only what was set off by the date counts as adjusted.
+        var ids = docs.Select(d => d.Id).ToList();
+        var adjusted = await db.Allocations.AsNoTracking().Where(a => ids.Contains(a.SourceDocId))
+            .Join(db.Documents.Where(t => t.BusinessDate <= asOf), a => a.TargetDocId, t => t.Id, (a, t) => a)
+            .GroupBy(a => a.SourceDocId).Select(g => new { g.Key, Amount = g.Sum(a => a.Amount) })
+            .ToDictionaryAsync(x => x.Key, x => x.Amount);
+        var table = new ReportTable
+        {
+            Title = $"Pending C/N, D/N, advances as on {asOf:dd-MM-yyyy}",
+            Columns = [new("Date", ColKind.Date), new("Type"), new("No."), new("Party"), new("Amount", ColKind.Money),
+                new("Adjusted", ColKind.Money), new("Pending", ColKind.Money)],
+        };
+        var sign = negative ? -1m : 1m;
+        foreach (var d in docs)
+        {
+            var side = kinds.GetValueOrDefault(d.PartyId!.Value);
+            if (parties == "debtors" && side != PartyKind.Customer || parties == "creditors" && side != PartyKind.Supplier) continue;
+            var done = adjusted.GetValueOrDefault(d.Id);
+            var pending = d.Total - done;
+            if (pending <= 0) continue;
+            table.Rows.Add(new ReportRow([d.BusinessDate, DocTypes.Name(d.Type), d.DocNo, d.PartyName, d.Total, done, sign * pending],
+                d.Id, DrillPartyId: d.PartyId, Note: d.Narration));
+        }
+        return table;
+    }
 }

@@ -1,0 +1,77 @@
+using Microsoft.EntityFrameworkCore;
+using Prilarex.Core;
+using Prilarex.Core.Sync;
+using Prilarex.Data;
+using Prilarex.Data.Services;
+using Prilarex.Data.Sync;
+using Prilarex.Presentation;
+
+namespace Prilarex.Tests;
+
+/// <summary>The jobs the program does with Prilarex Cloud, run against its stand-in from the
+/// program's own screens' view models and services. Tests run as an unlicensed shop.</summary>
+public class CloudTests(CloudStub cloud) : IClassFixture<CloudStub>
+{
+    /// <summary>A set-up shop connected on the support page with a fresh pairing code.</summary>
+    private async Task<(AppServices App, Session Owner, string Code)> PairedAsync()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var page = new SupportViewModel(app, owner) { Endpoint = cloud.Url, PairingCode = await cloud.PairCodeAsync(), Consent = true };
+        var code = page.PairingCode;
+        await page.PairAsync(Shops.Secret);
+        Assert.Equal("Connected. Data will upload automatically whenever the internet is available.", page.Status);
+        return (app, owner, code);
+    }
+
+    [Fact]
+    public async Task Pairing_connects_the_shop()
+    {
+        var (app, _, _) = await PairedAsync();
+        Assert.Equal(cloud.Url, (await app.Sync.ConfigAsync())?.BaseUrl);
+        Assert.Equal(SyncState.Ok, (await app.Sync.StatusAsync()).State);
+    }
+
+    [Fact]
+    public async Task A_saved_sale_bill_goes_up_at_the_next_sync()
+    {
+        var (app, owner, _) = await PairedAsync();
+        var soap = await app.Catalog.SaveProductAsync(owner, new ProductEdit { Name = "Bath Soap", SalePrice = 40m, TaxRate = 18m });
+        var bill = await app.Sales.PostSaleAsync(owner, new SaleRequest
+        {
+            // As the billing screen builds a cash bill (BillingViewModel.BuildRequest).
+            IdempotencyKey = Guid.NewGuid().ToString(), BusinessDate = DateOnly.FromDateTime(DateTime.Now),
+            WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "",
+            Lines = [new SaleLineRequest { ProductId = soap, Unit = "PCS", Qty = 2 }], Tenders = [new(TenderMode.Cash, 80m)],
+        });
+
+        var status = await app.Sync.RunOnceAsync();
+        Assert.Equal((SyncState.Ok, 0, 0), (status.State, status.Pending, status.Quarantined));
+        await using var db = app.Dbs.Create();
+        var sent = await db.Outbox.SingleAsync(o => o.EventType == "document.posted" && o.EntityId == bill.DocumentId);
+        Assert.Equal(OutboxStatus.Acked, sent.Status);
+    }
+
+    [Fact]
+    public async Task An_unlicensed_shop_sends_no_online_backup_and_has_none_to_restore()
+    {
+        var (app, _, code) = await PairedAsync();
+        // The Worker's upload, as SyncWorker calls it.
+        var sync = new SyncClient(app.Dbs, new FileCredentialStore(app.Paths.Token), null, app.Clock, app.Licence);
+        var upload = await sync.UploadBackupIfDueAsync(app.Backup, null);
+        Assert.Equal(OnlineBackupOutcome.NotLicensed, upload.Outcome);
+        Assert.Equal("This shop has no Melrotro Prilarex licence, so Melrotro keeps no online backup of it.", upload.Message);
+
+        var find = await Assert.ThrowsAsync<PrilarexException>(() => new OnlineRestore().FindAsync(cloud.Url, new RestoreRequest(PairingCode: code)));
+        Assert.Equal(OnlineBackup.NoCopy, find.Message);
+    }
+
+    [Fact]
+    public async Task An_activation_the_cloud_refuses_says_so_in_the_programs_words()
+    {
+        var (app, _) = await Shops.NewAsync();
+        var screen = new LicenceLinkViewModel(app) { LicenceKeyText = LicenceKey.New() };
+        await screen.ActivateAsync();
+        Assert.False(screen.Linked);
+        Assert.Equal("The licence key could not be activated. Try again.", screen.Status);
+    }
+}
