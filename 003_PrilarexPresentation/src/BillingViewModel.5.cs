@@ -620,6 +620,9 @@ public sealed partial class BillingViewModel : ObservableObject
                 return;                                  // this line waits: it stays on the clipboard
             run.Next.Dequeue();
         }
+        // The paste says what it brought and every line it left out.
+        if (_paste is { } done)
+            Say(CopyBillText.Pasted(done.Copy, done.Pasted, done.LeftOut), done.LeftOut.Count == 0 ? Severity.Ok : Severity.Warn);
         EndPaste();
     }
 

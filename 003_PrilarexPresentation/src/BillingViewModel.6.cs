@@ -217,7 +217,7 @@ public sealed partial class BillingViewModel
         rate >= uncapped ? "" : " · " + MrpLots.CappedWords(rateName == "" ? "Rate" : rateName, uncapped, mrp);
 
 
-    private static bool OnLine(BillField f) => f is BillField.Item or BillField.Qty or BillField.Rate or BillField.Free or BillField.Unit;
+    private static bool OnLine(BillField f) => f is BillField.Item or BillField.Qty or BillField.Rate or BillField.Disc or BillField.Free or BillField.Unit;
 
     /// <summary>
     /// The product's base unit always comes first, followed by its pack units in their stored

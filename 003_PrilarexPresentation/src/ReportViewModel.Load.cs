@@ -85,7 +85,7 @@ public sealed partial class ReportViewModel
                     ReportArgs.Id(Arg, "user"), ReportArgs.Has(Arg, "users"), ReportArgs.Has(Arg, "detail"));
             case "cashbank": return await reports.CashBankAsync(to);
             case "paymodes": return await reports.PaymentModesAsync(from, to);
-            case "returns": return await reports.RegisterBillsAsync(DocType.SaleReturn, from, to);
+            case "returns": return await reports.EntryBookAsync("cn", from, to);
             case "gst": return await reports.TaxSummaryAsync(from, to);
             case "audit": return await reports.AuditAsync(from, to);
             case "upi": return await reports.UpiCollectionAsync(from, to);

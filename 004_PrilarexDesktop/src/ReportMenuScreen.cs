@@ -12,18 +12,12 @@ namespace Prilarex.Desktop;
 /// </summary>
 public sealed class ReportMenuScreen : Screen
 {
-    public static readonly IReadOnlyList<KeyHint> Hints =
-    [
-        new("↑ ↓ Enter", "Open"),
-        new("Letter", "Open"),
-        new("Esc", "Back"),
-    ];
-
     public ReportMenuScreen(ShellWindow win, ReportMenu menu, Session? s)
     {
         var vm = new ReportMenuViewModel(menu, s);
         DataContext = vm;
         Title = menu.Title;
+        Table = ScreenKeys.SubMenu;
         IsList = true;
         var lines = new ListBox
         {

@@ -25,7 +25,7 @@ public static class ScreenTargets
             return (new StatementScreen(win, app, s, target["statement:".Length..]), null);
         if (target.StartsWith("menu:", StringComparison.Ordinal))
             return ReportMenus.Find(target["menu:".Length..]) is { } menu
-                ? (new ReportMenuScreen(win, menu, s), ReportMenuScreen.Hints)
+                ? (new ReportMenuScreen(win, menu, s), null)
                 : null;
         switch (target)
         {
@@ -34,7 +34,7 @@ public static class ScreenTargets
             case "parties-c": return (new PartiesScreen(win, app, s, PartyKind.Customer), null);
             case "parties-s": return (new PartiesScreen(win, app, s, PartyKind.Supplier), null);
             case "ledgers": return (new LedgersScreen(win, app, s), BookKeys.Hints(LedgersViewModel.Keys));
-            case "groups": return (new GroupsScreen(win, app, s), null);
+            case "groups": return (new GroupsScreen(win, app, s), BookKeys.Hints(GroupsViewModel.Keys));
             case "labels": return (new LabelsScreen(app, s, arg as IndexedProduct), null);
             case "opening": return (new OpeningScreen(app, s), null);
             case "users": return (new UsersScreen(win, app, s), null);
@@ -86,7 +86,7 @@ public static class ScreenTargets
             case "bank": return (new BankScreen(app, s), null);
             case "single-entry": return (new SingleEntryScreen(win, app, s), null);
             case "shift-shortage": return (new ShiftShortageScreen(app, s), ShiftShortageScreen.Hints);
-            case "narration": return (new NarrationScreen(app, s), null);
+            case "narration": return (new NarrationScreen(app, s), NarrationScreen.Hints);
             case "gst-payment": return (new GstVoucherScreen(app, s, false), GstVoucherScreen.Hints);
             case "gst-refund": return (new GstVoucherScreen(app, s, true), GstVoucherScreen.Hints);
 

@@ -17,7 +17,8 @@
 //   &all=true includes the caller's own): no caller reads events back yet, so this path is a guess.
 // - A restore is found by the pairing code (or the Melrotro access token) the shop connected with,
 //   opened with the backup's verifier; the claim gives a device token and never a licence.
-// - Licence activation and renewal always refuse: it is no licence server.
+// - Licence activation and renewal always refuse: it is no licence server. They refuse without an
+//   "error" text, which the program would show in place of its own words.
 // - POST /admin/latest {"version","notesUrl","sha256"} sets what api/v1/latest answers;
 //   PUT /admin/qr/{code} (a QrConfig) sets what api/v1/qr/{code} answers.
 using System.Collections.Concurrent;
@@ -102,7 +103,7 @@ app.MapPost("/api/v1/licence/renew", (HttpContext c) =>
     lock (cloud.Gate)
     {
         if (cloud.Caller(c, out _, out _) is { } no) return no;
-        return Cloud.J(new { error = "Prilarex Cloud holds no licence for this shop, so none was renewed.", keyStatus = LicenceKeyInfo.NoKey }, 403);
+        return Cloud.J(new { keyStatus = LicenceKeyInfo.NoKey }, 403);   // no "error": the program's own note shows
     }
 });
 

@@ -381,6 +381,9 @@ sealed class Server(string pg)
                 if (await target.Stores.AnyAsync())
                     throw new PrilarexException($"The server's database {name} already holds a shop.");
                 var types = target.Model.GetEntityTypes().Where(t => !t.IsOwned() && t.FindPrimaryKey() is not null).ToList();
+                // A new database holds only what the migration seeds, which the shop's file holds as well.
+                var truncate = $"TRUNCATE {string.Join(", ", types.Select(t => $"\"{t.GetTableName()}\"").Distinct())} CASCADE";
+                await target.Database.ExecuteSqlRawAsync(truncate);
                 var counts = new Dictionary<Type, int>();
                 foreach (var t in types)
                 {

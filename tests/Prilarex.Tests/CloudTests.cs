@@ -40,8 +40,8 @@ public class CloudTests(CloudStub cloud) : IClassFixture<CloudStub>
         {
             // As the billing screen builds a cash bill (BillingViewModel.BuildRequest).
             IdempotencyKey = Guid.NewGuid().ToString(), BusinessDate = DateOnly.FromDateTime(DateTime.Now),
-            WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "",
-            Lines = [new SaleLineRequest { ProductId = soap, Unit = "PCS", Qty = 2 }], Tenders = [new(TenderMode.Cash, 80m)],
+            WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "", Narration = "",
+            Lines = [new SaleLineRequest { ProductId = soap, Unit = "PCS", Qty = 2, UnitPrice = 40m }], Tenders = [new(TenderMode.Cash, 80m)],
         });
 
         var status = await app.Sync.RunOnceAsync();

@@ -14,7 +14,7 @@ public partial class AccountsService : ServiceBase
     /// pass finds no open elapsed lots. Returns null when nothing has
     /// elapsed.
     /// </summary>
-    public async Task<PostResult?> ExpireLoyaltyAsync(Session s, string idempotencyKey)
+    public virtual async Task<PostResult?> ExpireLoyaltyAsync(Session s, string idempotencyKey)
     {
         await using var db = Dbs.Create();
         var existing = await SalesService.ExistingAsync(db, idempotencyKey);

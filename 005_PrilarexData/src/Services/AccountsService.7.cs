@@ -9,7 +9,7 @@ public partial class AccountsService : ServiceBase
 {
     /// <summary>A GST payment or refund. The liability lives in the GST heads;
     /// CGST, SGST and IGST are separate rows.</summary>
-    public async Task<PostResult> PostGstVoucherAsync(Session s, GstVoucherRequest r)
+    public virtual async Task<PostResult> PostGstVoucherAsync(Session s, GstVoucherRequest r)
     {
         var word = r.Refund ? "GST refund" : "GST payment";
         RequireRole(s, UserRole.Manager, word);

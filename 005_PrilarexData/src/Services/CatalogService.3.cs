@@ -10,7 +10,7 @@ namespace Prilarex.Data.Services;
 public partial class CatalogService : ServiceBase
 {
     /// <summary>Every active ledger party with its current balance — customers, suppliers and, for owners, the cash/bank accounts.</summary>
-    public async Task<IReadOnlyList<PartyListRow>> LedgerListAsync(Session s)
+    public virtual async Task<IReadOnlyList<PartyListRow>> LedgerListAsync(Session s)
     {
         var rows = new List<PartyListRow>();
         await using var db = Dbs.Create();
@@ -57,7 +57,7 @@ public partial class CatalogService : ServiceBase
     }
 
     /// <summary>The next store-assigned EAN-13 that no product uses yet.</summary>
-    public async Task<string> NewStoreBarcodeAsync(Session s)
+    public virtual async Task<string> NewStoreBarcodeAsync(Session s)
     {
         await using var db = Dbs.Create();
         // The counter read, the advance and the taken-code checks share one posting scope, so the

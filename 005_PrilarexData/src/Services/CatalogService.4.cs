@@ -6,7 +6,7 @@ namespace Prilarex.Data.Services;
 public partial class CatalogService : ServiceBase
 {
     /// <summary>Searches active parties of a kind. Plain text searches Name, or the phones when it is all digits; a leading ? also searches phones, area, route, address and GSTIN. BalanceOnly keeps only parties with a non-zero balance.</summary>
-    public async Task<PartyPickList> PartyPickerAsync(PartyPickQuery q)
+    public virtual async Task<PartyPickList> PartyPickerAsync(PartyPickQuery q)
     {
         await using var db = Dbs.Create();
         var hub = db.Parties.AsNoTracking().Where(p => p.Kind == q.Kind && p.Active);

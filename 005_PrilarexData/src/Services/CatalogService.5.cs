@@ -16,7 +16,7 @@ public partial class CatalogService : ServiceBase
     /// An existing item arrives as an object holding only the fields its screen showed
     /// (<see cref="ProductEdit"/>): a field that screen never showed is left as it is.
     /// </summary>
-    public async Task<Guid> SaveProductAsync(Session s, ProductEdit e)
+    public virtual async Task<Guid> SaveProductAsync(Session s, ProductEdit e)
     {
         // A non-manager may still save, but only with a manager's approval attached; the approval
         // itself is checked again inside the transaction further down.

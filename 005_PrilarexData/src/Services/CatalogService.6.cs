@@ -23,7 +23,7 @@ public partial class CatalogService : ServiceBase {
     /// </param>
     /// <param name="onlyInStock">Options: restrict to products with <c>OnHand &gt; 0</c>.</param>
     /// <param name="take">Maximum number of rows returned.</param>
-    public async Task<IReadOnlyList<ProductHit>> Catalog(string text, bool onlyInStock, int take) {
+    public virtual async Task<IReadOnlyList<ProductHit>> Catalog(string text, bool onlyInStock, int take) {
         await using var db = Dbs.Create();
 
         // Active, not hidden and not discontinued holds for every row in every mode, including

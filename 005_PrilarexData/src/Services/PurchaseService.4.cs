@@ -5,7 +5,7 @@ namespace Prilarex.Data.Services;
 
 public partial class PurchaseService : ServiceBase
 {
-    public async Task<SupplierBillMatch> MatchSupplierBillAsync(SupplierBillQuery q, Session s)
+    public virtual async Task<SupplierBillMatch> MatchSupplierBillAsync(SupplierBillQuery q, Session s)
     {
         // Only managers may match purchase bills.
         RequireRole(s, UserRole.Manager, "Purchase bill");

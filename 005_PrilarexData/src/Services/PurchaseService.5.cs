@@ -12,7 +12,7 @@ public partial class PurchaseService : ServiceBase
     /// bill is two things done together and undone together: the old bill is cancelled, and the
     /// corrected bill is posted in its place on the original's date.
     /// </summary>
-    public async Task<PostResult> ModifyPurchaseAsync(
+    public virtual async Task<PostResult> ModifyPurchaseAsync(
         Session s, Guid originalId, PurchaseRequest r, string reason, CancellationToken ct = default)
     {
         RequireRole(s, UserRole.Manager, "Changing a purchase bill");

@@ -7,7 +7,7 @@ namespace Prilarex.Data.Services;
 /// <summary>Purchase-side stock moves.</summary>
 public partial class PurchaseService : ServiceBase
 {
-    public async Task<PostResult> PostReturnAsync(Session s, PurchaseReturnRequest r)
+    public virtual async Task<PostResult> PostReturnAsync(Session s, PurchaseReturnRequest r)
     {
         await using var db = Dbs.Create();
         // A retry carrying the same idempotency key gets the earlier result back, so the return is

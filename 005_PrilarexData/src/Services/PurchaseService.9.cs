@@ -21,7 +21,7 @@ public sealed record PurchaseHistoryRow(
 
 public partial class PurchaseService : ServiceBase
 {
-    public async Task<IReadOnlyList<PurchaseHistoryRow>> PurchaseHistoryAsync(
+    public virtual async Task<IReadOnlyList<PurchaseHistoryRow>> PurchaseHistoryAsync(
         Session s, Guid productId, int take = 100, Guid? except = null)
     {
         // The role check runs before a context is created, so a refused caller never reaches the

@@ -17,7 +17,7 @@ public partial class QueryService
     /// the chain. Returns null when the document doesn't exist or has no
     /// neighbour in that direction.
     /// </summary>
-    public async Task<Guid?> ReboundNeighbourAsync(Guid docId, bool next)
+    public virtual async Task<Guid?> ReboundNeighbourAsync(Guid docId, bool next)
     {
         // Each call opens and disposes its own context, so no tracked state carries over between
         // lookups.
@@ -95,7 +95,7 @@ public partial class QueryService
 
     /// <summary>Build a party-id → name dictionary scoped to the suppliers
     /// that supplied at least one of the given bills.</summary>
-    public async Task<Dictionary<Guid, string>> GetSupplierMapForBillsAsync(IReadOnlyList<Guid> billIds)
+    public virtual async Task<Dictionary<Guid, string>> GetSupplierMapForBillsAsync(IReadOnlyList<Guid> billIds)
     {
         // Returning the shared static map means every empty result is the same instance; a caller
         // that adds to it would change what all later empty lookups see.

@@ -49,7 +49,7 @@ namespace Prilarex.Data.Services
         /// the sale <paramref name="saleId"/>, keyed by the original line Id.
         /// Only posted sale and purchase returns are counted.
         /// </summary>
-        public async Task<Dictionary<Guid, (decimal Quantity, decimal Free)>> ReturnedAsync(Guid saleId)
+        public virtual async Task<Dictionary<Guid, (decimal Quantity, decimal Free)>> ReturnedAsync(Guid saleId)
         {
             await using var db = dbs.Create();
 

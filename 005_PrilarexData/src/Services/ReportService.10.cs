@@ -8,7 +8,7 @@ namespace Prilarex.Data.Services;
 public partial class ReportService
 {
     /// <summary>Home delivery orders, most recently updated first, optionally for one status.</summary>
-    public async Task<ReportTable> Delivery(DeliveryStatus? status)
+    public virtual async Task<ReportTable> Delivery(DeliveryStatus? status)
     {
         await using var db = Dbs.Create();
         var query = from o in db.DeliveryOrders.AsNoTracking()
@@ -47,7 +47,7 @@ public partial class ReportService
     }
 
     /// <summary>The day book for a period, one row per document.</summary>
-    public async Task<ReportTable> DayBookAsync(DateOnly from, DateOnly to)
+    public virtual async Task<ReportTable> DayBookAsync(DateOnly from, DateOnly to)
     {
         await using var db = Dbs.Create();
         // Rows are kept in posting order, which follows the business date only if posting times

@@ -19,7 +19,7 @@ public partial class ReportService
     /// <param name="byItem">Report by item rather than one row per bill.</param>
     /// <param name="billId">The one bill to report on, or <c>null</c>.</param>
     /// <param name="productId">The one item to report on, or <c>null</c> for them all.</param>
-    public async Task<GrossProfitReport> GrossProfitAsync(DateOnly from, DateOnly to,
+    public virtual async Task<GrossProfitReport> GrossProfitAsync(DateOnly from, DateOnly to,
         bool byItem = false, Guid? billId = null, Guid? productId = null)
     {
         // A single-day period, with from equal to to, is allowed.

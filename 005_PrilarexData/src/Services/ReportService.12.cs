@@ -9,7 +9,7 @@ public partial class ReportService
     /// <summary>The item day-book: every stock movement in a period, one row per document line and
     /// item, with the batches it touched. The rate is the invoice line's own unit price where the
     /// movement comes from a priced line, and the average of value over quantity otherwise.</summary>
-    public async Task<ItemDayBookReport> ItemDayBookAsync(DateOnly from, DateOnly to, Guid? productId)
+    public virtual async Task<ItemDayBookReport> ItemDayBookAsync(DateOnly from, DateOnly to, Guid? productId)
     {
         if (to < from) throw new PrilarexException("The From date is after the To date.", "Date", null);
         await using var db = Dbs.Create();

@@ -7,7 +7,7 @@ public partial class ReportService
     /// <summary>
     /// Builds one ledger for an account, narrowed to a single party when partyId is given.
     /// </summary>
-    public async Task<ReportTable> LedgerViewAsync(string accountCode, DateOnly from, DateOnly to, Guid? partyId, LedgerView view = LedgerView.Ledger)
+    public virtual async Task<ReportTable> LedgerViewAsync(string accountCode, DateOnly from, DateOnly to, Guid? partyId, LedgerView view = LedgerView.Ledger)
     {
         await using var db = Dbs.Create();
 

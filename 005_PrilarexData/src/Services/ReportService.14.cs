@@ -8,7 +8,7 @@ public partial class ReportService
     /// still on hand, ordered by how soon. A batch with no expiry at all never appears. Days left is
     /// the day count from <paramref name="today"/> to expiry, so a negative number marks a batch
     /// already past its date.</summary>
-    public async Task<ReportTable> ExpiringStockAsync(DateOnly today, int days)
+    public virtual async Task<ReportTable> ExpiringStockAsync(DateOnly today, int days)
     {
         // The limit is inclusive and there is no lower bound, so batches already past expiry are
         // listed too and show a negative day count.
@@ -49,7 +49,7 @@ public partial class ReportService
     /// <summary>Sales over any range, grouped by item or by category: quantity sold, net sales,
     /// cost of goods sold and the margin between them. Credit notes and bills cancelled on a later
     /// day count with a negative sign.</summary>
-    public async Task<ReportTable> ItemPerformanceAsync(DateOnly from, DateOnly to, bool byCategory)
+    public virtual async Task<ReportTable> ItemPerformanceAsync(DateOnly from, DateOnly to, bool byCategory)
     {
         await using PrilarexDb db = Dbs.Create();
         List<BookSale> bills = await BookSalesAsync(db, from, to);

@@ -9,7 +9,7 @@ public partial class ReportService
 {
     /// <summary>Profit and loss for the period: net sales less cost of goods
     /// sold, then every other income and expense ledger down to net profit.</summary>
-    public async Task<ReportTable> ProfitAndLossAsync(System.DateOnly from, System.DateOnly to)
+    public virtual async Task<ReportTable> ProfitAndLossAsync(System.DateOnly from, System.DateOnly to)
     {
         await using var db = Dbs.Create();
         // Only lines whose entry falls in the period, both ends included, are read; the grouping
@@ -70,7 +70,7 @@ public partial class ReportService
     /// <summary>Sales or purchase account for the period, split into local and
     /// inter-state supply, with the bills as debit and the returns as credit.
     /// Each row drills into the same supply by GST rate.</summary>
-    public async Task<ReportTable> RegisterAsync(
+    public virtual async Task<ReportTable> RegisterAsync(
         DocType kind, System.DateOnly from, System.DateOnly to)
     {
         var (k, what, debit, credit) = Register(kind);

@@ -9,7 +9,7 @@ namespace Prilarex.Data.Services;
 
 public partial class ReportService
 {
-    public async Task<StockByMrpReport> StockByMrpAsync(DateOnly today, bool oldOnly = false)
+    public virtual async Task<StockByMrpReport> StockByMrpAsync(DateOnly today, bool oldOnly = false)
     {
         await using var db = Dbs.Create();
 

@@ -15,7 +15,7 @@ public partial class ReportService
     /// now. Stock kept apart at its old MRP when the item came in at a new MRP is "kept-at-old-MRP":
     /// one row, because it moved no stock and no value.
     /// </summary>
-    public async Task<ReportTable> StockLedgerAsync(Guid productId, DateOnly from, DateOnly to)
+    public virtual async Task<ReportTable> StockLedgerAsync(Guid productId, DateOnly from, DateOnly to)
     {
         await using var db = Dbs.Create();
         var product = await db.Products.AsNoTracking().SingleAsync(x => x.Id == productId);

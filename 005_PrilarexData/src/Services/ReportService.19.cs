@@ -7,7 +7,7 @@ public partial class ReportService
 {
     /// <summary>Trial balance as on a date: each account's net of the journal lines booked up to that
     /// day, shown as debit or credit, accounts in code order; accounts with a zero balance are left out.</summary>
-    public async Task<ReportTable> TrialBalanceAsync(DateOnly asOf)
+    public virtual async Task<ReportTable> TrialBalanceAsync(DateOnly asOf)
     {
         await using var db = Dbs.Create();
         var rows = await db.JournalLines.AsNoTracking()

@@ -7,7 +7,7 @@ public partial class ReportService
     // ----- Receipts collection entry ---------------------------------------------------------
 
     /// Money received against dues (receipt vouchers). Day wise, or party wise / operator wise.
-    public async Task<ReportTable> ReceiptCollectionEntryAsync(string tender,
+    public virtual async Task<ReportTable> ReceiptCollectionEntryAsync(string tender,
         DateOnly from, DateOnly to, bool dayTotal,
         Guid? userId, string by)    // by: "operator" | "party"
     {

@@ -14,10 +14,10 @@ public sealed record SaleRequest
     public required string IdempotencyKey { get; init; }
     public DateOnly? BusinessDate { get; init; }
     public Guid? PartyId { get; init; }
-    public string? WalkInName { get; init; }
-    public string? WalkInMobile { get; init; }
-    public string? WalkInAddress { get; init; }
-    public string? WalkInStateCode { get; init; }
+    public string? WalkInName { get; init; } = "";
+    public string? WalkInMobile { get; init; } = "";
+    public string? WalkInAddress { get; init; } = "";
+    public string? WalkInStateCode { get; init; } = "";
     public required IReadOnlyList<SaleLineRequest> Lines { get; init; }
     public decimal BillDiscountPercent { get; init; }
     public decimal BillDiscountAmount { get; init; }

@@ -53,7 +53,7 @@ public partial class SalesService : ServiceBase
     /// replaced as a new bill instead.
     /// </para>
     /// </summary>
-    public async Task<PostResult> ModifyAsync(Session s, Guid originalId, SaleRequest r, string reason)
+    public virtual async Task<PostResult> ModifyAsync(Session s, Guid originalId, SaleRequest r, string reason)
     {
         await using var db = Dbs.Create();
 

@@ -7,7 +7,7 @@ namespace Prilarex.Data.Services;
 
 public partial class SalesService : ServiceBase
 {
-    public async Task<PostResult> ReturnAsync(Session s, SaleReturnRequest r)
+    public virtual async Task<PostResult> ReturnAsync(Session s, SaleReturnRequest r)
     {
         await using var db = Dbs.Create();
         // A repeated request with the same idempotency key returns the earlier result before any

@@ -26,7 +26,7 @@ public partial class SalesService : ServiceBase
             .ToList();
     }
 
-    public async Task<List<ChallanRow>> ChallansAsync(Session s, Guid? partyId, bool onlyOpen)
+    public virtual async Task<List<ChallanRow>> ChallansAsync(Session s, Guid? partyId, bool onlyOpen)
     {
         await using var db = Dbs.Create();
         var store = await StoreAsync(db, s.StoreId);

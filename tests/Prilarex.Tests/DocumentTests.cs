@@ -1,0 +1,382 @@
+using Prilarex.Core;
+using Prilarex.Data;
+using Prilarex.Data.Services;
+using Prilarex.Presentation;
+
+namespace Prilarex.Tests;
+
+/// <summary>Returns, challans, deliveries, the bill list and a saved bill's actions, status and profit, driven as
+/// their screens drive the view models.</summary>
+public class DocumentTests
+{
+    static readonly KeyInput Enter = new(K.Enter), End = new(K.End), Space = new(K.Space), Esc = new(K.Esc);
+
+    /// <summary>A shop with a supplier, an item bought in (10 at ₹20) and so in stock.</summary>
+    static async Task<(AppServices App, Session S, Guid Item, PostResult Purchase)> StockedAsync()
+    {
+        var (app, s) = await Shops.NewAsync();
+        await Goods.SupplierAsync(app, s, "Agarwal Traders");
+        var item = await Goods.ItemAsync(app, s, "Tata Salt 1kg", 28m, 30m);
+        var vm = await PurchaseTests.ScreenAsync(app, s);
+        await PurchaseTests.HeaderAsync(vm, "Agar", "AT-101");
+        await PurchaseTests.LineAsync(vm, "Tata", "10", "20");
+        await vm.KeyAsync(End); await vm.KeyAsync(KeyInput.Of('Y'));
+        return (app, s, item, vm.Result!);
+    }
+
+    static async Task<decimal> OnHandAsync(AppServices app, Guid item)
+    {
+        await app.Index.LoadAsync();
+        return app.Index.Get(item)!.OnHand;
+    }
+
+    [Fact]
+    public async Task A_debit_note_picked_from_the_supplier_s_bills_sends_the_typed_quantity_back()
+    {
+        var (app, s, item, bought) = await StockedAsync();
+        var vm = new PurchaseReturnViewModel(app.Purchases, app.Catalog, app.Queries, app.Index, s);
+        PostResult? done = null;
+        vm.Completed += r => done = r;
+
+        await vm.KeyAsync(Enter);                  // no supplier typed: every supplier's bills
+        await vm.KeyAsync(Enter);                  // the list
+        Assert.True(vm.BillListOpen);
+        await vm.KeyAsync(Enter);                  // opens the highlighted bill
+        Assert.Equal(bought.DocumentId, vm.Bill?.Id);
+        Assert.Equal("Agarwal Traders", vm.Supplier?.Name);
+        await vm.KeyAsync(KeyInput.Of('4'));
+        await vm.KeyAsync(Enter);                  // to the reason
+        Assert.Equal(PurchaseReturnField.Reason, vm.Focus);
+        vm.Reason = "damaged";
+        await vm.KeyAsync(Enter);
+
+        Assert.NotNull(done);
+        Assert.Equal(84m, done!.Total);            // 4 × ₹20 + 5 % GST
+        Assert.StartsWith($"Debit note {done.DocNo} saved · ₹84.00 off Agarwal Traders's balance.", vm.Status);
+        Assert.Equal(6m, await OnHandAsync(app, item));
+    }
+
+    [Fact]
+    public async Task A_debit_note_counts_what_went_back_before_and_refuses_more_than_is_left()
+    {
+        var (app, s, _, bought) = await StockedAsync();
+        var first = new PurchaseReturnViewModel(app.Purchases, app.Catalog, app.Queries, app.Index, s);
+        await first.LoadBillAsync(bought.DocumentId);
+        await first.KeyAsync(KeyInput.Of('4')); await first.KeyAsync(Enter);
+        first.Reason = "expired"; await first.KeyAsync(Enter);
+
+        var vm = new PurchaseReturnViewModel(app.Purchases, app.Catalog, app.Queries, app.Index, s);
+        await vm.LoadBillAsync(bought.DocumentId);
+        var line = Assert.Single(vm.Lines);
+        Assert.Equal((4m, 6m), (line.ReturnedBefore, line.Remaining));
+        await vm.KeyAsync(Enter);
+        Assert.Equal("Mark at least one item (Space) or type a quantity.", vm.Status);
+        await vm.KeyAsync(KeyInput.Of('7'));
+        await vm.KeyAsync(Enter);
+        Assert.Equal("Tata Salt 1kg: only 6 can be returned.", vm.Status);
+        Assert.Equal(0m, line.Qty);
+        await vm.KeyAsync(Space);                  // all that is left
+        Assert.Equal(6m, line.Qty);
+    }
+
+    [Fact]
+    public async Task A_sale_return_found_by_bill_no_refunds_in_cash_and_puts_the_goods_back()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var sale = await Goods.SaleAsync(app, s, item, 3m, 100m);
+        var vm = new ReturnViewModel(app.Sales, app.Catalog, app.Queries, s);
+        PostResult? done = null;
+        vm.Completed += r => done = r;
+
+        await vm.KeyAsync(Enter);                  // no customer
+        vm.BillNoText = sale.DocNo.ToLowerInvariant();
+        await vm.KeyAsync(Enter);
+        Assert.Equal(sale.DocumentId, vm.Bill?.Id);
+        await vm.KeyAsync(new KeyInput(K.Char, Mods.None, '2'));
+        await vm.KeyAsync(Enter);                  // to the reason
+        vm.Reason = "wrong item";
+        await vm.KeyAsync(Enter);                  // to the refund
+        await vm.KeyAsync(KeyInput.Of('A'));
+        Assert.Equal("Cash bill: refund in cash, UPI or card.", vm.Status);
+        await vm.KeyAsync(KeyInput.Of('C'));
+        await vm.KeyAsync(End);
+
+        Assert.NotNull(done);
+        Assert.Equal(sale.Total / 3m * 2m, done!.Total);
+        Assert.StartsWith($"Saved {done.DocNo} · refund ₹{done.Total:0.00} by ", vm.Status);
+        Assert.Equal(9m, await OnHandAsync(app, item));
+        Assert.Equal(2m, Assert.Single(vm.Returned).ReturnedQty);
+    }
+
+    [Fact]
+    public async Task A_sale_return_refuses_more_than_was_sold_and_a_save_without_a_bill()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var sale = await Goods.SaleAsync(app, s, item, 3m, 100m);
+        var vm = new ReturnViewModel(app.Sales, app.Catalog, app.Queries, s);
+        await vm.SaveAsync();
+        Assert.Equal("Choose the bill first.", vm.Status);
+        await vm.KeyAsync(Enter);
+        vm.BillNoText = "S-NONE"; await vm.KeyAsync(Enter);
+        Assert.Equal("Bill S-NONE not found. ↓ shows recent bills.", vm.Status);
+        await vm.LoadBillAsync(sale.DocumentId);
+        await vm.KeyAsync(KeyInput.Of('5'));
+        Assert.Equal("Tata Salt 1kg: only 3 can be returned.", vm.Status);
+        Assert.Equal(0m, vm.Lines[0].Qty);
+        await vm.KeyAsync(End);
+        Assert.Equal(ReturnViewModel.NothingMarked, vm.Status);
+    }
+
+    /// <summary>A sale challan for the party, one item of the quantity, saved with End and Y.</summary>
+    static async Task<(ChallanViewModel Vm, PostResult? Saved)> ChallanAsync(AppServices app, Session s, string party, string qty)
+    {
+        var vm = new ChallanViewModel(app, s, false, await app.Queries.PolicyAsync());
+        PostResult? saved = null;
+        vm.Completed += r => saved = r;
+        await vm.LoadAsync();
+        vm.PartyText = party;
+        await vm.KeyAsync(Enter);
+        vm.ItemText = "Tata";
+        await vm.KeyAsync(Enter);                  // the item off the list
+        vm.QtyText = qty;
+        await vm.KeyAsync(Enter); await vm.KeyAsync(Enter); await vm.KeyAsync(Enter);
+        await vm.KeyAsync(End);
+        await vm.KeyAsync(KeyInput.Of('Y'));
+        return (vm, saved);
+    }
+
+    [Fact]
+    public async Task A_sale_challan_for_a_party_saves_and_takes_the_goods_out_of_stock()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        await Goods.CustomerAsync(app, s, "Ramesh Kirana");
+        var (vm, saved) = await ChallanAsync(app, s, "Rame", "3");
+
+        Assert.NotNull(saved);
+        Assert.Equal("Ramesh Kirana", vm.Party?.Name);
+        Assert.Equal(84m, saved!.Total);           // 3 × ₹28
+        Assert.StartsWith("Saved " + saved.DocNo, vm.Status);
+        Assert.Equal(7m, await OnHandAsync(app, item));
+    }
+
+    [Fact]
+    public async Task A_sale_challan_needs_a_party_and_an_item_before_it_saves()
+    {
+        var (app, s, _, _) = await StockedAsync();
+        var vm = new ChallanViewModel(app, s, false, await app.Queries.PolicyAsync());
+        await vm.LoadAsync();
+        await vm.KeyAsync(Enter);
+        Assert.Equal(ChallanViewModel.NoParty, vm.Status);
+        await vm.KeyAsync(End);
+        Assert.Equal(ChallanViewModel.NothingToSave, vm.Status);
+        vm.ClickedInto(ChallanField.Item);
+        vm.ItemText = "Tata"; await vm.KeyAsync(Enter);
+        vm.QtyText = "0"; await vm.KeyAsync(Enter);
+        Assert.Equal("Type the quantity (more than 0), then Enter.", vm.Status);
+        vm.QtyText = "1"; await vm.KeyAsync(Enter); await vm.KeyAsync(Enter); await vm.KeyAsync(Enter);
+        await vm.KeyAsync(End);
+        Assert.Equal(ChallanViewModel.NoParty, vm.Status);
+        Assert.Equal(ChallanField.Party, vm.Focus);
+        Assert.Null(vm.Result);
+    }
+
+    [Fact]
+    public async Task Challans_to_bill_keep_one_party_to_a_bill_and_a_challan_cancelled_with_a_reason_puts_its_goods_back()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        await Goods.CustomerAsync(app, s, "Ramesh Kirana");
+        await Goods.CustomerAsync(app, s, "Suresh Stores", "9822011111");
+        var (_, one) = await ChallanAsync(app, s, "Rame", "2");
+        var (_, two) = await ChallanAsync(app, s, "Sure", "1");
+        var vm = new ChallanListViewModel(app, s);
+        await vm.LoadAsync();
+        Assert.Equal(2, vm.Rows.Count);
+
+        vm.Index = vm.Rows.ToList().FindIndex(r => r.Id == one!.DocumentId);
+        await vm.KeyAsync(Space);
+        vm.Index = vm.Rows.ToList().FindIndex(r => r.Id == two!.DocumentId);
+        await vm.KeyAsync(Space);
+        Assert.Equal(ChallanListViewModel.OnePartyOnly("Ramesh Kirana"), vm.Status);
+        Assert.False(vm.Selected!.Marked);
+
+        await vm.KeyAsync(new KeyInput(K.Delete));
+        Assert.True(vm.ReasonOpen);
+        await vm.KeyAsync(Enter);
+        Assert.Equal(ChallanListViewModel.TypeTheReason, vm.Status);
+        vm.ReasonText = "party refused";
+        await vm.KeyAsync(Enter);
+        Assert.Equal($"Cancelled {two!.DocNo}: the goods are back in stock.", vm.Status);
+        Assert.Equal(one!.DocumentId, Assert.Single(vm.Rows).Id);
+        Assert.Equal(8m, await OnHandAsync(app, item));
+    }
+
+    [Fact]
+    public async Task Two_challans_of_a_party_billed_together_make_one_sale_bill_and_are_then_shut_to_marking_and_cancelling()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        await Goods.CustomerAsync(app, s, "Ramesh Kirana");
+        var (_, one) = await ChallanAsync(app, s, "Rame", "2");
+        var (_, two) = await ChallanAsync(app, s, "Rame", "1");
+        var vm = new ChallanListViewModel(app, s);
+        IReadOnlyList<Guid>? ids = null;
+        vm.BillRequested += x => ids = x;
+        await vm.LoadAsync();
+        vm.Index = 0; await vm.KeyAsync(Space);
+        await vm.KeyAsync(new KeyInput(K.Down)); await vm.KeyAsync(Space);
+        Assert.StartsWith("2 challans of Ramesh Kirana marked · ₹84.00.", vm.Status);
+        await vm.KeyAsync(Enter);
+        Assert.Equal(2, ids!.Count);
+
+        // The billing screen opens the challans as one bill and saves it through the challan billing.
+        var (mode, lines) = await ChallanBillMode.LoadAsync(app.Sales, app.Queries, app.Index, s, ids);
+        Assert.Equal($"From challans {one!.DocNo}, {two!.DocNo}", mode.BillNo);
+        Assert.Equal([2m, 1m], lines.Select(l => l.Qty));
+        Assert.Equal(84m, mode.Total);
+        var bill = await app.Sales.BillChallansAsync(s, mode.Request(new SaleRequest
+        {
+            IdempotencyKey = Guid.NewGuid().ToString("N"), Lines = [], Tenders = [new TenderRequest(TenderMode.Cash, 84m)],
+        }));
+        Assert.Equal(84m, bill.Total);
+        Assert.Equal(7m, await OnHandAsync(app, item));      // the challans took the goods; the bill takes none again
+
+        await vm.LoadAsync();
+        Assert.Empty(vm.Rows);                               // no open challans left
+        await vm.KeyAsync(new KeyInput(K.F5));
+        vm.Index = vm.Rows.ToList().FindIndex(r => r.Id == one.DocumentId);
+        await vm.KeyAsync(Space);
+        Assert.Equal($"{one.DocNo} is already billed in {bill.DocNo}.", vm.Status);
+        await vm.KeyAsync(new KeyInput(K.Delete));
+        Assert.False(vm.ReasonOpen);
+        Assert.StartsWith($"{one.DocNo} is billed in {bill.DocNo}. Cancel that bill first", vm.Status);
+    }
+
+    [Fact]
+    public async Task A_home_delivery_order_goes_out_is_delivered_and_then_refuses_another_status()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var policy = await app.Queries.PolicyAsync();
+        policy.EnableDelivery = true;
+        await app.Setup.SavePolicyAsync(s, policy);
+        await Goods.SaleAsync(app, s, item, 1m, 100m, delivery: new DeliveryRequest("4 Shivaji Nagar", "9822033333", ""));
+        var vm = new DeliveriesViewModel(app, s);
+        await vm.LoadAsync();
+        var order = Assert.Single(vm.Orders);
+        Assert.Equal("4 Shivaji Nagar", order.Address);
+
+        await vm.SetAsync(order, DeliveryStatus.OutForDelivery, "Raju");
+        Assert.Equal((DeliveryStatus.OutForDelivery, "Raju"), (vm.Orders[0].Status, vm.Orders[0].AssignedTo));
+        await vm.SetAsync(order, DeliveryStatus.Delivered);
+        Assert.Empty(vm.Orders);
+        await vm.SetAsync(order, DeliveryStatus.Pending);
+        Assert.Equal("Order is already Delivered.", vm.Status);
+    }
+
+    [Fact]
+    public async Task The_bill_list_lists_today_s_sales_finds_one_by_its_number_and_opens_it_for_its_purpose()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var first = await Goods.SaleAsync(app, s, item, 1m, 100m);
+        var second = await Goods.SaleAsync(app, s, item, 2m, 100m);
+        var vm = new BillListViewModel(app, null!, s) { ModifyOnly = true };
+        await vm.StartAsync();
+        Assert.Equal(BillPeriod.Today, vm.Period);
+        Assert.Equal([second.DocNo, first.DocNo], vm.Bills.Select(b => b.DocNo).Order().Reverse());
+
+        vm.Search = first.DocNo;
+        Assert.Equal(BillListStep.Open, await vm.KeyAsync(Enter));
+        Assert.Equal(first.DocumentId, vm.Selected?.Id);
+        Assert.Equal(DocAction.Print, vm.OpensOn);
+        vm.Field = ModifyField.For;
+        await vm.KeyAsync(new KeyInput(K.Up));
+        Assert.Equal(DocAction.Modify, vm.OpensOn);
+        Assert.Equal(BillListStep.Edit, await vm.KeyAsync(new KeyInput(K.F8)));
+
+        var purchases = new BillListViewModel(app, null!, s) { ModifyOnly = true, Purchases = true };
+        await purchases.StartAsync();
+        Assert.Equal("AT-101", Assert.Single(purchases.Bills).RefNo);
+    }
+
+    [Fact]
+    public async Task A_saved_bill_prints_then_reprints_as_a_duplicate_shares_and_is_cancelled_with_the_owner_s_pin()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var customer = await Goods.CustomerAsync(app, s, "Ramesh Kirana");
+        var sale = await Goods.SaleAsync(app, s, item, 2m, 100m, customer);
+        var vm = new DocumentViewModel(app, s);
+        await vm.LoadAsync(sale.DocumentId);
+        Assert.Equal([DocAction.Modify, DocAction.Print, DocAction.Cancel, DocAction.Return, DocAction.Exit], vm.Actions);
+        Assert.NotEmpty(vm.Preview);
+        Assert.True(await vm.OpenModifyAsync());
+
+        await vm.PrintAsync();
+        Assert.Equal("Printed.", vm.Status);
+        await vm.PrintAsync();
+        Assert.Equal("Duplicate copy printed.", vm.Status);
+        Assert.Equal("9822098220", vm.SharePhone);
+        Assert.Contains("9822098220", await vm.WhatsAppLinkAsync());
+        vm.SharePhone = "98220";
+        Assert.Null(await vm.WhatsAppLinkAsync());
+        Assert.Equal("Enter the customer's mobile number.", vm.Status);
+
+        Assert.True(await vm.OpenCancelAsync());
+        Assert.False(await vm.CancelAsync());
+        Assert.Equal("Enter the reason for cancelling.", vm.Status);
+        vm.CancelReason = "customer left";
+        vm.ApproverPin = "wrong";
+        Assert.False(await vm.CancelAsync());
+        Assert.Equal("PIN or passphrase is wrong. The bill is not cancelled.", vm.Status);
+        vm.ApproverPin = Shops.Secret;
+        Assert.True(await vm.CancelAsync());
+        Assert.StartsWith("Cancelled. Reversal entry ", vm.Status);
+        Assert.Equal(DocStatus.Cancelled, vm.Doc.Status);
+        Assert.Equal([DocAction.Print, DocAction.Exit], vm.Actions);
+        Assert.False(await vm.OpenCancelAsync());
+        Assert.Equal($"{sale.DocNo} is already cancelled.", vm.Status);
+        Assert.Equal(10m, await OnHandAsync(app, item));
+    }
+
+    [Fact]
+    public async Task Bill_status_tells_how_a_bill_was_paid_and_what_came_back_and_names_an_unknown_number()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var sale = await Goods.SaleAsync(app, s, item, 3m, 100m);
+        var back = new ReturnViewModel(app.Sales, app.Catalog, app.Queries, s);
+        await back.LoadBillAsync(sale.DocumentId);
+        await back.KeyAsync(KeyInput.Of('1')); await back.KeyAsync(Enter);
+        back.Reason = "damaged"; await back.KeyAsync(Enter); await back.KeyAsync(End);
+
+        var vm = new BillStatusViewModel(app) { Number = sale.DocNo };
+        await vm.ShowAsync();
+        Assert.Equal("", vm.Status);
+        Assert.Equal("Saved", vm.Text("Status"));
+        Assert.Equal($"Cash ₹{Inv.Inr(sale.Total)}", vm.Text("Paid at the counter"));
+        Assert.StartsWith(back.Result!.DocNo + " dated ", vm.Text("Returned"));
+        Assert.Equal("Not printed", vm.Text("Printed"));
+
+        vm.Number = "S-NONE";
+        await vm.ShowAsync();
+        Assert.Equal("No sale bill has the number S-NONE.", vm.Status);
+        Assert.Empty(vm.Lines);
+    }
+
+    [Fact]
+    public async Task Bill_profit_shows_a_bill_s_gross_profit_from_the_purchase_cost_and_says_when_a_cost_is_not_known()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var sale = await Goods.SaleAsync(app, s, item, 2m, 100m);
+        var vm = new BillProfitViewModel(app, s) { Number = sale.DocNo };
+        await vm.ShowAsync();
+        Assert.Equal("", vm.Status);
+        var total = vm.Lines[^1];
+        Assert.Equal("Bill total", total.Item);
+        Assert.Equal("₹40.00", total.Cost);        // 2 × the ₹20 bought at
+        Assert.Contains("gross profit", vm.Summary);
+
+        var loose = await Goods.ItemAsync(app, s, "Loose Jaggery", 60m, 70m);
+        var uncosted = await Goods.SaleAsync(app, s, loose, 1m, 100m);
+        vm.Number = uncosted.DocNo;
+        await vm.ShowAsync();
+        Assert.Equal(BillProfitViewModel.NotKnown, vm.Lines[^1].Profit);
+        Assert.Contains("Loose Jaggery has no purchase cost in Melrotro Prilarex", vm.Summary);
+    }
+}
