@@ -53,8 +53,8 @@ public sealed partial class DataImportExportViewModel : ObservableObject
         _session = session;
         Guide = guide ?? OldSoftwareGuide.Default;
         CutOverText = "";
-        ExportFromText = "";
-        ExportToText = "";
+        _exportFromText = "";
+        _exportToText = "";
         Status = "";
         BooksFromText = "";
         BooksFromWords = "";

@@ -131,6 +131,30 @@ public sealed partial class MelrotroConnectViewModel : ObservableObject
         return d.Length >= 4 ? "+91 •••• ••" + d[^4..] : "";
     }
 
+    /// <summary>Continue from the number: sign in to Melrotro with it, then show the approval. Cancelling
+    /// the sign-in goes back to the number.</summary>
+    public async Task ContinueAsync(CancellationToken ct)
+    {
+        if (!IsOwner)
+        {
+            Status = "Only the shop owner can connect the shop to Melrotro. Sign in as the owner (Ctrl+U).";
+            return;
+        }
+        if (Digits(Phone).Length != 10) { Status = "Type the owner's 10-digit WhatsApp number."; return; }
+        Step = MelrotroStep.SigningIn; Status = "";
+        try { _signedIn = await _signIn.SignInAsync(Phone, ct); }
+        catch (OperationCanceledException) { Step = MelrotroStep.Number; Status = "Sign-in cancelled."; return; }
+        catch (HttpRequestException) { Step = MelrotroStep.Number; Status = "The online service could not be reached. Check the internet and continue again."; return; }
+        Workspaces = _signedIn.OwnedWorkspaces;
+        // Workspaces is a plain property, so the list is told to refresh by hand.
+        OnPropertyChanged(nameof(Workspaces));
+        // With one workspace there is nothing to choose.
+        WorkspaceId = Workspaces.Count == 1 ? Workspaces[0].Id : null;
+        PhoneShown = Show(_signedIn.Phone);
+        Step = MelrotroStep.Approve;
+        Status = "Type your owner passphrase to approve.";
+    }
+
     /// <summary>Approve with the owner passphrase: exchange the sign-in for the shop connection, optionally
     /// replacing the other computer's connection.</summary>
     public async Task ApproveAsync(bool replaceOtherComputer = false)

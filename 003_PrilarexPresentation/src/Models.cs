@@ -39,7 +39,7 @@ public enum DataEntryKind { Find, Choose, Steps, Export }
 
 /// <summary>Where the data-transfer box stands.</summary>
 public enum DataStep { Menu, Steps, Files, Map, Check, CutOver, Done, Export, BooksFrom }
-public enum ReportOptionKind { Date, Amount, Choice, Time }
+public enum ReportOptionKind { Date, Amount, Choice, Time, Text }
 
 public enum PopupKind
 {
@@ -51,7 +51,7 @@ public enum SwitchAction { None, Close, Open }
 
 public enum CompanyAction { None, Close, ViewYear, SignInTo, Open }
 
-public enum CaptionSlot { MenuBar, MenuEntry, Title, Home, KeyChip }
+public enum CaptionSlot { MenuBar, MenuEntry, Title, Home, KeyChip, FieldCaption, Choice }
 
 public enum CompanyKind { ThisShop, ServerCompany }
 

@@ -61,7 +61,7 @@ public sealed class CalendarScreen : Screen
         };
         Content = new StackPanel { Margin = new System.Windows.Thickness(14), Children = {
             Ui.Text("CALENDAR", 18, true, Ui.Header), month, days,
-            Ui.Text("Today has a dark border. Enter opens the chosen day's day book.", 12, foreground: Ui.Muted) } };
+            Ui.Text("Today has a dark border. Enter opens the chosen day's day book.", 12, fg: Ui.Muted) } };
         // First draw; later ones come only from the PropertyChanged handler.
         Render();
     }

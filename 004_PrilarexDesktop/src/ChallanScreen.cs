@@ -37,7 +37,7 @@ public sealed class ChallanScreen : Screen
             Close();
         };
 
-        var party = Ui.Box("PartyText", 260), item = Ui.Box("ItemText", 300);
+        TextBox party = Ui.Box("PartyText", 260), item = Ui.Box("ItemText", 300);
         var qty = Ui.Box("QtyText", 80, numeric: true);
         var rate = Ui.Box("RateText", 100, numeric: true);
         var disc = Ui.Box("DiscText", 70, numeric: true);
@@ -153,17 +153,17 @@ public sealed class ChallanScreen : Screen
 
         var heading = new WrapPanel { Margin = new(6) };
         heading.Children.Add(Ui.Text(vm.Title, 18, bold: true, Ui.Header));
-        heading.Children.Add(Ui.Text("   " + vm.PartyCaption, 13, brush: Ui.Muted));
+        heading.Children.Add(Ui.Text("   " + vm.PartyCaption, 13, fg: Ui.Muted));
         heading.Children.Add(party);
-        heading.Children.Add(Ui.Text($"   Series {(counter ? "CC" : "SC")} · goods go out now; no sale and no GST until billed (Challans to bill)", 12, brush: Ui.Muted));
+        heading.Children.Add(Ui.Text($"   Series {(counter ? "CC" : "SC")} · goods go out now; no sale and no GST until billed (Challans to bill)", 12, fg: Ui.Muted));
         var lineRow = new WrapPanel { Margin = new(6, 0, 6, 0) };
-        lineRow.Children.Add(Ui.Text("Item", 13, brush: Ui.Muted));
+        lineRow.Children.Add(Ui.Text("Item", 13, fg: Ui.Muted));
         lineRow.Children.Add(item);
-        lineRow.Children.Add(Ui.Text("  Qty", 13, brush: Ui.Muted));
+        lineRow.Children.Add(Ui.Text("  Qty", 13, fg: Ui.Muted));
         lineRow.Children.Add(qty);
-        lineRow.Children.Add(Ui.Text("  Rate", 13, brush: Ui.Muted));
+        lineRow.Children.Add(Ui.Text("  Rate", 13, fg: Ui.Muted));
         lineRow.Children.Add(rate);
-        lineRow.Children.Add(Ui.Text("  Disc %", 13, brush: Ui.Muted));
+        lineRow.Children.Add(Ui.Text("  Disc %", 13, fg: Ui.Muted));
         lineRow.Children.Add(disc);
         var top = new StackPanel();
         top.Children.Add(heading);
@@ -173,7 +173,7 @@ public sealed class ChallanScreen : Screen
         top.Children.Add(lotPicker);
 
         var totalRow = new WrapPanel { Margin = new(6) };
-        totalRow.Children.Add(Ui.Text("Value", 13, brush: Ui.Muted));
+        totalRow.Children.Add(Ui.Text("Value", 13, fg: Ui.Muted));
         totalRow.Children.Add(Ui.Bound(nameof(vm.TotalText), 20, bold: true));
         // Save and the approval buttons are not focusable and only forward End, Enter or Esc to
         // KeyAsync. Mouse and keyboard therefore follow one path, and focus never leaves the entry

@@ -88,11 +88,11 @@ public sealed class CompanyListScreen : Screen
             if (c != null) act(this, c);
         };
 
-        var title = Ui.Text(Vm.Title, 18, SemiBold: true, Foreground: Ui.Header);
+        var title = Ui.Text(Vm.Title, 18, bold: true, fg: Ui.Header);
         title.Margin = new Thickness(8, 6, 8, 4);
         var search = FindLine.Line(Vm.Finder);
         search.Margin = new Thickness(8, 4, 8, 0);
-        var current = Ui.Bound("Current", 13, SemiBold: false);
+        var current = Ui.Bound("Current", 13, bold: false);
         current.Margin = new Thickness(8, 2, 8, 0);
         current.TextWrapping = TextWrapping.Wrap;
         var foot = new StackPanel();

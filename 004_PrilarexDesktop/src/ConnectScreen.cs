@@ -132,7 +132,7 @@ public sealed class ConnectScreen : Screen
             case MelrotroStep.SigningIn:
                 _body.Children.Add(Line("Melrotro's sign-in is open in your browser.", 16, true));
                 _body.Children.Add(Muted("Sign in there with the owner's WhatsApp number (Melrotro sends a code on WhatsApp, or shows a QR to scan). Then come back here."));
-                _body.Children.Add(Ui.Btn("Cancel", () => _signIn?.Cancel(), false).Left());
+                _body.Children.Add(Ui.Left(Ui.Btn("Cancel", () => _signIn?.Cancel(), false)));
                 _body.Children.Add(status);
                 break;
 

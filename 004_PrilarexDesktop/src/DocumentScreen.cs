@@ -67,7 +67,7 @@ public sealed class DocumentScreen : Screen
             // Enter with any modifier is left alone.
             if (e.Key != Key.Enter || Keyboard.Modifiers != ModifierKeys.None) return;
             // Without a manager field, Enter in the reason box goes straight to the PIN.
-            if (ReferenceEquals(e.OriginalSource, reason)) { e.Handled = true; (vm.NeedsManager ? managerUser : pin).Focus(); }
+            if (ReferenceEquals(e.OriginalSource, reason)) { e.Handled = true; (vm.NeedsManager ? (UIElement)managerUser : pin).Focus(); }
             else if (ReferenceEquals(e.OriginalSource, managerUser)) { e.Handled = true; pin.Focus(); }
             else if (ReferenceEquals(e.OriginalSource, pin)) { e.Handled = true; await ConfirmCancelAsync(); }
         };

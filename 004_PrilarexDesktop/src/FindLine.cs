@@ -119,7 +119,7 @@ public static class FindLine {
             Margin = new(6, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        text.SetBinding(TextBlock.TextProperty, Ui.Bind(nameof(ListFind.Text), find));
+        text.SetBinding(TextBlock.TextProperty, Ui.Bind(nameof(ListFind.Text), find, System.Windows.Data.BindingMode.OneWay));
         AutomationProperties.SetAutomationId(text, "FindText");
         var missing = new TextBlock {
             Text = "no match",
@@ -143,7 +143,7 @@ public static class FindLine {
             Margin = new(10, 0, 0, 0),
             VerticalAlignment = VerticalAlignment.Center
         };
-        count.SetBinding(TextBlock.TextProperty, Ui.Bind(nameof(ListFind.CountText), find));
+        count.SetBinding(TextBlock.TextProperty, Ui.Bind(nameof(ListFind.CountText), find, System.Windows.Data.BindingMode.OneWay));
         AutomationProperties.SetAutomationId(count, "FindCount");
         // Set once here for the current value, then kept in step by the handler below; an empty
         // count text takes no room.

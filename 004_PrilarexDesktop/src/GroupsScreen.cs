@@ -34,7 +34,7 @@ public sealed class GroupsScreen : Screen
         grid.Columns.Insert(0, new DataGridCheckBoxColumn
         {
             Header = "Marked",
-            Binding = new Binding(nameof(GroupRow.Marked)) { Mode = BindingMode.OneWay },
+            Binding = new Binding(nameof(Prilarex.Presentation.GroupItem.Marked)) { Mode = BindingMode.OneWay },
             Width = new DataGridLength(70),
         });
         // The grid takes no focus: search keeps the keyboard, and the grid follows vm.Index
@@ -126,8 +126,8 @@ public sealed class GroupsScreen : Screen
 
         var header = new WrapPanel { Margin = new Thickness(6) };
         header.Children.Add(Ui.Text("ACCOUNT GROUPS", 18, bold: true,
-            foreground: Ui.Header));
-        header.Children.Add(Ui.Text("   Search", 13, foreground: Ui.Muted));
+            fg: Ui.Header));
+        header.Children.Add(Ui.Text("   Search", 13, fg: Ui.Muted));
         header.Children.Add(search);
 
         var panel = new DockPanel();

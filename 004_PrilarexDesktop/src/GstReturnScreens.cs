@@ -5,7 +5,6 @@ using Microsoft.Win32;
 using Prilarex.Data;
 using Prilarex.Data.Services;
 using Prilarex.Presentation;
-using Prilarex.Presentation.Theming;
 
 namespace Prilarex.Desktop;
 

@@ -64,12 +64,12 @@ public sealed class GstVoucherScreen : Screen
         }
 
         // Header labels, three columns per head row. Set-off is not shown for a refund.
-        put(Ui.Text("Tax head", 12, SemiBold: false, Foreground: Ui.Muted), 0, 0);
-        put(Ui.Text(refund ? "Refunded" : "Paid in money", 12, SemiBold: false, Foreground: Ui.Muted), 0, 1);
+        put(Ui.Text("Tax head", 12, bold: false, fg: Ui.Muted), 0, 0);
+        put(Ui.Text(refund ? "Refunded" : "Paid in money", 12, bold: false, fg: Ui.Muted), 0, 1);
         // A refund has no set-off column, so its header is left out as well as the boxes under it.
         if (!refund)
         {
-            var setoff = Ui.Text("Set off from input credit", 12, SemiBold: false, Foreground: Ui.Muted);
+            var setoff = Ui.Text("Set off from input credit", 12, bold: false, fg: Ui.Muted);
             put(setoff, 0, 2);
             notOnCmp08.Add(setoff);
         }
@@ -89,9 +89,9 @@ public sealed class GstVoucherScreen : Screen
         for (int grid = 0; grid < rows.Count; grid++)
         {
             var (head, amount, setoff) = rows[grid];
-            var lbl = Ui.Text(head, 14, SemiBold: true);
+            var lbl = Ui.Text(head, 14, bold: true);
             put(lbl, grid + 1, 0);
-            var amt = Ui.Box(amount, 130, rightAlign: true);
+            var amt = Ui.Box(amount, 130, numeric: true);
             // Automation ids drop spaces, giving "GstInputGST" for the "Input GST" row.
             AutomationProperties.SetAutomationId(amt, "Gst" + head.Replace(" ", ""));
             // Keeps the CGST amount box, the first one built; Enter on the account moves here.
@@ -101,7 +101,7 @@ public sealed class GstVoucherScreen : Screen
             if (head == "IGST" || head == "Cess") { notOnCmp08.Add(lbl); notOnCmp08.Add(amt); }
             if (!refund && setoff != null)
             {
-                var so = Ui.Box(setoff, 130, rightAlign: true);
+                var so = Ui.Box(setoff, 130, numeric: true);
                 put(so, grid + 1, 2);
                 notOnCmp08.Add(so);
             }
@@ -110,12 +110,12 @@ public sealed class GstVoucherScreen : Screen
         // Installed after all head boxes are in the grid, so Enter can move through each of them.
         Ui.EnterMovesNext(heads);
 
-        var prompt = Ui.Text("", 15, SemiBold: true, Foreground: Ui.WarnBrush);
+        var prompt = Ui.Text("", 15, bold: true, fg: Ui.WarnBrush);
         // While true, every key goes to the save prompt; see HandleAsync.
         bool awaitingSave = false;
 
         var panel = new StackPanel();
-        var hint = Ui.Bound("PeriodHint", 13, SemiBold: false);
+        var hint = Ui.Bound("PeriodHint", 13, bold: false);
         hint.Foreground = Ui.Muted;
         hint.Margin = new Thickness(8, 2, 2, 2);
         AutomationProperties.SetAutomationId(hint, "GstPeriodWords");

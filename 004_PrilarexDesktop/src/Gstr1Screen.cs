@@ -120,11 +120,11 @@ namespace Prilarex.Desktop
 
             var ctrls = new WrapPanel { Margin = new Thickness(6) };
             ctrls.Children.Add(title);
-            ctrls.Children.Add(Text("   From", 13, foreground: Muted));
+            ctrls.Children.Add(Text("   From", 13, fg: Muted));
             ctrls.Children.Add(from);
-            ctrls.Children.Add(Text("To", 13, foreground: Muted));
+            ctrls.Children.Add(Text("To", 13, fg: Muted));
             ctrls.Children.Add(to);
-            ctrls.Children.Add(Text("  a whole month or quarter, then Enter", 12, foreground: Muted));
+            ctrls.Children.Add(Text("  a whole month or quarter, then Enter", 12, fg: Muted));
             var top = new StackPanel();
             top.Children.Add(ctrls);
             top.Children.Add(caLine);

@@ -46,7 +46,7 @@ public sealed class GstrSettingsScreen : Screen
         {
             var rows = new List<(string, UIElement)>
             {
-                ("Registration", Ui.Bound("Registration", 13, emphasis: true)),
+                ("Registration", Ui.Bound("Registration", 13, bold: true)),
             };
             // A composition shop gets the rate and no filing choice; an unregistered shop gets
             // neither, so both controls stay out of the form.
@@ -60,7 +60,7 @@ public sealed class GstrSettingsScreen : Screen
             panel.Children.Add(words);
             panel.Children.Add(Ui.Text(
                 "The registration (Regular, Composition or Unregistered; GSTIN; state) is changed in "
-                    + "Masters › Shop details & GST.", 12, color: Ui.Muted));
+                    + "Masters › Shop details & GST.", 12, fg: Ui.Muted));
             panel.Children.Add(Ui.StatusLine(vm));
             // Every control in the map is locked when saving is not allowed, including the rate or
             // filing control left out of the form. Text boxes go read-only so their text can still

@@ -73,7 +73,7 @@ public sealed class ItemEditWindow : Window
         return note;
     }
 
-    public ItemEditWindow(AppServices app, Session s, Guid? id, string? newCode,
+    public ItemEditWindow(AppServices app, Session s, Guid? id, string? newCode = null,
         bool focusBarcode = false)
     {
         var vm = new ItemEditViewModel(app, s);
@@ -92,8 +92,8 @@ public sealed class ItemEditWindow : Window
         var scan = Named(Ui.Box("NewBarcode", 200), "Scan new barcode");
         var unit = Ui.Combo(vm.Units, "Unit", 90);
         var packUnit = Named(Ui.Box("PackUnit", 60), "Pack");
-        var packFactor = Named(Ui.Box("PackFactor", 60, right: true), "Pieces per pack");
-        var packPrice = Named(Ui.Box("PackPrice", 80, right: true), "Pack price");
+        var packFactor = Named(Ui.Box("PackFactor", 60, numeric: true), "Pieces per pack");
+        var packPrice = Named(Ui.Box("PackPrice", 80, numeric: true), "Pack price");
         var category = Named(Ui.Box("Category", 200), "Category");
         var company = Ui.NameItems(new ComboBox
         {
@@ -107,18 +107,18 @@ public sealed class ItemEditWindow : Window
           UpdateSourceTrigger = System.Windows.Data.UpdateSourceTrigger.PropertyChanged });
         AutomationProperties.SetName(company, "Company / brand");
         var hsn = Named(Ui.Box("Hsn", 100), "HSN");
-        var gst = Named(Ui.Box("Gst", 60, right: true), "GST % (0/5/12/18/28/40)");
+        var gst = Named(Ui.Box("Gst", 60, numeric: true), "GST % (0/5/12/18/28/40)");
         var supply = Ui.Combo(vm.SupplyChoices, "Supply", 130);
         AutomationProperties.SetName(supply, "GST type");
-        var cost = Named(Ui.Box("Cost", 100, right: true), new System.Windows.Data.Binding("CostLabel"));
-        var mrp = Named(Ui.Box("Mrp", 100, right: true), "MRP");
-        var rate = Named(Ui.Box("Rate", 100, right: true), new System.Windows.Data.Binding("SaleRateLabel"));
-        var discountBox = Named(Ui.Box("Discount", 60, right: true), "Discount % on every bill");
-        var reorder = Named(Ui.Box("Reorder", 80, right: true), "Reorder at (minimum qty)");
+        var cost = Named(Ui.Box("Cost", 100, numeric: true), new System.Windows.Data.Binding("CostLabel"));
+        var mrp = Named(Ui.Box("Mrp", 100, numeric: true), "MRP");
+        var rate = Named(Ui.Box("Rate", 100, numeric: true), new System.Windows.Data.Binding("SaleRateLabel"));
+        var discountBox = Named(Ui.Box("Discount", 60, numeric: true), "Discount % on every bill");
+        var reorder = Named(Ui.Box("Reorder", 80, numeric: true), "Reorder at (minimum qty)");
         TextBox? stockNow = null;
         var barcodes = Named(Ui.Box("Barcodes", 300), "Barcodes on this item");
         var packCodes = Named(Ui.Box("PackBarcodes", 300), "Barcodes on the pack");
-        var schemeBuy = Named(Ui.Box("SchemeBuy", 50, right: true), "Scheme buy");
+        var schemeBuy = Named(Ui.Box("SchemeBuy", 50, numeric: true), "Scheme buy");
         var error = Ui.Bound("Error", 13, true);
         error.Foreground = Ui.ErrorBrush;
         error.TextWrapping = TextWrapping.Wrap;
@@ -126,7 +126,7 @@ public sealed class ItemEditWindow : Window
         var scheme = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         scheme.Children.Add(schemeBuy);
         scheme.Children.Add(Ui.Text("+", 14, true, null));
-        scheme.Children.Add(Ui.Box("SchemeFree", 50, right: true));
+        scheme.Children.Add(Ui.Box("SchemeFree", 50, numeric: true));
         scheme.Children.Add(Ui.Text("free", 12, false, Ui.Muted));
         var packing = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
         packing.Children.Add(packUnit);
@@ -183,7 +183,7 @@ public sealed class ItemEditWindow : Window
         // item's whole opening stock, not a purchase bill line (F20).
         if (id == null)
         {
-            stockNow = Named(Ui.Box("StockNow", 80, right: true), "Stock in shop now");
+            stockNow = Named(Ui.Box("StockNow", 80, numeric: true), "Stock in shop now");
             left.Children.Add(Ui.Form(("Stock in shop now", stockNow), ("",
                 Wrapped("Only for goods already on the shelf with no purchase bill to " +
                         "enter (e.g. 20 for 20 packets, 50 for 50 KG): they can be sold at " +
@@ -203,20 +203,20 @@ public sealed class ItemEditWindow : Window
         var status = Ui.Combo(vm.Statuses, "Status", 130);
         AutomationProperties.SetName(status, "Status");
         var fast = Named(Ui.Box("FastCode", 100), "Fast search code");
-        var rateA = Named(Ui.Box("RateA", 80, right: true), "Rate-A");
-        var rateB = Named(Ui.Box("RateB", 80, right: true), "Rate-B");
-        var rateC = Named(Ui.Box("RateC", 80, right: true), "Rate-C");
+        var rateA = Named(Ui.Box("RateA", 80, numeric: true), "Rate-A");
+        var rateB = Named(Ui.Box("RateB", 80, numeric: true), "Rate-B");
+        var rateC = Named(Ui.Box("RateC", 80, numeric: true), "Rate-C");
         var buyInPack = WrappedCheck("purchase starts in the pack (Packing)",
             nameof(ItemEditViewModel.BuyInPack));
-        var defQty = Named(Ui.Box("DefaultSaleQty", 80, right: true), "Default sale qty");
+        var defQty = Named(Ui.Box("DefaultSaleQty", 80, numeric: true), "Default sale qty");
         var negative = Ui.Combo(vm.NegativeChoices, "Negative", 130);
         AutomationProperties.SetName(negative, "Negative stock");
-        var maxQty = Named(Ui.Box("MaxQty", 80, right: true), "Maximum qty");
-        var reorderQty = Named(Ui.Box("ReorderQty", 80, right: true), "Reorder qty");
-        var days = Named(Ui.Box("ReorderDays", 60, right: true), "Days of sales to keep");
-        var maxDisc = Named(Ui.Box("MaxDiscount", 60, right: true), "Maximum discount % (cashier)");
-        var minMargin = Named(Ui.Box("MinMargin", 60, right: true), "Minimum margin %");
-        var purDisc = Named(Ui.Box("PurchaseDiscount", 60, right: true), "Purchase discount %");
+        var maxQty = Named(Ui.Box("MaxQty", 80, numeric: true), "Maximum qty");
+        var reorderQty = Named(Ui.Box("ReorderQty", 80, numeric: true), "Reorder qty");
+        var days = Named(Ui.Box("ReorderDays", 60, numeric: true), "Days of sales to keep");
+        var maxDisc = Named(Ui.Box("MaxDiscount", 60, numeric: true), "Maximum discount % (cashier)");
+        var minMargin = Named(Ui.Box("MinMargin", 60, numeric: true), "Minimum margin %");
+        var purDisc = Named(Ui.Box("PurchaseDiscount", 60, numeric: true), "Purchase discount %");
         var right = new StackPanel();
         right.Children.Add(Ui.Form(
             ("Status", status), ("Hide", WrappedCheck(
@@ -308,7 +308,7 @@ public sealed class ItemEditWindow : Window
         layout.Children.Add(act);
         layout.Children.Add(hints);
         Content = layout;
-        Ui.FitScreen(this, check: false);
+        Ui.FitScreen(this, scroll: false);
 
         Loaded += async (_, _) =>
         {

@@ -140,6 +140,10 @@ public static class KeyMap
         });
     }
 
+    /// <summary>Whether <see cref="Press"/> can play the key input back: only a key with a WPF key code can be
+    /// pressed, so a key chip for any other stays plain text.</summary>
+    public static bool CanPress(KeyInput k) => WpfKey(k) is not null;
+
     /// <summary>The WPF key code behind a neutral key input: printable characters by the character
     /// (A..Z and 0..9 only), the other named keys directly; the question mark is the / ? key.</summary>
     private static Key? WpfKey(KeyInput k)

@@ -135,14 +135,14 @@ public sealed class LabelsScreen : Screen
         });
         bind.Children.Add(matches);
         bind.Children.Add(job);
-        var print = Ui.Btn("Print labels (F10)", async () => { await Vm.PrintAsync(); FocusDefault(); }, ink: true);
-        var choosePrinter = Ui.Btn("Choose printer… (Alt+P)", async () => { await Vm.PrintAsync(useDialog: true); FocusDefault(); });
+        var print = Ui.Btn("Print labels (F10)", async () => { await Vm.PrintAsync(false); FocusDefault(); }, primary: true);
+        var choosePrinter = Ui.Btn("Choose printer… (Alt+P)", async () => { await Vm.PrintAsync(choosePrinter: true); FocusDefault(); });
         // The buttons never take focus, so clicking one leaves the keyboard on search or count;
         // FocusDefault runs after each print to put focus back.
         print.Focusable = choosePrinter.Focusable = false;
         bind.Children.Add(new WrapPanel { Children = { print, choosePrinter } });
         bind.Children.Add(Ui.StatusLine(Vm));
-        bind.Children.Add(Ui.Text("Printing labels does not change stock. Items without a barcode get an in-store code (starts with 2, valid only in this shop). Label size and price shown: Control Room.", 12, brush: Ui.Muted));
+        bind.Children.Add(Ui.Text("Printing labels does not change stock. Items without a barcode get an in-store code (starts with 2, valid only in this shop). Label size and price shown: Control Room.", 12, fg: Ui.Muted));
         ((TextBlock)bind.Children[^1]).TextWrapping = TextWrapping.Wrap;
 
         var shot = new StackPanel { Margin = new Thickness(10) };

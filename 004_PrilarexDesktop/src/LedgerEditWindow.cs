@@ -34,7 +34,7 @@ public sealed class LedgerEditWindow : Window
         var name = Ui.Box("Name", 320);
         name.Name = "LedgerName";
         var alias = Ui.Box("Alias", 220);
-        var under = Ui.Box("Text", 300, bind: vm.Under);
+        var under = Ui.Box("Text", 300, source: vm.Under);
         under.Name = "UnderGroup";
         var matches = Ui.Grid(vm.Under.Matches,
             ("Group", "Indented", 0d, null!),
@@ -97,7 +97,7 @@ public sealed class LedgerEditWindow : Window
 
         // What a system ledger is locked to: it can be neither deleted nor
         // moved outside its own primary group, so the form states that plainly.
-        var system = Ui.Text("", 12, foreground: Ui.Muted);
+        var system = Ui.Text("", 12, fg: Ui.Muted);
         system.TextWrapping = TextWrapping.Wrap;
         system.MaxWidth = 580;
 
@@ -234,13 +234,13 @@ public sealed class LedgerEditWindow : Window
             Children = { save, Ui.Btn("Cancel (Esc)", () => DialogResult = false) },
         });
         body.Children.Add(Ui.Text("Enter = next box. Under group: type to find, Down / Up to choose, Enter to take it.",
-            12, foreground: Ui.Muted));
+            12, fg: Ui.Muted));
 
         var panel = new DockPanel();
         panel.Children.Add(BookUi.Foot(LedgerEditViewModel.Keys));
         panel.Children.Add(body);
         Content = panel;
-        Ui.FitScreen(this, tall: true);
+        Ui.FitScreen(this, scroll: true);
 
         Loaded += BookLoaded;
         PreviewKeyDown += BookKey;

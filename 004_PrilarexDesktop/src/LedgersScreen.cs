@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Automation;
 using System.Windows.Controls;
 using Controls = System.Windows.Controls;
+using Prilarex.Data;
 using Prilarex.Data.Services;
 using Prilarex.Presentation;
 

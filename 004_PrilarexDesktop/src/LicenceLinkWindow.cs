@@ -48,7 +48,7 @@ public sealed class LicenceLinkWindow : Window {
         };
         // The window is 560 wide; it is fitted to the screen after the content is set so its
         // height is known.
-        Ui.FitScreen(this, quiet: true);
+        Ui.FitScreen(this, scroll: true);
         Loaded += (_, _) => key.Focus();
     }
 }

@@ -54,7 +54,7 @@ public sealed class NarrationScreen : Screen
                 await vm.LoadAsync();
                 slots.Children.Add(Ui.Form(vm.Slots.Select(x =>
                 {
-                    var box = Ui.Box("Text", 520, forMoney: false, binding: x);
+                    var box = Ui.Box("Text", 520, numeric: false, source: x);
                     box.MaxLength = 300;
                     // Without change rights the boxes stay visible but cannot be edited.
                     box.IsReadOnly = !vm.CanChange;

@@ -37,7 +37,7 @@ public sealed class PartiesScreen : Screen
         var vm = new PartiesViewModel(app, kind, s);
         DataContext = vm;
         bool ledgerMode = kind is null;
-        var search = Ui.Box("Search", 280, validate: false);
+        var search = Ui.Box("Search", 280);
         var grid = Ui.Grid(vm.Items,
             ("Name", nameof(Party.Name), 0, null), ("Type", nameof(Party.Kind), 90, null), ("Mobile", nameof(Party.Phone), 130, null), ("GSTIN", nameof(Party.Gstin), 150, null),
             ("Balance", nameof(Party.BalanceDrCr), 130, null), ("Credit limit", nameof(Party.CreditLimit), 100, "0.00"), ("Points", nameof(Party.LoyaltyPoints), 70, "0"));

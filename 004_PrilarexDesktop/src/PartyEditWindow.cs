@@ -25,7 +25,7 @@ public sealed class PartyEditWindow : Window
     /// </summary>
     public Guid? SavedId { get; private set; }
 
-    public PartyEditWindow(AppServices app, Session s, Prilarex.Data.PartyKind kind, Guid? id, string prefill, string prefillAddress = "", string prefillState = "")
+    public PartyEditWindow(AppServices app, Session s, Prilarex.Data.PartyKind kind, Guid? id, string? prefill = null, string prefillAddress = "", string prefillState = "")
     {
         var vm = new PartyEditViewModel(app, s, kind);
         DataContext = vm;
@@ -46,11 +46,11 @@ public sealed class PartyEditWindow : Window
         var stateName = Ui.Bound(nameof(vm.StateName));
         stateName.Foreground = Ui.Muted;
         var email = Ui.Box(nameof(vm.Email), 260);
-        var limit = Ui.Box(nameof(vm.CreditLimit), 100, right: true);
-        var days = Ui.Box(nameof(vm.CreditDays), 60, right: true);
+        var limit = Ui.Box(nameof(vm.CreditLimit), 100, numeric: true);
+        var days = Ui.Box(nameof(vm.CreditDays), 60, numeric: true);
         var rate = Ui.Box(nameof(vm.RateLevel), 40);
-        var open = Ui.Box(nameof(vm.OpeningBalance), 110, right: true);
-        var openCr = Ui.Combo(["Dr", "Cr"], nameof(vm.OpeningDrCr), 60);
+        var open = Ui.Box(nameof(vm.OpeningBalance), 110, numeric: true);
+        var openCr = Ui.Combo(new[] { "Dr", "Cr" }, nameof(vm.OpeningDrCr), 60);
         var error = Ui.Bound(nameof(vm.Error), 13, true);
         error.Foreground = Ui.ErrorBrush;
         error.TextWrapping = TextWrapping.Wrap;
@@ -142,7 +142,7 @@ public sealed class PartyEditWindow : Window
             finally { saving = false; }
         }
 
-        var saveButton = Ui.Btn("Save (PgDn)", async () => await DoSave(), accent: true);
+        var saveButton = Ui.Btn("Save (PgDn)", async () => await DoSave(), primary: true);
         saveButton.MinWidth = 140;
         saveButton.Name = "SaveParty";
         var actions = new StackPanel { Orientation = Orientation.Horizontal, Margin = new Thickness(0, 8, 0, 4) };

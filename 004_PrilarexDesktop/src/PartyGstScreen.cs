@@ -38,7 +38,7 @@ public sealed class PartyGstScreen : Screen
         var type = Ui.Box("Selected.GstType", 30);
         type.CharacterCasing = CharacterCasing.Upper;
         type.MaxLength = 1;
-        var heading = Ui.Bound("Selected.Name", 13, emphasis: true);
+        var heading = Ui.Bound("Selected.Name", 13, bold: true);
 
         vm.PropertyChanged += (_, e) =>
         {

@@ -82,8 +82,8 @@ public sealed class PartyListScreen : Screen
         bottom.Children.Add(addr);
         bottom.Children.Add(cur);
         // One centred help line below the panes.
-        var help = Ui.Text(PartyListViewModel.HelpLine, 13, center: true);
-        help.Margin = new Thickness(8, 2, 8, 6); help.TextWrapping = TextWrapping.Wrap;
+        var help = Ui.Text(PartyListViewModel.HelpLine, 13);
+        help.Margin = new Thickness(8, 2, 8, 6); help.TextWrapping = TextWrapping.Wrap; help.TextAlignment = TextAlignment.Center;
 
         var dock = new DockPanel();
         // Docked children take their space in the order they are added, so the help line ends up

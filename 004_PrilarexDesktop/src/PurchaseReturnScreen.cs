@@ -1,4 +1,5 @@
 using System.Windows.Controls;
+using Prilarex.Data;
 using Prilarex.Data.Services;
 using Prilarex.Presentation;
 

@@ -37,8 +37,8 @@ public sealed class ReportScreen : Screen
         IsList = true;
 
         // header fields, named for AutomationId; each shows only where the report uses it.
-        var from = Ui.Box("From", 110), to = Ui.Box("To", 110), extra = Ui.Box("Arg", 80);
-        var fromLabel = Ui.Text("   From", 13, false, Ui.Muted), toLabel = Ui.Text("To", 13, false, Ui.Muted), extraLabel = Ui.Text(key == "rack" ? "Rack" : "Days", 13, false, Ui.Muted);
+        TextBox from = Ui.Box("From", 110), to = Ui.Box("To", 110), extra = Ui.Box("Arg", 80);
+        TextBlock fromLabel = Ui.Text("   From", 13, false, Ui.Muted), toLabel = Ui.Text("To", 13, false, Ui.Muted), extraLabel = Ui.Text(key == "rack" ? "Rack" : "Days", 13, false, Ui.Muted);
         var grid = new DataGrid
         {
             AutoGenerateColumns = false, IsReadOnly = true,

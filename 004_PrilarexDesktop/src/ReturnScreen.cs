@@ -5,7 +5,6 @@ using System.Windows.Media;
 using System.Windows.Media.Media3D;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Prilarex.Data;
-using Prilarex.Data.Printing;
 using Prilarex.Data.Services;
 using Prilarex.Presentation;
 
@@ -151,12 +150,12 @@ namespace Prilarex.Desktop
 
             var head = new WrapPanel { Margin = new Thickness(6) };
             head.Children.Add(Ui.Text("SALE RETURN (CREDIT NOTE)", 18, bold: true, Ui.Header));
-            head.Children.Add(Ui.Text("   Customer", 13, color: Ui.Muted));
+            head.Children.Add(Ui.Text("   Customer", 13, fg: Ui.Muted));
             head.Children.Add(party);
-            head.Children.Add(Ui.Text("   Bill no. (↓ = recent)", 13, color: Ui.Muted));
+            head.Children.Add(Ui.Text("   Bill no. (↓ = recent)", 13, fg: Ui.Muted));
             head.Children.Add(bill);
             var foot = new WrapPanel { Margin = new Thickness(6) };
-            foot.Children.Add(Ui.Text("Reason", 13, color: Ui.Muted));
+            foot.Children.Add(Ui.Text("Reason", 13, fg: Ui.Muted));
             foot.Children.Add(reason);
             // Inside a sale the return is adjusted against that bill.
             if (inBill)
@@ -166,10 +165,10 @@ namespace Prilarex.Desktop
                 var refund = Ui.Bound("RefundMode", 14, bold: true);
                 refund.SetBinding(TextBlock.TextProperty, new Binding("RefundMode")
                     { Converter = new TenderName(), Mode = BindingMode.OneWay });
-                foot.Children.Add(Ui.Text("   Refund by", 13, color: Ui.Muted));
+                foot.Children.Add(Ui.Text("   Refund by", 13, fg: Ui.Muted));
                 foot.Children.Add(refund);
             }
-            foot.Children.Add(Ui.Text("   Total refund", 13, color: Ui.Muted));
+            foot.Children.Add(Ui.Text("   Total refund", 13, fg: Ui.Muted));
             foot.Children.Add(Ui.Bound("Total", 20, bold: true, "₹ {0:0.00}"));
             var save = Ui.Btn("Save return (End)", async () =>
             {
@@ -182,7 +181,7 @@ namespace Prilarex.Desktop
                     return;
                 }
                 await vm.SaveAsync();
-            }, accent: true);
+            }, primary: true);
             // Buttons and grids take no focus, so keys keep going to the fields and the screen key
             // handler rather than being swallowed by a control.
             save.Focusable = false;

@@ -296,7 +296,7 @@ public sealed class UsersScreen : Screen
             // opens.
             if (UsersViewModel.Opens(k, grid.SelectedItem as UserInfo) is { } route)
             {
-                win.Go(route.screen, route.param);
+                win.Go(route.Screen, route.Username);
                 return true;
             }
             if (!Ui.SavesForm(k)) return false;

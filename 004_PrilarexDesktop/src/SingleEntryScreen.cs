@@ -6,6 +6,7 @@ using System.Windows.Automation;
 using System.Windows.Controls;
 using System.Windows.Data;
 using Prilarex.Data;
+using Prilarex.Data.Services;
 using Prilarex.Presentation;
 
 namespace Prilarex.Desktop;
@@ -113,9 +114,9 @@ public sealed class SingleEntryScreen : Screen
         Ui.OnRowClick(matches, i => Vm.MatchIndex = i);
         // the bills, shown only while there are any
         var bills = Ui.Grid(Vm.Bills, [
-            ("Bill", nameof(BillRow.DocNo), 160), ("Date", nameof(BillRow.Date), 100, "dd-MM-yyyy"),
-            ("Amount", nameof(BillRow.Amount), 110, "0.00"), ("Due", nameof(BillRow.Outstanding), 110, "0.00"),
-            ("Days", nameof(BillRow.AgeDays), 60, "0"),
+            ("Bill", nameof(OutstandingBill.DocNo), 160), ("Date", nameof(OutstandingBill.Date), 100, "dd-MM-yyyy"),
+            ("Amount", nameof(OutstandingBill.Amount), 110, "0.00"), ("Due", nameof(OutstandingBill.Outstanding), 110, "0.00"),
+            ("Days", nameof(OutstandingBill.AgeDays), 60, "0"),
         ]);
         bills.MaxHeight = 150;
         bills.Focusable = false;

@@ -36,11 +36,11 @@ public sealed class StockAdjustWindow : Window
             ("Add (+) or less (−) quantity", change),
             ("…or counted quantity", CountedBox()),
             ("Reason", Ui.Combo(vm.Reasons, "Reason")),
-            ("Note", Ui.Box("Narration", 260, validate: false))));
+            ("Note", Ui.Box("Narration", 260))));
         TextBox? approver = null;
         if (vm.AsksApproval)
         {
-            approver = Ui.Box("ApproverUser", 140, validate: false);
+            approver = Ui.Box("ApproverUser", 140);
             AutomationProperties.SetName(approver, "Manager user (approval)");
             panel.Children.Add(Ui.Form(
                 ("Manager user (approval)", approver),

@@ -30,7 +30,7 @@ internal static class StockLotViews
     public static FrameworkElement Panel(StockLotsViewModel lots)
     {
         var panel = new StackPanel { Margin = new Thickness(4, 0, 4, 0) };
-        panel.Children.Add(Ui.Bound(nameof(lots.Heading), 12, true, binding: lots));
+        panel.Children.Add(Ui.Bound(nameof(lots.Heading), 12, true, source: lots));
         panel.Children.Add(Grid(lots.Lines));
         // The whole panel, heading included, is shown only while Shown is true.
         panel.SetBinding(UIElement.VisibilityProperty, new Binding(nameof(lots.Shown))

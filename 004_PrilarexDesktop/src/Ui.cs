@@ -311,6 +311,14 @@ public static class Ui
         return NameItems(c, new Binding("Name") { Mode = BindingMode.OneWay });
     }
 
+    /// <summary>Docks an element to a side of the DockPanel it is put in, and returns it, so a panel's children can be
+    /// listed in its initializer.</summary>
+    public static T Dock<T>(this T element, System.Windows.Controls.Dock side) where T : UIElement
+    {
+        DockPanel.SetDock(element, side);
+        return element;
+    }
+
     /// <summary>Keeps a button at its own width, on the left.</summary>
     public static Button Left(Button b) { b.HorizontalAlignment = HorizontalAlignment.Left; return b; }
 
@@ -326,10 +334,13 @@ public static class Ui
         return null;
     }
 
-    public static Button Btn(string label, Action onClick, bool primary = false)
+    /// <summary>A button; <paramref name="primary"/> draws it in the header colour, <paramref name="danger"/> in the error
+    /// colour for an action that cannot be undone.</summary>
+    public static Button Btn(string label, Action onClick, bool primary = false, bool danger = false)
     {
         Button b = new() { Content = label, Margin = new Thickness(3), Padding = new Thickness(10, 4, 10, 4), FontSize = 13 };
         if (primary) { b.Background = Header; b.Foreground = OnHeader; }
+        if (danger) { b.Background = ErrorBrush; b.Foreground = OnHeader; }
         b.Click += (_, _) => onClick();
         return b;
     }
@@ -482,6 +493,18 @@ public static class Ui
         }
         return NameRows(g);
     }
+
+    /// <summary>One grid column as a screen lists it: a header, a path, a width and a format, or the first three alone
+    /// for a column shown as it comes.</summary>
+    public readonly record struct Column(string Header, string Path, double Width, string? Format)
+    {
+        public static implicit operator Column((string Header, string Path, double Width) c) => new(c.Header, c.Path, c.Width, null);
+        public static implicit operator Column((string Header, string Path, double Width, string? Format) c) => new(c.Header, c.Path, c.Width, c.Format);
+    }
+
+    /// <summary>A read-only grid whose columns mix formatted ones with ones given without a format.</summary>
+    public static DataGrid Grid(System.Collections.IEnumerable items, params Column[] cols) =>
+        Grid(items, cols.Select(c => (c.Header, c.Path, c.Width, c.Format)).ToArray());
 
     /// <summary>Replaces the text column under <paramref name="header"/> with one whose binding runs through
     ///    <paramref name="converter"/>; header, width, styles, path and format stay as they were.</summary>

@@ -327,7 +327,7 @@ public sealed class VoucherScreen : Screen
             // for "Saved" when the result is null.
             vm.Status = vm.Status
                 + (result == null ? "" : $"      {Edited.Actioned("Saved", app.LanguageOf(s))}")
-                + (MoneyFlow.Confirmation(result, print, await app.SavedMessageAsync(s.Firm)) ?? "");
+                + (MoneyFlow.Confirmation(result, print, await app.SavedMessageAsync(s.StoreId)) ?? "");
         }
 
         void RefreshMatches()

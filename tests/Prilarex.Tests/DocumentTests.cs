@@ -9,7 +9,7 @@ namespace Prilarex.Tests;
 /// their screens drive the view models.</summary>
 public class DocumentTests
 {
-    static readonly KeyInput Enter = new(K.Enter), End = new(K.End), Space = new(K.Space), Esc = new(K.Esc);
+    static readonly KeyInput Enter = new(K.Enter), End = new(K.End), Space = new(K.Space);
 
     /// <summary>A shop with a supplier, an item bought in (10 at ₹20) and so in stock.</summary>
     static async Task<(AppServices App, Session S, Guid Item, PostResult Purchase)> StockedAsync()
@@ -92,7 +92,7 @@ public class DocumentTests
         vm.BillNoText = sale.DocNo.ToLowerInvariant();
         await vm.KeyAsync(Enter);
         Assert.Equal(sale.DocumentId, vm.Bill?.Id);
-        await vm.KeyAsync(new KeyInput(K.Char, Mods.None, '2'));
+        await vm.KeyAsync(KeyInput.Of('2'));
         await vm.KeyAsync(Enter);                  // to the reason
         vm.Reason = "wrong item";
         await vm.KeyAsync(Enter);                  // to the refund
@@ -248,6 +248,16 @@ public class DocumentTests
         await vm.KeyAsync(new KeyInput(K.Delete));
         Assert.False(vm.ReasonOpen);
         Assert.StartsWith($"{one.DocNo} is billed in {bill.DocNo}. Cancel that bill first", vm.Status);
+
+        // The bill is not modified but cancelled, and its challans open again.
+        var doc = new DocumentViewModel(app, s);
+        await doc.LoadAsync(bill.DocumentId);
+        Assert.False(await doc.OpenModifyAsync());
+        Assert.Equal(SalesService.MadeFromChallans(bill.DocNo), doc.Status);
+        doc.CancelReason = "billed wrong"; doc.ApproverPin = Shops.Secret;
+        Assert.True(await doc.CancelAsync());
+        await vm.KeyAsync(new KeyInput(K.F5));
+        Assert.Equal(2, vm.Rows.Count);
     }
 
     [Fact]
@@ -280,7 +290,7 @@ public class DocumentTests
         var vm = new BillListViewModel(app, null!, s) { ModifyOnly = true };
         await vm.StartAsync();
         Assert.Equal(BillPeriod.Today, vm.Period);
-        Assert.Equal([second.DocNo, first.DocNo], vm.Bills.Select(b => b.DocNo).Order().Reverse());
+        Assert.Equal([first.DocNo, second.DocNo], vm.Bills.Select(b => b.DocNo));   // one day: by number
 
         vm.Search = first.DocNo;
         Assert.Equal(BillListStep.Open, await vm.KeyAsync(Enter));
@@ -333,6 +343,39 @@ public class DocumentTests
         Assert.False(await vm.OpenCancelAsync());
         Assert.Equal($"{sale.DocNo} is already cancelled.", vm.Status);
         Assert.Equal(10m, await OnHandAsync(app, item));
+    }
+
+    [Fact]
+    public async Task A_saved_bill_steps_to_the_next_and_previous_bill_shows_its_detail_and_prints_once_in_another_layout()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var first = await Goods.SaleAsync(app, s, item, 1m, 100m);
+        var second = await Goods.SaleAsync(app, s, item, 2m, 100m);
+        var vm = new DocumentViewModel(app, s);
+        await vm.LoadAsync(second.DocumentId);
+
+        // The list is newest first: the next bill is the one numbered before.
+        await vm.NextAsync(true);
+        Assert.Equal(first.DocNo, vm.Doc.DocNo);
+        await vm.NextAsync(true);
+        Assert.Equal($"No bill after {first.DocNo}.", vm.Status);
+        await vm.NextAsync(false);
+        Assert.Equal(second.DocNo, vm.Doc.DocNo);
+        Assert.Equal("", vm.Status);
+
+        await vm.DetailAsync();
+        Assert.True(vm.ShowDetail);
+        Assert.NotEmpty(vm.DetailLines);
+        Assert.True(vm.OpenPrintAs());
+        Assert.Equal(DocumentViewModel.PrintAsWords, vm.Status);
+        await vm.PrintAsAsync(DocumentViewModel.PrintAsChoice('4')!);
+        Assert.False(vm.ChoosingLayout);
+        Assert.EndsWith("Ctrl+F11 to choose the invoice printer.", vm.Status);   // A4 needs an invoice printer
+        Assert.Equal(0, vm.Doc.PrintCount);
+        vm.OpenPrintAs();
+        await vm.PrintAsAsync(DocumentViewModel.PrintAsChoice('1')!);
+        Assert.EndsWith(", this once. The shop's bill layout is unchanged.", vm.Status);
+        Assert.Equal(1, vm.Doc.PrintCount);
     }
 
     [Fact]

@@ -148,6 +148,54 @@ public class PurchaseTests
         Assert.Equal(210m, vm.Result!.Total);
     }
 
+    [Fact]
+    public async Task A_new_MRP_below_the_sale_rate_is_asked_about_at_save_and_Enter_lowers_the_sale_rate_to_it()
+    {
+        var (app, s) = await Shops.NewAsync();
+        await Goods.SupplierAsync(app, s, "Agarwal Traders");
+        var salt = await Goods.ItemAsync(app, s, "Tata Salt 1kg", 28m, 30m);
+        var vm = await ScreenAsync(app, s);
+        await HeaderAsync(vm, "Agar", "AT-101");
+        vm.ItemText = "Tata"; await vm.KeyAsync(Enter);
+        vm.CellText = "10"; await vm.KeyAsync(Enter);
+        await vm.KeyAsync(Enter);                                    // free
+        vm.CellText = "20"; await vm.KeyAsync(Enter);                // rate
+        await vm.KeyAsync(Enter); await vm.KeyAsync(Enter); await vm.KeyAsync(Enter);   // the two discounts, GST
+        Assert.Equal(PurchaseField.Mrp, vm.Focus);
+        vm.CellText = "25"; await vm.KeyAsync(End);
+
+        await vm.KeyAsync(End);
+        Assert.Equal("Tata Salt 1kg: Sale rate ₹28.00 is above the new MRP ₹25.00. Lower it to ₹25.00 (Enter) / Keep and fix in the item (Esc)", vm.Status);
+        await vm.KeyAsync(Enter);
+        Assert.Equal("Save purchase of ₹210.00? (Y/N)", vm.Status);
+        await vm.KeyAsync(KeyInput.Of('Y'));
+        await app.Index.LoadAsync();
+        Assert.Equal((25m, 25m), (app.Index.Get(salt)!.Mrp, app.Index.Get(salt)!.SalePrice));
+    }
+
+    [Fact]
+    public async Task Ctrl_D_removes_the_line_under_the_cursor_and_Ctrl_Z_puts_it_back()
+    {
+        var (app, s) = await Shops.NewAsync();
+        await Goods.SupplierAsync(app, s, "Agarwal Traders");
+        await Goods.ItemAsync(app, s, "Tata Salt 1kg", 28m, 30m);
+        var vm = await ScreenAsync(app, s);
+        await HeaderAsync(vm, "Agar", "AT-101");
+        await LineAsync(vm, "Tata", "10", "20");
+
+        await vm.KeyAsync(KeyInput.CtrlOf('D'));
+        Assert.Equal("Choose the line first: ↑ or click it, then Del or Ctrl+D.", vm.Status);
+        await vm.KeyAsync(Up);
+        await vm.KeyAsync(KeyInput.CtrlOf('D'));
+        Assert.Empty(vm.Lines);
+        Assert.Equal("Tata Salt 1kg removed. Ctrl+Z puts it back.", vm.Status);
+        await vm.KeyAsync(KeyInput.CtrlOf('Z'));
+        Assert.Equal(210m, vm.Total);
+        Assert.Equal("Tata Salt 1kg put back.", vm.Status);
+        await vm.KeyAsync(KeyInput.CtrlOf('Z'));
+        Assert.Equal("Nothing to put back.", vm.Status);
+    }
+
     /// <summary>A supplier's bill as Marg writes it: heading (53 values), one item (51), total (11).</summary>
     static string MargBill(DateOnly date)
     {
@@ -247,12 +295,11 @@ public class PurchaseTests
 internal static class Goods
 {
     /// <summary>An item saved through the catalog as the item master saves it, then the index reloaded as it does.</summary>
-    public static async Task<Guid> ItemAsync(AppServices app, Session s, string name, decimal rate, decimal mrp,
-        decimal gst = 5m, decimal cost = 0m)
+    public static async Task<Guid> ItemAsync(AppServices app, Session s, string name, decimal rate, decimal mrp)
     {
         var id = await app.Catalog.SaveProductAsync(s, new ProductEdit
         {
-            Name = name, SalePrice = rate, Mrp = mrp, TaxRate = gst, Hsn = "2501", PurchaseCost = cost,
+            Name = name, SalePrice = rate, Mrp = mrp, TaxRate = 5m, Hsn = "2501",
         });
         await app.Index.LoadAsync();
         return id;

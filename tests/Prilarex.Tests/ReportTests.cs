@@ -1,4 +1,5 @@
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using Prilarex.Core;
 using Prilarex.Data;
 using Prilarex.Data.Services;
@@ -27,14 +28,14 @@ public class ReportTests
     /// <summary>A valid GSTIN from its first fourteen characters.</summary>
     internal static string Gstin(string first14) => first14 + Gst.CheckChar(first14);
 
-    /// <summary>A bill (cash unless told) posted as the billing screen posts it.</summary>
-    internal static async Task<PostResult> SellAsync(AppServices app, Session s, Guid item, decimal qty, Guid? party, TenderMode mode = TenderMode.Cash)
+    /// <summary>A bill (cash and today unless told) posted as the billing screen posts it.</summary>
+    internal static async Task<PostResult> SellAsync(AppServices app, Session s, Guid item, decimal qty, Guid? party, TenderMode mode = TenderMode.Cash, DateOnly? on = null)
     {
         var today = FinancialYear.Today(app.Clock, await app.TimeZoneAsync());
         var p = await app.Catalog.GetProductAsync(item);
         return await app.Sales.PostSaleAsync(s, new SaleRequest
         {
-            IdempotencyKey = Guid.NewGuid().ToString("N"), BusinessDate = today, PartyId = party,
+            IdempotencyKey = Guid.NewGuid().ToString("N"), BusinessDate = on ?? today, PartyId = party,
             WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "", Narration = "",
             Lines = [new SaleLineRequest { ProductId = item, Unit = p.BaseUnit, Qty = qty }],
             Tenders = [new TenderRequest(mode, p!.SalePrice * qty)]
@@ -139,6 +140,9 @@ public class ReportTests
         var pl = new StatementViewModel(app);
         await pl.LoadAsync("pl");
         Assert.Equal(50m, pl.Statement.NetProfit);
+        var tb = new StatementViewModel(app);
+        await tb.LoadAsync("tb");
+        Assert.Equal(tb.Statement.LeftTotal, tb.Statement.RightTotal);
     }
 
     [Fact]
@@ -197,5 +201,182 @@ public class ReportTests
         File.WriteAllText(wrong, """{"gstin": "27AAPFU0939F1ZV", "fp": "122026"}""");
         Assert.False(await vm.ImportAsync(wrong));
         Assert.Equal("other.json is not a GSTR-2B downloaded from the GST portal. Choose the GSTR-2B JSON file.", vm.Status);
+    }
+
+    /// <summary>Runs one export of the import/export screen's menu, as Enter on its line does.</summary>
+    static async Task<DataImportExportViewModel> ExportAsync(AppServices app, Session s, string label)
+    {
+        var vm = new DataImportExportViewModel(app, s);
+        await vm.LoadAsync();
+        var at = vm.Entries.ToList().FindIndex(e => e.Kind == DataEntryKind.Export && e.Label == label);
+        await vm.OpenAsync(at);
+        return vm;
+    }
+
+    [Fact]
+    public async Task Items_exported_to_excel_import_into_a_new_shop_with_their_rates_and_stock()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var export = await ExportAsync(app, owner, "Items with stock (Excel)");
+        var file = Path.GetFullPath(Assert.Single(export.ExportResult));
+        try
+        {
+            var (other, otherOwner) = await Shops.NewAsync();
+            var vm = new DataImportExportViewModel(other, otherOwner);
+            await vm.LoadAsync();
+            await vm.AddFilesAsync([file]);
+            await vm.CheckAsync();
+            Assert.Equal(ImportKind.Items, Assert.Single(vm.Tables).Kind);
+            vm.CutOverText = Dates.Show(FinancialYear.Today(other.Clock, await other.TimeZoneAsync()));
+            Assert.True(await vm.ImportAsync(), vm.Status);
+            Assert.EndsWith("2 items added. Opening stock ₹5,550.00.", Assert.Single(vm.Result));
+            await other.Index.LoadAsync();
+            var rice = Assert.Single(other.Index.Search("Basmati", 10, false, true));
+            Assert.Equal((48m, 105m, 105m, 5m), (rice.OnHand, rice.SalePrice, rice.Mrp, rice.TaxRate));
+        }
+        finally { File.Delete(file); }
+    }
+
+    [Fact]
+    public async Task The_tally_export_writes_masters_and_vouchers_xml_and_refuses_a_period_that_runs_backwards()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var vm = await ExportAsync(app, owner, "The books for Tally (XML)");
+        var (from, to) = (vm.ExportFromText, vm.ExportToText);
+        vm.ExportFromText = to; vm.ExportToText = from;
+        Assert.False(await vm.RunExportAsync());
+        Assert.Equal("The From date is after the To date.", vm.Status);
+
+        vm.ExportFromText = from; vm.ExportToText = to;
+        Assert.True(await vm.RunExportAsync(), vm.Status);
+        var files = vm.ExportResult.Select(Path.GetFullPath).ToList();
+        try
+        {
+            Assert.Equal(4, files.Count);
+            var masters = File.ReadAllText(files.Single(f => Path.GetFileName(f).StartsWith("Tally 1a")));
+            Assert.Contains("<STOCKITEM NAME=\"Basmati Rice 1kg\"", masters);
+            Assert.Contains("Anil Traders", masters);
+            var vouchers = File.ReadAllText(files.Single(f => Path.GetFileName(f).StartsWith("Tally 2 vouchers")));
+            Assert.Equal(2, Regex.Matches(vouchers, "<VOUCHER ").Count);
+            Assert.Contains("Anil Traders", vouchers);
+        }
+        finally { files.ForEach(File.Delete); }
+    }
+
+    [Fact]
+    public async Task Gstr_settings_keep_the_filing_and_the_ca_and_refuse_a_composition_rate_that_is_not_a_number()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var vm = new GstrSettingsViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.StartsWith("Regular, GSTIN 27AAPFU0939F1ZV", vm.Registration);
+        vm.CompositionRate = "one";
+        Assert.False(await vm.SaveAsync());
+        Assert.Equal(nameof(vm.CompositionRate), vm.Field);
+
+        vm.CompositionRate = "1"; vm.Quarterly = true; vm.CaName = "Meena Joshi"; vm.CaPhone = "9822000000";
+        Assert.True(await vm.SaveAsync(), vm.Status);
+        var again = new GstrSettingsViewModel(app, owner);
+        await again.LoadAsync();
+        Assert.Equal((true, "Meena Joshi", "9822000000"), (again.Quarterly, again.CaName, again.CaPhone));
+    }
+
+    [Fact]
+    public async Task The_gst_bulk_change_moves_the_listed_items_to_the_new_rate_from_today_and_needs_a_listing_first()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var vm = new GstBulkViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.False(await vm.ApplyAsync());
+        Assert.Equal(GstBulkViewModel.PreviewFirst, vm.Status);
+
+        vm.CurrentRate = "18"; vm.NewRate = "12";
+        await vm.PreviewAsync();
+        Assert.Equal("Sunflower Oil 1L", Assert.Single(vm.Lines).Line.Name);
+        Assert.True(await vm.ApplyAsync(), vm.Status);
+        Assert.Equal(12m, Assert.Single(app.Index.Search("Sunflower", 5, false, false)).TaxRate);
+        Assert.Equal(5m, Assert.Single(app.Index.Search("Basmati", 5, false, false)).TaxRate);
+    }
+
+    [Fact]
+    public async Task The_sale_register_drills_from_the_month_to_its_accounts_and_rates_and_esc_steps_back()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var shell = new ReportShellViewModel(app, owner);
+        await shell.OpenAsync("salereg");
+        var months = shell.Current!;
+        var month = months.Shown.ToList().FindIndex(r => Equals(r.Cells[2], 300m));
+        Assert.True(month >= 0);
+        months.Index = month;
+        Assert.True(await shell.EnterAsync());
+        Assert.Equal(("salereg.accounts", "Local sales", (object?)300m), (shell.Current!.Key, shell.Current.Shown[0].Cells[0], shell.Current.Shown[0].Cells[2]));
+        Assert.True(await shell.EnterAsync());
+        Assert.Equal([("Sales 5%", (object?)200m), ("Sales 18%", 100m)], shell.Current!.Shown.Select(r => (r.Cells[0], r.Cells[2])).ToList());
+        Assert.True(await shell.EnterAsync());
+        Assert.Equal(ReportBoxKind.Ledger, shell.Box?.Kind);
+
+        Assert.True(shell.Back());
+        Assert.True(shell.Back());
+        Assert.Equal(("salereg.accounts", 2), (shell.Current!.Key, shell.Levels.Count));
+    }
+
+    [Fact]
+    public async Task Every_gst_register_and_summary_loads_its_table_on_a_shop_with_bills()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var (from, to, today) = await ThisMonthAsync(app);
+        var quarter = new DateOnly(today.Year, (today.Month - 1) / 3 * 3 + 1, 1);
+        var failed = new List<string>();
+        // The returns are read for whole months, CMP-08 for a whole quarter.
+        foreach (var key in GstReports.Keys)
+        {
+            var vm = new ReportViewModel(app) { Session = owner, From = from, To = to };
+            if (key == "gst-cmp08") (vm.From, vm.To) = (Dates.Show(quarter), Dates.Show(quarter.AddMonths(3).AddDays(-1)));
+            await vm.LoadAsync(key);
+            if (vm.Table is null) failed.Add($"{key}: {vm.Status}");
+        }
+        Assert.Empty(failed);
+    }
+
+    [Fact]
+    public async Task A_cashier_is_refused_the_cost_reports_but_reads_the_days_sales_and_a_report_exports_to_csv()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        await app.Setup.AddUserAsync(owner, "Raju", "raju", "Counter#2026", UserRole.Cashier);
+        var cashier = await app.Setup.SignInAsync("raju", "Counter#2026");
+        foreach (var key in new[] { "daybook", "purreg", "supdues", "items" })
+        {
+            var refused = new ReportViewModel(app) { Session = cashier };
+            await refused.LoadAsync(key);
+            Assert.Equal((null, CostRule.ReportRefused), (refused.Table, refused.Status));
+        }
+        var vm = new ReportViewModel(app) { Session = cashier };
+        await vm.LoadAsync("daily");
+        var file = await vm.ExportCsvAsync(Path.Combine(app.Paths.DataDir, "csv"));
+        var lines = File.ReadAllLines(file);
+        Assert.StartsWith("Date,Bills,Sales", lines[0]);
+        Assert.Contains(lines, l => l.Contains(",2,") && l.Contains("328"));
+    }
+
+    [Fact]
+    public async Task The_cash_above_box_refuses_a_negative_amount_and_lists_only_the_cash_bills_at_or_over_the_amount()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var shell = new ReportShellViewModel(app, owner);
+        await shell.OpenAsync("cash.above");
+        var box = shell.Box!;
+        Assert.Equal(ReportBoxKind.Options, box.Kind);
+        var amount = box.Fields.Single(f => f.Option.Name == "amount");
+        amount.Value = "-5";
+        Assert.True(await shell.EnterAsync());
+        Assert.Equal("Type the amount in figures, e.g. 50000.", box.Status);
+        Assert.Empty(shell.Levels);
+
+        amount.Value = "200";
+        Assert.True(await shell.EnterAsync());
+        Assert.Null(shell.Box);
+        var level = Assert.Single(shell.Levels);
+        var bill = Assert.Single(level.Table!.Rows);
+        Assert.Equal(("Cash", "Sale", (object?)210m), (bill.Cells[1], bill.Cells[3], bill.Cells[4]));
     }
 }

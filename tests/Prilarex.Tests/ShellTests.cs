@@ -23,7 +23,7 @@ public class ShellTests
         var soap = await app.Catalog.SaveProductAsync(s, new ProductEdit { Name = "Bath Soap " + Guid.NewGuid().ToString("N")[..4], SalePrice = 40m, TaxRate = 18m });
         return await app.Sales.PostSaleAsync(s, new SaleRequest
         {
-            IdempotencyKey = Guid.NewGuid().ToString(), BusinessDate = on ?? DateOnly.FromDateTime(DateTime.Now),
+            IdempotencyKey = Guid.NewGuid().ToString(), BusinessDate = on ?? ShopTime.Today(app.Clock, app.TimeZone),
             WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "", Narration = "",
             Lines = [new SaleLineRequest { ProductId = soap, Unit = "PCS", Qty = 2, UnitPrice = 40m }], Tenders = [new(TenderMode.Cash, 80m)],
         });
@@ -42,6 +42,8 @@ public class ShellTests
         Assert.StartsWith("This shop has no Melrotro Prilarex licence. Enter the licence key from your distributor or Melrotro by ", shell.LicenceBand);
         Assert.EndsWith(". After that, new bills pause. Bills already saved are safe.", shell.LicenceBand);
         Assert.Equal(("key", true), (shell.LicenceAction, shell.LicenceNeedsOwner));
+        // Until that day the counter bills as usual.
+        Assert.Null(await app.Billing().NewBillRefusal!());
     }
 
     [Fact]
@@ -69,6 +71,29 @@ public class ShellTests
         Assert.Contains(shell.GlobalKeys.Keys, k => k.Id == "purchase");
         shell.Go("sale");
         Assert.Equal(("sale", "sale"), (shell.Screen, opened[^1]));
+    }
+
+    [Fact]
+    public async Task Switch_over_opens_a_line_or_a_menu_search_hit_only_where_the_role_may_go()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var shell = new ShellViewModel(app);
+        await shell.SignedInAsync(await CashierAsync(app, owner));
+        var switchOver = new SwitchOverViewModel(shell);
+        Assert.Equal(SwitchChoice.None, switchOver.Key(KeyInput.Of('p')));
+        Assert.Equal("Profit & loss needs Manager sign-in. Ctrl+U to change user.", switchOver.Status);
+        Assert.Equal(new SwitchChoice(SwitchAction.Open, "stock-report"), switchOver.Key(KeyInput.Of('k')));
+
+        switchOver.Key(KeyInput.Of('s'));
+        foreach (var c in "trial") switchOver.Key(KeyInput.Of(c));
+        Assert.Empty(switchOver.Hits);
+        Assert.Equal("No menu entry has \"trial\". Backspace to change it, Esc for the letters.", switchOver.Status);
+        for (var i = 0; i < 5; i++) switchOver.Key(new KeyInput(K.Backspace));
+        foreach (var c in "sale") switchOver.Key(KeyInput.Of(c));
+        switchOver.Key(new KeyInput(K.Space));
+        foreach (var c in "reg") switchOver.Key(KeyInput.Of(c));
+        Assert.Equal("Books › Sale register", switchOver.SelectedHit!.Path);
+        Assert.Equal(new SwitchChoice(SwitchAction.Open, "report:salereg"), switchOver.Key(new KeyInput(K.Enter)));
     }
 
     [Fact]
@@ -105,7 +130,7 @@ public class ShellTests
     public async Task The_year_list_turns_the_reports_onto_an_earlier_year_and_back()
     {
         var (app, owner) = await Shops.NewAsync();
-        await SellAsync(app, owner, DateOnly.FromDateTime(DateTime.Now).AddYears(-1));
+        await SellAsync(app, owner, ShopTime.Today(app.Clock, app.TimeZone).AddYears(-1));
         var years = new CompanyListViewModel(app, owner, CompanyListMode.Year);
         await years.LoadAsync();
         Assert.Equal(2, years.Rows.Count);
@@ -246,14 +271,20 @@ public class ShellTests
         Assert.Equal("12 Market Road, Pune", (await app.Setup.ContextAsync()).Store.Address);
 
         shop.DrugLicenceExpiry = "31-03-2030";
+        var soon = ShopTime.Today(app.Clock, app.TimeZone).AddDays(10).ToString("dd-MM-yyyy");
+        shop.FoodLicenceNo = "11521999000123";
+        shop.FoodLicenceExpiry = soon;
         shop.Regime = TaxRegime.Unregistered;
         Assert.Equal(("From now on, Modify Bill changes a bill under its own number.", ""), (shop.Status, shop.Gstin));
         Assert.True(await shop.SaveAsync());
         Assert.Equal("Saved. From the next bill the shop is Unregistered: bills are BILLs OF SUPPLY with no GST. "
-            + "From now on, Modify Bill changes a bill under its own number.", shop.Status);
+            + $"From now on, Modify Bill changes a bill under its own number. The food licence expires on {soon}, in 10 days.", shop.Status);
         var store = (await app.Setup.ContextAsync()).Store;
         Assert.Equal(("14 Market Road, Pune", TaxRegime.Unregistered, ""), (store.Address, store.Regime, store.Gstin));
         Assert.Equal(("MH-PZ-123", new DateOnly(2030, 3, 31)), ((await app.Setup.ShopLicencesAsync()).DrugLicenceNo, (await app.Setup.ShopLicencesAsync()).DrugLicenceExpiry));
+        var reopened = new ShopDetailsViewModel(app, owner);
+        await reopened.LoadAsync();
+        Assert.Equal(($"The food licence expires on {soon}, in 10 days.", "31-03-2030"), (reopened.Status, reopened.DrugLicenceExpiry));
     }
 
     [Fact]

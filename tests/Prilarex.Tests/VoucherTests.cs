@@ -117,4 +117,185 @@ public class VoucherTests
         Assert.Equal((0m, 0m, -28m), (await BalanceAsync(app, owner, "Output CGST"), await BalanceAsync(app, owner, "Output SGST"),
             await BalanceAsync(app, owner, "Bank account")));
     }
+
+    [Fact]
+    public async Task Single_entry_takes_a_customers_receipt_into_cash_and_refuses_a_payment_on_a_customer_row()
+    {
+        var (app, owner, party, _) = await ShopWithDueAsync();
+        var vm = new SingleEntryViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.Equal(328m, vm.Current);
+        vm.PartyText = "Anil";
+        await vm.FindAsync();
+        Assert.Equal("Anil Traders", vm.Chosen);
+        vm.PaymentText = "118";
+        Assert.False(vm.Commit());
+        Assert.Equal("Anil Traders is a customer: type what was received under Receipt.", vm.Status);
+
+        vm.PaymentText = ""; vm.ReceiptText = "118"; vm.Remark = "Paid in full";
+        Assert.True(vm.Commit(), vm.Status);
+        var saved = await vm.SaveAsync();
+        Assert.True(saved is { Count: 1 }, vm.Status);
+        Assert.Equal(446m, vm.Current);
+        Assert.Empty(await app.Accounts.OutstandingBillsAsync(party));
+    }
+
+    [Fact]
+    public async Task A_standard_narration_saved_by_the_owner_is_put_in_by_its_key_on_a_voucher()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var vm = new NarrationViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.Equal(8, vm.Slots.Count);
+        vm.Slots[1].Text = "Received by cheque";
+        Assert.True(await vm.SaveAsync(), vm.Status);
+
+        var voucher = await OpenAsync(app, owner, VoucherKind.Receipt);
+        Assert.True(await voucher.PickNarrationAsync(new KeyInput(K.F3), app));
+        Assert.Equal("Received by cheque", voucher.Narration);
+        Assert.True(await voucher.PickNarrationAsync(new KeyInput(K.F4), app));
+        Assert.Equal(("Received by cheque", NarrationPresets.Empty(2)), (voucher.Narration, voucher.Status));
+    }
+
+    [Fact]
+    public async Task Closing_the_day_records_the_short_cash_stops_bills_on_it_and_reopening_needs_a_reason()
+    {
+        var (app, owner, rice, _) = await ReportTests.ShopWithBillsAsync();
+        var vm = new DayCloseViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.Equal(328m, vm.Summary!.ExpectedCash);
+        Assert.False(await vm.CloseAsync());
+        Assert.Equal(DayCloseViewModel.CountFirst, vm.Status);
+
+        vm.Denominations.Single(d => d.Note == 100).Count = "3";
+        vm.Denominations.Single(d => d.Note == 20).Count = "1";
+        Assert.Equal("320", vm.Counted);
+        Assert.True(await vm.CloseAsync(), vm.Status);
+        Assert.Equal("Day closed. Short ₹8.00 recorded.", vm.Status);
+        Assert.True(vm.IsClosed);
+        Assert.Contains(vm.Date, vm.ClosedDays);
+        await Assert.ThrowsAsync<PrilarexException>(() => ReportTests.SellAsync(app, owner, rice, 1, null));
+
+        Assert.False(await vm.ReopenAsync());
+        Assert.Equal("Type why the day is reopened: it goes in the audit log.", vm.Status);
+        vm.ReopenReason = "A bill was missed";
+        Assert.True(await vm.ReopenAsync(), vm.Status);
+        Assert.False(vm.IsClosed);
+        await ReportTests.SellAsync(app, owner, rice, 1, null);
+    }
+
+    [Fact]
+    public async Task A_shift_shortage_books_the_cash_short_against_the_cash_book()
+    {
+        var (app, owner, _, _) = await ReportTests.ShopWithBillsAsync();
+        var vm = new ShiftShortageViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.Equal(328m, vm.Book);
+        Assert.Null(await vm.SaveAsync());
+        Assert.Equal(ShiftShortageViewModel.CountFirst, vm.Status);
+        vm.Counted = "320";
+        Assert.Equal("Short ₹8.00", vm.DifferenceText);
+        Assert.True(await vm.SaveAsync() is not null, vm.Status);
+        Assert.Equal(320m, vm.Book);
+        Assert.Equal(320m, await BalanceAsync(app, owner, "Cash in hand"));
+    }
+
+    [Fact]
+    public async Task A_bank_statement_imported_is_matched_to_the_contra_and_an_unmatched_deposit_is_recorded_as_a_settlement()
+    {
+        var (app, owner, _, _) = await ReportTests.ShopWithBillsAsync();
+        var contra = await OpenAsync(app, owner, VoucherKind.Contra);
+        contra.FromAccount = "1000"; contra.ToAccount = "1010"; contra.Amount = "200";
+        var moved = await contra.SaveAsync();
+        var today = Dates.Show(FinancialYear.Today(app.Clock, await app.TimeZoneAsync()));
+        var file = Path.Combine(app.Paths.DataDir, "statement.csv");
+        File.WriteAllText(file, $"Date,Narration,Withdrawal,Deposit\n{today},CASH DEPOSIT,,200\n{today},UPI SETTLEMENT,,57\n");
+        var import = new DataImportExportViewModel(app, owner);
+        await import.LoadAsync();
+        await import.AddFilesAsync([file]);
+        await import.CheckAsync();
+        Assert.Equal(ImportKind.BankStatement, Assert.Single(import.Tables).Kind);
+        Assert.True(await import.ImportAsync(), import.Status);
+
+        var vm = new BankViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.Equal(2, vm.Lines.Count);
+        var deposit = vm.Lines.Single(l => l.Amount == 200m);
+        Assert.Equal(moved!.DocumentId, deposit.DocumentId);
+        await vm.ConfirmAsync(deposit);
+        var upi = Assert.Single(vm.Lines);
+        await vm.ConfirmAsync(upi);
+        Assert.Equal("No matching entry. Press S to record it as a UPI/card settlement.", vm.Status);
+        await vm.SettleAsync(upi, "1020");
+        Assert.Empty(vm.Lines);
+        Assert.StartsWith("Everything reconciled.", vm.Status);
+        Assert.Equal(257m, await BalanceAsync(app, owner, "Bank account"));
+    }
+
+    [Fact]
+    public async Task Freezing_data_stops_a_bill_dated_on_or_before_the_date_and_today_cannot_be_frozen()
+    {
+        var (app, owner, rice, _) = await ReportTests.ShopWithBillsAsync();
+        var today = FinancialYear.Today(app.Clock, await app.TimeZoneAsync());
+        var vm = new FreezeDataViewModel(app, owner);
+        await vm.LoadAsync();
+        Assert.Equal("Nothing is frozen.", vm.Status);
+        vm.UpTo = Dates.Show(today);
+        Assert.False(await vm.SaveAsync());
+        Assert.StartsWith($"Freeze Data must be before today ({Dates.Show(today)})", vm.Status);
+
+        vm.UpTo = Dates.Show(today.AddDays(-1));
+        Assert.True(await vm.SaveAsync(), vm.Status);
+        Assert.False(vm.Changed);
+        var refused = await Assert.ThrowsAsync<PrilarexException>(() => ReportTests.SellAsync(app, owner, rice, 1, null, on: today.AddDays(-1)));
+        Assert.StartsWith($"Data is frozen up to {Dates.Show(today.AddDays(-1))}, so nothing dated", refused.Message);
+        await ReportTests.SellAsync(app, owner, rice, 1, null, on: today);
+        var again = new FreezeDataViewModel(app, owner);
+        await again.LoadAsync();
+        Assert.Equal("Data is frozen up to " + Dates.Show(today.AddDays(-1)) + ".", again.Status);
+    }
+
+    /// <summary>A supplier the shop owes ₹1,500 from the opening, saved through the party form.</summary>
+    static async Task<Guid> SupplierOwedAsync(AppServices app, Session owner)
+    {
+        var vm = new PartyEditViewModel(app, owner, PartyKind.Supplier);
+        await vm.LoadAsync(null);
+        vm.Name = "Wholesale Rice Co"; vm.OpeningBalance = "1500"; vm.OpeningDrCr = "Cr";
+        Assert.True(await vm.SaveAsync() is not null, vm.Error);
+        return vm.Id!.Value;
+    }
+
+    [Fact]
+    public async Task A_payment_to_a_supplier_lowers_what_the_shop_owes_and_one_with_no_supplier_is_refused()
+    {
+        var (app, owner, _, _) = await ReportTests.ShopWithBillsAsync();
+        var supplier = await SupplierOwedAsync(app, owner);
+        var vm = await OpenAsync(app, owner, VoucherKind.Payment);
+        vm.Amount = "500";
+        Assert.Null(await vm.SaveAsync());
+        Assert.Equal(VoucherViewModel.ChooseSupplier, vm.Status);
+
+        vm.PartyText = "Wholesale";
+        await vm.FindPartyAsync();
+        Assert.Equal(supplier, vm.Party?.Id);
+        vm.Amount = "500";
+        Assert.True(await vm.SaveAsync() is not null, vm.Status);
+        Assert.Equal(1000m, (await app.Queries.PartyAsync(supplier))!.Balance);
+    }
+
+    [Fact]
+    public async Task A_debit_note_lowers_what_the_shop_owes_a_supplier()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var supplier = await SupplierOwedAsync(app, owner);
+        var vm = new NoteViewModel(app, owner, debit: true);
+        await vm.LoadAsync();
+        vm.PartyText = "Wholesale";
+        Assert.True(await vm.FindPartyAsync(), vm.Status);
+        vm.Amount = "200";
+        Assert.StartsWith("The shop will owe Wholesale Rice Co ₹200.00 less", vm.Effect);
+        vm.NextLedger(1);
+        Assert.True(await vm.SaveAsync() is not null, vm.Status);
+        Assert.Equal(1300m, (await app.Queries.PartyAsync(supplier))!.Balance);
+    }
 }
