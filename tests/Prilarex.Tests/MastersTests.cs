@@ -230,29 +230,6 @@ public class MastersTests
     }
 
     [Fact]
-    public async Task A_group_saved_under_a_parent_files_a_new_ledger_and_a_group_needs_its_name()
-    {
-        var (app, owner) = await Shops.NewAsync();
-        var vm = new GroupEditViewModel(app, owner);
-        await vm.LoadAsync(null);
-        Assert.Null(await vm.SaveAsync());
-        Assert.Equal("Enter the group name.", vm.Error);
-        vm.Name = "Shop Maintenance";
-        vm.Under.Text = "Expenses (Indirect)";
-        Assert.True(vm.Under.Pick());
-        var group = await vm.SaveAsync();
-        Assert.True(group is not null, vm.Error);
-
-        var ledger = new LedgerEditViewModel(app, owner);
-        await ledger.LoadAsync(null, group);
-        ledger.Name = "Painting";
-        Assert.True(await ledger.SaveAsync() is not null, ledger.Error);
-        var list = new LedgersViewModel(app);
-        await list.ShowGroupsAsync([group!.Value]);
-        Assert.Equal("Painting", Assert.Single(list.Items).Name);
-    }
-
-    [Fact]
     public async Task Opening_stock_at_two_mrps_shows_as_two_lots_and_opening_balances_and_cash_reach_the_books()
     {
         var (app, owner) = await Shops.NewAsync();
@@ -312,5 +289,108 @@ public class MastersTests
         vm.RateChange = "108";
         Assert.False(vm.ApplyRateChange());
         Assert.Equal("Rate ±: type the change as +5 or -5 (rupees), or +10% or -10%, then Enter.", vm.Error);
+    }
+
+    [Fact]
+    public async Task F6_on_the_item_list_shows_the_purchase_rate_to_the_owner_and_hides_it_from_a_cashier()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        await NewItemAsync(app, owner, "Basmati Rice 1kg", "120", "25", cost: "80");
+        await app.Setup.AddUserAsync(owner, "Raju", "raju", "Counter#2026", UserRole.Cashier);
+        var cashier = await app.Setup.SignInAsync("raju", "Counter#2026");
+        var said = new List<string>();
+        foreach (var s in new[] { owner, cashier })
+        {
+            var list = new ItemsViewModel(app) { Session = s };
+            list.Search = "basmati";
+            Assert.Equal("old-rate", await list.HandleKeyAsync(new KeyInput(K.F6)));
+            said.Add(list.Status);
+        }
+        Assert.Equal(["Basmati Rice 1kg: last purchase rate ₹80.00 · MRP ₹120.00 · sale rate ₹120.00",
+            "Basmati Rice 1kg: the purchase rate is shown to a manager or the owner · MRP ₹120.00 · sale rate ₹120.00"], said);
+    }
+
+    [Fact]
+    public async Task The_current_stock_screen_lists_only_items_in_stock_on_f10_and_every_item_again_on_f7()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        await NewItemAsync(app, owner, "Basmati Rice 1kg", "120", "25");
+        await NewItemAsync(app, owner, "Sunflower Oil 1L", "118");
+        var vm = new ItemsViewModel(app) { Keys = ScreenKeys.Stock, Session = owner };
+        vm.Refresh();
+        Assert.Equal(2, vm.Items.Count);
+        Assert.Equal("balance-only", await vm.HandleKeyAsync(new KeyInput(K.F10)));
+        Assert.Equal("Basmati Rice 1kg", Assert.Single(vm.Items).Name);
+        Assert.Equal("all", await vm.HandleKeyAsync(new KeyInput(K.F7)));
+        Assert.Equal((2, "All items, discontinued and hidden too: 2."), (vm.Items.Count, vm.Status));
+    }
+
+    [Fact]
+    public async Task Only_a_shop_ledger_with_no_entries_is_deleted()
+    {
+        var (app, owner, _, _) = await ReportTests.ShopWithBillsAsync();
+        foreach (var name in new[] { "Painting", "Whitewash" })
+        {
+            var vm = new LedgerEditViewModel(app, owner);
+            await vm.LoadAsync(null);
+            vm.Name = name; vm.Under.Text = "Expenses (Indirect)";
+            Assert.True(vm.Under.Pick());
+            Assert.True(await vm.SaveAsync() is not null, vm.Error);
+        }
+        var expense = new VoucherViewModel(app, owner, VoucherKind.Expense);
+        await expense.LoadLedgersAsync();
+        expense.Head = "Painting"; expense.Amount = "50";
+        Assert.True(await expense.SaveAsync() is not null, expense.Status);
+
+        var list = new LedgersViewModel(app);
+        var said = new List<(bool, string)>();
+        foreach (var name in new[] { "Cash in hand", "Painting", "Whitewash" })
+        {
+            list.Search = name;
+            await list.RefreshAsync();
+            said.Add(await list.DeleteAsync(owner));
+        }
+        Assert.Equal([(false, "Cash in hand is one of the program's own ledgers and cannot be deleted."),
+            (false, "Painting has entries, so it cannot be deleted."), (true, "Ledger Whitewash deleted.")], said);
+    }
+
+    [Fact]
+    public async Task A_group_made_under_a_parent_needs_a_name_lists_its_ledgers_when_marked_and_only_an_empty_shop_group_is_deleted()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var made = new List<Guid>();
+        foreach (var name in new[] { "Shop Maintenance", "Festival Spends" })
+        {
+            var g = new GroupEditViewModel(app, owner);
+            await g.LoadAsync(null);
+            Assert.Null(await g.SaveAsync());
+            Assert.Equal("Enter the group name.", g.Error);
+            g.Name = name; g.Under.Text = "Expenses (Indirect)";
+            Assert.True(g.Under.Pick());
+            made.Add((await g.SaveAsync())!.Value);
+        }
+        var ledger = new LedgerEditViewModel(app, owner);
+        await ledger.LoadAsync(null, made[0]);
+        ledger.Name = "Painting";
+        Assert.True(await ledger.SaveAsync() is not null, ledger.Error);
+
+        var vm = new GroupsViewModel(app);
+        await vm.RefreshAsync();
+        vm.Search = "Shop Maint";
+        Assert.Equal("mark", await vm.KeyAsync(new KeyInput(K.Tab)));
+        vm.Search = "";
+        Assert.Equal([made[0]], vm.Chosen);
+        var ledgers = new LedgersViewModel(app);
+        await ledgers.ShowGroupsAsync(vm.Chosen);
+        Assert.Equal("Painting", Assert.Single(ledgers.Items).Name);
+
+        var said = new List<(bool, string)>();
+        foreach (var name in new[] { "Sundry Debtors", "Shop Maintenance", "Festival Spends" })
+        {
+            vm.Search = name;
+            said.Add(await vm.DeleteAsync(owner));
+        }
+        Assert.Equal([(false, "Sundry Debtors is one of the program's own groups and cannot be deleted."),
+            (false, "Shop Maintenance has ledgers under it. Move or delete them first."), (true, "Group Festival Spends deleted.")], said);
     }
 }

@@ -146,11 +146,14 @@ public class ReportTests
     }
 
     [Fact]
-    public async Task Gstr1_puts_the_registered_buyers_bill_in_b2b_and_the_cash_bill_in_b2cs_of_the_portal_json()
+    public async Task Gstr1_puts_the_registered_buyers_bill_in_b2b_and_the_cash_bill_in_b2cs_of_the_portal_json_and_refuses_a_bad_date()
     {
         var (app, owner, _, _) = await ShopWithBillsAsync();
         var (from, to, _) = await ThisMonthAsync(app);
-        var vm = new Gstr1ViewModel(app, owner) { From = from, To = to };
+        var vm = new Gstr1ViewModel(app, owner) { From = "31-13-2026", To = to };
+        await vm.LoadAsync();
+        Assert.Equal(("Dates as dd-mm-yyyy: a whole month or a whole quarter.", null), (vm.Status, vm.Result));
+        vm.From = from;
         await vm.LoadAsync();
         Assert.True(vm.Result is not null, vm.Status);
         var file = await vm.SaveJsonAsync(Path.Combine(app.Paths.DataDir, "gst"));
@@ -214,9 +217,12 @@ public class ReportTests
     }
 
     [Fact]
-    public async Task Items_exported_to_excel_import_into_a_new_shop_with_their_rates_and_stock()
+    public async Task Items_exported_to_excel_import_into_a_new_shop_with_their_rates_and_stock_and_only_the_owner_may_export()
     {
         var (app, owner, _, _) = await ShopWithBillsAsync();
+        await app.Setup.AddUserAsync(owner, "Meena", "meena", "Ledger#Nashik88", UserRole.Manager);
+        var refused = await ExportAsync(app, await app.Setup.SignInAsync("meena", "Ledger#Nashik88"), "Items with stock (Excel)");
+        Assert.Equal((DataImportExportViewModel.OwnerOnly, 0), (refused.Status, refused.ExportResult.Count));
         var export = await ExportAsync(app, owner, "Items with stock (Excel)");
         var file = Path.GetFullPath(Assert.Single(export.ExportResult));
         try
@@ -378,5 +384,55 @@ public class ReportTests
         var level = Assert.Single(shell.Levels);
         var bill = Assert.Single(level.Table!.Rows);
         Assert.Equal(("Cash", "Sale", (object?)210m), (bill.Cells[1], bill.Cells[3], bill.Cells[4]));
+    }
+
+    [Fact]
+    public async Task Todays_gross_profit_gives_each_bills_margin_and_the_stock_ledger_walks_the_items_balance()
+    {
+        var (app, owner, rice, _) = await ShopWithBillsAsync();
+        var gp = await ReadAsync(app, owner, "grossprofit");
+        Assert.Equal([(200m, 160m, 40m), (100m, 90m, 10m)], gp.Rows.Select(r => ((decimal)r.Cells[3]!, (decimal)r.Cells[4]!, (decimal)r.Cells[5]!)).ToList());
+        Assert.Equal((50m, 16.67m), ((decimal)gp.Totals![5]!, Convert.ToDecimal(gp.Totals[6])));
+
+        var vm = new ReportViewModel(app) { Session = owner, ProductId = rice };
+        await vm.LoadAsync("stockledger");
+        Assert.Equal([(object?)0m, 50m, 48m], vm.Table!.Rows.Select(r => r.Cells[5]).ToList());
+    }
+
+    [Fact]
+    public async Task A_party_ledger_asks_its_dates_and_opens_on_the_running_balance_of_the_credit_bill()
+    {
+        var (app, owner, _, party) = await ShopWithBillsAsync();
+        var oil = app.Index.Search("Sunflower", 5, false, false)[0].Id;
+        var bill = await SellAsync(app, owner, oil, 2, party, TenderMode.Credit);
+        var shell = new ReportShellViewModel(app, owner);
+        await shell.OpenAsync("ledger", "", party);
+        Assert.Equal((ReportBoxKind.Ledger, "Ledger: Anil Traders"), (shell.Box?.Kind, shell.Box?.Title));
+        Assert.True(await shell.EnterAsync());
+        var ledger = Assert.Single(shell.Levels);
+        var last = ledger.Shown[ledger.Index];
+        Assert.Equal(ledger.Shown.Count - 1, ledger.Index);
+        Assert.Equal(("Sale " + bill.DocNo, (object?)236m, (object?)236m), (last.Cells[2], last.Cells[3], last.Cells[5]));
+    }
+
+    [Fact]
+    public async Task The_balance_sheet_drills_into_a_group_and_down_to_a_ledger_and_esc_comes_back()
+    {
+        var (app, owner, _, _) = await ShopWithBillsAsync();
+        var vm = new StatementViewModel(app);
+        await vm.LoadAsync("bs");
+        Assert.Equal("right", await vm.KeyAsync(new KeyInput(K.Right)));
+        vm.Index = vm.RightRows.ToList().FindIndex(c => c.Row?.GroupId is not null && c.Text.Contains("Current Assets"));
+        Assert.Equal("drill", await vm.KeyAsync(new KeyInput(K.Enter)));
+        Assert.Equal("group", vm.Kind);
+        Assert.Equal("328.00", vm.LeftRows.Single(c => c.Text.Trim() == "Cash-in-hand").Amount);
+        vm.Index = vm.LeftRows.ToList().FindIndex(c => c.Text.Trim() == "Cash-in-hand");
+        Assert.Equal("drill", await vm.KeyAsync(new KeyInput(K.Enter)));
+        vm.Index = vm.LeftRows.ToList().FindIndex(c => c.Row?.LedgerCode == "1000");
+        Assert.Equal("ledger", await vm.KeyAsync(new KeyInput(K.Enter)));
+        Assert.Equal("1000", vm.Book?.Code);
+        Assert.Equal("back", await vm.KeyAsync(new KeyInput(K.Esc)));
+        Assert.Equal("back", await vm.KeyAsync(new KeyInput(K.Esc)));
+        Assert.Equal(("bs", 1), (vm.Kind, vm.Side));
     }
 }
