@@ -7,15 +7,35 @@ using System.Reflection;
 namespace Prilarex.Tests;
 
 /// <summary>The Prilarex Cloud stand-in (stubs/cloud), run as its own process on 127.0.0.1 with a free
-/// port for the tests of one class, and stopped after them. The program reaches it as
-/// <c>http://localhost:port</c>, the address the pair screen accepts, through PRILAREX_CLOUD_URL.</summary>
+/// port for the tests of the classes that use it, and stopped after the last of them. The program
+/// reaches it as <c>http://localhost:port</c>, the address the pair screen accepts, through
+/// PRILAREX_CLOUD_URL: one value for the whole test process, so the classes that run side by side
+/// share one stand-in, and none is left reading the address of one already stopped.</summary>
 public sealed class CloudStub : IAsyncLifetime
 {
-    private Process? _process;
+    private static readonly SemaphoreSlim Gate = new(1, 1);
+    private static Process? _process;
+    private static string _url = "";
+    private static int _users;
 
-    public string Url { get; private set; } = "";
+    public string Url => _url;
 
     public async Task InitializeAsync()
+    {
+        await Gate.WaitAsync();
+        try
+        {
+            if (_users++ == 0) await StartAsync();
+        }
+        catch
+        {
+            _users--;
+            throw;
+        }
+        finally { Gate.Release(); }
+    }
+
+    private static async Task StartAsync()
     {
         // The test project builds the stand-in (a ProjectReference that references no assembly) and names its dll.
         var dll = typeof(CloudStub).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().Single(a => a.Key == "CloudStub").Value!;
@@ -30,13 +50,13 @@ public sealed class CloudStub : IAsyncLifetime
         _process.ErrorDataReceived += (_, _) => { };
         _process.BeginOutputReadLine();
         _process.BeginErrorReadLine();
-        Url = $"http://localhost:{port}";
-        Environment.SetEnvironmentVariable("PRILAREX_CLOUD_URL", Url);
+        _url = $"http://localhost:{port}";
+        Environment.SetEnvironmentVariable("PRILAREX_CLOUD_URL", _url);
 
         using var http = new HttpClient();
         for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(200))
         {
-            try { if ((await http.GetAsync(Url + "/healthz")).IsSuccessStatusCode) return; }
+            try { if ((await http.GetAsync(_url + "/healthz")).IsSuccessStatusCode) return; }
             catch (HttpRequestException) when (DateTime.UtcNow < deadline && !_process.HasExited) { }
         }
     }
@@ -51,10 +71,16 @@ public sealed class CloudStub : IAsyncLifetime
 
     private sealed record Made(string Code);
 
-    public Task DisposeAsync()
+    public async Task DisposeAsync()
     {
-        _process?.Kill(entireProcessTree: true);
-        _process?.Dispose();
-        return Task.CompletedTask;
+        await Gate.WaitAsync();
+        try
+        {
+            if (--_users > 0) return;
+            _process?.Kill(entireProcessTree: true);
+            _process?.Dispose();
+            _process = null;
+        }
+        finally { Gate.Release(); }
     }
 }
