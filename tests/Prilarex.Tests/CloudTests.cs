@@ -74,4 +74,30 @@ public class CloudTests(CloudStub cloud) : IClassFixture<CloudStub>
         Assert.False(screen.Linked);
         Assert.Equal("The licence key could not be activated. Try again.", screen.Status);
     }
+
+    [Fact]
+    public async Task The_owner_connects_the_shop_to_Melrotro_with_the_number_signed_in()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var page = new MelrotroConnectViewModel(app, owner, new SignedIn());
+        await page.LoadAsync();
+        page.Phone = "12345";
+        await page.ContinueAsync(CancellationToken.None);
+        Assert.Equal((MelrotroStep.Number, "Type the owner's 10-digit WhatsApp number."), (page.Step, page.Status));
+
+        page.Phone = "98765 43210";
+        await page.ContinueAsync(CancellationToken.None);
+        Assert.Equal((MelrotroStep.Approve, "ws-1"), (page.Step, page.WorkspaceId));
+        page.OwnerSecret = Shops.Secret;
+        await page.ApproveAsync();
+        Assert.Equal((MelrotroStep.Connected, "+91 98765 43210"), (page.Step, page.PhoneShown));
+    }
+
+    /// <summary>The owner's Melrotro sign-in, as its browser page hands it back.</summary>
+    private sealed class SignedIn : IMelrotroSignIn
+    {
+        public Task<MelrotroSignInResult> SignInAsync(string? phoneHint, CancellationToken ct) =>
+            Task.FromResult(new MelrotroSignInResult(Guid.NewGuid().ToString("N"), "9876543210",
+                [new Prilarex.Core.Sync.MelrotroWorkspaceChoice("ws-1", "Sharma General Store")]));
+    }
 }
