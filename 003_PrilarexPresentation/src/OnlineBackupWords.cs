@@ -66,7 +66,7 @@ public static class OnlineBackupWords
         var status = await licence.CheckAsync();
         // Trial and expired states have no online backup to speak of, so they say nothing rather
         // than the not-licensed line.
-        if (status.State is LicenceState.Practice) return "";
+        if (status.State is LicenceState.Practice || status.Expired) return "";
         if (status.State != LicenceState.Licensed || status.Expired) return NotHere;
         var zone = await app.TimeZoneAsync();
         await using var db = app.Dbs.Create();

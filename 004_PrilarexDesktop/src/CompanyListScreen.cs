@@ -141,11 +141,10 @@ public sealed class CompanyListWindow : Window
         WindowStartupLocation = WindowStartupLocation.CenterOwner;
         ShowInTaskbar = false;
         Background = Ui.Paper;
-        // There is no session yet, so the list runs in Pick mode with no working company.
+        // There is no session yet, so the list runs in Change mode with no working company.
         var list = new CompanyListScreen(app, null, CompanyListMode.Change, (self, c) =>
         {
-            // The choice is recorded before any closing, so Open returns it even for Close or
-            // SignOut.
+            // The choice is recorded before any closing, so Open returns it even for Close.
             Choice = c;
             switch (c.Action)
             {
@@ -166,7 +165,7 @@ public sealed class CompanyListWindow : Window
         // When the list screen closes, this window closes with it.
         list.Closed += Close;
 
-        // The screen has no shell hint bar here, so the window builds its own for Pick mode.
+        // The screen has no shell hint bar here, so the window builds its own for Change mode.
         var bar = Ui.KeyBar(CompanyListViewModel.HintsFor(CompanyListMode.Change));
         var panel = new DockPanel();
         DockPanel.SetDock(bar, Dock.Bottom);

@@ -28,6 +28,33 @@ public partial class GstRegisterService : ServiceBase
             .Where(r => !problemsOnly || r.Problem != null).ToList();
     }
 
+#if OTHER_VERSION // another version of PartyGstListAsync, on a three-argument PartyGstRow and Gstr3bService helpers (CleanGstin, StateCodeValue, GstinN, CodeN) that exist nowhere
+    /// <summary>The parties with their GST number and tax state. <paramref name="kind"/>
+    /// narrows the list, and <paramref name="problemsOnly"/> keeps only the rows that
+    /// carry a problem.</summary>
+    public async Task<IReadOnlyList<PartyGstRow>> GetPartiesAsync(Session s, PartyKind? kind = null, bool problemsOnly = false)
+    {
+        RequireRole(s, UserRole.Manager, "Party GST No. / State");
+        await using var db = Dbs.Create();
+        var store = await StoreAsync(db, s.StoreId);
+        byte shop = Gstr3bService.ShopState(store);
+
+        // The list is loaded before sorting because the name order uses a .NET string comparer,
+        // which cannot run in the database.
+        var parties = await db.Parties.AsNoTracking()
+            .Where(p => p.Active && (kind == null || p.Kind == kind)).ToListAsync();
+        // A party with no GST number or state code falls back to the store's, then to the shop
+        // state. The problem filter runs after the rows are built because the problem is read from
+        // each row.
+        return parties.OrderBy(p => p.Kind).ThenBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
+            .Select(p => new PartyGstRow(p,
+                Gstr3bService.CleanGstin(p.GstinN) ?? Gstr3bService.CleanGstin(store.Gstin),
+                Gstr3bService.StateCodeValue(p.CodeN) ?? Gstr3bService.StateCodeValue(store.CodeN) ?? shop))
+            .Where(r => !problemsOnly || r.Problem != null).ToList();
+    }
+
+#endif
+
     /// <summary>
     /// The Duties &amp; Taxes ledgers (input GST, output CGST, SGST, IGST and cess, and any ledger put
     /// under that group) for the period: the balance brought forward, the period's debits and

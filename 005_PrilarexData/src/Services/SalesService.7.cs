@@ -52,7 +52,7 @@ public partial class SalesService : ServiceBase
             BilledIn: billed.GetValueOrDefault(d.Id) ?? "",
             AgeDays: today.DayNumber - d.BusinessDate.DayNumber)).ToList();
         // Status Posted alone does not mean open: a posted challan that already appears in a bill
-        // is marked Billed and is dropped here, so openOnly filters twice.
+        // is marked Billed and is dropped here, so onlyOpen filters twice.
         if (onlyOpen) rows = rows.Where(x => x.State == ChallanState.Open).ToList();
         return rows;
     }

@@ -57,9 +57,9 @@ public sealed class InstallCheck {
 		// A folder whose access list cannot be read adds no line.
 		if (probe.DataAcl() is { } acl && ShopAccess.Verify(acl) is { } detail) { lines.Add(NotLocked); Log(NotLocked, detail, day); }
 
-		// Without the service check the service counts as unsupported and adds no line.
+		// Without the service check the service counts as not on Windows and adds no line.
 		var service = this.service ? probe.Service() : ServiceCondition.NotWindows;
-		// Only these three states add the line; Unsupported and any other state add none.
+		// Only these three states add the line; NotWindows and any other state add none.
 		if (service is ServiceCondition.NotInstalled or ServiceCondition.Stopped or ServiceCondition.Other) { lines.Add(ServiceDown); Log(ServiceDown, $"Prilarex Sync: {service}", day); }
 		return lines;
 	}
