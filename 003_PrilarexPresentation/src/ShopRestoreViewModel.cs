@@ -247,6 +247,9 @@ public sealed partial class ShopRestoreViewModel(AppServices app) : ObservableOb
             var answer = await app.Sync.ClaimRestoreAsync(OnlineDefaults.CloudUrl,
                 new RestoreRequest(LicenceKey: key == "" ? null : key, PairingCode: opened?.PairingCode, StoreId: unclaimed.StoreId,
                     Verifier: opened?.Verifier, VersionId: unclaimed.VersionId));
+            // An answer without the licence leaves the shop not yet this computer's: the claim stays,
+            // so the next start asks again.
+            if (answer.Licence is null) return ClaimLater;
             await using (var db = app.Dbs.Create())
                 await OnlineRestore.ClaimedAsync(db);
             Done = true;

@@ -23,6 +23,8 @@
 //   method it does not know is a bare 404, which a counter reads as an older server.
 // - A call with an operation id answers once: the same id and body hash again gets the first
 //   answer, the same id with another body hash is refused.
+// - The shop's licence is the server's: a new bill from a counter (PostSaleAsync, BillChallansAsync)
+//   is refused in the words the shop's own computer uses (LicenceWords.NewBillRefusal).
 using System.Collections.Concurrent;
 using System.Net;
 using System.Reflection;
@@ -37,6 +39,7 @@ using Prilarex.Data;
 using Prilarex.Data.Remote;
 using Prilarex.Data.Services;
 using Prilarex.Data.Sync;
+using Prilarex.Presentation;
 
 var builder = WebApplication.CreateBuilder(args);
 if (string.IsNullOrEmpty(builder.Configuration["urls"])) builder.WebHost.UseUrls("https://127.0.0.1:5443");
@@ -199,6 +202,7 @@ sealed class Server(string pg)
         typeof(AccountsService), typeof(CatalogService), typeof(ReportService), typeof(DraftService),
         typeof(ReceiptService), typeof(DeliveryService), typeof(BankReconciliationService), typeof(LabelService),
         typeof(QueryService), typeof(LedgerService), typeof(StatementService), typeof(ISyncControl),
+        typeof(Gstr1Service), typeof(Gstr3bService), typeof(GstRegisterService),
     }.ToDictionary(t => t.Name);
 
     public Guid Id { get; } = Guid.NewGuid();
@@ -329,6 +333,11 @@ sealed class Server(string pg)
     /// </summary>
     public async Task<string?> RunAsync(Type type, MethodInfo method, JsonElement wireArgs, SignedIn signedIn, CancellationToken ct)
     {
+        // The server holds the shop's licence, so a new bill from a counter is asked of it here, as
+        // the shop's own computer asks before saving one (BillingServices.NewBillRefusal).
+        if (type == typeof(SalesService) && method.Name is nameof(SalesService.PostSaleAsync) or nameof(SalesService.BillChallansAsync)
+            && LicenceWords.NewBillRefusal(await new LicenceService(signedIn.Company.Dbs, Clock).CheckAsync()) is { } refusal)
+            throw new PrilarexException(refusal);
         var wire = Rpc.WireParameters(method);
         var values = wireArgs.EnumerateArray().ToList();
         if (values.Count != wire.Length) throw new PrilarexException("The counter sent a call this server does not read. Update the counter and the server to the same version.");
