@@ -6,8 +6,9 @@ namespace Prilarex.Presentation;
 public sealed partial class VoucherViewModel
 {
     /// <summary>
-    /// Saves the voucher: a receipt or payment settles the chosen party's bills, an expense is
-    /// paid out of the mode's account, a contra moves money between two cash/bank accounts.
+    /// Saves the voucher: a receipt or payment settles the chosen party's bills or goes to the
+    /// chosen ledger, an expense is paid out of the mode's account, a contra moves money between
+    /// two cash/bank accounts, and a journal debits one ledger and credits another.
     /// Returns what was posted, or null with the reason on the status line; a saved voucher
     /// clears the form and takes a new key, so the next one is not taken for a repeat.
     /// </summary>
@@ -23,7 +24,7 @@ public sealed partial class VoucherViewModel
                     _key, Head, amount, Mode, Narration.Trim(), LedgerCode: _expenseLedgers.GetValueOrDefault(Head.Trim()))),
                 VoucherKind.Contra => await _app.Accounts.PostContraAsync(_session, _key, FromAccount.Trim(), ToAccount.Trim(),
                     amount, Narration.Trim()),
-                _ => Refused("A journal voucher cannot be saved here: the accounts service posts receipts, payments, expenses and contra only."),
+                _ => await JournalAsync(amount),
             };
             if (result is null) return null;
             _key = Guid.NewGuid().ToString("N");
@@ -48,14 +49,26 @@ public sealed partial class VoucherViewModel
     /// <summary>
     /// A receipt from a customer or a payment to a supplier. The ticked bills take the amount in
     /// the order listed, each up to what is due on it; none ticked leaves the oldest first to the
-    /// service.
+    /// service. With a ledger chosen instead of a party, the money goes to or from that ledger
+    /// through the Cash / Bank account at the top.
     /// </summary>
     private async Task<PostResult?> SettleAsync(decimal amount)
     {
         if (Party is not { } party)
-            return Refused(Ledger is not null
-                ? "A receipt or payment against a ledger cannot be saved here: choose a customer or a supplier."
-                : Kind == VoucherKind.Payment ? ChooseSupplier : ChooseCustomer);
+            return Ledger is { } ledger
+                ? await _app.Ledgers.PostVoucherAsync(_session, new LedgerVoucherRequest
+                {
+                    IdempotencyKey = _key,
+                    Type = Kind == VoucherKind.Payment ? LedgerVoucherType.Payment : LedgerVoucherType.Receipt,
+                    LedgerCode = ledger.Code,
+                    Amount = amount,
+                    Mode = Mode,
+                    // The account shown at the top; none yet leaves the mode's own account to the service.
+                    CashOrBankCode = MoneyAccount?.Code ?? "",
+                    Reference = Reference.Trim(),
+                    Narration = Narration.Trim(),
+                })
+                : Refused(Kind == VoucherKind.Payment ? ChooseSupplier : ChooseCustomer);
         List<(Guid BillId, decimal Amount)>? allocations = null;
         if (Bills.Any(b => b.Selected))
         {
@@ -80,4 +93,20 @@ public sealed partial class VoucherViewModel
             Narration = Narration.Trim(),
         });
     }
+
+    /// <summary>
+    /// A journal: the two ledgers are picked by name from <see cref="JournalLedgers"/>. A name
+    /// not in the list goes as no code, so the service says which side to choose, or, for
+    /// someone below the owner, whose list stays empty, whose permission it needs.
+    /// </summary>
+    private async Task<PostResult?> JournalAsync(decimal amount)
+        => await _app.Ledgers.PostVoucherAsync(_session, new LedgerVoucherRequest
+        {
+            IdempotencyKey = _key,
+            Type = LedgerVoucherType.Journal,
+            LedgerCode = _journalCodes.GetValueOrDefault(DebitLedger.Trim()) ?? "",
+            CreditCode = _journalCodes.GetValueOrDefault(CreditLedger.Trim()) ?? "",
+            Amount = amount,
+            Narration = Narration.Trim(),
+        });
 }

@@ -85,6 +85,20 @@ public class VoucherTests
     }
 
     [Fact]
+    public async Task A_journal_moves_one_ledger_to_another_and_the_same_ledger_on_both_sides_is_refused()
+    {
+        var (app, owner, _, _) = await ReportTests.ShopWithBillsAsync();
+        var vm = await OpenAsync(app, owner, VoucherKind.Journal);
+        vm.DebitLedger = "Shop expenses"; vm.CreditLedger = "Shop expenses"; vm.Amount = "300";
+        Assert.Null(await vm.SaveAsync());
+        Assert.Equal("Choose two different ledgers: one to debit, one to credit.", vm.Status);
+
+        vm.CreditLedger = "Capital"; vm.Narration = "Rent paid from the owner's pocket";
+        Assert.True(await vm.SaveAsync() is not null, vm.Status);
+        Assert.Equal((300m, -300m), (await BalanceAsync(app, owner, "Shop expenses"), await BalanceAsync(app, owner, "Capital")));
+    }
+
+    [Fact]
     public async Task A_credit_note_lowers_what_the_customer_owes_and_a_note_without_a_ledger_is_refused()
     {
         var (app, owner, party, _) = await ShopWithDueAsync();

@@ -207,7 +207,7 @@ public partial class AccountsService : ServiceBase
     /// <summary>
     /// Null becomes empty, and the text is trimmed before being cut to max characters.
     /// </summary>
-    static string Cut(string s, int max)
+    internal static string Cut(string s, int max)
     {
         s = (s ?? "").Trim();
         return s.Length <= max ? s : s.Substring(0, max);

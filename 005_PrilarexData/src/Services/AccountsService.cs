@@ -150,7 +150,7 @@ public partial class AccountsService : ServiceBase
         return new PostResult(doc.Id, doc.DocNo, doc.Total, 0, WasDuplicate: false);
     }
 
-    private static string Plain(string docNo, string what, decimal amount, string mode, Session s)
+    internal static string Plain(string docNo, string what, decimal amount, string mode, Session s)
         => $"{docNo} · {what} · ₹{Inv.Inr(amount)} · {(mode == "" ? "" : mode + " · ")}by {s.UserName}";
 
     /// <summary>

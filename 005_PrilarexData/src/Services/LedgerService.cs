@@ -149,6 +149,98 @@ public class LedgerService : ServiceBase
     }
 
     /// <summary>
+    /// Posts a voucher on the ledgers the voucher screens list: a receipt credits the ledger and
+    /// debits the cash or bank account the money came into, a payment debits the ledger and credits
+    /// the account it went out of, and a journal debits <c>LedgerCode</c> and credits
+    /// <c>CreditCode</c> with no money moving. Idempotent on the key, like every voucher.
+    /// </summary>
+    public virtual async Task<PostResult> PostVoucherAsync(Session s, LedgerVoucherRequest r)
+    {
+        var journal = r.Type == LedgerVoucherType.Journal;
+        // The journal screen lists its ledgers to the owner alone. A receipt or payment on a ledger is
+        // open to anyone, and money paid out by bank, UPI or card needs a manager, as an expense does.
+        if (journal) RequireRole(s, UserRole.Owner, "Journal voucher");
+        else if (r.Type == LedgerVoucherType.Payment && r.Mode is not TenderMode.Cash)
+            RequireRole(s, UserRole.Manager, "Payment by bank/UPI/card");
+        await using var db = Dbs.Create();
+        // As with notes, a retried key returns the first result even if the request would now fail.
+        if (await SalesService.ExistingAsync(db, r.IdempotencyKey) is { } existing) return existing;
+        var amount = Rounding.Money(r.Amount);
+        if (amount <= 0) throw new PrilarexException("Enter an amount more than zero.", "Amount");
+        if (!journal && r.Mode is TenderMode.Credit or TenderMode.Cheque)
+            throw new PrilarexException("Choose cash, UPI, card or bank.", "Mode");
+        var narration = AccountsService.Cut(r.Narration, AccountsService.NarrationMax);
+        var reference = AccountsService.Cut(r.Reference, 40);
+        CheckName(narration, "Narration");
+        CheckName(reference, "Reference");
+
+        // The ledger side is held to the lists the screens offer, so a code sent directly cannot put
+        // a line on a money ledger or on a customer or supplier control without its party.
+        var chart = await ChartAsync(db);
+        Account? Offered(string code) => chart.Accounts.FirstOrDefault(a => a.Code == code.Trim()
+            && Listed(a) && !chart.IsMoney(a) && !PartyLedgers.Contains(a.Code));
+        var ledger = Offered(r.LedgerCode) ?? throw (journal
+            ? new PrilarexException("Choose the ledger to debit.", "DebitLedger")
+            : new PrilarexException("Choose the ledger the money is " + (r.Type == LedgerVoucherType.Receipt ? "received from." : "paid to."), "Ledger"));
+        Account other;
+        if (journal)
+        {
+            other = Offered(r.CreditCode) ?? throw new PrilarexException("Choose the ledger to credit.", "CreditLedger");
+            // One ledger on both sides would post a debit and a credit that cancel.
+            if (other.Id == ledger.Id)
+                throw new PrilarexException("Choose two different ledgers: one to debit, one to credit.", "CreditLedger");
+        }
+        else
+        {
+            // No account named means the mode's own account, as a party's receipt or payment takes.
+            var code = r.CashOrBankCode.Trim() is { Length: > 0 } named ? named : Acc.ForTender(r.Mode);
+            other = chart.Accounts.FirstOrDefault(a => a.Code == code && chart.IsMoney(a))
+                ?? throw new PrilarexException("Choose the cash or bank account the money goes through.", "MoneyAccount");
+        }
+
+        await using var scope = await PostingScope.BeginAsync(db, s, Clock);
+        var store = await StoreAsync(db, s.StoreId);
+        var date = await ResolveBusinessDateAsync(db, store, r.BusinessDate);
+        var fy = FinancialYear.For(date, store.FyStartMonth);
+        var (number, docNo, series) = await scope.NextNumberAsync(
+            r.Type switch { LedgerVoucherType.Receipt => "RC", LedgerVoucherType.Payment => "PY", _ => "JV" }, fy);
+        var doc = new Document
+        {
+            Id = Guid.CreateVersion7(), StoreId = s.StoreId,
+            Type = r.Type switch { LedgerVoucherType.Receipt => DocType.Receipt, LedgerVoucherType.Payment => DocType.Payment, _ => DocType.Journal },
+            Series = series, Fy = fy, Number = number, DocNo = docNo, BusinessDate = date, PostedAt = scope.Now,
+            UserId = s.UserId, PartyName = db.Fit<Document>(nameof(Document.PartyName), journal ? $"{ledger.Name} → {other.Name}" : ledger.Name),
+            RefNo = reference, Total = amount, Narration = narration, IdempotencyKey = r.IdempotencyKey, Version = 1,
+        };
+        // Only a receipt or payment moves the drawer or the bank; a journal is book to book.
+        if (!journal)
+            doc.Tenders.Add(new Tender
+            {
+                Id = Guid.CreateVersion7(), DocumentId = doc.Id, Mode = r.Mode, Amount = amount, Tendered = amount,
+                Reference = reference, Verification = PaymentVerification.CashierConfirmed,
+            });
+        switch (r.Type)
+        {
+            case LedgerVoucherType.Receipt:
+                scope.Journal(doc, $"Receipt {docNo} from {ledger.Name}", [(other.Code, null, amount, 0m), (ledger.Code, null, 0m, amount)]);
+                break;
+            case LedgerVoucherType.Payment:
+                scope.Journal(doc, $"Payment {docNo} to {ledger.Name}", [(ledger.Code, null, amount, 0m), (other.Code, null, 0m, amount)]);
+                break;
+            default:
+                scope.Journal(doc, $"Journal {docNo}: {ledger.Name} Dr, {other.Name} Cr", [(ledger.Code, null, amount, 0m), (other.Code, null, 0m, amount)]);
+                break;
+        }
+        db.Documents.Add(doc);
+        scope.Audit(r.Type switch { LedgerVoucherType.Receipt => "voucher.receipt", LedgerVoucherType.Payment => "voucher.payment", _ => "voucher.journal" },
+            nameof(Document), doc.Id,
+            AccountsService.Plain(docNo, journal ? $"{ledger.Name} → {other.Name}" : ledger.Name, amount, journal ? "" : TenderNames.Name(r.Mode), s));
+        scope.Emit(nameof(Document), doc.Id, doc.Version, "document.posted", await Snapshots.DocumentAsync(db, doc));
+        await scope.CommitAsync();
+        return new PostResult(doc.Id, doc.DocNo, amount, 0, WasDuplicate: false);
+    }
+
+    /// <summary>
     /// Adds a ledger under its group, or changes an existing one's name, alias and bank details. A new
     /// ledger's opening balance (positive Dr, negative Cr) is posted against the opening balance
     /// difference, as every opening is; a save repeated with the same key after an opening finds the
