@@ -80,7 +80,8 @@ public sealed partial class ReportViewModel
             case "daybook": return await reports.DayBookAsync(from, to);
             // The entry books, narrowed to a party or a user by a drill; F9 and F11 turn on who
             // entered each voucher and its item lines.
-            case not null when key.StartsWith("book.", StringComparison.Ordinal) && key != "book.ledgers":
+            case "book.ledgers": return await reports.LedgerDayBookAsync(from, to);
+            case not null when key.StartsWith("book.", StringComparison.Ordinal):
                 return await reports.EntryBookAsync(key["book.".Length..], from, to, ReportArgs.Id(Arg, "party"),
                     ReportArgs.Id(Arg, "user"), ReportArgs.Has(Arg, "users"), ReportArgs.Has(Arg, "detail"));
             case "cashbank": return await reports.CashBankAsync(to);
@@ -153,7 +154,6 @@ public sealed partial class ReportViewModel
             case "cash.party": return await reports.CashDealingsAsync(from, to, Amount("amount"), "party", ReportArgs.Value(Arg, "net") != "no");
             case "cash.supplier": return await reports.CashDealingsAsync(from, to, Amount("amount"), "supplier", ReportArgs.Value(Arg, "net") != "no");
             default:
-                // The ledger day book has no reader in the report service.
                 throw new PrilarexException(Titles.GetValueOrDefault(key, key) + ": this report cannot be read here.");
         }
     }

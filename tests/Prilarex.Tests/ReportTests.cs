@@ -53,8 +53,7 @@ public class ReportTests
     {
         var (app, owner, _, _) = await ShopWithBillsAsync();
         var failed = new List<string>();
-        // The ledger day book (book.ledgers) has no reader in the report service: left out, and reported.
-        foreach (var key in MenuReportKeys().Where(k => k != "book.ledgers"))
+        foreach (var key in MenuReportKeys())
         {
             var vm = new ReportViewModel(app) { Session = owner };
             await vm.LoadAsync(key);
@@ -324,6 +323,23 @@ public class ReportTests
         Assert.True(shell.Back());
         Assert.True(shell.Back());
         Assert.Equal(("salereg.accounts", 2), (shell.Current!.Key, shell.Levels.Count));
+    }
+
+    [Fact]
+    public async Task The_ledger_day_book_totals_each_partys_entries_and_enter_opens_that_partys_day_book()
+    {
+        var (app, owner, _, party) = await ShopWithBillsAsync();
+        var supplier = await Goods.SupplierAsync(app, owner, "Agarwal Traders");
+        foreach (var (who, amount) in new[] { (party, 50m), (supplier, 40m) })
+            await app.Accounts.PostSettlementAsync(owner, new SettlementRequest { IdempotencyKey = Guid.NewGuid().ToString("N"), PartyId = who, Amount = amount });
+        var shell = new ReportShellViewModel(app, owner);
+        await shell.OpenAsync("book.ledgers");
+        var book = shell.Current!;
+        Assert.Equal([("Agarwal Traders", (object?)40m, (object?)0m, (object?)1), ("Anil Traders", 118m, 50m, 2), ("Cash", 210m, 0m, 1)],
+            book.Shown.Select(r => (r.Cells[0], r.Cells[1], r.Cells[2], r.Cells[3])).ToList());
+        book.Index = 1;
+        Assert.True(await shell.EnterAsync());
+        Assert.Equal(("book.day", 2, 2), (shell.Current!.Key, shell.Current.Shown.Count, shell.Current.Shown.Count(r => r.DrillPartyId == party)));
     }
 
     [Fact]

@@ -43,6 +43,29 @@ public class VoucherTests
     }
 
     [Fact]
+    public async Task A_payment_against_a_ticked_purchase_bill_clears_it_and_leaves_nothing_pending()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var supplier = await Goods.SupplierAsync(app, owner, "Agarwal Traders");
+        await Goods.ItemAsync(app, owner, "Tata Salt 1kg", 28m, 30m);
+        var purchase = await PurchaseTests.ScreenAsync(app, owner);
+        await PurchaseTests.HeaderAsync(purchase, "Agar", "AT-101");
+        await PurchaseTests.LineAsync(purchase, "Tata", "10", "20");
+        await purchase.KeyAsync(new KeyInput(K.End)); await purchase.KeyAsync(KeyInput.Of('Y'));
+
+        var vm = await OpenAsync(app, owner, VoucherKind.Payment);
+        vm.PartyText = "Agar";
+        await vm.FindPartyAsync();
+        var row = Assert.Single(vm.Bills);
+        row.Selected = true;
+        vm.UpdateNarration();
+        Assert.Equal(("210.00", "Ag. " + purchase.Result!.DocNo), (vm.Amount, vm.Narration));
+        Assert.True(await vm.SaveAsync() is not null, vm.Status);
+        Assert.Empty(await app.Accounts.OutstandingBillsAsync(supplier));
+        Assert.Empty((await ReportTests.ReadAsync(app, owner, "pending")).Rows);
+    }
+
+    [Fact]
     public async Task A_receipt_with_no_customer_is_refused_with_the_screens_words()
     {
         var (app, owner) = await Shops.NewAsync();

@@ -20,7 +20,7 @@ public partial class AccountsService : ServiceBase
         var ids = result.Keys.ToList();
         var docs = await db.Documents.AsNoTracking().Include(d => d.Tenders)
             .Where(d => d.PartyId != null && ids.Contains(d.PartyId.Value) && d.Status == DocStatus.Posted
-                && (d.Type == DocType.Sale || d.Type == DocType.DebitNote || d.Type == DocType.Opening || d.Type == DocType.Receipt)
+                && (d.Type == DocType.Sale || d.Type == DocType.Purchase || d.Type == DocType.DebitNote || d.Type == DocType.Opening || d.Type == DocType.Receipt)
                 && (!asOn || d.BusinessDate <= today))
             .OrderBy(d => d.BusinessDate).ThenBy(d => d.Number)
             .ToListAsync();

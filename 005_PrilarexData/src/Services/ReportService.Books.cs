@@ -71,6 +71,34 @@ public partial class ReportService
     }
 
     /// <summary>
+    /// The ledger day book: the Day book's entries for a period gathered by party or ledger, one
+    /// row each with its debit and credit totals and its number of entries; a party's row opens
+    /// that party's day book.
+    /// </summary>
+    public virtual async Task<ReportTable> LedgerDayBookAsync(DateOnly from, DateOnly to)
+    {
+        var book = await EntryBookAsync("day", from, to);
+        var table = new ReportTable
+        {
+            Title = $"Ledger day book {from:dd-MM-yyyy} to {to:dd-MM-yyyy}",
+            Columns = [new("Party / ledger"), new("Debit", ColKind.Money), new("Credit", ColKind.Money), new("Entries", ColKind.Int)],
+            Basis = "The Day book's entries by party or ledger: what went on each side and how many entries. Enter opens a party's day book.",
+        };
+        // A party is one row whatever name its entries carry; entries with no party go by the
+        // name the Day book shows for them.
+        foreach (var g in book.Rows.GroupBy(r => r.DrillPartyId?.ToString() ?? (string)r.Cells[2]!)
+                     .OrderBy(g => (string)g.First().Cells[2]!, StringComparer.OrdinalIgnoreCase))
+        {
+            var party = g.First().DrillPartyId;
+            table.Rows.Add(new ReportRow([g.First().Cells[2], g.Sum(r => r.Cells[4] as decimal? ?? 0m),
+                    g.Sum(r => r.Cells[5] as decimal? ?? 0m), g.Count()],
+                DrillPartyId: party, Next: party is { } id ? new DrillTo("book.day", $"party={id}", from, to) : null));
+        }
+        table.Totals = ["Total", Sum(table, 1), Sum(table, 2), book.Rows.Count];
+        return table;
+    }
+
+    /// <summary>
     /// The cash and bank accounts and what each holds up to a date, one row a ledger; a row opens
     /// its ledger for the month of that date.
     /// </summary>
