@@ -134,6 +134,15 @@ public static class LicenceWords
             ? !s.Connected || s.HeldBack is not null || s.RestoredElsewhereOn is not null ? "key" : "connect"
             : null;
 
+    /// <summary>The band's line for <see cref="Action"/>'s act, saying what a click on the band does; null when there is no act.</summary>
+    public static string? ActionLine(string? action, bool keyToo) => action switch
+    {
+        "key" => "Click here to enter the shop's licence key.",
+        "connect" => keyToo ? "Click here to connect the shop in Support, or to enter its licence key."
+            : "Click here to connect the shop in Support.",
+        _ => null,
+    };
+
     /// <summary>Whether the opening notice also offers the licence key entry: connected, nothing held back or restored elsewhere, and a licence
     /// missing, not reached or running out.</summary>
     public static bool KeyToo(LicenceStatus s)

@@ -29,12 +29,13 @@ public sealed partial class UsersViewModel(AppServices app, Session session) : O
     [ObservableProperty] private UserRole role;
 
     /// <summary>The screen a key opens: the selected user's sign-in history, or the powers screen.</summary>
-    public static (string Screen, string? Username)? Opens(KeyInput k, UserInfo? selected)
+    public static (string Screen, string? Arg)? Opens(KeyInput k, UserInfo? selected)
     {
         // Only the two verbs below open a screen; any other key, or none, gives null and the
         // caller keeps the current screen.
         var verb = ScreenKeys.Users.Find(k);
-        return verb == "login-history" ? ("logins", selected?.Username)
+        // The report reads its filter only as "operator=<name>"; no user chosen is every operator.
+        return verb == "login-history" ? ("logins", OperatorReports.Preset(selected?.Username ?? ""))
             : verb == "powers" ? ("powers", null)
             : null;
     }

@@ -31,6 +31,8 @@ public static class ScreenTargets
         {
             // Masters
             case "items": return (new ItemsScreen(win, app, s), null);
+            // A scheme is set in the item form ("Free scheme"), opened from the item list.
+            case "schemes": return (new ItemsScreen(win, app, s), null);
             case "parties-c": return (new PartiesScreen(win, app, s, PartyKind.Customer), null);
             case "parties-s": return (new PartiesScreen(win, app, s, PartyKind.Supplier), null);
             case "ledgers": return (new LedgersScreen(win, app, s), BookKeys.Hints(LedgersViewModel.Keys));
@@ -82,6 +84,8 @@ public static class ScreenTargets
             case "expense": return Voucher(app, s, VoucherKind.Expense);
             case "contra": return Voucher(app, s, VoucherKind.Contra);
             case "journal": return Voucher(app, s, VoucherKind.Journal);
+            case "debit-note": return (new NoteScreen(app, s, true), NoteScreen.Hints);
+            case "credit-note": return (new NoteScreen(app, s, false), NoteScreen.Hints);
             case "vouchers": return (new VoucherMenuScreen(win), VoucherMenuScreen.Hints);
             case "bank": return (new BankScreen(app, s), null);
             case "single-entry": return (new SingleEntryScreen(win, app, s), null);

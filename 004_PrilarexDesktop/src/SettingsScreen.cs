@@ -296,7 +296,7 @@ public sealed class UsersScreen : Screen
             // opens.
             if (UsersViewModel.Opens(k, grid.SelectedItem as UserInfo) is { } route)
             {
-                win.Go(route.Screen, route.Username);
+                win.Go(route.Screen, route.Arg);
                 return true;
             }
             if (!Ui.SavesForm(k)) return false;

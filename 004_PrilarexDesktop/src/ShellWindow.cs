@@ -312,7 +312,8 @@ public sealed class ShellWindow : Window
         var licence = Ui.Bound(nameof(ShellViewModel.LicenceBand), 13, true);
         licence.Foreground = System.Windows.Media.Brushes.White;
         licence.TextWrapping = TextWrapping.Wrap;
-        var action = Ui.Bound(nameof(ShellViewModel.LicenceAction), 12);
+        // Its words are set with the band's visibility: LicenceAction holds only the act's id.
+        var action = Ui.Text("", 12);
         action.Foreground = System.Windows.Media.Brushes.White;
         action.TextWrapping = TextWrapping.Wrap;
         var distributor = Ui.Bound(nameof(ShellViewModel.DistributorLine), 12);
@@ -322,8 +323,8 @@ public sealed class ShellWindow : Window
             Background = Ui.WarnBrush, Padding = new Thickness(8, 3, 8, 3), Cursor = Cursors.Hand,
             Child = new StackPanel { Children = { licence, action, distributor } },
         };
-        // A click on the band opens the licence screen, where the owner acts on it.
-        band.MouseLeftButtonUp += (_, _) => Go("licence-info");
+        // A click on the band does what the licence asks; with nothing asked, it opens the licence screen.
+        band.MouseLeftButtonUp += async (_, _) => await LicenceActAsync();
         var update = Ui.Bound(nameof(ShellViewModel.UpdateText), 13, true);
         var notes = new Hyperlink(new Run(UpdateNotice.NotesLink));
         notes.Click += (_, _) =>
@@ -336,6 +337,7 @@ public sealed class ShellWindow : Window
         {
             band.Visibility = Vm.LicenceBand is null ? Visibility.Collapsed : Visibility.Visible;
             action.Visibility = Vm.LicenceAction is null ? Visibility.Collapsed : Visibility.Visible;
+            action.Text = LicenceWords.ActionLine(Vm.LicenceAction, Vm.LicenceKeyToo) ?? "";
             distributor.Visibility = Vm.DistributorLine is null ? Visibility.Collapsed : Visibility.Visible;
             updateRow.Visibility = Vm.UpdateText == "" ? Visibility.Collapsed : Visibility.Visible;
             notesLine.Visibility = Vm.UpdateNotesUrl is null ? Visibility.Collapsed : Visibility.Visible;
@@ -343,6 +345,32 @@ public sealed class ShellWindow : Window
         Vm.PropertyChanged += (_, _) => Visible();
         Visible();
         return new StackPanel { Children = { band, updateRow } };
+    }
+
+    /// <summary>The licence band's click: "key" opens the licence key window, "connect" the support screen where
+    /// the shop connects, offering the key too where <see cref="ShellViewModel.LicenceKeyToo"/> holds. The band is
+    /// refreshed once the key window closes, so an activated key shows at once.</summary>
+    private async Task LicenceActAsync()
+    {
+        switch (Vm.LicenceAction)
+        {
+            case "key":
+                break;
+            case "connect" when Vm.LicenceKeyToo:
+                // Connecting brings the licence; a key serves as well while it is missing or running out.
+                var choice = ChoiceDialog.Ask(this, Vm.LicenceBand ?? "", "Connect in Support", "Enter the licence key");
+                if (choice == 1) Go("support");
+                if (choice != 2) return;
+                break;
+            case "connect":
+                Go("support");
+                return;
+            default:
+                Go("licence-info");
+                return;
+        }
+        new LicenceLinkWindow(_app) { Owner = this }.ShowDialog();
+        await RefreshAsync();
     }
 
     /// <summary>The status strip: the message line over the user, sync, backup, server, clock and install items.</summary>

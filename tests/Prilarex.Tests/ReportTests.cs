@@ -365,6 +365,20 @@ public class ReportTests
     }
 
     [Fact]
+    public async Task F7_on_a_user_in_the_users_page_opens_the_login_history_of_that_user_only()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        await app.Setup.AddUserAsync(owner, "Asha", "asha", "4827", UserRole.Cashier);
+        var users = new UsersViewModel(app, owner);
+        await users.LoadAsync();
+        var route = UsersViewModel.Opens(new KeyInput(K.F7), users.Users.Single(u => u.Username == "asha"))!.Value;
+        // The users page hands the route to the shell, and the report screen opens on its text.
+        var shell = new ReportShellViewModel(app, owner);
+        await shell.OpenAsync(route.Screen, route.Arg ?? "");
+        Assert.Equal("asha", shell.Box!.Fields.Single(f => f.Option.Name == "operator").Value);
+    }
+
+    [Fact]
     public async Task The_cash_above_box_refuses_a_negative_amount_and_lists_only_the_cash_bills_at_or_over_the_amount()
     {
         var (app, owner, _, _) = await ShopWithBillsAsync();
