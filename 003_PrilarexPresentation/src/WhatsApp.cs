@@ -3,6 +3,7 @@ using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.EntityFrameworkCore;
 using Prilarex.Core;
 
 namespace Prilarex.Presentation;
@@ -225,6 +226,88 @@ public sealed partial class AboutWhatsAppViewModel(
     public static bool MelrotroReadsTheData(Prilarex.Data.Sync.MelrotroLinkInfo link)
         => link.ConnectionId is { Length: > 0 }
            && (link.DataSourceReady || MelrotroConnectViewModel.NumberNotLinked(link.DataSourceMessage));
+
+    /// <summary>The refusal code Melrotro gives when it no longer has the shop's data source.</summary>
+    public const string SourceGoneCode = "data_source_not_found";
+
+    /// <summary>
+    /// Link WhatsApp (<see cref="LinkCaption"/>): the owner signs in to Melrotro, the wa.me link shows as a QR
+    /// until the owner's phone has sent its message, then WhatsApp answers from this shop's connection.
+    /// True when the screen should open Connect to Melrotro.
+    /// </summary>
+    public async Task<bool> LinkAsync()
+    {
+        if (!CanLink) { Words = OwnerOnly; return false; }
+        // A counter's link would be the server's: the saved link and the audit live there.
+        if (app.IsRemote) { Words = FromMainComputer; return false; }
+        if (Busy) return false;
+
+        await LoadAsync();
+        if (_link is not { } link || !MelrotroReadsTheData(link))
+        {
+            Words = _link is null ? ConnectFirst : ConnectAgainFirst;
+            return true;
+        }
+
+        Drop();
+        var linking = _linking = new CancellationTokenSource();
+        var ct = linking.Token;
+        Busy = true;
+        Words = SigningIn;
+        try
+        {
+            MelrotroSignInResult signedIn;
+            try { signedIn = await signIn.SignInAsync(link.Phone, ct); }
+            catch (OperationCanceledException) when (!ct.IsCancellationRequested) { Words = SignInNotFinished; return false; }
+            // The workspace the shop was connected in, by the name the link keeps or its id; else the one owned.
+            var workspace = signedIn.OwnedWorkspaces.FirstOrDefault(w => w.Name == link.WorkspaceName || w.Id == link.WorkspaceName)
+                            ?? signedIn.OwnedWorkspaces.FirstOrDefault();
+            if (signedIn.AccessToken is not { Length: > 0 } token || workspace is null) { Words = SignInNotFinished; return false; }
+
+            var wa = await whatsApp.StartLinkAsync(token, workspace.Id, ct);
+            var until = wa.ExpiresAt < app.Clock.UtcNow + MaxShown ? wa.ExpiresAt : app.Clock.UtcNow + MaxShown;
+            QrLink = wa.Url;
+            Words = ScanWords;
+            while (!(await whatsApp.StateAsync(token, workspace.Id, ct)).Connected)
+            {
+                if (app.Clock.UtcNow >= until) { QrLink = null; Words = Expired; return false; }
+                await Task.Delay(PollEvery, ct);
+            }
+            QrLink = null;
+
+            await whatsApp.AnswerFromAsync(token, workspace.Id, link.ConnectionId, ct);
+            await using (var db = app.Dbs.Create())
+            {
+                var store = await db.Stores.SingleAsync(ct);
+                db.AuditLogs.Add(new Prilarex.Data.AuditLog
+                {
+                    StoreId = store.Id, At = app.Clock.UtcNow, UserId = session.UserId, Action = LinkedAction,
+                    EntityType = "Store", EntityId = store.Id, Details = $"workspace={link.WorkspaceName} phone={link.PhoneMasked}",
+                });
+                await db.SaveChangesAsync(ct);
+            }
+            Words = LinkedNow;
+            await LoadAsync();
+            return false;
+        }
+        catch (WhatsAppRefused e) when (e.Code == SourceGoneCode)
+        {
+            QrLink = null;
+            await SourceGoneAsync(link);
+            await LoadAsync();
+            Words = SourceGone;
+            return true;
+        }
+        catch (WhatsAppRefused) { QrLink = null; Words = NotAvailable; return false; }
+        // Left (Drop): the screen is gone, nothing more is said.
+        catch (OperationCanceledException) when (ct.IsCancellationRequested) { return false; }
+        // A timeout of the call itself, or a failing or unreadable answer.
+        catch (Exception e) when (e is HttpRequestException or OperationCanceledException) { QrLink = null; Words = Unreachable; return false; }
+        finally
+        {
+            if (_linking == linking) { _linking = null; Busy = false; }
+        }
+    }
 
     // Marks the saved link as having lost its data source in Melrotro.
     private async Task SourceGoneAsync(Prilarex.Data.Sync.MelrotroLinkInfo link)

@@ -126,7 +126,7 @@ public static class ScreenTargets
             case "partylist": return (new PartyListScreen(win, app, s), null);
             case "calendar": return (new CalendarScreen(win, shell), null);
             case "switchover": return (new SwitchOverScreen(shell, to => win.Go(to)), SwitchOverViewModel.Hints);
-            case "about": return (new InfoScreen(AboutText.Title, AboutText.Body), null);
+            case "about": return (new AboutScreen(win, app, s), null);
         }
         // The GST registers, the operator reports and the unchecked vouchers are reports under
         // their own names.

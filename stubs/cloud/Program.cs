@@ -1,9 +1,9 @@
 // A stand-in for Prilarex Cloud, the online service these machines cannot reach. It is not
 // Prilarex Cloud: it serves only the calls the program makes (SyncClient, OnlineRestore,
-// LicenceService, UpdateNotice, MelrotroQr), with the wire types of Prilarex.Core and its JSON
-// options, on 127.0.0.1 (`--urls`, default http://127.0.0.1:5080). It keeps what it is sent, in
-// memory, and in a folder too when one is given (`--Folder=<dir>` or PRILAREX_CLOUD_STUB_DIR), and
-// answers from what it holds.
+// LicenceService, UpdateNotice, MelrotroQr, MelrotroWhatsAppApi), with the wire types of
+// Prilarex.Core and its JSON options, on 127.0.0.1 (`--urls`, default http://127.0.0.1:5080). It
+// keeps what it is sent, in memory, and in a folder too when one is given (`--Folder=<dir>` or
+// PRILAREX_CLOUD_STUB_DIR), and answers from what it holds.
 //
 // What it decides for itself, kept minimal:
 // - Pairing codes exist only once an admin call makes one: POST /admin/pair-codes
@@ -11,20 +11,30 @@
 //   any number of shops and devices may pair with it, and a shop stays with the first tenant it
 //   paired under (another tenant's code is a 409). A pair, a Melrotro connect or a restore claim
 //   gives the device one bearer token; a new one replaces the installation's earlier token.
-// - A Melrotro access token is accepted on first use and bound to the phone it came with.
-// - Events a device pushes (sync/batch) are handed to the shop's other devices by
-//   GET api/v1/sync/recovery?after=N (RecoveryResponse, in arrival order, N = events already read;
-//   &all=true includes the caller's own): no caller reads events back yet, so this path is a guess.
+// - A Melrotro access token is accepted on first use and bound to the phone it came with. A
+//   connect says Melrotro reads the shop's data (DataSourceReady) once the shop has sent some up.
 // - A restore is found by the pairing code (or the Melrotro access token) the shop connected with,
 //   opened with the backup's verifier; the claim gives a device token and never a licence.
 // - Licence activation and renewal always refuse: it is no licence server. They refuse without an
 //   "error" text, which the program would show in place of its own words.
+// - Melrotro's WhatsApp (MelrotroWhatsAppApi; point MELROTRO_API at this stand-in): GET
+//   api/whatsapp, POST api/whatsapp/link and PUT api/whatsapp answer for the workspace that
+//   X-Melrotro-Workspace names, one that a shop connected with (else 404), and its bearer token
+//   (a token not held yet is accepted on first use and bound to the phone that connected the
+//   workspace; one held for another account is a 403). WhatsApp is enabled for every such
+//   workspace, and connected once the owner's phone has sent the link's message. A link is
+//   https://wa.me/910000000000?text=Link%20<code>, with a one-time six-digit code good for ten
+//   minutes. PUT {"connection_id"} answers from that connection when it is one of the
+//   workspace's shops, else 404 "data_source_not_found".
+// - The phone's message cannot come from here: POST /admin/whatsapp-sent {"code":"…"} marks a
+//   live link code as sent (404 for one unknown, used or expired).
 // - POST /admin/latest {"version","notesUrl","sha256"} sets what api/v1/latest answers;
 //   PUT /admin/qr/{code} (a QrConfig) sets what api/v1/qr/{code} answers.
 using System.Collections.Concurrent;
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Prilarex.Core;
 using Prilarex.Core.Sync;
 
@@ -50,6 +60,20 @@ app.MapPost("/admin/pair-codes", async (HttpRequest r) =>
         cloud.H.Codes[code] = tenant;
         cloud.Save();
         return Cloud.J(new { code, tenant }, 201);
+    }
+});
+
+// The owner's phone sending the wa.me link's message to Melrotro.
+app.MapPost("/admin/whatsapp-sent", async (HttpRequest r) =>
+{
+    var told = await Cloud.Body<CodeAsk>(r);
+    lock (cloud.Gate)
+    {
+        var wa = cloud.H.WhatsApp.Values.FirstOrDefault(w => w.Code is not null && w.Code == told?.Code?.Trim() && w.CodeUntil > DateTime.UtcNow);
+        if (wa is null) return Cloud.Err(404, $"No live WhatsApp link code is \"{told?.Code}\".");
+        (wa.Code, wa.Connected) = (null, true);
+        cloud.Save();
+        return Cloud.J(new { connected = true });
     }
 });
 
@@ -163,6 +187,44 @@ app.MapPost("/api/v1/melrotro/connect", async (HttpContext c) =>
     }
 });
 
+// ---- Melrotro's WhatsApp (MELROTRO_API) ----------------------------------------------------
+
+app.MapGet("/api/whatsapp", (HttpContext c) =>
+{
+    lock (cloud.Gate)
+    {
+        if (cloud.WhatsApp(c, out var wa, out _) is { } no) return no;
+        return Cloud.J(new { enabled = true, connected = wa.Connected, connection_id = wa.AnswersFrom });
+    }
+});
+
+app.MapPost("/api/whatsapp/link", (HttpContext c) =>
+{
+    lock (cloud.Gate)
+    {
+        if (cloud.WhatsApp(c, out var wa, out _) is { } no) return no;
+        (wa.Code, wa.CodeUntil) = ($"{RandomNumberGenerator.GetInt32(1000000):D6}", DateTime.UtcNow.AddMinutes(10));
+        cloud.Save();
+        return Cloud.J(new { url = "https://wa.me/910000000000?text=Link%20" + wa.Code, expires_at = wa.CodeUntil });
+    }
+});
+
+app.MapPut("/api/whatsapp", async (HttpContext c) =>
+{
+    string? id;
+    try { id = (await JsonNode.ParseAsync(c.Request.Body))?["connection_id"]?.GetValue<string>(); }
+    catch (Exception e) when (e is JsonException or InvalidOperationException) { id = null; }
+    lock (cloud.Gate)
+    {
+        if (cloud.WhatsApp(c, out var wa, out var workspace) is { } no) return no;
+        if (!cloud.H.Shops.Values.Any(s => s.Workspace == workspace && s.ConnectionId.ToString() == id))
+            return Cloud.J(new { code = "data_source_not_found" }, 404);
+        wa.AnswersFrom = id;
+        cloud.Save();
+        return Cloud.J(new { connection_id = id });
+    }
+});
+
 app.MapPost("/api/v1/sync/rotate", (HttpContext c) =>
 {
     lock (cloud.Gate)
@@ -212,34 +274,18 @@ app.MapPost("/api/v1/sync/epoch", async (HttpContext c) =>
     }
 });
 
-// ingest: the older push path (SyncClient.5, left out of the build) names it; it is served as batch.
-foreach (var path in new[] { "/api/v1/sync/batch", "/api/v1/sync/ingest" })
-    app.MapPost(path, async (HttpContext c) =>
-    {
-        var b = await Cloud.Body<SyncBatchRequest>(c.Request);
-        lock (cloud.Gate)
-        {
-            if (cloud.Caller(c, out var d, out _) is { } no) return no;
-            if (b?.Events is null || b.ProtocolVersion != Protocol.Version) return Cloud.Err(400, "A batch is a SyncBatchRequest of protocol 1.");
-            if (b.StoreId != d.Store || b.InstallationId != d.Installation) return Cloud.Err(403, "This device key is for another shop or computer.");
-            if (b.Events.Count > Protocol.MaxBatchEvents) return Cloud.Err(400, $"At most {Protocol.MaxBatchEvents} events a batch.");
-            var r = cloud.Take(d, b);
-            cloud.Save();
-            return r;
-        }
-    });
-
-app.MapGet("/api/v1/sync/recovery", (HttpContext c, long? after, bool? all) =>
+app.MapPost("/api/v1/sync/batch", async (HttpContext c) =>
 {
-    const int page = 500;
+    var b = await Cloud.Body<SyncBatchRequest>(c.Request);
     lock (cloud.Gate)
     {
         if (cloud.Caller(c, out var d, out _) is { } no) return no;
-        var feed = cloud.H.Events.Where(h => h.Store == d.Store && (all == true || h.Installation != d.Installation))
-            .Skip((int)Math.Clamp(after ?? 0, 0, int.MaxValue)).Take(page + 1).ToList();
-        return Cloud.J(new RecoveryResponse(
-            [.. feed.Take(page).Select(h => new RecoveredEvent(h.Epoch, h.Event.Seq, h.Event.EventId, h.Event.EventType, h.Event.EntityId, h.Event.CreatedAt, h.Event.Payload))],
-            feed.Count > page));
+        if (b?.Events is null || b.ProtocolVersion != Protocol.Version) return Cloud.Err(400, "A batch is a SyncBatchRequest of protocol 1.");
+        if (b.StoreId != d.Store || b.InstallationId != d.Installation) return Cloud.Err(403, "This device key is for another shop or computer.");
+        if (b.Events.Count > Protocol.MaxBatchEvents) return Cloud.Err(400, $"At most {Protocol.MaxBatchEvents} events a batch.");
+        var r = cloud.Take(d, b);
+        cloud.Save();
+        return r;
     }
 });
 
@@ -432,6 +478,7 @@ sealed class Hold
     public Dictionary<Guid, BackupVersion> Versions { get; set; } = [];
     public Dictionary<string, Ticket> Tickets { get; set; } = [];             // sha256(ticket) -> ticket
     public Dictionary<string, MelrotroAccount> Melrotro { get; set; } = [];   // sha256(access token) -> account
+    public Dictionary<string, WhatsAppHeld> WhatsApp { get; set; } = [];     // Melrotro workspace -> its WhatsApp
     public List<Activation> Activations { get; set; } = [];
     public LatestRelease? Latest { get; set; }
     public Dictionary<string, QrConfig> Qr { get; set; } = [];
@@ -521,6 +568,14 @@ sealed class MelrotroAccount
     public List<string> Workspaces { get; set; } = [];
 }
 
+sealed class WhatsAppHeld
+{
+    public bool Connected { get; set; }           // once the owner's phone sent a link's message
+    public string? Code { get; set; }             // the live link's one-time code
+    public DateTime CodeUntil { get; set; }
+    public string? AnswersFrom { get; set; }      // the connection id WhatsApp answers from
+}
+
 /// <summary>Part bytes: in memory, or under the folder when one is given.</summary>
 sealed class Blobs(string? folder)
 {
@@ -598,6 +653,24 @@ sealed class Cloud
         }
         if (d.MovedAt is DateTime moved) return J(new { error = OnlineBackup.RestoredElsewhere, movedAt = moved }, 410);
         device = d;
+        return null;
+    }
+
+    /// <summary>The WhatsApp of the workspace a Melrotro call names, for its bearer token: 401 without a
+    /// token, 404 for a workspace no shop connected with, 403 for a token held for an account that does
+    /// not own it. A token not held yet is accepted and bound to the phone that connected the workspace.</summary>
+    public IResult? WhatsApp(HttpContext c, out WhatsAppHeld wa, out string workspace)
+    {
+        wa = null!;
+        var ws = workspace = c.Request.Headers["X-Melrotro-Workspace"].ToString();
+        var auth = c.Request.Headers.Authorization.ToString();
+        if (!auth.StartsWith("Bearer ", StringComparison.Ordinal) || auth[7..].Trim() == "") return J(new { code = "signed_out" }, 401);
+        if (H.Shops.Values.FirstOrDefault(s => ws != "" && s.Workspace == ws) is not { } shop) return J(new { code = "whatsapp_not_allowed" }, 404);
+        var key = Hash(auth[7..].Trim());
+        if (!H.Melrotro.TryGetValue(key, out var account))
+            H.Melrotro[key] = account = new MelrotroAccount { Phone = H.Melrotro.GetValueOrDefault(shop.ConnectedWith ?? "")?.Phone ?? "", Workspaces = [ws] };
+        if (!account.Workspaces.Contains(ws)) return J(new { code = "whatsapp_not_allowed" }, 403);
+        if (!H.WhatsApp.TryGetValue(ws, out wa!)) H.WhatsApp[ws] = wa = new WhatsAppHeld();
         return null;
     }
 

@@ -52,6 +52,8 @@ public sealed class CloudStub : IAsyncLifetime
         _process.BeginErrorReadLine();
         _url = $"http://localhost:{port}";
         Environment.SetEnvironmentVariable("PRILAREX_CLOUD_URL", _url);
+        // It serves Melrotro's WhatsApp calls too.
+        Environment.SetEnvironmentVariable("MELROTRO_API", _url);
 
         using var http = new HttpClient();
         for (var deadline = DateTime.UtcNow.AddSeconds(30); ; await Task.Delay(200))
@@ -70,6 +72,14 @@ public sealed class CloudStub : IAsyncLifetime
     }
 
     private sealed record Made(string Code);
+
+    /// <summary>The owner's phone sends the message of a wa.me link the stand-in made (its admin call);
+    /// the link's text ends in its six-digit code.</summary>
+    public async Task WhatsAppSentAsync(string link)
+    {
+        using var http = new HttpClient();
+        (await http.PostAsJsonAsync(Url + "/admin/whatsapp-sent", new { code = link[^6..] })).EnsureSuccessStatusCode();
+    }
 
     public async Task DisposeAsync()
     {

@@ -36,13 +36,7 @@ public class CloudTests(CloudStub cloud) : IClassFixture<CloudStub>
     {
         var (app, owner, _) = await PairedAsync();
         var soap = await app.Catalog.SaveProductAsync(owner, new ProductEdit { Name = "Bath Soap", SalePrice = 40m, TaxRate = 18m });
-        var bill = await app.Sales.PostSaleAsync(owner, new SaleRequest
-        {
-            // As the billing screen builds a cash bill (BillingViewModel.BuildRequest).
-            IdempotencyKey = Guid.NewGuid().ToString(), BusinessDate = DateOnly.FromDateTime(DateTime.Now),
-            WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "", Narration = "",
-            Lines = [new SaleLineRequest { ProductId = soap, Unit = "PCS", Qty = 2, UnitPrice = 40m }], Tenders = [new(TenderMode.Cash, 80m)],
-        });
+        var bill = await app.Sales.PostSaleAsync(owner, CashBill(soap));
 
         var status = await app.Sync.RunOnceAsync();
         Assert.Equal((SyncState.Ok, 0, 0), (status.State, status.Pending, status.Quarantined));
@@ -92,6 +86,52 @@ public class CloudTests(CloudStub cloud) : IClassFixture<CloudStub>
         await page.ApproveAsync();
         Assert.Equal((MelrotroStep.Connected, "+91 98765 43210"), (page.Step, page.PhoneShown));
     }
+
+    [Fact]
+    public async Task The_owner_links_WhatsApp_once_the_phone_has_sent_the_message()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var page = new MelrotroConnectViewModel(app, owner, new SignedIn());
+        await ConnectAsync(page);
+        await app.Sales.PostSaleAsync(owner, CashBill(await app.Catalog.SaveProductAsync(owner, new ProductEdit { Name = "Bath Soap", SalePrice = 40m, TaxRate = 18m })));
+        await app.Sync.RunOnceAsync();
+        // The stand-in's Melrotro reads the shop's data once some has come up: the owner connects again, as ConnectAgainFirst says.
+        page.ConnectAgain();
+        await ConnectAsync(page);
+
+        await app.Setup.AddUserAsync(owner, "Asha", "asha", "4827", UserRole.Cashier);
+        var cashier = new AboutWhatsAppViewModel(app, await app.Setup.SignInAsync("asha", "4827"), new SignedIn(), new MelrotroWhatsAppApi());
+        Assert.False(await cashier.LinkAsync());
+        Assert.Equal(AboutWhatsAppViewModel.OwnerOnly, cashier.Words);
+
+        var about = new AboutWhatsAppViewModel(app, owner, new SignedIn(), new MelrotroWhatsAppApi()) { PollEvery = TimeSpan.FromMilliseconds(50) };
+        var linking = about.LinkAsync();
+        while (about.QrLink is null && !linking.IsCompleted) await Task.Delay(20);
+        Assert.StartsWith("https://wa.me/", about.QrLink);
+        await cloud.WhatsAppSentAsync(about.QrLink!);
+        Assert.False(await linking);
+        Assert.Equal((AboutWhatsAppViewModel.LinkedNow, null), (about.Words, about.QrLink));
+        await about.LoadAsync();
+        Assert.Equal(AboutWhatsAppViewModel.Linked, about.State);
+    }
+
+    /// <summary>Connects the shop to Melrotro from the Connect screen, as the owner does.</summary>
+    private static async Task ConnectAsync(MelrotroConnectViewModel page)
+    {
+        page.Phone = "98765 43210";
+        await page.ContinueAsync(CancellationToken.None);
+        page.OwnerSecret = Shops.Secret;
+        await page.ApproveAsync();
+        Assert.Equal(MelrotroStep.Connected, page.Step);
+    }
+
+    /// <summary>A cash bill of two soaps, as the billing screen builds one (BillingViewModel.BuildRequest).</summary>
+    private static SaleRequest CashBill(Guid soap) => new()
+    {
+        IdempotencyKey = Guid.NewGuid().ToString(), BusinessDate = DateOnly.FromDateTime(DateTime.Now),
+        WalkInName = "", WalkInMobile = "", WalkInAddress = "", WalkInStateCode = "", Narration = "",
+        Lines = [new SaleLineRequest { ProductId = soap, Unit = "PCS", Qty = 2, UnitPrice = 40m }], Tenders = [new(TenderMode.Cash, 80m)],
+    };
 
     /// <summary>The owner's Melrotro sign-in, as its browser page hands it back.</summary>
     private sealed class SignedIn : IMelrotroSignIn
