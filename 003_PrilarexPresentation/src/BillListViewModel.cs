@@ -200,12 +200,13 @@ public sealed partial class BillListViewModel : ObservableObject
         var prints = await _queries.AllPrintsAsync(docs.Select(d => d.Id).ToList());
         if (!last()) return;
         // Index is set to -1 before clearing, so Selected stays null while the list is rebuilt.
-        // Setting it to 0 afterwards loads that bill's history.
+        // Setting it afterwards loads that bill's history: the row whose number is the one typed
+        // (the search also finds numbers that only contain it), else the first.
         Index = -1; Bills.Clear();
         foreach (var d in docs)
             Bills.Add(new BillRow(d, replaced.TryGetValue(d.Id, out var r) ? "Replaced by " + r : d.Status.ToString(),
                 prints.GetValueOrDefault(d.Id)));
-        Index = Bills.Count > 0 ? 0 : -1;
+        Index = Bills.Count > 0 ? Math.Max(0, Bills.ToList().FindIndex(b => string.Equals(b.DocNo, Search.Trim(), StringComparison.OrdinalIgnoreCase))) : -1;
         // The note is blank for the sale-only view or for a session that may see the purchase
         // register.
         Note = ModifyOnly && !Purchases || CostRule.SeesReport(session, "purreg") ? ""

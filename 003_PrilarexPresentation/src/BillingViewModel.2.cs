@@ -108,6 +108,14 @@ public sealed partial class BillingViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(BuyerStateName))]
     private string _buyerState = "";
 
+    // Home delivery, taken at payment where the shop has it on; a blank address is a counter sale.
+    [ObservableProperty] private string _deliveryAddress = "";
+    [ObservableProperty] private string _deliveryPhone = "";
+    [ObservableProperty] private string _deliveryNotes = "";
+
+    /// <summary>True once this bill's delivery boxes were gone through, so the save asks them once.</summary>
+    private bool _deliveryAsked;
+
     private bool _freshFocus;
     private string? _lastListSearch;
     private bool _searchPending;
@@ -279,6 +287,7 @@ public sealed partial class BillingViewModel : ObservableObject
         _walkInMobile = "";
         Row = 0; Popup = PopupKind.None; Prompt = null;
         BuyerName = ""; BuyerAddress = ""; BuyerState = "";
+        DeliveryAddress = DeliveryPhone = DeliveryNotes = ""; _deliveryAsked = false;
         _pickBalanceOnly = false; _pickArea = ""; _showingBills = false; _partyBefore = null; _partyTextBefore = "";
         PickerDetail = ""; PartyFind.Text = ""; PartyFind.NotFound = false;
         DateText = Today.ToString("dd-MM-yyyy", CultureInfo.InvariantCulture);
@@ -347,6 +356,12 @@ public sealed partial class BillingViewModel : ObservableObject
                 BuyerAddress = A(BuyerAddress); break;
             case BillField.BuyerState:
                 BuyerState = A(BuyerState); break;
+            case BillField.DeliveryAddress:
+                DeliveryAddress = A(DeliveryAddress); break;
+            case BillField.DeliveryPhone:
+                DeliveryPhone = A(DeliveryPhone); break;
+            case BillField.DeliveryNotes:
+                DeliveryNotes = A(DeliveryNotes); break;
         }
 
         string A(string v) => fresh ? text : v + text;
@@ -470,7 +485,7 @@ public sealed partial class BillingViewModel : ObservableObject
             return true;
         }
         if (Popup == PopupKind.Payment) return await PaymentKeyAsync(k);
-        if (Popup == PopupKind.Buyer) return await BuyerKeyAsync(k);
+        if (Popup is PopupKind.Buyer or PopupKind.Delivery) return await BuyerKeyAsync(k);
 
         // The party list is open: Up/Down move the highlight, Enter picks, Esc closes.
         if (Popup == PopupKind.PartyList && Focus == BillField.Party && await PartyListKeyAsync(k))

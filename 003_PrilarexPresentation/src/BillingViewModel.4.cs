@@ -135,6 +135,9 @@ public sealed partial class BillingViewModel : ObservableObject
         // behind cannot move focus out of a dialog.
         if (isBuyer != (Popup == PopupKind.Buyer)) return;
         if (isBuyer) { Focus = f; return; }
+        bool isDelivery = Array.IndexOf(DeliveryFields, f) >= 0;
+        if (isDelivery != (Popup == PopupKind.Delivery)) return;
+        if (isDelivery) { Focus = f; return; }
         bool payment = f is BillField.PayCash or BillField.PayUpi or BillField.PayUpiRef
             or BillField.PayCard or BillField.PayCredit or BillField.PayPoints;
         if (payment != (Popup == PopupKind.Payment)) return;
@@ -391,6 +394,9 @@ public sealed partial class BillingViewModel : ObservableObject
         // The buyer dialog returns to this method through BuyerDoneAsync, so every check above
         // runs again once the details are in.
         if (NeedsBuyerDetails) { OpenBuyer(); return; }
+        // A shop with home delivery asks where the bill goes, once a bill; the delivery dialog
+        // returns here through DeliveryDoneAsync.
+        if (_policy.EnableDelivery && !_deliveryAsked) { OpenDelivery(); return; }
 
         string notice = CreditNotice();
         if (notice != "") Say(notice, Severity.Warn);
@@ -471,21 +477,30 @@ public sealed partial class BillingViewModel : ObservableObject
         Say($"Taxable value ₹{Inv.Inr(Totals?.Taxable ?? 0)} and no customer chosen: GST rule CGST Rule 46 puts the customer's name, address and state on this bill. Type them; End saves. F2 = save as a new customer · Esc = back to payment.", Severity.Warn);
     }
 
-    /// <summary>The buyer dialog's keys: F2 = a new customer, End = save.</summary>
+    /// <summary>Ask where a home delivery goes before the bill is saved; boxes left blank are a counter sale.</summary>
+    private void OpenDelivery()
+    {
+        _returnToPaymentAfterPrompt = false;
+        Popup = PopupKind.Delivery; Focus = BillField.DeliveryAddress;
+        Say("Home delivery? Type the delivery address, phone and notes; leave them blank for a counter sale. End saves · Esc = back to payment.", Severity.Info);
+    }
+
+    /// <summary>The buyer dialog's keys, and the delivery dialog's: F2 = a new customer (buyer only), End = save.</summary>
     private async Task<bool> BuyerKeyAsync(KeyInput k)
     {
-        var fields = BuyerFields;
+        bool delivery = Popup == PopupKind.Delivery;
+        var fields = delivery ? DeliveryFields : BuyerFields;
         int bi = Array.IndexOf(fields, Focus);
         // Focus may still be on a payment field when this dialog opens, so it is moved to the
         // first buyer field.
         if (bi < 0) { Focus = fields[0]; bi = 0; }
         if (k.Key == K.Esc) { Popup = PopupKind.Payment; Focus = BillField.PayCash; Say("Back to payment. The bill is not saved yet.", Severity.Info); return true; }
-        if (k.Key == K.F2 && !k.Ctrl && !k.Alt) { NewParty(BuyerName, BuyerAddress, BuyerState); return true; }
+        if (k.Key == K.F2 && !k.Ctrl && !k.Alt && !delivery) { NewParty(BuyerName, BuyerAddress, BuyerState); return true; }
         if (k.Key == K.Up || (k.Key == K.Tab && k.Shift)) { Focus = fields[Math.Max(0, bi - 1)]; return true; }
         // Enter or Tab on the last field finishes the dialog the same as End; on any earlier field
         // it moves down.
         if (k.Key == K.End || (k.Key == K.Char && k.Ctrl && k.Ch == 'W') || (k.Key is K.Enter or K.Tab && bi == fields.Length - 1))
-        { await BuyerDoneAsync(); return true; }
+        { await (delivery ? DeliveryDoneAsync() : BuyerDoneAsync()); return true; }
         if (k.Key is K.Enter or K.Tab or K.Down) { Focus = fields[Math.Min(fields.Length - 1, bi + 1)]; return true; }
         return false;
     }
@@ -506,6 +521,21 @@ public sealed partial class BillingViewModel : ObservableObject
         // Clearing Party keeps NeedsBuyerDetails true on the way back, but the name and address
         // are now filled, so the save goes ahead.
         Party = null; SetPartyText(BuyerName.Trim());   // typed customer: PartyId stays null, sent as loose fields
+        Popup = PopupKind.Payment; Focus = BillField.PayCash;
+        SayPayment();
+        await ConfirmAndSaveAsync();
+    }
+
+    /// <summary>The delivery dialog done: a typed address makes the bill a home delivery, blank boxes a counter sale.</summary>
+    private async Task DeliveryDoneAsync()
+    {
+        if (DeliveryAddress.Trim() == "" && (DeliveryPhone.Trim() != "" || DeliveryNotes.Trim() != ""))
+        {
+            Focus = BillField.DeliveryAddress;
+            Say("Type the delivery address, or clear the boxes for a counter sale.", Severity.Error);
+            return;
+        }
+        _deliveryAsked = true;
         Popup = PopupKind.Payment; Focus = BillField.PayCash;
         SayPayment();
         await ConfirmAndSaveAsync();
@@ -552,6 +582,9 @@ public sealed partial class BillingViewModel : ObservableObject
             BillDiscountAmount = itemAmt,
             Tenders = tenders,
             RedeemPoints = N(PayPoints),
+            // Only a typed delivery address makes the bill a home delivery.
+            Delivery = DeliveryAddress.Trim() == "" ? null
+                : new DeliveryRequest(DeliveryAddress.Trim(), DeliveryPhone.Trim(), DeliveryNotes.Trim()),
             Approval = Approval,
             // The returns adjusted on this bill go in its narration.
             Narration = ReturnCredit > 0 ? SalesService.ReturnsAdjustedNarration(_returnDocNos) : "",

@@ -30,6 +30,9 @@ public sealed partial class BillingViewModel : ObservableObject
     private static readonly BillField[] BuyerFields =
         [BillField.BuyerName, BillField.BuyerAddress, BillField.BuyerState];
 
+    private static readonly BillField[] DeliveryFields =
+        [BillField.DeliveryAddress, BillField.DeliveryPhone, BillField.DeliveryNotes];
+
     partial void OnPayCashChanged(string? value)
     {
         // Keying cash is the opposite answer to having refused one.

@@ -690,6 +690,8 @@ public sealed partial class BillingViewModel : ObservableObject
         await StopAutosaveAsync();
         await _s.Drafts.ClearAutosaveAsync(_session, "sale-autosave");
         Saved?.Invoke(LastBillText);
+        // Read before NewBill clears it: a changed bill closes its screen once saved.
+        bool changed = Modifying is not null;
         NewBill();
         _discarded = null;
         Say(LastBillText + ".", Severity.Ok);
@@ -699,6 +701,7 @@ public sealed partial class BillingViewModel : ObservableObject
         for (int i = 0; i < n; i++)
             if (await TryPrintAsync(result.DocumentId, i > 0) != Printing.Printed) break;
         await LoadRecentBillsAsync();
+        if (changed) Navigate?.Invoke("modified");
     }
 
     /// <summary>The save did not happen: back to the payment dialog, saying why.</summary>

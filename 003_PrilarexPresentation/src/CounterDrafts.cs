@@ -89,8 +89,9 @@ public sealed class CounterDrafts : DraftService
     public override async Task ClearAutosaveAsync(Session s, string kind)
     {
         string? f;
-        // Deleting a file that does not exist is not an error, so clearing twice is harmless.
-        if (kind == "sale-autosave" && (f = FileFor(s, kind)) is not null) File.Delete(f);
+        // A file that does not exist, or a folder no autosave has made yet, is not an error, so
+        // clearing twice, or before the first autosave, is harmless.
+        if (kind == "sale-autosave" && (f = FileFor(s, kind)) is not null) { if (File.Exists(f)) File.Delete(f); }
         else await inner.ClearAutosaveAsync(s, kind);
     }
 

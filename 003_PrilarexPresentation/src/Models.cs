@@ -44,7 +44,7 @@ public enum ReportOptionKind { Date, Amount, Choice, Time, Text }
 public enum PopupKind
 {
     None, ItemList, PartyList, BatchList, Payment, Prompt, Help, TaxDetail, Profit, HeldList,
-    Buyer,
+    Buyer, Delivery,
 }
 
 public enum SwitchAction { None, Close, Open }
@@ -98,7 +98,7 @@ public enum BillPeriod { Today, Yesterday, ThisMonth, AllDays, Custom }
 /// The Pay fields split one bill's settlement across cash, UPI, card, credit and points.
 /// </summary>
 public enum BillField { Date, Party, Item, Qty, Rate, Disc, BillDisc, PayCash, PayUpi, PayUpiRef, PayCard, PayCredit, PayPoints,
-                        BuyerName, BuyerAddress, BuyerState, Free, Unit }
+                        BuyerName, BuyerAddress, BuyerState, Free, Unit, DeliveryAddress, DeliveryPhone, DeliveryNotes }
 
 public enum Gstr2View
 {

@@ -26,6 +26,7 @@ public sealed class BillingScreen : Screen
     readonly TextBox _date, _party, _item, _qty, _free, _unit, _rate, _disc, _billDisc;
     readonly TextBox _cash, _upi, _upiRef, _card, _credit, _points;
     readonly TextBox _buyerName, _buyerAddress, _buyerState;
+    readonly TextBox _deliveryAddress, _deliveryPhone, _deliveryNotes;
     readonly TextBox _apUser = new() { Width = 140, FontSize = 14, Margin = new(2) };
     readonly PasswordBox _apPin = new() { Width = 140, FontSize = 14, Margin = new(2) };
     readonly DataGrid _lines;
@@ -78,6 +79,9 @@ public sealed class BillingScreen : Screen
         _buyerName = Ui.Box(nameof(Vm.BuyerName), 320);
         _buyerAddress = Ui.Box(nameof(Vm.BuyerAddress), 420);
         _buyerState = Ui.Box(nameof(Vm.BuyerState), 50);
+        _deliveryAddress = Ui.Box(nameof(Vm.DeliveryAddress), 420);
+        _deliveryPhone = Ui.Box(nameof(Vm.DeliveryPhone), 160);
+        _deliveryNotes = Ui.Box(nameof(Vm.DeliveryNotes), 420);
         Vm.Saved += ShellWindow.Saved;
         // Click any box to focus it (Windows habit; TAB / Shift+TAB / arrows also move —
         // a click re-syncs the keyboard flow to the clicked box).
@@ -86,7 +90,8 @@ public sealed class BillingScreen : Screen
             (_date, BillField.Date), (_party, BillField.Party), (_item, BillField.Item), (_qty, BillField.Qty), (_unit, BillField.Unit), (_free, BillField.Free), (_rate, BillField.Rate),
             (_disc, BillField.Disc), (_billDisc, BillField.BillDisc), (_cash, BillField.PayCash), (_upi, BillField.PayUpi),
             (_upiRef, BillField.PayUpiRef), (_card, BillField.PayCard), (_credit, BillField.PayCredit),
-            (_points, BillField.PayPoints), (_buyerName, BillField.BuyerName), (_buyerAddress, BillField.BuyerAddress), (_buyerState, BillField.BuyerState)
+            (_points, BillField.PayPoints), (_buyerName, BillField.BuyerName), (_buyerAddress, BillField.BuyerAddress), (_buyerState, BillField.BuyerState),
+            (_deliveryAddress, BillField.DeliveryAddress), (_deliveryPhone, BillField.DeliveryPhone), (_deliveryNotes, BillField.DeliveryNotes)
         })
             Ui.OnClick(tb, () => Vm.ClickedInto(f));
         // Tendered amounts are money — keep the buffer canonical while typing, not only
@@ -312,6 +317,7 @@ public sealed class BillingScreen : Screen
             BillField.PayCash => _cash, BillField.PayUpi => _upi, BillField.PayUpiRef => _upiRef, BillField.PayCard => _card,
             BillField.PayCredit => _credit, BillField.PayPoints => _points,
             BillField.BuyerName => _buyerName, BillField.BuyerAddress => _buyerAddress, BillField.BuyerState => _buyerState,
+            BillField.DeliveryAddress => _deliveryAddress, BillField.DeliveryPhone => _deliveryPhone, BillField.DeliveryNotes => _deliveryNotes,
             _ => null
         };
         // A focus value that maps to no box hands the keys to the screen, so its key table still
@@ -362,6 +368,7 @@ public sealed class BillingScreen : Screen
                 ItemList(Vm.PopupItems), ItemListHeight, _itemFind ??= FindLine.Line(Vm.ItemFind), _itemDetail ??= Boxes(DetailHeight, _detailBuy, _detailSale, _detailMore)),
             PopupKind.PartyList => Picker(),
             PopupKind.Buyer => Buyer(),
+            PopupKind.Delivery => Delivery(),
             PopupKind.BatchList => Vm.LotTitle is { } lotTitle
                 ? List(lotTitle, Ui.Grid(Vm.PopupItems, ("No.", "No", 40, null), ("MRP", "Mrp", 0, null), ("Rate", "Rate", 90, null), ("Stock", "Stock", 80, null), ("Mfg", "Mfg", 80, null)), 460)
                 : List("Select batch — earliest expiry first",
@@ -475,6 +482,21 @@ public sealed class BillingScreen : Screen
         stateLine.Children.Add(stateName);
         panel.Children.Add(Ui.Form(("Name", _buyerName), ("Address", _buyerAddress), ("State code", stateLine)));
         panel.Children.Add(Ui.Text("Enter = next box   End or Ctrl+W = save the bill   F2 = save as a new customer   Esc = back to payment", 13, true));
+        return panel;
+    }
+    /// <summary>Home delivery, where the shop has it on: where this bill goes. The boxes are the
+    /// bill's own, moved in here as the buyer's are.</summary>
+    UIElement Delivery()
+    {
+        var panel = new StackPanel();
+        panel.Children.Add(Ui.Text("HOME DELIVERY", 16, true, Ui.Header));
+        var note = Ui.Text("Where this bill is delivered. Leave the boxes blank for a counter sale.", 13);
+        note.TextWrapping = TextWrapping.Wrap; note.MaxWidth = 520;
+        panel.Children.Add(note);
+        foreach (var tb in new[] { _deliveryAddress, _deliveryPhone, _deliveryNotes })
+            if (tb.Parent is Panel old) old.Children.Remove(tb);
+        panel.Children.Add(Ui.Form(("Address", _deliveryAddress), ("Phone", _deliveryPhone), ("Notes", _deliveryNotes)));
+        panel.Children.Add(Ui.Text("Enter = next box   End or Ctrl+W = save the bill   Esc = back to payment", 13, true));
         return panel;
     }
     UIElement Payment()

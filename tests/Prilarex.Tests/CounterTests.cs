@@ -118,6 +118,30 @@ public class CounterTests(ShopServer server) : IClassFixture<ShopServer>
     }
 
     [Fact]
+    public async Task A_counters_first_bill_saved_before_any_autosave_leaves_a_clear_screen()
+    {
+        var (counter, owner) = await server.CounterAsync("Counter 4");
+        var shell = new ShellViewModel(counter);
+        await shell.SignedInAsync(owner);
+        // The bill screen as NewBilling builds it, but saved before any autosave: its pause never ends.
+        var b = counter.Billing();
+        var bill = new BillingViewModel(new BillingServices
+        {
+            Sales = b.Sales, Catalog = b.Catalog, Drafts = b.Drafts, Queries = b.Queries, Receipts = b.Receipts,
+            Setup = b.Setup, Index = b.Index, Printer = b.Printer, Drawer = b.Drawer, Scale = b.Scale, Clock = b.Clock,
+            Dbs = b.Dbs, AutosaveDelay = ct => Task.Delay(Timeout.Infinite, ct),
+        }, owner, shell.Store!, shell.Policy, shell.Profile);
+        // Date and customer as they stand, a line, and paid in cash (S: save, no print).
+        await bill.KeyAsync(new KeyInput(K.Enter)); await bill.KeyAsync(new KeyInput(K.Enter));
+        bill.ItemText = "tata"; await bill.KeyAsync(new KeyInput(K.Enter));
+        bill.QtyText = "2"; await bill.KeyAsync(new KeyInput(K.Enter));
+        await bill.KeyAsync(KeyInput.CtrlOf('w')); await bill.KeyAsync(new KeyInput(K.Enter));
+        await bill.KeyAsync(KeyInput.Of('s'));
+
+        Assert.Equal((56m, 0, Severity.Ok), (bill.LastResult?.Total, bill.Lines.Count, bill.StatusSeverity));
+    }
+
+    [Fact]
     public async Task A_call_the_server_refuses_comes_back_as_the_services_own_error()
     {
         var (counter, owner) = await server.CounterAsync("Counter 3");

@@ -263,11 +263,19 @@ public class DocumentTests
     [Fact]
     public async Task A_home_delivery_order_goes_out_is_delivered_and_then_refuses_another_status()
     {
-        var (app, s, item, _) = await StockedAsync();
+        var (app, s, _, _) = await StockedAsync();
         var policy = await app.Queries.PolicyAsync();
         policy.EnableDelivery = true;
         await app.Setup.SavePolicyAsync(s, policy);
-        await Goods.SaleAsync(app, s, item, 1m, 100m, delivery: new DeliveryRequest("4 Shivaji Nagar", "9822033333", ""));
+        // The bill's payment step asks where it goes; Ctrl+W, Enter on the cash, then the boxes.
+        var bill = await SaleBillTests.BillAsync(app, s);
+        await SaleBillTests.CashBillAsync(bill);
+        await SaleBillTests.TypeLineAsync(bill, "tata", "1");
+        await bill.KeyAsync(KeyInput.CtrlOf('w')); await bill.KeyAsync(Enter);
+        Assert.Equal((PopupKind.Delivery, BillField.DeliveryAddress), (bill.Popup, bill.Focus));
+        bill.DeliveryAddress = "4 Shivaji Nagar"; bill.DeliveryPhone = "9822033333";
+        await bill.KeyAsync(End); await bill.KeyAsync(KeyInput.Of('s'));
+        Assert.NotNull(bill.LastResult);
         var vm = new DeliveriesViewModel(app, s);
         await vm.LoadAsync();
         var order = Assert.Single(vm.Orders);
@@ -304,6 +312,22 @@ public class DocumentTests
         var purchases = new BillListViewModel(app, null!, s) { ModifyOnly = true, Purchases = true };
         await purchases.StartAsync();
         Assert.Equal("AT-101", Assert.Single(purchases.Bills).RefNo);
+    }
+
+    [Fact]
+    public async Task The_list_of_all_entries_selects_the_bill_whose_number_is_typed()
+    {
+        var (app, s) = await Shops.NewAsync();
+        var item = await Goods.ItemAsync(app, s, "Tata Salt 1kg", 28m, 30m);
+        await app.Inventory.PostNewItemStockAsync(s, Guid.NewGuid().ToString("N"), item, 10m);
+        var sale = await Goods.SaleAsync(app, s, item, 1m, 100m);
+        var vm = new BillListViewModel(app, null!, s);   // as BillListScreen builds the all-entries list
+        await vm.StartAsync();
+
+        vm.Search = sale.DocNo;
+        Assert.Equal(BillListStep.Open, await vm.KeyAsync(Enter));
+        Assert.Equal(2, vm.Bills.Count);   // the opening stock entry's number holds the sale's
+        Assert.Equal(sale.DocumentId, vm.Selected?.Id);
     }
 
     [Fact]

@@ -313,12 +313,12 @@ internal static class Goods
 
     /// <summary>A sale bill posted through the sales service, as the billing view model posts it.</summary>
     public static Task<PostResult> SaleAsync(AppServices app, Session s, Guid item, decimal qty, decimal cash,
-        Guid? party = null, DeliveryRequest? delivery = null) =>
+        Guid? party = null) =>
         app.Sales.PostSaleAsync(s, new SaleRequest
         {
             IdempotencyKey = Guid.NewGuid().ToString("N"), PartyId = party,
             Lines = [new SaleLineRequest { ProductId = item, Unit = "PCS", Qty = qty }],
             Tenders = [new TenderRequest(TenderMode.Cash, cash)],
-            Delivery = delivery, Narration = "",
+            Narration = "",
         });
 }

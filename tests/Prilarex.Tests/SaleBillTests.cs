@@ -37,7 +37,7 @@ public class SaleBillTests
     }
 
     /// <summary>The bill screen for whoever signed in, as ShellViewModel.NewBilling builds it.</summary>
-    private static async Task<BillingViewModel> BillAsync(AppServices app, Session who)
+    internal static async Task<BillingViewModel> BillAsync(AppServices app, Session who)
     {
         var shell = new ShellViewModel(app);
         await shell.SignedInAsync(who);
@@ -53,7 +53,7 @@ public class SaleBillTests
     private static Task<bool> Key(BillingViewModel bill, K key) => bill.KeyAsync(new KeyInput(key));
 
     /// <summary>Date and customer taken as they stand (Enter, Enter): a cash bill, on the item box.</summary>
-    private static async Task CashBillAsync(BillingViewModel bill)
+    internal static async Task CashBillAsync(BillingViewModel bill)
     {
         await Key(bill, K.Enter);
         await Key(bill, K.Enter);
@@ -61,7 +61,7 @@ public class SaleBillTests
     }
 
     /// <summary>An item typed by name, its quantity typed, the line taken.</summary>
-    private static async Task TypeLineAsync(BillingViewModel bill, string name, string qty)
+    internal static async Task TypeLineAsync(BillingViewModel bill, string name, string qty)
     {
         bill.ItemText = name;
         await Key(bill, K.Enter);
@@ -362,7 +362,10 @@ public class SaleBillTests
         Assert.Equal("80.00", change.PayCash);
         await Key(change, K.Enter);
         Assert.StartsWith("Bill changed: was ₹120.00, now ₹80.00.", change.Prompt?.Message);
+        string? went = null;
+        change.Navigate += n => went = n;
         await change.KeyAsync(KeyInput.Of('s'));
+        Assert.Equal("modified", went);   // the screen closes as on Esc
 
         // A GST shop's bill is not rewritten: the changed bill stands in its place, linked to it.
         var changed = await app.Sales.FindAsync(change.LastResult!.DocumentId);
