@@ -48,12 +48,13 @@ public sealed class AboutScreen : Screen
         body.Children.Add(_qr);
         Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
 
-        // The code is drawn afresh for each link, and goes with it.
+        // The code is drawn afresh for each link, and goes with it: five pixels a module, the
+        // matrix's four quiet-zone modules dropped, as the border's white stands for them.
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName == nameof(AboutWhatsAppViewModel.QrLink))
             {
-                _qr.Child = vm.QrLink is { } link ? Qr(link) : null;
+                _qr.Child = vm.QrLink is { } link ? Hardware.WindowsReceiptPrinter.QrImage(link, 5, margin: 4) : null;
                 _qr.Visibility = _qr.Child is null ? Visibility.Collapsed : Visibility.Visible;
             }
         };
@@ -83,27 +84,5 @@ public sealed class AboutScreen : Screen
         t.TextWrapping = TextWrapping.Wrap;
         t.Margin = new Thickness(2, 4, 2, 4);
         return t;
-    }
-
-    /// <summary>The link's code drawn as squares (QRCoder, as the receipts draw theirs), five pixels a module.</summary>
-    private static System.Windows.Controls.Image Qr(string link)
-    {
-        var matrix = new QRCoder.QRCodeGenerator().CreateQrCode(link, QRCoder.QRCodeGenerator.ECCLevel.M).ModuleMatrix;
-        const double module = 5;
-        var geometry = new GeometryGroup();
-        for (int r = 0; r < matrix.Count; r++)
-            for (int c = 0; c < matrix.Count; c++)
-                if (matrix[r][c])
-                    geometry.Children.Add(new RectangleGeometry(new Rect(c * module, r * module, module, module)));
-        var image = new System.Windows.Controls.Image
-        {
-            // The drawing spans the dark modules only: the border's white is the quiet zone.
-            Source = new DrawingImage(new GeometryDrawing(Brushes.Black, null, geometry)),
-            Width = geometry.Bounds.Width, Height = geometry.Bounds.Height,
-            Stretch = Stretch.Fill, SnapsToDevicePixels = true,
-        };
-        // Aliased edges keep the squares crisp, with no grey seams between modules.
-        RenderOptions.SetEdgeMode(image, EdgeMode.Aliased);
-        return image;
     }
 }

@@ -263,18 +263,13 @@ public sealed class WindowsReceiptPrinter : IReceiptPrinter
         return doc;
     }
 
-    /// <summary>The code's matrix drawn as real squares, with part of the quiet zone trimmed, and the caption beside it.</summary>
-    public static BlockUIContainer QrBlock(string link, string caption, FontFamily font, double fontSize, double widthMm = 66)
+    /// <summary>The code's matrix drawn as real squares of <paramref name="module"/> each, with <paramref name="margin"/> of the
+    /// matrix's quiet-zone modules dropped on each side.</summary>
+    public static System.Windows.Controls.Image QrImage(string link, double module, int margin)
     {
         var matrix = new QRCoder.QRCodeGenerator().CreateQrCode(link, QRCoder.QRCodeGenerator.ECCLevel.M)
             .ModuleMatrix;
-        // Two of the matrix's quiet-zone modules are dropped on each side.
-        const int margin = 2;
-        // The matrix has its quiet zone on every side; dropping two modules each side leaves the
-        // code nearer the caption.
         int size = matrix.Count - 2 * margin;
-        // Modules are 0.8mm, 0.6mm on paper narrower than 55mm.
-        double module = Mm(widthMm < 55 ? 0.6 : 0.8);
         var geometry = new GeometryGroup();
         for (int r = 0; r < size; r++)
             for (int c = 0; c < size; c++)
@@ -288,10 +283,21 @@ public sealed class WindowsReceiptPrinter : IReceiptPrinter
             Height = size * module,
             Stretch = Stretch.Fill,
             SnapsToDevicePixels = true,
-            VerticalAlignment = VerticalAlignment.Top,
         };
         // Aliased edges keep the squares' boundaries crisp, with no grey seams between modules.
         RenderOptions.SetEdgeMode(image, EdgeMode.Aliased);
+        return image;
+    }
+
+    /// <summary>The code's matrix drawn as real squares, with part of the quiet zone trimmed, and the caption beside it.</summary>
+    public static BlockUIContainer QrBlock(string link, string caption, FontFamily font, double fontSize, double widthMm = 66)
+    {
+        // Modules are 0.8mm, 0.6mm on paper narrower than 55mm.
+        double module = Mm(widthMm < 55 ? 0.6 : 0.8);
+        // The matrix has its quiet zone on every side; dropping two modules each side leaves the
+        // code nearer the caption.
+        var image = QrImage(link, module, margin: 2);
+        image.VerticalAlignment = VerticalAlignment.Top;
         var text = new TextBlock
         {
             FontFamily = font,
