@@ -162,8 +162,7 @@ public sealed class SyncWorker(
             // Waits at most 60 seconds, and less when a network event releases the semaphore.
             // Several releases during one cycle make the next few waits return at once, so the
             // loop can run back to back briefly.
-            await Task.WhenAny(Task.Delay(TimeSpan.FromSeconds(60), ct),
-                _wake.WaitAsync(ct));
+            await _wake.WaitAsync(TimeSpan.FromSeconds(60), ct);
         }
     }
 
