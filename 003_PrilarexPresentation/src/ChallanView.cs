@@ -439,6 +439,13 @@ public sealed partial class ChallanViewModel : ObservableObject
             Status = "Type the rate, then Enter.";
             return;
         }
+        if (AboveLotMrp(r, LineFactor()) is { } over)
+        {
+            Focus = ChallanField.Rate;
+            fresh = true;
+            Status = over;
+            return;
+        }
         var disc = 0m;
         // A blank discount means 0. Anything typed must parse to a value from 0 to 100.
         if (DiscText.Trim() != "" && (!TryNumber(DiscText, out disc) || disc < 0 || disc > 100))
