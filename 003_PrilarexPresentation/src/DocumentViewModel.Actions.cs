@@ -92,12 +92,14 @@ public sealed partial class DocumentViewModel
             if (Doc is null) return [];
             // Next always comes first, even when Actions is empty.
             var bar = new List<DocAction> { DocAction.Next };
-            foreach (var a in Actions)
+            var acts = Actions;
+            foreach (var a in acts)
             {
                 // Detail is slotted in just before Cancel, or before the first action when Cancel
                 // is missing, so Detail always sits beside the bill's actions. For Modify, Print,
                 // Cancel, Exit the bar is Next, Modify, Print, Detail, Cancel, Exit, Previous.
-                if ((a is DocAction.Cancel or DocAction.Detail) && !bar.Contains(DocAction.Detail))
+                if ((a is DocAction.Cancel or DocAction.Detail || !acts.Contains(DocAction.Cancel))
+                    && !bar.Contains(DocAction.Detail))
                     bar.Add(DocAction.Detail);
                 bar.Add(a);
             }
