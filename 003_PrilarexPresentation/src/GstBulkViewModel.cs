@@ -144,7 +144,7 @@ public sealed partial class GstBulkViewModel : ObservableObject
         }
 
         // Only a dot is read as the decimal point. A comma is never taken as one.
-        if (!decimal.TryParse(t, NumberStyles.Number, CultureInfo.InvariantCulture, out var value))
+        if (!decimal.TryParse(t, NumberStyles.Number & ~NumberStyles.AllowThousands, CultureInfo.InvariantCulture, out var value))
         {
             return false;
         }
