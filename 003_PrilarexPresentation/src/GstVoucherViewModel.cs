@@ -259,7 +259,9 @@ public sealed partial class GstVoucherViewModel(AppServices app, Session session
             Cgst = Sgst = Igst = Cess = CgstCredit = SgstCredit = IgstCredit = CessCredit = Input = Challan = Narration = PeriodText = "";
             // Reloaded after the boxes are cleared; under composition the period is now empty, so
             // the dues ask for a quarter again.
-            await LoadDuesAsync();  // what is owed against what was paid
+            try { await LoadDuesAsync(); }  // what is owed against what was paid
+            catch (Exception e) when (e is IOException or SqliteException or DbUpdateException or PrilarexException)
+            { DuesText = e.Message; }
             Status = $"Saved {result.DocNo} · {What} for {(composition ? AccountsService.GstPeriodWords(period, true) : period.ToString("MM-yyyy", CultureInfo.InvariantCulture))} · {words}"
                 + (result.WasDuplicate ? " (already saved earlier — not saved twice)" : "");
             return result;
