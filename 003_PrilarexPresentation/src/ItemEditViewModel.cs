@@ -721,6 +721,8 @@ public sealed partial class ItemEditViewModel : ObservableObject
             // stops applying.
             _loadedName = Name; _loadedHsn = Hsn;
             Id = productId;
+            // Marked pending at once, so a failure below still leaves the opening stock for the next Save.
+            if (isNew && Num.D(StockNow) > 0) _stockPendingFor = productId;
             MrpChangeNote = mrpNote ?? "";
             var product = await app.Catalog.GetProductAsync(productId);
             // The new version is taken so the next save passes its ExpectedVersion check instead
