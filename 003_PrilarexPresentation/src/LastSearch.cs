@@ -8,6 +8,7 @@ public sealed class LastSearch
 {
     private int _asked;
     private Task _answer = Task.CompletedTask;
+    private readonly object _keep = new();
 
     /// <summary>Returns the answer's task.</summary>
     public Task Ask(Func<Func<bool>, Task> answer)
@@ -18,8 +19,11 @@ public sealed class LastSearch
         Task t = answer(() => mine == Volatile.Read(ref _asked));
 
         // Keep the task only if no later Ask came in while it ran.
-        if (mine == Volatile.Read(ref _asked))
-            Volatile.Write(ref _answer, t);
+        lock (_keep)
+        {
+            if (mine == Volatile.Read(ref _asked))
+                Volatile.Write(ref _answer, t);
+        }
         // The task is returned even when it was superseded, so the caller can still await it.
         return t;
     }
