@@ -118,6 +118,7 @@ public sealed partial class LoginViewModel : ObservableObject
         // A refusal belongs to the previous company's list, so it no longer ties a message to a
         // username.
         _refusedFor = null;
+        var asked = ++_usersAsked;
         Users.Clear();
         if (chosen is null)
             return;
@@ -128,7 +129,11 @@ public sealed partial class LoginViewModel : ObservableObject
         else
             try
             {
-                foreach (var active in await aua.Server.GetAsync<List<string>>($"api/companies/{chosen.Id}/users"))
+                var listed = await aua.Server.GetAsync<List<string>>($"api/companies/{chosen.Id}/users");
+                // A later company choice owns the list by now, so this answer is dropped.
+                if (asked != _usersAsked)
+                    return;
+                foreach (var active in listed)
                     Users.Add(active);
                 // Any earlier message is cleared only once the list arrives, so a failure stays
                 // visible until a later success.
@@ -189,6 +194,9 @@ public sealed partial class LoginViewModel : ObservableObject
     /// username; once the name on the screen is somebody else's, the message is cleared.
     /// </summary>
     private string? _refusedFor;
+
+    /// <summary>Counts the company choices; only the latest one's answer fills the list.</summary>
+    private int _usersAsked;
 
     // Everything on the screen that depends on the username -- which secret to ask for -- is
     // re-read when the username changes.
