@@ -30,7 +30,7 @@ public sealed class ProductIndex
     public DateTime LoadedAt { get; private set; }
 
     /// <summary>Builds the index if it has not been; returns at once when it has.</summary>
-    public Task EnsureLoadedAsync() => LoadedAt != default ? Task.CompletedTask : _loading ??= LoadAsync();
+    public Task EnsureLoadedAsync() => LoadedAt != default ? Task.CompletedTask : _loading is { IsFaulted: false, IsCanceled: false } ? _loading : _loading = LoadAsync();
 
     /// <summary>Loads the catalog's products and the codes that point at them.</summary>
     public async Task LoadAsync()
