@@ -522,8 +522,7 @@ namespace Prilarex.Presentation
                         Status = "Type the date as dd-mm-yyyy (or blank for today).";
                         return true;
                     }
-                    // Dates after today are refused here and again never; Commit itself only
-                    // re-parses the date.
+                    // Dates after today are refused here and again in Commit.
                     if (date > Today)
                     {
                         Status = "The date cannot be after today.";
@@ -617,6 +616,12 @@ namespace Prilarex.Presentation
             {
                 Focus = EntryFocus.Date;
                 Status = "Type the date as dd-mm-yyyy (or blank for today).";
+                return false;
+            }
+            if (date > Today)
+            {
+                Focus = EntryFocus.Date;
+                Status = "The date cannot be after today.";
                 return false;
             }
             // Num.D is used here rather than Num.TryD, so its result for unreadable text decides
@@ -718,6 +723,12 @@ namespace Prilarex.Presentation
             }
             if (RowIndex < 0 || RowIndex >= Rows.Count)
                 return true;
+            // A row already taken out goes back first, so its boxes and its place are not overwritten.
+            if (editAt is not null)
+            {
+                Status = "Finish this row first (Enter after Remark), then F3 to change another.";
+                return true;
+            }
             var row = Rows[RowIndex];
             editAt = RowIndex;
             // The row leaves the grid while it is being changed, so totals and Due leave it out
