@@ -40,6 +40,7 @@ public sealed class Gstr3bScreen : Screen
         // boxes rather than stopping on the scroller.
         var notes = new ScrollViewer { Content = GstReturnUi.Notes(vm), MaxHeight = 150, VerticalScrollBarVisibility = ScrollBarVisibility.Auto, Focusable = false };
         DockPanel.SetDock(notes, Dock.Bottom); dock.Children.Add(notes);
+        DockPanel.SetDock(totals, Dock.Bottom); dock.Children.Add(totals);
         dock.Children.Add(grid);
         Content = dock;
 
