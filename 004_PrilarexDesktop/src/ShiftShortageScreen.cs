@@ -82,11 +82,17 @@ public sealed class ShiftShortageScreen : Screen
             }
             return false;
         };
+        var loaded = false;
         Loaded += async (_, _) =>
         {
-            // Unlike the single entry screen, this load runs on every Loaded, with no guard and no
-            // catch.
-            await vm.LoadAsync();
+            // Loaded fires again each time the screen is shown, so the data loads only once; a load
+            // that failed is tried again on the next showing.
+            if (!loaded)
+            {
+                loaded = true;
+                try { await vm.LoadAsync(); }
+                catch (Exception ex) when (ex is PrilarexException or IOException) { loaded = false; vm.Status = ex.Message; }
+            }
             counted.Focus();
         };
     }
