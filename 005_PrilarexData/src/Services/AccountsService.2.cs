@@ -75,7 +75,7 @@ public partial class AccountsService : ServiceBase
             Id = Guid.CreateVersion7(), StoreId = s.StoreId, Type = DocType.Opening, Series = effective,
             Fy = fy, Number = number, DocNo = docNo, BusinessDate = date, PostedAt = scope.Now,
             UserId = s.UserId, PartyName = name, RefNo = accountCode, Narration = "Opening account balance",
-            IdempotencyKey = idempotencyKey, Version = 1
+            Total = debitBalance, IdempotencyKey = idempotencyKey, Version = 1
         };
         scope.Journal(doc, "Opening balance", [(accountCode, null, debitBalance, 0m), ("3100", null, 0m, debitBalance)]);
         db.Documents.Add(doc);
