@@ -190,7 +190,7 @@ public partial class AccountsService : ServiceBase
         PostResult? existing = await SalesService.ExistingAsync(db, r.IdempotencyKey);
         if (existing != null) return existing;
         if (r.Amount <= 0) throw new PrilarexException("Enter an amount more than zero.", "Amount");
-        if (r.Mode is TenderMode.Credit or TenderMode.Cheque) throw new PrilarexException("Choose cash, UPI, card, bank or cheque.");
+        if (r.Mode is TenderMode.Credit) throw new PrilarexException("Choose cash, UPI, card, bank or cheque.");
         await using PostingScope scope = await PostingScope.BeginAsync(db, s, Clock);
 
         Store store = await StoreAsync(db, s.StoreId);
