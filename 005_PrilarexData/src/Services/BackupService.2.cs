@@ -375,7 +375,7 @@ public sealed class BackupService(DbFactory dbs, IClock clock, string backupDir)
         // Files are ordered by creation time, not by the stamp in their name. keep = 0 deletes
         // every backup that is not protected by the filter.
         var all = new DirectoryInfo(BackupDir).GetFiles("prilarex-*.db")
-            .Where(f => !f.Name.Contains("pre-restore") && !f.Name.Contains("pre-upgrade") && f.Name != needed)
+            .Where(f => !f.Name.Contains(Sanitize("pre-restore")) && !f.Name.Contains(Sanitize("pre-upgrade")) && f.Name != needed)
             .OrderByDescending(f => f.CreationTimeUtc)
             .Skip(keep);
         foreach (var f in all) { f.Delete(); File.Delete(f.FullName + ".json"); }
