@@ -322,7 +322,7 @@ public partial class CatalogService : ServiceBase
         if (keepUnsent)
         {
             if (e.Units.Count == 0 ||
-                e.Units.Any(u => !p.Units.Any(x => string.Equals(x.Unit, u.Item1, StringComparison.OrdinalIgnoreCase))))
+                e.Units.Any(u => !p.Units.Any(x => string.Equals(x.Unit, u.Item1.Trim(), StringComparison.OrdinalIgnoreCase))))
             {
                 throw new PrilarexException(
                     ItemPacks.OlderForm(p.Name, p.Units), "Pack");
@@ -338,6 +338,9 @@ public partial class CatalogService : ServiceBase
 
         bool HasPack(string unit) =>
             e.Units.Any(u => string.Equals(u.Item1.Trim(), unit, StringComparison.OrdinalIgnoreCase));
+
+        // An older form's barcodes on a pack it still sends are kept as they are.
+        bool KeptPack(Barcode b) => b.Unit != null && (keepUnsent || (e.PackBarcodes == null && HasPack(b.Unit)));
 
         string? UnitOf(string code) =>
             packs.Where(x => x.Item1 == code).Select(x => (string?)x.Item2).FirstOrDefault();
@@ -373,7 +376,7 @@ public partial class CatalogService : ServiceBase
         // Under keepUnsent, pack barcodes that were not sent are kept rather than treated as
         // removed.
         List<Barcode> removed = p.Barcodes
-            .Where(b => !codes.Contains(b.Code) && !(keepUnsent && b.Unit != null))
+            .Where(b => !codes.Contains(b.Code) && !KeptPack(b))
             .ToList();
         List<string> added = codes.Where(c => !p.Barcodes.Any(b => b.Code == c)).ToList();
         await ScanCodes.CheckAsync(ctx, p.Id, changed ? sku : null, added);
@@ -381,7 +384,7 @@ public partial class CatalogService : ServiceBase
         // UnitOf is null, so a code that was moved off a pack goes back to being plain.
         List<Barcode> repacked = p.Barcodes
             .Except(removed)
-            .Where(b => !keepUnsent && b.Unit != UnitOf(b.Code))
+            .Where(b => !KeptPack(b) && b.Unit != UnitOf(b.Code))
             .ToList();
         // Audit lines for barcodes, discount, price and rate levels are written only for existing
         // items; product.create records a new one.
@@ -412,7 +415,7 @@ public partial class CatalogService : ServiceBase
         // The other selling sizes: rebuilt from the form (their ids carry over, so nothing
         // else pointing at one is lost).
         foreach (ProductUnit gone in p.Units
-            .Where(x => !keepUnsent && !e.Units.Any(u => string.Equals(u.Item1, x.Unit, StringComparison.OrdinalIgnoreCase)))
+            .Where(x => !keepUnsent && !e.Units.Any(u => string.Equals(u.Item1.Trim(), x.Unit, StringComparison.OrdinalIgnoreCase)))
             .ToList())
         {
             ctx.ProductUnits.Remove(gone);
@@ -427,10 +430,10 @@ public partial class CatalogService : ServiceBase
                 throw new PrilarexException($"Pack {unit}: pieces per pack must be more than zero.");
             }
             ProductUnit? existing = p.Units.FirstOrDefault(
-                x => string.Equals(x.Unit, unit, StringComparison.OrdinalIgnoreCase));
+                x => string.Equals(x.Unit, unit.Trim(), StringComparison.OrdinalIgnoreCase));
             if (existing == null)
             {
-                ItemParts.AddPack(ctx, p.Id, unit.ToUpperInvariant(), factor, price);
+                ItemParts.AddPack(ctx, p.Id, unit.Trim().ToUpperInvariant(), factor, price);
             }
             else
             {
