@@ -43,12 +43,12 @@ public partial class GstRegisterService : ServiceBase
         // which cannot run in the database.
         var parties = await db.Parties.AsNoTracking()
             .Where(p => p.Active && (kind == null || p.Kind == kind)).ToListAsync();
-        // A party with no GST number or state code falls back to the store's, then to the shop
+        // A party with no state code falls back to the store's, then to the shop
         // state. The problem filter runs after the rows are built because the problem is read from
         // each row.
         return parties.OrderBy(p => p.Kind).ThenBy(p => p.Name, StringComparer.OrdinalIgnoreCase)
             .Select(p => new PartyGstRow(p,
-                Gstr3bService.CleanGstin(p.GstinN) ?? Gstr3bService.CleanGstin(store.Gstin),
+                Gstr3bService.CleanGstin(p.GstinN),
                 Gstr3bService.StateCodeValue(p.CodeN) ?? Gstr3bService.StateCodeValue(store.CodeN) ?? shop))
             .Where(r => !problemsOnly || r.Problem != null).ToList();
     }
