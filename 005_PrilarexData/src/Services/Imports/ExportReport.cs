@@ -88,9 +88,11 @@ public sealed class ExportReport
         foreach (var row in _rows)
         {
             var (line, problem) = Map(row.Number, row.Values);
-            // A row with a problem skips Classify and goes straight to the problem case.
-            switch (problem is null
-                    ? Spec.Classify(Spec.Prepare(line))
+            // A row with a problem goes straight to the problem case unless it classifies as the
+            // footer, whose printed word in a typed column is expected.
+            var kind = Spec.Classify(Spec.Prepare(line));
+            switch (problem is null || kind == "footer"
+                    ? kind
                     : "line")
             {
                 case "footer":
