@@ -224,7 +224,8 @@ public class InventoryService : ServiceBase
         // Retry detection before authorisation: a client retrying after a timeout may no
         // longer be who the authorisation below expects, and must not redo a posted stocking
         // (or see an error instead of the original result) on that account alone.
-        if (await SalesService.ExistingAsync(db, idempotencyKey) is { } existing) return existing;
+        if (await SalesService.ExistingAsync(db, idempotencyKey) is { } existing)
+            return CostRule.Sees(s) ? existing : existing with { Total = 0m };
         if (newItem)
             await CountApprovalAsync(s, approval, UserRole.Manager);
         await using var scope = await PostingScope.BeginAsync(db, s, Clock);
@@ -384,7 +385,8 @@ public class InventoryService : ServiceBase
         scope.Emit("Document", doc.Id, doc.Version, "document.posted",
             await Snapshots.DocumentAsync(db, doc));
         await scope.CommitAsync();
-        return new PostResult(doc.Id, doc.DocNo, doc.CostTotal, 0, false);
+        return new PostResult(doc.Id, doc.DocNo,
+            CostRule.Sees(s) ? doc.CostTotal : 0m, 0, false);
     }
 
     /// <summary>
