@@ -95,9 +95,9 @@ public partial class PurchaseService : ServiceBase
 
         // This second pass runs for every store. It only fills buyerFoundBy when the first pass
         // left it at None, and it stops at the first usable hit.
-        foreach (var (_, rule, link) in IdentityRules)
+        foreach (var (value, rule, link) in IdentityRules)
         {
-            var found = await FindByIdentityAsync(db, connectsOnly: false, link, rule, "");
+            var found = await FindByIdentityAsync(db, connectsOnly: false, value, rule, link);
             // One whose link failed is named in its own line's message, not the bill's, so it
             // cannot be offered as the bill's one peer.
             if (found == null || found.FoundBy == BuyerFound.BuyerLinkFailed) continue;
