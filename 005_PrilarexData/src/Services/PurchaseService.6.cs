@@ -224,7 +224,9 @@ public partial class PurchaseService : ServiceBase
                 decimal stamped = x.Mrp ?? p.Mrp;
                 // A batch is found by product, number and MRP together. The same batch number at a
                 // new MRP becomes a separate batch.
-                batch = await db.Batches.FirstOrDefaultAsync(b => b.ProductId == p.Id
+                batch = db.Batches.Local.FirstOrDefault(b => b.ProductId == p.Id
+                            && b.BatchNo == x.BatchNo && b.Mrp == stamped)
+                        ?? await db.Batches.FirstOrDefaultAsync(b => b.ProductId == p.Id
                             && b.BatchNo == x.BatchNo && b.Mrp == stamped);
                 if (batch is null)
                 {
