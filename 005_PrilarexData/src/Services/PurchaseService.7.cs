@@ -112,15 +112,17 @@ public partial class PurchaseService(PrilarexDb db, ISyncPublisher? sync, Docume
         // the same transaction, so the document and its sync records commit together.
         var syncBatch = Guid.NewGuid();
         var syncAt = clock.UtcNow();
-        var syncSeq = await sync.NextSequenceAsync(s.Login, syncBatch, ct);
-        var syncHeads = await sync.HeadsAsync(ct);
+        var syncSeq = sync == null ? default : await sync.NextSequenceAsync(s.Login, syncBatch, ct);
+        var syncHeads = sync == null ? default : await sync.HeadsAsync(ct);
         await db.SaveChangesAsync(ct);
-        syncSeq = await sync.FinishBatchAsync(s.Login, syncBatch, syncSeq, syncAt, syncHeads, ct);
+        if (sync != null)
+            syncSeq = await sync.FinishBatchAsync(s.Login, syncBatch, syncSeq, syncAt, syncHeads, ct);
         await tx.CommitAsync(ct);
         // A drain is requested only with auto-sync on and fewer than 100 batches for this login.
-        if (policy.AutoSync && await sync.BatchCountAsync(s.Login, ct) < 100)
+        if (sync != null && policy.AutoSync && await sync.BatchCountAsync(s.Login, ct) < 100)
             sync.RequestDrain();
-        syncSeq = await sync.WakeHubForSubmissionAsync(s.Login, syncBatch, syncSeq, ct);
+        if (sync != null)
+            syncSeq = await sync.WakeHubForSubmissionAsync(s.Login, syncBatch, syncSeq, ct);
         // The returned range spans the sequence before and after finishing the batch.
         return PostResult.Ok(doc.Id, total, 0m, 0m, null, "Purchases", null, null, r.UnitsDueCode, r.UnitsDue,
             r.UnitsDue, r.UnitsDueDate, s.Login, batchId: syncBatch, fromSeq: syncSeq - 1, toSeq: syncSeq);
@@ -181,10 +183,11 @@ public partial class PurchaseService(PrilarexDb db, ISyncPublisher? sync, Docume
 
         var syncBatch = Guid.NewGuid();
         var syncAt = clock.UtcNow();
-        var syncSeq = await sync.NextSequenceAsync(s.Login, syncBatch, ct);
-        var syncHeads = await sync.HeadsAsync(ct);
+        var syncSeq = sync == null ? default : await sync.NextSequenceAsync(s.Login, syncBatch, ct);
+        var syncHeads = sync == null ? default : await sync.HeadsAsync(ct);
         await db.SaveChangesAsync(ct);
-        syncSeq = await sync.FinishBatchAsync(s.Login, syncBatch, syncSeq, syncAt, syncHeads, ct);
+        if (sync != null)
+            syncSeq = await sync.FinishBatchAsync(s.Login, syncBatch, syncSeq, syncAt, syncHeads, ct);
         await tx.CommitAsync(ct);
         return PostResult.Ok(doc.Id, 0, 0, 0, null, "PURR", null, null, batchId: syncBatch, fromSeq: syncSeq - 1, toSeq: syncSeq);
     }
