@@ -92,17 +92,16 @@ public partial class PurchaseService : ServiceBase
         doc.BillDiscount = doc.Lines.Sum(l => l.BillDiscount);
         doc.CostTotal = doc.Lines.Sum(l => l.CostAmount);
 
-        var intraState = bill.Supply == Core.SupplyType.IntraState;
         var tax = doc.Cgst + doc.Sgst + doc.Igst + doc.Cess;
         doc.RoundOff = totals.RoundOff;
         doc.Total = totals.Total;
 
         // Stock is credited at cost plus that variance.
         var cost = doc.CostTotal + stockVariance;
-        // Tax goes back to the tax account only for intra-state bills. Otherwise it stays in the
-        // goods line. For example, with total 1180, cost 800 and tax 180, goodsIn is 200
-        // intra-state and 380 inter-state.
-        var taxControl = intraState ? tax : 0m;
+        // Tax goes back to the tax account wherever the bill claimed it as input (a regular GST
+        // bill, intra- or inter-state); otherwise it sits in the cost. For example, with total
+        // 1180, cost 800 and tax 180, goodsIn is 200.
+        var taxControl = bill.Regime == TaxRegime.Regular ? tax : 0m;
         // Goods is the balancing figure, so the three credits always add up to the supplier debit.
         var goodsIn = doc.Total - cost - taxControl;
         Scope.Journal(doc, $"Purchase return {docNo} against {bill.DocNo}",
