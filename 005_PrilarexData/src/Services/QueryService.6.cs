@@ -83,7 +83,8 @@ public partial class QueryService(IDbContextFactory<PrilarexDb> factory) : IQuer
             .Where(l => l.ProductId == productId)
             .Join(db.Documents.Where(d => d.PartyId == partyId
                                           && d.Type == DocumentKind.Sales
-                                          && d.Status == DocumentStatus.Posted),
+                                          && d.Status == DocumentStatus.Posted
+                                          && !d.Return),
                   l => l.DocumentId, d => d.Id,
                   (l, d) => new { d.BusinessDate, d.DocNo, d.PostedAt,
                                   l.UnitPrice, l.Qty })
@@ -110,6 +111,7 @@ public partial class QueryService(IDbContextFactory<PrilarexDb> factory) : IQuer
         await using var db = factory.Create();
         var doc = await db.Documents.AsNoTracking()
             .Where(d => d.Type == DocumentKind.Sales
+                        && !d.Return
                         && d.Code != null && d.Code.StartsWith(name))
             .OrderByDescending(d => d.BusinessDate)
             .ThenByDescending(d => d.PostedAt)
