@@ -92,7 +92,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         if (next is null) return null;
         // The earliest posted return against the original bill, if any; with none the result
         // carries an empty id and an empty number.
-        var returned=await db.Documents.AsNoTracking().Where(d=>d.Type==DocType.SaleReturn && d.OriginalDocId==bill.Id).OrderBy(d=>d.PostedAt).FirstOrDefaultAsync();
+        var returned=await db.Documents.AsNoTracking().Where(d=>d.Type==DocType.SaleReturn && d.OriginalDocId==bill.Id && d.Status==DocStatus.Posted).OrderBy(d=>d.PostedAt).FirstOrDefaultAsync();
         return new(next.Id,next.DocNo,returned?.Id??Guid.Empty,returned?.DocNo??"");
     }
 
@@ -300,9 +300,9 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         else if(first.OriginalDocId is not null) header=await db.Documents.AsNoTracking().FirstOrDefaultAsync(d=>d.Id==first.OriginalDocId);
         header??=first;
 
-        // Versions are matched on type, series and year only, so this list covers the whole series
-        // for that year ordered by revision, not just one bill number.
-        var versions=await SeriesOf(db,header).OrderBy(d=>d.Revision).Include(d=>d.Lines).Include(d=>d.Tenders).ToListAsync();
+        // Versions are matched on type, series, year and number, so this list holds every revision
+        // of this one bill, ordered by revision.
+        var versions=await VersionsOf(db,header).OrderBy(d=>d.Revision).Include(d=>d.Lines).Include(d=>d.Tenders).ToListAsync();
         // The whole document audit log is read and then filtered in memory by SameBill; its order
         // by time is kept.
         var log=await db.Audit.AsNoTracking().Where(e=>e.EntityType=="Document").OrderBy(e=>e.At).ToListAsync();
