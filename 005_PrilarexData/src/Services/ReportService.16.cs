@@ -81,7 +81,7 @@ public partial class ReportService
 
         // Filtering after totals per row keeps lot order, but report totals reflect only kept
         // rows.
-        if (oldOnly) rows = rows.Where(r => r.Mrp > 0m).ToList();
+        if (oldOnly) rows = rows.Where(r => r.Mrp != r.ItemMrp).ToList();
 
         return new StockByMrpReport(today, oldOnly, rows, rows.Sum(r => r.Value), rows.Sum(r => r.MrpValue));
     }
