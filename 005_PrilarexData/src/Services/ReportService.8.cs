@@ -113,7 +113,7 @@ public partial class ReportService
             .Build();
 
         var sql = new TableFromQuery()
-            .Select(new { Account_Id = "Account_Id", Debit = $"SUM(Debit_base)", Credit = $"SUM(Credit_base)" })
+            .Select(new { Account_Id = "Account_Id", Debit = $"SUM(Debit)", Credit = $"SUM(Credit)" })
             .From(new PgQueryBuilder[] { new PgNamedQueryBuilder(sales, "sal"), new PgNamedQueryBuilder(salesReturns, "ret") }, out var y3)
             .Group(new []{new {y3.Account_Id}}, y3)
             .Build();
