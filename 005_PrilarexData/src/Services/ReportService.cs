@@ -162,7 +162,7 @@ public partial class ReportService(DbFactory dbs)
             object Money(decimal? v) => cancelled && v is decimal ? Tag.Cancelled(v.Value) : (object?)v;
             string Remarks() => Tag.Note(Tag.Remarks(
                 d.Type == DocType.SaleReturn && d.SalesReturn!.Reason is { Length: > 0 } reason ? $"Return reason: {reason}" : null,
-                writtenOff ? $"Write-off: {Inv.Inr(cost)} loss — {d.SalesReturn!.QtyReturned - d.SalesReturn.QtyReused} {d.Items.Where(i => i.Free <= 0).OrderByDescending(i => i.Qty).Select(i => i.Name).FirstOrDefault() ?? "item"}{(d.SalesReturn.QtyReturned - d.SalesReturn.QtyReused == 1 ? "" : "s")} discarded; shown in COGS." : null));
+                writtenOff ? $"Write-off: {Inv.Inr(d.CostTotal - cost)} loss — {d.SalesReturn!.QtyReturned - d.SalesReturn.QtyReused} {d.Items.Where(i => i.Free <= 0).OrderByDescending(i => i.Qty).Select(i => i.Name).FirstOrDefault() ?? "item"}{(d.SalesReturn.QtyReturned - d.SalesReturn.QtyReused == 1 ? "" : "s")} discarded; shown in COGS." : null));
             t.Rows.Add(new ReportRow(new object[]
             {
                 d.BusinessDate, d.DocNo, d.PartyName, d.PartyGstin, Money(d.Taxable), Money(split), Money(d.Igst), Money(d.Total),
@@ -200,7 +200,7 @@ public partial class ReportService(DbFactory dbs)
         t.Totals = new object[]
         {
             "Total", null, null, null, Sum(t, 4), Sum(t, 5), Sum(t, 6), Sum(t, 7),
-            showCost ? Zero(Sum(t, 8)) : null, showCost ? Zero(Rounding.Money(Sum(t, 7) - Sum(t, 8))) : null, null, null,
+            showCost ? Zero(Sum(t, 8)) : null, showCost ? Zero(Rounding.Money(Sum(t, 4) - Sum(t, 8))) : null, null, null,
         };
         t.MetricBasis = Tag.NonZero(null);
         if (t.Totals[8] is not null || t.Totals[9] is not null)
