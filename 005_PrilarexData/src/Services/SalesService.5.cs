@@ -37,7 +37,7 @@ public partial class SalesService : ServiceBase
         using var db = NewDb();
         var cutoff = days == null ? now() : now().AddDays(-days.Value);
         var q = db.Documents.Where(d => d.StoreId == storeId
-            && d.Type == DocType.Sale && d.SaleKind == SaleKind.Challan && d.BusinessDate >= cutoff);
+            && d.Type == DocType.Sale && d.SaleKind == SaleKind.Challan && (days == null || d.BusinessDate >= cutoff));
         var pid = partyId;
         if (pid != null) q = q.Where(d => d.PartyId == pid);
         // Sorting before Take means the limit keeps the oldest challans.
