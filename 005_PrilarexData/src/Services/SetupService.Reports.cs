@@ -10,6 +10,7 @@ public partial class SetupService
     public virtual async Task<ReportTable> LoginHistoryAsync(
         Session s, DateOnly from, DateOnly to, string user)
     {
+        RequireRole(s, UserRole.Owner, "Login history");
         await using var db = Dbs.Create();
         var zone = await ShopTime.ZoneNameAsync(db);
 
@@ -50,7 +51,7 @@ public partial class SetupService
         foreach (var r in rows.Take(LogbookCap))
         {
             table.Rows.Add(new ReportRow([
-                DateOnly.FromDateTime(r.At),
+                DateOnly.FromDateTime(ShopTime.Local(r.At, zone)),
                 ShopTime.Local(r.At, zone).ToString("HH:mm"),
                 r.UserId is { } id ? users.GetValueOrDefault(id, "?") : "unknown",
                 r.Action == "signin"        ? "signed in"
