@@ -16,9 +16,9 @@ public static class SettingsStore
     public static async Task<StorePolicy> LoadPolicyAsync(PrilarexDb db)
     {
         var raw = await db.Settings.AsNoTracking().FirstOrDefaultAsync(x => x.Key == PolicyKey);
-        // A missing row or a JSON null gives a default policy, which then goes through every
-        // upgrade step.
-        var policy = raw is null ? new StorePolicy() : (JsonSerializer.Deserialize<StorePolicy>(raw.Value, Json.Options) ?? new StorePolicy());
+        // A missing row or a JSON null gives a new-shop policy, which is already at the current
+        // version and skips the upgrade steps.
+        var policy = raw is null ? NewShop() : (JsonSerializer.Deserialize<StorePolicy>(raw.Value, Json.Options) ?? NewShop());
         // Bring policies saved by older versions up to the current version.
         if (policy.PolicyVersion < 1)
             policy.AllowNegativeStock = true;
