@@ -185,13 +185,13 @@ public static class OnlineReplay
     // child waits for its parent.
     private static async Task LedgersAsync(PrilarexDb db, IncrementTables t, CancellationToken ct)
     {
-        if (t.Groups is { Count: > 0 })
+        if (t.Groups is { Count: > 0 } || t.Ledgers is { Count: > 0 })
         {
             List<AccountGroup> have = await db.AccountGroups.ToListAsync(ct);
             Dictionary<Guid, Guid> ids = new();
             // Every local id maps to itself, so a parent already on this device resolves directly.
             foreach (AccountGroup e in have) ids[e.Id] = e.Id;
-            foreach (IncrementGroup g in t.Groups.Where(e => e.IsSystem))
+            foreach (IncrementGroup g in (t.Groups ?? []).Where(e => e.IsSystem))
             {
                 AccountGroup row = have.FirstOrDefault(e => e.Code == g.Code);
                 // System groups are matched by Code, because their local Guid can differ from the
@@ -199,7 +199,7 @@ public static class OnlineReplay
                 if (row is not null) ids[g.Id] = row.Id;
             }
             List<IncrementGroup> pending =
-                [.. t.Groups.Where(e => !e.IsSystem)];
+                [.. (t.Groups ?? []).Where(e => !e.IsSystem)];
             int pass = 0;
             // Each pass settles groups whose parent is already mapped. The cap of 16 passes stops
             // a missing parent or a cycle from looping forever, and such groups are left out.
