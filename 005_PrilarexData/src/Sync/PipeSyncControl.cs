@@ -191,7 +191,8 @@ public sealed class PipeSyncControl : ISyncControl
             // longer disposes them.
             return new Paused(pipe, writer);
         }
-        catch (PrilarexException) { if (pipe is not null) await pipe.DisposeAsync(); return null; }
+        catch (Exception e) when (e is PrilarexException or IOException or OperationCanceledException or JsonException)
+        { if (pipe is not null) await pipe.DisposeAsync(); return null; }
     }
 
     /// <summary>
@@ -275,7 +276,8 @@ public sealed class PipeSyncControl : ISyncControl
         await using var pipe = await ConnectAsync(TimeSpan.FromSeconds(3));
         var writer = new StreamWriter(pipe) { AutoFlush = true };
         var reader = new StreamReader(pipe);
-        await writer.WriteLineAsync(JsonSerializer.Serialize(r, Json.Options));
+        try { await writer.WriteLineAsync(JsonSerializer.Serialize(r, Json.Options)); }
+        catch (IOException) { throw new PrilarexException("The Melrotro Prilarex Sync service closed the connection. Try again."); }
         using var cts = new CancellationTokenSource(timeout);
         try
         {
