@@ -161,7 +161,9 @@ public sealed partial class SyncClient
         // Only https addresses, or a localhost address, are accepted, so the device key and
         // licence are never sent in plain text to a remote host.
         if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-            && !baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase))
+            && !(baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase)
+                && Uri.TryCreate(baseUrl, UriKind.Absolute, out Uri? loopback)
+                && loopback.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase)))
             throw new PrilarexException("The online address must start with https://");
         // Only a shop just restored on this computer takes its licence back.
         PrilarexDb db = Dbs.Create();
