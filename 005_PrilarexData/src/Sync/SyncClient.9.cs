@@ -53,11 +53,12 @@ public sealed partial class SyncClient
             // Bound the request's byte size as well as the row count.
             const long maxRequestBytes = 512L * 1024;
             long bytes = 0;
-            // Stops at the first row that would overflow, so the batch stays a gap-free run of
-            // Seq. Each row is charged its payload length plus 256 for its envelope. With
+            // Stops at the first row after the first that would overflow, so the batch stays a
+            // gap-free run of Seq and never empty. Each row is charged its payload length plus
+            // 256 for its envelope. With
             // 100,000-character payloads, five rows total 501,280 and fit under 524,288; a sixth
             // would make 601,536, so five are sent.
-            batch = batch.TakeWhile(o => (bytes += o.PayloadJson.Length + 256) <= maxRequestBytes).ToList();
+            batch = batch.TakeWhile((o, i) => (bytes += o.PayloadJson.Length + 256) <= maxRequestBytes || i == 0).ToList();
 
             var req = new SyncBatchRequest(1, batch[0].StoreId, batch[0].InstallationId, batch[0].Epoch,
                 batch.Select(o => new SyncEvent(o.Seq, o.EventId, o.EntityType, o.EntityId, o.EntityVersion, o.EventType, o.CreatedAt,
