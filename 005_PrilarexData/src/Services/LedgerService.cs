@@ -321,7 +321,7 @@ public class LedgerService : ServiceBase
                 Id = Guid.CreateVersion7(), StoreId = s.StoreId, Type = DocType.Opening, Series = series,
                 Fy = fy, Number = number, DocNo = docNo, BusinessDate = date, PostedAt = scope.Now,
                 UserId = s.UserId, PartyName = acc.Name, RefNo = acc.Code, Narration = "Opening account balance",
-                IdempotencyKey = e.IdempotencyKey, Version = 1
+                Total = opening, IdempotencyKey = e.IdempotencyKey, Version = 1
             };
             // The scope read the chart before this ledger existed.
             scope.Know(acc.Code, acc.Id);
