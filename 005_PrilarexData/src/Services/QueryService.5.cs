@@ -27,7 +27,7 @@ public partial class QueryService
         // The earliest return note against this bill is only looked up when a replacement exists;
         // it is excluded from the return list below.
         Document? note = replacement == null ? null : await dbe.Documents.AsNoTracking()
-            .Where(d => d.Type == DocType.SaleReturn && d.OriginalDocId == bill.Id)
+            .Where(d => d.Type == DocType.SaleReturn && d.OriginalDocId == bill.Id && d.Status == DocStatus.Posted)
             .OrderBy(d => d.PostedAt)
             .FirstOrDefaultAsync();
         string replacing = "";
