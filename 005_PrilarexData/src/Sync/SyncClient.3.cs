@@ -21,7 +21,9 @@ public sealed partial class SyncClient
         if (!s.IsAtLeast(UserRole.Owner))
             throw new PrilarexException("Only the owner can connect this shop to Melrotro.");
         if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-            && !baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase))
+            && !(baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase)
+                && Uri.TryCreate(baseUrl, UriKind.Absolute, out Uri? loopback)
+                && loopback.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase)))
             throw new PrilarexException("The online address must start with https://");
 
         await using var db = _dbFactory.Create();
@@ -122,7 +124,9 @@ public sealed partial class SyncClient
         if (!s.IsAtLeast(UserRole.Owner))
             throw new PrilarexException("Only the owner can connect this shop to Melrotro.");
         if (!baseUrl.StartsWith("https://", StringComparison.OrdinalIgnoreCase)
-            && !baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase))
+            && !(baseUrl.StartsWith("http://localhost", StringComparison.OrdinalIgnoreCase)
+                && Uri.TryCreate(baseUrl, UriKind.Absolute, out Uri? loopback)
+                && loopback.Host.Equals("localhost", StringComparison.OrdinalIgnoreCase)))
             throw new PrilarexException("The online address must start with https://");
 
         await using var db = _dbFactory.Create();
