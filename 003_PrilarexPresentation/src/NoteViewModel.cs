@@ -233,7 +233,9 @@ public sealed partial class NoteViewModel: ObservableObject
             key = Guid.NewGuid().ToString("N");
             // Re-read after posting so the status shows the balance the note produced; a null here
             // only drops the balance from the message.
-            var p = await app.Queries.PartyAsync(Party.Id);
+            Party? p = null;
+            try { p = await app.Queries.PartyAsync(Party.Id); }
+            catch (Exception e) when (e is IOException or DbUpdateException or SqliteException) { }
             Amount = "";
             Reference = "";
             Narration = "";
