@@ -815,8 +815,9 @@ namespace Prilarex.Presentation
                 Rows.Clear();
                 Bills.Clear();
                 // The book balance is read again, now including these rows, before Status shows
-                // the new figure.
-                await LoadPositionAsync();
+                // the new figure; a failed read leaves the figure as it was, as the rows are saved.
+                try { await LoadPositionAsync(); }
+                catch (Exception ex) when (ex is System.IO.IOException or Microsoft.Data.Sqlite.SqliteException or Microsoft.EntityFrameworkCore.DbUpdateException) { }
                 Focus = EntryFocus.Party;
                 Status = $"Saved {saved.Count} {(saved.Count == 1 ? "entry" : "entries")}: "
                     + $"{string.Join(", ", saved.Select(x => x.DocNo))} · {AccountName} now {CurrentText}"
