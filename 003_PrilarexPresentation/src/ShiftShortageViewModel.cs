@@ -96,8 +96,9 @@ public sealed partial class ShiftShortageViewModel : ObservableObject
             Counted = "";
             Remark = "";
             // Reloads so the status shows the cash book after the booking, which should now equal
-            // the count.
-            await LoadBookAsync();
+            // the count; a failed read leaves the figure as it was, as the shift is booked.
+            try { await LoadBookAsync(); }
+            catch (Exception x) when (x is IOException or SqliteException or DbUpdateException) { }
             Status = $"Saved {done.DocNo}: {outcome} booked to Cash short / excess. Cash book now {BookText}.";
             return done;
         }
