@@ -57,6 +57,29 @@ public class DocumentTests
     }
 
     [Fact]
+    public async Task A_debit_note_on_a_bill_from_another_state_takes_its_IGST_back_off_the_input_credit()
+    {
+        var (app, s) = await Shops.NewAsync();
+        await app.Catalog.SavePartyAsync(s, new PartyEdit(null, PartyKind.Supplier, "Mysore Agencies", "9845012345", StateCode: "29"));
+        await Goods.ItemAsync(app, s, "Tata Salt 1kg", 28m, 30m);
+        var buy = await PurchaseTests.ScreenAsync(app, s);
+        await PurchaseTests.HeaderAsync(buy, "Myso", "MA-7");
+        await PurchaseTests.LineAsync(buy, "Tata", "10", "20");
+        await buy.KeyAsync(End); await buy.KeyAsync(KeyInput.Of('Y'));
+        var vm = new PurchaseReturnViewModel(app.Purchases, app.Catalog, app.Queries, app.Index, s);
+        await vm.LoadBillAsync(buy.Result!.DocumentId);
+        await vm.KeyAsync(Space);                  // the whole bill goes back
+        await vm.KeyAsync(Enter);
+        vm.Reason = "damaged"; await vm.KeyAsync(Enter);
+
+        Assert.Equal(210m, vm.Result?.Total);      // 10 × ₹20 + 5 % IGST
+        // The ₹10 IGST the bill claimed as input credit is taken back with the goods.
+        var tb = await ReportTests.ReadAsync(app, s, "tb");
+        var input = tb.Rows.SingleOrDefault(r => Equals(r.Cells[1], "GST input credit"));
+        Assert.Equal(0m, input is null ? 0m : (input.Cells[2] as decimal? ?? 0m) - (input.Cells[3] as decimal? ?? 0m));
+    }
+
+    [Fact]
     public async Task A_debit_note_counts_what_went_back_before_and_refuses_more_than_is_left()
     {
         var (app, s, _, bought) = await StockedAsync();
@@ -162,7 +185,13 @@ public class DocumentTests
     [Fact]
     public async Task A_sale_challan_needs_a_party_and_an_item_before_it_saves()
     {
-        var (app, s, _, _) = await StockedAsync();
+        var (app, s, item, _) = await StockedAsync();
+        // The item's MRP goes up to ₹32; the 10 in hand stay apart as a lot at ₹30.
+        await app.Catalog.SaveProductAsync(s, new ProductEdit
+        {
+            Id = item, Name = "Tata Salt 1kg", SalePrice = 28m, Mrp = 32m, TaxRate = 5m, Hsn = "2501",
+        });
+        await app.Index.LoadAsync();
         var vm = new ChallanViewModel(app, s, false, await app.Queries.PolicyAsync());
         await vm.LoadAsync();
         await vm.KeyAsync(Enter);
@@ -178,6 +207,15 @@ public class DocumentTests
         Assert.Equal(ChallanViewModel.NoParty, vm.Status);
         Assert.Equal(ChallanField.Party, vm.Focus);
         Assert.Null(vm.Result);
+
+        // A rate above the lot's ₹30 MRP (though below the item's new ₹32), reached by clicking past the
+        // rate's own Enter, is refused when the line is added.
+        vm.ClickedInto(ChallanField.Item);
+        vm.ItemText = "Tata"; await vm.KeyAsync(Enter);
+        vm.ClickedInto(ChallanField.Rate); vm.RateText = "31";
+        vm.ClickedInto(ChallanField.Disc); await vm.KeyAsync(Enter);
+        Assert.Equal((MrpLots.RateAboveMrp(30m), ChallanField.Rate), (vm.Status, vm.Focus));
+        Assert.Single(vm.Lines);
     }
 
     [Fact]
@@ -364,6 +402,7 @@ public class DocumentTests
         Assert.StartsWith("Cancelled. Reversal entry ", vm.Status);
         Assert.Equal(DocStatus.Cancelled, vm.Doc.Status);
         Assert.Equal([DocAction.Print, DocAction.Exit], vm.Actions);
+        Assert.Equal([DocAction.Next, DocAction.Detail, DocAction.Print, DocAction.Exit, DocAction.Previous], vm.Bar);
         Assert.False(await vm.OpenCancelAsync());
         Assert.Equal($"{sale.DocNo} is already cancelled.", vm.Status);
         Assert.Equal(10m, await OnHandAsync(app, item));

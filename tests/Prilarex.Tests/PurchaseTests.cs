@@ -13,9 +13,10 @@ public class PurchaseTests
     /// <summary>The purchase screen's view model, set up as the screen's constructor and Loaded do.</summary>
     internal static async Task<PurchaseViewModel> ScreenAsync(AppServices app, Session s, Guid? modify = null)
     {
-        var vm = new PurchaseViewModel(app.Purchases, app.Catalog, app.Index, s, app.Clock, false, app.Drafts,
+        var policy = await app.Queries.PolicyAsync();
+        var vm = new PurchaseViewModel(app.Purchases, app.Catalog, app.Index, s, app.Clock, policy.EnableBatches, app.Drafts,
             app.Queries, app.TimeZone, app.Accounts);
-        vm.TwoDiscounts = (await app.Queries.PolicyAsync()).PurchaseTwoDiscounts;
+        vm.TwoDiscounts = policy.PurchaseTwoDiscounts;
         var store = (await app.Setup.ContextAsync()).Store;
         vm.SaleRateIncludesGst = store.PriceMode == PriceMode.TaxInclusive; vm.StoreStateCode = store.StateCode;
         if (modify is { } id) await vm.LoadForModifyAsync(id);
@@ -68,6 +69,40 @@ public class PurchaseTests
         var product = await app.Catalog.GetProductAsync(salt);
         Assert.Equal(20m, product!.LastPurchaseCost);
         Assert.Equal(10m, app.Index.Get(salt)!.OnHand);
+    }
+
+    [Fact]
+    public async Task Two_lines_of_one_new_batch_on_a_purchase_bill_save_into_that_one_batch()
+    {
+        var (app, s) = await Shops.NewAsync();
+        var policy = await app.Queries.PolicyAsync();
+        policy.EnableBatches = true;
+        await app.Setup.SavePolicyAsync(s, policy);
+        await Goods.SupplierAsync(app, s, "Agarwal Traders");
+        var syrup = await app.Catalog.SaveProductAsync(s, new ProductEdit
+        {
+            Name = "Benadryl Syrup 100ml", SalePrice = 110m, Mrp = 120m, TaxRate = 5m, Hsn = "3004", TrackBatches = true,
+        });
+        await app.Index.LoadAsync();
+        var vm = await ScreenAsync(app, s);
+        await HeaderAsync(vm, "Agar", "AT-101");
+
+        // The same batch came in two cartons, keyed as two lines; the first is not saved yet when the second is.
+        foreach (var qty in new[] { "10", "5" })
+        {
+            vm.ItemText = "Bena"; await vm.KeyAsync(Enter);
+            Assert.Equal(PurchaseField.Batch, vm.Focus);
+            vm.CellText = "b101"; await vm.KeyAsync(Enter);
+            await vm.KeyAsync(Enter); await vm.KeyAsync(Enter);      // expiry, maker's date: none
+            vm.CellText = qty; await vm.KeyAsync(Enter);
+            await vm.KeyAsync(Enter);                                // free: none
+            vm.CellText = "80"; await vm.KeyAsync(End);
+        }
+        await vm.KeyAsync(End); await vm.KeyAsync(KeyInput.Of('Y'));
+
+        Assert.True(vm.Result is { Total: 1260m }, vm.Status);     // 15 × ₹80 + 5 % GST
+        var batch = Assert.Single(await app.Catalog.BatchesAsync(syrup));
+        Assert.Equal(("B101", 15m), (batch.BatchNo, batch.OnHand));
     }
 
     [Fact]
