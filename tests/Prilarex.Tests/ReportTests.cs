@@ -109,6 +109,8 @@ public class ReportTests
         var t = await ReadAsync(app, owner, "stock");
         Assert.Equal((48m, 3840m), ((decimal)Cell(t, "Basmati Rice 1kg", "In stock")!, (decimal)Cell(t, "Basmati Rice 1kg", "Stock value")!));
         Assert.Equal(5550m, t.Totals![8]);
+        // All the stock is at its item's MRP now, so the old-MRP list has nothing on it.
+        Assert.Empty((await ReadAsync(app, owner, "oldmrp")).Rows);
     }
 
     [Fact]
@@ -380,11 +382,22 @@ public class ReportTests
         Assert.Contains(lines, l => l.Contains(",2,") && l.Contains("328"));
     }
 
+    /// <summary>A clock stopped at 00:15 in the shop, 18:45 UTC the day before.</summary>
+    private sealed class QuarterPastMidnight : IClock
+    {
+        public DateTime UtcNow { get; } = DateTime.UtcNow.Date.AddHours(18.75);
+    }
+
     [Fact]
     public async Task F7_on_a_user_in_the_users_page_opens_the_login_history_of_that_user_only()
     {
-        var (app, owner) = await Shops.NewAsync();
+        // Signed in at 00:15 in the shop, when the UTC day is still the day before.
+        var app = new AppServices(Shops.NewFolder(), new QuarterPastMidnight());
+        await app.StartAsync();
+        await app.Setup.InitialiseAsync(Shops.Request());
+        var owner = await app.Setup.SignInAsync(Shops.Owner, Shops.Secret);
         await app.Setup.AddUserAsync(owner, "Asha", "asha", "4827", UserRole.Cashier);
+        var cashier = await app.Setup.SignInAsync("asha", "4827");
         var users = new UsersViewModel(app, owner);
         await users.LoadAsync();
         var route = UsersViewModel.Opens(new KeyInput(K.F7), users.Users.Single(u => u.Username == "asha"))!.Value;
@@ -392,6 +405,14 @@ public class ReportTests
         var shell = new ReportShellViewModel(app, owner);
         await shell.OpenAsync(route.Screen, route.Arg ?? "");
         Assert.Equal("asha", shell.Box!.Fields.Single(f => f.Option.Name == "operator").Value);
+        Assert.True(await shell.EnterAsync());
+        var signin = Assert.Single(Assert.Single(shell.Levels).Table!.Rows);
+        Assert.Equal(((object?)FinancialYear.Today(app.Clock, await app.TimeZoneAsync()), (object?)"00:15", (object?)"asha"),
+            (signin.Cells[0], signin.Cells[1], signin.Cells[2]));
+        // The history is the owner's alone: a cashier who opens it is refused.
+        var refused = new ReportViewModel(app) { Session = cashier };
+        await refused.LoadAsync("logins");
+        Assert.Equal((null, "Login history needs Owner permission. Ask the owner to sign in."), (refused.Table, refused.Status));
     }
 
     [Fact]

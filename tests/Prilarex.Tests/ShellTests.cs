@@ -348,6 +348,9 @@ public class ShellTests
         var next = await SellAsync(again, await again.Setup.SignInAsync(Shops.Owner, Shops.Secret));
         Assert.NotEqual(bill.DocNo, next.DocNo);
         Assert.Contains($"New bills are numbered from {next.DocNo} on", support.Status);
+        // The daily backup prunes the others, as the Worker calls it, but keeps the copy made before the restore.
+        again.Backup.Prune(0);
+        Assert.Equal("pre-restore", Assert.Single(again.Backup.List()).Reason);
     }
 
     [Fact]

@@ -170,11 +170,41 @@ public class VoucherTests
         Assert.Equal("Anil Traders is a customer: type what was received under Receipt.", vm.Status);
 
         vm.PaymentText = ""; vm.ReceiptText = "118"; vm.Remark = "Paid in full";
+        // Tomorrow typed in the Date box and committed without Enter there is refused all the same.
+        vm.DateText = Dates.Show(vm.Today.AddDays(1));
+        Assert.False(vm.Commit());
+        Assert.Equal("The date cannot be after today.", vm.Status);
+
+        vm.DateText = Dates.Show(vm.Today);
         Assert.True(vm.Commit(), vm.Status);
         var saved = await vm.SaveAsync();
         Assert.True(saved is { Count: 1 }, vm.Status);
         Assert.Equal(446m, vm.Current);
         Assert.Empty(await app.Accounts.OutstandingBillsAsync(party));
+    }
+
+    [Fact]
+    public async Task A_single_entry_row_taken_back_to_change_stays_in_the_boxes_while_another_row_is_chosen()
+    {
+        var (app, owner, _, _) = await ShopWithDueAsync();
+        var vm = new SingleEntryViewModel(app, owner);
+        await vm.LoadAsync();
+        foreach (var received in new[] { "18", "100" })
+        {
+            vm.PartyText = "Anil";
+            await vm.FindAsync();
+            vm.ReceiptText = received;
+            Assert.True(vm.Commit(), vm.Status);
+        }
+        // F3 and Enter take the last row into the boxes; the name cleared, Up reaches the grid's other row.
+        await vm.KeyAsync(new KeyInput(K.F3));
+        await vm.KeyAsync(new KeyInput(K.Enter));
+        await vm.KeyAsync(new KeyInput(K.Enter, Mods.Shift));
+        vm.PartyText = "";
+        await vm.KeyAsync(new KeyInput(K.Up));
+        Assert.Equal((EntryFocus.Rows, 0), (vm.Focus, vm.RowIndex));
+        await vm.KeyAsync(new KeyInput(K.Enter));
+        Assert.Equal(("Finish this row first (Enter after Remark), then F3 to change another.", 1, "100"), (vm.Status, vm.Rows.Count, vm.ReceiptText));
     }
 
     [Fact]
