@@ -46,6 +46,24 @@ public class CloudTests(CloudStub cloud) : IClassFixture<CloudStub>
     }
 
     [Fact]
+    public async Task A_bill_bigger_than_one_sync_request_still_goes_up()
+    {
+        var (app, owner, _) = await PairedAsync();
+        var soap = await app.Catalog.SaveProductAsync(owner, new ProductEdit { Name = "Bath Soap", SalePrice = 40m, TaxRate = 18m });
+        // A wholesale bill of 600 lines: its one change to send is more than the 512 KB a request holds.
+        var bill = CashBill(soap);
+        bill = bill with { Lines = [.. Enumerable.Repeat(bill.Lines[0], 600)], Tenders = [new(TenderMode.Cash, 48_000m)] };
+        var posted = await app.Sales.PostSaleAsync(owner, bill);
+
+        var status = await app.Sync.RunOnceAsync();
+        Assert.Equal((SyncState.Ok, 0, 0), (status.State, status.Pending, status.Quarantined));
+        await using var db = app.Dbs.Create();
+        var sent = await db.Outbox.SingleAsync(o => o.EventType == "document.posted" && o.EntityId == posted.DocumentId);
+        Assert.True(sent.PayloadJson.Length > 512 * 1024);
+        Assert.Equal(OutboxStatus.Acked, sent.Status);
+    }
+
+    [Fact]
     public async Task An_unlicensed_shop_sends_no_online_backup_and_has_none_to_restore()
     {
         var (app, _, code) = await PairedAsync();

@@ -226,6 +226,10 @@ public class MastersTests
         await list.RefreshAsync();
         var row = Assert.Single(list.Items);
         Assert.Equal((10000m, "50100012345678"), (row.Opening, row.BankAccountNo));
+        // The list of all entries shows the opening at its amount.
+        var entries = new BillListViewModel(app, null!, owner);
+        await entries.StartAsync();
+        Assert.Equal(10000m, entries.Bills.Single(b => b.PartyName == "HDFC Current A/c").Total);
         Assert.StartsWith("Delete the ledger HDFC Current A/c?", list.DeleteQuestion());
     }
 
@@ -257,6 +261,10 @@ public class MastersTests
         vm.Cash = "2000";
         await vm.CashAsync();
         Assert.StartsWith("Opening cash saved", vm.Status);
+        // The list of all entries shows the opening cash at its amount.
+        var entries = new BillListViewModel(app, null!, owner);
+        await entries.StartAsync();
+        Assert.Equal(2000m, entries.Bills.Single(b => b.PartyName == "Cash in hand").Total);
 
         await app.Index.LoadAsync();
         var lots = new StockLotsViewModel(app.Catalog);
@@ -267,6 +275,22 @@ public class MastersTests
         var tb = await ReportTests.ReadAsync(app, owner, "tb");
         Assert.Equal((2000m, 1175m), ((decimal)tb.Rows.Single(r => Equals(r.Cells[1], "Cash in hand")).Cells[2]!,
             (decimal)tb.Rows.Single(r => Equals(r.Cells[1], "Stock in trade")).Cells[2]!));
+    }
+
+    [Fact]
+    public async Task Customer_dues_from_marg_are_checked_against_the_grand_total_marg_prints_under_the_date()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        // Marg's outstanding list prints its grand total under the Date column; this copy is one bill short of it.
+        var file = Path.Combine(app.Paths.DataDir, "outstanding.csv");
+        File.WriteAllText(file, "Outstanding Report - Sundry Debtors\nParty Name,Bill No,Date,Balance\n"
+            + "Anil Traders,A-101,15-01-2026,1000.00\nMohan Stores,A-102,20-01-2026,500.00\n,,Grand Total,2000.00\n");
+        var vm = new DataImportExportViewModel(app, owner);
+        await vm.LoadAsync();
+        await vm.AddFilesAsync([file]);
+        await vm.CheckAsync();
+        Assert.Equal("Row 5: Marg's own total of Balance is 2000, but the rows above it add up to 1500. A row may be missing from the file: export it again from Marg.",
+            Assert.Single(Assert.Single(vm.Tables).ErrorLines));
     }
 
     [Fact]
@@ -289,6 +313,27 @@ public class MastersTests
         vm.RateChange = "108";
         Assert.False(vm.ApplyRateChange());
         Assert.Equal("Rate ±: type the change as +5 or -5 (rupees), or +10% or -10%, then Enter.", vm.Error);
+    }
+
+    [Fact]
+    public async Task An_item_saved_from_an_older_form_keeps_its_one_pack_and_that_packs_barcode()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        var vm = new ItemEditViewModel(app, owner);
+        await vm.LoadAsync(null);
+        vm.Name = "Parle-G Biscuit 100g"; vm.Rate = "10"; vm.Mrp = "10"; vm.Gst = "18"; vm.Hsn = "1905";
+        vm.PackUnit = "BOX"; vm.PackFactor = "24"; vm.PackBarcodes = "8901234500017";
+        var id = await vm.SaveAsync();
+        Assert.True(id.HasValue, vm.Error);
+
+        // A client built before the forms carried pack barcodes sends none, and the pack name as typed.
+        await app.Catalog.SaveProductAsync(owner, new ProductEdit
+        {
+            Id = id, Name = "Parle-G Biscuit 100g", SalePrice = 12m, Mrp = 12m, TaxRate = 18m, Hsn = "1905", Units = [("BOX ", 24m, null)],
+        });
+        var again = new ItemEditViewModel(app, owner);
+        await again.LoadAsync(id);
+        Assert.Equal(("12", "BOX", "8901234500017"), (again.Rate, again.PackUnit, again.PackBarcodes));
     }
 
     [Fact]
