@@ -522,8 +522,7 @@ namespace Prilarex.Presentation
                         Status = "Type the date as dd-mm-yyyy (or blank for today).";
                         return true;
                     }
-                    // Dates after today are refused here and again never; Commit itself only
-                    // re-parses the date.
+                    // Dates after today are refused here and again in Commit.
                     if (date > Today)
                     {
                         Status = "The date cannot be after today.";
@@ -617,6 +616,12 @@ namespace Prilarex.Presentation
             {
                 Focus = EntryFocus.Date;
                 Status = "Type the date as dd-mm-yyyy (or blank for today).";
+                return false;
+            }
+            if (date > Today)
+            {
+                Focus = EntryFocus.Date;
+                Status = "The date cannot be after today.";
                 return false;
             }
             // Num.D is used here rather than Num.TryD, so its result for unreadable text decides
@@ -718,6 +723,12 @@ namespace Prilarex.Presentation
             }
             if (RowIndex < 0 || RowIndex >= Rows.Count)
                 return true;
+            // A row already taken out goes back first, so its boxes and its place are not overwritten.
+            if (editAt is not null)
+            {
+                Status = "Finish this row first (Enter after Remark), then F3 to change another.";
+                return true;
+            }
             var row = Rows[RowIndex];
             editAt = RowIndex;
             // The row leaves the grid while it is being changed, so totals and Due leave it out
@@ -804,8 +815,9 @@ namespace Prilarex.Presentation
                 Rows.Clear();
                 Bills.Clear();
                 // The book balance is read again, now including these rows, before Status shows
-                // the new figure.
-                await LoadPositionAsync();
+                // the new figure; a failed read leaves the figure as it was, as the rows are saved.
+                try { await LoadPositionAsync(); }
+                catch (Exception ex) when (ex is System.IO.IOException or Microsoft.Data.Sqlite.SqliteException or Microsoft.EntityFrameworkCore.DbUpdateException) { }
                 Focus = EntryFocus.Party;
                 Status = $"Saved {saved.Count} {(saved.Count == 1 ? "entry" : "entries")}: "
                     + $"{string.Join(", ", saved.Select(x => x.DocNo))} · {AccountName} now {CurrentText}"
