@@ -17,7 +17,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
 	public const string BillProfitRefusal =
 		"Bill profit shows what the goods cost, so it opens for a manager or the owner. "
 		+ "Ask one of them, or press Ctrl+U to sign in as one.";
-#if false // Another version: ToReviewAsync counts the "*.review" actions, the list QueryService.2 builds.
+#if false // Another version: ToReviewAsync counts the "*.review" actions, the list QueryService.Settings builds.
 	/// <summary>The actions the owner's review list covers.</summary>
 	public static readonly string[] ReviewActions = ["quick_sale.modify","purchase.modify","document.cancel","document.voucher","cash.cancel","stock.cancel"];
 #endif
@@ -119,7 +119,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
 
 
 
-#if false // Another version: QueryService.9 builds the report itself; VoucherChecks.UncheckedListAsync is nowhere.
+#if false // Another version: QueryService.UncheckedVouchers builds the report itself; VoucherChecks.UncheckedListAsync is nowhere.
     /// <summary>The vouchers not yet ticked, as a report.</summary>
     public virtual async Task<ReportTable> UncheckedVouchersAsync(Session s, DateOnly from, DateOnly to, string? user)
     {
@@ -175,7 +175,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
             .FirstOrDefaultAsync();
     }
 
-#if false // Another version: PartyActivity is the last-bill/last-payment record QueryService.7 builds.
+#if false // Another version: PartyActivity is the last-bill/last-payment record QueryService.Parties builds.
     /// <summary>
     /// What one party has posted, newest first: the head list the ledger
     /// acts on.
@@ -284,7 +284,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         return result;
     }
 
-#if false // Another version: BillHistory is (Rows, Prints), which QueryService.3 builds.
+#if false // Another version: BillHistory is (Rows, Prints), which QueryService.BillHistory builds.
     /// <summary>Everything that changed one bill, oldest first, for the Bill History screen.</summary>
     public virtual async Task<BillHistory> BillHistoryAsync(Guid docId)
     {
@@ -396,7 +396,7 @@ public partial class QueryService(DbFactory dbs, IClock clock)
         return await db.Documents.AsNoTracking().OrderBy(d=>d.BusinessDate).Select(d=>(DateOnly?)d.BusinessDate).FirstOrDefaultAsync();
     }
 
-#if false // Other versions: BillStatusInfo is the full status QueryService.5 builds, and BillProfitInfo the bill with its lines (QueryService.4).
+#if false // Other versions: BillStatusInfo is the full status QueryService.BillStatus builds, and BillProfitInfo the bill with its lines (QueryService.BillProfit).
     /// <summary>Tracking for one bill number, whether a sale's or a return's: the still-live bill once a replacement took the number, or the two together when only a return is left. Posted work only.</summary>
     public virtual async Task<BillStatusInfo?> BillStatusAsync(string typed)
     {

@@ -73,7 +73,7 @@ public partial class ReportService
     public static decimal ProfitPercent(decimal sale, decimal cost) =>
         sale == 0 ? 0 : Math.Round((sale - cost) * 100m / sale, 2);
 
-#if false // Left out of the build: another version of MovesAsync (ReportService.13.cs), the one that fills the Move record; this one reads an InventoryMovement with QtyDelta, Balance and ConvertedDelta that does not exist.
+#if false // Left out of the build: another version of MovesAsync (ReportService.LedgerView.cs), the one that fills the Move record; this one reads an InventoryMovement with QtyDelta, Balance and ConvertedDelta that does not exist.
     /// <summary>Stock movement events at or after <paramref name="from"/> (and before <paramref name="to"/> when given), signed to quantity on hand.</summary>
     /// <remarks>
     /// Burned quantity is excluded: it leaves stock on hand and the ledger separately, and

@@ -95,7 +95,7 @@ public partial class ReportService(DbFactory dbs)
     public static IOrderedQueryable<Document> RegisterOrder(IQueryable<Document> docs) =>
         docs.OrderBy(d => d.BusinessDate).ThenBy(d => d.PostedAt).ThenBy(d => d.Series).ThenBy(d => d.Number);
 
-#if false // Left out of the build: another version of the bill-wise register, RegisterBillsAsync (ReportService.2.cs), written against another data model (Document.Items, SalesReturn, Reversal, CostService, Tag, ReportStyle).
+#if false // Left out of the build: another version of the bill-wise register, RegisterBillsAsync (ReportService.Registers.cs), written against another data model (Document.Items, SalesReturn, Reversal, CostService, Tag, ReportStyle).
     /// <summary>A Sales Book: every bill of the chosen kinds in a period.</summary>
     public virtual async Task<ReportTable> RegisterAsync(DateOnly from, DateOnly to, params DocType[] types)
     {
@@ -260,7 +260,7 @@ public partial class ReportService(DbFactory dbs)
             $"Credit {ReplacedTotal(stay.Count, stay.Sum(d => d.Taxable))}.";
     }
 
-#if false // Left out of the build: another version of BookSalesAsync (ReportService.8.cs): raw SQL on tables this database does not have (Gstn, GstService).
+#if false // Left out of the build: another version of BookSalesAsync (ReportService.BookSales.cs): raw SQL on tables this database does not have (Gstn, GstService).
     private static async Task<List<BookSale>> BookSalesAsync(PrilarexDb db, DateOnly from, DateOnly to)
     {
         // The b2b and b2cs tables are rebuilt for the period first, so the query below reads
@@ -286,7 +286,7 @@ public partial class ReportService(DbFactory dbs)
     }
 #endif
 
-#if false // Left out of the build: another version of ItemPerformanceAsync (ReportService.14.cs), written against Document.Items.
+#if false // Left out of the build: another version of ItemPerformanceAsync (ReportService.ExpiryAndPerformance.cs), written against Document.Items.
     /// <summary>Product performance: qty sold, free units, net sales, cost and gross margin per item, or per
     /// category; returns are taken off.</summary>
     public virtual async Task<ReportTable> ProductPerformanceAsync(DateOnly from, DateOnly to, bool byCategory = false)
@@ -333,7 +333,7 @@ public partial class ReportService(DbFactory dbs)
     }
 #endif
 
-#if false // Left out of the build: another version of StockAsync (ReportService.18.cs), written against another data model (Movements, ExpiryInfo, ReorderService, BatchCosts).
+#if false // Left out of the build: another version of StockAsync (ReportService.StockAndTax.cs), written against another data model (Movements, ExpiryInfo, ReorderService, BatchCosts).
     /// <summary>Stock position: what is on the shelves today, valued at cost — and at selling price alongside.
     /// Qty here is the running balance of the stock movements.
     /// <paramref name="today"/> anchors expiry so the report reads the same a day later;
@@ -402,7 +402,7 @@ public partial class ReportService(DbFactory dbs)
     }
 #endif
 
-#if false // Left out of the build: another version of ExpiringStockAsync (ReportService.14.cs), written against Movements and ExpiryInfo.
+#if false // Left out of the build: another version of ExpiringStockAsync (ReportService.ExpiryAndPerformance.cs), written against Movements and ExpiryInfo.
     /// <summary>Near expiry: stock whose next-to-expire batch falls within the coming window.</summary>
     public virtual async Task<ReportTable> NearExpiryAsync(DateOnly today, int days)
     {
@@ -522,7 +522,7 @@ public partial class ReportService(DbFactory dbs)
         return t;
     }
 
-#if false // Left out of the build: another version of TaxSummaryAsync (ReportService.18.cs), the one Gstr1Service and ExportService read.
+#if false // Left out of the build: another version of TaxSummaryAsync (ReportService.StockAndTax.cs), the one Gstr1Service and ExportService read.
     /// <summary>Tax summary by document series: taxable value and CGST/SGST/IGST, net of returns.</summary>
     public virtual async Task<ReportTable> TaxSummaryAsync(DateOnly from, DateOnly to)
     {
@@ -616,7 +616,7 @@ public partial class ReportService(DbFactory dbs)
         return t;
     }
 
-#if false // Left out of the build: another version of DayBookAsync (ReportService.10.cs); it named the Desktop's BillingScreen.KindLabel.
+#if false // Left out of the build: another version of DayBookAsync (ReportService.DeliveryAndDayBook.cs); it named the Desktop's BillingScreen.KindLabel.
     /// <summary>Day book: every document posted in the range, in time order.</summary>
     public virtual async Task<ReportTable> DayBookAsync(DateOnly from, DateOnly to)
     {
@@ -662,7 +662,7 @@ public partial class ReportService(DbFactory dbs)
     private static string EntryWords(string narration) => narration.StartsWith("Opening ", StringComparison.Ordinal)
             && Acc.All.Any(a => narration == "Opening " + a.Item1) ? "Opening balance" : narration;
 
-#if false // Left out of the build: other versions of LedgerViewAsync (ReportService.13.cs), written against LedgerEntries, which this database does not have.
+#if false // Left out of the build: other versions of LedgerViewAsync (ReportService.LedgerView.cs), written against LedgerEntries, which this database does not have.
     /// <summary>One account's mini-ledger (by account code, or one party's lines in it).</summary>
     public virtual async Task<ReportTable> AccountBookAsync(string accountCode, DateOnly from, DateOnly to, Guid? partyId = null)
     {
@@ -715,7 +715,7 @@ public partial class ReportService(DbFactory dbs)
         AccountBookAsync(p.Kind == PartyKind.Customer ? "1100" : "2000", from, to, p.Id);
 #endif
 
-#if false // Left out of the build: another version of TrialBalanceAsync (ReportService.19.cs), written against LedgerEntries.
+#if false // Left out of the build: another version of TrialBalanceAsync (ReportService.TrialBalance.cs), written against LedgerEntries.
     /// <summary>Trial balance as at a date: debit/credit account totals from the ledger.</summary>
     public virtual async Task<ReportTable> TrialBalanceAsync(DateOnly asOf)
     {
@@ -751,7 +751,7 @@ public partial class ReportService(DbFactory dbs)
     }
 #endif
 
-#if false // Left out of the build: another version of ProfitAndLossAsync (ReportService.15.cs), which reads the journal.
+#if false // Left out of the build: another version of ProfitAndLossAsync (ReportService.Accounts.cs), which reads the journal.
     /// <summary>P&L from posted lines: taxable sales less returns, cost at posted cost, and the gross margin.
     /// Cost is shown to Owner/Manager only; a restricted cashier sees the sale totals alone.</summary>
     public virtual async Task<ReportTable> ProfitAndLossAsync(DateOnly from, DateOnly to)
@@ -795,7 +795,7 @@ public partial class ReportService(DbFactory dbs)
     }
 #endif
 
-#if false // Left out of the build: another version of StockLedgerAsync (ReportService.17.cs), written against Movements.
+#if false // Left out of the build: another version of StockLedgerAsync (ReportService.StockLedger.cs), written against Movements.
     /// <summary>All posted lines for one product, oldest first, with a running quantity balance.</summary>
     public virtual async Task<ReportTable> StockLedgerAsync(Guid productId, DateOnly from, DateOnly to)
     {
@@ -839,7 +839,7 @@ public partial class ReportService(DbFactory dbs)
     }
 #endif
 
-#if false // Left out of the build: another version of the delivery report, Delivery (ReportService.10.cs), written against Deliveries, which this database does not have.
+#if false // Left out of the build: another version of the delivery report, Delivery (ReportService.DeliveryAndDayBook.cs), written against Deliveries, which this database does not have.
     /// <summary>Delivery challans: the goods-outward register — challan number, lines, value, status and the bill
     /// it became. Value is taxable; delivered challans are net of returns of those goods; open and cancelled
     /// challans have issued no goods note, so they are worth nothing.</summary>

@@ -31,7 +31,7 @@ public partial class SalesService : ServiceBase
         return map.GroupBy(x => x.Challan).ToDictionary(g => g.Key, g => g.Select(x => x.DocNo).Order().First());
     }
 
-#if false // Another version of ChallansAsync (SalesService.7), on a Document.SaleKind the entities do not have; called nowhere.
+#if false // Another version of ChallansAsync (SalesService.ChallanList), on a Document.SaleKind the entities do not have; called nowhere.
     public async Task<List<ChallanRow>> UninvoicedChallansAsync(Guid storeId, Guid? partyId, int? days, int limit = 500)
     {
         using var db = NewDb();

@@ -12,7 +12,7 @@ namespace Prilarex.Data.Sync;
 /// </summary>
 public sealed partial class SyncClient
 {
-#if OTHER_VERSION // another version of SyncBatchAsync (.9), on types that exist nowhere (Guard, SyncBatchResult, OutboxStatus.Synced): left out of the build
+#if OTHER_VERSION // another version of SyncBatchAsync (SyncClient.SyncBatch), on types that exist nowhere (Guard, SyncBatchResult, OutboxStatus.Synced): left out of the build
     /// <summary>Drains pending outbox events, oldest first, in batches of at most 1 MB (the first event always goes).</summary>
     private async Task DrainOutboxHttp()
     {

@@ -488,7 +488,7 @@ public sealed partial class BillingViewModel : ObservableObject
     /// </summary>
     private BillClipboard Clipboard => _s.Clipboard ?? (_ownClipboard ??= new BillClipboard());
 
-#if OTHER_VERSION // another version of CopyBillAsync (.8, Ctrl+T, fits CopyBill.cs), on Clipboard.Copy, CopyBillText.CannotCopyThis and LineKind that exist nowhere: left out of the build
+#if OTHER_VERSION // another version of CopyBillAsync (BillingViewModel.CopyBill, Ctrl+T, fits CopyBill.cs), on Clipboard.Copy, CopyBillText.CannotCopyThis and LineKind that exist nowhere: left out of the build
     /// <summary>
     /// Ctrl+C: copies the current line, or the item line above it.
     /// </summary>

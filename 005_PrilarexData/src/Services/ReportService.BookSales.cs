@@ -73,7 +73,7 @@ public partial class ReportService
             .ToList();
     }
 
-#if false // Left out of the build: another version of the register's accounts view, RegisterAsync(kind, from, to) (ReportService.15.cs), built on a query layer this project does not have (TableFromQuery, PgQueryBuilder, bt<,,>, BookSettings, EventLogEntry, ReportTableColumn).
+#if false // Left out of the build: another version of the register's accounts view, RegisterAsync(kind, from, to) (ReportService.Accounts.cs), built on a query layer this project does not have (TableFromQuery, PgQueryBuilder, bt<,,>, BookSettings, EventLogEntry, ReportTableColumn).
     /// <summary>
     /// Builds one row per account opened on or before upto. Accounts with a null opening date never
     /// appear.

@@ -3,7 +3,7 @@ using Prilarex.Core.Sync;
 
 namespace Prilarex.Data.Services;
 
-// Another version of DayCloseSummary, kept out of the build: S/DayCloseSummary.cs is the one
+// Another version of DayCloseSummary, kept out of the build: DayCloseSummary.cs is the one
 // the day-close screen and the home panel read, and the summary below is built in its shape.
 #if false
 public sealed record DayCloseSummary(

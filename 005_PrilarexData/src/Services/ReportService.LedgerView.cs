@@ -67,7 +67,7 @@ public partial class ReportService
             .ToListAsync();
     }
 
-#if false // Left out of the build: another version of ExpiringStockAsync (ReportService.14.cs), written against Batch.CurrentQty and an ExpiryAlertTable that exist nowhere.
+#if false // Left out of the build: another version of ExpiringStockAsync (ReportService.ExpiryAndPerformance.cs), written against Batch.CurrentQty and an ExpiryAlertTable that exist nowhere.
     public async Task<ReportTable> ExpiryAlertAsync(DateOnly today, int days = 60)
     {
         await using var db = Dbs.Create();

@@ -1,5 +1,0 @@
-namespace Prilarex.Data.Services.Exports;
-
-internal sealed partial class TallyExport
-{
-}
