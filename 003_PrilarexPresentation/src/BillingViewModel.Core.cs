@@ -221,7 +221,7 @@ public sealed partial class BillingViewModel : ObservableObject
             Focus = BillField.Item;
         }
         _askQtyNext = false;
-        if (BeyondStock(line) is { } short1) Say(said + " · " + short1, Severity.Warn);
+        if (BeyondStock(line) is { } shortage) Say(said + " · " + shortage, Severity.Warn);
         else Say(said, Severity.Info);
     }
 

@@ -14,7 +14,7 @@ namespace Prilarex.Presentation;
 /// </summary>
 public sealed partial class LoginViewModel : ObservableObject
 {
-    private readonly AppServices aua;
+    private readonly AppServices _app;
 
     /// <summary>
     /// The usernames offered on the sign-in screen -- active accounts only. When the list is empty,
@@ -26,7 +26,7 @@ public sealed partial class LoginViewModel : ObservableObject
     public ObservableCollection<CompanyDto> Companies { get; } = [];
 
     /// <summary>Whether the screen shows a company dropdown: only when there is a server to sign into.</summary>
-    public bool ChooseCompany => aua.IsRemote;
+    public bool ChooseCompany => _app.IsRemote;
 
     [ObservableProperty] private string _username;
     [ObservableProperty] private string _pin;
@@ -38,7 +38,7 @@ public sealed partial class LoginViewModel : ObservableObject
 
     public LoginViewModel(AppServices app)
     {
-        aua = app;
+        _app = app;
         // Strings start empty, not null, because the username is trimmed and compared against ""
         // as soon as it is read.
         _username = "";
@@ -74,27 +74,27 @@ public sealed partial class LoginViewModel : ObservableObject
     {
         try
         {
-            if (aua.IsRemote)
+            if (_app.IsRemote)
             {
                 // The company the terminal was in last time it signed in is preferred.
                 Companies.Clear();
                 // A remote terminal never fills the passphrase table, so its label stays "PIN or
                 // passphrase".
-                foreach (var list in await aua.Server.GetAsync<List<CompanyDto>>("api/companies"))
+                foreach (var list in await _app.Server.GetAsync<List<CompanyDto>>("api/companies"))
                     Companies.Add(list);
 
                 // Falls back to the first company when the remembered one is no longer listed, and
                 // to null when there are none.
-                Company = Companies.FirstOrDefault(list => list.Id == aua.LastCompanyId) ?? Companies.FirstOrDefault();
+                Company = Companies.FirstOrDefault(list => list.Id == _app.LastCompanyId) ?? Companies.FirstOrDefault();
                 return;
             }
 
             // Who needs a passphrase comes from the whole account list at once, not from the filtered
             // one a username question goes against, so the screen can name the secret it is expecting.
-            foreach (var userKnown in await aua.Queries.UsersAsync())
+            foreach (var userKnown in await _app.Queries.UsersAsync())
                 _needsPassphrase[userKnown.Username] = CredentialPolicy.NeedsPassphrase(userKnown.Role);
 
-            foreach (var user in await aua.Queries.ActiveUsernamesAsync())
+            foreach (var user in await _app.Queries.ActiveUsernamesAsync())
                 Users.Add(user);
 
             // The last user listed is offered when nothing has been typed yet.
@@ -129,7 +129,7 @@ public sealed partial class LoginViewModel : ObservableObject
         else
             try
             {
-                var listed = await aua.Server.GetAsync<List<string>>($"api/companies/{chosen.Id}/users");
+                var listed = await _app.Server.GetAsync<List<string>>($"api/companies/{chosen.Id}/users");
                 // A later company choice owns the list by now, so this answer is dropped.
                 if (asked != _usersAsked)
                     return;
@@ -160,8 +160,8 @@ public sealed partial class LoginViewModel : ObservableObject
             Error = "";
             _refusedFor = null;   // retrying is always allowed; the refusal is recorded again if it repeats
             // A local terminal signs in without a company.
-            if (!aua.IsRemote)
-                return await aua.Setup.SignInAsync(Username, Pin);
+            if (!_app.IsRemote)
+                return await _app.Setup.SignInAsync(Username, Pin);
 
             if (Company is null)
             {
@@ -170,7 +170,7 @@ public sealed partial class LoginViewModel : ObservableObject
                 return null;
             }
 
-            return await aua.SignInRemoteAsync(Company, Username, Pin);
+            return await _app.SignInRemoteAsync(Company, Username, Pin);
         }
         catch (PrilarexException error)
         {

@@ -485,7 +485,7 @@ public sealed partial class ReportViewModel(AppServices app) : ObservableObject
                     var until = ReportArgs.Value(Arg, "timeto") ?? "";
                     // A time that does not parse stops the read with a hint, and the null table
                     // leaves the screen on what it showed.
-                    if (!ReportOption.TryTime(text, out var from2) || !ReportOption.TryTime(until, out var to2))
+                    if (!ReportOption.TryTime(text, out var fromTime) || !ReportOption.TryTime(until, out var toTime))
                     {
                         _operatorWords = "Times as hh:mm, 24-hour (for example 14:30), or leave them blank for the whole day.";
                         return null;
@@ -494,7 +494,7 @@ public sealed partial class ReportViewModel(AppServices app) : ObservableObject
                     // Who is signed in now stands above what the dates read.
                     var now = await Services.Setup.SignedInNowAsync(session);
                     var work = await Services.Setup.OperatorLogbookAsync(session,
-                        new LogbookQuery(from, to, who, from2, to2));
+                        new LogbookQuery(from, to, who, fromTime, toTime));
                     var words = work.Basis != "" ? work.Basis
                         : work.Rows.Count > 0 ? $"{work.Rows.Count} entr{(work.Rows.Count == 1 ? "y" : "ies")}." : "Nothing in these dates and times.";
                     var person = who == "" ? "" : $" Operator: {who}.";

@@ -70,7 +70,7 @@ public sealed class CalculatorWindow : Window
         DockPanel.SetDock(mark, Dock.Left);
         barline.Children.Add(mark);
         barline.Children.Add(scaled);
-        var screen2 = new Border
+        var screenBox = new Border
         {
             BorderBrush = Ui.Header, BorderThickness = new Thickness(1),
             Padding = new Thickness(8, 2, 8, 2),
@@ -112,7 +112,7 @@ public sealed class CalculatorWindow : Window
 
         // The panel takes focus on load so keys work at once; it draws no focus outline.
         var root = new StackPanel { Margin = new Thickness(10), Focusable = true, FocusVisualStyle = null };
-        root.Children.Add(screen2);
+        root.Children.Add(screenBox);
         root.Children.Add(tray);
         root.Children.Add(status);
         root.Children.Add(keys);

@@ -393,10 +393,10 @@ public sealed class ReportScreen : Screen
                 var chosen = button;
                 // The leading underscore makes the caption's first letter an access key; only the
                 // first button is passed as the default.
-                var koBtn = Ui.Btn("_" + button.Caption, () => _ = _shell.ChooseAsync(chosen.Key), first is null);
-                koBtn.Tag = button;
-                chooser.Children.Add(koBtn);
-                first ??= koBtn;
+                var choiceButton = Ui.Btn("_" + button.Caption, () => _ = _shell.ChooseAsync(chosen.Key), first is null);
+                choiceButton.Tag = button;
+                chooser.Children.Add(choiceButton);
+                first ??= choiceButton;
             }
             boxPanel.Children.Add(chooser);
             var boxStatus = Ui.Bound("Status", 13, true);     // one place to say why a choice is refused

@@ -31,7 +31,7 @@ public sealed class TouchScreen : Screen
         // "Other" and groups are sorted by name.
         var groups = shell.App.Index.Search("", 5000).GroupBy(p => p.Category == "" ? "Other" : p.Category).OrderBy(g => g.Key).ToList();
         var tiles = new WrapPanel();
-        var tab_panel = new WrapPanel();
+        var tabPanel = new WrapPanel();
 
         void LoadTiles(IEnumerable<IndexedProduct> items)
         {
@@ -49,7 +49,7 @@ public sealed class TouchScreen : Screen
         {
             var b = new Button { Content = g.Key, MinWidth = 110, Height = 50, Margin = new Thickness(3), FontSize = 15 };
             b.Click += (_, _) => LoadTiles(g);
-            tab_panel.Children.Add(b);
+            tabPanel.Children.Add(b);
         }
         // The first category is shown on open; with no products the tile area stays empty.
         if (groups.Count > 0) { LoadTiles(groups[0]); }
@@ -80,8 +80,8 @@ public sealed class TouchScreen : Screen
         (right.Children[^1] as Button)!.Height = 64; (right.Children[^1] as Button)!.FontSize = 22;
 
         var root = new DockPanel();
-        DockPanel.SetDock(tab_panel, Dock.Top);
-        root.Children.Add(tab_panel);
+        DockPanel.SetDock(tabPanel, Dock.Top);
+        root.Children.Add(tabPanel);
         DockPanel.SetDock(right, Dock.Right);
         root.Children.Add(right);
 

@@ -130,14 +130,14 @@ public partial class AccountsService : ServiceBase
             var fy = FinancialYear.For(today, store.FyStartMonth);
             // Payments and refunds number in separate series within each financial year.
             var (n, docNo, series) = await sc.NextNumberAsync(r.Refund ? "GR" : "GP", fy);
-            var word2 = GstPeriodWords(start, compo);
+            var period = GstPeriodWords(start, compo);
             var doc = new Document
             {
                 Id = Guid.CreateVersion7(), StoreId = s.StoreId,
                 Type = r.Refund ? DocType.GstRefund : DocType.GstPayment,
                 Series = series, Fy = fy, Number = n, DocNo = docNo,
                 BusinessDate = today, PostedAt = sc.Now, UserId = s.UserId,
-                PartyName = $"GST {word2}",
+                PartyName = $"GST {period}",
                 RefNo = challan, RefDate = start,
                 Total = tax,
                 IdempotencyKey = r.IdempotencyKey,
@@ -175,7 +175,7 @@ public partial class AccountsService : ServiceBase
                 lines.Add((r.Account, null, 0, tax));
             }
             sc.Journal(doc,
-                $"{(r.Refund ? "GST refund" : "GST payment")} {docNo} for {word2}" +
+                $"{(r.Refund ? "GST refund" : "GST payment")} {docNo} for {period}" +
                 (challan == "" ? "" : $", challan {challan}"),
                 lines);
             db.Documents.Add(doc);
@@ -183,7 +183,7 @@ public partial class AccountsService : ServiceBase
             var names = string.Join(", ",
                 heads.Select(h => $"{GstHeadName(h.Head)} ₹{Inv.Inr(h.Cash + h.Credit)}"));
             sc.Audit(r.Refund ? "voucher.gstrefund" : "voucher.gstpayment", "Document", doc.Id,
-                Plain(docNo, $"GST {word2}: {names}" +
+                Plain(docNo, $"GST {period}: {names}" +
                     (credit > 0 ? $" (input credit ₹{Inv.Inr(credit)})" : ""),
                     tax, AccountName(r.Account), s));
             sc.Emit("Document", doc.Id, doc.Version, "document.posted",

@@ -6,13 +6,13 @@ namespace Prilarex.Data.Services;
 /// confirms a match, and can record an unmatched deposit as a settlement. Confirming needs Manager permission.</summary>
 public class BankReconciliationService
 {
-    private readonly DbFactory cxt;
-    private readonly IClock cxu;
-    public BankReconciliationService(DbFactory dbs, IClock clock) { cxt = dbs; cxu = clock; }
+    private readonly DbFactory _dbs;
+    private readonly IClock _clock;
+    public BankReconciliationService(DbFactory dbs, IClock clock) { _dbs = dbs; _clock = clock; }
 
     public virtual async Task<IReadOnlyList<BankMatch>> SuggestAsync()
     {
-        await using var db = cxt.Create();
+        await using var db = _dbs.Create();
         // SingleAsync throws when no account or more than one account has code 1010, so
         // suggestions need exactly one bank account.
         var bank = await db.Accounts.Where(a => a.Code == "1010").Select(a => a.Id).SingleAsync();
@@ -54,10 +54,10 @@ public class BankReconciliationService
     public virtual async Task ConfirmAsync(Session s, Guid statementLineId, Guid documentId)
     {
         if (!s.IsAtLeast(UserRole.Manager)) throw new PrilarexException("Bank reconciliation needs Manager permission. Ask the manager to sign in.");
-        await using var db = cxt.Create();
+        await using var db = _dbs.Create();
         var l = await db.BankStatementLines.FindAsync(statementLineId) ?? throw new PrilarexException("Statement line not found.");
-        l.MatchedDocumentId = documentId; l.ReconciledAt = cxu.UtcNow;
-        db.AuditLogs.Add(new AuditLog { StoreId = s.StoreId, At = cxu.UtcNow, UserId = s.UserId, Action = "bank.reconcile", EntityType = "BankStatementLine", EntityId = l.Id });
+        l.MatchedDocumentId = documentId; l.ReconciledAt = _clock.UtcNow;
+        db.AuditLogs.Add(new AuditLog { StoreId = s.StoreId, At = _clock.UtcNow, UserId = s.UserId, Action = "bank.reconcile", EntityType = "BankStatementLine", EntityId = l.Id });
         // The line update and its audit entry are saved together in one SaveChanges call.
         await db.SaveChangesAsync();
     }
@@ -66,7 +66,7 @@ public class BankReconciliationService
     // ledger agrees with the statement, then confirm the line as reconciled.
     public virtual async Task<PostResult> RecordSettlementAsync(Session s, AccountsService accounts, Guid statementLineId, string clearingAccount)
     {
-        await using var db = cxt.Create();
+        await using var db = _dbs.Create();
         var l = await db.BankStatementLines.AsNoTracking().SingleAsync(x => x.Id == statementLineId);
         if (l.Amount <= 0) throw new PrilarexException("Only deposits can be settlements.");
         // A document with this key means the settlement was already posted, so the line is only

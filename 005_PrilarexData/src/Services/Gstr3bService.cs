@@ -249,14 +249,14 @@ public class Gstr3bService : ServiceBase
         Value("5", "Exempt, nil rated and composition supplies received: intra-state", r.ExemptInwardIntra);
         Value("5", "Non-GST supplies received: inter-state", r.NonGstInwardInter);
         Value("5", "Non-GST supplies received: intra-state", r.NonGstInwardIntra);
-        var s31 = r.SetOff;
-        Tax("6.1", "Tax payable (other than reverse charge)", s31.Payable);
-        Tax("6.1", "   paid with IGST credit", s31.FromIgst);
-        Tax("6.1", "   paid with CGST credit", s31.FromCgst);
-        Tax("6.1", "   paid with SGST credit", s31.FromSgst);
-        Tax("6.1", "   paid with cess credit", s31.FromCess);
-        Tax("6.1", "Tax to pay in cash", s31.Cash);
-        Tax("6.1", "ITC left to carry forward", s31.CarryForward);
+        var setOff = r.SetOff;
+        Tax("6.1", "Tax payable (other than reverse charge)", setOff.Payable);
+        Tax("6.1", "   paid with IGST credit", setOff.FromIgst);
+        Tax("6.1", "   paid with CGST credit", setOff.FromCgst);
+        Tax("6.1", "   paid with SGST credit", setOff.FromSgst);
+        Tax("6.1", "   paid with cess credit", setOff.FromCess);
+        Tax("6.1", "Tax to pay in cash", setOff.Cash);
+        Tax("6.1", "ITC left to carry forward", setOff.CarryForward);
         // The closing reminder repeats the Basis text as the last row, so it also appears at the
         // end of the printed table.
         t.Rows.Add(new ReportRow(["", "Check with your CA before filing. Melrotro Prilarex prepares this return; it does not file it.", null, null, null, null, null]));

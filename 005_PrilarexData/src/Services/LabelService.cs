@@ -89,10 +89,10 @@ public class LabelService : ServiceBase
         // The item is read again in its own context and transaction, because another session may
         // have given it a code since the first read.
         await using var txn = await PostingScope.BeginAsync(db, s, Clock);
-        var p2 = await db.Products.Include(x => x.Barcodes).Include(x => x.Category)
+        var current = await db.Products.Include(x => x.Barcodes).Include(x => x.Category)
                      .SingleAsync(x => x.Id == p.Id);
-        if (p2.Barcodes.FirstOrDefault(b => b.Unit == null) is { } own2)
-            return own2.Code;   // Assigned meanwhile.
+        if (current.Barcodes.FirstOrDefault(b => b.Unit == null) is { } assigned)
+            return assigned.Code;   // Assigned meanwhile.
         // Skip numbers whose code is already taken.
         var c = await db.Counters.FindAsync("ean") ?? db.Counters.Add(new Counter { Key = "ean", Next = 1 }).Entity;
         string ean;
@@ -103,14 +103,14 @@ public class LabelService : ServiceBase
             ean = Labels.InStoreEan13(c.Next);
             c.Next++;
         } while (await ScanCodes.TakenAsync(db, ean));
-        ItemParts.AddBarcode(db, s.StoreId, p2.Id, ean);
+        ItemParts.AddBarcode(db, s.StoreId, current.Id, ean);
         // The version bump and product.upserted event mark the item as changed, since it gained a
         // barcode.
-        p2.Version++;
-        p2.UpdatedAt = txn.Now;
-        txn.Audit("barcode.assign", "Product", p2.Id, $"in-store code {ean} for labels");
-        txn.Emit("Product", p2.Id, p2.Version, "product.upserted",
-            Snapshots.Product(p2, p2.Category?.Name));
+        current.Version++;
+        current.UpdatedAt = txn.Now;
+        txn.Audit("barcode.assign", "Product", current.Id, $"in-store code {ean} for labels");
+        txn.Emit("Product", current.Id, current.Version, "product.upserted",
+            Snapshots.Product(current, current.Category?.Name));
         await txn.CommitAsync();
         // The copy loaded by the caller no longer matches the stored item, so it is detached from
         // the read context.

@@ -49,7 +49,7 @@ public partial class PurchaseService(PrilarexDb db, ISyncPublisher? sync, Docume
             // Only paid lines that carry an explicit promotion line get one here. That decides the
             // default cost below and whether the line is Plain or Derived.
             var resultLine = ln.Bonus ? null : ln.PromotionLine;
-            var cost = ln.UnitCost ?? Step5Defaults.ReceiptCost(resultLine, product.CostPrice);
+            var cost = ln.UnitCost ?? ReceiptDefaults.ReceiptCost(resultLine, product.CostPrice);
             DocumentLine line;
             if (ln.Bonus)
                 line = await doc.AddBonusLineAsync(product, qty, sales.EffectiveStockOn(product, store), note: ln.Note,

@@ -79,14 +79,14 @@ public partial class PurchaseService : ServiceBase
         var byOwnCode = await db.SupplierItemCodes.AsNoTracking().Join(db.Products.AsNoTracking(), c => c.ProductId, p => p.Id, (c, p) => new { c, p })
             .Where(x => x.c.SupplierId == supId && codes.Contains(x.c.Code) && x.p.Active).Select(x => new { x.c.Code, x.p.Id }).ToListAsync();
         var names = q.Items.Select(i => i.Name).ToList();
-        var byName2 = await SameNameRule.WhereMaybeSameName(db.Products.AsNoTracking().Where(p => p.Active), p => p.NameLower, names).Select(p => new { p.NameLower, p.Id, p.Name }).ToListAsync();
+        var byItemName = await SameNameRule.WhereMaybeSameName(db.Products.AsNoTracking().Where(p => p.Active), p => p.NameLower, names).Select(p => new { p.NameLower, p.Id, p.Name }).ToListAsync();
         // Keys are tried in this order per line: barcode, then supplier code, then name.
         var matcher = new ItemMatcher<BillItem>([MatchKey.Barcode, MatchKey.SupplierCode, MatchKey.Name], x => x.Active);
         foreach (var x in byBarcode) matcher.Add(MatchKey.Barcode, x.Code, new BillItem(x.Id, x.Name, x.Active));
         // Supplier codes are already filtered to active products, so the entry is marked active
         // and the name is left empty.
         foreach (var x in byOwnCode) matcher.Add(MatchKey.SupplierCode, x.Code, new BillItem(x.Id, "", true));
-        foreach (var x in byName2) matcher.Add(MatchKey.Name, x.NameLower, new BillItem(x.Id, x.Name, true));
+        foreach (var x in byItemName) matcher.Add(MatchKey.Name, x.NameLower, new BillItem(x.Id, x.Name, true));
         var items = new List<SupplierBillItemMatch>();
         foreach (var i in q.Items)
         {

@@ -164,7 +164,7 @@ public partial class PurchaseService : ServiceBase
             var at = bill.Lines[i];
             // Item1 is the MRP the line sets, Item2 the sale price, and Item3 to Item5 the A, B
             // and C level rates. A null in any of them leaves the item's current value in place.
-            var kx = KeptPrices.Sets(x, kept?.GetValueOrDefault(p.Id), placed.Contains(i));
+            var rates = KeptPrices.Sets(x, kept?.GetValueOrDefault(p.Id), placed.Contains(i));
             decimal baseQty = (x.Qty + x.FreeQty) * factor;
             // Free quantity counts in the base quantity, so it spreads the landed cost over more
             // pieces. Example: 10 paid and 2 free boxes of factor 6 give 72 pieces for the cost of
@@ -236,7 +236,7 @@ public partial class PurchaseService : ServiceBase
                         ProductId = p.Id,
                         BatchNo = x.BatchNo,
                         Mrp = stamped,
-                        SalePrice = kx.Item2 ?? p.SalePrice,
+                        SalePrice = rates.Item2 ?? p.SalePrice,
                         Expiry = x.Expiry
                     };
                     db.Batches.Add(batch);
@@ -254,13 +254,13 @@ public partial class PurchaseService : ServiceBase
             if (batch is null && MrpLots.Kept(p))
             {
                 decimal mrp = x.Mrp ?? p.Mrp;
-                decimal retail = kx.Item2 ?? p.SalePrice;
+                decimal retail = rates.Item2 ?? p.SalePrice;
                 batch = await scope.LotForReceiptAsync(p, head, mrp,
-                    setsItemMrp: kx.Item1 == mrp, rate: retail,
+                    setsItemMrp: rates.Item1 == mrp, rate: retail,
                     mfg: x.MfgDate, expiry: x.Expiry);
                 // The lot's own selling price is cleared when the kept MRP matches and the line
                 // brings a new sale price. The item's sale price then applies to the lot.
-                if (batch is not null && batch.SalePrice > 0 && kx.Item1 == mrp && x.NewSalePrice is not null)
+                if (batch is not null && batch.SalePrice > 0 && rates.Item1 == mrp && x.NewSalePrice is not null)
                     batch.SalePrice = 0m;
                 dl.BatchId = batch?.Id;
             }
@@ -283,7 +283,7 @@ public partial class PurchaseService : ServiceBase
                 p.LastPurchaseCost = received;
                 changed = true;
             }
-            if (kx.Item2 is { } arriving && arriving != p.SalePrice)
+            if (rates.Item2 is { } arriving && arriving != p.SalePrice)
             {
                 scope.Audit("price.change", "Product", p.Id,
                     $"sale price {Inv.S(p.SalePrice)} -> {Inv.S(arriving)} via {docNo}");
@@ -291,12 +291,12 @@ public partial class PurchaseService : ServiceBase
                 changed = true;
             }
             // The MRP the bill sets moves the item too.
-            if (kx.Item1 is { } mrpArriving && mrpArriving != p.Mrp)
+            if (rates.Item1 is { } mrpArriving && mrpArriving != p.Mrp)
             {
                 p.Mrp = mrpArriving;
                 changed = true;
             }
-            (decimal, decimal, decimal) levels = (kx.Item3 ?? p.RateA, kx.Item4 ?? p.RateB, kx.Item5 ?? p.RateC);
+            (decimal, decimal, decimal) levels = (rates.Item3 ?? p.RateA, rates.Item4 ?? p.RateB, rates.Item5 ?? p.RateC);
             if (levels != (p.RateA, p.RateB, p.RateC))
             {
                 scope.Audit("rate.levels", "Product", p.Id,

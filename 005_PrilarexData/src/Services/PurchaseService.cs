@@ -215,11 +215,11 @@ public partial class PurchaseService : ServiceBase
             // A product on several lines carries forward the rates set by its earlier lines, so
             // later lines are checked against what the bill as a whole would leave.
             var now = shelf.TryGetValue(product.Id, out var held) ? held : (product.Mrp, Sale: product.SalePrice, A: product.RateA, B: product.RateB, C: product.RateC);
-            var kept2 = kept?.GetValueOrDefault(product.Id);
+            var itemKept = kept?.GetValueOrDefault(product.Id);
             // A line that only goes into an older lot sets no rates, so it
             // has nothing to report.
-            if (PurchaseService.KeptPrices.IntoOlderLotOnly(stock, kept2, olderLot.Contains(i))) { continue; }
-            var rates = PurchaseService.KeptPrices.Sets(stock, kept2, olderLot.Contains(i));
+            if (PurchaseService.KeptPrices.IntoOlderLotOnly(stock, itemKept, olderLot.Contains(i))) { continue; }
+            var rates = PurchaseService.KeptPrices.Sets(stock, itemKept, olderLot.Contains(i));
             var mrp = rates.Mrp ?? now.Mrp;
             var sale = rates.Sale ?? now.Sale;
             var a = rates.RateA ?? now.A;

@@ -10,23 +10,23 @@ public partial class QueryService
     /// </summary>
     public virtual async Task<BillStatusInfo?> BillStatusAsync(string typed)
     {
-        await using var dbe = dbs.Create();
-        Document? found = await SaleByNumberAsync(dbe, typed);
+        await using var db = dbs.Create();
+        Document? found = await SaleByNumberAsync(db, typed);
         if (found == null) return null;
         // Reloads by id so the tender lines are included; FirstAsync assumes the row found above
         // still exists.
-        Document bill = await dbe.Documents.AsNoTracking().Include(d => d.Tenders).FirstAsync(d => d.Id == found.Id);
-        var users = await dbe.Users.AsNoTracking().Select(u => new { u.Id, u.Name }).ToDictionaryAsync(u => u.Id, u => u.Name);
+        Document bill = await db.Documents.AsNoTracking().Include(d => d.Tenders).FirstAsync(d => d.Id == found.Id);
+        var users = await db.Users.AsNoTracking().Select(u => new { u.Id, u.Name }).ToDictionaryAsync(u => u.Id, u => u.Name);
         BillHistory history = await BillHistoryAsync(bill.Id);
         // First throws unless the history holds a Created row, so every bill is expected to have
         // one.
         BillHistoryRow createdRow = history.Rows.First(r => r.What == BillEvent.Created);
         List<BillHistoryRow> modifiedRows = history.Rows.Where(r => r.What == BillEvent.Modified).ToList();
         List<BillStatusWho> printed = history.Rows.Where(r => r.What == BillEvent.Printed).Select(Enrich).ToList();
-        Document? replacement = await SalesService.ReplacementAsync(dbe, bill);
+        Document? replacement = await SalesService.ReplacementAsync(db, bill);
         // The earliest return note against this bill is only looked up when a replacement exists;
         // it is excluded from the return list below.
-        Document? note = replacement == null ? null : await dbe.Documents.AsNoTracking()
+        Document? note = replacement == null ? null : await db.Documents.AsNoTracking()
             .Where(d => d.Type == DocType.SaleReturn && d.OriginalDocId == bill.Id && d.Status == DocStatus.Posted)
             .OrderBy(d => d.PostedAt)
             .FirstOrDefaultAsync();
@@ -36,7 +36,7 @@ public partial class QueryService
         if (bill.Revision == 0 && bill.OriginalDocId.HasValue)
         {
             var replacedId = bill.OriginalDocId.GetValueOrDefault();
-            replacing = await dbe.Documents.AsNoTracking().Where(d => d.Id == replacedId && d.Type == DocType.Sale).Select(d => d.DocNo).FirstOrDefaultAsync() ?? "";
+            replacing = await db.Documents.AsNoTracking().Where(d => d.Id == replacedId && d.Type == DocType.Sale).Select(d => d.DocNo).FirstOrDefaultAsync() ?? "";
         }
         // Guid.Empty stands in when there is no note, so the exclusion below filters nothing.
         Guid noteId = note?.Id ?? Guid.Empty;
@@ -44,10 +44,10 @@ public partial class QueryService
         if (bill.Status == DocStatus.Cancelled && bill.CancelledByDocId.HasValue)
         {
             var cancelId = bill.CancelledByDocId.GetValueOrDefault();
-            cancellation = await dbe.Documents.AsNoTracking().FirstOrDefaultAsync(d => d.Id == cancelId);
+            cancellation = await db.Documents.AsNoTracking().FirstOrDefaultAsync(d => d.Id == cancelId);
         }
 
-        var allocs = await dbe.Documents.AsNoTracking().Where(d => d.Type == DocType.SaleReturn
+        var allocs = await db.Documents.AsNoTracking().Where(d => d.Type == DocType.SaleReturn
             && d.OriginalDocId == bill.Id
             && d.Status == DocStatus.Posted
             && d.Id != noteId)
@@ -59,9 +59,9 @@ public partial class QueryService
         // above.
         decimal due = bill.Tenders.Where(t => t.Mode == TenderMode.Credit).Sum(t => t.Amount);
 
-        var qty = await dbe.Allocations.AsNoTracking()
+        var qty = await db.Allocations.AsNoTracking()
             .Where(a => a.TargetDocId == bill.Id)
-            .Join(dbe.Documents.Where(d => d.Status == DocStatus.Posted), a => a.SourceDocId, d => d.Id, (a, d) => new { d.BusinessDate, d.Number, d.Type, d.DocNo, a.Amount })
+            .Join(db.Documents.Where(d => d.Status == DocStatus.Posted), a => a.SourceDocId, d => d.Id, (a, d) => new { d.BusinessDate, d.Number, d.Type, d.DocNo, a.Amount })
             .ToListAsync();
         // A cancelled bill owes nothing; otherwise the balance is credit minus settlements, e.g.
         // 500 due less 200 settled gives 300.

@@ -35,7 +35,7 @@ public partial class ReportService
             Basis = "Money received against dues (receipt vouchers). Bills paid at the counter are in the Day book and the Mode of payment report. "
                   + (dayTotal ? "Each day ends with its total; Enter on it opens that day's receipts. " : "") + "Enter opens the receipts."
         };
-        if (!dayTotal) Dims(t, docs, from, to);
+        if (!dayTotal) AddRowsPerGroup(t, docs, from, to);
         else
         {
             // Days come out in ascending date order. A day with no receipts gets no rows and no
@@ -44,7 +44,7 @@ public partial class ReportService
             {
                 // Each day passes its own date as both bounds, so its rows and drills cover only
                 // that day.
-                Dims(t, day, day.Key, day.Key);
+                AddRowsPerGroup(t, day, day.Key, day.Key);
                 var cash = TenderTotal(day, IsCash);
                 var upi = TenderTotal(day, IsUpi);
                 var bank = TenderTotal(day, IsNeitherCashNorUpi);
@@ -62,7 +62,7 @@ public partial class ReportService
         return t;
 
         // One row per operator or per party, in name order, each drilling to its receipts over the dates.
-        void Dims(ReportTable table, IEnumerable<Document> list, DateOnly f, DateOnly to2)
+        void AddRowsPerGroup(ReportTable table, IEnumerable<Document> list, DateOnly first, DateOnly last)
         {
             foreach (var g in list.GroupBy(d => by == "operator" ? d.UserId : d.PartyId ?? Guid.Empty)
                          .Select(g => (g.Key, Name: by == "operator" ? names.GetValueOrDefault(g.Key, "?")
@@ -74,7 +74,7 @@ public partial class ReportService
                 var bank = TenderTotal(g.Docs, IsNeitherCashNorUpi);
                 table.Rows.Add(new ReportRow([g.Name, cash, upi, bank, cash + upi + bank, g.Docs.Count],
                     DrillPartyId: by == "party" && g.Key != Guid.Empty ? g.Key : null,
-                    Next: new DrillTo("book.receipt", (by == "operator" ? "user=" : "party=") + g.Key, f, to2)));
+                    Next: new DrillTo("book.receipt", (by == "operator" ? "user=" : "party=") + g.Key, first, last)));
             }
         }
     }

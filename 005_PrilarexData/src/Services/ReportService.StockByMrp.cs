@@ -34,16 +34,16 @@ public partial class ReportService
         var rows = new List<StockByMrpRow>();
         foreach (var p in products.OrderBy(x => x.Name, StringComparer.Ordinal))
         {
-            var sign = positions[p.Id];
-            var onHand = sign.Qty;
+            var position = positions[p.Id];
+            var onHand = position.Qty;
             if (!Listed(p, false, onHand != decimal.Zero)) continue;
             var batches = batchesByProduct[p.Id];
             // Skip only when nothing is left: zero position quantity, zero position value, and no
             // batch with a positive residual after later movements are removed.
-            if (onHand == decimal.Zero && sign.Value == decimal.Zero && !batches.Any(b => b.OnHand - laterByBatch.GetValueOrDefault(b.Id) > decimal.Zero)) continue;
+            if (onHand == decimal.Zero && position.Value == decimal.Zero && !batches.Any(b => b.OnHand - laterByBatch.GetValueOrDefault(b.Id) > decimal.Zero)) continue;
             // With zero quantity the rate cannot come from value over quantity, so average cost is
             // used.
-            var baseRate = onHand != decimal.Zero ? sign.Value / onHand : p.AvgCost;
+            var baseRate = onHand != decimal.Zero ? position.Value / onHand : p.AvgCost;
             var parts = new List<MrpPart>();
             foreach (var b in batchesByProduct[p.Id])
             {
@@ -61,19 +61,19 @@ public partial class ReportService
             var residualTotal = onHand - parts.Sum(x => x.Qty);
             if (residualTotal != decimal.Zero || parts.Count == 0) parts.Add(new MrpPart(p.Mrp, residualTotal, p.SalePrice, baseRate, null));
             var chains = parts.GroupBy(x => x.Mrp).OrderBy(g => g.Key).ToList();
-            var days = Share(sign.Value, chains.Select(g => g.Key).ToList(), baseRate);
+            var values = Share(position.Value, chains.Select(g => g.Key).ToList(), baseRate);
             for (var i = 0; i < chains.Count; i++)
             {
                 var chain = chains[i].ToList();
-                var mar = chain.Sum(x => x.Qty);
+                var qty = chain.Sum(x => x.Qty);
                 // Only a lone lot batch supplies a batch id and first receipt date; merged chains
                 // get none.
                 var inv = chain is { Count: 1 } ? chain[0] is { Batch: { } ib } && MrpLots.IsLot(ib) ? ib : null : null;
                 rows.Add(new StockByMrpRow(
-                    p.Name, p.BaseUnit, chains[i].Key, p.Mrp, mar,
+                    p.Name, p.BaseUnit, chains[i].Key, p.Mrp, qty,
                     // Rate (what it sells at) comes before Lot cost (what it came in at), as StockByMrpRow declares them.
                     Prilarex.Core.Rounding.UnitPrice(Weighted(chain, x => x.Rate)), Prilarex.Core.Rounding.UnitPrice(Weighted(chain, x => x.UnitCost)),
-                    days[i], Prilarex.Core.Rounding.Money(mar * chains[i].Key),
+                    values[i], Prilarex.Core.Rounding.Money(qty * chains[i].Key),
                     inv is { } b2 && receiptTotals.TryGetValue(b2.Id, out var rec) ? rec.Date : null,
                     p.Id, inv?.Id, StockDrills.ItemLedger(p.Id, fyStart, today)));
             }

@@ -172,11 +172,11 @@ public partial class SalesService : ServiceBase
                 line.MfgDate = first.MfgDate;
             }
 
-            var exam = req.BatchId is { } eid
-                ? batches.FirstOrDefault(b => b.Id == eid) : null;
+            var chosenBatch = req.BatchId is { } chosenId
+                ? batches.FirstOrDefault(b => b.Id == chosenId) : null;
             // The line MRP set above is replaced here; a chosen batch's own MRP is passed in, so
             // it can win over the product MRP.
-            line.Mrp = LinePrice.Mrp(p.Mrp, factor, exam?.Mrp);
+            line.Mrp = LinePrice.Mrp(p.Mrp, factor, chosenBatch?.Mrp);
             line.CostAmount = cost;
             // Unit cost is per base unit, not per selling unit: 12 base units costing 90.00 give
             // 7.50, whatever the line's unit factor.

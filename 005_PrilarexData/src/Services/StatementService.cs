@@ -145,9 +145,9 @@ public class StatementService : ServiceBase
         var off = chart.Accounts.FirstOrDefault(a => a.Code == "3100");
         // The opening-difference account is kept out of every group by Under, so it appears here
         // only once, as a figure of its own. A debit net goes on the left so the sheet balances.
-        var oppos = off is null ? 0 : net(off);
-        if (oppos < 0) left.Add(new StatementRow(OpeningDifference, -oppos, StatementLine.Difference, null, "3100"));
-        else if (oppos > 0) right.Add(new StatementRow(OpeningDifference, oppos, StatementLine.Difference, null, "3100"));
+        var difference = off is null ? 0 : net(off);
+        if (difference < 0) left.Add(new StatementRow(OpeningDifference, -difference, StatementLine.Difference, null, "3100"));
+        else if (difference > 0) right.Add(new StatementRow(OpeningDifference, difference, StatementLine.Difference, null, "3100"));
 
         var foot = openingOnly
             ? "Opening balances only: the opening stock, customers' and suppliers' openings and the ledgers' openings. Opening Difference is what they do not yet tally by."
@@ -245,17 +245,17 @@ public class StatementService : ServiceBase
                 foreach (var c in chart.Children(p.Id))
                 {
                     var accounts = chart.Under(c.Id).ToList();
-                    var netd = accounts.Sum(a => nets.GetValueOrDefault(a.Id));
+                    var groupNet = accounts.Sum(a => nets.GetValueOrDefault(a.Id));
                     // Under Hide zeroes a child group is dropped only when every ledger under it
                     // is zero. Its net may still be zero while its ledgers offset one another.
                     if (balanceOnly && !accounts.Any(a => nets.GetValueOrDefault(a.Id) != 0)) continue;
-                    bucket.Add(Row(c.Name, netd, StatementLine.Group, c.Id, depth: 1));
+                    bucket.Add(Row(c.Name, groupNet, StatementLine.Group, c.Id, depth: 1));
                 }
             if (detailed)
                 foreach (var a in chart.Ledgers(p.Id))
                 {
-                    var netd = nets.GetValueOrDefault(a.Id);
-                    if (!balanceOnly || netd != 0) bucket.Add(Row(a.Name, netd, StatementLine.Ledger, null, a.Code, depth: 1));
+                    var ledgerNet = nets.GetValueOrDefault(a.Id);
+                    if (!balanceOnly || ledgerNet != 0) bucket.Add(Row(a.Name, ledgerNet, StatementLine.Ledger, null, a.Code, depth: 1));
                 }
             var accountsOfGroup = chart.Under(p.Id).ToList();
             // The bucket is built first, but it is discarded along with its group when every
@@ -297,15 +297,15 @@ public class StatementService : ServiceBase
         var rows = new List<StatementRow>();
         foreach (var c in chart.Children(group.Id))
         {
-            var netd = chart.Under(c.Id).Sum(a => nets.GetValueOrDefault(a.Id));
-            if (balanceOnly && netd == 0) continue;
-            rows.Add(Row(c.Name, netd, StatementLine.Group, c.Id));
+            var groupNet = chart.Under(c.Id).Sum(a => nets.GetValueOrDefault(a.Id));
+            if (balanceOnly && groupNet == 0) continue;
+            rows.Add(Row(c.Name, groupNet, StatementLine.Group, c.Id));
         }
         foreach (var a in chart.Ledgers(group.Id))
         {
-            var netd = nets.GetValueOrDefault(a.Id);
-            if (balanceOnly && netd == 0) continue;
-            rows.Add(Row(a.Name, netd, StatementLine.Ledger, null, a.Code));
+            var ledgerNet = nets.GetValueOrDefault(a.Id);
+            if (balanceOnly && ledgerNet == 0) continue;
+            rows.Add(Row(a.Name, ledgerNet, StatementLine.Ledger, null, a.Code));
         }
 
         var period = from is { } d ? $"{d:dd-MM-yyyy} to {to:dd-MM-yyyy}" : $"upto {to:dd-MM-yyyy}";

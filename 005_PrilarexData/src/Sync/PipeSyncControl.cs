@@ -26,18 +26,18 @@ public sealed class PipeSyncControl : ISyncControl
     /// <summary>
     /// The pipe name every request connects to; fixed for the life of this object.
     /// </summary>
-    private readonly string cmc;
+    private readonly string _pipeName;
     /// <summary>
     /// Reads that need no service round trip go straight to the database through this client.
     /// </summary>
-    private readonly SyncClient cmd;
+    private readonly SyncClient _dbOnly;
 
     /// <summary>
     /// The three service hooks default to the real service checks; tests or callers replace them
     /// through the init setters.
     /// </summary>
     public PipeSyncControl(string pipeName, SyncClient dbOnly)
-    { cmc = pipeName; cmd = dbOnly; ServiceQuery = ServiceHealth.Query;
+    { _pipeName = pipeName; _dbOnly = dbOnly; ServiceQuery = ServiceHealth.Query;
       ServiceStart = ServiceHealth.TryStart; MayStart = () => true; }
 
     /// <summary>
@@ -57,13 +57,13 @@ public sealed class PipeSyncControl : ISyncControl
     /// The default allows it.</summary>
     public Func<bool> MayStart { get; init; }
 
-    public Task<SyncStatus> StatusAsync() => cmd.StatusAsync();
+    public Task<SyncStatus> StatusAsync() => _dbOnly.StatusAsync();
 
-    public Task<SyncConfig?> ConfigAsync() => cmd.ConfigAsync();
+    public Task<SyncConfig?> ConfigAsync() => _dbOnly.ConfigAsync();
 
-    public Task<MelrotroLinkInfo?> MelrotroLinkAsync() => cmd.MelrotroLinkAsync();
+    public Task<MelrotroLinkInfo?> MelrotroLinkAsync() => _dbOnly.MelrotroLinkAsync();
 
-    public Task<int> RetryQuarantinedAsync() => cmd.RetryQuarantinedAsync();
+    public Task<int> RetryQuarantinedAsync() => _dbOnly.RetryQuarantinedAsync();
 
     public async Task<SyncStatus> RunOnceAsync()
     {
@@ -222,7 +222,7 @@ public sealed class PipeSyncControl : ISyncControl
     {
         // Identification level lets the server learn who is calling for its log without being able
         // to act as that user.
-        var pipe = new NamedPipeClientStream(".", cmc, PipeDirection.InOut, PipeOptions.Asynchronous,
+        var pipe = new NamedPipeClientStream(".", _pipeName, PipeDirection.InOut, PipeOptions.Asynchronous,
             System.Security.Principal.TokenImpersonationLevel.Identification);
         // The whole timeout goes to one connect call; each failure branch disposes the pipe before
         // throwing.

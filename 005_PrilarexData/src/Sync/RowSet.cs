@@ -61,7 +61,7 @@ internal sealed class RowSet<T>(string name, RowMode mode, bool before,
     {
         // The key columns build one predicate, key1 == v1 && key2 == v2, over a row of T.
         var x = Expression.Parameter(typeof(T), "x");
-        Expression? is_same = null;
+        Expression? match = null;
 
         foreach (var c in key)
         {
@@ -73,34 +73,34 @@ internal sealed class RowSet<T>(string name, RowMode mode, bool before,
             var type = Property(c).PropertyType;
             // Each value sits in a StrongBox field, so the query reads it as a parameter, not an
             // inlined constant.
-            var iss_value = Activator.CreateInstance(typeof(StrongBox<>).MakeGenericType(type),
+            var box = Activator.CreateInstance(typeof(StrongBox<>).MakeGenericType(type),
                 Value(row, c));
 
             // `x.Column == value`,
             var cond = Expression.Equal(
                 left: Expression.Property(x, c),
-                right: Expression.Field(Expression.Constant(iss_value, iss_value.GetType()), "Value"));
+                right: Expression.Field(Expression.Constant(box, box.GetType()), "Value"));
 
             // With two key columns the first match is `a == 1`, then `a == 1 && b == 2`.
-            is_same = is_same == null ? cond : Expression.AndAlso(is_same, cond);
+            match = match == null ? cond : Expression.AndAlso(match, cond);
         }
 
         /* With no key columns there is nothing to match on: the row is new. */
-        var found = is_same == null ? null
-            : await db.Set<T>().FirstOrDefaultAsync(Expression.Lambda<Func<T, bool>>(is_same, x), ct);
+        var found = match == null ? null
+            : await db.Set<T>().FirstOrDefaultAsync(Expression.Lambda<Func<T, bool>>(match, x), ct);
 
         // A patch set never inserts: a row it cannot find is dropped without error.
         if (found is null && Mode == RowMode.Patch) return;
 
-        var to_write = found ?? new T();
+        var target = found ?? new T();
 
         /* A new row takes its key columns too; a found one keeps its key. */
         foreach (var c in found is null ? key.Union(columns) : columns.Except(key))
-            if (row.ContainsKey(c)) Property(c).SetValue(to_write, Value(row, c));
+            if (row.ContainsKey(c)) Property(c).SetValue(target, Value(row, c));
 
         // Only new rows are added; a found row is tracked, so its changed properties are written
         // on the next save, which this method leaves to the caller.
-        if (found is null) db.Set<T>().Add(to_write);
+        if (found is null) db.Set<T>().Add(target);
     }
 
     /// <summary>

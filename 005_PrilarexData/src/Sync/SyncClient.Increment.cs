@@ -66,7 +66,7 @@ public sealed partial class SyncClient
         // Users, schemes, categories, account groups and ledgers are sent whole every time, not
         // just what changed.
         IReadOnlyList<IncrementUser> who = [.. (await db.Users.AsNoTracking().ToListAsync(ct)).Select(u => new IncrementUser(u.Id, u.Name, u.Username, u.Role.ToString(), u.SecretHash, u.Active, u.FailedAttempts, u.LockedUntil, u.CreatedAt))];
-        IReadOnlyList<IncrementScheme> sts = [.. (await db.Schemes.AsNoTracking().ToListAsync(ct)).Select(x => new IncrementScheme(x.Id, x.ProductId, x.BuyQty, x.FreeQty, x.From, x.To, x.Active))];
+        IReadOnlyList<IncrementScheme> schemes = [.. (await db.Schemes.AsNoTracking().ToListAsync(ct)).Select(x => new IncrementScheme(x.Id, x.ProductId, x.BuyQty, x.FreeQty, x.From, x.To, x.Active))];
         IReadOnlyList<IncrementCategory> cat = [.. (await db.Categories.AsNoTracking().ToListAsync(ct)).Select(x => new IncrementCategory(x.Id, x.Name))];
         IReadOnlyList<IncrementAudit> audits = [.. audit.Select(a => new IncrementAudit(a.Id, a.At, a.UserId, a.Action, a.EntityType, a.EntityId, a.Details))];
         IReadOnlyList<IncrementDrawer> drawer = [.. puts.Select(d => new IncrementDrawer(d.Id, d.At, d.UserId, d.Reason, d.DocumentId, d.Succeeded))];
@@ -84,7 +84,7 @@ public sealed partial class SyncClient
         // Coverage rows are counted from the same audit mark and the same moves, so they describe
         // exactly what this increment carries.
         var rows = await BackupCoverage.RowsAsync(db, RowScope.Of(state.AuditId, log), ct);
-        var tables = new IncrementTables(who, settings, sts, cat, audits, drawer, dropped, deliveries, store, coa, led, rows);
+        var tables = new IncrementTables(who, settings, schemes, cat, audits, drawer, dropped, deliveries, store, coa, led, rows);
 
         return new IncrementMade(
             new OnlineIncrement(shop.Id, state.VersionId.Value, inst.Epoch, state.Seq + 1, log[^1].Seq, now, events, tables),

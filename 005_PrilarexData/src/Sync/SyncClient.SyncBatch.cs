@@ -110,16 +110,16 @@ public sealed partial class SyncClient
 
             var result = await res.Content.ReadFromJsonAsync<SyncBatchResponse>(Prilarex.Core.Json.Options, ct);
 
-            await using (var scan3 = _dbFactory.Create())
+            await using (var db = _dbFactory.Create())
             {
                 // All outcomes commit together. If the process dies before commit, the rows stay
                 // pending and are sent again; the server then answers Duplicate, which counts as
                 // accepted.
-                await using var tx = await scan3.Database.BeginTransactionAsync(ct);
+                await using var tx = await db.Database.BeginTransactionAsync(ct);
                 var now = _clock.UtcNow;
                 foreach (var r in result.Results)
                 {
-                    var row = await scan3.Outbox.SingleAsync(x => x.EventId == r.EventId, ct);
+                    var row = await db.Outbox.SingleAsync(x => x.EventId == r.EventId, ct);
                     row.Attempts++;
                     // Duplicate means the server already holds the event, so it counts as
                     // accepted.
@@ -137,7 +137,7 @@ public sealed partial class SyncClient
                         row.LastError = Safe(r.Reason ?? "rejected");
                     }
                 }
-                await scan3.SaveChangesAsync(ct);
+                await db.SaveChangesAsync(ct);
 
                 // Crash-point: outbox rows are saved, the transaction is not yet committed.
                 Faults.Hit("sync.before-ack");

@@ -20,14 +20,14 @@ public sealed class SyncControlServer(
     /// <summary>
     /// Pipe name shared with the client side.
     /// </summary>
-    private readonly string cme = pipeName;
-    private readonly SyncControlHandler cmf = handler;
-    private readonly SyncGate cmg = gate;
+    private readonly string _pipeName = pipeName;
+    private readonly SyncControlHandler _handler = handler;
+    private readonly SyncGate _gate = gate;
     /// <summary>
     /// A factory, so each new server instance gets its own security object.
     /// </summary>
-    private readonly Func<System.IO.Pipes.PipeSecurity?>? cmh = security;
-    private readonly Action<string>? cmi = log;
+    private readonly Func<System.IO.Pipes.PipeSecurity?>? _security = security;
+    private readonly Action<string>? _log = log;
 
     /// <summary>Runs until the token is cancelled (the service stopped).</summary>
     public async Task RunAsync(CancellationToken ct)
@@ -49,11 +49,11 @@ public sealed class SyncControlServer(
     private NamedPipeServerStream Create()
     {
         // With no security factory, or off Windows, the pipe gets default access rules.
-        if (OperatingSystem.IsWindows() && cmh?.Invoke() is { } sec)
-            return NamedPipeServerStreamAcl.Create(cme, PipeDirection.InOut,
+        if (OperatingSystem.IsWindows() && _security?.Invoke() is { } sec)
+            return NamedPipeServerStreamAcl.Create(_pipeName, PipeDirection.InOut,
                 8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous,
                 0, 0, sec, HandleInheritability.None);
-        return new NamedPipeServerStream(cme, PipeDirection.InOut,
+        return new NamedPipeServerStream(_pipeName, PipeDirection.InOut,
             8, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
     }
 
@@ -85,12 +85,12 @@ public sealed class SyncControlServer(
             {
                 // Waits at most two minutes for the sync loop to finish its turn; on timeout the
                 // caller is told it is busy.
-                if (!await cmg.TryPauseAsync(TimeSpan.FromMinutes(2), ct))
+                if (!await _gate.TryPauseAsync(TimeSpan.FromMinutes(2), ct))
                 { await w.WriteLineAsync(JsonSerializer.Serialize(new ControlResponse(false, "Busy; try again.", null, null, null, null), Json.Options)); return; }
                 // From here on the gate is held, so the finally must release it whatever happens.
                 try
                 {
-                    cmi?.Invoke("Paused by " + caller);
+                    _log?.Invoke("Paused by " + caller);
                     await w.WriteLineAsync(JsonSerializer.Serialize(new ControlResponse(true, null, null, null, null, null), Json.Options));
                     using var limit = CancellationTokenSource.CreateLinkedTokenSource(ct);
                     // Example: a pause taken at 10:00 is released by 10:15 even if the shop
@@ -100,27 +100,27 @@ public sealed class SyncControlServer(
                     // read.
                     try { await rd.ReadLineAsync(limit.Token); } catch (OperationCanceledException) { /* caller gone or limit reached */ }
                 }
-                finally { cmg.Resume(); cmi?.Invoke("Resumed"); }
+                finally { _gate.Resume(); _log?.Invoke("Resumed"); }
                 return;
             }
 
-            cmi?.Invoke($"Control request {req.Op} from {caller}");
+            _log?.Invoke($"Control request {req.Op} from {caller}");
             ControlResponse response;
             // The gate is released before the answer is written, so a slow reader cannot hold up
             // the sync loop.
-            await cmg.EnterAsync(ct);   // one database conversation at a time, shared with the sync loop
+            await _gate.EnterAsync(ct);   // one database conversation at a time, shared with the sync loop
             try
             {
-                response = await cmf.HandleAsync(req, caller);
+                response = await _handler.HandleAsync(req, caller);
             }
             finally
             {
-                cmg.Exit();
+                _gate.Exit();
             }
             await w.WriteLineAsync(JsonSerializer.Serialize(response, Json.Options));
         }
         catch (Exception ex) when (ex is IOException or JsonException or OperationCanceledException or ObjectDisposedException)
-        { cmi?.Invoke("Control connection ended: " + ex.GetType().Name); }  // one turn's trouble must not take the service down
+        { _log?.Invoke("Control connection ended: " + ex.GetType().Name); }  // one turn's trouble must not take the service down
     }
 
     /// <summary>Who is asking, for the log.</summary>

@@ -290,8 +290,8 @@ public abstract class ExcelExportReader : IOldSoftwareReader
 
         // A text that is wholly a percent is read by ExportValues first; the patterns below handle
         // rates inside longer text.
-        if (ExportValues.TryPercent(text, out var whole) && whole is { } whole2)
-            return whole2;
+        if (ExportValues.TryPercent(text, out var whole) && whole is { } rate)
+            return rate;
 
         var percents = Percents.Matches(text);
 

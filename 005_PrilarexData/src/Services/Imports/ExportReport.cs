@@ -233,7 +233,7 @@ public sealed class ExportReport
                 "no header row with the expected columns", kind,
                 spec.Columns.Where(c => c.Required).Select(c => c.Field).ToList());
         }
-        var (spec2, headerAt, mapping) = best.Value;
+        var (headSpec, headerAt, mapping) = best.Value;
         var head = buffered[headerAt];
         var restBuf = buffered.Skip(headerAt + 1).ToList();
         var labels = new Dictionary<int, string>();
@@ -248,7 +248,7 @@ public sealed class ExportReport
             if (!UnderMapped(restBuf[0].Values, mapping))
             {
                 var depth = MergeSubHeader(head.Values, restBuf[0].Values);
-                var deeper = MapColumns(spec2, depth);
+                var deeper = MapColumns(headSpec, depth);
                 // On a tie the merged mapping wins, since the deeper words name the columns more
                 // exactly.
                 if (deeper.Count >= mapping.Count) mapping = deeper;
@@ -265,10 +265,10 @@ public sealed class ExportReport
                 restBuf.RemoveAt(0);
             }
         }
-        spec2.AfterHeader(mapping, labels);
+        headSpec.AfterHeader(mapping, labels);
         // From here the report owns the enumerator: Chain disposes it when the body walk ends or
         // is abandoned.
-        var report = new ExportReport(spec2, mapping, head.Number, labels, Chain(restBuf, enumerator));
+        var report = new ExportReport(headSpec, mapping, head.Number, labels, Chain(restBuf, enumerator));
         // Everything above the head is title; rows between the head and its second line are not
         // part of it.
         report.ReadTitle(buffered.Take(headerAt));

@@ -106,7 +106,7 @@ public sealed class MargInvoiceCsvReader
         var type = extended switch { "S" => 'S', "P" => 'P', _ => typed };
 
         // A purchase bill may carry the supplier's own bill number in its own field; it is the bill number then.
-        var type2 = type == 'P' && heading[21].Trim() != "" ? heading[21].Trim() : no;
+        var billNo = type == 'P' && heading[21].Trim() != "" ? heading[21].Trim() : no;
         var gstin = heading[13].Trim();
         var dash = gstin.IndexOf('-');
         // The state code is kept only as two digits right before a dash; stateName is everything
@@ -351,7 +351,7 @@ public sealed class MargInvoiceCsvReader
         return new MargInvoice
         {
             FileName = Path.GetFileName(path),
-            BillNo = type2,
+            BillNo = billNo,
             BillDate = date,
             BillType = type,
             Sender = sender,
