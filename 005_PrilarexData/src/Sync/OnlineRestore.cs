@@ -98,15 +98,15 @@ public sealed class OnlineRestore
     public async Task DownloadAsync(string baseUrl, string ticket, RestoreFile f, string file, CancellationToken ct = default)
     {
         // Files over 2 GiB are refused before any disk work begins.
-        const long maxBytes = 2147483648L;
-        const long part = 4194304L;
+        const long maxBytes = OnlineBackup.MaxBytes;
+        const long part = OnlineBackup.PartBytes;
         // The last part may be short: with 10,000,000 bytes, parts 0 and 1 hold 4,194,304 each and
         // part 2 holds 1,611,392.
         int Length(int n) => (int)Math.Min(part, f.Bytes - n * part);
 
         // The part count must agree with the byte count, or the per-part lengths and loop bounds
         // below would be wrong.
-        if (f.Bytes is <= 0 or > maxBytes || f.Parts != Prilarex.Core.Sync.OnlineBackup.PartsOf(f.Bytes))
+        if (f.Bytes is <= 0 or > maxBytes || f.Parts != OnlineBackup.PartsOf(f.Bytes))
             throw new PrilarexException("This backup file is damaged. Use another copy.");
 
         // Each part is hashed as it is kept and the file's claim is checked once the last part is staged:
@@ -128,10 +128,10 @@ public sealed class OnlineRestore
         for (int n = 0; n < done; ++n)
         {
             await output.ReadExactlyAsync(buffer.AsMemory(0, Length(n)), ct);
-            hashes.Add(Prilarex.Core.Sync.OnlineBackup.HashOfPart(buffer.AsSpan(0, Length(n))));
+            hashes.Add(OnlineBackup.HashOfPart(buffer.AsSpan(0, Length(n))));
         }
 
-        using HttpClient c = Client(baseUrl, Prilarex.Core.Sync.OnlineBackup.PartTimeout, ticket);
+        using HttpClient c = Client(baseUrl, OnlineBackup.PartTimeout, ticket);
         for (int n = done; n < f.Parts; ++n)
         {
             using HttpResponseMessage resp = await c.GetAsync($"api/v1/backup/restore/parts/{f.FileId}/{n}", ct);
@@ -141,11 +141,11 @@ public sealed class OnlineRestore
                         ? "This download is no longer open. Press Restore again to go on."
                         : SyncClient.RestoreRefused(resp.StatusCode)));
             byte[] bytes = await resp.Content.ReadAsByteArrayAsync(ct);
-            string sha = Prilarex.Core.Sync.OnlineBackup.HashOfPart(bytes);
+            string sha = OnlineBackup.HashOfPart(bytes);
             // A part is rejected if its length is off or its hash disagrees with the server's
             // header; nothing from it reaches disk.
             if (bytes.Length != Length(n)
-                || !resp.Headers.TryGetValues("X-Prilarex-Part-Sha256", out IEnumerable<string>? kept)
+                || !resp.Headers.TryGetValues(OnlineBackup.HeaderPartSha256, out IEnumerable<string>? kept)
                 || !string.Equals(kept.FirstOrDefault(), sha, StringComparison.OrdinalIgnoreCase))
                 throw new PrilarexException(NotWhole);
             output.Seek(n * part, SeekOrigin.Begin);
@@ -160,7 +160,7 @@ public sealed class OnlineRestore
 
         // The whole-file check runs after the stream is closed so the delete below is not blocked
         // by the open handle.
-        if (!string.Equals(Prilarex.Core.Sync.OnlineBackup.HashOfParts(hashes), f.Sha256, StringComparison.OrdinalIgnoreCase))
+        if (!string.Equals(OnlineBackup.HashOfParts(hashes), f.Sha256, StringComparison.OrdinalIgnoreCase))
         {
             // A failed delete is ignored; the mismatch error is still raised.
             try { File.Delete(file); }

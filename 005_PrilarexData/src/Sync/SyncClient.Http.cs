@@ -277,7 +277,7 @@ public sealed partial class SyncClient
             if (source.Length != p.Bytes) return new Sent(false, null, null);
             // One 4 MiB buffer is reused for every part. Each request's content is disposed before
             // the next read fills the buffer again.
-            byte[] bytes = new byte[4194304];
+            byte[] bytes = new byte[OnlineBackup.PartBytes];
             for (int n = 0; n < p.Parts; n++)
             {
                 if (received.Contains(n)) continue;
@@ -285,13 +285,13 @@ public sealed partial class SyncClient
                 // example, 10,000,000 bytes in 3 parts gives lengths 4194304, 4194304 and 1611392.
                 // The checked casts throw instead of wrapping when a part count or offset is out
                 // of range.
-                int length = checked((int)Math.Min(4194304L, p.Bytes - ((long)n * 4194304L)));
-                source.Seek(checked(n * 4194304L), SeekOrigin.Begin);
+                int length = checked((int)Math.Min(OnlineBackup.PartBytes, p.Bytes - (long)n * OnlineBackup.PartBytes));
+                source.Seek(checked((long)n * OnlineBackup.PartBytes), SeekOrigin.Begin);
                 await source.ReadExactlyAsync(bytes.AsMemory(0, length), ct);
                 using ByteArrayContent content = new(bytes, 0, length);
                 content.Headers.ContentType = new MediaTypeHeaderValue("application/octet-stream");
                 using HttpRequestMessage req = new(HttpMethod.Put, $"api/v1/backup/uploads/{p.UploadId}/parts/{n}") { Content = content };
-                req.Headers.Add("X-Prilarex-Part-Sha256", OnlineBackup.HashOfPart(bytes.AsSpan(0, length)));
+                req.Headers.Add(OnlineBackup.HeaderPartSha256, OnlineBackup.HashOfPart(bytes.AsSpan(0, length)));
                 using HttpResponseMessage resp = await http.SendAsync(req, ct);
                 if (resp.StatusCode is HttpStatusCode.BadRequest or HttpStatusCode.NotFound)
                     return new Sent(false, null, null); // the upload is gone or rejected this part: start again later

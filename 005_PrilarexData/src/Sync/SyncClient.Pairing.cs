@@ -282,23 +282,23 @@ public sealed partial class SyncClient
     public Func<long?>? FreeDiskBytes { get; set; }
 
     internal static void SayVersion(HttpClient c)
-        => c.DefaultRequestHeaders.TryAddWithoutValidation("X-Prilarex-App-Version", AppVersion);
+        => c.DefaultRequestHeaders.TryAddWithoutValidation(Protocol.HeaderAppVersion, AppVersion);
 
     private async Task AddHealthAsync(HttpRequestMessage req)
     {
-        req.Headers.TryAddWithoutValidation("X-Prilarex-App-Version", AppVersion);
+        req.Headers.TryAddWithoutValidation(Protocol.HeaderAppVersion, AppVersion);
 
         // Characters that are not printable ASCII are dropped rather than escaped.
         var os = new string(RuntimeInformation.OSDescription.Where(ch => ch >= ' ' && ch < 127).ToArray()).Trim();
         // Cut to 120 characters so a long OS description cannot make the header too large.
-        req.Headers.TryAddWithoutValidation("X-Prilarex-Windows", os.Length > 120 ? os[..120] : os);
+        req.Headers.TryAddWithoutValidation(Protocol.HeaderWindows, os.Length > 120 ? os[..120] : os);
 
         if (FreeDiskBytes?.Invoke() is { } free)
-            req.Headers.TryAddWithoutValidation("X-Prilarex-Free-Disk-Bytes",
+            req.Headers.TryAddWithoutValidation(Protocol.HeaderFreeDisk,
                 free.ToString(System.Globalization.CultureInfo.InvariantCulture));
 
         if ((await StatusAsync()).ClockOffsetMs is { } off)
-            req.Headers.TryAddWithoutValidation("X-Prilarex-Clock-Offset-Ms",
+            req.Headers.TryAddWithoutValidation(Protocol.HeaderClockOffset,
                 off.ToString(System.Globalization.CultureInfo.InvariantCulture));
     }
 

@@ -33,7 +33,7 @@ public sealed partial class SyncClient
                     .Where(o => o.Status == OutboxStatus.Pending
                              && o.Epoch == first.Epoch
                              && o.Seq >= first.Seq)
-                    .OrderBy(o => o.Seq).Take(200).ToListAsync(ct);
+                    .OrderBy(o => o.Seq).Take(Protocol.MaxBatchEvents).ToListAsync(ct);
             }
             if (batch.Count == 0) continue;
 

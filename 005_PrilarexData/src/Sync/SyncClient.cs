@@ -106,7 +106,7 @@ public sealed partial class SyncClient
         {
             // Bases under 20 MiB are rebuilt on the BaseEverySmall schedule, larger ones on
             // BaseEveryLarge; a base time in the future also forces a rebuild.
-            var every = state.BaseBytes < 20 * 1024 * 1024 ? OnlineBackup.BaseEverySmall : OnlineBackup.BaseEveryLarge;
+            var every = state.BaseBytes < OnlineBackup.SmallBase ? OnlineBackup.BaseEverySmall : OnlineBackup.BaseEveryLarge;
             if (now - baseAt >= every || now < baseAt)
                 return "base";
         }
@@ -257,7 +257,7 @@ public sealed partial class SyncClient
                     // An increment is only worth sending while everything sent since the base
                     // stays under a tenth of the base size, with a floor of 1 MiB. With a 50 MiB
                     // base the increments may add up to 5 MiB before a new base is built instead.
-                    if (checked(state!.SinceBaseBytes + increment.Bytes) > Math.Max((long)(0.1 * state.BaseBytes), 1048576L))
+                    if (checked(state!.SinceBaseBytes + increment.Bytes) > Math.Max((long)(OnlineBackup.IncrementsShare * state.BaseBytes), OnlineBackup.IncrementsFloor))
                     {
                         TryDelete(Path.Combine(run.Backups.BackupDir, increment.File));
                         plan = "base";
@@ -504,7 +504,7 @@ public sealed partial class SyncClient
     {
         // Parts are 4 MiB and hashed one by one; a 10 MiB file gives hashes of 4, 4 and 2 MiB,
         // which are then combined into one.
-        const int partSize = 4 * 1024 * 1024;
+        const int partSize = OnlineBackup.PartBytes;
         var hashes = new List<string>();
         var buffer = new byte[partSize];
         await using var file = File.OpenRead(path);
