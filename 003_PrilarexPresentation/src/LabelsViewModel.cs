@@ -98,7 +98,7 @@ public sealed partial class LabelsViewModel(AppServices app, Session session) : 
                 Search = "";
                 // Setting Search to empty while focus is on Search clears the matches through
                 // OnSearchChanged.
-                Status = $"{Counts.Of((long)Job.Count, "item")}, {Counts.Of(TotalLabels, "label")}. Next item, or F10 to print.";
+                Status = $"{Counts.Of(Job.Count, "item")}, {Counts.Of(TotalLabels, "label")}. Next item, or F10 to print.";
                 return true;
             case K.Up when Row > 0:
                 if (ValidCount()) Row--;

@@ -390,10 +390,9 @@ public sealed class ReportScreen : Screen
             Button? first = null;
             foreach (var button in b.Buttons)
             {
-                var chosen = button;
                 // The leading underscore makes the caption's first letter an access key; only the
                 // first button is passed as the default.
-                var choiceButton = Ui.Btn("_" + button.Caption, () => _ = _shell.ChooseAsync(chosen.Key), first is null);
+                var choiceButton = Ui.Btn("_" + button.Caption, () => _ = _shell.ChooseAsync(button.Key), first is null);
                 choiceButton.Tag = button;
                 chooser.Children.Add(choiceButton);
                 first ??= choiceButton;

@@ -75,9 +75,7 @@ public sealed class SaveChangesBox : Border
                 Child = Ui.Text(label, 14, on, on ? Brushes.White : Brushes.Black)
             };
             AutomationProperties.SetName(box, on ? $"{label} (chosen)" : label);
-            // Copies the loop variable so each click handler passes its own answer.
-            var chosen = answer;
-            box.MouseLeftButtonUp += async (_, _) => await _answer(chosen);
+            box.MouseLeftButtonUp += async (_, _) => await _answer(answer);
             _answers.Children.Add(box);
         }
     }

@@ -21,9 +21,7 @@ public sealed class VoucherMenuScreen : Screen
         // shortcuts stay in step.
         foreach (var (screen, key, label, _, _) in VoucherMenu.Keys)
         {
-            // Copied so each button's lambda keeps its own screen.
-            var sc = screen;
-            panel.Children.Add(Ui.Btn($"{key}   {label}", () => win.Go(sc)));
+            panel.Children.Add(Ui.Btn($"{key}   {label}", () => win.Go(screen)));
         }
         panel.Children.Add(Ui.Text("Expense is now on F8. F5 is Debit note and F6 Credit note.", 12, false, Ui.Muted));
         Content = panel;

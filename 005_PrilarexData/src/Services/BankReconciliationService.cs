@@ -31,14 +31,13 @@ public class BankReconciliationService
             .Join(db.Documents.Where(d => d.Status == DocStatus.Posted), x => x.DocumentId, d => d.Id, (x, d) => new { x.DocumentId, x.BusinessDate, x.Amount, d.DocNo })
             .ToListAsync();
 
-        var cands = bankings;
         used = [.. used];
         var result = new List<BankMatch>();
         foreach (var l in unmatched)
         {
             // Greedy matching: lines go oldest first and each takes the same-amount receipt with
             // the nearest date. A 3-day gap is allowed and a 4-day gap is not.
-            var m = cands.Where(p => p.Amount == l.Amount && !used.Contains(p.DocumentId) &&
+            var m = bankings.Where(p => p.Amount == l.Amount && !used.Contains(p.DocumentId) &&
                                      Math.Abs(p.BusinessDate.DayNumber - l.Date.DayNumber) <= 3)
                          .OrderBy(p => Math.Abs(p.BusinessDate.DayNumber - l.Date.DayNumber))
                          .FirstOrDefault();

@@ -207,9 +207,8 @@ public partial class SalesService : ServiceBase
                 var batch = ol.BatchId is Guid bid ? await db.Batches.FindAsync(bid) : null;
                 // Variance accumulates across restocked lines and is later split between the stock
                 // account and the variance account.
-                var before2 = variance;
                 var rs = await tx.ReceiveAsync(p, rl.BaseQty, rl.CostAmount, r2, rl, "sale-return", batch);
-                variance = before2 + rs.Variance;
+                variance += rs.Variance;
             }
             else
             {

@@ -42,12 +42,11 @@ public sealed partial class SyncClient
             // the whole sync rather than skipping the row.
             foreach (var o in batch.Where(o => o.PayloadJson == ""))   // hydrate only what leaves
             {
-                var e = o;
-                var full = e.EventType == "document.posted"
-                    ? await DocumentPayloadAsync(e.EntityId, ct) : null;
+                var full = o.EventType == "document.posted"
+                    ? await DocumentPayloadAsync(o.EntityId, ct) : null;
                 if (full is null)
-                    throw new SyncProtocolException($"Change #{e.Seq} is no longer on this computer in full. Call Melrotro support.");
-                e.PayloadJson = full;
+                    throw new SyncProtocolException($"Change #{o.Seq} is no longer on this computer in full. Call Melrotro support.");
+                o.PayloadJson = full;
             }
 
             // Bound the request's byte size as well as the row count.

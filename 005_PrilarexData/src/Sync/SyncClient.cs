@@ -446,7 +446,7 @@ public sealed partial class SyncClient
         var json = JsonSerializer.SerializeToUtf8Bytes(inc, Json.Options);
         var manifest = new BackupManifest(
             $"increment-{inc.FromSeq}-{inc.ToSeq}.json", run.Now, "online-increment", inc.StoreId, manifestId,
-            inc.Epoch, inc.ToSeq, "", Convert.ToHexString(SHA256.HashData(json)), (long)json.Length, true);
+            inc.Epoch, inc.ToSeq, "", Convert.ToHexString(SHA256.HashData(json)), json.Length, true);
         Directory.CreateDirectory(run.Backups.BackupDir);
         var file = $"online-inc-{Guid.NewGuid():N}.setubak";
         var path = Path.Combine(run.Backups.BackupDir, file);
