@@ -93,7 +93,7 @@ public sealed class ShopServer : IAsyncLifetime
     }
 }
 
-/// <summary>A counter of the shop's server (issue 18), through the program's own classes.</summary>
+/// <summary>A counter of the shop's server, through the program's own classes.</summary>
 public class CounterTests(ShopServer server) : IClassFixture<ShopServer>
 {
     [Fact]

@@ -1,11 +1,11 @@
 namespace Prilarex.Core.Sync;
 
-/// <summary>One invoice/return line — the shared billing line shape (spec §26). 30 fields; the sales and
+/// <summary>One invoice/return line — the shared billing line shape. 30 fields; the sales and
 /// return write paths read this identical object. Schematized in C#/JSON Schema/TS; the four optional
 /// trailing fields (<c>hsn</c>, <c>discount_percent</c>, <c>cess_rate</c>, <c>price_overridden</c>) default
-/// to null and are OMITTED from the canonical bytes when null (§19.2 additive-optional) — so adding them to a
-/// type whose <c>doc_checksum</c> is already established under RFC #1 changes no existing checksums. v1.4
-/// (spec §18.2, §19.3): <c>typed_free_qty</c> — separate free-qty mirror for camera-lane FR2.0 free
+/// to null and are OMITTED from the canonical bytes when null — so adding them to a
+/// type whose <c>doc_checksum</c> is already established changes no existing checksums. Later fields:
+/// <c>typed_free_qty</c> — separate free-qty mirror for camera-lane free
 /// adjacency; <c>discount2_percent</c> — second percent slab (composite discount); <c>mfg_date</c> —
 /// per-line billed-batch manufacture date.</summary>
 public sealed record DocLine(
