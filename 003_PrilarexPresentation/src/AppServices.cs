@@ -42,7 +42,7 @@ public sealed class AppServices {
     public ISyncControl Sync { get; }
     public LicenceService Licence { get; }
     /// <summary>The shop's HTTP handler, shared with the licence client — <c>null</c> falls
-    /// back to HttpClient's default. The update check reads the same connection (DESIGN §27).</summary>
+    /// back to HttpClient's default. The update check reads the same connection.</summary>
     internal System.Net.Http.HttpMessageHandler? HttpHandler => _http;
 
     /// <summary>
@@ -59,7 +59,7 @@ public sealed class AppServices {
     }
 
     /// <summary>
-    /// The server's version notice (DESIGN §27) — checked in the background once per
+    /// The server's version notice — checked in the background once per
     /// shop-day of running. Opening Settings awaits the same task; the banner binds the answer.
     /// </summary>
     public void CheckForUpdateSoon() {
@@ -110,7 +110,7 @@ public sealed class AppServices {
     }
     /// <summary>
     /// The shop's product index — refreshed in the background after each save, so a search
-    /// keystroke matches in memory (DESIGN §20.3).
+    /// keystroke matches in memory.
     /// </summary>
     public ProductIndex Index { get; }
     /// <summary>This computer's own books — the billing counter's search model; a counter reads the same queries off its server.</summary>
@@ -194,7 +194,7 @@ public sealed class AppServices {
 
     /// <summary>
     /// Signs a counter's session into a company and makes everything downstream — the
-    /// session token, the company display — the company's (B.C.3). On a switch the product
+    /// session token, the company display — the company's. On a switch the product
     /// index resets, the time zone is asked again and the working year is dropped.
     /// </summary>
     public async Task<Session> SignInRemoteAsync(CompanyDto company, string username,
@@ -236,7 +236,7 @@ public sealed class AppServices {
     Session? _signedOut;
 
     /// <summary>
-    /// Ends a session (B.C.1 step 12). Idempotent for the same session. A shop's own computer
+    /// Ends a session. Idempotent for the same session. A shop's own computer
     /// signs out through its setup; a counter ends its server session and drops the token.
     /// </summary>
     public async Task SignOutAsync(Session s) {
@@ -263,7 +263,7 @@ public sealed class AppServices {
     string? _timeZone;
     public string TimeZone => _timeZone ?? "Asia/Kolkata";
 
-    /// <summary>Reads — and on first use keeps — the company TimeZone (BD-63).</summary>
+    /// <summary>Reads — and on first use keeps — the company TimeZone.</summary>
     public async Task<string> TimeZoneAsync() =>
         _timeZone ??= (await Setup.ContextAsync()).Store.TimeZone;
 
@@ -323,9 +323,9 @@ public sealed class AppServices {
             Bank = new BankReconciliationService(Dbs, Clock);
             Labels = new LabelService(Dbs, Clock);
             Queries = new QueryService(Dbs, Clock);
-            // The balance readers (DESIGN §13): queries only, nothing posted here.
+            // The balance readers: queries only, nothing posted here.
             Ledgers = new LedgerService(Dbs, Clock);
-            // Party statements (DESIGN §15): read-only over the books, the same service a counter talks to the server for.
+            // Party statements: read-only over the books, the same service a counter talks to the server for.
             Statements = new StatementService(Dbs, Clock);
             // The licence reads the sync token; when the service runs sync, it gets none.
             Func<string?>? serviceToken = dockOwnsSync ? null
@@ -371,7 +371,7 @@ public sealed class AppServices {
     }
 
     /// <summary>
-    /// The billing counter's wiring (DESIGN-BILLING.md).
+    /// The billing counter's wiring.
     /// </summary>
     public BillingServices Billing() => new() {
         Sales = Sales, Catalog = Catalog, Drafts = Drafts, Queries = Queries,

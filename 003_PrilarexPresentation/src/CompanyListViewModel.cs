@@ -43,7 +43,7 @@ public sealed partial class CompanyListViewModel : ObservableObject
     /// <summary>Every line of the list: the shop's years, or its companies.</summary>
     public ObservableCollection<CompanyRow> Rows { get; }
 
-    /// <summary>The ahead finder (ClassicERP.DOC 2.17): type as it appears, and it moves there.</summary>
+    /// <summary>The ahead finder: type as it appears, and it moves there.</summary>
     public ListFind Finder { get; }
 
     /// <summary>What has been typed ahead of the list — kept for the screen that draws it.</summary>
@@ -178,7 +178,7 @@ public sealed partial class CompanyListViewModel : ObservableObject
         }
     }
 
-    // === keys (ClassicERP.DOC 7.16) ===
+    // === keys ===
 
     /// <summary>
     /// What the screen does with a key: move, show a year, hand off, or reach a screen of the works;
@@ -257,7 +257,7 @@ public sealed partial class CompanyListViewModel : ObservableObject
 
     /// <summary>
     /// The ahead finder: the lines whose name — or, failing that, whose code — starts with the
-    /// typed letters (ClassicERP.DOC 2.17). Nothing there, and the bar does not move.
+    /// typed letters. Nothing there, and the bar does not move.
     /// </summary>
     private void Seek()
     {
@@ -283,7 +283,7 @@ public sealed partial class CompanyListViewModel : ObservableObject
 
             // the live year is the one the books are dated in — no work needed
             var current = Rows.Where(x => x.Kind == CompanyKind.ThisShop).Select(x => x.Year).LastOrDefault();
-            // viewing another year turns the reports onto it; viewing the live one puts them back (doc 7.16.1)
+            // viewing another year turns the reports onto it; viewing the live one puts them back
             app.WorkingYear = r.Year == current ? null : r.Year;
             // The live year is the last year of this shop in the list, and choosing it sets
             // WorkingYear back to null so reports follow the current year again.
@@ -294,7 +294,7 @@ public sealed partial class CompanyListViewModel : ObservableObject
         }
 
         // another company: the door on every screen behind this one, and here a sign-in — never
-        // more than one shop open on this workstation (CODING.md §14)
+        // more than one shop open on this workstation
         app.LastCompanyId = r.CompanyId;
         // Only the company id is handed on; the sign-in itself happens on the screen that receives
         // this choice.
@@ -343,7 +343,7 @@ public sealed partial class CompanyListViewModel : ObservableObject
         return r.Note == "" ? c : $"{c}. {r.Note}";
     }
 
-    // The bars of the company list, one for each mode (ClassicERP.DOC 7.16).
+    // The bars of the company list, one for each mode.
     private static readonly KeyHint[] ChangeHints =
     [
         new("Enter", "Select"), new("F3", "Edit"), new("F7", "All"),
@@ -394,7 +394,7 @@ public sealed record SwitchOverItem(char Letter, string Caption, string Screen, 
 /// <param name="Alias">How the operator typed it after the atmark, "" for a click or an arrow key.</param>
 public sealed record MenuHit(string Path, string HotKey, MenuEntry Entry, string Alias = "");
 
-/// <summary>A menu alias: what the operator types after the atmark, and where it leads (ClassicERP.DOC 2.21, 2.23).</summary>
+/// <summary>A menu alias: what the operator types after the atmark, and where it leads.</summary>
 /// <param name="Words">The command key after the atmark: "d", "civ", "p", "export browse" …</param>
 /// <param name="Screen">The screen it opens.</param>
 public sealed record MenuAlias(string Words, string Screen);

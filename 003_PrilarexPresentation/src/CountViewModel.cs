@@ -18,7 +18,7 @@ public sealed partial class CountRow : ObservableObject
     [ObservableProperty] private string _counted;
 }
 
-/// <summary>Stock count by rack (plan screen 2.7): type the counted quantity
+/// <summary>Stock count by rack: type the counted quantity
 /// row by row, post once; blank rows are left alone.</summary>
 public sealed partial class CountViewModel : ObservableObject
 {

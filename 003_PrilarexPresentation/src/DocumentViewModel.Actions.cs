@@ -67,7 +67,7 @@ public sealed partial class DocumentViewModel
     /// <summary>The action bar's keys - one source with DocumentScreen's KeyHints.</summary>
     public static IReadOnlyList<KeyHint> Hints => ScreenKeys.Document.Hints;
 
-    /// <summary>The action a keystroke presses - one table, so DOC-13 works wherever the table
+    /// <summary>The action a keystroke presses - one table, so a key does the same wherever the table
     /// reaches.</summary>
     public static DocAction? ActionOf(KeyInput k)
     {

@@ -101,7 +101,7 @@ public sealed partial class DocumentViewModel
         return true;
     }
 
-    /// <summary>Prints the bill exactly as saved - same snapshot values the GSTR-1 uses (DOC-08).</summary>
+    /// <summary>Prints the bill exactly as saved - same snapshot values the GSTR-1 uses.</summary>
     public Task PrintAsync() => PrintCoreAsync(null);
 
     /// <summary>The layouts a bill can be printed as once.</summary>

@@ -4,7 +4,7 @@ using Prilarex.Data.Services;
 
 namespace Prilarex.Presentation;
 
-/// <summary>Bill / invoice on one screen. DOC-02: Enter reveals the  action bar - no dead ends.</summary>
+/// <summary>Bill / invoice on one screen. Enter reveals the  action bar - no dead ends.</summary>
 public sealed partial class DocumentViewModel : ObservableObject
 {
     /// <summary>

@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Prilarex.Presentation;
 
-/// Number parsing invariant — the pre-existing screens' rule (1.1.7). A shop's PC
+/// Number parsing invariant — the pre-existing screens' rule. A shop's PC
 /// runs in a culture that may type a decimal comma, where a culture-bound parse
 /// would turn "5.5" into an error.
 public static class Num {

@@ -44,7 +44,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     [ObservableProperty] private bool _ratesIncludeGst;
 
     /// <summary>
-    /// Whether the question about a supplier's bill file is open (Manual 8.53.11-12): the banner shows
+    /// Whether the question about a supplier's bill file is open: the banner shows
     /// it and the keys answer it.
     /// </summary>
     [ObservableProperty] private bool _importOpen;

@@ -47,9 +47,9 @@ public sealed partial class PurchaseViewModel : ObservableObject
     private const string PickerHint =
         "Up and Down choose · Enter takes it · type a name to jump to it, 3 or more digits for a mobile, ? first to search every detail · F2 = new supplier · Esc = close";
 
-    /// <summary>Taking a supplier from the list is not a change of the bill by hand (Manual 8.11.2, 8.38.8).</summary>
+    /// <summary>Taking a supplier from the list is not a change of the bill by hand.</summary>
     private bool _settingSupplier;
-    /// <summary>The supplier search running now, kept so the read waits as the snapshots do: two of them on the one connection at once is a hit-or-miss error (8.16.15).</summary>
+    /// <summary>The supplier search running now, kept so the read waits as the snapshots do: two of them on the one connection at once is a hit-or-miss error.</summary>
     private Task? _supplierSearch;
     private int _supplierSeq;
 
@@ -70,13 +70,12 @@ public sealed partial class PurchaseViewModel : ObservableObject
         try
         {
             var text = await HistoryOfAsync(line);
-            // Refresh on where the cursor is <strong>now</strong> (Manual 8.37.32): the view model stays
+            // Refresh on where the cursor is <strong>now</strong>: the view model stays
             // responsive while this awaited, and the cursor moves between the line's fields too, so the
-            // panel may no longer be this line's. The last thing it shows is the line under the cursor
-            // (Manual 8.15.16).
+            // panel may no longer be this line's. The last thing it shows is the line under the cursor.
             if (ReferenceEquals(Current, line) && !_historyHidden && IsLineField(Focus)) HistoryText = text;
         }
-        // The history is a help, never a bar in the way of the entry (Manual 1.9.4).
+        // The history is a help, never a bar in the way of the entry.
         catch (Exception ex) when (ex is PrilarexException or IOException or Microsoft.Data.Sqlite.SqliteException) { }
     }
 
@@ -87,8 +86,8 @@ public sealed partial class PurchaseViewModel : ObservableObject
         // yet fetched, so F6 fetches it again.
         if (HistoryText != "")
         {
-            // "Clear and hide" (Manual 8.15.16): it stays off until F6 (F12, ALT+H) asks for it again
-            // (8.37.32: "F6 can be pressed again to fetch and display the purchase history once more").
+            // "Clear and hide": it stays off until F6 (F12, ALT+H) asks for it again
+            // (F6 can be pressed again to fetch and display the purchase history once more).
             HistoryText = "";
             // The flag stops ShowHistoryAsync from bringing the panel back on its own as the
             // cursor moves; only F6 clears it.
@@ -136,7 +135,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         return $"{Dates.Show(r.Date)}  {supplier,-18}  {qty} @ ₹{N(r.Rate, "0.00")}{(r.RateWithGst ? " with GST" : "")}{dis}  MRP ₹{N(r.Mrp, "0.00")}  Bill {r.BillNo}";
     }
 
-    /// <summary>The Bill Summary box's first figure (Manual 8.3).</summary>
+    /// <summary>The Bill Summary box's first figure.</summary>
     public string BillDiscountText => BillDiscount == 0 ? "" : $"Bill discount ₹{BillDiscount:0.00}";
 
     //  ---------------------------------------------------------------------------------------------
@@ -151,7 +150,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         Navigate?.Invoke("import-bill");
     }
 
-    /// <summary>Why a supplier's bill cannot be imported now, or null (Manual 8.53.11): it fills a <em>new</em> purchase — in one being changed it would overwrite the bill that exists, and added to one with lines it would bring in lines the supplier never invoiced.</summary>
+    /// <summary>Why a supplier's bill cannot be imported now, or null: it fills a <em>new</em> purchase — in one being changed it would overwrite the bill that exists, and added to one with lines it would bring in lines the supplier never invoiced.</summary>
     private string? ImportRefusal()
     {
         // A bill file only fills a new purchase: in one being changed it would overwrite the
@@ -243,7 +242,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 return;
             }
 
-            // The items the shop has never met, in the file (Manual 8.53.12): one master record each,
+            // The items the shop has never met, in the file: one master record each,
             // named and priced from the bill.
             var made = new Guid[ImportNewItems.Count];
             // New items are saved one by one; made[i] holds the id of ImportNewItems[i], and Fill
@@ -291,7 +290,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         }
     }
 
-    /// <summary>Fills the lines, the bill totals and the freight of a checked file (Manual 8.53.11-12). The item master records are in the shop's data already (<see cref="FillImportAsync"/> saved the new ones first); a line's rate is the bill's with the "Rate includes GST" choice settled by the bill itself.</summary>
+    /// <summary>Fills the lines, the bill totals and the freight of a checked file. The item master records are in the shop's data already (<see cref="FillImportAsync"/> saved the new ones first); a line's rate is the bill's with the "Rate includes GST" choice settled by the bill itself.</summary>
     private void Fill(ImportPlan plan, Party sup, Guid[] made)
     {
         var cannotFind = 0;
@@ -333,7 +332,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
                 var sale = ItemRules.AboveMrp(p.SalePrice, mrp) ? mrp : p.SalePrice;
                 // Counts the lines whose sale rate was brought down, for the status message.
                 if (sale != p.SalePrice) aboveMrp++;
-                // A batched item's receipt must carry the supplier's batch (Manual 8.52.1), so it is
+                // A batched item's receipt must carry the supplier's batch, so it is
                 // flagged now — the batch is typed on the line before End.
                 if (p.TrackBatches && _batches && l.Batch == "") needsBatch++;
 
@@ -462,7 +461,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         return notice is null ? "" : " " + notice;
     }
 
-    /// <summary>The batches of a batched item that carry stock, with a new batch first, when they are at more than one MRP; null otherwise (Manual 8.52.21).</summary>
+    /// <summary>The batches of a batched item that carry stock, with a new batch first, when they are at more than one MRP; null otherwise.</summary>
     private async Task<List<object>?> MrpChoicesAsync(IndexedProduct p)
     {
         if (!p.TrackBatches || !_batches) return null;
@@ -473,7 +472,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
         if (batches.Select(b => b.Mrp).Distinct().Count() < 2) return null;
 
         // A receipt with an empty batch box spills into a new batch of its own, with the MRP the
-        // line shows (Manual 8.52.21).
+        // line shows.
         var fresh = new MrpChoice("New batch (type its batch no. and MRP on the line)", 0, p.Unit, p.Mrp, p.SalePrice, "", null);
         return new List<MrpChoice> { fresh }.Concat(batches.Select(b => new MrpChoice(
             "Batch " + b.BatchNo + (b.Expiry is { } e ? " · expiry " + e.ToString("MM-yyyy", System.Globalization.CultureInfo.InvariantCulture) : ""),
@@ -597,7 +596,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     private static BillLineInput Input(PurchaseLine l) =>
         PurchaseService.LineInput(l.Qty, l.Rate, l.Disc, l.Gst, l.CessRate, l.Disc2);
 
-    /// <summary>The line's worked tax; a line the editing would refuse is shown as none (8.22.2,4).</summary>
+    /// <summary>The line's worked tax; a line the editing would refuse is shown as none.</summary>
     private TaxFigures Worked(PurchaseLine l)
     {
         // A line with no quantity, or one the billing engine refuses, shows no tax instead of

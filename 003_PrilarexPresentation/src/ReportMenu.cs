@@ -1,16 +1,16 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using Prilarex.Data;
 namespace Prilarex.Presentation;
-/// <summary>A line on a report menu: the screen it opens and what opens it (<c>semantics.md</c> §17).</summary>
+/// <summary>A line on a report menu: the screen it opens and what opens it.</summary>
 /// <param name="Keys">A word or two about what the report shows; the first is the screen's heading and the first letter is the key that opens it.</param>
 /// <param name="Label">The line on the menu, tallied with the caption on the found Ctrl+F menu (W1 whole, P2 party wise).</param>
 /// <param name="Screen">The key the front end's dialog registry knows.</param>
-/// <param name="MinRole">The least role that sees the line: item wise sales is the administrator's alone (B-64: Operators have no working item report).</param>
+/// <param name="MinRole">The least role that sees the line: item wise sales is the administrator's alone; operators have no item report.</param>
 public sealed record ReportMenuItem(string Keys, string Label, string Screen, UserRole MinRole = UserRole.Cashier);
 /// <summary>
 /// One of the report menus (outstandings; entry books; analytics; collections; auditor). Each is reachable at any time with the ALT+Function key printed with it,
 /// the same one from whatever screen the user is on, so reports are not walked to through the structure tree; the structure keeps its own lines to the same screens,
-/// a second way to reach a report (B1018).
+/// a second way to reach a report.
 /// </summary>
 public sealed record ReportMenu(string Id, string Title, IReadOnlyList<ReportMenuItem> Items)
 {
@@ -18,7 +18,7 @@ public sealed record ReportMenu(string Id, string Title, IReadOnlyList<ReportMen
     public string Screen => "menu:" + Id;
 }
 /// <summary>
-/// The report menus of <c>semantics.md</c> §17: outstandings (the customers' and the suppliers' balances); entry books (day; debit notes; credit notes; receipt;
+/// The report menus: outstandings (the customers' and the suppliers' balances); entry books (day; debit notes; credit notes; receipt;
 /// payment; contra; sale; purchase; ledger; journal; debit and credit notes together); analytics (party, company and operator); collections; auditor. Each name is the phrase
 /// the manual uses for the report it opens; the lines within a menu are in the manual's own order, so the structure tree and the manual can share the order unchanged.
 /// </summary>
@@ -57,7 +57,7 @@ public static class ReportMenus
     [
         new("P1", "Party wise sales", "report:sum.party"),
         new("C2", "Company wise sales", "report:sum.company"),
-        // B-64: the administrator's alone.
+        // The administrator's alone.
         new("I3", "Item wise sales", "report:items", UserRole.Owner),
         new("O4", "Operator wise sales", "report:sum.operator"),
     ]);
@@ -75,11 +75,11 @@ public static class ReportMenus
         new("P3", "Party cash receipt", "report:cash.party"),
         new("S4", "Supplier cash payment", "report:cash.supplier"),
     ]);
-    /// <summary>Every menu, for walking all of the manual's reports without knowing the shelves (W4), and for finding a menu by id.</summary>
+    /// <summary>Every menu, for walking all of the manual's reports without knowing the shelves, and for finding a menu by id.</summary>
     public static readonly IReadOnlyList<ReportMenu> All = [Outstandings, EntryBooks, Analytics, Collections, Auditor];
 }
 /// <summary>
-/// The logic of a report menu screen: which line the highlight is on, and what the keys do (<c>semantics.md</c> §17, W26). Whether a line gated by role is on offer
+/// The logic of a report menu screen: which line the highlight is on, and what the keys do. Whether a line gated by role is on offer
 /// to the user is told by <see cref="Can"/> (item wise sales is the administrator's alone).
 /// </summary>
 public sealed partial class ReportMenuViewModel(ReportMenu menu, Session? who = null) : ObservableObject
@@ -91,13 +91,13 @@ public sealed partial class ReportMenuViewModel(ReportMenu menu, Session? who = 
 
     /// <summary>The menu being worked.</summary>
     public ReportMenu Menu { get; } = menu;
-    /// <summary>The line the highlight is on, in the manual's order throughout (B-54).</summary>
+    /// <summary>The line the highlight is on, in the manual's order throughout.</summary>
     [ObservableProperty]
     private int _index;
     /// <summary>Whether the line is on offer to this user.</summary>
     public bool Can(ReportMenuItem item) => who?.IsAtLeast(item.MinRole) == true;
 
-    /// <summary>A key on the menu: where the highlight goes and, on a key that names the line (Enter, a letter), the screen the line opens. Function keys are the screen's. Down and Up stay on the ends (B-54: 'we need not treat it as a ring buffer').</summary>
+    /// <summary>A key on the menu: where the highlight goes and, on a key that names the line (Enter, a letter), the screen the line opens. Function keys are the screen's. Down and Up stay on the ends (the list is not a ring).</summary>
     public string? Key(KeyInput k)
     {
         // Every line is walked, role-gated ones included; offering them or not is left to Can.
@@ -136,20 +136,20 @@ public sealed record BoxButton(char Key, string Caption);
 /// <summary>One entry in a window's option group: what is sent when it is chosen, and the words on it.</summary>
 public sealed record OptionChoice(string Value, string Caption);
 /// <summary>
-/// One preliminary of a report: what the options window asks before the run (<c>semantics.md</c> §17, B-60). Built per screen by the registry, then sent with whatever
-/// the rest of the criteria ask as <c>field=value</c> (B-61), the names being the report's own flags.
+/// One preliminary of a report: what the options window asks before the run. Built per screen by the registry, then sent with whatever
+/// the rest of the criteria ask as <c>field=value</c>, the names being the report's own flags.
 /// </summary>
 public sealed record ReportOption(string Name, string Caption, ReportOptionKind Kind, string Default = "",
     IReadOnlyList<OptionChoice>? Choices = null)
 {
-    /// <summary>The message shown when a typed time cannot be read (<c>semantics.md</c> §17, B-81).</summary>
+    /// <summary>The message shown when a typed time cannot be read.</summary>
     public const string TimesWrong = "Times as hh:mm, 24-hour (for example 14:30), or leave them blank for the whole day.";
 
-    /// <summary>The start of a date range, a date option that defaults to today (<c>semantics.md</c> §17, B-29).</summary>
+    /// <summary>The start of a date range, a date option that defaults to today.</summary>
     public static ReportOption From(string caption = "From") => new("from", caption, ReportOptionKind.Date, "today");
-    /// <summary>The end of the range the two options build: see <see cref="From"/> (B-66).</summary>
+    /// <summary>The end of the range the two options build: see <see cref="From"/>.</summary>
     public static ReportOption To(string caption = "To") => new("to", caption, ReportOptionKind.Date, "today");
-    /// <summary>Reads a time typed in one of the accepted shapes (<c>semantics.md</c> §17, B-81): true with no time when the text is blank, false when it cannot be read.</summary>
+    /// <summary>Reads a time typed in one of the accepted shapes: true with no time when the text is blank, false when it cannot be read.</summary>
     public static bool TryTime(string text, out TimeOnly? time)
     {
         // time starts as null so that every false return leaves no stale value behind.
@@ -169,10 +169,10 @@ public sealed record ReportOption(string Name, string Caption, ReportOptionKind 
         return true;
     }
 
-    /// <summary>The shapes a time is typed in: H:mm, HH:mm, HHmm and the hour alone (B-85).</summary>
+    /// <summary>The shapes a time is typed in: H:mm, HH:mm, HHmm and the hour alone.</summary>
     private static readonly string[] TimeShapes = ["H:mm", "HH:mm", "HHmm", "%H"];
 
-    /// <summary>The Yes/No list (B-90: toggles press Yes or No rather than name themselves).</summary>
+    /// <summary>The Yes/No list (toggles press Yes or No rather than name themselves).</summary>
     public static readonly IReadOnlyList<OptionChoice> YesNo = [new("yes", "Yes"), new("no", "No")];
     /// <summary>A choice the window reads from the company's own records: the registry says which to read.</summary>
     public Func<AppServices, Task<IReadOnlyList<OptionChoice>>>? Load { get; init; }

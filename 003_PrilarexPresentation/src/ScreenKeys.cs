@@ -63,7 +63,7 @@ public static class ScreenKeys {
     /// change pack unit, all of an item.
     /// </summary>
     public const string Space = "space";
-    /// The Confirm key (1.3.3): confirms a match in the bank
+    /// The Confirm key: confirms a match in the bank
     /// reconciliation screen; Settle (S) settles a UPI one.
     public const string Confirm = "confirm";
     /// <summary>
@@ -87,7 +87,7 @@ public static class ScreenKeys {
     /// F7 on a user's card: the sign-ins of the last days.
     public const string LoginHistory = "login-history";
 
-    /// F8 on a user's card (1.3.5): the operator's powers.
+    /// F8 on a user's card: the operator's powers.
     public const string Powers = "powers";
 
     /// <summary>
@@ -100,7 +100,7 @@ public static class ScreenKeys {
     /// through KeysKey instead.
     /// </summary>
     static readonly ScreenKey ListKeys = Key(AllKeys, "All keys", Ctrl(K.F1));
-    // Alt+F1 (1.1.5) reads the same as Ctrl+F1.
+    // Alt+F1 reads the same as Ctrl+F1.
     static readonly ScreenKey ListKeysAlt = Also(AllKeys, "All keys", Alt(K.F1));
     static readonly ScreenKey Esc = Key(Back, "Back", F(K.Esc));
     /// <summary>
@@ -109,7 +109,7 @@ public static class ScreenKeys {
     static readonly ScreenKey Pages =
         Key(Page, "Page", F(K.PageUp), F(K.PageDown));
 
-    // The menu keys (1.1.5): not per screen but everywhere, so they live in Global.
+    // The menu keys: not per screen but everywhere, so they live in Global.
     static readonly ScreenKey CompanyKey = Key("company", "Company", F(K.F1));
 
     /// <summary>
@@ -131,7 +131,7 @@ public static class ScreenKeys {
     static readonly ScreenKey PurchaseKey = Key("purchase", "Purchase", Alt('P'));
     static readonly ScreenKey ReceiptKey = Key("receipt", "Receipt", Alt('U'));
     static readonly ScreenKey VouchersKey = Key("vouchers", "Vouchers", Alt('V'));
-    // Alt+O is Outstanding everywhere (1.3.3).
+    // Alt+O is Outstanding everywhere.
     static readonly ScreenKey OutstandingKey = Key("menu:outstandings", "Outstanding", Alt('O'));
     static readonly ScreenKey TouchKey = Key("touch", "Touch", Alt('T'));
     static readonly ScreenKey CalculatorKey = Key("calculator", "Calculator", F(K.F12));
@@ -140,7 +140,7 @@ public static class ScreenKeys {
     /// Ctrl+Q quits from any screen. That is why no table uses Ctrl+Q for anything else.
     /// </summary>
     static readonly ScreenKey ExitKey = Key("exit", "Exit", Ctrl('Q'));
-    // The alternate chords (1.3.13): old habits that keep working.
+    // The alternate chords: old habits that keep working.
     static readonly ScreenKey[] OldHabits = {
         Also("sale", "Sale (counter sale)", Alt('A')), Also("parties-c", "Customer list", Alt('L')),
         Also("calendar", "Calendar", Shift(K.F12)), Also("switchover", "Switch over", Ctrl('J')),
@@ -206,7 +206,7 @@ public static class ScreenKeys {
         Key(Audit, "Audit", F(K.F9)), Key(Print, "Print", F(K.F10)),
         Pages, ListKeys, Esc });
 
-    // The saved-bill document (1.4.0): arrows choose, Enter does it.
+    // The saved-bill document: arrows choose, Enter does it.
     public static readonly KeyTable Document = new("Saved bill", new ScreenKey[] {
         Key(Choose, "Choose action", F(K.Left), F(K.Right)),
         Key(DoIt, "Do it", F(K.Enter)),
@@ -235,7 +235,7 @@ public static class ScreenKeys {
         In("in an entry book", "item-lines", "Items", F(K.F11)),
         In("on Unchecked vouchers", "tick", "Tick / untick", F(K.F2), F(K.Plus)),
         In("on Unchecked vouchers", "next-user", "Next user", F(K.F9)),
-        // The menu habits (1.3.13): Alt+D goes to the dates too; Alt+O moved to Global.
+        // The menu habits: Alt+D goes to the dates too; Alt+O moved to Global.
         Also(Dates, "Dates", Alt('D')) });
 
     /// <summary>
@@ -256,7 +256,7 @@ public static class ScreenKeys {
     static readonly ScreenKey SaveVoucher =
         Key(Save, "Save", F(K.End), Ctrl('W'), F(K.PageDown));
 
-    // F10 is the habit other screens' save uses (1.3.10).
+    // F10 is the habit other screens' save uses.
     static readonly ScreenKey SaveVoucherF10 = Also(Save, "Save", F(K.F10));
 
     /// <summary>
@@ -281,7 +281,7 @@ public static class ScreenKeys {
     /// Count saves with Ctrl+W alone. Unlike the other save screens it has no PgDn or End.
     /// </summary>
     public static readonly KeyTable Count = new("Physical stock count", new ScreenKey[] {
-        // The Rack box's Enter (1.4.0) loads the rack.
+        // The Rack box's Enter loads the rack.
         In("in the Rack box", LoadRack, "Load the rack", F(K.Enter)),
         Key(Save, "Post count", Ctrl('W')), ListKeys, Esc });
 
@@ -305,7 +305,7 @@ public static class ScreenKeys {
     /// </summary>
     public static readonly KeyTable Support = new("Support", new ScreenKey[] { ListKeys, Esc });
 
-    // PgDn adds a user or changes a PIN (1.4.1).
+    // PgDn adds a user or changes a PIN.
     public static readonly KeyTable Users = new("Users & PINs", new ScreenKey[] {
         Key(Save, "Add user / Change PIN", F(K.PageDown)),
         Key(LoginHistory, "Login history", F(K.F7)),
@@ -357,7 +357,7 @@ public static class ScreenKeys {
         new ScreenKey("mfg", "Mfg date", new[] { Ctrl('M') }, true, "on an item's line"),
         Key("supplier-gst", "Supplier's GST figures", Ctrl('G')),
         Key("import", "Import supplier's bill", Alt('I')),
-        // Ctrl+Z (1.2.0) puts back the item line just removed.
+        // Ctrl+Z puts back the item line just removed.
         ListKeys, Esc, Also("move", "Move in a list; Up on the item box goes back to the lines", F(K.Up), F(K.Down)),
         Also("undo", "Put back the line just removed", Ctrl('Z')),
         In("in the supplier list", "party-edit", "Change the supplier", F(K.F3)),
@@ -374,7 +374,7 @@ public static class ScreenKeys {
     /// </summary>
     public static readonly KeyTable Info = new("Information", new ScreenKey[] { ListKeys, Esc });
 
-    // Arrows choose and Enter does it (1.4.0).
+    // Arrows choose and Enter does it.
     public static readonly KeyTable SubMenu = new("Report menu", new ScreenKey[] {
         Key(Choose, "Choose", F(K.Up), F(K.Down)), Also(Choose, "First / last entry", F(K.Home), F(K.End)),
         Key(Open, "Open", F(K.Enter)),
@@ -402,14 +402,14 @@ public static class ScreenKeys {
         Key(Print, "Print now", F(K.F10)), Key(ChoosePrinter, "Choose printer", Alt('P')),
         Key(Remove, "Remove row", F(K.Delete)), ListKeys, Esc });
 
-    // F4 discount and F5 item index (1.3.8).
+    // F4 discount and F5 item index.
     public static readonly KeyTable SaleBill = new("Sale bill", new ScreenKey[] {
         Key("customer", "Customer", F(K.F1)), Key("ledgers", "Ledgers", Ctrl('L')),
         Key("bill-disc", "Bill disc", F(K.F4)), Key("item-index", "Item index", F(K.F5)),
         Key("gst-detail", "GST detail", F(K.F10)), Key("change", "Change", F(K.F11)),
         Key("calculator", "Calculator", F(K.F12)), Key("hold", "Hold", Alt('H')),
         Key("resume", "Resume", Alt('R'), Ctrl('P')), Key("return", "Return", F(K.Star)),
-        // The delete habit (1.4.1): Delete is the key a sale operator's
+        // The delete habit: Delete is the key a sale operator's
         // hand rests on; Ctrl+D stays for the muscle that learned it.
         Key("delete-line", "Delete line", F(K.Delete), Ctrl('D')),
         Key("payment", "Payment & save", Ctrl('W'), F(K.End)),
@@ -420,18 +420,18 @@ public static class ScreenKeys {
         In("in the item list", "edit-item", "Change the item, e.g. its barcode", F(K.F3)),
         In("in the item list", "label", "Barcode labels", F(K.Plus)),
         In("in Qty", "disc", "Discount %", F(K.F3)),
-        // Space switches a line's unit (1.4.0); in Unit the first letter names the
-        // unit it finds — B a box, C a cone (1.4.1).
+        // Space switches a line's unit; in Unit the first letter names the
+        // unit it finds — B a box, C a cone.
         In("in Qty or Unit, an item with packs", "unit", "The line's next unit (PCS, BOX); or type the unit's first letter", F(K.Space)),
-        // F6 is the habit other item screens answer (1.3.18).
+        // F6 is the habit other item screens answer.
         In("in Rate", OldRate, "Master rate and MRP", F(K.F6)),
-        // Negotiation aids (1.4.2): for the operator's eyes, never the printed bill.
+        // Negotiation aids: for the operator's eyes, never the printed bill.
         Also("profit", "Profit view (manager)", Alt(K.F10)),
         Also("last-deal", "Last rate for this customer", Alt('L')),
         Also("scale", "Read weighing scale", Alt('W')),
         Also("lines", "Move between lines", F(K.Up), F(K.Down)),
-        // Ctrl+Z puts back the line just removed (1.2.0); Ctrl+T copies this bill, or
-        // the one just saved, for Ctrl+Z to paste (1.2.6).
+        // Ctrl+Z puts back the line just removed; Ctrl+T copies this bill, or
+        // the one just saved, for Ctrl+Z to paste.
         Also("undo", "Put back the line just removed; else paste the bill copied with Ctrl+T", Ctrl('Z')),
         Also("copy-bill", "Copy this bill, or the bill just saved, for Ctrl+Z", Ctrl('T')),
         In("in the ledger list", "party-new", "New party", F(K.F2)),
@@ -474,7 +474,7 @@ public static class ScreenKeys {
     static ScreenKey Key(string id, string action, params Chord[] chords) => new(id, action, chords, true);
     static ScreenKey Also(string id, string action, params Chord[] chords) => new(id, action, chords, false);
 
-    /// An `also` that is only theirs where it means something (1.2.1) — named in the
+    /// An `also` that is only theirs where it means something — named in the
     /// key's own help.
     static ScreenKey In(string where, string id, string action, params Chord[] chords) =>
         new(id, action, chords, false, where);

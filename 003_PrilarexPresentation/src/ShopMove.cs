@@ -8,7 +8,7 @@ using Prilarex.Data.Services;
 namespace Prilarex.Presentation;
 
 /// <summary>
-/// Moves THIS PC's shop to the server (docs/MULTIUSER-SETUP.md "Moving a shop"). The PC counts
+/// Moves THIS PC's shop to the server. The PC counts
 /// as moved only when the server confirms it holds this store's copy.
 /// </summary>
 public static class ShopMove

@@ -501,7 +501,7 @@ namespace Prilarex.Presentation
             }
         }
 
-        // ── T18 / T19: the amounts for a chosen name ───────────────────────────────
+        // ── The amounts for a chosen name ──────────────────────────────────────────
 
         bool BoxKey(KeyInput k)
         {

@@ -5,7 +5,7 @@ using Prilarex.Data.Services;
 
 namespace Prilarex.Presentation;
 
-/// <summary>Owner corrections and stock counts (NOTES 2.13-15, plan screen 2.7).</summary>
+/// <summary>Owner corrections and stock counts.</summary>
 public sealed partial class StockAdjustViewModel : ObservableObject
 {
     private readonly AppServices app;
@@ -20,8 +20,8 @@ public sealed partial class StockAdjustViewModel : ObservableObject
     public AdjustmentReason[] Reasons { get; }
 
     /// <summary>True below an owner: a correction posts only when an owner's or
-    /// manager's PIN is entered. A manager's may be for the own account too (2.15);
-    /// they never see cost (2.12).</summary>
+    /// manager's PIN is entered. A manager's may be for the own account too;
+    /// they never see cost.</summary>
     public bool AsksApproval => !session.IsAtLeast(UserRole.Owner);
     [ObservableProperty] private string _approverUser;
     public const string ReviewLine = "Saved for the owner to review. A manager may approve it here (optional).";
@@ -52,7 +52,7 @@ public sealed partial class StockAdjustViewModel : ObservableObject
         }
 
         // Only a *filled-in* manager's account asks for a PIN; left blank the save waits
-        // for the owner to review (NOTES 2.13/14, PLAN 2.15).
+        // for the owner to review.
         var approval = AsksApproval && ApproverUser.Trim() != ""
             ? new Approval(ApproverUser.Trim(), ApproverPin)
             : null;
@@ -106,7 +106,7 @@ public sealed partial class StockAdjustViewModel : ObservableObject
         }
     }
 
-    /// <summary>A quantity lot (NOTES 2.4) is stock at one MRP, chosen per line.</summary>
+    /// <summary>A quantity lot is stock at one MRP, chosen per line.</summary>
     public ObservableCollection<LotLine> Lots { get; }
     [ObservableProperty] private int _lotIndex;
     /// <summary>
@@ -142,7 +142,7 @@ public sealed partial class StockAdjustViewModel : ObservableObject
         LotIndex = index >= 0 ? index : DefaultLot(rows);
     }
 
-    /// <summary>The lot the counter is most likely counting (NOTES 2.4 — they know
+    /// <summary>The lot the counter is most likely counting (they know
     /// their own stock by MRP label): the one still in hand, else the bill-time one,
     /// else the last.</summary>
     private static int DefaultLot(IReadOnlyList<LotRow> lots)
