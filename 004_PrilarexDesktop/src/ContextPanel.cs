@@ -5,16 +5,15 @@ using System.Windows.Controls;
 namespace Prilarex.Desktop;
 
 /// <summary>
-///     The context panel (UX §1.2, UI §2)
+///     The context panel
 ///     —
 ///     the active list's totals, the date context, the current service context.
 ///     A titled list of label/value lines, always visible, never scrolling out of sight
 ///     with the editor.
-///     The same panel serves every window
-///     (UX §7 #1);
+///     The same panel serves every window;
 ///     its lines scroll only when the panel is too short to hold them.
-///     A line with an empty value reads as a wrapped heading or note
-///     (UX §5.6); the others set their label beside their value.
+///     A line with an empty value reads as a wrapped heading or note;
+///     the others set their label beside their value.
 ///     The panel is a <see cref="Border"/> with the stroke on its <em>left</em>.
 ///     Each window keeps its own instance — a window's panels are its own controls,
 ///     even when two windows are open at once.

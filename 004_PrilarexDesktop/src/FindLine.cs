@@ -7,9 +7,9 @@ using Prilarex.Presentation;
 namespace Prilarex.Desktop;
 
 /// <summary>
-///     The find line (UX §6) and its behaviour against a list — typed keys go to the
+///     The find line and its behaviour against a list — typed keys go to the
 ///     <see cref="ListFind"/>, and in narrow mode the list moves to the first match.
-///     One (FE-09.3) because the list pages type-to-find the same way: one
+///     One because the list pages type-to-find the same way: one
 ///     keyboard test is one behaviour, not several.
 ///     The line's feedback: the search text, a red not-found note, and the row count
 ///     text when there is one.
@@ -104,7 +104,7 @@ public static class FindLine {
         }
     }
 
-    /// <summary>The find line's markup alone (UX §6): prompt, then the search text.</summary>
+    /// <summary>The find line's markup alone: prompt, then the search text.</summary>
     public static FrameworkElement Line(ListFind find) {
         var prompt = new TextBlock {
             Text = find.Prompt,

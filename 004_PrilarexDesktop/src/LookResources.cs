@@ -53,8 +53,8 @@ public static class LookResources {
     }
 
     /// <summary>
-    ///     A list row's template, over the list's own sizing and selection (UX §2.1,
-    ///     §2.4) — the one definition for every list of the app, not one per window,
+    ///     A list row's template, over the list's own sizing and selection
+    ///     — the one definition for every list of the app, not one per window,
     ///     and not two copies to walk apart.
     ///     The selection shows as the one selected look everywhere.
     /// </summary>

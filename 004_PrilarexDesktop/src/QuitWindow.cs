@@ -8,7 +8,7 @@ using Key = Prilarex.Presentation.K;
 namespace Prilarex.Desktop;
 
 /// <summary>
-///     ESC — the final-quit prompt (UX §4.2, §9.1): two buttons, both one key
+///     ESC — the final-quit prompt: two buttons, both one key
 ///     away, the safe one focused.
 ///     Shared by every window: ESC at the top level quits, so every command window
 ///     shows this too. Dialog result: <c>true</c>, <c>false</c>, or <c>null</c> when closed.
@@ -54,7 +54,7 @@ public sealed class QuitWindow : Window {
                 e.Handled = true;
                 DialogResult = quit;
             } else if (k.Key is Key.Tab or Key.Left or Key.Right && !k.Ctrl && !k.Alt) {
-                // A dialog's own movement keys move the highlight (UX-03.1 fix 3).
+                // A dialog's own movement keys move the highlight.
                 e.Handled = true;
                 (_prompt.YesFocused ? yes : no).Focus();
             }
@@ -67,7 +67,7 @@ public sealed class QuitWindow : Window {
         button.MinWidth = 90;
         button.FontSize = 15;
         button.Margin = new(8, 0, 8, 0);
-        // The focused button reads as selected (UX-03.1 fix 2).
+        // The focused button reads as selected.
         button.GotKeyboardFocus += (_, _) => {
             button.Background = LookResources.Brush("Selection");
             button.Foreground = LookResources.Brush("OnSelection");
