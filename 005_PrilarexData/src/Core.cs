@@ -70,7 +70,7 @@ public class Store
     /// <summary>Once the first sale is posted this locks permanently.</summary>
     public TaxRegime Regime { get; set; }
     public PriceMode PriceMode { get; set; }
-    /// <summary>True for the store created by demo seeding (POS-670) — the
+    /// <summary>True for the store created by demo seeding — the
     /// only store genuine setup may ever COLLAPSE. Not a user-visible
     /// flag: the protection is server-side.</summary>
     public bool IsDemo { get; set; }
@@ -206,7 +206,7 @@ public class Product : IVersioned
     public GstSupply GstSupply { get; set; }
 
 
-    /// <summary>Price levels A/B/C (POS-541) — optional tier prices, 0 =
+    /// <summary>Price levels A/B/C — optional tier prices, 0 =
     /// not set.</summary>
     [UnitPrice]
     public decimal RateA { get; set; }
@@ -214,16 +214,15 @@ public class Product : IVersioned
     public decimal RateB { get; set; }
     [UnitPrice]
     public decimal RateC { get; set; }
-    /// <summary>Buying a single unit when a pack exists asks pack or single
-    /// (POS-542).</summary>
+    /// <summary>Buying a single unit when a pack exists asks pack or single.</summary>
     public bool BuyInPack { get; set; }
-    /// <summary>Quantity prefilled for quick sale (POS-545); 0 = 1.</summary>
+    /// <summary>Quantity prefilled for quick sale; 0 = 1.</summary>
     [Qty]
     public decimal DefaultSaleQty { get; set; }
-    /// <summary>Per-product negative-stock policy (POS-568). Inherit
+    /// <summary>Per-product negative-stock policy. Inherit
     /// follows the system setting.</summary>
     public NegativeStock NegativeStock { get; set; }
-    /// <summary>Per-line override caps (POS-530); 0/— = no cap.</summary>
+    /// <summary>Per-line override caps; 0/— = no cap.</summary>
     [Qty]
     public decimal MaxQty { get; set; }
     [Rate]
@@ -231,7 +230,7 @@ public class Product : IVersioned
     [Rate]
     [Cost]
     public decimal MinMarginPercent { get; set; }
-    /// <summary>Purchase-side margin guard (POS-575): purchase discount %
+    /// <summary>Purchase-side margin guard: purchase discount %
     /// subtracted from purchase amounts — the recorded cost reflects it.</summary>
     [Rate]
     public decimal PurchaseDiscountPercent { get; set; }
@@ -264,7 +263,7 @@ public class ProductUnit
     [Qty]
     public decimal Factor { get; set; }   // units of base per one of this unit
     /// <summary>Per-unit selling price (pack/box rate), entered with
-    /// Rule 20 MRP enforcement. Null = derived from SalePrice × Factor.</summary>
+    /// MRP enforcement. Null = derived from SalePrice × Factor.</summary>
     [UnitPrice]
     public decimal? SalePrice { get; set; }
 }
@@ -299,7 +298,7 @@ public class Batch
     public decimal OnHand { get; set; }
 }
 
-/// <summary>A supplier's own item code for a product (POS-516).
+/// <summary>A supplier's own item code for a product.
 /// One row per (supplier, product); Upsert replaces the value.</summary>
 public class SupplierItemCode
 {
@@ -359,10 +358,9 @@ public class Party : IVersioned
     [Money]
     public decimal CreditLimit { get; set; }   // 0 = none
     /// <summary>Normal trade credit period. 0 = not tracked. An unpaid bill
-    /// past this many days shows "Due NN days" (POS-747).</summary>
+    /// past this many days shows "Due NN days".</summary>
     public int CreditDays { get; set; }
-    /// <summary>Days the oldest unpaid bill has stood — computed, never stored
-    /// (C3, POS-637σ pattern).</summary>
+    /// <summary>Days the oldest unpaid bill has stood — computed, never stored.</summary>
     [NotMapped]
     public int OldestUnpaidDays { get; set; }
     [NotMapped]
@@ -402,13 +400,13 @@ return (Math.Abs(Balance)).ToString("#,##,##0.00") + " Dr";
         }
     }
     /// <summary>Why the ledger is over/near its limit — computed, never
-    /// stored (POS-509).</summary>
+    /// stored.</summary>
     [NotMapped]
     public string LimitNote
     {
         get
         {
-            if (Kind != PartyKind.Customer) return "";       // POS-636σ: limits are sale-side
+            if (Kind != PartyKind.Customer) return "";       // limits are sale-side
             // Over the limit only when a limit is set and the balance is strictly above it; a
             // hidden balance never counts as over.
             var owed = !BalanceLeftOut && CreditLimit > 0 && Balance > CreditLimit;
@@ -423,16 +421,15 @@ return (Math.Abs(Balance)).ToString("#,##,##0.00") + " Dr";
         }
     }
 
-    /// <summary>The one place the limit reads — card text AND badges
-    /// (POS-509).</summary>
+    /// <summary>The one place the limit reads — card text AND badges.</summary>
     [NotMapped]
     public string LimitText =>
         CreditLimit <= 0 ? LimitNote
         : LimitNote == "" ? Inv.Inr(CreditLimit)
         : Inv.Inr(CreditLimit) + " · " + LimitNote;
-    public PriceLevel RateLevel { get; set; }   // which rate tier this customer gets (POS-541)
+    public PriceLevel RateLevel { get; set; }   // which rate tier this customer gets
     [Money]
-    public decimal Balance { get; set; }        // receivable (+cust/-supplier) (POS-519: customers INCLUDED)
+    public decimal Balance { get; set; }        // receivable (+cust/-supplier) (customers INCLUDED)
 
     /// <summary>Shallow copy (MemberwiseClone) for a screen to edit
     /// without touching the original.</summary>
@@ -466,7 +463,7 @@ public class Account
     public AccountType Type { get; set; }
     public bool IsSystem { get; set; }
     public Guid? GroupId { get; set; }
-    // Bank ledgers only (POS-556).
+    // Bank ledgers only.
     [MaxLength(30)]
     public string BankAccountNo { get; set; } = "";
     [MaxLength(11)]
@@ -511,7 +508,7 @@ public class Document : IVersioned
     /// </summary>
     public int Number { get; set; }
     public int Revision { get; set; }
-    /// <summary>Composed at COMMIT from the store's prefixes (POS-573),
+    /// <summary>Composed at COMMIT from the store's prefixes,
     /// never a grid default — see NumberingState.Compose.</summary>
     [MaxLength(30)]
     public string DocNo { get; set; } = "";
@@ -528,15 +525,15 @@ public class Document : IVersioned
 
     [MaxLength(40)]
     public string RefNo { get; set; } = "";
-    /// <summary>Supplier invoice DATE (POS-536).</summary>
+    /// <summary>Supplier invoice DATE.</summary>
     public DateOnly? RefDate { get; set; }
-    /// <summary>Walk-in name/address/state (Phase 23) — address and state
+    /// <summary>Walk-in name/address/state — address and state
     /// only; the name stays in PartyName.</summary>
     [MaxLength(300)]
     public string WalkInAddress { get; set; } = "";
     [MaxLength(2)]
     public string WalkInStateCode { get; set; } = "";
-    /// <summary>Expense head (POS-722) — the P&amp;L category an Expense
+    /// <summary>Expense head — the P&amp;L category an Expense
     /// books its debit against.</summary>
     [MaxLength(30)]
     public string ExpenseHead { get; set; } = "";
@@ -553,8 +550,8 @@ public class Document : IVersioned
     /// Set on the original once a cancellation posts against it.
     /// </summary>
     public Guid? CancelledByDocId { get; set; }
-    /// <summary>Replacement it was cancelled for: same exchange_link_id
-    /// (Rule 21). Null = a plain cancellation.</summary>
+    /// <summary>Replacement it was cancelled for: same exchange_link_id.
+    /// Null = a plain cancellation.</summary>
     public Guid? ExchangeLinkId { get; set; }
 
     // Tax and money are FROZEN here at sale time.
@@ -597,14 +594,14 @@ public class Document : IVersioned
     [Points]
     public decimal LoyaltyRedeemed { get; set; }
 
-    /// <summary>Conclusive replay key (POS-537): a commit carrying a key
+    /// <summary>Conclusive replay key: a commit carrying a key
     /// already held by ANY document IS the original write committing twice
     /// (lost ack) — whatever the recomputed fields say. Mismatched fields
     /// with no document behind the key are a DIFFERENT write reusing the key.</summary>
     [MaxLength(64)]
     public string IdempotencyKey { get; set; } = "";
-    /// <summary>SHA-256 over the AUTHORED intent only (POS-573) — lines,
-    /// party, payment, ref, narration, discounts + Rule 21 exchange_link,
+    /// <summary>SHA-256 over the AUTHORED intent only — lines,
+    /// party, payment, ref, narration, discounts + exchange_link,
     /// original_doc; never server totals/numbers/timestamps. Stamped on the
     /// ORIGINAL at first write; replays compare it → 200 duplicate /
     /// 409 confirm, and a reused key with a different hash is IdempotencyConflict.</summary>
@@ -649,7 +646,7 @@ public class DocumentLine
     /// never counted twice.
     /// </summary>
     [Qty]
-    public decimal TypedFreeQty { get; set; }         // typed (Phase 23) — never duplicates FreeQty
+    public decimal TypedFreeQty { get; set; }         // typed — never duplicates FreeQty
     /// <summary>
     /// Example: Qty 2 of a box with factor 12 gives BaseQty 24; stock moves by BaseQty.
     /// </summary>
@@ -698,18 +695,18 @@ public class DocumentLine
     public decimal CostAmount { get; set; }
 
     /// <summary>Exchange link: replacement lines name the ORIGINAL SALE's
-    /// line they replace, so only the difference collects (POS-570).</summary>
+    /// line they replace, so only the difference collects.</summary>
     public Guid? OriginalLineId { get; set; }
     /// <summary>Resellable (restock) or Damaged (write-off) — snapshotted on
-    /// the line; POSTING is what writes stock or value (POS-639).</summary>
+    /// the line; POSTING is what writes stock or value.</summary>
     public ReturnDisposition Disposition { get; set; }
 
     /// <summary>A cashier rate change was entered on this line — it reports
     /// under "Price variance". MRP bills cannot change (enforced first) and
     /// an identical value is not a change, so "changed" can never mean "wrong":
-    /// billing never blocks on a mandatory reason (the reversed policy, POS-539).</summary>
+    /// billing never blocks on a mandatory reason (the reversed policy).</summary>
     public bool PriceOverridden { get; set; }
-    /// <summary>Why qty or cost changed (POS-523). Empty = not changed.</summary>
+    /// <summary>Why qty or cost changed. Empty = not changed.</summary>
     [MaxLength(60)]
     public string Reason { get; set; } = "";
 
@@ -734,7 +731,7 @@ public class Tender
     [MaxLength(60)]
     public string Reference { get; set; } = "";
     /// <summary>
-    /// POS-737: ATTESTED by the cashier (none / seen / declared offline).
+    /// ATTESTED by the cashier (none / seen / declared offline).
     /// Distinguishes a card slip seen from one read to her over the phone,
     /// a UPI app checked from a typed reference, a cheque vs cash logged
     /// the same. Never a gate — noting it is optional — and changes no

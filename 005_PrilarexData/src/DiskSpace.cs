@@ -3,13 +3,13 @@ using System.Globalization;
 namespace Prilarex.Data;
 
 /// <summary>
-/// POS-622. Free disk space of the store's BILLING drive, for one
+/// Free disk space of the store's BILLING drive, for one
 /// decision: may a bill go through. The setup wizard already asked
 /// for this once — at install, when the computer is running nothing
 /// but setup — and the disk then filled: the program crashed, repair
 /// packs could not install/download, log rotation auto-off, store-
 /// server setup + migration silent-fail, and the owner could not
-/// even see the data to export it (POS-607).
+/// even see the data to export it.
 /// </summary>
 public sealed class DiskSpace
 {
@@ -23,7 +23,7 @@ public sealed class DiskSpace
     /// at most 1 GB.</summary>
     public static long FullBelow(long total) => Math.Min(GB, total / 100);
 
-    /// <summary>POS-761. A byte count the way the money screens
+    /// <summary>A byte count the way the money screens
     /// already read (StatsMeter reports "29.5 MB"): GB with one
     /// decimal at or above 1 GB, else MB rounded — a small reserve
     /// shown as "0.0 GB" reads as no reserve at all.</summary>
@@ -31,7 +31,7 @@ public sealed class DiskSpace
         bytes >= GB
             ? (bytes / (double)GB).ToString("0.0", CultureInfo.InvariantCulture) + " GB"
             // AwayFromZero = what Rust's format!("{:.0}", f64) rounds by —
-            // not .NET's banker's default (POS-761 parity).
+            // not .NET's banker's default.
             : Math.Round(bytes / (double)MB, MidpointRounding.AwayFromZero)
                   .ToString("0", CultureInfo.InvariantCulture) + " MB";
 
@@ -81,8 +81,8 @@ public sealed class DiskSpace
     }
 
     /// <summary>The room a bill needs: what it writes, MRU extras and the
-    /// log, plus the drive's own cushion (POS-759:
-    /// size the cushion for the SMALLEST store drive, then add the
+    /// log, plus the drive's own cushion
+    /// (size the cushion for the SMALLEST store drive, then add the
     /// bytes the action needs — either alone is not enough).</summary>
     public (string name, long free, long needed)? Room(long bytes)
     {

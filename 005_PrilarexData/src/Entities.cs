@@ -2,10 +2,10 @@ namespace Prilarex.Data;
 
 using System.ComponentModel.DataAnnotations;
 
-// Phase 4 — the records that make the ledger authoritative (CONTRACT §S3): immutable, reversal-only.
+// The records that make the ledger authoritative: immutable, reversal-only.
 
 /// <summary>One row of stock history. The balance table is a cache of these; reconciliation rebuilds
-/// it from here. Always carry a WHERE (CONTRACT §9).</summary>
+/// it from here. Always carry a WHERE.</summary>
 public class StockMovement
 {
     /// <summary>
@@ -45,7 +45,7 @@ public class StockMovement
     public string Reason { get; set; } = "";
 }
 
-/// <summary>A posted journal entry (Phase 5, services/ACCOUNTING.md). Balanced by construction;
+/// <summary>A posted journal entry. Balanced by construction;
 /// reversed by an opposite entry, never edited.</summary>
 public class JournalEntry
 {
@@ -82,7 +82,7 @@ public class JournalLine
     public decimal Credit { get; set; }
 }
 
-/// <summary>One loyalty ledger row (CONTRACT §5.5): Earn adds, Redeem subtracts, Expire (a recorded
+/// <summary>One loyalty ledger row: Earn adds, Redeem subtracts, Expire (a recorded
 /// posting, never a client clock reader) zeroes the earn's remainder. Loyalty is privacy-sensitive:
 /// it leaves the machine ONLY inside a CONSENTED document/party event — Relayer enforces this.</summary>
 public class LoyaltyEntry
@@ -141,7 +141,7 @@ public class DeliveryOrder
     public DateTime UpdatedAt { get; set; }
 }
 
-/// <summary>A recoverable cart (CONTRACT §13.3: Hold bills, docket resume). Reuses DOC_DRAFTS:
+/// <summary>A recoverable cart (Hold bills, docket resume). Reuses DOC_DRAFTS:
 /// one local mutable table, one relay path, promotion clears it. Never leaves the store alone —
 /// unreconciled carts on outlets are the third-party-lock failure mode in miniature.</summary>
 public class Draft
@@ -164,7 +164,7 @@ public class Draft
     public DateTime UpdatedAt { get; set; }
 }
 
-/// <summary>One counted closing day per shop-local date (CONTRACT §13.9 — pure ERP rebuild).
+/// <summary>One counted closing day per shop-local date (pure ERP rebuild).
 /// The three figures freeze at close: re-deriving "expected cash" after a later edit or backdate
 /// would quietly rewrite history, so the numbers are written once and read from here afterwards.</summary>
 public class DayClose
@@ -195,8 +195,8 @@ public class DayClose
     public string Notes { get; set; } = "";
 }
 
-/// <summary>One drawer open request (CONTRACT: cash-drawer discipline, the audit half; LOCKED
-/// 2026-04-22). Every open attempt leaves a row: the drawer is closed unless a cash tender just
+/// <summary>One drawer open request (cash-drawer discipline, the audit half).
+/// Every open attempt leaves a row: the drawer is closed unless a cash tender just
 /// succeeded, so who opened it, when, on which receipt, and how often it failed all have to be
 /// reconstructable. Report/ is the only reader; the row is written by whatever opened the drawer.</summary>
 public class DrawerEvent
@@ -269,7 +269,7 @@ public class BankStatementLine
     public string RowHash { get; set; } = "";
 }
 
-/// <summary>A single-row counter (e.g. BILL_NO per series per shop per FY, CONTRACT §1.3).</summary>
+/// <summary>A single-row counter (e.g. BILL_NO per series per shop per FY).</summary>
 public class Counter
 {
     [Key][MaxLength(40)]
@@ -281,8 +281,8 @@ public class Counter
     public int Next { get; set; }
 }
 
-/// <summary>The shop's outbox — the only source Relayer is ever allowed to read (CONTRACT §3, LOCKED).
-/// Replaces the Phase 1 stub. Writes to these rows ride in the same SQLite transaction as the event.</summary>
+/// <summary>The shop's outbox — the only source Relayer is ever allowed to read.
+/// Writes to these rows ride in the same SQLite transaction as the event.</summary>
 public class OutboxEvent
 {
     /// <summary>

@@ -2,12 +2,12 @@ namespace Prilarex.Data;
 
 using System.Diagnostics;
 
-/// <summary>Power-cut fault injection (CONTRACT § power-cut matrix). Inert unless the process is
+/// <summary>Power-cut fault injection. Inert unless the process is
 /// launched with PRILAREX_FAULT="&lt;point&gt;:&lt;exit|throw|slow&gt;[:&lt;nth&gt;]" (comma-separated; without nth
 /// the fault fires on every hit) or a Handler is set for the current execution context. Called ONLY inside open
 /// transactions, so a fired fault is exactly "write/cache committed, COMMIT never ran" — the partition
 /// named in the precheck determination. The ordering RULE is separately enforced by FaultWitness,
-/// never by this class (LOCKED 2026-05-05: the instrument must not decide its own verdict).</summary>
+/// never by this class (the instrument must not decide its own verdict).</summary>
 public static class Faults
 {
     /// <summary>

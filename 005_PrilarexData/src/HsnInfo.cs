@@ -8,7 +8,7 @@ public static class HsnInfo
 {
     /// <summary>A short description for a code's 2-digit chapter; "" when the code is blank or not numeric,
     /// and a clear "unknown" line for a numeric code outside the table below (e.g. textile 52-63). Never
-    /// a price, never a stock figure, never a tax rate (CONTRACT §17 PRIVACY.md §5: an hsn is never an identifier).</summary>
+    /// a price, never a stock figure, never a tax rate (an HSN is never an identifier).</summary>
     public static string Describe(string hsn)
     {
         var code = hsn.Trim();

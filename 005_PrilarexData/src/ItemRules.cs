@@ -75,7 +75,7 @@ public static class ItemRules
     public static string NegativeName(NegativeStock n) => NegativeNames[(int)n];
 
     /// <summary>Item-Master text -> negative-stock switch (case-insensitive); null for an unknown
-    /// value (CONTRACT 18.2 band 14: Allow / Refuse; Shop setting = the shop-wide setting).</summary>
+    /// value (Allow / Refuse; Shop setting = the shop-wide setting).</summary>
     public static NegativeStock? Negative(string text)
     {
         // The position of the matched name becomes the enum value, so renaming or reordering

@@ -10,7 +10,7 @@ using Prilarex.Core;
 
 namespace Prilarex.Data;
 
-/// <summary>Entity relationships are explicit--read the model top-to-bottom to see the schema. Provider: SQLite everywhere today (one file per store, pragmaed in SqlitePragmaInterceptor); Postgres port at Stage 14 is <see cref="PgOptions"/> + a second migrations assembly. PrilarexDb stays provider-tolerant--DateTime-as-UTC value converters key off IsPostgres.</summary>
+/// <summary>Entity relationships are explicit--read the model top-to-bottom to see the schema. Provider: SQLite everywhere today (one file per store, pragmaed in SqlitePragmaInterceptor); Postgres port is <see cref="PgOptions"/> + a second migrations assembly. PrilarexDb stays provider-tolerant--DateTime-as-UTC value converters key off IsPostgres.</summary>
 public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(options)
 {
     /// <summary>The migrations assembly Postgres deploys use (Prilarex.Data is where the model lives).</summary>
@@ -48,7 +48,7 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
     public DbSet<Counter> Counters => Set<Counter>();
     public DbSet<OutboxEvent> Outbox => Set<OutboxEvent>();
 
-    /// <summary>Options for a Postgres store DB (Stage 14): the migrations assembly and a command timeout (Npgsql's 30s default is too tight for a big bootstrap transaction).</summary>
+    /// <summary>Options for a Postgres store DB: the migrations assembly and a command timeout (Npgsql's 30s default is too tight for a big bootstrap transaction).</summary>
     public static DbContextOptions<PrilarexDb> PgOptions(string connectionString) =>
         new DbContextOptionsBuilder<PrilarexDb>().UseNpgsql(connectionString, o =>
         {
@@ -60,7 +60,7 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
     /// <summary>True when this context is configured for Postgres (its provider name is Npgsql's).</summary>
     public bool IsPostgres => Database.ProviderName == "Npgsql.EntityFrameworkCore.PostgreSQL";
 
-    // --- BOOT-DESIGN.md §13.5: DB-level invariants, shared by every writing path (cashier, sync, admin) ---
+    // --- DB-level invariants, shared by every writing path (cashier, sync, admin) ---
     public const string AuditKept = "An entry in the audit log cannot be changed or removed. Nothing was saved.";
 
     // A quantity or amount too big for its scaled integer column makes the save fail with an overflow inside it;
@@ -101,9 +101,9 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
             throw new PrilarexException(AuditKept);
     }
 
-    /// <summary>DB-ENFORCED CONVENTION (§13.5): every sized text column is checked at save time, for every path (cashier, admin, sync),
+    /// <summary>DB-ENFORCED CONVENTION: every sized text column is checked at save time, for every path (cashier, admin, sync),
     /// and writing more than fits is REFUSED with the owner's words for it.
-    /// The exception is the two append-only tables below: §13.5 forbids changing their rows, so refusing a too-long text there
+    /// The exception is the two append-only tables below: the append-only rule forbids changing their rows, so refusing a too-long text there
     /// would make a transaction that could never be corrected. THERE the text is cut to the column instead, so the append-only rule stays whole.</summary>
     void CheckLengths()
     {
@@ -170,7 +170,7 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
     protected override void OnModelCreating(ModelBuilder b)
     {
         // Unique constraints: most are the natural-key UPSERT targets; ProductUnit.(ProductId,Unit) and
-        // Party.(Kind,PartySku) are made unique in Stage 1/2 (see BOOT-MODEL.md change log 2026-05-11).
+        // Party.(Kind,PartySku) are made unique too.
         b.Entity<Store>().HasIndex(x => x.Code).IsUnique();
         b.Entity<User>().HasIndex(x => new { x.StoreId, x.Username }).IsUnique();
         b.Entity<User>().HasOne<Store>().WithMany().HasForeignKey(x => x.StoreId);
@@ -179,12 +179,12 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
         b.Entity<Product>(e => {
             e.HasIndex(x => new { x.StoreId, x.Sku }).IsUnique();
             e.HasIndex(x => x.NameLower);   // search
-            e.HasIndex(x => x.Rack);        // the rack panel and the rack report list by it -- without this each was a SCAN of the catalogue (DESIGN §10.1.2)
+            e.HasIndex(x => x.Rack);        // the rack panel and the rack report list by it -- without this each was a SCAN of the catalogue
             // OnDelete Restrict is DELIBERATE, and not the EF default: a category still named by a product refuses to delete.
             e.HasOne(x => x.Category).WithMany().HasForeignKey(x => x.CategoryId).OnDelete(DeleteBehavior.Restrict);
             e.HasMany(x => x.Units).WithOne().HasForeignKey(x => x.ProductId);
             e.HasMany(x => x.Barcodes).WithOne().HasForeignKey(x => x.ProductId);
-            e.Property(x => x.Version).IsConcurrencyToken();   // BOOT-DESIGN.md §13.12
+            e.Property(x => x.Version).IsConcurrencyToken();
         });
         b.Entity<ProductUnit>().HasIndex(x => new { x.ProductId, x.Unit }).IsUnique();
         b.Entity<Barcode>().HasIndex(x => new { x.StoreId, x.Code }).IsUnique();
@@ -198,32 +198,32 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
         b.Entity<SupplierItemCode>(e => {
             e.HasIndex(x => new { x.SupplierId, x.Code }).IsUnique();
             e.HasOne<Party>().WithMany().HasForeignKey(x => x.SupplierId).OnDelete(DeleteBehavior.Restrict);
-            e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);   // a CODE is MEMORY, not stock (DECISIONS.md 2026-09-01): deleting a product refuses while a code still names it
+            e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);   // a CODE is MEMORY, not stock: deleting a product refuses while a code still names it
         });
         b.Entity<Party>(e => {
             e.HasIndex(x => new { x.StoreId, x.Kind, x.Name });
-            e.HasIndex(x => x.Phone);          // the name/phone search runs from the first keystroke -- without this each keystroke SCANNED the directory (DESIGN §10.1.2)
-            e.Property(x => x.Version).IsConcurrencyToken();   // BOOT-DESIGN.md §13.12
+            e.HasIndex(x => x.Phone);          // the name/phone search runs from the first keystroke -- without this each keystroke SCANNED the directory
+            e.Property(x => x.Version).IsConcurrencyToken();
         });
 
         // The chart: an account's code is unique.
         b.Entity<Account>(e => { e.HasIndex(x => x.Code).IsUnique(); e.HasOne<AccountGroup>().WithMany().HasForeignKey(x => x.GroupId).OnDelete(DeleteBehavior.Restrict); });   // a group holding accounts refuses to delete
         b.Entity<AccountGroup>(e => {
             e.HasIndex(x => x.Code).IsUnique();
-            e.HasIndex(x => x.Name).IsUnique();   // the name is what lookups match on, not the code (DECISIONS.md 2026-06-29)
+            e.HasIndex(x => x.Name).IsUnique();   // the name is what lookups match on, not the code
             e.HasOne<AccountGroup>().WithMany().HasForeignKey(x => x.ParentId).OnDelete(DeleteBehavior.Restrict);
         });
         b.Entity<Document>(e => {
             // Revision is part of the key, so a document number may repeat within a series and
             // financial year only as a new revision.
             e.HasIndex(x => new { x.StoreId, x.Series, x.Fy, x.Number, x.Revision }).IsUnique();
-            e.HasIndex(x => new { x.StoreId, x.DocNo });   // the doc-number lookup ran a scan without this (DESIGN §10.1.2)
+            e.HasIndex(x => new { x.StoreId, x.DocNo });   // the doc-number lookup ran a scan without this
             // The filter leaves documents with an empty key out of the unique index, so any number
             // of documents without a key can coexist while a repeated real key is refused.
             e.HasIndex(x => x.IdempotencyKey).IsUnique().HasFilter($"{Col("IdempotencyKey")} <> ''");
             e.HasIndex(x => new { x.Type, x.BusinessDate });
-            e.HasIndex(x => new { x.PartyId, x.Type, x.Status });   // past bills / purchases for a customer or supplier (DESIGN §13.15.D)
-            e.HasIndex(x => x.ExchangeLinkId);   // exchange doctor: the link lookup is by this id (DESIGN §15.2)
+            e.HasIndex(x => new { x.PartyId, x.Type, x.Status });   // past bills / purchases for a customer or supplier
+            e.HasIndex(x => x.ExchangeLinkId);   // exchange doctor: the link lookup is by this id
             e.HasOne<Party>().WithMany().HasForeignKey(x => x.PartyId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<Document>().WithMany().HasForeignKey(x => x.OriginalDocId).OnDelete(DeleteBehavior.Restrict);
             e.HasMany(x => x.Lines).WithOne().HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Restrict);
@@ -231,8 +231,8 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
         });
         b.Entity<DocumentLine>(e => {
             e.HasIndex(x => new { x.DocumentId, x.LineNo }).IsUnique();
-            e.HasIndex(x => x.OriginalLineId);   // exchange doctor: the already-returned check scans every return up the chain (DESIGN §15.2)
-            e.HasIndex(x => x.ProductId);        // §10.1.2: the product-history search ran a scan without it
+            e.HasIndex(x => x.OriginalLineId);   // exchange doctor: the already-returned check scans every return up the chain
+            e.HasIndex(x => x.ProductId);        // the product-history search ran a scan without it
             e.HasOne<Product>().WithMany().HasForeignKey(x => x.ProductId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<Batch>().WithMany().HasForeignKey(x => x.BatchId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<DocumentLine>().WithMany().HasForeignKey(x => x.OriginalLineId).OnDelete(DeleteBehavior.Restrict);
@@ -259,15 +259,15 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
         });
         b.Entity<JournalLine>(e => {
             e.HasOne<Account>().WithMany().HasForeignKey(x => x.AccountId).OnDelete(DeleteBehavior.Restrict);
-            e.HasOne<Party>().WithMany().HasForeignKey(x => x.PartyId).OnDelete(DeleteBehavior.Restrict);   // no cascade either -- deleting the person must not take the rows that remain with a ledger for its past (DECISIONS 2026-09-01)
-            e.HasIndex(x => x.PartyId);   // §5.2.7: a party statement is "this party's lines", and without an index it was a scan of every line ever posted
+            e.HasOne<Party>().WithMany().HasForeignKey(x => x.PartyId).OnDelete(DeleteBehavior.Restrict);   // no cascade either -- deleting the person must not take the rows that remain with a ledger for its past
+            e.HasIndex(x => x.PartyId);   // a party statement is "this party's lines", and without an index it was a scan of every line ever posted
             // A journal line is one-sided: both amounts are never negative and at least one of
             // them is zero, so a line is a debit, a credit, or zero on both sides.
             e.ToTable(t => t.HasCheckConstraint("CK_JournalLine_OneSided",
                 $"({Col("Debit")} >= 0 AND {Col("Credit")} >= 0) AND ({Col("Debit")} = 0 OR {Col("Credit")} = 0)"));
         });
         b.Entity<LoyaltyEntry>(e => {
-            // NO CASCADE and no set-null: points are sealed (§13.9), so deleting a customer or a bill that points still name refuses.
+            // NO CASCADE and no set-null: points are sealed, so deleting a customer or a bill that points still name refuses.
             e.HasOne<Party>().WithMany().HasForeignKey(x => x.PartyId).OnDelete(DeleteBehavior.Restrict);
             e.HasOne<Document>().WithMany().HasForeignKey(x => x.DocumentId).OnDelete(DeleteBehavior.Restrict);
         });
@@ -287,7 +287,7 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
         b.Entity<OutboxEvent>(e => {
             // Seq is the primary key so publishing in key order replays events in the order they
             // were written; EventId keeps a resent event from being stored twice.
-            e.HasKey(x => x.Seq);                        // ascending = replay/publish order (BOOT-DESIGN §13.7)
+            e.HasKey(x => x.Seq);                        // ascending = replay/publish order
             e.HasIndex(x => x.EventId).IsUnique();
             e.HasIndex(x => new { x.Status, x.Seq });    // "oldest pending/retry" + "is anything older held?" — hot path
         });
@@ -295,13 +295,13 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
         ApplyScaledConverters(b);
         // The scaled converters run on both providers; UTC stamping is applied only for Postgres,
         // since SQLite already returns what was written.
-        if (IsPostgres) ApplyUtcConverters(b);   // Postgres only (BOOT-SERVER-DESIGN.md §4.13)
+        if (IsPostgres) ApplyUtcConverters(b);   // Postgres only
     }
 
-    /// <summary>DateTime is UTC everywhere (BOOT-DESIGN.md §11.1): every timestamp the app writes is DateTime.UtcNow.
+    /// <summary>DateTime is UTC everywhere: every timestamp the app writes is DateTime.UtcNow.
     /// SQLite stores it that way; a naked TIMESTAMP COLUMN on Postgres would come back Kind=Unspecified and the relay's
     /// 24-h apply clock (which uses UtcNow - CreatedAtUtc) would be skewed by the server's UTC offset. Provider
-    /// tolerance (DESIGN §14): Kind=UTC is stamped on every materialisation here, so the store code needs no change.</summary>
+    /// tolerance: Kind=UTC is stamped on every materialisation here, so the store code needs no change.</summary>
     static void ApplyUtcConverters(ModelBuilder b)
     {
         // The write side stamps UTC as well, so a DateTime built with Kind=Unspecified is sent as
@@ -318,8 +318,8 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
                 else if (p.ClrType == typeof(DateTime?)) p.SetValueConverter(toUtcN);
     }
 
-    /// <summary>Decimal<->scaled-integer mapping, the single point of truth (BOOT-DESIGN.md §7.7,
-    /// store spec §6.2.6). Money, rate and points = long @ scale 2; unit price = long @ scale 4; quantity = long @ scale 3.</summary>
+    /// <summary>Decimal<->scaled-integer mapping, the single point of truth.
+    /// Money, rate and points = long @ scale 2; unit price = long @ scale 4; quantity = long @ scale 3.</summary>
     static void ApplyScaledConverters(ModelBuilder b)
     {
         foreach (var et in b.Model.GetEntityTypes())
@@ -335,7 +335,7 @@ public class PrilarexDb(DbContextOptions<PrilarexDb> options) : DbContext(option
                 : p.GetCustomAttribute<UnitPriceAttribute>() != null ? 4
                 : p.GetCustomAttribute<QtyAttribute>() != null ? 3
                 : p.GetCustomAttribute<RateAttribute>() != null ? 2
-                : p.GetCustomAttribute<PointsAttribute>() != null ? 2 : null;   // scale 2 (store spec 2.3.3), the same as every money value
+                : p.GetCustomAttribute<PointsAttribute>() != null ? 2 : null;   // scale 2, the same as every money value
             if (scale is null) throw new InvalidOperationException($"{et.ClrType.Name}.{p.Name} has no scale attribute.");
             int s = scale.Value;
             // A nullable property needs its own converter so null passes straight through in both

@@ -2,9 +2,9 @@ namespace Prilarex.Data.Services;
 
 /// <summary>Delivery challans and how they get billed — "the party is not taking the bill but insists on
 /// the challan; he'll come back later to collect." The challan is a full register voucher: it decrements
-/// opening stock (trait 2) but posts no entry — GST liability and the party balance get decided later when
-/// it's billed or dispatched-as-certified (trait 2). Until then a challan shows in neither GSTR-1 nor
-/// Balance Receivable. See <c>challans-and-sale-orders.md</c>.</summary>
+/// opening stock but posts no entry — GST liability and the party balance get decided later when
+/// it's billed or dispatched-as-certified. Until then a challan shows in neither GSTR-1 nor
+/// Balance Receivable.</summary>
 public sealed record ChallanRequest
 {
     /// <summary>
@@ -28,7 +28,7 @@ public sealed record ChallanRequest
     public required IReadOnlyList<SaleLineRequest> Lines { get; init; }
 
     /// <summary>Goes through the same <c>StockOperations.AdjustStockAsync</c> a sale does — a negative
-    /// overdraw without one is refused (trait 2).</summary>
+    /// overdraw without one is refused.</summary>
     public Approval? Approval { get; init; }
 
     public string Narration { get; init; } = "";
@@ -82,8 +82,8 @@ public sealed record ChallanBillPreview(
 
 public static class ChallanRules
 {
-    /// <summary>Separate Sale series from the Counter Searching one — they're separate register vouchers
-    /// (<c>challans-and-sale-orders.md</c>), so a "sale register" query must not include counter challans.
+    /// <summary>Separate Sale series from the Counter Searching one — they're separate register vouchers,
+    /// so a "sale register" query must not include counter challans.
     /// Doc-1 voucher types alias Doc-6 parties/accounts, so <c>Type</c> alone can't tell them apart.</summary>
     public const string SaleSeries = "SC";
 

@@ -4,7 +4,7 @@ using Prilarex.Core.Sync;
 namespace Prilarex.Data.Services;
 
 /// <summary>
-/// F&amp;V delivery status (V1 — FEATURES.md §25): open orders and status
+/// F&amp;V delivery status: open orders and status
 /// changes with the assigned driver and notes.
 /// </summary>
 public class DeliveryService(DbFactory dbs, IClock clock)
@@ -41,7 +41,7 @@ public class DeliveryService(DbFactory dbs, IClock clock)
         await scope.CommitAsync();
     }
 
-    /// The open queue (FEATURES.md §25): not yet Delivered/Cancelled, in pick
+    /// The open queue: not yet Delivered/Cancelled, in pick
     /// order (UpdatedAt).
     public virtual async Task<IReadOnlyList<DeliveryOrder>> OpenAsync()
     {

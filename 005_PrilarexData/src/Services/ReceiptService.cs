@@ -103,7 +103,7 @@ public partial class ReceiptService(DbFactory dbs)
         if (line.Length > 0) yield return line.ToString();
     }
 
-    /// The shareable text version (FEATURES.md §9) — the current bill in the
+    /// The shareable text version — the current bill in the
     /// 58mm layout, one text line per receipt line.
     public virtual async Task<string> ShareTextAsync(Guid docId)
     {
@@ -123,7 +123,7 @@ public partial class ReceiptService(DbFactory dbs)
         return "https://wa.me/" + digits + "?text=" + Uri.EscapeDataString(text);
     }
 
-    /// Print model (FEATURES.md §9.1): an invoice layout on a drawn document
+    /// Print model: an invoice layout on a drawn document
     /// type yields the tax invoice model; every other layout yields the
     /// receipt lines in its text format.
     public virtual async Task<BillPrint> ForPrinterAsync(Guid docId, string layout, bool b2bOnA4, bool duplicate)

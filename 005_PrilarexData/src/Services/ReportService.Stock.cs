@@ -6,11 +6,11 @@ using Prilarex.Core;
 namespace Prilarex.Data.Services;
 
 /// <summary>
-/// Phase 6 stock and register reports - read-off-the-ledger selections and point-in-time valuations.
+/// Stock and register reports - read-off-the-ledger selections and point-in-time valuations.
 /// </summary>
 public partial class ReportService
 {
-    /// <summary>Cut-over reconciliation (T15 4) - what the new system holds. Compare against the old system.</summary>
+    /// <summary>Cut-over reconciliation - what the new system holds. Compare against the old system.</summary>
     public virtual async Task<ReportTable> CutoverReconciliationAsync()
     {
         await using var db = Dbs.Create();
@@ -48,7 +48,7 @@ public partial class ReportService
         return t;
     }
 
-    /// <summary>Discontinued items are excluded unless All is ticked (§T15.9.2).</summary>
+    /// <summary>Discontinued items are excluded unless All is ticked.</summary>
     private static bool Discontinued(Product p) => p.Discontinued;
 
     /// <summary>An item is listed if the report is set to all, or it is not discontinued and is active or shows figures.</summary>
@@ -69,7 +69,7 @@ public partial class ReportService
     /// </summary>
     private static string GroupKey(Product p, StockBy by) => by == StockBy.Company ? p.Brand : p.Category?.Name ?? "";
 
-    /// <summary>(sale - cost) x 100 / sale, 2 dp; 0 on a zero sale (§T15.9.3).</summary>
+    /// <summary>(sale - cost) x 100 / sale, 2 dp; 0 on a zero sale.</summary>
     public static decimal ProfitPercent(decimal sale, decimal cost) =>
         sale == 0 ? 0 : Math.Round((sale - cost) * 100m / sale, 2);
 
@@ -115,7 +115,7 @@ public partial class ReportService
     }
 #endif
 
-    /// <summary>Quantity and value on hand today, net of the movements dated after the report date (T15 4.1).</summary>
+    /// <summary>Quantity and value on hand today, net of the movements dated after the report date.</summary>
     private static Dictionary<Guid, (decimal Qty, decimal Value)> Positions(
         IEnumerable<Product> products, IEnumerable<Move> later)
     {
@@ -134,7 +134,7 @@ public partial class ReportService
     /// <summary>
     /// Value at the chosen rate - at cost it is the ledger's balance as it stood; at sale or
     /// MRP it is the quantity on hand priced at that rate, read off the live batches and
-    /// adjusted back by the movements since the report date (T15 4.1, 7).
+    /// adjusted back by the movements since the report date.
     /// </summary>
     private static decimal ValueAt(Product p, decimal qty, decimal cost, StockRate rate, ILookup<Guid, Batch> batches, IReadOnlyDictionary<Guid, decimal> laterByBatch)
     {
@@ -163,7 +163,7 @@ public partial class ReportService
         return Rounding.Money(value + (qty - onBatches) * current);
     }
 
-    /// <summary>The rate printed in the report's column - the value per unit read off the figures where there is stock (T15 4.1).</summary>
+    /// <summary>The rate printed in the report's column - the value per unit read off the figures where there is stock.</summary>
     private static decimal RateShown(Product p, decimal qty, decimal value, StockRate rate) => rate switch
     {
         StockRate.Purchase => p.LastPurchaseCost,
@@ -207,7 +207,7 @@ public partial class ReportService
         return new DateOnly(d.Month >= m ? d.Year : d.Year - 1, m, 1);
     }
 
-    /// <summary>Stock on hand at a date (T15 4.1, 4.2).</summary>
+    /// <summary>Stock on hand at a date.</summary>
     public virtual async Task<StockStatusReport> StockStatusAsync(DateOnly asOn, StockRate rate = StockRate.Cost,
         StockBy by = StockBy.Item, string? group = null, string? company = null, bool all = false)
     {

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore;
 namespace Prilarex.Data.Services;
 
 /// <summary>
-/// The books, with their seams showing (reports.md): for each screen, what it
+/// The books, with their seams showing: for each screen, what it
 /// counts and what it doesn't, so totals reconcile between reports instead of
 /// agreeing to no one.
 ///
@@ -14,12 +14,12 @@ namespace Prilarex.Data.Services;
 public partial class ReportService
 {
     /// <summary>
-    /// Stock position and valuation (reports.md §Stock position and valuation).
+    /// Stock position and valuation.
     /// Active items only.
     /// lowOnly: the purchasing worksheet's tighter cut: at or below reorder
     /// level, or under reordercover days of average daily sales, with order
     /// quantities. Daily sales are trailing 30-day issued base, or zero when no
-    /// day is given. (reports.md §Low stock / reorder.)
+    /// day is given.
     /// </summary>
     public async System.Threading.Tasks.Task<ReportTable> StockAsync(
         string? rack = null, bool lowOnly = false, System.DateOnly? today = null)
@@ -110,7 +110,7 @@ public partial class ReportService
     /// (outward = sales − sales returns; inward = purchases − purchase
     /// returns), per GST rate, from the frozen per-line amounts. Sales and
     /// returns net per rate. For filing, verify against GSTR-1/3B — this is a
-    /// working summary, not a return (reports.md §GST summary).
+    /// working summary, not a return.
     /// </summary>
     public async System.Threading.Tasks.Task<ReportTable> TaxSummaryAsync(
         System.DateOnly from, System.DateOnly to)

@@ -3,7 +3,7 @@ using System;
 namespace Prilarex.Data.Services;
 
 /// <summary>
-/// Discipline 18 — the pre-warning note the Prilarex Log records the day a
+/// The pre-warning note the Prilarex Log records the day a
 /// <c>RESTORED_ELSEWHERE</c> lands on the Licenser's signed Revocation List.
 /// The note is a human-readable hint of what the Licenser said and when, in
 /// Prilarex's own wording — the terse <c>RESTORED_ELSEWHERE</c> token never

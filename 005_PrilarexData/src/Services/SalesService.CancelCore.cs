@@ -5,7 +5,7 @@ using static Prilarex.Core.Inv;
 
 namespace Prilarex.Data.Services;
 
-/// <summary>Invoicing — SPEC §8.4 (sales), §8.5 (returns). The document is built in memory, validated,
+/// <summary>Invoicing: sales and returns. The document is built in memory, validated,
 /// and only then given a number and saved — there are no holes in a series when validation fails.</summary>
 public partial class SalesService : ServiceBase
 {

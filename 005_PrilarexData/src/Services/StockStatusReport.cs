@@ -7,7 +7,7 @@ public sealed record StockStatusRow(
     string Name, string Unit, decimal Qty, [property: Cost] decimal Rate,
     [property: Cost] decimal Value, int Items, Guid? ProductId, DrillTo Below);
 
-/// <summary>Stock on hand as at a date — Tally's Stock Status (#331).</summary>
+/// <summary>Stock on hand as at a date — Tally's Stock Status.</summary>
 public sealed record StockStatusReport(
     DateOnly AsOn, StockArgs Args, IReadOnlyList<StockStatusRow> Rows,
     [property: Cost] decimal Total, int LeftOut, [property: Cost] decimal LeftOutValue)
@@ -38,7 +38,7 @@ public sealed record StockStatusReport(
     }
 }
 
-/// <summary>Per-item stock summary — Tally's Stock Summary (#331): opening, what
+/// <summary>Per-item stock summary — Tally's Stock Summary: opening, what
 /// came in and went out, closing, and what the sales brought in.</summary>
 public sealed record StockSalesRow(
     string Name, string Unit, decimal Opening, decimal Purchase, decimal PurchaseReturn,

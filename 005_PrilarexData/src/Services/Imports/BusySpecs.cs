@@ -1,6 +1,6 @@
 namespace Prilarex.Data.Services.Imports;
 
-/// <summary>Busy's item list and account list exports (§5.13.1): the header spellings each column is read under.
+/// <summary>Busy's item list and account list exports: the header spellings each column is read under.
 /// A stock export carries quantity and value only for the items held; Busy labels a unit "MainUnit" on its
 /// masters export and "Unit" on its stock report.</summary>
 public static class BusySpecs
@@ -74,7 +74,7 @@ public static class BusySpecs
         [[Items, Accounts]];
 }
 
-/// <summary>Reads a Busy export (§5.13): the item list or the account list, whichever spreadsheet was exported.</summary>
+/// <summary>Reads a Busy export: the item list or the account list, whichever spreadsheet was exported.</summary>
 public sealed class BusyExcelReader : ExcelExportReader
 {
     protected override string Software => "Busy";
