@@ -180,7 +180,7 @@ public sealed class ItemEditWindow : Window
                 label.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(by));
         left.Children.Add(form);
         // The stock-in-shop-now row exists only when the item is created: a new
-        // item's whole opening stock, not a purchase bill line (F20).
+        // item's whole opening stock, not a purchase bill line.
         if (id == null)
         {
             stockNow = Named(Ui.Box("StockNow", 80, numeric: true), "Stock in shop now");
@@ -342,7 +342,7 @@ public sealed class ItemEditWindow : Window
             if (focusBarcode) scan.Focus(); else name.Focus();
         };
         // Closed from anywhere but OK (Esc's cancel, a focused Cancel button,
-        // the close button) leaves no half-typed draft (F42).
+        // the close button) leaves no half-typed draft.
         Closed += async (_, _) =>
         {
             // Only a new item keeps a draft. A saved item's draft is left to the view model, and
@@ -399,7 +399,7 @@ public sealed class ItemEditWindow : Window
             if (KeyMap.From(e) is not { } input) return;
             // Enter in the new-barcode box saves the item with that code
             // added to its barcodes, and hands the desk a fresh scan box: the
-            // in-store barcoding loop without opening each item (F39).
+            // in-store barcoding loop without opening each item.
             if (focusBarcode && input.Key == K.Enter && scan.IsKeyboardFocusWithin
                 && vm.NewBarcode.Trim() != "")
             {
