@@ -78,7 +78,7 @@ public sealed partial class PurchaseViewModel : ObservableObject
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(EditorOpen))]
     [NotifyPropertyChangedFor(nameof(EditorInfo))]
-    private int _row;                       // 0 = the pending item line, 1..n the saved ones
+    private int _row;                       // Lines.Count = the pending item line, 0 .. Count-1 the saved ones
 
     /// <summary>The pick list is open: suppliers, items, or the batches of an item.</summary>
     [ObservableProperty]
