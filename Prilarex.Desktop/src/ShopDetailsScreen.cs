@@ -72,9 +72,9 @@ public sealed class ShopDetailsScreen : Screen
         Keys = async k =>
         {
             if (k.Key == K.Esc) { Close(); return true; }
-            // Tab saves too, so Tab never walks through the fields on this screen; && binds before
-            // ||, so Ctrl is checked only for the W combination.
-            if (k.Key == K.Char && k.Ctrl && k.Ch == 'W' || k.Key == K.Tab || Ui.SavesForm(k))
+            // Tab is left to walk through the fields; && binds before ||, so Ctrl is checked only
+            // for the W combination.
+            if (k.Key == K.Char && k.Ctrl && k.Ch == 'W' || Ui.SavesForm(k))
             {
                 await DoSave();
                 return true;

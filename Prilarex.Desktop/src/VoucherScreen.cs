@@ -322,6 +322,9 @@ public sealed class VoucherScreen : Screen
 
         async Task ExecuteAsync(bool print)
         {
+            // The prompt is cleared before the save, so a second Enter does not save again.
+            awaitingSave = false;
+            prompt.Text = "";
             var result = await vm.SaveAsync();
             // The save outcome is appended to whatever status the save left. Nothing is appended
             // for "Saved" when the result is null.

@@ -162,6 +162,8 @@ public sealed partial class ReturnViewModel : ObservableObject
             // one, the mode is ignored and cash is sent.
             if (!InBill) RefundMode = TenderMode.Credit; // default refund to the credit account
         }
+        // A cash bill has no customer to refund to: an earlier bill's customer and account refund go.
+        else { SetParty(null); PartyText = ""; if (RefundMode == TenderMode.Credit) RefundMode = TenderMode.Cash; }
         Row = 0; OnFree = false; Focus = ReturnField.Grid;
         // Raised by hand because the setter does not notify when Row is already 0. Setting Row
         // directly also skips OnRowChanged.

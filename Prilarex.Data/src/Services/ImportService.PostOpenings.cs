@@ -22,10 +22,11 @@ public sealed partial class ImportService
         }
 
         string? docNos = null;
-        if (stock.Count > 0 && !existing.Any(k => k.StartsWith(ImportKey(hash, "stock"))))
+        if (stock.Count > 0 && !existing.Contains($"{ImportKey(hash, "stock")}:{(stock.Count - 1) / 500}"))
         {
-            // Chunks of 500 lines each get a key built on the "stock" key, so a prefix match on
-            // line 28 counts any posted chunk as done and skips the whole stock post.
+            // Chunks of 500 lines each get a key built on the "stock" key, posted in order. Only
+            // the last chunk's key means all are done; a chunk posted by an earlier run comes back
+            // as already posted.
             IReadOnlyList<PostResult> posted = await inventory.PostOpeningStockChunkedAsync(s, ImportKey(hash, "stock"), stock, asOf, 500);
             docNos = string.Join(", ", posted.Select(r => r.DocNo));
         }

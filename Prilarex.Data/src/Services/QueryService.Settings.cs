@@ -210,7 +210,7 @@ public partial class QueryService
 
     /// <summary>Whether minimum rates are compared with tax included.</summary>
     private static bool RatesWithGst(Store? store) =>
-        store != null && store.Regime == TaxRegime.Regular && store.PriceMode == PriceMode.TaxExclusive;
+        store != null && store.Regime == TaxRegime.Regular && store.PriceMode == PriceMode.TaxInclusive;
 
     /// <summary>
     /// Minimum sale rate for an item, or 0 when no minimum applies. Returning 0 switches the check

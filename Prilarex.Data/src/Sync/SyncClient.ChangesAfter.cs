@@ -21,7 +21,7 @@ public sealed partial class SyncClient
         using var transfer = Guard.Begin(Guard.Transfer, ref _outboxDrainActive);
         if (transfer is null) return;
         using var db = await OpenAsync();
-        var inst = await db.Installation.FirstAsync();
+        var inst = await db.Installations.FirstAsync();
         if (!inst.Enrolled) return;
         var http = await NewClientAsync(inst);
         while (true)
