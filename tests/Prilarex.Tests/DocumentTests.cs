@@ -132,6 +132,28 @@ public class DocumentTests
     }
 
     [Fact]
+    public async Task A_cash_bill_opened_after_a_customers_bill_is_refunded_without_that_customers_account()
+    {
+        var (app, s, item, _) = await StockedAsync();
+        var theirs = await Goods.SaleAsync(app, s, item, 1m, 100m, await Goods.CustomerAsync(app, s, "Ramesh Kumar"));
+        var cash = await Goods.SaleAsync(app, s, item, 1m, 100m);
+        var vm = new ReturnViewModel(app.Sales, app.Catalog, app.Queries, s);
+        await vm.KeyAsync(Enter);                  // no customer
+        vm.BillNoText = theirs.DocNo; await vm.KeyAsync(Enter);
+        Assert.Equal(("Ramesh Kumar", TenderMode.Credit), (vm.Party?.Name, vm.RefundMode));
+
+        vm.ClickedInto(ReturnField.BillNo);
+        vm.BillNoText = cash.DocNo; await vm.KeyAsync(Enter);
+        Assert.Equal((null, ""), (vm.Party, vm.PartyText));
+        await vm.KeyAsync(Space);
+        await vm.KeyAsync(Enter);
+        vm.Reason = "wrong item";
+        await vm.KeyAsync(End);
+        Assert.StartsWith("Saved ", vm.Status);
+        Assert.EndsWith(" by Cash.", vm.Status);
+    }
+
+    [Fact]
     public async Task A_sale_return_refuses_more_than_was_sold_and_a_save_without_a_bill()
     {
         var (app, s, item, _) = await StockedAsync();
