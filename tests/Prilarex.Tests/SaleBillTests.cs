@@ -543,6 +543,29 @@ public class SaleBillTests
     }
 
     [Fact]
+    public async Task A_rate_under_cost_plus_margin_and_gst_on_a_gst_bill_is_warned_of()
+    {
+        var (app, owner) = await ShopAsync();
+        var item = new ItemEditViewModel(app, owner);
+        await item.LoadAsync(null);
+        item.Name = "Basmati Rice"; item.Rate = "100"; item.Mrp = "100"; item.Gst = "5"; item.Hsn = "1006";
+        item.Cost = "80"; item.MinMargin = "10"; item.StockNow = "10";
+        Assert.NotNull(await item.SaveAsync());
+        var bill = await BillAsync(app, owner);
+        await CashBillAsync(bill);
+        bill.ItemText = "basmati";
+        await Key(bill, K.Enter);
+        await Key(bill, K.Tab);
+        bill.RateText = "90";
+        await Key(bill, K.Enter);
+        Assert.Equal(90m, bill.Lines.Single().Rate);
+
+        // The margin check reads the cost after the line is taken, so its warning follows the line's.
+        for (var i = 0; i < 250 && bill.Status.StartsWith("Basmati Rice"); i++) await Task.Delay(20);
+        Assert.Equal("₹90.00 is below cost + 10% margin (₹92.40)", bill.Status);
+    }
+
+    [Fact]
     public async Task A_cashiers_rate_change_waits_on_a_manager_whose_pin_lets_it_save()
     {
         var (app, owner) = await ShopAsync(("Bath Soap", 40m, 10m, ""), ("Tooth Paste", 95m, 10m, ""));
