@@ -293,6 +293,39 @@ public class MastersTests
             Assert.Single(Assert.Single(vm.Tables).ErrorLines));
     }
 
+    private sealed class StockStopsAtSecondChunk(DbFactory dbs, IClock clock) : InventoryService(dbs, clock)
+    {
+        private bool stopped;
+
+        public override Task<PostResult> PostOpeningStockAsync(Session s, string idempotencyKey, IReadOnlyList<OpeningStockLine> lines, DateOnly? asOf = null)
+        {
+            if (stopped || !idempotencyKey.EndsWith(":1")) return base.PostOpeningStockAsync(s, idempotencyKey, lines, asOf);
+            stopped = true;
+            throw new IOException("The computer went off.");
+        }
+    }
+
+    [Fact]
+    public async Task An_items_import_stopped_after_its_first_500_stock_lines_posts_the_rest_when_run_again()
+    {
+        var (app, owner) = await Shops.NewAsync();
+        app.OldSoftwareImporter = new ImportServiceImporter(new ImportService(app.Dbs, app.Clock, new StockStopsAtSecondChunk(app.Dbs, app.Clock), app.Accounts));
+        var file = Path.Combine(app.Paths.DataDir, "items.csv");
+        File.WriteAllText(file, "Item name,GST,Stock,Cost\n" + string.Concat(Enumerable.Range(1, 501).Select(i => $"Soap {i:000},18,{i},10\n")));
+        foreach (var rerun in new[] { false, true })
+        {
+            var vm = new DataImportExportViewModel(app, owner);
+            await vm.LoadAsync();
+            await vm.AddFilesAsync([file]);
+            await vm.CheckAsync();
+            if (rerun) Assert.True(await vm.ImportAsync(), vm.Status);
+            else await Assert.ThrowsAsync<IOException>(vm.ImportAsync);
+        }
+        await app.Index.LoadAsync();
+        var stock = app.Index.Search("Soap", 600, false, true).ToDictionary(r => r.Name, r => r.OnHand);
+        Assert.Equal((501, 1m, 501m), (stock.Count, stock["Soap 001"], stock["Soap 501"]));
+    }
+
     [Fact]
     public async Task Editing_an_item_changes_its_rate_and_mrp_and_notes_the_mrp_change()
     {
