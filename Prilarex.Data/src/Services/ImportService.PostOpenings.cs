@@ -22,12 +22,13 @@ public sealed partial class ImportService
         }
 
         string? docNos = null;
-        if (stock.Count > 0 && !existing.Contains($"{ImportKey(hash, "stock")}:{(stock.Count - 1) / 500}"))
+        const int chunk = 500;
+        if (stock.Count > 0 && !existing.Contains($"{ImportKey(hash, "stock")}:{(stock.Count - 1) / chunk}"))
         {
             // Chunks of 500 lines each get a key built on the "stock" key, posted in order. Only
             // the last chunk's key means all are done; a chunk posted by an earlier run comes back
             // as already posted.
-            IReadOnlyList<PostResult> posted = await inventory.PostOpeningStockChunkedAsync(s, ImportKey(hash, "stock"), stock, asOf, 500);
+            IReadOnlyList<PostResult> posted = await inventory.PostOpeningStockChunkedAsync(s, ImportKey(hash, "stock"), stock, asOf, chunk);
             docNos = string.Join(", ", posted.Select(r => r.DocNo));
         }
 
