@@ -9,11 +9,11 @@ namespace Prilarex.Tests;
 public class MastersTests
 {
     /// <summary>A new item saved through the item form, as the item window does, with stock in hand.</summary>
-    internal static async Task<Guid> NewItemAsync(AppServices app, Session s, string name, string rate, string stock = "", string gst = "5", string cost = "")
+    internal static async Task<Guid> NewItemAsync(AppServices app, Session s, string name, string rate, string stock = "", string gst = "5", string cost = "", string minMargin = "")
     {
         var vm = new ItemEditViewModel(app, s);
         await vm.LoadAsync(null);
-        vm.Name = name; vm.Rate = rate; vm.Mrp = rate; vm.Gst = gst; vm.Hsn = "1006"; vm.StockNow = stock; vm.Cost = cost;
+        vm.Name = name; vm.Rate = rate; vm.Mrp = rate; vm.Gst = gst; vm.Hsn = "1006"; vm.StockNow = stock; vm.Cost = cost; vm.MinMargin = minMargin;
         var id = await vm.SaveAsync();
         Assert.True(id.HasValue, vm.Error);
         return id.Value;
@@ -73,8 +73,8 @@ public class MastersTests
         Assert.Single(list.Items);
     }
 
-    /// <summary>Waits for a list the view model fills without being awaited.</summary>
-    static async Task WaitForAsync(Func<bool> done)
+    /// <summary>Waits for what the view model does without being awaited, such as filling a list.</summary>
+    internal static async Task WaitForAsync(Func<bool> done)
     {
         for (var i = 0; i < 100 && !done(); i++) await Task.Delay(20);
         Assert.True(done());

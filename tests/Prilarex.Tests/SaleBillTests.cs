@@ -546,11 +546,7 @@ public class SaleBillTests
     public async Task A_rate_under_cost_plus_margin_and_gst_on_a_gst_bill_is_warned_of()
     {
         var (app, owner) = await ShopAsync();
-        var item = new ItemEditViewModel(app, owner);
-        await item.LoadAsync(null);
-        item.Name = "Basmati Rice"; item.Rate = "100"; item.Mrp = "100"; item.Gst = "5"; item.Hsn = "1006";
-        item.Cost = "80"; item.MinMargin = "10"; item.StockNow = "10";
-        Assert.NotNull(await item.SaveAsync());
+        await MastersTests.NewItemAsync(app, owner, "Basmati Rice", "100", "10", cost: "80", minMargin: "10");
         var bill = await BillAsync(app, owner);
         await CashBillAsync(bill);
         bill.ItemText = "basmati";
@@ -561,7 +557,7 @@ public class SaleBillTests
         Assert.Equal(90m, bill.Lines.Single().Rate);
 
         // The margin check reads the cost after the line is taken, so its warning follows the line's.
-        for (var i = 0; i < 250 && bill.Status.StartsWith("Basmati Rice"); i++) await Task.Delay(20);
+        await MastersTests.WaitForAsync(() => !bill.Status.StartsWith("Basmati Rice"));
         Assert.Equal("₹90.00 is below cost + 10% margin (₹92.40)", bill.Status);
     }
 
